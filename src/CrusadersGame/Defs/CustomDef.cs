@@ -1,0 +1,12 @@
+namespace CrusadersGame.Defs
+{
+	/// <summary>
+	/// Declares no members, so instances carry no data of their own.
+	/// </summary>
+	public class CustomDef
+	{
+
+
+	}
+
+}

@@ -1,0 +1,58 @@
+using CrusadersGame.GameScreen;
+using UnityEngine;
+using UnityGameEngine.Display;
+using UnityGameEngine.GamePad;
+
+namespace CrusadersGame.Dialogs
+{
+/// <summary>
+/// Placeholder tab. It is not Enterable, so clicking its tab never hands control to it. Layout does
+/// nothing, so the text keeps its default position.
+/// </summary>
+public class ConsoleModalShopPanel : ConsoleModalPanel
+{	
+	private Drawable placeholder = new Drawable();
+	
+	public ConsoleModalShopPanel()
+	{
+		placeholder.SetText("This is a shop panel! Look at all these deals!", "Verdana12");
+		addChild(placeholder);
+	}
+
+	public override bool Enterable { get { return false; } }
+
+	public override void Init(CrusadersGameController controller)
+	{
+		
+	}
+	
+    public override void Layout(int width, int height)
+    {
+        
+    }
+	
+	#region gamepad
+	
+	public override IGamepadElement[] GetAllGamepadElements()
+	{
+		// An empty array leaves nothing to select while this tab is shown.
+		return new IGamepadElement[0];
+	}
+
+	public override IGamepadElement GetDefaultGamepadElement()
+	{
+		return null;
+	}
+
+	public override bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
+	{
+		return false;
+	}
+
+	public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
+	{
+		return false;
+	}
+	#endregion
+}
+}

@@ -1,0 +1,25 @@
+using UnityEngine;
+using UnityGameEngine.Utilities;
+
+namespace UnityGameEngine.Display.LiveEffects
+{
+	public class LayerSet
+	{
+		public int Layer;
+		public Drawable.LiveEffectSet LiveEffects;
+	
+		public LayerSet()
+		{ }
+
+		/// <summary>
+		/// Reads through LiveEffects, which must be set before Owner is used.
+		/// </summary>
+		public Drawable Owner { get { return LiveEffects.Owner; } }
+	}
+
+	public class LiveEffectTexture
+	{
+		public RenderTexture Texture;
+		public LiveEffectTexSource Source;
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+using UnityEngine.Scripting;
+namespace UnityGameEngine.Utilities
+{
+	/// <summary>
+	/// Has no members and stores nothing.
+	/// </summary>
+	[Serializable]
+	public class TreeDictionary<K, V> {}
+}
