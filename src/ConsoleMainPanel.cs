@@ -4,7 +4,6 @@ using CrusadersGame.GameScreen.UIComponents;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
-using CrusadersGame.GameScreen.Qualities;
 using UnityEngine;
 
 /// <summary>

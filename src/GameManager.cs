@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Core.SpatialPartition;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 

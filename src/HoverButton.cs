@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 
 /// <summary>
 /// Button whose hover state is driven by mouse enter/exit on the background box or by gamepad

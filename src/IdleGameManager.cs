@@ -1,7 +1,6 @@
 using CrusadersGame;
 using UnityEngine;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Core.SpatialPartition;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Fonts;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.UserLogin;
 

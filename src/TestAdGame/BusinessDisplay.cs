@@ -1,5 +1,4 @@
  using System.Collections.Generic;
- using UnityGameEngine.Audio;
  using UnityGameEngine.Core;
  using UnityGameEngine.Display;
  using UnityGameEngine.Utilities;

@@ -3,9 +3,6 @@ using System.Linq;
 using System.Text;
 using CrusadersGame.Dialogs.Inventory;
 using CrusadersGame.GameScreen;
-using CrusadersGame.TowerLogic.Moves;
-using CrusadersGame.Utility;
-using CrusadersGame.Views.BottomBar.Heroes;
 using UnityEngine;
 
 namespace TwitchPlays

@@ -3,9 +3,6 @@ using CrusadersGame.Dialogs.Inventory;
 using CrusadersGame.GameScreen;
 using UnityEngine;
 using System.Collections.Generic;
-using CrusadersGame.GameScreen.Event;
-using CrusadersGame.TowerLogic.Moves;
-using UnityGameEngine.Debugging;
 using UnityGameEngine.Utilities;
 using CrusadersGame.TwitchPlays;
 

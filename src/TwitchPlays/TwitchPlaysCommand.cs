@@ -2,8 +2,6 @@ using UnityEngine;
 using System;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.Event;
-using UnityGameEngine.Debugging;
 
 namespace TwitchPlays
 {

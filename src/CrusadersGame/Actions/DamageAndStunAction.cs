@@ -9,7 +9,6 @@ using UnityEngine;
 using CrusadersGame.Effects;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Dialogs;
 using CrusadersGame.GameUtils;
 
 namespace CrusadersGame.Actions

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using CrusadersGame.GameScreen;
-using CrusadersGame.Page;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Defs;
 

@@ -1,12 +1,8 @@
 using System;
 
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Page;
-using CrusadersGame.GameScreen.Dialogs;
 using CrusadersGame.Defs;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.GameScreen.AdventureScreen;
-using CrusadersGame.Commands;
 
 using UnityEngine;
 

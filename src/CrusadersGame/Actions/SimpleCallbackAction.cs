@@ -1,7 +1,6 @@
 using System;
 
 using CrusadersGame.Actions;
-using CrusadersGame.Controllers;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 

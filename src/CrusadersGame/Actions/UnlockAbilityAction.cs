@@ -1,5 +1,4 @@
 using CrusadersGame.Actions;
-using CrusadersGame.Controllers;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using CrusadersGame.Data;
 using CrusadersGame.Effects;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen;

@@ -6,7 +6,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
 using CrusadersGame.User;
-using Spine;
 using UnityGameEngine.Data;
 using UnityGameEngine.Utilities;
 

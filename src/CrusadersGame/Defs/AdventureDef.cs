@@ -6,7 +6,6 @@ using CrusadersGame.GameChanges;
 using CrusadersGame.GameScreen;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.User;
-using CrusadersGame.ConsoleCode;
 using UnityGameEngine.Data;
 using UnityGameEngine.Utilities;
 using UnityEngine;

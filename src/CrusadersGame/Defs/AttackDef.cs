@@ -6,7 +6,6 @@ using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine.Data;
-using UnityGameEngine.GameScreen;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Defs

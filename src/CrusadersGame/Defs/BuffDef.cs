@@ -1,6 +1,4 @@
-using CrusadersGame.Data;
 using CrusadersGame.Effects;
-using CrusadersGame.Effects.Enums;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
 using CrusadersGame.User;

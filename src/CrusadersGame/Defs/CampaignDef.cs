@@ -1,4 +1,3 @@
-using CrusadersGame.Data;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
 using System;

@@ -1,10 +1,7 @@
-using CrusadersGame.Data;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using System;
-using unitygameengine.Utilities;
-using CrusadersGame.View;
 using UnityGameEngine.Data;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Tutorial;

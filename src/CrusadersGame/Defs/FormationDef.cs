@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.GameScreen;
 using UnityEngine;
-using UnityGameEngine.DataholderActions;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Defs

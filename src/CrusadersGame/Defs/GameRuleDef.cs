@@ -1,4 +1,3 @@
-using CrusadersGame.DataDefs;
 using UnityGameEngine.Data;
 using System.Collections.Generic;
 using UnityGameEngine.Utilities;

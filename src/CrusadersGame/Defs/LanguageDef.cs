@@ -1,5 +1,4 @@
 using UnityGameEngine.Data;
-using UnityGameEngine.Script;
 using UnityGameEngine.Utilities;
 using System.Collections.Generic;
 

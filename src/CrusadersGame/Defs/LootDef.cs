@@ -6,7 +6,6 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Data;
-using UnityGameEngine.Script;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Defs

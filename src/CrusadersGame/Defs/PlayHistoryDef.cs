@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using CrusadersGame.User;
-using UnityGameEngine.Tasks;
-using CrusadersGame.App;
 using UnityGameEngine.Network;
 namespace CrusadersGame.Defs
 {

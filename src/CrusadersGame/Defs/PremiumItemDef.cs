@@ -3,11 +3,7 @@ using UnityGameEngine.Utilities;
 using System.Collections.Generic;
 using System;
 using CrusadersGame.User;
-using CrusadersGame.App;
 using CrusadersGame.Payments;
-using CrusadersGame.Popup;
-using CrusadersGame.Controls.Popup;
-using CrusadersGame.Utilities;
 
 namespace CrusadersGame.Defs
 {

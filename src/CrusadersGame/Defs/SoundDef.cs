@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityGameEngine.Data;
 using UnityGameEngine.Utilities;
-using unitygameengine.Utilities;
 
 namespace CrusadersGame.Defs
 {

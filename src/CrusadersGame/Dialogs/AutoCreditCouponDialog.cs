@@ -4,16 +4,12 @@ namespace CrusadersGame.Dialogs
     using System.Linq;
 	using CrusadersGame.Defs;
     using CrusadersGame.GameScreen;
-    using CrusadersGame.GameScreen.CrusadersRenderer.FTE.UI;
     using CrusadersGame.User;
     using UnityGameEngine.Display;
     using UnityGameEngine;
-    using UnityGameEngine.SheetLoader;
     using UnityGameEngine.Utilities;
-    using Types;
     using UnityGameEngine.Core;
     using System;
-    using CrusadersGame.GameScreen.Renderer;
     using Random = UnityEngine.Random;
     using Color = UnityEngine.Color;
 

@@ -1,11 +1,8 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Utilities;
-using CrusadersGame.View.Base;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.UIMeters;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs

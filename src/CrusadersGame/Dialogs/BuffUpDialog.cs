@@ -1,21 +1,13 @@
 using System;
 using System.Linq;
-using CrusadersGame.Artifacts;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
-using CrusadersGame.Utilities;
-using CrusadersGame.View.Base;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.NGUI;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Display.Meters;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.UIMeters;
 using UnityGameEngine.Utilities;
 using UnityEngine;
-using UnityGameEngine.Display.Tweens;
-using UnityGameEngine.Display.Tweens.Equations;
 
 namespace CrusadersGame.Dialogs
 {

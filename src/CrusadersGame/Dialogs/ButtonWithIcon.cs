@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.NullClasses;
 
 namespace CrusadersGame.Dialogs
 {

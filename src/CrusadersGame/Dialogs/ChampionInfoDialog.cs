@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Input;
 using UnityGameEngine.GamePad;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Dialogs.ChampionDialog;

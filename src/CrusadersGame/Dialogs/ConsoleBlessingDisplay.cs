@@ -1,8 +1,6 @@
 using CrusadersGame.Dialogs.BlessingsStore.Convert;
 using CrusadersGame.Defs;
-using CrusadersGame.DisplayItems;
 using CrusadersGame.GameScreen;
-using CrusadersGame.UserProfile.ResetUpgrades;
 using System;
 using System.Collections.Generic;
 using System.Linq;

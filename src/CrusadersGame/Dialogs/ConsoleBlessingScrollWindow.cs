@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using CrusadersGame.DisplayItems;
 using CrusadersGame.Defs;
 using UnityGameEngine.GamePad;
 

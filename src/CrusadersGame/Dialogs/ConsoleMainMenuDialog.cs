@@ -17,7 +17,6 @@ using CrusadersGame.GameScreen;
 
 using System.Linq;
 using CrusadersGame.Dialogs.Settings;
-using CrusadersGame.Consoles;
 
 namespace CrusadersGame.Dialogs {
 	/// <summary>

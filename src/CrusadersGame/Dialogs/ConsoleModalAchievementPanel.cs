@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using WickChatWindow;
 
 namespace CrusadersGame.Dialogs
 {

@@ -1,7 +1,6 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
-using CrusadersGame.Utils;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Utilities;

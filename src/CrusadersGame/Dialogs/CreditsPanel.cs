@@ -4,7 +4,6 @@ using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Renderer;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine.Core;

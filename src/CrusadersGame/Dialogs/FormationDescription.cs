@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
-using CrusadersGame.Assets.AssetUI;
 using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Framework;
-using UnityGameEngine.Sound;
-using UnityGameEngine.Threading;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs

@@ -4,7 +4,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Framework;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs

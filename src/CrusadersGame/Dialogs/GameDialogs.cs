@@ -9,14 +9,9 @@ using CrusadersGame.Dialogs.PackageDeals;
 using CrusadersGame.Dialogs.Event;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.Dialogs.Inventory;
-using CrusadersGame.Dialogs.StatsDialog;
-using CrusadersGame.Dialogs.ChestDialog;
-using CrusadersGame.Dialogs.Permissions;
 using CrusadersGame.ChatHandler;
-using CrusadersGame.Dialogs.AboutTimeReset;
 using CrusadersGame.Dialogs.HeroSelector;
 using CrusadersGame.Dialogs.CardUpgrade;
-using CrusadersGame.Dialogs.MultiPurchase;
 using UnityEngine;
 using CrusadersGame.Dialogs.TermsOfService;
 

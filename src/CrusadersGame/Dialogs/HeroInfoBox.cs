@@ -4,25 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections;
 using CrusadersGame;
-using CrusadersGame.UIComponents;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
-using CrusadersGame.Gen;
-using CrusadersGame.Layouts;
 using CrusadersGame.User;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.User.History;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.Dialogs.HeroDialog;
-using CrusadersGame.GameScreen.Campaign;
-using CrusadersGame.GameScreen.Panel;
-using CrusadersGame.GameScreen.Panel.Upgrades;
-using CrusadersGame.Debug;
-using SharedLogic.SyncStorage.History;
-using SharedLogic.LogicCommands;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Text;
-using UnityGameEngine.Flash;
 using UnityGameEngine.GamePad;
 
 namespace CrusadersGame.Dialogs

@@ -1,6 +1,5 @@
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Managers;
 using System.Collections.Generic;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Sdk.Analytics;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;

@@ -11,7 +11,6 @@ using CrusadersGame.User;
 using UnityGameEngine.Core;
 using CrusadersGame.GameScreen;
 
-using Rewired;
 
 using CrusadersGame.Defs;
 

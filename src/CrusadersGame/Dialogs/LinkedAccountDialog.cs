@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
-using UnityGameEngine.Input;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs {

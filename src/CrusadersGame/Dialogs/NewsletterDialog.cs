@@ -1,6 +1,4 @@
 using CrusadersGame.Defs;
-using Facebook.Unity;
-using FlipWebApps.BeautifulTransitions.Scripts.Transitions.Components;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;

@@ -1,4 +1,3 @@
-using Hotfix_Attributes;
 using System;
 using System.Collections.Generic;
 using UnityGameEngine;

@@ -2,7 +2,6 @@ using CrusadersGame;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Models;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -1,12 +1,9 @@
-using Crusaders.Combat.Unity;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.HeroDialog;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.Talents.Data;
-using CrusadersGame.UI.Components;
 using CrusadersGame.User;
 using Newtonsoft.Json.Linq;
 using System;
@@ -15,7 +12,6 @@ using UnityEngine;
 using UnityGameEngine.Data;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
-using UnityGameEngine.Unity;
 using UnityGameEngine.Utilities;
 using ChestLootDetails = CrusadersGame.User.UserLootHandler.ChestLootDetails;
 

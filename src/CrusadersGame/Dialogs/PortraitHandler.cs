@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Utils;
-using UnityGameEngine.Debug;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 

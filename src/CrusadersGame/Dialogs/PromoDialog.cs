@@ -5,7 +5,6 @@ using UnityGameEngine.Dialogs;
 using CrusadersGame.GameUtils;
 using System.Linq;
 using CrusadersGame.SpecialEvent;
-using UnityGameEngine.Core.Input;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityGameEngine.Dialogs;
 
 using CrusadersGame.Dialogs.Settings;
-using CrusadersGame.Patrons.Dialogs;
 using CrusadersGame.GameScreen;
 using UnityGameEngine;
 using UnityGameEngine.Display;

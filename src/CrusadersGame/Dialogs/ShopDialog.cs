@@ -4,19 +4,15 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Tween;
 using UnityGameEngine.Display;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Utilities.Unity;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.GameUtils;
-using UnityGameEngine.Utilities.DictionaryUtils;
-using CrusadersGame.Defs.Shared;
 
 namespace CrusadersGame.Dialogs 
 {

@@ -1,10 +1,8 @@
 using CrusadersGame.Defs;
-using CrusadersGame.FileIO;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs

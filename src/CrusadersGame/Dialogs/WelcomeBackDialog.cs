@@ -1,11 +1,9 @@
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using CrusadersGame.Chests;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.IAP;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.User;
 using System.Collections.Generic;

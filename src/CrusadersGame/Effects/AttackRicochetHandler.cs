@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.GamePlay;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;

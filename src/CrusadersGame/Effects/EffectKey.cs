@@ -8,11 +8,6 @@ using CrusadersGame.Defs;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameUtils;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.EngineAddons;
-using CrusadersGame.Artifacts;
-using CrusadersGame.GameScreen.BossTimeTrial;
-using CrusadersGame.Defs.MetaMission;
-using CrusadersGame.MetaMission;
 
 namespace CrusadersGame.Effects
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Actions;
 using CrusadersGame.Defs;
-using CrusadersGame.Enums;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
 using UnityEngine;

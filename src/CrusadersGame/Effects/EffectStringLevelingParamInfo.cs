@@ -1,4 +1,3 @@
-using CrusadersGame.DataManagement;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 

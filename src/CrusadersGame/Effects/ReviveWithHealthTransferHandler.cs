@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Ad;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using System.Linq;

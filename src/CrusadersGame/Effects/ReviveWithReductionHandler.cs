@@ -1,6 +1,5 @@
 using UnityEngine;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Ad;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CrusadersGame.Defs;
 using System.Linq;
 using UnityGameEngine.Utilities;
-using CrusadersGame.DataAccess.Config;
 
 namespace CrusadersGame.Effects
 {

@@ -4,7 +4,6 @@ using CrusadersGame.GameScreen;
 using System.Linq;
 using System.Collections.Generic;
 using CrusadersGame.GameUtils;
-using CrusadersGame.UserData;
 using UnityGameEngine.Core;
 
 namespace CrusadersGame.Effects

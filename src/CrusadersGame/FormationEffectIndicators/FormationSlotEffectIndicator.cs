@@ -5,10 +5,8 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
-using UnityGameEngine.Infrastructure.DataStructures;
 using CrusadersGame.FormationEffectIndicators.FormationArrows;
 using CrusadersGame.Defs;
-using CrusadersGame.CutScenes;
 
 namespace CrusadersGame.FormationEffectIndicators
 {

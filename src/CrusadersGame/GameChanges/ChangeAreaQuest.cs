@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Missions;
 using UnityGameEngine.Utilities;
-using Anathema;
 
 namespace CrusadersGame.GameChanges {
 	/// <summary>

@@ -1,5 +1,4 @@
 using CrusadersGame.GameScreen;
-using GameRules;
 
 namespace CrusadersGame.GameChanges
 {

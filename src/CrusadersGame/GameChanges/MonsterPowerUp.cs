@@ -1,7 +1,6 @@
 using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
-using GameRules;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
-using UnityGameEngine.AssetManagers;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sounds;
-using UnityGameEngine.Tweening;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;

@@ -3,7 +3,6 @@ using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.User;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityGameEngine;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;

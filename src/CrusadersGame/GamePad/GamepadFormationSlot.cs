@@ -1,10 +1,8 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Resources;
 using UnityEngine;
 using UnityGameEngine;
-using UnityGameEngine.GameAssets;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 

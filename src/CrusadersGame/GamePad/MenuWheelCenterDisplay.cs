@@ -1,13 +1,11 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Resources;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using CrusadersGame.Locale;
 using CrusadersGame.User;
 
 namespace CrusadersGame.GamePad

@@ -2,14 +2,11 @@ using System;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Tweening;
 using UnityGameEngine.GamePad;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 using CrusadersGame.GameUtils;
 using UnityGameEngine.Utilities;
-using UnityEngine.EventSystems;
-using BestHTTP.Extensions;
 
 namespace CrusadersGame.GamePad
 {

@@ -4,11 +4,9 @@ using UnityGameEngine.Display;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
-using UnityGameEngine.Tweening;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.GamePad;
 using UnityEngine;
-using UnityGameEngine.Sounds;
 
 namespace CrusadersGame.GamePad
 {

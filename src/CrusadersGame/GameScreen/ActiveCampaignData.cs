@@ -1,5 +1,3 @@
-using BestHTTP.JSON;
-using CrusadersGame.Data;
 using CrusadersGame.Effects;
 using CrusadersGame.GameChanges;
 using CrusadersGame.GameUtils;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
-using CrusadersGame.StatTracking;
 using CrusadersGame.GameChanges;
 using UnityEngine;
 using UnityGameEngine.Utilities;

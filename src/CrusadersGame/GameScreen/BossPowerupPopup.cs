@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
-using CrusadersGame.Duat;
 using CrusadersGame.GameScreen.Formations.Character;
 using CrusadersGame.GameUtils;
 using UnityEngine;

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityGameEngine.Core;
-using UnityGameEngine.Geom;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Media;
 using UnityGameEngine.Display;
-using CrusadersGame.Models;
-using CrusadersGame.Widgets;
 using CrusadersGame.Game;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityEngine;

@@ -1,11 +1,7 @@
 using System;
 using UnityGameEngine.Core;
-using UnityGameEngine.Geom;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Media;
 using UnityGameEngine.Display;
-using CrusadersGame.Models;
-using CrusadersGame.Widgets;
 using CrusadersGame.Game;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityEngine;

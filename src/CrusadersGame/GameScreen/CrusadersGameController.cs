@@ -8,19 +8,13 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using CrusadersGame.Payments;
 using CrusadersGame.Tutorial;
-using CrusadersGame.Objectives;
 using UnityGameEngine.Display.LiveEffects;
 using CrusadersGame.User;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.BuffsAndSkills;
 using CrusadersGame.GameScreen.Goobers;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Tooltips.Content;
-using CrusadersGame.ServerCommunication;
 using CrusadersGame.GameChanges;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Leaderboards;
-using CrusadersGame.Heroes;
 
 namespace CrusadersGame.GameScreen
 {

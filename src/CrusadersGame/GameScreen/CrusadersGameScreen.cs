@@ -1,9 +1,7 @@
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Transitions;
 using UnityGameEngine.GameScreenController;
 using CrusadersGame.Defs;
 using UnityGameEngine.Display.LiveEffects;

@@ -2,7 +2,6 @@ using System;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityEngine;
-using CrusadersGame.Graphics;
 
 namespace CrusadersGame.GameScreen
 {

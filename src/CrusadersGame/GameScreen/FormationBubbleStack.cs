@@ -3,7 +3,6 @@ namespace CrusadersGame.GameScreen
 	using CrusadersGame.Defs;
 	using CrusadersGame.FormationEffectIndicators;
 	using UnityGameEngine.Display;
-	using UnityGameEngine.Graphics;
 
 	/// <summary>
 	/// Holds a slot's effect bubbles. Each subclass chooses its own layout.

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Sounds;
 using CrusadersGame.User;
-using CrusadersGame.Util;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

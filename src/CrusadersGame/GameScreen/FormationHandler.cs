@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
-using CrusadersGame.Util;
 using CrusadersGame.User;
 
 namespace CrusadersGame.GameScreen

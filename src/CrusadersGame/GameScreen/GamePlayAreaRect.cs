@@ -1,5 +1,4 @@
 using System;
-using CrusadersGame.GameScreen.Monsters;
 using UnityEngine;
 using UnityGameEngine.Utilities;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.AccountSystem;
-using CrusadersGame.UXSystem;
 
 using UnityEngine;
 using UnityGameEngine.Display;

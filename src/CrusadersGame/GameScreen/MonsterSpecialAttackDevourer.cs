@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Model;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

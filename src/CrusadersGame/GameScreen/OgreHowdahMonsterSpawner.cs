@@ -4,14 +4,11 @@ using UnityEngine;
 
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
-using UnityGameEngine.Geom;
 using UnityGameEngine.Utilities;
 
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.Formations;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Util;
 
 namespace CrusadersGame.GameScreen {
 	public class OgreHowdahMonsterSpawner : MonsterSpawner {

@@ -4,12 +4,10 @@ using UnityEngine;
 
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Geom;
 using UnityGameEngine.Utilities;
 
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Util;
 using CrusadersGame.GameScreen.Formations.Character;
 using CrusadersGame.GameScreen.Projectiles;
 

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Corale.Colore.Core;
-using CrusadersGame.Defs.Abilities;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityEngine;
-using UnityEngine.Networking.NetworkSystem;
 using Color = UnityEngine.Color;
 using Debug = UnityEngine.Debug;
 using Random = System.Random;

@@ -7,7 +7,6 @@ using UnityGameEngine.Core;
 
 namespace CrusadersGame.GameScreen
 {
-    using CrusadersGame.Controllers;
     using CrusadersGame.GameScreen.Projectiles;
     using CrusadersGame.GameScreen.VisualEffects;
 

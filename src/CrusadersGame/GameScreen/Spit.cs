@@ -1,6 +1,5 @@
 using System;
 using UnityGameEngine.Display;
-using CrusadersGame.Controllers;
 
 namespace CrusadersGame.GameScreen
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Display;
-using CrusadersGame.Controllers;
 using CrusadersGame.GameScreen.Formations.Character;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityGameEngine.Core;

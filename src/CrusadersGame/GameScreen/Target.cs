@@ -4,7 +4,6 @@ using CrusadersGame.Effects;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityGameEngine.Core;
-using CrusadersGame.Particles;
 
 namespace CrusadersGame.GameScreen
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Display;
-using CrusadersGame.Controllers;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen

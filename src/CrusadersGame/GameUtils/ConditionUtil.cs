@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CrusadersGame.Campaign;
 using CrusadersGame.Defs;
 using UnityGameEngine.Utilities;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Permissions;
 
-using UnityGameEngine.Defs;
 
 namespace CrusadersGame.GameUtils
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using CrusadersGame.Defs;
-using CrusadersGame.GameLogic;
 using UnityEngine;
 using UnityGameEngine.Display;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Corale.Colore.Core;
 using Corale.Colore.Razer.Keyboard;
-using Corale.Colore.Razer.Keypad;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;

@@ -5,7 +5,6 @@ using Corale.Colore.Razer.Keyboard;
 using UnityEngine;
 using Color = Corale.Colore.Core.Color;
 using Key = Corale.Colore.Razer.Keyboard.Key;
-using UnityEngine.Playables;
 
 namespace CrusadersGame.Razer
 {

@@ -1,9 +1,7 @@
 using System;
 using CrusadersGame.Defs;
-using CrusadersGame.UI;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Managers;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.ResetScreen

@@ -1,7 +1,6 @@
 using System;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignSelect;
-using CrusadersGame.UI;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.User;
 using UnityEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;

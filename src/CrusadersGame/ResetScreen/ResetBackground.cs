@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityGameEngine.Display;
-using UnityGameEngine.Graphics;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.ResetScreen

@@ -3,7 +3,6 @@ using CrusadersGame.Defs;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 

@@ -1,6 +1,5 @@
 using UnityGameEngine.GameScreenController;
 using UnityGameEngine.Display;
-using GameApplicationController;
 using UnityEngine;
 using UnityGameEngine.Utilities;
 using CrusadersGame.ResetScreen;

@@ -1,18 +1,11 @@
-using CrusadersGame.Data;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityGameEngine.Events;
 using UnityGameEngine.Core;
-using CrusadersGame.Data.Player;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using CrusadersGame.GameScreen.Unit;
 using CrusadersGame.GameScreen.UIComponents.ChatBox;
-using CrusadersGame.GameScreen.UIComponents.ButtonBar;
-using CrusadersGame.GameScreen.UIComponents.CurrencyDisplay;
-using CrusadersGame.GameScreen.UIComponents.CampaignUI;
 using CrusadersGame.Tutorial.Blockers;
 
 namespace CrusadersGame.Tutorial

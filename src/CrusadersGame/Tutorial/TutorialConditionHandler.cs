@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Data;
 
 namespace CrusadersGame.Tutorial {
 	// The TutorialConditionHandler is the interface for exposing conditions

@@ -6,13 +6,10 @@ using UnityGameEngine.Data;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine;
 using  UnityGameEngine.Utilities ;
-using CrusadersGame.Animation;
 using CrusadersGame.Tutorial;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.Familiars;
 using CrusadersGame.Dialogs;
 using System;
-using CrusadersGame.WebSockets;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.ModeDefLibrary;
-using CrusadersGame.Model;
 using UnityEngine;
 using UnityGameEngine.Utilities;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Facebook;
 using UnityEngine;
-using UnityGameEngine.Facebook;
 using UnityGameEngine;
 using UnityGameEngine.Utilities;
-using CorAudio;
 
 namespace CrusadersGame.User
 {

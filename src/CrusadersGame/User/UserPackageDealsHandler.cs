@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Screens;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.SpecialEvent;
 using UnityEngine;

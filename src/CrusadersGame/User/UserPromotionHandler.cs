@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Assets;
-using CrusadersGame.Common.Log;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.SpecialEvent;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace CrusadersGame.User
 {

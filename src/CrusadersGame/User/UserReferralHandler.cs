@@ -11,7 +11,6 @@ using UnityGameEngine.Utilities;
 using Corale.Colore.Razer;
 using UnityEngine;
 using CrusadersGame.Defs;
-using UnityEngine.EventSystems;
 using CrusadersGame.GameScreen;
 using UnityGameEngine.Dialogs;
 

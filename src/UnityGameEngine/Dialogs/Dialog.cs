@@ -8,7 +8,6 @@ using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
-using Assets.Scripts.Content.Transitioners;
 
 namespace UnityGameEngine.Dialogs
 {

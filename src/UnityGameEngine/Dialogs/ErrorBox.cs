@@ -1,4 +1,3 @@
-using UnityGameEngine.Audio;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

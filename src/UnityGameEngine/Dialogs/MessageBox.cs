@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Display;
 
 namespace UnityGameEngine.Dialogs

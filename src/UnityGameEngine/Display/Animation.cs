@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using LoomUnity3D;
 
 namespace UnityGameEngine.Display
 {

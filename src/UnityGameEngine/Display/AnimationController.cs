@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using LoomUnity3D;
 using UnityGameEngine.Core;
 
 namespace UnityGameEngine.Display

@@ -4,8 +4,6 @@ using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display.DrawableProperties.Masked;
 using UnityGameEngine.Utilities;
-using UnityEngine.EventSystems;
-using UnityGameEngine.Display.DrawableProperties.Graphic;
 using UnityGameEngine.Display.DrawableProperties;
 
 namespace UnityGameEngine.Display

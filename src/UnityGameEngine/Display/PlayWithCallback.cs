@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
-using UnityGameEngine.Display.DrawableProperties.Graphic;
 using UnityGameEngine.Utilities;
 
 namespace UnityGameEngine.Display

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using UnityGameEngine.Display.DrawableProperties.Graphic;
-using UnityGameEngine.IO;
 
 namespace UnityGameEngine.Display
 {

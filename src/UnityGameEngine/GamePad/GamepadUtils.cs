@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Corale.Colore.Razer.Audio;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Core;
-using UnityEngine.Scripting;
 namespace UnityGameEngine.Utilities
 {
 	/// <summary>

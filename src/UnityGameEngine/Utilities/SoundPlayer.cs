@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityGameEngine.Core;
 using UnityEngine;
-using UnityGameEngine.Runtime;
-using UnityEngine.Scripting;
-using unitygameengine.Utilities;
 using Object = UnityEngine.Object;
 
 namespace UnityGameEngine.Utilities

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using UnityGameEngine.Runtime;
-using UnityEngine.Scripting;
 namespace UnityGameEngine.Utilities
 {
 	public class TanksUtils

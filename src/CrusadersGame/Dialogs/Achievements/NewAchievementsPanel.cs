@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Notifications;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Ui;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.Achievements

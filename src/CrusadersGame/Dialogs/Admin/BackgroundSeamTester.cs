@@ -7,7 +7,6 @@ using CrusadersGame.GameScreen.Background;
 using CrusadersGame.User;
 using CrusadersGame.GameUtils;
 using System.Collections.Generic;
-using UnityGameEngine.Sound.SoundManager;
 
 namespace CrusadersGame.Dialogs.Admin
 {

@@ -2,14 +2,11 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Core;
-using UnityGameEngine.Sound.SoundManager;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.MonsterOrdering;
 using CrusadersGame.Effects;
 using CrusadersGame.Defs;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Sound.SoundPlayers;
 using ParticleSystem = CrusadersGame.GameScreen.VisualEffects.ParticleSystem;
 
 namespace CrusadersGame.Dialogs.Admin

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Core;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.MonsterOrdering;
 using System.Collections.Generic;
 
 namespace CrusadersGame.Dialogs.Admin

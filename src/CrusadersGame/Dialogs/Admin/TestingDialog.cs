@@ -2,12 +2,10 @@ using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.ResetScreen;
 using UnityEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
-using CrusadersGame.Dialogs.SubDialogs;
 using CrusadersGame.Dialogs.OpenChest;
 
 namespace CrusadersGame.Dialogs.Admin

@@ -1,15 +1,11 @@
-using CrusadersGame.Assets;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Models;
 using CrusadersGame.User;
-using CrusadersGame.Utilities;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Audio;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 

@@ -4,7 +4,6 @@ namespace CrusadersGame.Dialogs.Alpha {
     using System.Linq;
     using CrusadersGame.Defs;
     using CrusadersGame.GameScreen;
-    using CrusadersGame.GameScreen.Renderer;
     using CrusadersGame.User;
     using UnityEngine;
     using UnityGameEngine;
@@ -12,7 +11,6 @@ namespace CrusadersGame.Dialogs.Alpha {
     using UnityGameEngine.Display;
     using UnityGameEngine.Dialogs;
     using UnityGameEngine.Display.Animation;
-    using UnityGameEngine.SheetLoader;
     using UnityGameEngine.Utilities;
 
     /// <summary>

@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Resources;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.BlessingsStore

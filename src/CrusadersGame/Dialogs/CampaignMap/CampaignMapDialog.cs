@@ -2,7 +2,6 @@ using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignMap;
 using CrusadersGame.Dialogs.Tutorial;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Protipping;
 using CrusadersGame.SpecialEvent;
 using CrusadersGame.Tutorial;
 using CrusadersGame.User;

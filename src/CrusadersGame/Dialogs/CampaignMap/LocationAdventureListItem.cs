@@ -1,15 +1,11 @@
 using System;
 using UnityEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Tween;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Scripting;
-using CrusadersGame.Values;
 
 namespace CrusadersGame.Dialogs.CampaignMap
 {

@@ -11,9 +11,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.GOKit;
-using UnityGameEngine.GOKit.Sequencing;
-using UnityGameEngine.Input;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.CampaignMap

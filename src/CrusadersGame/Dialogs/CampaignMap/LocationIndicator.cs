@@ -1,7 +1,6 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.User;
-using GameSerializer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,11 +8,7 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.GOKit;
-using UnityGameEngine.GOKit.Sequencing;
-using UnityGameEngine.Input;
 using UnityGameEngine.Utilities;
-using Utilities;
 
 namespace CrusadersGame.Dialogs.CampaignMap
 {

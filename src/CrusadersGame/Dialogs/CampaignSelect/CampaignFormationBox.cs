@@ -2,12 +2,10 @@ namespace CrusadersGame.Dialogs.CampaignSelect
 {
     using System.Collections.Generic;
 
-    using CrusadersGame.DataManagement;
     using CrusadersGame.Defs;
     using CrusadersGame.GameChanges;
     using CrusadersGame.GameScreen.UIComponents;
     using CrusadersGame.GameUtils;
-    using CrusadersGame.Renderer;
     using CrusadersGame.User;
     
     using UnityEngine;

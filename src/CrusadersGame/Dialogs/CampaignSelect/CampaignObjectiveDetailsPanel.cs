@@ -3,7 +3,6 @@ namespace CrusadersGame.Dialogs.CampaignSelect
     using System;
     using System.Collections.Generic;
 
-    using CrusadersGame.DataManagement;
     using CrusadersGame.Defs;
     using CrusadersGame.GameScreen.UIComponents;
     using CrusadersGame.GameUtils;

@@ -5,7 +5,6 @@ using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameUtils; 
-using CrusadersGame.Assets;
 using CrusadersGame.GameScreen;
 using CrusadersGame.Defs;
 using CrusadersGame.User;

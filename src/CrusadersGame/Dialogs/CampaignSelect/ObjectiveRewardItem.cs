@@ -4,7 +4,6 @@ using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameUtils; 
-using CrusadersGame.Assets;
 using CrusadersGame.Defs;
 
 namespace CrusadersGame.Dialogs.CampaignSelect

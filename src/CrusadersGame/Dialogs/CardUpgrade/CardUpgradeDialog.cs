@@ -11,7 +11,6 @@ using CrusadersGame.GameUtils;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.Loot;
-using CrusadersGame.GameScreen.Hud;
 
 namespace CrusadersGame.Dialogs.CardUpgrade
 {

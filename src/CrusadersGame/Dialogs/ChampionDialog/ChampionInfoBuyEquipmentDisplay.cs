@@ -2,11 +2,9 @@ using System;
 using CrusadersGame;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.Screens;
 using UnityGameEngine.Display;
 using UnityEngine;
 using CrusadersGame.Defs;
-using CrusadersGame.Graphics;
 using CrusadersGame.GameScreen.Loot;
 using UnityGameEngine.GamePad;
 

@@ -1,4 +1,3 @@
-using CrusadersGame.Display.Buttons;
 using CrusadersGame.GameScreen;
 using UnityEngine;
 using UnityGameEngine.Display;

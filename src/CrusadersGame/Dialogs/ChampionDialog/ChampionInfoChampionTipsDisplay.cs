@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using UnityGameEngine.Display;
-using UnityGameEngine.Text;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Assets;
 using CrusadersGame.GameScreen.UIComponents;
 
 namespace CrusadersGame.Dialogs.ChampionDialog

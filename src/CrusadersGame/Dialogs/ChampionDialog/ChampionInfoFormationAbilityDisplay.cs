@@ -3,12 +3,10 @@ using System.Linq;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using System;
-using CrusadersGame.GameScreen.Assets;
 using CrusadersGame.GameScreen.UIComponents;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Text;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.ChampionDialog

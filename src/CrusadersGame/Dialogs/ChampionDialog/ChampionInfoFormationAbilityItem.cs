@@ -1,8 +1,6 @@
 using CrusadersGame.Effects;
 using UnityGameEngine.Display;
-using UnityGameEngine.Text;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Assets;
 using CrusadersGame.GameScreen.UIComponents;
 
 namespace CrusadersGame.Dialogs.ChampionDialog

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Display;
-using UnityGameEngine.Input;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;

@@ -1,9 +1,6 @@
-using CrusadersGame.GameAssets;
 using UnityEngine;
-using CrusadersGame.Assets.UI;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Utilities;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 

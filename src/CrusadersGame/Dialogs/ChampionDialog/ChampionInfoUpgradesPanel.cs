@@ -1,7 +1,6 @@
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.Settings;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Localization;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

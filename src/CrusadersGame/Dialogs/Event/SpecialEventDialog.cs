@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using CrusadersGame.Data;
 using CrusadersGame.GameUtils;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.View;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;

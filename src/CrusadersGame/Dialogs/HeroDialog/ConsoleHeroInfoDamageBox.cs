@@ -1,7 +1,5 @@
 using CrusadersGame.Defs;
-using CrusadersGame.Effects.AbilityEffects.SpecialAttacks;
 using UnityGameEngine.Display;
-using UnityGameEngine.Framework;
 
 namespace CrusadersGame.Dialogs.HeroDialog {
 	/// <summary>

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CrusadersGame.Assets.AssetUI;
 using CrusadersGame.GameScreen;
 using UnityGameEngine.Display;
-using UnityGameEngine.Framework;
-using UnityGameEngine.Sound;
-using UnityGameEngine.Threading;
 using UnityGameEngine.Utilities;
 using UnityEngine;
-using CrusadersGame.Utilities;
 
 namespace CrusadersGame.Dialogs.HeroDialog
 {

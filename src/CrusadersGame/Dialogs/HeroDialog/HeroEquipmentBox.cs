@@ -1,25 +1,14 @@
 using UnityEngine;
 using System;
 using CrusadersGame;
-using CrusadersGame.UIComponents;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.Systems.UpdateSystem;
-using CrusadersGame.Gen;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
-using CrusadersGame.Network;
-using CrusadersGame.User.History;
-using CrusadersGame.User.StoreHandlers;
 using BestHTTP;
-using UnityGameEngine.Events;
 using UnityGameEngine.Network;
-using UnityGameEngine.Leaderboard;
-using UnityGameEngine.Audio;
-using UnityGameEngine.Utilies;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Scrolling;
 using UnityGameEngine.GamePad;
 
 namespace CrusadersGame.Dialogs.HeroDialog

@@ -4,7 +4,6 @@ using UnityEngine;
 
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Text;
 
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;

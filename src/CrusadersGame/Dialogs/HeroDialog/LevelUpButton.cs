@@ -1,5 +1,4 @@
 using System;
-using CrusadersGame.Display.Bars;
 using CrusadersGame.GameScreen;
 using UnityEngine;
 using UnityGameEngine.Display;

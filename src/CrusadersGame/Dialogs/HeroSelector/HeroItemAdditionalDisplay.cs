@@ -1,6 +1,5 @@
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.Utilities;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

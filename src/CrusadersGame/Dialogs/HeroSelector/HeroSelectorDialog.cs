@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Assets.UI;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Utilities;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;

@@ -8,7 +8,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 
-using CrusadersGame.Crusaders;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;

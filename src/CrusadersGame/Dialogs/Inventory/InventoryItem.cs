@@ -8,7 +8,6 @@ using UnityGameEngine.Utilities;
 
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Crusaders;
 using CrusadersGame.GameScreen.UIComponents;
 
 namespace CrusadersGame.Dialogs.Inventory

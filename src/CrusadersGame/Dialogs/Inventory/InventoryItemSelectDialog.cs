@@ -1,13 +1,11 @@
 using System;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Sounds;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Input;
 
 namespace CrusadersGame.Dialogs.Inventory {
 	/// <summary>

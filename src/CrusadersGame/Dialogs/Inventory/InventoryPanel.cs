@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Sounds;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;

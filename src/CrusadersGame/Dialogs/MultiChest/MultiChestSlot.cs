@@ -2,13 +2,11 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Core;
 using System;
 using System.Collections.Generic;
-using Main.Defs;
 using CrusadersGame.GameScreen.Loot;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
 using UnityEngine;
 using UnityGameEngine.Utilities;
-using UnityEngine.Assertions;
 
 namespace CrusadersGame.Dialogs.MultiChest {
 	/// <summary>

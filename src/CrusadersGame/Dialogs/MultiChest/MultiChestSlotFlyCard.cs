@@ -1,7 +1,6 @@
 using UnityGameEngine.Display;
 using UnityGameEngine.Core;
 using System;
-using Main.Defs;
 using CrusadersGame.GameScreen.Loot;
 using CrusadersGame.User;
 using CrusadersGame.Defs;

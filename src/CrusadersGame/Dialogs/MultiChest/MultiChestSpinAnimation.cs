@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityGameEngine.Display;
 using CrusadersGame.Defs;
-using UnityGameEngine.Interfaces;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.MultiChest

@@ -1,21 +1,16 @@
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Models.Chest;
-using Facebook.Unity;
-using FlipWebApps.BeautifulTransitions.Scripts.Transitions.Components;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
-using CrusadersGame.Users;
 using UnityGameEngine.Dialogs;
 using System;
 using CrusadersGame.User;
 using CrusadersGame.GameScreen;
 using BestHTTP;
-using UnityEngine.UI;
 
 namespace CrusadersGame.Dialogs.News
 {

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Utilities.Audio;
 using Object = System.Object;
 
 namespace CrusadersGame.Dialogs.OpenChest

@@ -5,13 +5,11 @@ using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.Loot;
 using CrusadersGame.GameUtils;
-using CrusadersGame.Utils.Localization;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Pool;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 

@@ -1,7 +1,6 @@
 namespace CrusadersGame.Dialogs.OpenChest
 {
 	using CrusadersGame.Defs;
-	using CrusadersGame.GameScreen.Display;
 	using CrusadersGame.GameScreen.VisualEffects;
 	using CrusadersGame.GameUtils;
 	using CrusadersGame.User;

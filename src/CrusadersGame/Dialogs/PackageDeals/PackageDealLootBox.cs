@@ -1,7 +1,6 @@
 namespace CrusadersGame.Dialogs.PackageDeals
 {
 	using CrusadersGame.Defs;
-	using CrusadersGame.GameScreen.GamePad;
 	using CrusadersGame.GameScreen.UIComponents;
 	using CrusadersGame.User;
 	using System.Collections.Generic;

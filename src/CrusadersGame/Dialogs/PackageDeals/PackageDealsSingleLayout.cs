@@ -7,7 +7,6 @@ using CrusadersGame.GameUtils;
 using CrusadersGame.User;
 
 using UnityEngine;
-using UnityEngine.UI;
 
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

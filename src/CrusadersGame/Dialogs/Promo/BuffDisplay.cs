@@ -4,7 +4,6 @@ using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameUtils;
 using CrusadersGame.SpecialEvent;
-using CrusadersGame.UserData;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 
 namespace CrusadersGame.Dialogs.Referrals
 {

@@ -1,9 +1,7 @@
 using CrusadersGame.Defs;
-using CrusadersGame.FileIO;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 using UnityEngine;
 

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Connections;
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.Particles;
 using CrusadersGame.GameUtils;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine;
-using UnityGameEngine.Connections;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;

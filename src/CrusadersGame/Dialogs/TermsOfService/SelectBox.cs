@@ -2,9 +2,7 @@
  using System.Collections.Generic;
  using UnityEngine;
  using UnityGameEngine.Display;
- using Extension;
  using UnityGameEngine.Utilities;
- using PromptPopup;
 using UnityGameEngine;
 
 namespace CrusadersGame.Dialogs.TermsOfService

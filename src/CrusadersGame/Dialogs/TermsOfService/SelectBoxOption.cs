@@ -1,9 +1,7 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Display;
-using Extension;
 using UnityGameEngine.Utilities;
-using PromptPopup;
 
 using UnityGameEngine;
 namespace CrusadersGame.Dialogs.TermsOfService

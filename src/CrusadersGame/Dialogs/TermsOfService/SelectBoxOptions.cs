@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
-using Extension;
 using UnityGameEngine.Utilities;
-using PromptPopup;
 
 using UnityGameEngine;
 namespace CrusadersGame.Dialogs.TermsOfService

@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.Settings;
-using CrusadersGame.Dialogs.Tabs;
 using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Skins;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Media;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.TermsOfService

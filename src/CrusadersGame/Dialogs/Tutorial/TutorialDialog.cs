@@ -4,7 +4,6 @@ using CrusadersGame.GameScreen;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Media;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Dialogs;
 

@@ -7,10 +7,8 @@ using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.IO.FileAccess;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Title;
 
 namespace CrusadersGame.FormationEffectIndicators.FormationArrows
 {

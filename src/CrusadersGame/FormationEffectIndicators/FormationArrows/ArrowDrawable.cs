@@ -3,7 +3,6 @@ using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.IO.FileAccess;
 using UnityGameEngine.Utilities;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using CrusadersGame.FormationEffectIndicators.FormationArrows;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.IO.FileAccess;
 using UnityGameEngine.Utilities;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.IO.FileAccess;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.FormationEffectIndicators.FormationArrows

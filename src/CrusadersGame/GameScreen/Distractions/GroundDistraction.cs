@@ -1,11 +1,9 @@
 using UnityEngine;
 
 using UnityGameEngine;
-using UnityGameEngine.Signals;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 
-using CrusadersGame.Graphics;
 using CrusadersGame.Defs;
 
 

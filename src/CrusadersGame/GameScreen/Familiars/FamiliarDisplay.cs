@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using CrusadersGame.GameScreen.UIComponents.UltimatesBar;
-using CrusadersGame.GameScreen.UI;
 using CrusadersGame.Defs;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Graphics;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.Familiars

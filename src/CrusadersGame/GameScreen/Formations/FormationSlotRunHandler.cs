@@ -1,5 +1,3 @@
-using CrusadersGame.Graphics.Background;
-using CrusadersGame.Graphics.HeroSprites;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 

@@ -2,10 +2,8 @@ using UnityEngine;
 using System;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Graphics;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.Upgrades;
 
 namespace CrusadersGame.GameScreen.Goobers
 {

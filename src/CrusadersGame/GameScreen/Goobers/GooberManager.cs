@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CrusadersGame.GameScreen.Boss;
-using CrusadersGame.GameScreen.Goobers.Payloads;
-using CrusadersGame.GameScreen.UI;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.User;
-using CrusadersGame.UserStatTracking;
 using Corale.Colore.Razer.Mouse;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Event;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.Goobers

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CrusadersGame.Actions;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Boss;
-using CrusadersGame.UserStatTracking;
 using UnityEngine;
 using UnityGameEngine.Data;
 

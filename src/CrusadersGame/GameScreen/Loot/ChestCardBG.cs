@@ -1,6 +1,4 @@
-using CrusadersGame.Afflictions;
 using CrusadersGame.Defs;
-using CrusadersGame.Managers;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine.Core;

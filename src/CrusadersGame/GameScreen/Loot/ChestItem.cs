@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.Managers;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

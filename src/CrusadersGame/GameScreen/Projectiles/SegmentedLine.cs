@@ -5,7 +5,6 @@ using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.Projectiles

@@ -1,5 +1,4 @@
 using CrusadersGame.GameUtils;
-using CrusadersGame.UsercontrolledContent;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

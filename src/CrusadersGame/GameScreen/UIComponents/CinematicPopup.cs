@@ -2,31 +2,11 @@ using UnityEngine;
 using System;
 using System.Linq;
 using UnityGameEngine.Display;
-using UnityGameEngine.Text;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
-using CrusadersGame.GameData.Campaign;
-using CrusadersGame.GameData.Inventory;
-using CrusadersGame.GameData.Mouse;
-using CrusadersGame.GameData.SplashScreen;
-using CrusadersGame.GameData.TowerData;
-using CrusadersGame.GameData.Tutorial;
-using CrusadersGame.GameData.Quests;
-using CrusadersGame.GameScreen.Campaign;
-using CrusadersGame.GameScreen.GameAreas;
-using CrusadersGame.GameScreen.GameAreas.Parallax;
-using CrusadersGame.GameScreen.TowerArea.Structures;
-using CrusadersGame.GameScreen.GameAreas.SequenceHandlers;
-using CrusadersGame.GameScreen.WorkshopScreen;
-using CrusadersGame.GameScreen.TutorialSpecialControls;
-using CrusadersGame.StateMachine;
-using CrusadersGame.TutorialNS;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Siege;
 using CrusadersGame.Defs;
-using CrusadersGame.Misc;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Analytics;
 
 namespace CrusadersGame.GameScreen.UIComponents
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Text;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Defs;

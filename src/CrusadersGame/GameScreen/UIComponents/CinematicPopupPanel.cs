@@ -6,7 +6,6 @@ using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Resources;
 using CrusadersGame.Defs;
 
 namespace CrusadersGame.GameScreen.UIComponents

@@ -3,9 +3,7 @@ using System;
 using System.Linq;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Text;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Resources;
 using UnityGameEngine.GamePad;
 using CrusadersGame.Defs;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Defs;
 using UnityGameEngine.Utilities;
 
 using CrusadersGame.Defs;

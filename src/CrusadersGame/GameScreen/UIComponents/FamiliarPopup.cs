@@ -4,7 +4,6 @@ using UnityEngine;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.Familiars;
 using CrusadersGame.User;
-using CrusadersGame.Utils;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 using UnityGameEngine.Dialogs;
 
 using CrusadersGame.Defs;

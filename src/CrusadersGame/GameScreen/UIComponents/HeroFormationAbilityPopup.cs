@@ -3,9 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Resource;
 
 using CrusadersGame.Defs;
 

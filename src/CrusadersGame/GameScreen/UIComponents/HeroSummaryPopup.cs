@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CrusadersGame.Dialogs.HeroDialog;
-using CrusadersGame.Graphics;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

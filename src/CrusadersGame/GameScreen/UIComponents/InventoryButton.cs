@@ -1,13 +1,10 @@
 using System.Linq;
 using UnityEngine;
-using CrusadersGame.DataAccess;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.HeroDialog;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen.Familiars;
-using CrusadersGame.Graphics;
-using CrusadersGame.Managers;
 using CrusadersGame.User;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;

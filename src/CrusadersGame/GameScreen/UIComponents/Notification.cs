@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
-using UnityGameEngine.Audio;
 using UnityGameEngine.GamePad;
 using UnityGameEngine;
 

@@ -1,4 +1,3 @@
-using CrusadersGame.HomeLand;
 using UnityEngine;
 using UnityGameEngine.Display;
 

@@ -1,5 +1,4 @@
 using CrusadersGame.Defs;
-using CrusadersGame.GameData.GameActions;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.SpecialEvent;
 using System;

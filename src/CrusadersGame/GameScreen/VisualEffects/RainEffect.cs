@@ -1,9 +1,7 @@
 using System;
 using CrusadersGame.GameScreen.Background;
-using CrusadersGame.GameScreen.VisualEffects.EffectSource;
 using CrusadersGame.User;
 using UnityEngine;
-using UnityGameEngine.Assets.AssetHelpers;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Display.LiveEffects;

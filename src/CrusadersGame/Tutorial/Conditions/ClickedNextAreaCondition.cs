@@ -1,4 +1,3 @@
-using CrusadersGame.Tutorial.UI;
 
 namespace CrusadersGame.Tutorial.Conditions
 {

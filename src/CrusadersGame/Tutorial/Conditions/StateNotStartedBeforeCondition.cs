@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using CrusadersGame.Drawables;
 
 using CrusadersGame.GameScreen;
 

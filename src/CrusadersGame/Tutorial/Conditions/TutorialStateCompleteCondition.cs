@@ -2,7 +2,6 @@ using System.Linq;
 using System;
 using UnityEngine;
 
-using CrusadersGame.Drawables;
 
 using CrusadersGame.GameScreen;
 

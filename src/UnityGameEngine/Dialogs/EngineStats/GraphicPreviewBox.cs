@@ -1,11 +1,8 @@
 using System;
 using UnityEngine;
-using UnityEngine.UI;
-using LoomUnity3D;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
-using UnityGameEngine.Audio;
 
 namespace UnityGameEngine.Dialogs.EngineStats
 {

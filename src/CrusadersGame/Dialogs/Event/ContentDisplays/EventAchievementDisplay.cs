@@ -2,7 +2,6 @@ using System;
 
 
 using CrusadersGame;
-using CrusadersGame.Graphics;
 using CrusadersGame.SpecialEvent;
 
 

@@ -1,5 +1,4 @@
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.Components;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameUtils;
 using CrusadersGame.SpecialEvent;

@@ -2,8 +2,6 @@ using UnityGameEngine.Utilities;
 using UnityEngine;
 using UnityGameEngine.Display;
 using System;
-using CrusadersGame.Display;
-using CrusadersGame.Utilities;
 namespace CrusadersGame.GameScreen.Formations.Character
 {
 	/// <summary>

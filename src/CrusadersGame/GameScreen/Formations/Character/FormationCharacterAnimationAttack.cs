@@ -5,11 +5,9 @@ using System.Text.RegularExpressions;
 using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Network;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Utilities.UI;
 
 namespace CrusadersGame.GameScreen.Formations.Character {
 

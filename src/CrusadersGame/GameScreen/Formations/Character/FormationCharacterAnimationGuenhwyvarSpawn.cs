@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CrusadersGame.Defs;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Audio;
 
 namespace CrusadersGame.GameScreen.Formations.Character
 {

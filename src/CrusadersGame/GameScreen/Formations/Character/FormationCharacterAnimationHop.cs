@@ -1,7 +1,6 @@
 using System;
 using UnityGameEngine.Utilities;
 using UnityEngine;
-using UnityGameEngine.Audio;
 
 namespace CrusadersGame.GameScreen.Formations.Character
 {

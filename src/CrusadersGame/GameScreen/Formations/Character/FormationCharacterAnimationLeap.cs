@@ -2,7 +2,6 @@ using System;
 using UnityGameEngine.Utilities;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Audio;
 
 namespace CrusadersGame.GameScreen.Formations.Character
 {

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using UnityGameEngine.Display;
-using UnityGameEngine.Audio;
 
 namespace CrusadersGame.GameScreen.Formations.Character
 {

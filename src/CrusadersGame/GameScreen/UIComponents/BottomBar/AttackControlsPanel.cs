@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Display.Internal;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.GamePad;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GamePad;
-using CrusadersGame.Data;
 using CrusadersGame.Defs;
 using CrusadersGame.User;
-using CrusadersGame.BattleSimulation;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

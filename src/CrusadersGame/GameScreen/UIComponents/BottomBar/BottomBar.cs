@@ -1,10 +1,5 @@
-using CrusadersGame.DataTypes;
 using CrusadersGame.Dialogs;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.Screens.ScreenFramework;
-using CrusadersGame.UsercontrolledContent;
-using CrusadersGame.UsercontrolledContent.Prestige;
-using DG.Tweening;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,33 +1,14 @@
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Scenes;
 using UnityGameEngine.Display;
-using UnityGameEngine.Assets;
-using UnityGameEngine.ApkFiles;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.GamePad;
 
-using CrusadersGame.GameScreen.HeroBag;
-using CrusadersGame.GameScreen.FightField;
-using CrusadersGame.GameScreen.UIComponents.Achievements;
-using CrusadersGame.GameScreen.UIComponents.Dialogs;
-using CrusadersGame.GameScreen.UIComponents.Heroes;
-using CrusadersGame.GameScreen.UIComponents.Quests;
-using CrusadersGame.GameScreen.UIComponents.MainButtons;
-using CrusadersGame.Data;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Controllers;
-using CrusadersGame.Command;
 using CrusadersGame.Defs;
-using CrusadersGame.Analytics;
-using CrusadersGame.Backgrounds;
-using CrusadersGame.Comp;
 using CrusadersGame.User;
-using CrusadersGame.BattleSimulation;
-using CrusadersGame.Utilities;
 using CrusadersGame.GamePad;
-using CrusadersGame.GameScreen.UIComponents.MainButtons.Internal;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar {
     /// <summary>

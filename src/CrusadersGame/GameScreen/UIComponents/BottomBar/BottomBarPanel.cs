@@ -1,5 +1,4 @@
 using UnityEngine;
-using CrusadersGame.UsercontrolledContent;
 using UnityGameEngine.Display;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

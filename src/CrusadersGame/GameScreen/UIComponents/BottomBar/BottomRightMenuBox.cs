@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
-using CrusadersGame.DataTypes;
 using CrusadersGame.Dialogs;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

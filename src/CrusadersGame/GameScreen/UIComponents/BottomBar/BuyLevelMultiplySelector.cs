@@ -2,38 +2,17 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine;
-using UnityGameEngine.Scenes;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Display.Internal;
-using UnityGameEngine.Cameras;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Effects;
-using UnityGameEngine.Audio;
 using UnityGameEngine.GamePad;
 
-using CrusadersGame.Comp;
-using CrusadersGame.BattleSimulation;
 using CrusadersGame.User;
-using CrusadersGame.Analytics;
-using CrusadersGame.Data;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Controllers;
-using CrusadersGame.Backgrounds;
 using CrusadersGame.Defs;
-using CrusadersGame.Utilities;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.GameScreen.UIComponents.MainButtons;
-using CrusadersGame.GameScreen.UIComponents.Heroes;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
-using CrusadersGame.GameScreen.UIComponents.Dialogs;
-using CrusadersGame.GameScreen.UIComponents.Achievements;
-using CrusadersGame.GameScreen.HeroBag;
-using CrusadersGame.GameScreen.UIComponents.Quests;
-using CrusadersGame.GameScreen.FightField;
-using FormationsSystem;
 
-using CrusadersGame.GameScreen.UIComponents.BottomBar.HeroItemArea;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -1,8 +1,6 @@
 using UnityEngine;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
-using CrusadersGame.GameScreen.UIComponents.Rankings;
 using CrusadersGame.Defs;
-using CrusadersGame.Views;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

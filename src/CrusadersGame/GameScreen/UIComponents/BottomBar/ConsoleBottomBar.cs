@@ -8,7 +8,6 @@ using CrusadersGame.GameScreen.VisualEffects;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 using CrusadersGame.GamePad.ConsoleCrusadersGameScreen;
-using UnityGameEngine.Framework;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.HeroDialog;
 

@@ -1,9 +1,7 @@
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
-using CrusadersGame.Resources;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 

@@ -1,15 +1,12 @@
 using Corale.Colore.Core;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Input;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

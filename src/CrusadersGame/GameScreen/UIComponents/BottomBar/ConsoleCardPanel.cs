@@ -1,12 +1,8 @@
 using CrusadersGame.Defs;
-using CrusadersGame.GambitQTEs;
 using CrusadersGame.GamePad;
-using CrusadersGame.Rendering;
-using CrusadersGame.Resources;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

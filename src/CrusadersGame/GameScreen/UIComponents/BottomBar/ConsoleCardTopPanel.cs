@@ -1,12 +1,9 @@
 using CrusadersGame.Defs;
-using CrusadersGame.Rendering;
-using CrusadersGame.Resources;
 using System;
 using System.Linq;
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

@@ -1,5 +1,4 @@
 using System;
-using UnityGameEngine.Framework;
 using UnityGameEngine.Display;
 
 using UnityEngine;

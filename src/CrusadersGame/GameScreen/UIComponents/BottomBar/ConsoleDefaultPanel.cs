@@ -1,15 +1,11 @@
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Framework;
 using UnityGameEngine;
-using UnityGameEngine.Utilities.Tween;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Animating;
 
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.GameScreen.UIComponents.StatusEffects;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar {

@@ -1,21 +1,13 @@
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Display;
 using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GamePad;
-using CrusadersGame.Rendering;
-using CrusadersGame.Resources;
-using PathologicalGames;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Notifications;
-using UnityGameEngine.Rendering;
-using UnityGameEngine.Resources;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

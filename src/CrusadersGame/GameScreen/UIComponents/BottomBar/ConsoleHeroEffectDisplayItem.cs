@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Graphics;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

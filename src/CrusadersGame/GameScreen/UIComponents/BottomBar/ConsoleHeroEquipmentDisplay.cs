@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CrusadersGame.Effects;
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.UIComponents.HeroComponents;
 using UnityEngine;
 using UnityGameEngine.Display;
 

@@ -1,5 +1,4 @@
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.UIComponents.HeroComponents;
 using UnityEngine;
 using UnityGameEngine.Display;
 

@@ -1,6 +1,4 @@
-using CrusadersGame.Objectives;
 using UnityGameEngine.Display;
-using UnityGameEngine.Graphics;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

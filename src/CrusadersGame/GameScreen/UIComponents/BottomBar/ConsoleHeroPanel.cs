@@ -1,4 +1,3 @@
-using UnityGameEngine.Graphics;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
 using UnityEngine;

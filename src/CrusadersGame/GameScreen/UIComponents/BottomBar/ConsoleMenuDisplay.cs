@@ -1,14 +1,10 @@
 using CrusadersGame.Dialogs;
-using CrusadersGame.GambitQTEs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.Rendering;
-using CrusadersGame.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

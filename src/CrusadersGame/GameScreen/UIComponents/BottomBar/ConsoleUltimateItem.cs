@@ -4,7 +4,6 @@ using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using System;
-using UnityGameEngine.Text;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

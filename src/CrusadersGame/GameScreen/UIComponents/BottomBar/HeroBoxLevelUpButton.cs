@@ -3,7 +3,6 @@ using System;
 using CrusadersGame.GameUtils;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
-using CrusadersGame.GameAnnouncer;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -5,8 +5,6 @@ using CrusadersGame.GameUtils;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameScreen.VisualEffects;
-using CrusadersGame.GameScreen.Component;
-using CrusadersGame.GameEvents;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.Targeting;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.GameChanges;
 using CrusadersGame.User;

@@ -1,4 +1,3 @@
-using CrusadersGame.UI;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityEngine;

@@ -1,14 +1,9 @@
 using System;
 using UnityEngine;
 using CrusadersGame.Dialogs.HeroDialog;
-using CrusadersGame.Dialogs.SkillDialog;
-using CrusadersGame.Dialogs.SlotDialog;
-using CrusadersGame.Dialogs.UpgradeDialog;
-using CrusadersGame.GameScreen.UIComponents.CompletionTidbitDisplay;
 using CrusadersGame.User;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
-using UnityGameEngine.Events;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.BottomBar

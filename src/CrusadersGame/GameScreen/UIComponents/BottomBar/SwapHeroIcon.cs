@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using CrusadersGame.Dialogs.HeroDialog;
-using CrusadersGame.GameScreen.Component;
 using CrusadersGame.User;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;

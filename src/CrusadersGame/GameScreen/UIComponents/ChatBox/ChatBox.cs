@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CrusadersGame.ChatHandler;
 using CrusadersGame.Dialogs;
 using UnityEngine;
-using UnityGameEngine.Control;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;

@@ -2,7 +2,6 @@
 using System;
 using CrusadersGame.Dialogs.CampaignSelect;
 using CrusadersGame.Defs;
-using CrusadersGame.GameScreen.UIComponents.Abilities.TopBar;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine.Core;

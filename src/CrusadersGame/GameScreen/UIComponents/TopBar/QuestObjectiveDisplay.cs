@@ -3,8 +3,6 @@ using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.Sound;
-using CrusadersGame.Data.SharedHelpers;
 using CrusadersGame.Dialogs;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.GameScreen.UIComponents.TopBar.ObjectiveProgress;

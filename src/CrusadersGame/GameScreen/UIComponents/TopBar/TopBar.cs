@@ -1,23 +1,15 @@
 #region Using Statements
 using System;
-using BestHTTP.JSON;
 using CrusadersGame.Defs;
-using CrusadersGame.Dialogs.GeneralPurpose;
-using CrusadersGame.GameScreen.UIComponents.Abilities.TopBar;
-using CrusadersGame.GameScreen.UIComponents.Defs;
 using CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox;
 using CrusadersGame.GameScreen.UIComponents.TopBar.CampaignProgress;
 using CrusadersGame.GameScreen.UIComponents.TopBar.ObjectiveProgress;
-using CrusadersGame.GameScreen.User.AB;
 using CrusadersGame.User;
-using CrusadersGame.Utilities;
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Core.Text;
 using UnityGameEngine.Utilities;
-using UnityGameEngine.IO;
 using CrusadersGame.Dialogs;
 using UnityGameEngine.Core;
 #endregion

@@ -1,7 +1,6 @@
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen.UIComponents.TopBar.Alpha;
 using CrusadersGame.GameScreen.UIComponents.TopBar.CampaignProgress;
-using CrusadersGame.Utils;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Display;

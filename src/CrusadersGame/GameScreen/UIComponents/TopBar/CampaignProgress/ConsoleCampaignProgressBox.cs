@@ -1,8 +1,6 @@
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.DataSection;
 using CrusadersGame.GameScreen.UIComponents.TopBar.ObjectiveProgress;
 using CrusadersGame.Defs;
-using CrusadersGame.TradingPost;
 using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine.Display;

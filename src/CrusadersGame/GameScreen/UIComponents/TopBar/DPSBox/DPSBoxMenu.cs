@@ -1,14 +1,12 @@
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.User;
-using CrusadersGame.Utils;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Time;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox

@@ -3,13 +3,9 @@ using System.Linq;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityEngine;
-using UnityGameEngine.Assets;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;
 using CrusadersGame.Defs;
-using CrusadersGame.DataTypes;
-using CrusadersGame.Comm.Registration;
-using CrusadersGame.Comm;
 
 namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
 {

@@ -1,11 +1,9 @@
-using CrusadersGame.GameScreen.Engines;
 using CrusadersGame.User;
 using System;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
-using UnityGameEngine.Time;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CrusadersGame.DataTypes;
 using CrusadersGame.Defs;
 using CrusadersGame.User;
 using UnityEngine;

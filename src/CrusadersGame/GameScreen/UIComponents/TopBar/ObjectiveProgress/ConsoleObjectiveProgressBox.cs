@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
 

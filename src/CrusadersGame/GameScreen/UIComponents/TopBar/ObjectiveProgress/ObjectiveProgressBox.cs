@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityGameEngine.Display;
-using UnityGameEngine.Sound;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Dialogs;
