@@ -73,7 +73,7 @@ namespace CrusadersGame.GameScreen
                 HeroTransitionOffComplete();
                 return;
             }
-            FormationSlotRunHandler.TransitionDirection heroDirection = direction == AreaTransitionDirection.Forward ? FormationSlotRunHandler.TransitionDirection.Off_Right : FormationSlotRunHandler.TransitionDirection.Off_Left;
+            FormationSlotRunHandler.TransitionDirection heroDirection = direction == AreaTransitionDirection.Forward ? FormationSlotRunHandler.TransitionDirection.OffToRight : FormationSlotRunHandler.TransitionDirection.OffToLeft;
 
             gameController.Formation.Transition(heroDirection, HeroTransitionOffComplete);
             UnityGameEngine.Utilities.SoundPlayer.Instance.PlaySound(48, 0.5f, true);
@@ -132,7 +132,7 @@ namespace CrusadersGame.GameScreen
                 HeroTransitionOnComplete();
                 return;
             }
-            FormationSlotRunHandler.TransitionDirection heroDirection = direction == AreaTransitionDirection.Forward ? FormationSlotRunHandler.TransitionDirection.On_Right : FormationSlotRunHandler.TransitionDirection.On_Left;
+            FormationSlotRunHandler.TransitionDirection heroDirection = direction == AreaTransitionDirection.Forward ? FormationSlotRunHandler.TransitionDirection.OnFromRight : FormationSlotRunHandler.TransitionDirection.OnFromLeft;
             gameController.Formation.Transition(heroDirection, HeroTransitionOnComplete);
         }
 
@@ -174,7 +174,7 @@ namespace CrusadersGame.GameScreen
                 {
                     FormationSlot slot = gameController.Formation.Slots[i];
 
-                    if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Normal && slot.GetHero().MaxHealth > 0 && slot.GetHero().Health < (slot.GetHero().MaxHealth * .5))
+                    if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().MaxHealth > 0 && slot.GetHero().Health < (slot.GetHero().MaxHealth * .5))
                     {
                         ++mistakes;
 
@@ -189,7 +189,7 @@ namespace CrusadersGame.GameScreen
                             {
                                 FormationSlot showSlot = gameController.Formation.Slots[j];
 
-                                if (showSlot.HasHero && showSlot.GetHero().Type == Hero.HeroType.Normal)
+                                if (showSlot.HasHero && showSlot.GetHero().Type == Hero.HeroType.Hero)
                                 {
                                     error += "\n  Slot " + j + " has hero " + showSlot.HeroDef.Name + "(" + showSlot.GetHero().Level + ")  with health (" + Utils.FormatBigNumber(showSlot.GetHero().Health, false) + "/" + Utils.FormatBigNumber(showSlot.GetHero().MaxHealth, false) + "), and upgrades [" + string.Join(",", new List<int>(showSlot.GetHero().PurchasedUpgradeIDs).Select((id) => id.ToString()).ToArray()) + "]";
                                 }

@@ -985,8 +985,8 @@ namespace CrusadersGame.GameScreen
             var tag1 = ActiveCampaign.CurrentRules.MustMatchTags.First;
             var tag2 = ActiveCampaign.CurrentRules.MustMatchTags.Second;
 
-            var count1 = slots.Count(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Normal && slot.GetHero().Def.ParseTagExpression(tag1, false));
-            var count2 = slots.Count(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Normal && slot.GetHero().Def.ParseTagExpression(tag2, false));
+            var count1 = slots.Count(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().Def.ParseTagExpression(tag1, false));
+            var count2 = slots.Count(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().Def.ParseTagExpression(tag2, false));
 
             // Take into account both swapping heroes
             int swap1 = 0;

@@ -844,12 +844,12 @@ namespace CrusadersGame.GameScreen
 				int? seq = (overlay.SequenceFromCount ? overlay.Count - 1 : (int?)null);
 				bool show = false;
 				SlotOverlayLocation location = SlotOverlayLocation.Hero;
-				if ((overlay.ShowFlags & Hero.OverlayGraphic.OverlayGraphicLocation.InHero) > 0)
+				if ((overlay.ShowFlags & Hero.OverlayShowFlags.Hero) > 0)
 				{
 					show = true;
 					location = SlotOverlayLocation.Hero;
 				}
-				else if ((overlay.ShowFlags  & Hero.OverlayGraphic.OverlayGraphicLocation.Slot) > 0)
+				else if ((overlay.ShowFlags  & Hero.OverlayShowFlags.Slot) > 0)
 				{
 					show = true;
 					location = SlotOverlayLocation.Slot;
@@ -999,8 +999,8 @@ namespace CrusadersGame.GameScreen
 		/// </summary>
 		public Drawable RemoveHeroOverlayGraphic(Hero.OverlayGraphic overlay)
 		{
-			if ((overlay.ShowFlags & Hero.OverlayGraphic.OverlayGraphicLocation.InHero) > 0
-				|| ((overlay.ShowFlags & Hero.OverlayGraphic.OverlayGraphicLocation.Slot) > 0 && overlay.Def != null))
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Hero) > 0
+				|| ((overlay.ShowFlags & Hero.OverlayShowFlags.Slot) > 0 && overlay.Def != null))
 			{
 				return RemoveOverlayGraphic(new OverlaySource(overlay));
 			}

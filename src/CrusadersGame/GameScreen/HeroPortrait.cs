@@ -154,7 +154,7 @@ namespace CrusadersGame.GameScreen
 
 		Drawable AddEffectOverlay(Hero.OverlayGraphic overlay)
 		{
-			if ((overlay.ShowFlags & Hero.OverlayGraphic.ShowOverlay.PORTRAIT) > 0 && overlay.Def != null)
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0 && overlay.Def != null)
 			{
 				var newOverlay = new Drawable(overlay.Def);
 				newOverlay.gotoAndPlay(0, Drawable.PlayMode.Forwards);
@@ -178,7 +178,7 @@ namespace CrusadersGame.GameScreen
 			{
 				return null;
 			}
-			if ((overlay.ShowFlags & Hero.OverlayGraphic.ShowOverlay.PORTRAIT) > 0 && overlayGraphics.ContainsKey(overlay.Def))
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0 && overlayGraphics.ContainsKey(overlay.Def))
 			{
 				var graphic = overlayGraphics[overlay.Def];
 				removeChild(graphic);

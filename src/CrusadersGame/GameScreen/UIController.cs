@@ -91,10 +91,10 @@ namespace CrusadersGame.GameScreen {
 			notificationManager = new NotificationManager(this);
 			
 			leftNotificationStack = new NotificationStackDisplay(this);
-			leftNotificationStack.SetAlignment(NotificationStackDisplay.Alignment.LEFT);
+			leftNotificationStack.SetAlignment(NotificationStackDisplay.LEFT);
 
 			rightNotificationStack = new NotificationStackDisplay(this);
-			rightNotificationStack.SetAlignment(NotificationStackDisplay.Alignment.RIGHT);
+			rightNotificationStack.SetAlignment(NotificationStackDisplay.RIGHT);
 
 			// Children draw in the order they are added, so the top bar covers the left
 			// notification stack and the chat box is on top.

@@ -544,7 +544,7 @@ namespace CrusadersGame.GameScreen.Goobers
                 {
                     goober.OnClick(goober);
                 }
-                else if(goober.GooberDataObj.ActivationType == Goober.GooberData.ActivateType.Hover)
+                else if(goober.GooberDataObj.ActivationType == Goober.GooberData.ActivateType.MouseOver)
                 {
                     goober.Pickup();
                 }
@@ -698,7 +698,7 @@ namespace CrusadersGame.GameScreen.Goobers
                     continue;
                 }
                 // Goobers get picked up if the mouse is near them and the mouse has moved in the last frame
-                if (goober.GooberDataObj.ActivationType != Goober.GooberData.ActivateType.Hover 
+                if (goober.GooberDataObj.ActivationType != Goober.GooberData.ActivateType.MouseOver 
                     || !shouldPickUp 
                     || !goober.OnGround 
                     || !(goober.DistanceTo(mousePos.x, mousePos.y) < 100))

@@ -26,8 +26,8 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
         public void Init()
         {
-            clickDamageBox.Init(cbs.ActiveCampaignData, cbs.ActiveCampaignData.Gold);
-            clickDamageBox.AttachChangeListener(cbs.ActiveCampaignData);
+            clickDamageBox.Init(controller.ActiveCampaignData, controller.ActiveCampaignData.Gold);
+            clickDamageBox.AttachChangeListener(controller.ActiveCampaignData);
             // Must run after clickDamageBox.Init, since the controls take its LevelUpAmount.
             attackControlsPanel.Init(clickDamageBox.LevelUpAmount);
         }

@@ -44,15 +44,15 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
       // The hero box is created once and reused for every hero.
       if ( this.heroBox == null )
       {
-        this.heroBox = new DisplayHeroBox( cbs );
+        this.heroBox = new DisplayHeroBox( controller );
         this.heroBox.SetParent( this );
       }
 
       // The hero box is initialised even for a null or escort hero. Only the visibility below
       // depends on the hero.
-      this.heroBox.Init( cbs, hero, cbs.ActiveCampaignData.Gold );
+      this.heroBox.Init( controller, hero, controller.ActiveCampaignData.Gold );
 
-      heroBox.AttachChangeListener( this.cbs.ActiveCampaignData );
+      heroBox.AttachChangeListener( this.controller.ActiveCampaignData );
 
       if ( hero == null || hero.IsEscort )
       {
@@ -63,7 +63,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
       {
         this.addChild( heroBox );
         this.addChild( dmgBox );
-        this.dmgBox.Init( cbs.ActiveCampaignData, hero );
+        this.dmgBox.Init( controller.ActiveCampaignData, hero );
       }
       RefreshControlPanel();
 

@@ -46,7 +46,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             // Keeps only occupied slots holding a player-type hero with a non-null ultimate.
             // Ordering by SeatID makes the strip order follow the seats, not the slot order.
             heroes = controller.Formation.Slots
-                .Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Player
+                .Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero
                     && slot.GetHero().UltimateAttack != null)
                 .Select(slot => slot.GetHero())
                 .OrderBy(h => h.Def.SeatID)

@@ -523,7 +523,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		{
 			// Only overlays flagged for the active portrait are shown. Others return null and are
 			// not tracked.
-			if ((overlay.ShowFlags & Hero.OverlayGraphic.ShowFlag.Show_ActivePortrait) > 0)
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0)
 			{
 				Drawable overlayClip = overlayPool.GetNextObject();
 				overlayClip.SetGraphicDef(overlay.Def);

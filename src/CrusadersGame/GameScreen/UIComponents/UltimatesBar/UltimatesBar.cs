@@ -64,7 +64,7 @@ namespace CrusadersGame.GameScreen.UIComponents.UltimatesBar
             eventsAdded = true;
 
             List<Hero> newItems = (controller.Formation.Slots
-                .Where(slot => slot.HasHero && slot.GetHero().Type == CrusadersGame.Defs.HeroType.Normal && slot.GetHero().UltimateAttack != null)
+                .Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().UltimateAttack != null)
                 .Select(slot => slot.GetHero()))
                 .OrderBy(h => h.Def.SeatID)
             .ToList();
