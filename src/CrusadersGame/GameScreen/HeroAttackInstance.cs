@@ -516,6 +516,58 @@ namespace CrusadersGame.GameScreen
             AfterDamage
         }
 
+        /// <summary>
+        /// Puts the attack's monster effects for this mode on a monster it hits. Each frame
+        /// sequence of the link gives its effects at most once per monster for the whole attack.
+        /// Each effect giving add_upgrade_monster_hit_effects keys (after_damage picks the mode)
+        /// adds its first passing key's hit_effect once per monster, with the key's amount.
+        /// </summary>
+        private void DoMonsterHitEffects(MonsterHitMode mode, MonsterTarget target, Target.DamageResult? result)
+        {
+            Monster monster = target.TargetMonster;
+            if (monster == null)
+            {
+                return;
+            }
+
+            var sequences = attackDef.AnimationInfo.AttackFrameSequences;
+            for (int i = 0; i < sequences.Count; i++)
+            {
+                var effects = mode == MonsterHitMode.BeforeDamage ? sequences[i].EffectsOnMonstersBeforeDamage : sequences[i].EffectsOnMonstersAfterDamage;
+                var info = new AttackEffectInfo { Index = i, Seq = sequences[i] };
+                if (effects == null || !CanApplyFeatureToMonster(info, target))
+                {
+                    continue;
+                }
+                SetAppliedFeatureFlag(info, target);
+                foreach (EffectDef effectDef in effects)
+                {
+                    AddTargetEffect(effectDef, monster, source, monster);
+                }
+            }
+
+            tmpMonsterHitEffects.Clear();
+            tmpMonsterHitEffectSources.Clear();
+            foreach (EffectKey key in hero.EffectKeys.GetEffectsByKey("add_upgrade_monster_hit_effects", EffectKeyCollection.ParentMode.IncludeParents, new EffectKeyQueryParams(controller)))
+            {
+                bool afterDamage = key.Data.ContainsKey("after_damage") && SafeRead.Bool(key.Data, "after_damage");
+                if (afterDamage == (mode == MonsterHitMode.AfterDamage) && CheckShouldApplyEffect(key) && tmpMonsterHitEffectSources.Add(key.ParentEffect))
+                {
+                    tmpMonsterHitEffects.Add(key);
+                }
+            }
+            foreach (EffectKey key in tmpMonsterHitEffects)
+            {
+                if (!CanApplyFeatureToMonster(key.ParentEffect, target))
+                {
+                    continue;
+                }
+                SetAppliedFeatureFlag(key.ParentEffect, target);
+                EffectDef effectDef = EffectDef.GetEffectDefFromString(null, Utils.CopyObject(SafeRead.DictStrObj(key.Data, "hit_effect")));
+                AddTargetEffect(effectDef, monster, GetSourceWithAdditional(key.Source.GetThisAs<UpgradeDef>()), monster, key.GetDefaultComputedAmount(null));
+            }
+        }
+
         public Target.DamageResult DamageMonsterTarget(MonsterTarget target, double? amount, int numUniqueHits, QueuedDamageToken damageToken = null, Projectile projectile = null)
         {
             if (target == null)
