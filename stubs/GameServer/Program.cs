@@ -1,0 +1,519 @@
+// Stand-in for the game's HTTP server (post.php): answers each call the client makes, serves the
+// definitions from definitions.json and keeps one player's state in memory and in a JSON file.
+// Usage: GameServer [--port 5080] [--state <file>]
+using System.Globalization;
+using System.Text.Json.Nodes;
+
+int port = 5080;
+string statePath = Path.Combine(Path.GetTempPath(), "gameserver", "state.json");
+for (int i = 0; i + 1 < args.Length; i++)
+{
+    if (args[i] == "--port") port = int.Parse(args[++i]);
+    else if (args[i] == "--state") statePath = args[++i];
+}
+
+var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath);
+var builder = WebApplication.CreateSlimBuilder();
+builder.Logging.ClearProviders();
+builder.WebHost.UseUrls(server.BaseUrl);
+var app = builder.Build();
+// GET carries the variables in the query; POST (saveuserdetails, verifypremium) carries them in an
+// urlencoded or multipart form, with only "call" in the query.
+app.Map("/post.php", async (HttpContext ctx) =>
+{
+    var vars = new Dictionary<string, string>();
+    foreach (var q in ctx.Request.Query) vars[q.Key] = q.Value.ToString();
+    if (ctx.Request.HasFormContentType)
+        foreach (var f in await ctx.Request.ReadFormAsync()) vars[f.Key] = f.Value.ToString();
+    return Results.Text(server.Handle(vars).ToJsonString(), "application/json");
+});
+Console.WriteLine($"Game server on {server.BaseUrl}post.php, state in {statePath}");
+app.Run();
+
+class Failure : Exception { public Failure(string message) : base(message) { } }
+
+class GameServer
+{
+    // The client's own reset currency curve (UserObjectiveHandler), sent as adventure_data.
+    const double GoldGrowthRate = 2, CurrencyGrowthRate = 1.25, FirstCurrency = 1024 * 160;
+    // Above 1800 s away the client adds its away buffs 44/47/48, which the definitions don't carry.
+    const long MaxSecondsAway = 1800;
+    static readonly HashSet<string> BaseVariables = new() { "call", "language_id", "user_id", "hash", "timestamp", "request_id", "mobile_client_version", "instance_id", "network_id", "details", "checksum", "data" };
+
+    public readonly string BaseUrl;
+    readonly string statePath;
+    readonly JsonObject defs, newPlayer, state;
+    readonly Random random = new();
+    readonly object gate = new();
+
+    public GameServer(string baseUrl, string definitionsPath, string statePath)
+    {
+        BaseUrl = baseUrl;
+        this.statePath = statePath;
+        var file = JsonNode.Parse(File.ReadAllText(definitionsPath)).AsObject();
+        defs = file["definitions"].AsObject();
+        newPlayer = file["new_player"].AsObject();
+        state = File.Exists(statePath) ? JsonNode.Parse(File.ReadAllText(statePath)).AsObject() : new JsonObject
+        {
+            ["user_id"] = 1, ["hash"] = Guid.NewGuid().ToString("N"), ["last_save"] = Now, ["chest_area"] = 0,
+            ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = newPlayer.DeepClone(),
+        };
+    }
+
+    JsonObject Details => state["details"].AsObject();
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    public JsonObject Handle(Dictionary<string, string> v)
+    {
+        string call = v.GetValueOrDefault("call", "");
+        lock (gate)
+        {
+            JsonObject reply;
+            try
+            {
+                reply = Answer(call, v);
+                reply["success"] = true;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
+                File.WriteAllText(statePath, state.ToJsonString());
+            }
+            catch (Exception e)
+            {
+                reply = new JsonObject { ["success"] = false, ["failure_reason"] = e.Message };
+            }
+            string extra = string.Join(" ", v.Where(p => !BaseVariables.Contains(p.Key)).Select(p => p.Key + "=" + p.Value)).ReplaceLineEndings(" ");
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss} {call} {(extra.Length > 100 ? extra[..100] + "…" : extra)} -> " + ((bool)reply["success"] ? "ok" : "failed: " + reply["failure_reason"]));
+            return reply;
+        }
+    }
+
+    JsonObject Answer(string call, Dictionary<string, string> v)
+    {
+        var d = Details;
+        switch (call)
+        {
+            case "getPlayServerForDefinitions":
+                return new JsonObject { ["play_server"] = BaseUrl };
+            case "getDefinitions":
+                return defs.DeepClone().AsObject();
+            case "getuserdetailsfromplatformid":
+                return new JsonObject
+                {
+                    ["user_id"] = Int(state, "user_id"), ["hash"] = (string)state["hash"], ["unlinked_user_id"] = Int(state, "user_id"),
+                    ["play_server"] = BaseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
+                    ["rate_url_ios"] = "", ["rate_url_android"] = "",
+                };
+            case "initializemobilesession":
+                d["instance_id"] = Int(d, "instance_id") + 1;
+                return new JsonObject { ["instance_key"] = random.Next(1, int.MaxValue) };
+            case "getuserdetails":
+                return UserDetails();
+            case "saveuserdetails":
+                Merge(JsonNode.Parse(v["details"]).AsObject());
+                return new JsonObject { ["actions"] = new JsonArray() };
+            case "getcampaigndetails":
+                return CampaignDetails();
+            case "setcurrentobjective":
+            {
+                int id = int.Parse(v["adventure_id"]);
+                if (Def("adventure_defines", id) == null) throw new Failure("Unknown adventure " + id);
+                d["current_adventure_id"] = id;
+                d["current_area"] = 1;
+                d["highest_area"] = 1;
+                state["chest_area"] = 0;
+                return new JsonObject { ["actions"] = new JsonArray() };
+            }
+            case "softreset":
+                return SoftReset(v.GetValueOrDefault("abandon_objective") == "true");
+            case "addnormalchest":
+            {
+                // A boss area gives its loot_drops once: areas at or below the last rewarded one give none.
+                int level = int.Parse(v["area_id"]);
+                var areas = Areas(CurrentAdventure() ?? throw new Failure("No adventure in progress"));
+                int gained = 0;
+                if (level > Int(state, "chest_area") && areas.Count > 0)
+                {
+                    gained = Int(areas[(level - 1) % areas.Count], "loot_drops");
+                    state["chest_area"] = level;
+                }
+                AddChests(1, gained);
+                return new JsonObject
+                {
+                    ["chest_details"] = new JsonObject { ["normal_chests_gained"] = gained, ["rare_chests_gained"] = 0 },
+                    ["actions"] = new JsonArray(new JsonObject { ["action"] = "update_chest_count", ["chest_type_id"] = 1, ["count"] = ChestCount(1) }),
+                };
+            }
+            case "openGenericChest":
+            {
+                int type = int.Parse(v["chest_type_id"]), count = int.Parse(v.GetValueOrDefault("count", "1"));
+                double gold = double.Parse(v.GetValueOrDefault("gold_per_second", "0"), CultureInfo.InvariantCulture);
+                if (count < 1 || ChestCount(type) < count) throw new Failure("Not enough chests to open");
+                AddChests(type, -count);
+                var loot = new JsonArray();
+                for (int i = 0; i < count; i++) loot.Add(OpenChest(gold));
+                return new JsonObject { ["loot_details"] = loot, ["chests_remaining"] = ChestCount(type), ["actions"] = new JsonArray() };
+            }
+            case "buysoftcurrencychest":
+            {
+                int type = int.Parse(v["chest_type_id"]), count = int.Parse(v["count"]);
+                var chestType = Def("chest_type_defines", type) ?? throw new Failure("Unknown chest type " + type);
+                int cost = Int(chestType["details"]?["cost"], "soft_currency") * count;
+                bool okay = cost > 0 && Spend(d, cost);
+                if (okay) AddChests(type, count);
+                return new JsonObject
+                {
+                    ["okay"] = okay, ["chest_count"] = ChestCount(type),
+                    ["currency_remaining"] = Int(d, "red_rubies"), ["currency_spent"] = Int(d, "red_rubies_spent"),
+                };
+            }
+            case "buyfamiliar":
+            {
+                int id = int.Parse(v["familiar_id"]);
+                var familiar = Def("familiar_defines", id) ?? throw new Failure("Unknown familiar " + id);
+                var owned = d["familiars"] as JsonArray ?? (JsonArray)(d["familiars"] = new JsonArray());
+                var cost = familiar["cost"]?["soft_currency"];
+                bool okay = cost != null && !owned.Any(f => Int(f, "familiar_id") == id) && Spend(d, Int(familiar["cost"], "soft_currency"));
+                if (okay) owned.Add(new JsonObject { ["familiar_id"] = id });
+                return new JsonObject { ["okay"] = okay, ["familiar_id"] = id, ["currency_remaining"] = Int(d, "red_rubies") };
+            }
+            case "purchaseresetupgrade":
+            {
+                int id = int.Parse(v["reset_upgrade_id"]);
+                var upgrade = Def("reset_upgrade_defines", id) ?? throw new Failure("Unknown reset upgrade " + id);
+                var currency = Currency(Int(upgrade, "reset_currency_id"));
+                var levels = UpgradeLevels();
+                int level = Int(levels, id.ToString()), max = Int(upgrade, "levels");
+                double cost = UpgradeCost(upgrade, level);
+                bool okay = (max <= 0 || level < max) && Num(currency, "current_amount") >= cost;
+                if (okay)
+                {
+                    currency["current_amount"] = Num(currency, "current_amount") - cost;
+                    currency["total_spent"] = Num(currency, "total_spent") + cost;
+                    levels[id.ToString()] = level + 1;
+                }
+                return new JsonObject { ["okay"] = okay, ["reset_currency"] = Num(currency, "current_amount"), ["reset_currency_spent"] = Num(currency, "total_spent") };
+            }
+            case "resetresetupgrades":
+            {
+                // Refunds what the currency's upgrades cost, less the client's fee of 1% rounded up.
+                int currencyId = int.Parse(v["reset_currency_id"]);
+                var currency = Currency(currencyId);
+                var levels = UpgradeLevels();
+                double refund = 0;
+                foreach (var upgrade in List("reset_upgrade_defines").Where(u => Int(u, "reset_currency_id") == currencyId))
+                {
+                    string key = Int(upgrade, "id").ToString();
+                    for (int l = 0; l < Int(levels, key); l++) refund += UpgradeCost(upgrade, l);
+                    levels.Remove(key);
+                }
+                currency["current_amount"] = Num(currency, "current_amount") + refund - Math.Ceiling(0.01 * refund);
+                currency["total_spent"] = Math.Max(0, Num(currency, "total_spent") - refund);
+                return new JsonObject { ["okay"] = true, ["reset_currency"] = Num(currency, "current_amount"), ["reset_currency_spent"] = Num(currency, "total_spent") };
+            }
+            case "convertresetcurrency":
+            {
+                // The converted currency's convert_data says how much of the target it is worth.
+                var from = Currency(int.Parse(v["converted_currency_id"]));
+                int targetId = int.Parse(v["target_currency_id"]);
+                var rate = (from["convert_data"] as JsonArray)?.FirstOrDefault(c => Int(c, "currency_id") == targetId)
+                    ?? throw new Failure("That currency can't be converted to currency " + targetId);
+                var to = Currency(targetId);
+                double amount = Num(rate, "amount");
+                to["current_amount"] = Num(to, "current_amount") + amount;
+                to["total_earned"] = Num(to, "total_earned") + amount;
+                from["total_spent"] = Num(from, "total_spent") + Num(from, "current_amount");
+                from["current_amount"] = 0;
+                return new JsonObject { ["okay"] = true, ["reset_currency"] = Num(to, "current_amount") };
+            }
+            case "useServerBuff":
+            {
+                var buff = (d["buffs"] as JsonArray)?.FirstOrDefault(b => Int(b, "buff_id") == int.Parse(v["buff_id"]));
+                if (buff == null || Int(buff, "inventory_amount") < 1) throw new Failure("No such buff to use");
+                buff["inventory_amount"] = Int(buff, "inventory_amount") - 1;
+                return new JsonObject { ["actions"] = new JsonArray() };
+            }
+            case "termsofserviceaccept":
+                d["show_tos"] = v.GetValueOrDefault("accepted") != "true";
+                return new JsonObject();
+            case "setlastchangelogseen":
+                d["last_changelog_seen"] = int.Parse(v["changelog_id"]);
+                return new JsonObject();
+            case "setlastnewsseen":
+                d["last_news_seen"] = int.Parse(v["news_id"]);
+                return new JsonObject();
+            case "clearunfinishedtransactions":
+                d["num_unfinished_transactions"] = 0;
+                return new JsonObject();
+            // Purchases, premium and DLC: nothing is ever paid for here.
+            case "initializepurchase":
+            case "verifypremium":
+                throw new Failure("Purchases are not available");
+            case "claimpremium":
+                return new JsonObject { ["okay"] = false, ["rubies_remaining"] = Int(d, "red_rubies"), ["rare_chests_remaining"] = ChestCount(2), ["loot_details"] = new JsonArray() };
+            case "checkdlcpurchase":
+                return new JsonObject();
+            case "getshop":
+                return new JsonObject { ["items"] = new JsonArray() };
+            case "redeemcoupon":
+                return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
+            case "claimAutoCreditCoupons":
+                return new JsonObject { ["loot_details"] = new JsonArray() };
+            // One local player: there is no other account to link to.
+            case "getlinkcode":
+                return new JsonObject { ["link_code"] = new JsonObject { ["code"] = "", ["seconds_left"] = 0 } };
+            case "validatelinkcode":
+                return new JsonObject { ["code_ok"] = false, ["message"] = "That code is not valid." };
+            case "linkaccount":
+                return new JsonObject { ["okay"] = false };
+            case "getPlayHistory":
+                return new JsonObject { ["entries"] = new JsonArray(), ["date"] = Now };
+            case "getreferralstatus":
+                return new JsonObject { ["referrals"] = new JsonObject() };
+            case "sendreferralemails":
+                return new JsonObject { ["active_referrals"] = new JsonObject() };
+            case "reportException":
+                Console.WriteLine("  client exception: " + v.GetValueOrDefault("exception", "").Split('\n')[0]);
+                return new JsonObject();
+            default:
+                return new JsonObject();
+        }
+    }
+
+    JsonObject UserDetails()
+    {
+        var d = Details.DeepClone().AsObject();
+        long now = Now;
+        d["seconds_since_last_save"] = Math.Clamp(now - (long)Num(state, "last_save"), 0, MaxSecondsAway);
+        var adventure = CurrentAdventure();
+        if (adventure != null)
+        {
+            d["adventure_data"] = new JsonObject
+            {
+                ["gold_growth_rate"] = GoldGrowthRate, ["currency_growth_rate"] = CurrencyGrowthRate, ["first_currency"] = FirstCurrency,
+                ["completed"] = ObjectiveMet(adventure),
+                ["previously_completed"] = state["completed_adventure_ids"].AsArray().Any(n => (int)n == Int(adventure, "id")),
+                ["reset_upgrade_levels"] = d["reset_upgrade_levels"]?.DeepClone() ?? new JsonObject(),
+            };
+        }
+        return new JsonObject
+        {
+            ["details"] = d, ["current_time"] = now, ["actions"] = new JsonArray(),
+            ["normal_chests_remaining"] = ChestCount(1), ["rare_chests_remaining"] = ChestCount(2),
+        };
+    }
+
+    // A save holds only what changed: heroes and buffs are merged by id, familiars carry their
+    // assignments by id, everything else replaces the stored value.
+    void Merge(JsonObject save)
+    {
+        var d = Details;
+        foreach (var (key, value) in save)
+        {
+            if (value is JsonArray list && (key == "heroes" || key == "buffs"))
+            {
+                string idKey = key == "heroes" ? "hero_id" : "buff_id";
+                var stored = d[key] as JsonArray ?? (JsonArray)(d[key] = new JsonArray());
+                foreach (var item in list.OfType<JsonObject>())
+                {
+                    var old = stored.OfType<JsonObject>().FirstOrDefault(o => Int(o, idKey) == Int(item, idKey));
+                    if (old == null) stored.Add(item.DeepClone());
+                    else foreach (var (field, fieldValue) in item) old[field] = fieldValue?.DeepClone();
+                }
+            }
+            else if (value is JsonObject assignments && key == "familiars")
+            {
+                foreach (var familiar in (d["familiars"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    if (assignments[Int(familiar, "familiar_id").ToString()] is JsonNode assignment)
+                        familiar["assignment"] = assignment.DeepClone();
+            }
+            else d[key] = value?.DeepClone();
+        }
+        d["is_new_game"] = 0;
+        state["last_save"] = Now;
+    }
+
+    JsonObject CampaignDetails()
+    {
+        var completed = state["completed_adventure_ids"].AsArray().Select(n => (int)n).ToHashSet();
+        var campaigns = new JsonArray();
+        foreach (var campaign in List("campaign_defines"))
+        {
+            var adventures = List("adventure_defines").Where(a => Int(a, "campaign_id") == Int(campaign, "id")).ToList();
+            var conditions = new JsonObject();
+            foreach (var a in adventures)
+                conditions[Int(a, "id").ToString()] = new JsonArray((a["requirements"] as JsonArray ?? new JsonArray()).Select(_ => (JsonNode)true).ToArray());
+            campaigns.Add(new JsonObject
+            {
+                ["campaign_id"] = Int(campaign, "id"),
+                ["available_adventure_ids"] = Ints(adventures.Select(a => Int(a, "id"))),
+                ["completed_adventure_ids"] = Ints(adventures.Select(a => Int(a, "id")).Where(completed.Contains)),
+                ["locked_adventure_ids"] = new JsonArray(),
+                ["visible_location_ids"] = Ints(adventures.Select(a => Int(a, "location_id")).Distinct()),
+                ["visible_path_ids"] = new JsonArray(),
+                ["adventure_difficulties"] = new JsonObject(),
+                ["adventure_conditions"] = conditions,
+                ["campaign_conditions"] = new JsonArray(),
+                ["locked"] = false,
+            });
+        }
+        return new JsonObject { ["campaigns"] = campaigns, ["reset_details"] = state["reset_details"].DeepClone() };
+    }
+
+    // Ends the adventure: a met objective pays the adventure's rewards (the repeat ones after the
+    // first time), the gold earns the campaign's reset currency, and the run starts over.
+    JsonObject SoftReset(bool abandon)
+    {
+        var d = Details;
+        var adventure = CurrentAdventure() ?? throw new Failure("No adventure in progress");
+        int id = Int(adventure, "id");
+        bool done = !abandon && ObjectiveMet(adventure);
+        var completedIds = state["completed_adventure_ids"].AsArray();
+        bool first = !completedIds.Any(n => (int)n == id);
+        var rewards = new JsonObject();
+        if (done)
+        {
+            foreach (var reward in (adventure[first ? "rewards" : "repeat_rewards"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                switch ((string)reward["reward"])
+                {
+                    case "red_rubies":
+                        rewards["red_rubies"] = Int(rewards, "red_rubies") + Int(reward, "amount");
+                        d["red_rubies"] = Int(d, "red_rubies") + Int(reward, "amount");
+                        break;
+                    case "claim_crusader":
+                        rewards["crusader_id"] = Int(reward, "crusader_id");
+                        Hero(Int(reward, "crusader_id"))["owned"] = 1;
+                        break;
+                    case "chest":
+                        var chests = rewards["chests"] as JsonObject ?? (JsonObject)(rewards["chests"] = new JsonObject());
+                        string type = Int(reward, "chest_type_id").ToString();
+                        chests[type] = Int(chests, type) + Int(reward, "amount");
+                        AddChests(Int(reward, "chest_type_id"), Int(reward, "amount"));
+                        break;
+                }
+            }
+            if (first) completedIds.Add(id);
+        }
+        double gold = Num(d, "gold");
+        double earned = gold > 0 ? Math.Floor(Math.Pow(CurrencyGrowthRate, Math.Log(gold, GoldGrowthRate) - Math.Log(FirstCurrency, GoldGrowthRate))) : 0;
+        var currency = Currency(Int(Def("campaign_defines", Int(adventure, "campaign_id")), "reset_currency_id"));
+        currency["current_amount"] = Num(currency, "current_amount") + earned;
+        currency["total_earned"] = Num(currency, "total_earned") + earned;
+        var reset = new JsonObject
+        {
+            ["adventure_id"] = id, ["highest_area_unlocked"] = Int(d, "highest_area"), ["objective_completed"] = done,
+            ["unlocks"] = new JsonObject { ["campaigns_unlocked"] = new JsonArray(), ["locations_unlocked"] = new JsonArray(), ["adventures_unlocked"] = new JsonArray(), ["paths_unlocked"] = new JsonArray() },
+            ["rewards"] = new JsonObject { ["adventure_rewards"] = rewards, ["reset_currency"] = earned },
+        };
+        state["reset_details"] = reset.DeepClone();
+        d.Remove("current_adventure_id");
+        d["current_area"] = 1;
+        d["highest_area"] = 1;
+        d["gold"] = "0";
+        state["chest_area"] = 0;
+        foreach (var hero in (d["heroes"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        {
+            hero["level"] = 0;
+            hero["upgrades"] = new JsonArray();
+            hero.Remove("health");
+        }
+        reset["actions"] = new JsonArray();
+        return reset;
+    }
+
+    // One card per chest: a loot item from the definitions' loot, weighted by odds, when it beats
+    // what that hero's slot holds; otherwise the chest's gold.
+    JsonObject OpenChest(double gold)
+    {
+        var pool = List("loot_defines").Where(l => Int(l, "odds") > 0).ToList();
+        int roll = random.Next(Math.Max(1, pool.Sum(l => Int(l, "odds"))));
+        var item = pool.FirstOrDefault(l => (roll -= Int(l, "odds")) < 0);
+        if (item != null)
+        {
+            int hero = Int(item, "hero_id"), slot = Int(item, "slot_id"), rarity = Int(item, "rarity");
+            var loot = Details["loot"] as JsonArray ?? (JsonArray)(Details["loot"] = new JsonArray());
+            var held = loot.OfType<JsonObject>().FirstOrDefault(o => Int(o, "hero_id") == hero && Int(o, "slot_id") == slot);
+            if (held == null || Int(held, "rarity") < rarity)
+            {
+                var card = new JsonObject { ["loot_action"] = "equip", ["add_item_id"] = Int(item, "id"), ["rarity"] = rarity };
+                var old = held == null ? null : List("loot_defines").FirstOrDefault(l => Int(l, "hero_id") == hero && Int(l, "slot_id") == slot && Int(l, "rarity") == Int(held, "rarity"));
+                if (old != null) card["remove_item_id"] = Int(old, "id");
+                if (held == null) loot.Add(new JsonObject { ["hero_id"] = hero, ["slot_id"] = slot, ["rarity"] = rarity });
+                else held["rarity"] = rarity;
+                return card;
+            }
+        }
+        return new JsonObject { ["add_gold_amount"] = gold };
+    }
+
+    JsonObject CurrentAdventure() => Details.ContainsKey("current_adventure_id") ? Def("adventure_defines", Int(Details, "current_adventure_id")) : null;
+
+    // The adventure's areas are those of its area set, by id; levels cycle through them.
+    List<JsonObject> Areas(JsonObject adventure) =>
+        List("adventure_area_defines").Where(a => Int(a, "area_set_id") == Int(adventure, "area_set_id")).OrderBy(a => Int(a, "id")).ToList();
+
+    // As the client checks them: reach_area needs that area available, complete_area the one after.
+    // Other conditions are tracked by the client only and don't hold back completion here.
+    bool ObjectiveMet(JsonObject adventure)
+    {
+        int highest = Int(Details, "highest_area");
+        foreach (var objective in (adventure["objectives"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        {
+            string condition = (string)objective["condition"];
+            if (condition == "reach_area" && highest < Int(objective, "area")) return false;
+            if (condition == "complete_area" && highest <= Int(objective, "area")) return false;
+        }
+        return true;
+    }
+
+    JsonObject Hero(int id)
+    {
+        var heroes = Details["heroes"] as JsonArray ?? (JsonArray)(Details["heroes"] = new JsonArray());
+        var hero = heroes.OfType<JsonObject>().FirstOrDefault(h => Int(h, "hero_id") == id);
+        if (hero == null) heroes.Add(hero = new JsonObject { ["hero_id"] = id, ["level"] = 0, ["upgrades"] = new JsonArray() });
+        return hero;
+    }
+
+    JsonObject Currency(int id)
+    {
+        var currencies = Details["reset_currencies"] as JsonArray ?? (JsonArray)(Details["reset_currencies"] = new JsonArray());
+        var currency = currencies.OfType<JsonObject>().FirstOrDefault(c => Int(c, "currency_id") == id);
+        if (currency == null) currencies.Add(currency = new JsonObject { ["currency_id"] = id, ["current_amount"] = 0, ["total_spent"] = 0, ["total_earned"] = 0 });
+        return currency;
+    }
+
+    JsonObject UpgradeLevels() => Details["reset_upgrade_levels"] as JsonObject ?? (JsonObject)(Details["reset_upgrade_levels"] = new JsonObject());
+
+    // Same curve as the client's ResetUpgradeDef.CostWithScaling.
+    static double UpgradeCost(JsonObject upgrade, int level) => Math.Floor(Num(upgrade["cost"], "base_cost") * Math.Pow(Num(upgrade["cost"], "scaling"), level));
+
+    bool Spend(JsonObject d, int rubies)
+    {
+        if (Int(d, "red_rubies") < rubies) return false;
+        d["red_rubies"] = Int(d, "red_rubies") - rubies;
+        d["red_rubies_spent"] = Int(d, "red_rubies_spent") + rubies;
+        return true;
+    }
+
+    int ChestCount(int type) => Int(Details["chests"], type.ToString());
+
+    void AddChests(int type, int count)
+    {
+        var chests = Details["chests"] as JsonObject ?? (JsonObject)(Details["chests"] = new JsonObject());
+        chests[type.ToString()] = ChestCount(type) + count;
+    }
+
+    IEnumerable<JsonObject> List(string key) => (defs[key] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+    JsonObject Def(string key, int id) => List(key).FirstOrDefault(o => Int(o, "id") == id);
+    static JsonArray Ints(IEnumerable<int> values) => new(values.Select(i => (JsonNode)i).ToArray());
+    static int Int(JsonNode node, string key) => (int)Num(node, key);
+
+    // Numbers may come as JSON numbers or as digit strings (the client sends gold as a string).
+    static double Num(JsonNode node, string key)
+    {
+        var value = node?[key] as JsonValue;
+        if (value == null) return 0;
+        if (value.TryGetValue(out double number)) return number;
+        if (value.TryGetValue(out bool flag)) return flag ? 1 : 0;
+        return double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? number : 0;
+    }
+}
