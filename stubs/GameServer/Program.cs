@@ -16,6 +16,9 @@ var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls(server.BaseUrl);
+// Exception reports travel in the query and saves in one form value, both can be long.
+builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestLineSize = 1000000);
+builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => o.ValueLengthLimit = int.MaxValue);
 var app = builder.Build();
 // GET carries the variables in the query; POST (saveuserdetails, verifypremium) carries them in an
 // urlencoded or multipart form, with only "call" in the query.
@@ -270,9 +273,6 @@ class GameServer
                 return new JsonObject { ["referrals"] = new JsonObject() };
             case "sendreferralemails":
                 return new JsonObject { ["active_referrals"] = new JsonObject() };
-            case "reportException":
-                Console.WriteLine("  client exception: " + v.GetValueOrDefault("exception", "").Split('\n')[0]);
-                return new JsonObject();
             default:
                 return new JsonObject();
         }
