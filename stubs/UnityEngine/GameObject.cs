@@ -1,0 +1,89 @@
+// Part of the stand-in for the Unity engine: a scene object that keeps its components, children and active flag.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        /// <summary>Every GameObject that has not been destroyed, in creation order.</summary>
+        internal static readonly List<GameObject> all = new List<GameObject>();
+        internal readonly List<Component> components = new List<Component>();
+
+        public int layer;
+        public string tag = "Untagged";
+        public bool activeSelf { get; private set; } = true;
+        public Transform transform { get; private set; }
+        public GameObject gameObject => this;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            all.Add(this);
+            transform = AddComponent<Transform>();
+            foreach (var t in components) AddComponent(t);
+        }
+
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value) => activeSelf = value;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        /// <summary>Adds the component and, as Unity does, calls its Awake at once.</summary>
+        public Component AddComponent(Type type)
+        {
+            if (type == typeof(Transform) && transform != null) return transform;
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.gameObject = this;
+            c.name = name;
+            components.Add(c);
+            if (c is MonoBehaviour mb) mb.Call("Awake");
+            return c;
+        }
+
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
+        /// <summary>This object's component, else the first found depth-first below it.</summary>
+        public T GetComponentInChildren<T>()
+        {
+            var c = GetComponent<T>();
+            if (c != null) return c;
+            foreach (Transform child in transform)
+            {
+                c = child.gameObject.GetComponentInChildren<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
+
+        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+
+        internal override void OnDestroyed()
+        {
+            foreach (var c in components.ToArray()) DestroyImmediate(c);
+            all.Remove(this);
+        }
+
+        internal override Object Copy()
+        {
+            var copy = new GameObject(name) { layer = layer, tag = tag, activeSelf = activeSelf };
+            copy.transform.CopyPose(transform);
+            foreach (var c in components)
+            {
+                if (c is Transform) continue;
+                var cc = (Component)c.Copy();
+                cc.gameObject = copy;
+                copy.components.Add(cc);
+            }
+            foreach (Transform child in transform.Children.ToArray())
+                ((GameObject)child.gameObject.Copy()).transform.SetParent(copy.transform, false);
+            return copy;
+        }
+    }
+}
