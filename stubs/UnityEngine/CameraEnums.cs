@@ -11,5 +11,6 @@ namespace UnityEngine
     public enum LightType
     {
         Directional,
+        Point,
     }
 }

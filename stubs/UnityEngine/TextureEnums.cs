@@ -11,6 +11,7 @@ namespace UnityEngine
     public enum FilterMode
     {
         Point,
+        Bilinear,
         Trilinear,
     }
 
