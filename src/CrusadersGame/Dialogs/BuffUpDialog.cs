@@ -84,8 +84,8 @@ namespace CrusadersGame.Dialogs
 
 		private void VideoComplete()
 		{
-			UserData.Instance.BuffHandler.CreateDPSAdBuff();
-			UserData.Instance.AdWatched();
+			CrusadersGame.User.UserData.Instance.BuffHandler.CreateDPSAdBuff();
+			CrusadersGame.User.UserData.Instance.AdWatched();
 		}
 
 		private void OnCloseButtonClicked()
@@ -119,7 +119,7 @@ namespace CrusadersGame.Dialogs
 
 		public void UpdateCountdown() {
 			countdownUpdate = 1;
-			BuffDef def = UserData.Instance.BuffHandler.GetDPSAdBuff();
+			BuffDef def = CrusadersGame.User.UserData.Instance.BuffHandler.GetDPSAdBuff();
 			if (def != null) {
 				string time = UnityGameEngine.Utilities.Utils.FormatCountdown(def.RemainingTime, true);
 				remainingTime.SetText(time + " " + CrusadersGameDataSet.Instance.GetTextDefineByKey("remaining_text"), "Tiamat16", "center");

@@ -81,7 +81,7 @@ namespace CrusadersGame.Dialogs
 
         void SetTexts(ChangeLogDef def)
         {
-            SetMasked(8, DrawableProperties.Masked.MaskLevel.OuterMask, DrawableProperties.Masked.MaskType.Mask);
+            SetMasked(8, UnityGameEngine.Display.DrawableProperties.Masked.MaskLevel.OuterMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             int paddingX = 20;
             headerText.TextAreaWidth = (width - paddingX);

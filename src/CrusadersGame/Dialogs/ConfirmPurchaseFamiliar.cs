@@ -125,7 +125,7 @@ namespace CrusadersGame.Dialogs
             if (def.GemCost > 0)
             {
                 // Equal counts as affordable: 50 rubies against a cost of 50 allows the purchase.
-                bool hasEnoughRubies = UserData.Instance.RedRubies >= def.GemCost;
+                bool hasEnoughRubies = CrusadersGame.User.UserData.Instance.RedRubies >= def.GemCost;
 
                 costText.SetText("Cost " + def.GemCost.FormatBigNumber(), "Tiamat14", "left");
                 costText.Tint = hasEnoughRubies ? Color.yellow : Color.red; // tint if too gem poor

@@ -130,7 +130,7 @@ namespace CrusadersGame.Dialogs {
         private void SetTexts() {
             // The title's campaign name comes from the user's currency with the tier's
             // ResetCurrencyId, not from the currency passed to Init.
-            ResetCurrencyDef resetCurrencyByID = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(this.tierDef.ResetCurrencyId);
+            ResetCurrencyDef resetCurrencyByID = CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(this.tierDef.ResetCurrencyId);
             this.title.SetText(resetCurrencyByID.CampaignName + " - Tier " + this.tierDef.TierID + " Blessings", this.tierFont, "left", 1f);
             this.requirements.SetText(this.tierDef.GetRequirementsString(), this.requirementsFont, "left", 1f);
         }

@@ -56,7 +56,7 @@ namespace CrusadersGame.Dialogs
             this.addChild(highlightMask);
             highlightMask.SetMask(53);
             this.addChild(iconHighlight);
-            iconHighlight.SetMaskedBy(highlightMask, DrawableProperties.Masked.MaskType.Mask);
+            iconHighlight.SetMaskedBy(highlightMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             this.addChild(nameText);
             this.addChild(effectText);

@@ -266,7 +266,7 @@ namespace CrusadersGame.Dialogs
         private void PerformConvert(ResetCurrencyDef eventCurrency, ResetCurrencyDef permanentCurrency)
         {
             // Effects are reapplied after the conversion so the bonuses match the new balances.
-            UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
+            CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
             controller.UserData.ObjectiveHandler.ReapplyEffects(controller);
 
             // Rebinds the right pane to the event currency so it redraws with the new amounts.
@@ -306,7 +306,7 @@ namespace CrusadersGame.Dialogs
 
         private void PerformResetCurrency(ResetCurrencyDef currencyDef)
         {
-            UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(currencyDef.ID, OnCurrencyResetCompleted);
+            CrusadersGame.User.UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(currencyDef.ID, OnCurrencyResetCompleted);
         }
 
         /// <summary>

@@ -59,9 +59,9 @@ public class ConsoleModalInventoryPanel : ConsoleModalPanel
 		}
 		
 		// The ruby entry is added only for a positive count, so zero rubies show no entry.
-		if(UserData.Instance.RedRubies > 0)
+		if(CrusadersGame.User.UserData.Instance.RedRubies > 0)
 		{
-			InventoryItemData itemData = new InventoryItemData(InventoryItemData.ItemType.Gem, null, UserData.Instance.RedRubies, lowestInventoryID + 1);
+			InventoryItemData itemData = new InventoryItemData(InventoryItemData.ItemType.Gem, null, CrusadersGame.User.UserData.Instance.RedRubies, lowestInventoryID + 1);
 			items.Add(itemData);
 		}
 		

@@ -72,7 +72,7 @@ namespace CrusadersGame.Dialogs
 			}
 
 			mask.SetMask(9);
-			content.SetMaskedBy(mask, DrawableProperties.Masked.MaskType.Mask);
+			content.SetMaskedBy(mask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 		}
 
 		private void PopulateContentDrawable()
@@ -201,7 +201,7 @@ namespace CrusadersGame.Dialogs
 				StartCreditScroll();
 			};
 
-			UserData.Instance.EventDispatcher.FireCreditsSeen();
+			CrusadersGame.User.UserData.Instance.EventDispatcher.FireCreditsSeen();
 		}
 
 		public void Layout(int width, int height)

@@ -64,7 +64,7 @@ namespace CrusadersGame.Dialogs
             // there.
             if (loot.Count() > 0 && loot[0] != null)
             {
-                Hero heroByID = UserData.Instance.HeroHandler.GetHeroByID(loot[0].HeroID);
+                Hero heroByID = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroByID(loot[0].HeroID);
                 if (heroByID != null)
                 {
                     LootDef lootDefInUse = heroByID.GetLootBySlotID(loot[0].SlotID);
@@ -126,7 +126,7 @@ namespace CrusadersGame.Dialogs
             {
                 if (slot == null)
                     continue;
-                bool owned = UserData.Instance.LootHandler.GetEquipmentCount(slot) > 0;
+                bool owned = CrusadersGame.User.UserData.Instance.LootHandler.GetEquipmentCount(slot) > 0;
                 // A rarity outside the four listed stays 0 and lands in the Common box.
                 int shininess = 0;
                 if(slot.RarityValue == Rarity.Common) { shininess = 0; }
@@ -380,7 +380,7 @@ namespace CrusadersGame.Dialogs
                 for (int j = 0; j < loot.GetLength(1); j++)
                 {
                     // Empty cells count as not owned.
-                    owned[i, j] = loot[i, j] != null && UserData.Instance.LootHandler.GetEquipmentCount(loot[i, j]) > 0;
+                    owned[i, j] = loot[i, j] != null && CrusadersGame.User.UserData.Instance.LootHandler.GetEquipmentCount(loot[i, j]) > 0;
                 }
             }
             return owned;

@@ -1,3 +1,4 @@
+using CrusadersGame.Defs;
 using UnityGameEngine;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;

@@ -377,7 +377,7 @@ namespace CrusadersGame.Dialogs
         /// Same dialog as the soft-purchase warning, with a null position and different button
         /// labels.
         /// </summary>
-        public UnityGameEngine.Dialogs.Dialog ShowResetUpgradeWarningMessage(string bodyText, Action<bool> buttonCallback, Action<bool> toggleCallback)
+        public UnityGameEngine.Dialogs.Dialog ShowResetUpgradeWarningMessage(string bodyText, Action<bool> buttonCallback, Action<bool> toggleCallback = null)
         {
             DontShowAgainDialog dialog = UnityGameEngine.Dialogs.DialogManager.Instance.GetDialog<DontShowAgainDialog>(UnityGameEngine.Dialogs.DialogManager.UseLayer.Dialogs);
             dialog.Show(bodyText, null, null, buttonCallback, toggleCallback, "Yep", "Nope");

@@ -157,7 +157,7 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         void ShowSwapPanel()
         {
-            List<Hero> heroes = UserData.Instance.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID);
+            List<Hero> heroes = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID);
 
             innerContainer.addChild(swapPanel);
 

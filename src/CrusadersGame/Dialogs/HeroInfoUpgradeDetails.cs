@@ -4,7 +4,7 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameUtils.UIConstants;
+using static CrusadersGame.GameUtils.UIConstants;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.Effects;
 namespace CrusadersGame.Dialogs {

@@ -90,7 +90,7 @@ namespace CrusadersGame.Dialogs{
         /// </summary>
         LinkInfoItem GetLinkInfoListItem(Dictionary<string, object> linkedAccount) {
             var linkInfoItem = linkInfoItemPool.GetNextObject();
-            linkInfoItem.SetMaskedBy(panelMask, DrawableProperties.Masked.MaskType.Mask);
+            linkInfoItem.SetMaskedBy(panelMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
             linkInfoItem.Init(linkedAccount, titleBackground.Width);
             return linkInfoItem;
         }

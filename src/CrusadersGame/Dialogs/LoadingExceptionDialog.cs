@@ -50,7 +50,7 @@ namespace CrusadersGame.Dialogs{
         }
 
         void SupportClicked() {
-            UserData.Instance.GameRef.OpenSupportURL();
+            CrusadersGame.User.UserData.Instance.GameRef.OpenSupportURL();
         }
 
         /// <summary>

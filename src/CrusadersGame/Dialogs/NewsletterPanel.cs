@@ -38,13 +38,13 @@ namespace CrusadersGame.Dialogs
 			showIcon = true;
 			exclusiveContent = "get Hitch";
 			exclusiveContentGraphic.SetGraphicByID(1027, 1);
-			if (!UserData.Instance.SignedUpForNewsLetter)
+			if (!CrusadersGame.User.UserData.Instance.SignedUpForNewsLetter)
 			{
 				ShowSignUpForNewsletter();
 			}
 			else
 			{
-				ShowYouveAlreadySignedUp(UserData.Instance.NewsletterEmail);
+				ShowYouveAlreadySignedUp(CrusadersGame.User.UserData.Instance.NewsletterEmail);
 			}
 		}
 
@@ -244,7 +244,7 @@ namespace CrusadersGame.Dialogs
 		private void Subscribe(string email, Action WhenDone)
 		{
             // The response dictionary is ignored, so onSuccess runs whatever the reply holds.
-            UserData.Instance.SubmitNewsletterEmail(email, delegate(Dictionary<string, object> d)
+            CrusadersGame.User.UserData.Instance.SubmitNewsletterEmail(email, delegate(Dictionary<string, object> d)
 			{
 				WhenDone();
 			});
@@ -254,7 +254,7 @@ namespace CrusadersGame.Dialogs
 		{
 			// Shown first so the buttons stay disabled until whenDone replaces the screen.
 			ShowProcessingMessage();
-            UserData.Instance.UnsubscribeNewsletter(delegate(Dictionary<string, object> d)
+            CrusadersGame.User.UserData.Instance.UnsubscribeNewsletter(delegate(Dictionary<string, object> d)
 			{
 				whenDone();
 			});

@@ -352,7 +352,7 @@ namespace CrusadersGame.Dialogs
 
         public void UpdateSidebar()
         {
-            inventoryPanel.ChestPanel.Init(UserData.Instance.ChestHandler);
+            inventoryPanel.ChestPanel.Init(CrusadersGame.User.UserData.Instance.ChestHandler);
         }
 
         /// <summary>
@@ -819,7 +819,7 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         public void FinishedViewingCards(bool openingNextChest)
         {
-            UserData.Instance.LootHandler.AddChestLoots(lootToAwardAfterViewing);
+            CrusadersGame.User.UserData.Instance.LootHandler.AddChestLoots(lootToAwardAfterViewing);
             lootToAwardAfterViewing.Clear();
 
             foreach(var foo in newEquippedLoot)
@@ -964,12 +964,12 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         private void OpenChests(ChestTypeDef type, int amount)
         {
-            UserData.Instance.LootHandler.OpenGenericChest(type, amount, (loot) => DataAcquired(loot, type, amount));
+            CrusadersGame.User.UserData.Instance.LootHandler.OpenGenericChest(type, amount, (loot) => DataAcquired(loot, type, amount));
         }
 
         private void OpenChests(UserChestHandler.ChestPack pack, int amount)
         {
-            UserData.Instance.LootHandler.OpenGenericChestPack(pack, amount, (loot) => DataAcquired(loot, pack.ChestType, amount));
+            CrusadersGame.User.UserData.Instance.LootHandler.OpenGenericChestPack(pack, amount, (loot) => DataAcquired(loot, pack.ChestType, amount));
         }
 
         private void DataAcquired(List<UserLootHandler.ChestLootDetails> loot, ChestTypeDef type, int amount)
@@ -980,7 +980,7 @@ namespace CrusadersGame.Dialogs
 
         private void MultiChestDialogClosed(List<UserLootHandler.ChestLootDetails> loot)
         {
-            UserData.Instance.LootHandler.AddChestLoots(loot);
+            CrusadersGame.User.UserData.Instance.LootHandler.AddChestLoots(loot);
             UpdateSidebar();
         }
 
@@ -1008,7 +1008,7 @@ namespace CrusadersGame.Dialogs
             }
             else
             {
-                chestCount = UserData.Instance.ChestHandler.GetChestCount(type.ID, UserChestHandler.PackMode.NonPackChests);
+                chestCount = CrusadersGame.User.UserData.Instance.ChestHandler.GetChestCount(type.ID, UserChestHandler.PackMode.NonPackChests);
             }
 
             if(inventoryPanel.MultipleChestButton.Multiplier > chestCount)

@@ -76,7 +76,7 @@ namespace CrusadersGame.Dialogs
             addChild(scrollPane);
             addChild(scrollBar);
 
-            scrollPane.SetMaskedBy(mask, DrawableProperties.Masked.MaskType.Mask);
+            scrollPane.SetMaskedBy(mask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             this.isGamepadTraversible = true;
             scrollPane.IsGamepadTraversible = true;
@@ -180,7 +180,7 @@ namespace CrusadersGame.Dialogs
             this.maskLayer = maskLayer;
             mask.SetMask(maskLayer);
             // The pane is re-attached to the mask so that it picks up the new layer.
-            scrollPane.SetMaskedBy(mask, DrawableProperties.Masked.MaskType.Mask);
+            scrollPane.SetMaskedBy(mask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
         }
 
         public void Init()

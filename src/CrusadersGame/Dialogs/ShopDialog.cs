@@ -249,9 +249,9 @@ namespace CrusadersGame.Dialogs
 			Reset();
 			ShowTab(initialTab);
 			shopLoaded = false;
-			UserData.Instance.ChestHandler.GetShop(ShopLoaded, true);
+			CrusadersGame.User.UserData.Instance.ChestHandler.GetShop(ShopLoaded, true);
 
-			var sales = UserData.Instance.SaleHandler.Sales;
+			var sales = CrusadersGame.User.UserData.Instance.SaleHandler.Sales;
 			salePanel.Visible = false;
 			// Only the first sale with time left is shown. The dialog grows by 75 to make room for
 			// the sale panel.
@@ -375,7 +375,7 @@ namespace CrusadersGame.Dialogs
 		/// </summary>
 		public void DrawTabs()
 		{
-			var events = UserData.Instance.SpecialEvents.Events;
+			var events = CrusadersGame.User.UserData.Instance.SpecialEvents.Events;
 			initialTab = 0;
 			tabs.Clear();
 			tabs.Add(null);
@@ -630,7 +630,7 @@ namespace CrusadersGame.Dialogs
 				return;
 			}
 
-			var promotions = UserData.Instance.PromotionHandler.Promotions;
+			var promotions = CrusadersGame.User.UserData.Instance.PromotionHandler.Promotions;
 			promotions = promotions.OrderBy(promotion => promotion.PromotionID).ToList();
 
 			for (var i = 0; i < promotions.Count; i++)
@@ -687,7 +687,7 @@ namespace CrusadersGame.Dialogs
 					if (promo.HasDuringEvents)
 					{
 						// DuringEvents must match whether any special event is currently active.
-						if (promo.DuringEvents != ((UserData.Instance.SpecialEvents.GetActiveEvent() != null)))
+						if (promo.DuringEvents != ((CrusadersGame.User.UserData.Instance.SpecialEvents.GetActiveEvent() != null)))
 						{
 							enabled = false;
 						}
@@ -752,7 +752,7 @@ namespace CrusadersGame.Dialogs
 			}
 			if (item.Details.EventID > 0)
 			{
-				var specialEvent = UserData.Instance.SpecialEvents.GetEvent(item.Details.EventID, -1);
+				var specialEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(item.Details.EventID, -1);
 				if (specialEvent != null && specialEvent.EventToken != null)
 				{
 					return specialEvent.EventToken.Name;
@@ -763,8 +763,8 @@ namespace CrusadersGame.Dialogs
 
 		protected void UpdateCurrency()
 		{
-			var secondaryChestText = (currentSecondaryChestDef != null ? UserData.Instance.ChestHandler.GetChestCount(currentSecondaryChestDef.ID, UserChestHandler.PackMode.AllChests) : 0) + "";
-			var jeweledChestText = UserData.Instance.ChestHandler.GetChestCount(currentPremiumChestDef.ID, UserChestHandler.PackMode.AllChests) + "";
+			var secondaryChestText = (currentSecondaryChestDef != null ? CrusadersGame.User.UserData.Instance.ChestHandler.GetChestCount(currentSecondaryChestDef.ID, UserChestHandler.PackMode.AllChests) : 0) + "";
+			var jeweledChestText = CrusadersGame.User.UserData.Instance.ChestHandler.GetChestCount(currentPremiumChestDef.ID, UserChestHandler.PackMode.AllChests) + "";
 			chestInvDisplay.SetCounts(secondaryChestText, jeweledChestText, currencyFont);
 
 			if (chestDialog != null)
@@ -790,7 +790,7 @@ namespace CrusadersGame.Dialogs
 			if (!specialEventCurrencyFound)
 			{
 				currencyInvDisplay.SetIcons(557);
-				currencyInvDisplay.SetCounts(UserData.Instance.RedRubies.FormatNumber(), string.Empty, currencyFont);
+				currencyInvDisplay.SetCounts(CrusadersGame.User.UserData.Instance.RedRubies.FormatNumber(), string.Empty, currencyFont);
 			}
 		}
 
@@ -880,7 +880,7 @@ namespace CrusadersGame.Dialogs
 					SoundPlayer.Instance.PlaySound(16, .5f, true);
 					waiting = true;
 					// Local data is saved before the token purchase request is sent.
-					UserData.Instance.ForceSave(MakeTokenPurchase);
+					CrusadersGame.User.UserData.Instance.ForceSave(MakeTokenPurchase);
 				}
 				else
 				{
@@ -890,13 +890,13 @@ namespace CrusadersGame.Dialogs
 			else
 			{
 				var chestTypeDef = CrusadersGameDataSet.Instance.GetChestTypeDefByID(chestTypeID);
-				if (UserData.Instance.RedRubies >= chestTypeDef.SoftCurrencyCost * count)
+				if (CrusadersGame.User.UserData.Instance.RedRubies >= chestTypeDef.SoftCurrencyCost * count)
 				{
 					buyButton.Enabled = false;
                     claimTries = 3;
 					SoundPlayer.Instance.PlaySound(16, .5f, true);
 					waiting = true;
-					UserData.Instance.ChestHandler.BuyJeweledChest(BuyCallback, chestTypeID, count);
+					CrusadersGame.User.UserData.Instance.ChestHandler.BuyJeweledChest(BuyCallback, chestTypeID, count);
 				}
 				else
 				{
@@ -909,7 +909,7 @@ namespace CrusadersGame.Dialogs
 		{
 			if (ok)
 			{
-				UserData.Instance.ChestHandler.BuyEventJeweledChest(
+				CrusadersGame.User.UserData.Instance.ChestHandler.BuyEventJeweledChest(
 					currentlySelectedItem.Details.ChestTypeID, currentlySelectedItem.Details.RareChestCount, BuyCallback);
 			}
 			else
@@ -926,7 +926,7 @@ namespace CrusadersGame.Dialogs
 		{
 			if (success)
 			{
-				UserData.Instance.ChestHandler.ClaimPremium(BuyCallback);
+				CrusadersGame.User.UserData.Instance.ChestHandler.ClaimPremium(BuyCallback);
 			}
 			else
 			{
@@ -984,11 +984,11 @@ namespace CrusadersGame.Dialogs
 				{
 					// Gem items the player can no longer afford are disabled. Items bought another
 					// way stay enabled.
-					b.Enabled = !b.Details.Rubies || !(b.Details.Cost > UserData.Instance.RedRubies);
+					b.Enabled = !b.Details.Rubies || !(b.Details.Cost > CrusadersGame.User.UserData.Instance.RedRubies);
 				}
 				foreach (var b in itemButtons.Buttons)
 				{
-					b.Enabled = !b.Details.Rubies || !(b.Details.Cost > UserData.Instance.RedRubies);
+					b.Enabled = !b.Details.Rubies || !(b.Details.Cost > CrusadersGame.User.UserData.Instance.RedRubies);
 				}
 
 				Debug.Log("Buy Callback OK, Flashing " + chestFlashes + "Chests");

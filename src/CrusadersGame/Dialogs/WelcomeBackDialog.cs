@@ -124,8 +124,8 @@ namespace CrusadersGame.Dialogs
 		{
 			// The offline gold amount is added once more, which is how the video doubles it. The
 			// dialog then hides.
-			UserData.Instance.ActiveCampaignData.AddGold( goldAmount, true );
-			UserData.Instance.AdWatched();
+			CrusadersGame.User.UserData.Instance.ActiveCampaignData.AddGold( goldAmount, true );
+			CrusadersGame.User.UserData.Instance.AdWatched();
 			GameDialogs.Instance.ShowGoldDoubledMessage(goldAmount);
 			
 			this.Hide( false );

@@ -130,7 +130,7 @@ namespace CrusadersGame.Dialogs.Admin
 
 		public void LoadAllGraphics()
 		{
-			controller = UserData.Instance.ActiveCampaignData.GameController;
+			controller = CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController;
 			if (controller != null)
 			{
 				controller.Pause(true);

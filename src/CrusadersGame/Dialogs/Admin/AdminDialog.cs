@@ -261,7 +261,7 @@ namespace CrusadersGame.Dialogs.Admin
 
         private void StopEvent()
         {
-            CrusadersGame.SpecialEvent.SpecialEventHandler activeEvent = UserData.Instance.SpecialEvents.GetActiveEvent();
+            CrusadersGame.SpecialEvent.SpecialEventHandler activeEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetActiveEvent();
             // Without an active event this does nothing.
             if (activeEvent != null)
             {
@@ -298,8 +298,8 @@ namespace CrusadersGame.Dialogs.Admin
             // starts fresh.
             if (monsterTester == null || !monsterTester.HasParent)
             {
-                monsterTester = new MonsterTester(UserData.Instance.ActiveCampaignData.GameController);
-                UserData.Instance.ActiveCampaignData.GameController.GameScreen.UILayer.addChild(monsterTester);
+                monsterTester = new MonsterTester(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
+                CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController.GameScreen.UILayer.addChild(monsterTester);
                 monsterTester.Init();
 
                 // The admin dialog closes so the tester is not covered. The tester's Update is
@@ -314,7 +314,7 @@ namespace CrusadersGame.Dialogs.Admin
             if(backgroundTest == null)
             {
                 backgroundTest = new BackgroundSeamTester();
-                UserData.Instance.ActiveCampaignData.GameController.Game.Root.addChild(backgroundTest);
+                CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController.Game.Root.addChild(backgroundTest);
 
                 backgroundTest.Init();
             }
@@ -431,7 +431,7 @@ namespace CrusadersGame.Dialogs.Admin
         {
             // The reload is only flagged here and happens on the game's next update.
             this.Hide(false);
-            UserData.Instance.GameRef.ClearAndReloadOnNextUpdate = true;
+            CrusadersGame.User.UserData.Instance.GameRef.ClearAndReloadOnNextUpdate = true;
         }
 
         private void GoldBigClicked()
@@ -448,16 +448,16 @@ namespace CrusadersGame.Dialogs.Admin
 
         private void LevelClicked()
         {
-            List<Hero> heroes = UserData.Instance.HeroHandler.Heroes;
+            List<Hero> heroes = CrusadersGame.User.UserData.Instance.HeroHandler.Heroes;
             foreach (Hero hero in heroes)
             {
                 hero.Level = hero.Level + 150;
                 // The change event fires once per hero. The display refresh after the loop runs
                 // once for all of them.
-                UserData.Instance.ActiveCampaignData.EventDispatcher.FireHeroChanged(hero);
+                CrusadersGame.User.UserData.Instance.ActiveCampaignData.EventDispatcher.FireHeroChanged(hero);
 
             }
-            UserData.Instance.ActiveCampaignData.DisplayValuesUpdated(CrusadersGame.GameScreen.ActiveCampaignData.AnimateDPSMode.Default, false);
+            CrusadersGame.User.UserData.Instance.ActiveCampaignData.DisplayValuesUpdated(CrusadersGame.GameScreen.ActiveCampaignData.AnimateDPSMode.Default, false);
 
         }
 
@@ -544,7 +544,7 @@ namespace CrusadersGame.Dialogs.Admin
 
                 // Saving is blocked before the server call and nothing here turns it back on, so
                 // the rest of this session cannot overwrite the reset.
-                UserData.Instance.PreventSave = true;
+                CrusadersGame.User.UserData.Instance.PreventSave = true;
                 ServerRequests.Instance.ResetExternalIDLookup(this.ResetReturned);
             }
         }
@@ -571,7 +571,7 @@ namespace CrusadersGame.Dialogs.Admin
         private void UserIDReloaded()
         {
             this.Hide(false);
-            UserData.Instance.GameRef.ClearAndReload(false);
+            CrusadersGame.User.UserData.Instance.GameRef.ClearAndReload(false);
         }
 
         /// <summary>

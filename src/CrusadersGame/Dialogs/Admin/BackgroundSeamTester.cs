@@ -244,8 +244,8 @@ namespace CrusadersGame.Dialogs.Admin
         public void Init()
         {
             // Game hotkeys are switched off and the game paused while this screen is open.
-            UserData.Instance.ActiveCampaignData.GameController.HotkeyManager.Enabled = false;
-            var gameController = UserData.Instance.ActiveCampaignData.GameController;
+            CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController.HotkeyManager.Enabled = false;
+            var gameController = CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController;
             if (gameController !=null)
             {
                 gameController.Pause(true);

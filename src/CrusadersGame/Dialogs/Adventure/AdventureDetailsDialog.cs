@@ -78,7 +78,7 @@ namespace CrusadersGame.Dialogs.Adventure
     {
       // Hidden first so the map dialog opens without this one still open.
       Hide();
-      GameDialogs.Instance.ShowCampaignMapDialog(controller, UserData.Instance.ObjectiveHandler, null, true);
+      GameDialogs.Instance.ShowCampaignMapDialog(controller, CrusadersGame.User.UserData.Instance.ObjectiveHandler, null, true);
     }
 
     private void ReInit()

@@ -10,7 +10,7 @@ namespace CrusadersGame.Dialogs.Alpha {
     using UnityGameEngine.Core;
     using UnityGameEngine.Display;
     using UnityGameEngine.Dialogs;
-    using UnityGameEngine.Display.Animation;
+    using static UnityGameEngine.Display.Animation;
     using UnityGameEngine.Utilities;
 
     /// <summary>
@@ -154,12 +154,12 @@ namespace CrusadersGame.Dialogs.Alpha {
 		}
 
 		private void ChestsAdded(Dictionary<string, object> deserializedResponse) {
-			UserData.Instance.ReadActions(deserializedResponse);
+			CrusadersGame.User.UserData.Instance.ReadActions(deserializedResponse);
 			// The countdown starts only when the response carries the remaining seconds. Without
 			// that key, the button stays enabled.
 			if (deserializedResponse.ContainsKey("alpha_chest_seconds_remaining")) {
 				this.secondsLeftForChests = (float)SafeRead.Double(deserializedResponse, "alpha_chest_seconds_remaining");
-				UserData.Instance.SecondsUntilAlphaChests = this.secondsLeftForChests;
+				CrusadersGame.User.UserData.Instance.SecondsUntilAlphaChests = this.secondsLeftForChests;
 				this.SetupChestButton();
 			}
 		}
@@ -177,8 +177,8 @@ namespace CrusadersGame.Dialogs.Alpha {
 		/// </summary>
 		public override void Hide(bool instant = false) {
 			this.isChestWaiting = false;
-			if (!UserData.Instance.GameRef.GameStarted) {
-				UserData.Instance.GameRef.StartGame();
+			if (!CrusadersGame.User.UserData.Instance.GameRef.GameStarted) {
+				CrusadersGame.User.UserData.Instance.GameRef.StartGame();
 			} else if (this.controller != null && this.controller.TutorialActive) {
 				this.controller.TutorialController.ResumeAfterDialog();
 			}
@@ -192,7 +192,7 @@ namespace CrusadersGame.Dialogs.Alpha {
 		private void ResetConfirmed(bool reset) {
 			if (reset) {
 				// Saves are blocked from here on, and nothing in this class turns them back on.
-				UserData.Instance.PreventSave = true;
+				CrusadersGame.User.UserData.Instance.PreventSave = true;
 				ServerRequests.Instance.ResetExternalIDLookup(new RequestResponse(this.ResetReturned));
 			}
 		}
@@ -211,7 +211,7 @@ namespace CrusadersGame.Dialogs.Alpha {
 
 		private void UserIDReloaded() {
 			this.Hide();
-			UserData.Instance.GameRef.ClearAndReload(false);
+			CrusadersGame.User.UserData.Instance.GameRef.ClearAndReload(false);
 		}
 
 		/// <summary>
@@ -231,7 +231,7 @@ namespace CrusadersGame.Dialogs.Alpha {
 		{
 			// The countdown starts only when the stored remaining time is positive. With zero or
 			// less, the chest button is left as it is.
-			this.secondsLeftForChests = UserData.Instance.SecondsUntilAlphaChests;
+			this.secondsLeftForChests = CrusadersGame.User.UserData.Instance.SecondsUntilAlphaChests;
 			if (this.secondsLeftForChests > 0) {
 				this.SetupChestButton();
 			} 

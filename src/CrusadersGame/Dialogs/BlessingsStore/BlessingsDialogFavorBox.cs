@@ -107,7 +107,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
                 addChild(warningsToggle);
                 convertText.RemoveFromParent();
                 // Reset is disabled when the active campaign's rules forbid abandoning.
-                resetButton.Enabled = !UserData.Instance.ActiveCampaignData.CurrentRules.NoAbandon && CurrentCurrency.IsPermanent;
+                resetButton.Enabled = !CrusadersGame.User.UserData.Instance.ActiveCampaignData.CurrentRules.NoAbandon && CurrentCurrency.IsPermanent;
             } else {
                 addChild(convertText);
                 resetButton.RemoveFromParent();

@@ -280,7 +280,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 				if (justConverted)
 				{
 					convertStr = $"On {{{data.Time.GetDateTimeFromEpochTime().DateTimeToFormattedString()}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
-							   $"into {{{data.Earned.FormatBigNumber(false)} {UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
+							   $"into {{{data.Earned.FormatBigNumber(false)} {CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
 				}
 				else
 				{
@@ -470,7 +470,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 		{
 			// Effects are reapplied after the conversion so the new permanent balance takes effect
 			// in play.
-			UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
+			CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
 
 			// Recalculate!
 			this.controller.UserData.ObjectiveHandler.ReapplyEffects(controller);
@@ -516,7 +516,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 		/// </summary>
 		private void Reset()
 		{
-			UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(this.currentCurrency.ID, this.ResetCallResponse);
+			CrusadersGame.User.UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(this.currentCurrency.ID, this.ResetCallResponse);
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             // Returns the previous tier's upgrades to the pools before reuse.
             Clear();
             ThisDef = def;
-            ResetCurrencyDef resetCurrencyDef = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(def.ResetCurrencyId);
+            ResetCurrencyDef resetCurrencyDef = CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(def.ResetCurrencyId);
             string currencyName = resetCurrencyDef.CampaignName == null ? "Normal" : resetCurrencyDef.CampaignName;
             tierText.SetText(string.Format("{0} - Tier {1} Blessings", currencyName, def.TierID), tierText.GetFont(), "left", 1);
             

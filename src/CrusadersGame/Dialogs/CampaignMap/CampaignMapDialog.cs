@@ -227,25 +227,25 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			if(controller == null || controller.Game == null || !controller.Game.GameStarted)
 			{
 				waiting = true;
-				UserData.Instance.EventDispatcher.GameStarted += this.GameStarted;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted += this.GameStarted;
 			}
 			else
 			{
-				UserData.Instance.EventDispatcher.GameStarted += GameStartedNormal;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted += GameStartedNormal;
 			}
 		}
 		
 		void GameStarted(CrusadersGame.User.UserData e)
 		{
 			waiting = false;
-			UserData.Instance.EventDispatcher.GameStarted -= this.GameStarted;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted -= this.GameStarted;
 			
 			Hide(false);
 		}
 		
 		void GameStartedNormal(CrusadersGame.User.UserData e)
 		{
-			UserData.Instance.EventDispatcher.GameStarted -= this.GameStartedNormal;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted -= this.GameStartedNormal;
 			Hide(false);
 		}
 
@@ -457,7 +457,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			campaignSelector.SetEnabled(true);
 			waiting = false;
 
-			var userData = UserData.Instance;
+			var userData = CrusadersGame.User.UserData.Instance;
 			// Each starter requires TutorialState to be null, so at most one starts. The order
 			// gives the first-adventure hint priority, then the event hint, then the new-campaign
 			// hint.
@@ -798,7 +798,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
-				UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
 			}
 
 			if (TutorialState == null)
@@ -806,7 +806,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				SpecialEventHandler specialEvent = userData.SpecialEvents.GetActiveEvent();
 				if (specialEvent != null && specialEvent.Campaign != null && specialEvent.Campaign != null && currentCampaignDef.ID == specialEvent.Campaign.ID)
 				{
-					var currentUserData = UserData.Instance;
+					var currentUserData = CrusadersGame.User.UserData.Instance;
 					if (!currentUserData.CompletedProtipTutorialStates.Contains("start_event_adventure_3"))
 					{
 						TutorialState = "start_event_adventure_3";
@@ -831,7 +831,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
 		private void CheckForOpenNewCampaignTutorial(CampaignDef openCampaign)
 		{
-			if(TutorialState == null && openCampaign.ID != 1 && !openCampaign.IsForEvent && !openCampaign.IsLocked && !UserData.Instance.CompletedProtipTutorialStates.Contains("open_new_campaign"))
+			if(TutorialState == null && openCampaign.ID != 1 && !openCampaign.IsForEvent && !openCampaign.IsLocked && !CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Contains("open_new_campaign"))
 			{
 				TutorialState = "open_new_campaign";
 
@@ -871,7 +871,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 		public void TutorialAdventureChosen(UserData e)
 		{
 			ClearTutorialState();
-			UserData.Instance.EventDispatcher.ObjectiveChanged -= TutorialAdventureChosen;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged -= TutorialAdventureChosen;
 		}
 
 		private void ShowFakeTutorialDialog(TutorialStateDef state, Func<string, string> textReplaceFunc = null)
@@ -956,8 +956,8 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			{
 				// Closing step 2 records "start_event_adventure_1", the key that
 				// StartEventAdventureTutorial checks, so the chain does not restart.
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_1");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_1");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				//show standard UI again
 				campaignMapDisplay.MapContainer.ScrollWheelEnabled = true;
 				campaignMapDisplay.MapContainer.Enabled = true;
@@ -969,7 +969,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				campaignSelector.ScrollWindow.ScrollBar.AllowScroll = true;
 				// The close button returns only when an adventure is running. This holds even if
 				// allowClose is set.
-				if (UserData.Instance.ObjectiveHandler.CurrentAdventure != null)
+				if (CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure != null)
 				{
 					addChild(close);
 				}
@@ -977,21 +977,21 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			}
 			else if(TutorialState == "start_event_adventure_3")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_3");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_3");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 			else if(TutorialState == "start_event_adventure_4")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_4");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_4");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 			else if(TutorialState == "new_campaign_available")
 			{
 				AllowInteractionAfterSelectingNewCampaign();
-				UserData.Instance.CompletedProtipTutorialStates.Add("new_campaign_available");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("new_campaign_available");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 				// Finishing the new-campaign hint can immediately chain into the open_new_campaign
 				// hint for the campaign now shown.
@@ -999,8 +999,8 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			}
 			else if(TutorialState == "open_new_campaign")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("open_new_campaign");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("open_new_campaign");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 		}

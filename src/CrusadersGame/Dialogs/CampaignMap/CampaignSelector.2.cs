@@ -4,10 +4,8 @@ using CrusadersGame.Defs;
 using CrusadersGame.GameUtils;
 using CrusadersGame.GameScreen.UIComponents;
 using UnityEngine;
-using UnityGameEngine.Audio;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
-using UnityGameEngine.Tween;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs.CampaignMap
@@ -197,7 +195,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
 			glowMask.SetMask(4);
 			// The mask clips the glow to the panel's inset box.
-			glowCenterHolder.SetMaskedBy(glowMask, DrawableProperties.Masked.MaskType.Mask);
+			glowCenterHolder.SetMaskedBy(glowMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
 			addChild(background);
 			addChild(glowMask);

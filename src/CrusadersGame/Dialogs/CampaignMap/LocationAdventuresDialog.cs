@@ -158,7 +158,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
       // null cost.
       if (selectedAdventure.EventID != null)
       {
-        var eventHandler = UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value);
+        var eventHandler = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value);
         if (selectedAdventure.EventTokenCost.Value > eventHandler.EventToken.UserCount)
         {
           GameDialogs.Instance.ShowPrettyMessageBox("You do not have enough "
@@ -181,7 +181,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
     void AdventureStarted(bool success)
     {
-      UserData.Instance.ResetHandler.NewObjectiveSelected();
+      CrusadersGame.User.UserData.Instance.ResetHandler.NewObjectiveSelected();
       if (OnNewObjectiveStarted != null)
       {
         OnNewObjectiveStarted.Invoke();
@@ -501,11 +501,11 @@ namespace CrusadersGame.Dialogs.CampaignMap
             {
               // Delegate to the start button if it's available
               if (GamepadManager.Instance.SelectedElement is LocationAdventureListItem
-                  && UserData.Instance.ObjectiveHandler.CurrentAdventure == null
+                  && CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure == null
                   && !selectedAdventure.Locked
                   && (selectedAdventure.Repeatable || !selectedAdventure.PreviouslyCompleted)
                   && (selectedAdventure.EventID == null
-                      || selectedAdventure.EventTokenCost.Value <= UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value).EventToken.UserCount))
+                      || selectedAdventure.EventTokenCost.Value <= CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value).EventToken.UserCount))
               {
                 GamepadManager.Instance.AddControlsLock();
                 detailsPanel.StartClicked();

@@ -167,7 +167,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
 
             // On console the mouse start button is dropped for a gamepad A button, and the panel
             // titles use larger fonts.
-            if (GameUtils.GameSettings.IsConsole)
+            if (GameSettings.IsConsole)
             {
                 this.removeChild(this.startButton);
                 requirementsPanel.Init("REQUIREMENTS", "Tiamat14", "Tiamat16");
@@ -266,7 +266,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
                 removeChild(backgroundGradient);
                 startButtonIcon.RemoveFromParent();
                 startButtonText.RemoveFromParent();
-                if (UserData.Instance.ObjectiveHandler.CurrentAdventure != null && UserData.Instance.ObjectiveHandler.CurrentAdventure.ID == AdventureDef.ID)
+                if (CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure != null && CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure.ID == AdventureDef.ID)
                 {
                     buttonReplacementText.SetText("This is your current adventure!", "Tiamat16", "center", 1.0f);
                     this.addChild(buttonReplacementText);
@@ -281,7 +281,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
                     buttonReplacementText.SetText("You have already completed this adventure", "Tiamat16", "center", 1.0f);
                     this.addChild(buttonReplacementText);
                 }
-                else if (UserData.Instance.ObjectiveHandler.CurrentAdventure == null)
+                else if (CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure == null)
                 {
                     if (this.AdventureDef.ObjectiveStatus.Complete == CampaignObjectiveStatus.NONE)
                     {
@@ -466,7 +466,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
                 // child elements instead.
                 startButton.SetButtonText("", "Tiamat14", "left", 1.0f);
                 startButtonEventCost.SetText("x" + AdventureDef.EventTokenCost.Value, "Tiamat12", "left", 1.0f);
-                SpecialEvent.SpecialEventHandler specialEvent = UserData.Instance.SpecialEvents.GetEvent(AdventureDef.EventID.Value);
+                SpecialEvent.SpecialEventHandler specialEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(AdventureDef.EventID.Value);
                 startButtonEventIcon.SetGraphicByID(specialEvent.EventToken.GraphicID, UniformScaledGraphic.ScalingConstraint.Constrained);
 
                 bool satisfiesCosts = adventureDef.UserSatisfiesCosts();

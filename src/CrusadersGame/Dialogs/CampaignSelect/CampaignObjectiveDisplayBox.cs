@@ -98,7 +98,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
 				addChild(eventCurrencyCostShadow);
 				addChild(eventCurrencyCost);
 
-				SpecialEvent.SpecialEventHandler handler = UserData.Instance.SpecialEvents.GetEvent(AdventureDef.EventID.Value);
+				SpecialEvent.SpecialEventHandler handler = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(AdventureDef.EventID.Value);
 
 				eventCurrencyIcon.SetGraphicByID(handler.EventToken.GraphicID, 1);
 

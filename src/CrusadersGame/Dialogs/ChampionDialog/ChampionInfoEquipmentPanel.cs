@@ -7,7 +7,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Display.LiveEffects;
 using UnityGameEngine.GamePad;
 using UnityEngine;
-using static UnityGameEngine.Display.DisplayUtility;
 
 namespace CrusadersGame.Dialogs.ChampionDialog
 {

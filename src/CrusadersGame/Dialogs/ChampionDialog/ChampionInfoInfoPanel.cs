@@ -159,7 +159,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             this.abilityDisplay.Init(hero);
 
             // Initialize the swap panel
-            this.swapPanel.Init(controller, hero, UserData.Instance.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID));
+            this.swapPanel.Init(controller, hero, CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID));
 
             // Initialize the tab panel
             this.tabPanel.Init(controller, hero, closeDialog);

@@ -8,7 +8,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 
-using static UnityGameEngine.Display.DisplayUtility;
 
 namespace CrusadersGame.Dialogs.ChampionDialog
 {

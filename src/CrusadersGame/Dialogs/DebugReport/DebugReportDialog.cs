@@ -120,7 +120,7 @@ namespace CrusadersGame.Dialogs.DebugReport
 				foreach (FormationSlot slot in controller.Formation.Slots)
 				{
 					// Only crusader heroes are listed. Other slots show N/A.
-					Hero hero = (slot.HasHero && slot.GetHero().Type == HeroType.CRUSADER ? slot.GetHero() : null);
+					Hero hero = (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero ? slot.GetHero() : null);
 					bool slotAffected = false;
 					if (frontmostMonster != null)
 					{
@@ -188,15 +188,15 @@ namespace CrusadersGame.Dialogs.DebugReport
 						// -1 marks an area or objective that isn't available.
 						int areaLevel = -1;
 						int objectiveID = -1;
-						if (UserData.Instance.ActiveCampaignData != null)
+						if (CrusadersGame.User.UserData.Instance.ActiveCampaignData != null)
 						{
-							if (UserData.Instance.ActiveCampaignData.CurrentArea != null)
+							if (CrusadersGame.User.UserData.Instance.ActiveCampaignData.CurrentArea != null)
 							{
-								areaLevel = UserData.Instance.ActiveCampaignData.CurrentArea.Level;
+								areaLevel = CrusadersGame.User.UserData.Instance.ActiveCampaignData.CurrentArea.Level;
 							}
-							if (UserData.Instance.ActiveCampaignData.CurrentObjective != null)
+							if (CrusadersGame.User.UserData.Instance.ActiveCampaignData.CurrentObjective != null)
 							{
-								objectiveID = UserData.Instance.ActiveCampaignData.CurrentObjective.ID;
+								objectiveID = CrusadersGame.User.UserData.Instance.ActiveCampaignData.CurrentObjective.ID;
 							}
 						}
 						string contextLines = "  Area: " + areaLevel + "\n  ObjectiveID: " + objectiveID;
@@ -238,7 +238,7 @@ namespace CrusadersGame.Dialogs.DebugReport
 			this.callbackFunction = callbackFunction;
 
 			// Captured at show time so Hide resumes the same controller it paused.
-			controller = UserData.Instance.GameRef.GetGameScreen().gameController;
+			controller = CrusadersGame.User.UserData.Instance.GameRef.GetGameScreen().gameController;
 			if (controller != null && controller.TutorialActive)
 			{
 				controller.TutorialController.PauseForDialog();

@@ -53,7 +53,7 @@ namespace CrusadersGame.Dialogs.Event
 
             // Only the first event hero is shown. Its ID must resolve in the user's hero handler,
             // because hero is used without a check.
-            hero = UserData.Instance.HeroHandler.GetHeroByID(specialEvent.Heroes[0].ID);
+            hero = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroByID(specialEvent.Heroes[0].ID);
 
             heroStats.Init(hero);
 

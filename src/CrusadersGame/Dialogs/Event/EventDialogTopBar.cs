@@ -132,7 +132,7 @@ namespace CrusadersGame.Dialogs.Event
 
             // The handler reads specialEvent, which only Init sets, so token changes must not
             // arrive before Init.
-            UserData.Instance.EventDispatcher.EventTokensChanged += OnEventTokensChanged;
+            CrusadersGame.User.UserData.Instance.EventDispatcher.EventTokensChanged += OnEventTokensChanged;
 
             // Add order is draw order. The chains go behind the background, and the title box and
             // title graphic go over it.

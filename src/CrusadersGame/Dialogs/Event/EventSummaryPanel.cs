@@ -185,7 +185,7 @@ namespace CrusadersGame.Dialogs.Event
 				}
 
 				AchievementDef achievementDef = box.Def as AchievementDef;
-				if (achievementDef != null && UserData.Instance.AchievementHandler.IsAchievementUnlocked(achievementDef.ID))
+				if (achievementDef != null && CrusadersGame.User.UserData.Instance.AchievementHandler.IsAchievementUnlocked(achievementDef.ID))
 				{
 					unlockedAchievements.Add(achievementDef.ID);
 				}
@@ -218,7 +218,7 @@ namespace CrusadersGame.Dialogs.Event
 					continue;
 				}
 
-				if (UserData.Instance.AchievementHandler.IsAchievementUnlocked(achievementDef.ID))
+				if (CrusadersGame.User.UserData.Instance.AchievementHandler.IsAchievementUnlocked(achievementDef.ID))
 				{
 					box.Init(achievementDef);
 					refreshProgressBar = true;

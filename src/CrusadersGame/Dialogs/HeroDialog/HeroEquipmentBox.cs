@@ -224,7 +224,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
                 if(useGreyBox)
                 {
                     equipmentGraphic.SetMask(13);
-                    greyBox.SetMaskedBy(equipmentGraphic, DrawableProperties.Masked.MaskType.Mask);
+                    greyBox.SetMaskedBy(equipmentGraphic, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
                     greyBox.Width = equipmentGraphic.MaxWidth;
                     greyBox.GetSprite().SetAsBox(equipmentGraphic.MaxWidth, equipmentGraphic.MaxHeight, darkGrey, darkGrey);
                     addChild(greyBox);

@@ -10,7 +10,7 @@ using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.HeroDialog;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen.UIComponents;
-using CrusadersGame.GameUtils.UIConstants;
+using static CrusadersGame.GameUtils.UIConstants;
 using CrusadersGame.GameScreen;
 
 namespace CrusadersGame.Dialogs.HeroDialog {

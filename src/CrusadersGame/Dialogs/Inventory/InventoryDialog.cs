@@ -156,9 +156,9 @@ namespace CrusadersGame.Dialogs.Inventory
 			}
 
 			//add gems
-			if(UserData.Instance.RedRubies > 0)
+			if(CrusadersGame.User.UserData.Instance.RedRubies > 0)
 			{
-				InventoryItemData item = new InventoryItemData(InventoryItemData.ItemType.Gem, null, UserData.Instance.RedRubies, orderStart + 1);
+				InventoryItemData item = new InventoryItemData(InventoryItemData.ItemType.Gem, null, CrusadersGame.User.UserData.Instance.RedRubies, orderStart + 1);
 				inventory.Add(item);
 			}
 

@@ -3,6 +3,7 @@ using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
 using CrusadersGame.Defs;
+using CrusadersGame.GameUtils;
 using System.Collections.Generic;
 using CrusadersGame.User;
 using System;

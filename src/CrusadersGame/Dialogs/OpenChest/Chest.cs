@@ -5,7 +5,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.User;
 using CrusadersGame.Defs;
-using GameSettings = UnityGameEngine.Utilities.GameSettings;
 
 namespace CrusadersGame.Dialogs.OpenChest
 {
@@ -245,11 +244,11 @@ namespace CrusadersGame.Dialogs.OpenChest
             }
             else if (pack != null)
             {
-                UserData.Instance.LootHandler.OpenGenericChestPack(pack, 1, OnDataAcquired);
+                CrusadersGame.User.UserData.Instance.LootHandler.OpenGenericChestPack(pack, 1, OnDataAcquired);
             }
             else if (type != null)
             {
-                UserData.Instance.LootHandler.OpenGenericChest(type, 1, OnDataAcquired);
+                CrusadersGame.User.UserData.Instance.LootHandler.OpenGenericChest(type, 1, OnDataAcquired);
             }
         }
 

@@ -690,9 +690,9 @@ namespace CrusadersGame.Dialogs.OpenChest
 
         void ChestInfoClicked(ChestScrollDetails details)
         {
-            // Clicks are ignored unless the parent dialog is in its Main state. After the
+            // Clicks are ignored unless the parent dialog is idle. After the
             // callback, the counts on every visible row are refreshed.
-            if (parentDialog.state != OpenChestDialog.OpenState.Main) return;
+            if (parentDialog.state != OpenChestDialog.State.IDLE) return;
             Debug.Log("Chest Clicked: " + details.Def.Name);
             if (ChestClicked != null)
                 ChestClicked(details.Def, details.Pack);

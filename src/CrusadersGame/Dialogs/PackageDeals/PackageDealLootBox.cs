@@ -27,7 +27,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
 	{
 		// Tooltip data is bound to the game screen's controller, so tiles must be created after
 		// the game screen exists.
-		this.toolTipData = new ToolTipData(UserData.Instance.GameRef.GetGameScreen().gameController);
+		this.toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.GameRef.GetGameScreen().gameController);
 		this.addChild(this.background);
 		this.addChild(this.lootGraphic);
 		this.lootGraphic.MouseEnabled = false;

@@ -108,7 +108,7 @@ public void Show(UserPackageDealsHandler.PackageDealDetails def, Action<UserPack
 
 private void PurchasePack(UserPackageDealsHandler.PackageDealDetails details)
 {
-	UserData.Instance.PackageDealsHandler.PurchasePack(details.PremiumItemID, new Action<List<UserLootHandler.ChestLootDetails>>(this.PackPurchased));
+	CrusadersGame.User.UserData.Instance.PackageDealsHandler.PurchasePack(details.PremiumItemID, new Action<List<UserLootHandler.ChestLootDetails>>(this.PackPurchased));
 }
 
 /// <summary>

@@ -64,8 +64,8 @@ namespace CrusadersGame.Dialogs.Referrals {
             recruitPanel.Init(def, marketingPromo);
             // GetReferralStatus reports back through FriendInfoLoaded. The direct call below fills
             // the panels from the cached list straight away.
-            UserData.Instance.ReferralHandler.GetReferralStatus(FriendInfoLoaded);
-            FriendInfoLoaded(UserData.Instance.ReferralHandler.Referrals);
+            CrusadersGame.User.UserData.Instance.ReferralHandler.GetReferralStatus(FriendInfoLoaded);
+            FriendInfoLoaded(CrusadersGame.User.UserData.Instance.ReferralHandler.Referrals);
 
             this.Layout(LayoutWidth, LayoutHeight);
             this.ShowDialog();
@@ -128,7 +128,7 @@ namespace CrusadersGame.Dialogs.Referrals {
         }
 
         private void InviteFriend(string email) {
-            UserData.Instance.ReferralHandler.SendReferral(rewardDef.ID, email, AddFriend);
+            CrusadersGame.User.UserData.Instance.ReferralHandler.SendReferral(rewardDef.ID, email, AddFriend);
         }
 
         /// <summary>
@@ -139,13 +139,13 @@ namespace CrusadersGame.Dialogs.Referrals {
                 GameDialogs.Instance.ShowPrettyMessageBox("Could not invite friend. Their email may have already been used.",
                         "Aww", "Shucks", null, null, true);
             }
-            FriendInfoLoaded(UserData.Instance.ReferralHandler.Referrals);
+            FriendInfoLoaded(CrusadersGame.User.UserData.Instance.ReferralHandler.Referrals);
         }
 
         private void FriendInfoLoaded(List<Referral> referrals) {
             // The invited-by entry is always taken from the handler's current list, not from the
             // referrals argument.
-            Referral me = UserData.Instance.ReferralHandler.Referrals.FirstOrDefault(friend => friend.IsMe);
+            Referral me = CrusadersGame.User.UserData.Instance.ReferralHandler.Referrals.FirstOrDefault(friend => friend.IsMe);
 
             // Detach before re-adding so repeated loads never attach the strip twice, and it
             // disappears when no IsMe entry exists.
@@ -179,14 +179,14 @@ namespace CrusadersGame.Dialogs.Referrals {
         private void RewardClaim(Referral referral) {
             // Always claims the stage named by CurrentRewardIndex, whichever button triggered the
             // claim.
-            UserData.Instance.ReferralHandler.ClaimReferralRewards(referral.Id, referral.CurrentRewardIndex, OnClaimComplete);
+            CrusadersGame.User.UserData.Instance.ReferralHandler.ClaimReferralRewards(referral.Id, referral.CurrentRewardIndex, OnClaimComplete);
         }
 
         /// <summary>
         /// If "loot_details" is missing, the chest dialog still opens, with an empty list.
         /// </summary>
         private void OnClaimComplete(Dictionary<string, object> loot) {
-            ActiveCampaignData acd = UserData.Instance.ActiveCampaignData;
+            ActiveCampaignData acd = CrusadersGame.User.UserData.Instance.ActiveCampaignData;
             List<UserLootHandler.ChestLootDetails> cldList = new List<UserLootHandler.ChestLootDetails>();
             if (loot.ContainsKey("loot_details")) {
                 List<Dictionary<string, object>> detailsList = SafeRead.ListDictStrObj(loot, "loot_details");
@@ -197,7 +197,7 @@ namespace CrusadersGame.Dialogs.Referrals {
                 }));
             }
 
-            GameDialogs.Instance.ShowOpenChestDialog(UserData.Instance.ActiveCampaignData.GameController,
+            GameDialogs.Instance.ShowOpenChestDialog(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController,
                     cldList);
 
             this.Hide();
@@ -206,7 +206,7 @@ namespace CrusadersGame.Dialogs.Referrals {
         private void SendInviteCheck(string email) {
             // Counts the same non-IsMe entries as FriendInfoLoaded. Reaching the maximum exactly
             // already blocks the invite.
-            if (rewardDef.MaxReferrals <= UserData.Instance.ReferralHandler.Referrals.Count(refer => !refer.IsMe)) {
+            if (rewardDef.MaxReferrals <= CrusadersGame.User.UserData.Instance.ReferralHandler.Referrals.Count(refer => !refer.IsMe)) {
                 GameDialogs.Instance.ShowPrettyMessageBox("You have reached the max amount of people you can recruit.", "ok", "close",
                         null, null, true);
                 return;

@@ -302,7 +302,7 @@ namespace CrusadersGame.Dialogs.Settings
 		//---- Privacy Policy Button ----
 		void ShowPrivacyClicked()
 		{
-			UserData.Instance.GameRef.OpenURL(GameSettings.PrivacyURL);
+			CrusadersGame.User.UserData.Instance.GameRef.OpenURL(GameSettings.PrivacyURL);
 		}
 
 		public void OnClipOver(Drawable clip, string text)

@@ -9,7 +9,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using UnityGameEngine;
 
-using DisplayUtils = CrusadersGame.GameUtils.DisplayUtils;
 namespace CrusadersGame.Dialogs.Shop
 {
 	/// <summary>

@@ -130,7 +130,7 @@ namespace CrusadersGame.Dialogs.Shop
 			}
 			else
 			{
-				UserData.Instance.LootHandler.ProcessChestLoot(response, OnCodeRedeemed);
+				CrusadersGame.User.UserData.Instance.LootHandler.ProcessChestLoot(response, OnCodeRedeemed);
 			}
 		}
 	}

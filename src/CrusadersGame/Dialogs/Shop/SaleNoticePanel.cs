@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 
-using DisplayUtils = UnityGameEngine.Utilities.DisplayUtils;
 using Object = System.Object;
 
 namespace CrusadersGame.Dialogs.Shop

@@ -5,7 +5,7 @@ namespace CrusadersGame.Dialogs.Shop
     using System.Text.RegularExpressions;
     using UnityEngine;
     using Defs;
-    using GenericDialogBackground;
+    using static GenericDialogBackground;
     
     public class ShopCardOffer : Drawable
     {

@@ -200,13 +200,13 @@ namespace CrusadersGame.Dialogs.Shop
 				costGraphic.SetGraphicByName("GemIcon");
 				// Unaffordable items are disabled, which shows the disabled frame and blocks mouse
 				// clicks.
-				Enabled = UserData.Instance.RedRubies >= details.Cost;
+				Enabled = CrusadersGame.User.UserData.Instance.RedRubies >= details.Cost;
 			}
 			else if (details.Tokens)
 			{
 				addChild(costGraphic);
 				// The event returned for EventID is dereferenced without a null check.
-				SpecialEventHandler eventHandler = UserData.Instance.SpecialEvents.GetEvent(details.EventID);
+				SpecialEventHandler eventHandler = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(details.EventID);
 				costGraphic.SetGraphicByID(eventHandler.EventToken.GraphicID);
 				Enabled = eventHandler.EventToken.UserCount >= details.Cost;
 			}

@@ -95,14 +95,14 @@ namespace CrusadersGame.Dialogs.SoftReset
             else
             {
                 this.addChild(this.statuses);
-                // The status list has one line, the objective text, marked Done or Incomplete from
+                // The status list has one line, the objective text, marked Finished or Started from
                 // the local objective state.
-                this.statuses.Init(new[] { adventureDef.ObjectivesText }, "Verdana11", new[] { userData.ObjectiveHandler.ObjectiveCompletedLocal ? StringsWithStatus.Status.Done : StringsWithStatus.Status.Incomplete });
+                this.statuses.Init(new[] { adventureDef.ObjectivesText }, "Verdana11", new[] { userData.ObjectiveHandler.ObjectiveCompletedLocal ? StringsWithStatus.Status.Finished : StringsWithStatus.Status.Started });
 
                 if (GameSettings.IsConsole)
                 {
                     // On console this second Init replaces the first one with a larger font.
-                    this.statuses.Init(new[] { adventureDef.ObjectivesText }, "Tiamat16", new[] { userData.ObjectiveHandler.ObjectiveCompletedLocal ? StringsWithStatus.Status.Done : StringsWithStatus.Status.Incomplete });
+                    this.statuses.Init(new[] { adventureDef.ObjectivesText }, "Tiamat16", new[] { userData.ObjectiveHandler.ObjectiveCompletedLocal ? StringsWithStatus.Status.Finished : StringsWithStatus.Status.Started });
                 }
 
                 if (userData.ObjectiveHandler.ObjectiveCompletedLocal)

@@ -197,7 +197,7 @@ namespace CrusadersGame.Dialogs.SoftReset
             // 9. Math.Round sends midpoints to the even value, so 2 gives 2.5 and rounds to 2,
             // while 6 gives 7.5 and rounds to 8.
             resetInfo.ResetCurrency = (int)Math.Round(1.25 * resetInfo.ResetCurrency);
-            UserData.Instance.AdWatched();
+            CrusadersGame.User.UserData.Instance.AdWatched();
             if (callbackFunction != null)
                 callbackFunction(true);
         }
@@ -205,7 +205,7 @@ namespace CrusadersGame.Dialogs.SoftReset
         public override void Hide(bool instant = false)
         {
             // Unsubscribes first so no gold update reaches the display after the dialog closes.
-            RemoveGoldListener(UserData.Instance.ActiveCampaignData);
+            RemoveGoldListener(CrusadersGame.User.UserData.Instance.ActiveCampaignData);
             IsOpen = false;
             if (twitch.OnClose != null)
             {
@@ -249,7 +249,7 @@ namespace CrusadersGame.Dialogs.SoftReset
                 }
             }
 
-            UserData ud = UserData.Instance;
+            UserData ud = CrusadersGame.User.UserData.Instance;
             AdventureDef def = resetInfo.AdventureBeforeReset;
             def.UpdateObjectiveCompleted();
             // The reward display is only initialised when first rewards exist. Otherwise it is
@@ -308,7 +308,7 @@ namespace CrusadersGame.Dialogs.SoftReset
         /// </summary>
         private void OnGoldGained(ActiveCampaignData e, double data1, bool data2)
         {
-            this.resetInfo = UserData.Instance.ResetHandler.GenerateCurrentResetInfo();
+            this.resetInfo = CrusadersGame.User.UserData.Instance.ResetHandler.GenerateCurrentResetInfo();
             divineFavorDisplay.UpdateGold(resetInfo.ResetCurrency, resetInfo.ResetCurrencyAmountBonus, resetInfo.GoldEarned);
         }
 

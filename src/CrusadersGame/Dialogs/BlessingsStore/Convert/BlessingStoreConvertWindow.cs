@@ -72,7 +72,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
       {
         addChild(convertedPanel);
 
-        ResetCurrencyDef convertToDef = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(mostRecentConvert.ResetCurrencyID);
+        ResetCurrencyDef convertToDef = CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(mostRecentConvert.ResetCurrencyID);
         convertedPanel.Init(eventCurrency, convertToDef, mostRecentConvert);
       }
       else if (eventCurrency.CurrentAmount > 0)
@@ -98,8 +98,8 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
         return;
 
       // Get the current campaign and see if it uses this currency. If it does then we can't exchange it!
-      bool campaignUsing = UserData.Instance.ActiveCampaignData != null && UserData.Instance.ActiveCampaignData.AdventureDef != null &&
-        UserData.Instance.ActiveCampaignData.AdventureDef.CampaignDef.ResetCurrencyID == eventCurrency.ID;
+      bool campaignUsing = CrusadersGame.User.UserData.Instance.ActiveCampaignData != null && CrusadersGame.User.UserData.Instance.ActiveCampaignData.AdventureDef != null &&
+        CrusadersGame.User.UserData.Instance.ActiveCampaignData.AdventureDef.CampaignDef.ResetCurrencyID == eventCurrency.ID;
 
       string noteText = string.Empty;
       string secondaryText = string.Empty;

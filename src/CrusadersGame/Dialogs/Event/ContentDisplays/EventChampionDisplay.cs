@@ -32,7 +32,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             boxes[0].Init(hero);
 
             Dictionary<int, LootDef> gear = new Dictionary<int, LootDef>();
-            foreach (LootDef item in UserData.Instance.ActiveCampaignData.HeroHandler.GetHeroByID(specialEvent.Heroes[0].ID).Loot)
+            foreach (LootDef item in CrusadersGame.User.UserData.Instance.ActiveCampaignData.HeroHandler.GetHeroByID(specialEvent.Heroes[0].ID).Loot)
             {
                 // A later item with the same SlotID replaces an earlier one, so each slot holds at
                 // most one item.

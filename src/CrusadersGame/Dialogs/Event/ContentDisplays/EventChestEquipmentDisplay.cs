@@ -53,7 +53,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             {
                 ChestTypeDef chestDef = specialEvent.Chests[specialEvent.Chests.Count - 1];
                 chestIcon.SetGraphicByID(chestDef.GraphicID);
-                toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+                toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
                 toolTipData.BuildFromDescription(specialEvent.ShopDesc);
                 // The flag keeps the hover handlers from being added twice when Init runs again;
                 // they are removed when an event has no chests.

@@ -118,9 +118,9 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             data = def;
             boxType = EventContentDisplay.BoxType.Hero;
             // A hero missing from the roster counts as not owned.
-            if (UserData.Instance.HeroHandler.HeroesByID.ContainsKey(def.ID))
+            if (CrusadersGame.User.UserData.Instance.HeroHandler.HeroesByID.ContainsKey(def.ID))
             {
-                isComplete = UserData.Instance.HeroHandler.HeroesByID[def.ID].Owned;
+                isComplete = CrusadersGame.User.UserData.Instance.HeroHandler.HeroesByID[def.ID].Owned;
             }
             else
             {
@@ -132,7 +132,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             if (isComplete)
                 addChild(checkmark);
 
-            SpecialEventHandler specEvent = UserData.Instance.SpecialEvents.GetActiveEvent();
+            SpecialEventHandler specEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetActiveEvent();
 
             // The adventure name comes from the active event's first objective, and is empty when
             // there are none.
@@ -140,10 +140,10 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             // The hero named in the swap line is the one in this seat, or, if that is this hero,
             // the first other hero sharing the seat. If there is none, it stays this hero's own
             // name.
-            string heroToDrop = UserData.Instance.HeroHandler.GetHeroInSeat(def.SeatID).Def.Name;
+            string heroToDrop = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroInSeat(def.SeatID).Def.Name;
             if (heroToDrop == def.Name)
             {
-                var characters = UserData.Instance.HeroHandler.GetHeroesBySeatID(def.SeatID);
+                var characters = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroesBySeatID(def.SeatID);
                 foreach(GameScreen.Hero hero in characters)
                 {
                     if (hero.Def.ID != def.ID)
@@ -156,7 +156,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             string firstPart = "Unlock " + def.Name + " by completing the adventure " + adventureName + "!\n\n";
             string secondPart = def.Name + " can be swapped with " + heroToDrop;
 
-            toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+            toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
             // The unlock hint is shown only while the hero is not owned.
             toolTipData.BuildFromDescription((isComplete ? string.Empty : firstPart) + secondPart);
         }
@@ -173,7 +173,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 return;
             }
 
-            isComplete = UserData.Instance.AchievementHandler.IsAchievementUnlocked(def.ID);
+            isComplete = CrusadersGame.User.UserData.Instance.AchievementHandler.IsAchievementUnlocked(def.ID);
 
             icon.SetGraphicByID(def.Graphic);
             addChild(icon);
@@ -181,9 +181,9 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 addChild(checkmark);
 
             // Baseline for RefreshTooltip, which rebuilds the text only when the value changes.
-            previousAchieveAmount = UserData.Instance.AchievementHandler.GetUserAchievementValue(def.ID);
+            previousAchieveAmount = CrusadersGame.User.UserData.Instance.AchievementHandler.GetUserAchievementValue(def.ID);
             background.Tint = Color.white;
-            toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+            toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
             toolTipData.BuildFrom(def);
             // Hide and show again so an open tooltip picks up the new text.
             if(showingTooltip)
@@ -240,7 +240,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 tokenCount.SetText(tokenCount.GetText(), "Tiamat14", "left");
             }
             tokenIcon.SetSize(gradientHeight - 2, gradientHeight - 2);
-            tokenIcon.SetGraphicByID(UserData.Instance.SpecialEvents.GetActiveEvent().EventToken.MiniGraphicID);
+            tokenIcon.SetGraphicByID(CrusadersGame.User.UserData.Instance.SpecialEvents.GetActiveEvent().EventToken.MiniGraphicID);
             tokenIcon.X = tokenContainer.X + 1f;
             tokenIcon.Y = tokenContainer.Y + 1f;
             // The count starts 3px right of the badge and is centred on it, 2px lower.
@@ -248,7 +248,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             tokenCount.Y = tokenContainer.Y + ((gradientHeight - tokenCount.TextHeight)/2f) + 2;
 
             background.Tint = Color.white;
-            toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+            toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
             toolTipData.BuildFrom(def, !isComplete, def.VariantAdventureID == -1);
         }
 
@@ -273,7 +273,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             // Tooltip data is only built while tooltips are enabled.
             if(tooltipEnabled)
             {
-                toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+                toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
                 toolTipData.BuildFrom(def, 0, null);
             }
         }
@@ -304,7 +304,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 }
 
                 gradient.RemoveFromParent();
-                toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+                toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
                 toolTipData.BuildFromDescription("Gear up " + heroName + " by opening event chests!");
                 return;
             }
@@ -334,7 +334,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             // A faint wash of the rarity colour, between 9% and 3% alpha.
             gradient.GetSprite().SetAsBox(icon.MaxWidth, icon.MaxWidth, new Color(color.r, color.g, color.b, 0.09f), new Color(color.r, color.g, color.b, 0.03f));
 
-            toolTipData = new ToolTipData(UserData.Instance.ActiveCampaignData.GameController);
+            toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
             toolTipData.BuildFrom(def);
         }
 
@@ -384,7 +384,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             if (boxType != EventContentDisplay.BoxType.Achievement)
                 return;
 
-            double currentVal = UserData.Instance.AchievementHandler.GetUserAchievementValue(Def.ID);
+            double currentVal = CrusadersGame.User.UserData.Instance.AchievementHandler.GetUserAchievementValue(Def.ID);
             // Once the requirement is met the text is no longer rebuilt.
             if (currentVal >= ((AchievementDef)Def).RequiredAchievementValue)
                 return;
