@@ -57,7 +57,7 @@ namespace CrusadersGame.Dialogs
         }
 
         private void Layout() {
-            this.fancyIconDisplay.Layout(360, iconYOffset: 30);
+            this.fancyIconDisplay.Layout(360);
         }
 
         private void ClaimItems() {

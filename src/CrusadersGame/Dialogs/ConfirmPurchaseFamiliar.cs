@@ -111,7 +111,7 @@ namespace CrusadersGame.Dialogs
             this.def = def;
             responseButtons.UpdateTexts("Buy", "Cancel");
 
-            icon.SetSize(iconSize, iconSize, updateSize: false);
+            icon.SetSize(iconSize, iconSize);
             icon.SetGraphicByID(def.GraphicID, 1);
 
             // set up cost display
@@ -158,7 +158,7 @@ namespace CrusadersGame.Dialogs
                 DialogTransitionerExpand animator = (DialogTransitionerExpand)dt;
                 // The end position centres the box on screen: a 1920 wide screen gives (1920 -
                 // 380) / 2 = 770.
-                animator.SetValues((int)startX, (int)startY, (GameSettings.ScreenWidth - w) / 2, (GameSettings.ScreenHeight - h) / 2, animateWidth: false);
+                animator.SetValues((int)startX, (int)startY, (GameSettings.ScreenWidth - w) / 2, (GameSettings.ScreenHeight - h) / 2);
 
             }
 

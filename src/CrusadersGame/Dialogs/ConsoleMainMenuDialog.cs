@@ -272,7 +272,7 @@ namespace CrusadersGame.Dialogs {
                 if (ok) {
                     Application.OpenURL(GameSettings.SupportLinkURL);
                 }
-            }, ignoreBlocker: true);
+            }, overLayer: true);
         }
 
         IGamepadElement savedElement;

@@ -49,7 +49,7 @@ namespace CrusadersGame.Dialogs
 			{
 				BlockerInfo.BlockerColor = BlockerInfo.ConsoleBlockerColor;
 				ConsoleButtonData[] data = new ConsoleButtonData[1] { GetCMBData(GamepadButton.A, "$Select")};
-				SetBottomContextMenu(data, showConfirm:true, showCancel:true);
+				SetBottomContextMenu(data, true);
 				addChild(bottomContextMenu);
 			}
 		}

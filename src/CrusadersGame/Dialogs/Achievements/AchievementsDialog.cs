@@ -81,7 +81,7 @@ namespace CrusadersGame.Dialogs.Achievements
 
 		public AchievementsDialog(Drawable parentClip) : base(parentClip)
 		{
-			background = new GenericDialogBackground(CrusadersGameDataSet.Instance.GetTextDefineByKey("achievement_dialog_title"), FixedWidth, FixedHeight, OnCloseButtonClicked, hasClose: false, hasFlairs: true);
+			background = new GenericDialogBackground(CrusadersGameDataSet.Instance.GetTextDefineByKey("achievement_dialog_title"), FixedWidth, FixedHeight, OnCloseButtonClicked, hasClose: false);
 			panelBackground.NineRect = Drawable.DefaultNineRect;
 			scrollbackground.NineRect = Drawable.DefaultNineRect;
 
@@ -175,7 +175,7 @@ namespace CrusadersGame.Dialogs.Achievements
 				rightBump.Init(new ConsoleButtonData(GamepadButton.RightBump));
 				addChild(rightBump);
 
-				SetBottomContextMenu(new ConsoleButtonData[0], showHide: true, setInsteadOfUpdate: true);
+				SetBottomContextMenu(new ConsoleButtonData[0], true);
 				addChild(bottomContextMenu);
 			}
 		}

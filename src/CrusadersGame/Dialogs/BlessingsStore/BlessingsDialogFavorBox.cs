@@ -37,7 +37,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
         private TitledCheckbox warningsToggle = new TitledCheckbox();
         private DrawableButton resetButton = new DrawableButton("Button_SimpleBlue", string.Empty);
         private Drawable convertText = new Drawable();
-        private ToolTipData data = new ToolTipData();
+        private ToolTipData data = new ToolTipData(null);
 
         public BlessingsDialogFavorBox()
         {
@@ -87,7 +87,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             data.BuildFromDescription("Reset all upgrades and get divine favor back for a price.");
 			// The tooltip is anchored at the horizontal centre of the button's top edge and opens
 			// above it.
-			GameDialogs.Instance.ShowColoredToolTip(this.data, (int)this.resetButton.ScreenX + (int)this.resetButton.Width / 2, (int)this.resetButton.ScreenY, imageID: null, pos: ColoredGameToolTip.Position.Above);
+			GameDialogs.Instance.ShowColoredToolTip(this.data, (int)this.resetButton.ScreenX + (int)this.resetButton.Width / 2, (int)this.resetButton.ScreenY, position: ColoredGameToolTip.Position.Above);
         }
 
         private void HideResetTooltip(Drawable e)

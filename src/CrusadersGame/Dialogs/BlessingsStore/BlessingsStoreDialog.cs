@@ -579,7 +579,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 			// The favor scroll leaves room for a close-button width on each side plus 8 pixels.
 			// With an 870 width and a close button w wide, that is 870 - 2w - 8.
-			divineFavorScroll.Layout(width - (int)closeButton.Width * 2 - 8);
+			divineFavorScroll.Layout(width - (int)closeButton.Width * 2 - 8, divineFavorScroll.ScrollHeight);
 			this.divineFavorScrollBG.Y = 0;
 			this.divineFavorScrollBG.Width = width;
 

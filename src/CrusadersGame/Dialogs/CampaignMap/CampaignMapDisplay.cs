@@ -269,7 +269,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
                                 // them and set again for camera reveals.
                                 GamepadManager.Instance.RemoveControlsLock();
                             }
-                            GameDialogs.Instance.ShowGenericConfirmationDialog(unlock.Value, string.Empty, okText: "Ok", autoCloseSeconds: autoCloseSeconds, onConfirm: ShowNextUnlock);
+                            GameDialogs.Instance.ShowGenericConfirmationDialog(unlock.Value, string.Empty, yesText: "Ok", autoConfirmTimer: autoCloseSeconds, confirmCallback: ShowNextUnlock);
                             break;
                         case "adventure":
                             if (GameSettings.IsConsole)

@@ -112,7 +112,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
         };
 
         // Add in the default buttons
-        SetBottomContextMenu(contextMenuData, showDefaultActions: true);
+        SetBottomContextMenu(contextMenuData, true);
         addChild(bottomContextMenu);
       }
     }
@@ -249,7 +249,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
       // 820 - 328 - 4 = 488 wide and 600 - 16 = 584 high, which is the space right of the divider.
       var width = FixedWidth - (int)(FixedWidth * DividerOffset) - BorderPadding / 2;
       var height = FixedHeight - (2 * BorderPadding);
-      detailsPanel.Init(def, background: false, showCampaignName: false, panelWidth: width, panelHeight: height, userCampaignDefs: mapDialog.UserCampaignDefs);
+      detailsPanel.Init(def, false, width: width, height: height, campaignsForRequirements: mapDialog.UserCampaignDefs);
     }
 
     public void CloseClicked()

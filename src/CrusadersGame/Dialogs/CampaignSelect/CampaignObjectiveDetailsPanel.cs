@@ -86,7 +86,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
         /// Built here with a generic text; Init rebuilds it with the campaign's reset currency
         /// name.
         /// </summary>
-        private ToolTipData data = new ToolTipData();
+        private ToolTipData data = new ToolTipData(null);
         private ColoredGameToolTip tooltipForDivineFavor = new ColoredGameToolTip();
 
         private float padding = 10f;

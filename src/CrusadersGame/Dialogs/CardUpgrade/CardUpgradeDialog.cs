@@ -86,7 +86,7 @@ namespace CrusadersGame.Dialogs.CardUpgrade
 
 		public CardUpgradeDialog(Drawable parentClip) : base(parentClip)
 		{
-			mainBackground = new GenericDialogBackground(string.Empty, 600, 400, ClickedClose, setTitleColor:false);
+			mainBackground = new GenericDialogBackground(string.Empty, 600, 400, ClickedClose);
 			addChild(mainBackground);
 
 			descText.X = 40;

@@ -16,7 +16,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
     private Drawable statbonus = new Drawable();
 
     private string mouseOverText = string.Empty;
-    private CrusadersGame.GameScreen.UIComponents.ToolTipData data = new CrusadersGame.GameScreen.UIComponents.ToolTipData();
+    private CrusadersGame.GameScreen.UIComponents.ToolTipData data = new CrusadersGame.GameScreen.UIComponents.ToolTipData(null);
 
     public HeroInfoStatsBox()
 	    {
