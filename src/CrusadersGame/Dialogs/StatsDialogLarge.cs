@@ -1,9 +1,10 @@
 using System.Collections.Generic;
+using CrusadersGame.Dialogs.Stats;
 using CrusadersGame.GameScreen;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 
-namespace CrusadersGame.Dialogs.Stats
+namespace CrusadersGame.Dialogs
 {
     /// <summary>
     /// The player's stats, two to a row. Rows follow stat changes while the dialog is open.
