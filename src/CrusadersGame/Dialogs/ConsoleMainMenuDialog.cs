@@ -136,7 +136,7 @@ namespace CrusadersGame.Dialogs {
             this.controller = controller;
 
             if (controller != null) {
-                controller.GameScreen.BlurGameScreen();
+                controller.GameScreen.BlurGameScreen(true);
             }
 
             versionNumber.SetText("v0." + GameSettings.MobileClientVersion, "Verdana9");

@@ -50,7 +50,7 @@ public class ConsoleModalAchievementPanel : ConsoleModalPanel
 			addChild(button);
 		}
 
-		achievementsDisplay = new NewAchievementsPanel();
+		achievementsDisplay = new NewAchievementsPanel(null, null);
 		addChild(achievementsDisplay);
 	}
 

@@ -27,7 +27,7 @@ public class ConsoleModalInventoryPanel : ConsoleModalPanel
 			
 	public ConsoleModalInventoryPanel()
 	{
-		inventoryDisplay = new InventoryPanel();
+		inventoryDisplay = new InventoryPanel(null, null);
 		addChild(inventoryDisplay);
 	}
 

@@ -64,7 +64,7 @@ namespace CrusadersGame.Dialogs{
 
             titleText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("link_info_dialog_title"), "Tiamat26");
 
-            panelMask.SetMask();
+            panelMask.SetMask(2);
         }
 
         /// <summary>

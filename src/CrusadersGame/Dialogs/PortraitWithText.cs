@@ -41,7 +41,7 @@ namespace CrusadersGame.Dialogs
 
             // The mask clips the title, body and close button, so they appear as the text
             // background widens.
-            textMask.SetMask();
+            textMask.SetMask(2);
             textMask.MouseEnabled = false;
             textBody.SetMaskedBy(textMask);
             textTitle.SetMaskedBy(textMask);
@@ -165,7 +165,7 @@ namespace CrusadersGame.Dialogs
             {
                 Alpha = 1;
                 textBackground.Width = TextBackgroundMaxSize;
-                textMask.GetSprite().SetAsBox(TextBackgroundMaxSize, (int)textBackground.Height);
+                textMask.GetSprite().SetAsBox(TextBackgroundMaxSize, (int)textBackground.Height, Color.clear, Color.clear);
                 textBackground.X = portrait.X;
                 textMask.X       = portrait.X;
             }
@@ -196,7 +196,7 @@ namespace CrusadersGame.Dialogs
         void Expand(float a)
         {
             textBackground.Width = a;
-            textMask.GetSprite().SetAsBox((int)a, (int)textBackground.Height);
+            textMask.GetSprite().SetAsBox((int)a, (int)textBackground.Height, Color.clear, Color.clear);
         }
 
         private int TextBackgroundMaxSize

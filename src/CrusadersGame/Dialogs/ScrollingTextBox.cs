@@ -36,7 +36,7 @@ namespace CrusadersGame.Dialogs
 			scrollBar.Init(buttonGrpahic, scrollerGraphic, sliderGraphic);
 			scrollBar.SetScrollerIcon("Icon_ScrollBar");
 
-			mask.SetMask();
+			mask.SetMask(2);
 			mask.SetGameObjectName("Scrolling Text Box MASK");
 			// scrollBox is an invisible layer on top of the text, so drags and flicks anywhere
 			// over it scroll the pane.
@@ -91,7 +91,7 @@ namespace CrusadersGame.Dialogs
 
 		public void ResetMask()
 		{
-			mask.SetMask();
+			mask.SetMask(2);
 			scrollPane.SetMaskedBy(mask, Masked.MaskType.Mask);
 		}
 

@@ -55,8 +55,8 @@ namespace CrusadersGame.Dialogs.Admin
 
             bool isBoss = def.Tags.Contains("boss");
             // Multipliers are listed only when they differ from 1.
-            bool showSpeedMult = Mathf.Approximately(def.SpeedMultiplier, 1f) == false;
-            bool showDamageMult = Mathf.Approximately(def.DamageMod, 1f) == false;
+            bool showSpeedMult = Mathf.Approximately((float)def.SpeedMultiplier, 1f) == false;
+            bool showDamageMult = Mathf.Approximately((float)def.DamageMod, 1f) == false;
             string extras = GetExtraTags(def.Tags);
             string details = GetExtraDetails(def);
             // Titles and values are built in parallel, one row each. Every optional row must be

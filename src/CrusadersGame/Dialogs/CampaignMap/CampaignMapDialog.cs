@@ -489,7 +489,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 						CampaignSelectorItem newCampaignItem = campaignSelector.EnsureCampaignVisible(newCampaignDef);
 
 						DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem);
+						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem, null, false);
 						// The highlight radius is 0.6 of the arrow bounds' diagonal. For example,
 						// 100×75 bounds give a diagonal of 125 and a radius of 75.
 						tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
@@ -546,7 +546,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							ShowFakeTutorialDialog(state);
 
 							DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-							tutorialArrow.Show(state.ArrowDirection, null, campaignItem);
+							tutorialArrow.Show(state.ArrowDirection, null, campaignItem, null, false);
 							tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
 							BlockMapEvents();
@@ -600,7 +600,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							var indicator = campaignMapDisplay.CenterOnLocation(mapLocation.MapLocationName);
 							if (indicator != null)
 							{
-								tutorialArrow.Show(state.ArrowDirection, null, indicator);
+								tutorialArrow.Show(state.ArrowDirection, null, indicator, null, false);
 								tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));
 							}
 
@@ -795,7 +795,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton);
+				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton, null, false);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
 				CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
@@ -839,7 +839,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency);
+				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency, null, false);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 				tutorialDialog.ShowCloseButton(8f);
 				AddBlocker();
@@ -909,14 +909,14 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			tutorialDialog.Y = (float) state.DialogY.GetPosition(GameSettings.ScreenHeight, 10, GameSettings.ScreenHeight - 10 - tutorialDialog.CurrentHeight, tutorialDialog.CurrentHeight);
 
 			DialogManager.Instance.GetTutorialLayer().addChild(tutorialDialog);
-			// The blocker is added only when the first blocker entry is Full and the dialog is
+			// The blocker is added only when the first blocker entry is All and the dialog is
 			// attached, because AddBlocker needs the dialog's parent.
-			if(state.Blockers.Count > 0 && state.Blockers[0] == TutorialBlocker.Full && tutorialDialog.Parent != null)
+			if(state.Blockers.Count > 0 && state.Blockers[0] == TutorialStateDef.BlockerMode.All && tutorialDialog.Parent != null)
 			{
 				AddBlocker();
 			}
 
-			tutorialDialog.Show();
+			tutorialDialog.Show(state.PopWizard);
 			if (state.ShowCloseButton)
 			{
 				if (state.CloseButtonWaitTimer.HasValue)

@@ -109,7 +109,7 @@ namespace CrusadersGame.Dialogs.DebugReport
 		/// </summary>
 		private static string DebugMissingSlots()
 		{
-			CrusadersGameController controller = UserData.Instance.GameRef.GetGameScreen().gameController;
+			CrusadersGameController controller = CrusadersGame.User.UserData.Instance.GameRef.GetGameScreen().gameController;
 			if (controller != null && controller.Formation != null && controller.Formation.Slots != null && controller.Area != null)
 			{
 				Monster frontmostMonster = controller.Area.GetFrontMonster(false, true, true, true, false, false, false);
@@ -145,7 +145,7 @@ namespace CrusadersGame.Dialogs.DebugReport
 		private static string DebugMonsters()
 		{
 			
-			CrusadersGameController controller = UserData.Instance.GameRef.GetGameScreen().gameController;
+			CrusadersGameController controller = CrusadersGame.User.UserData.Instance.GameRef.GetGameScreen().gameController;
 			if (controller != null && controller.Area != null)
 			{
 				string ret = string.Empty;

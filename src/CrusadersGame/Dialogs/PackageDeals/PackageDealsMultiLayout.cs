@@ -255,7 +255,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
         {
             if (this.packageDeal != null && this.packageDeal.Sale)
             {
-                long time = this.packageDeal.GetSaleTimeRemaining();
+                long time = (long)this.packageDeal.GetSaleTimeRemaining();
                 string timeMsg = Utils.FormatTime(time);
                 // If the default format gives nothing, retry with the flag set, and fall back to
                 // "0 seconds" when both come back empty.

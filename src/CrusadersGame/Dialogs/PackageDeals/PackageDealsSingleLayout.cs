@@ -223,7 +223,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
         {
             if (!this.details.Equals(null) && this.details.Sale)
             {
-                long time = this.details.GetSaleTimeRemaining();
+                long time = (long)this.details.GetSaleTimeRemaining();
                 string timeMsg = Utils.FormatTime(time);
                 // If the default format gives nothing, try the flagged format, and then fall back
                 // to "0 seconds".
