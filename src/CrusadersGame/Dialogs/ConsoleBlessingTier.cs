@@ -62,7 +62,7 @@ namespace CrusadersGame.Dialogs {
             // Standard upgrades come first, then global ones. Other types are left out.
             // upgradeDefs and upgradeItems share indexes, which the axis handler relies on.
             foreach (ResetUpgradeDef def2 in tierDef.UpgradeDefs) {
-                if (def2.Type == ResetUpgradeDef.ResetUpgradeType.Standard) {
+                if (def2.Type == ResetUpgradeDef.ResetUpgradeType.ForCurrency) {
                     this.upgradeDefs.Add(def2);
                 }
             }

@@ -66,7 +66,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             // column.
             foreach (var upgradeDef in def.UpgradeDefs.OrderBy(d => d.ID))
             {
-                if (upgradeDef.Type == ResetUpgradeDef.UpgradeType.Normal)
+                if (upgradeDef.Type == ResetUpgradeDef.ResetUpgradeType.ForCurrency)
                 {
                     BlessingsUpgradeItem item = upgradeItemPool.GetNextObject();
                     item.Init(upgradeDef, onPurchase, resetCurrencyDef);

@@ -200,7 +200,7 @@ namespace CrusadersGame.Dialogs.HeroSelector
                     // Sizing needs the graphic's bounds. It is deferred until the load finishes
                     // when nothing is loaded yet, and runs at once when the graphic is already
                     // loaded.
-                    if (heroGraphic.Graphic.LoadStatus == GraphicDef.LoadState.NotLoaded)
+                    if (heroGraphic.Graphic.LoadStatus == GraphicDef.LoadState.None)
                     {
                         heroGraphic.OnGraphicLoaded += LargeHeroLoaded;
                     }
