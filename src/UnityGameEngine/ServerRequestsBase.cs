@@ -11,6 +11,8 @@ using UnityGameEngine;
 
 namespace UnityGameEngine
 {
+	public delegate void RequestResponse(Dictionary<string, object> details);
+
 	public abstract class ServerRequestsBase
     {
 		private MessageBox activeErrorMessage = null;

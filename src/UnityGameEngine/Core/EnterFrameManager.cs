@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace UnityGameEngine.Core
 {
+	public delegate void EnterFrameUpdate(float timeElapsed);
+
 	//game object with an onenterframe - an item that the will receive an on enter frame event
 	public class EnterFrameManager
 	{

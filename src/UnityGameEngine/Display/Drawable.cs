@@ -1384,7 +1384,7 @@ namespace UnityGameEngine.Display
 				RemoveAllChildren();
 
 			Action<Texture> destroyMethod = DestroyTexture;
-			if(bakeInfo.OutputTexture.Source == LiveEffectTexture.TextureSource.Pool)
+			if(bakeInfo.OutputTexture.Source == LiveEffectTexSource.Pooled)
 				destroyMethod = ReturnToLiveEffectPool;
 			if(graphicDef != null && graphicDef.Type == GraphicDef.ExportType.Scene)
 				ClearSprite();

@@ -6,6 +6,8 @@ using System;
 
 namespace UnityGameEngine.Display
 {
+	public delegate void ButtonCallback();
+
 	/// <summary>
 	/// Makes an object that can be clicked and has two states - up and down.
 	/// A sound is played when the button is clicked and when it is hovered while enabled.
@@ -832,7 +834,7 @@ namespace UnityGameEngine.Display
 
 		public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.PRESSED && button == GamepadButton.A)
+			if (mode == GamepadButtonMode.Down && button == GamepadButton.A)
 			{
 				// Clicked does not use its argument, so null is allowed here.
 				Clicked(null);

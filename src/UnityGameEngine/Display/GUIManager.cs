@@ -5,6 +5,8 @@ using System.Linq;
 
 namespace UnityGameEngine.Display
 {
+	public delegate void GUIUpdate();
+
 	/// <summary>
 	/// Adds and removes are queued and applied at the start of GUIEvent, so the hashtable never
 	/// changes while callbacks are being iterated.

@@ -7,6 +7,8 @@ using UnityGameEngine.Network;
 
 namespace UnityGameEngine.Display
 {
+	public delegate void TextureLoadedReturn(int textureID, Texture2D texture);
+
 	public class TextureManager
 	{
 		private List<Texture2D> cachedTextures = new List<Texture2D>();

@@ -5,6 +5,8 @@ using UnityGameEngine.Core;
 
 namespace UnityGameEngine.Network 
 {
+	public delegate void WebRequestReturn(WebRequest request);
+
 	
 	/// <summary>
 	/// Wraps one WWW download polled every frame through EnterFrameManager. The callback fires

@@ -9,12 +9,12 @@ namespace UnityGameEngine.Utilities
     /// Readers never throw to the caller, except UInt. On a bad or missing key they log through
     /// Debug.LogError and return 0, false, an empty string or an empty collection.
     /// </summary>
-    public class SafeRead
+    public static class SafeRead
     {
 
         /* Lists */
 
-        public static List<object> ListObject(Dictionary<string, object> dict, string key)
+        public static List<object> ListObject(this Dictionary<string, object> dict, string key)
         {
             List<object> list = null;
             bool success = false;
@@ -48,7 +48,7 @@ namespace UnityGameEngine.Utilities
             return list;
         }
 
-        public static List<Dictionary<string, object>> ListDictStrObj(Dictionary<string, object> dict,
+        public static List<Dictionary<string, object>> ListDictStrObj(this Dictionary<string, object> dict,
             string key)
         {
             List<object> result = null;
@@ -182,7 +182,7 @@ namespace UnityGameEngine.Utilities
             return new List<bool>();
         }
 
-        public static List<string> ListString(Dictionary<string, object> dict,
+        public static List<string> ListString(this Dictionary<string, object> dict,
             string key, string singularKey = null, bool withError = true)
         {
             List<string> list = null;
@@ -225,7 +225,7 @@ namespace UnityGameEngine.Utilities
             return list;
         }
 
-        public static List<int> ListInt(Dictionary<string, object> dict,
+        public static List<int> ListInt(this Dictionary<string, object> dict,
             string key, string singularKey = null, bool withError = true)
         {
             try
@@ -318,12 +318,12 @@ namespace UnityGameEngine.Utilities
             }
             return result;
         }
-        public static Dictionary<string, object> DictStrObj(Dictionary<string, object> dict,
+        public static Dictionary<string, object> DictStrObj(this Dictionary<string, object> dict,
             string key)
         {
             return DictStrObj<string>(dict, key);
         }
-        public static Dictionary<int, object> DictIntObj(Dictionary<string, object> dict,
+        public static Dictionary<int, object> DictIntObj(this Dictionary<string, object> dict,
             string key)
         {
             return DictIntObj<string>(dict, key);
@@ -371,7 +371,7 @@ namespace UnityGameEngine.Utilities
             return result2;
         }
 
-        public static Dictionary<string, int> DictStrInt(Dictionary<string, object> data,
+        public static Dictionary<string, int> DictStrInt(this Dictionary<string, object> data,
             string key)
         {
             Dictionary<string, int> result = null;
@@ -474,7 +474,7 @@ namespace UnityGameEngine.Utilities
 
         /* Primatives */
 
-        public static int Int(Dictionary<string, object> dict, string key)
+        public static int Int(this Dictionary<string, object> dict, string key)
         {
             return Int<string>(dict, key);
         }
@@ -513,7 +513,7 @@ namespace UnityGameEngine.Utilities
             return 0;
         }
 
-        public static double Double(Dictionary<string, object> dict, string key)
+        public static double Double(this Dictionary<string, object> dict, string key)
         {
             double result = 0d;
             try
@@ -545,7 +545,7 @@ namespace UnityGameEngine.Utilities
             return result;
         }
 
-        public static bool Bool(Dictionary<string, object> dict, string key)
+        public static bool Bool(this Dictionary<string, object> dict, string key)
         {
             bool result = false;
             try
@@ -576,12 +576,12 @@ namespace UnityGameEngine.Utilities
             }
         }
 
-        public static double GetDouble(object o)
+        public static double GetDouble(this object o)
         {
             return Convert.ToDouble(o);
         }
 
-        public static string GetString(Dictionary<string, object> dict,
+        public static string GetString(this Dictionary<string, object> dict,
             string key)
         {
             string result = string.Empty;
@@ -727,7 +727,7 @@ namespace UnityGameEngine.Utilities
         }
 
         // For range with two reference points, once this they are the same reference
-        public static RefPair<double, double> DoubleRangeRef(Dictionary<string, object> dict,
+        public static RefPair<double, double> DoubleRangeRef(this Dictionary<string, object> dict,
                                                             string prefix)
         {
             try

@@ -3,6 +3,8 @@ using UnityEngine;
 using UnityGameEngine.Core;
 namespace UnityGameEngine.Utilities
 {
+	public delegate void SimpleTweenDoubleUpdate(double value);
+
 	/// <summary>
 	/// Tweens a double from start to end over a duration, driven each frame by EnterFrameManager.
 	/// Easing functions take (t, b, c, d) as elapsed time, start value, change and duration.

@@ -269,7 +269,7 @@ namespace UnityGameEngine.Utilities
 		/// abbreviations, or "1 day 1 hour" with maxDivisions 2. Zero units are skipped, so 0
 		/// seconds gives an empty string. maxDivisions counts from the largest non-zero unit.
 		/// </summary>
-		public static string FormatTime2(int timeInSeconds, TimeResolution maxRes = TimeResolution.Seconds,
+		public static string FormatTime2(this int timeInSeconds, TimeResolution maxRes = TimeResolution.Seconds,
 			bool useAbbreviations = false, int? maxDivisions = null)
 		{
 			int days = (int)Math.Floor(timeInSeconds / (24.0 * 60.0 * 60.0));
@@ -347,7 +347,7 @@ namespace UnityGameEngine.Utilities
 		/// so its elements are shared, not deep-copied. All other values are returned as the same
 		/// reference.
 		/// </summary>
-		public static object CopyObject(object obj)
+		public static object CopyObject(this object obj)
 		{
 			object result = null;
 			if (obj is Dictionary<string, object>)
@@ -432,7 +432,7 @@ namespace UnityGameEngine.Utilities
 		/// Worked numbers: 12.3456 gives "12.345", 500 gives "500", 12345 gives "12.3K", 1234567
 		/// gives "1.23M", and 1000000 gives "1.00M". Infinity gives "INF".
 		/// </summary>
-		public static string FormatBigNumber(double number, bool round = false)
+		public static string FormatBigNumber(this double number, bool round = false)
 		{
 			if (double.IsInfinity(number))
 			{
@@ -624,7 +624,7 @@ namespace UnityGameEngine.Utilities
 		/// <summary>
 		/// Group separators follow the current culture, and doubles are rounded to whole numbers.
 		/// </summary>
-		public static string FormatNumber(int cost)
+		public static string FormatNumber(this int cost)
 		{
 			return string.Format("{0:#,##0}", cost);
 		}
@@ -1090,7 +1090,7 @@ namespace UnityGameEngine.Utilities
 			return new UnityEngine.Vector2(x, y);
 		}
 
-		public static bool IsValidEmail(string email)
+		public static bool IsValidEmail(this string email)
 		{
 			var reg = new System.Text.RegularExpressions.Regex(@"^\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
 			return reg.IsMatch(email);
@@ -1126,7 +1126,7 @@ namespace UnityGameEngine.Utilities
 		/// Returns local clock time by subtracting the current UTC-minus-local offset. The offset
 		/// is taken now, not at the given moment.
 		/// </summary>
-		public static DateTime GetDateTimeFromEpochTime(long epochTime)
+		public static DateTime GetDateTimeFromEpochTime(this long epochTime)
 		{
 			var tmp = DateTime.UtcNow.Subtract(DateTime.Now);
 			return new DateTime(1970, 1, 1).AddSeconds(epochTime) - tmp;
@@ -1258,5 +1258,108 @@ namespace UnityGameEngine.Utilities
 				return null;
 			}
 		}
-    }
+
+		public static string FormatBigNumber(this int number)
+		{
+			return FormatBigNumber((double)number);
+		}
+
+		/// <summary>
+		/// The MaxValue counterpart: null for an empty sequence; on ties the later element wins.
+		/// </summary>
+		public static T MinItem<T>(this IEnumerable<T> values, Func<T, IComparable> compareBy) where T : class
+		{
+			try
+			{
+				return values.Aggregate((a, b) => compareBy(a).CompareTo(compareBy(b)) < 0 ? a : b);
+			}
+			catch (InvalidOperationException)
+			{
+				return null;
+			}
+		}
+
+		public static IEnumerable<T> ToSingleEnumerable<T>(this T item)
+		{
+			yield return item;
+		}
+
+		public static bool None<T>(this IEnumerable<T> values)
+		{
+			return !values.Any();
+		}
+
+		public static bool None<T>(this IEnumerable<T> values, Func<T, bool> predicate)
+		{
+			return !values.Any(predicate);
+		}
+
+		public static void ForEach<T>(this IEnumerable<T> values, Action<T> action)
+		{
+			foreach (T value in values)
+				action(value);
+		}
+
+		/// <summary>
+		/// Throws on an empty list, as indexing it would.
+		/// </summary>
+		public static T GetRandomElement<T>(this IList<T> list)
+		{
+			return list[GetRandom(0, list.Count)];
+		}
+
+		/// <summary>
+		/// Entries already in dict are overwritten.
+		/// </summary>
+		public static void AddRange<TKey, TValue>(this Dictionary<TKey, TValue> dict, IEnumerable<KeyValuePair<TKey, TValue>> entries)
+		{
+			foreach (KeyValuePair<TKey, TValue> pair in entries)
+				dict[pair.Key] = pair.Value;
+		}
+
+		/// <summary>
+		/// Copies every entry of other into dict; a null other leaves dict as it is.
+		/// </summary>
+		public static void SetFrom(this Dictionary<string, object> dict, Dictionary<string, object> other)
+		{
+			if (other != null)
+				dict.AddRange(other);
+		}
+
+		public static void RemoveRange<TKey, TValue>(this Dictionary<TKey, TValue> dict, IEnumerable<TKey> keys)
+		{
+			foreach (TKey key in keys)
+				dict.Remove(key);
+		}
+
+		public static void AddRange<T>(this HashSet<T> set, IEnumerable<T> items)
+		{
+			set.UnionWith(items);
+		}
+
+		public static void RemoveRange<T>(this HashSet<T> set, IEnumerable<T> items)
+		{
+			set.ExceptWith(items);
+		}
+
+		/// <summary>
+		/// Lays the drawables out left to right from start, padding apart, each itemWidth wide (its own
+		/// Width when null). With center the row is centred in containerWidth. y, when given, is set
+		/// on each.
+		/// </summary>
+		public static void RepeatObjectsHorizontally<T>(this IList<T> items, float start, float padding, float? itemWidth = null, float? y = null, bool center = false, float containerWidth = 0) where T : Display.Drawable
+		{
+			float total = 0;
+			foreach (T item in items)
+				total += (itemWidth ?? item.Width) + padding;
+			float x = center ? start + (containerWidth - (total - padding)) / 2 : start;
+			foreach (T item in items)
+			{
+				item.X = x;
+				if (y.HasValue)
+					item.Y = y.Value;
+				x += (itemWidth ?? item.Width) + padding;
+			}
+		}
+	}
 }

@@ -17,6 +17,11 @@ namespace UnityGameEngine.Display.LiveEffects
 		public Drawable Owner { get { return LiveEffects.Owner; } }
 	}
 
+	/// <summary>
+	/// Pooled textures go back to the shared pool when released; Unique ones are released alone.
+	/// </summary>
+	public enum LiveEffectTexSource { Pooled, Unique }
+
 	public class LiveEffectTexture
 	{
 		public RenderTexture Texture;
