@@ -55,7 +55,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             // Returns the previous tier's upgrades to the pools before reuse.
             Clear();
             ThisDef = def;
-            ResetCurrencyDef resetCurrencyDef = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(def.ResetCurrencyId);
+            ResetCurrencyDef resetCurrencyDef = CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(def.ResetCurrencyId);
             string currencyName = resetCurrencyDef.CampaignName == null ? "Normal" : resetCurrencyDef.CampaignName;
             tierText.SetText(string.Format("{0} - Tier {1} Blessings", currencyName, def.TierID), tierText.GetFont(), "left", 1);
             
@@ -66,7 +66,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             // column.
             foreach (var upgradeDef in def.UpgradeDefs.OrderBy(d => d.ID))
             {
-                if (upgradeDef.Type == ResetUpgradeDef.UpgradeType.Normal)
+                if (upgradeDef.Type == ResetUpgradeDef.ResetUpgradeType.ForCurrency)
                 {
                     BlessingsUpgradeItem item = upgradeItemPool.GetNextObject();
                     item.Init(upgradeDef, onPurchase, resetCurrencyDef);

@@ -227,25 +227,25 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			if(controller == null || controller.Game == null || !controller.Game.GameStarted)
 			{
 				waiting = true;
-				UserData.Instance.EventDispatcher.GameStarted += this.GameStarted;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted += this.GameStarted;
 			}
 			else
 			{
-				UserData.Instance.EventDispatcher.GameStarted += GameStartedNormal;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted += GameStartedNormal;
 			}
 		}
 		
 		void GameStarted(CrusadersGame.User.UserData e)
 		{
 			waiting = false;
-			UserData.Instance.EventDispatcher.GameStarted -= this.GameStarted;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted -= this.GameStarted;
 			
 			Hide(false);
 		}
 		
 		void GameStartedNormal(CrusadersGame.User.UserData e)
 		{
-			UserData.Instance.EventDispatcher.GameStarted -= this.GameStartedNormal;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.GameStarted -= this.GameStartedNormal;
 			Hide(false);
 		}
 
@@ -457,7 +457,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			campaignSelector.SetEnabled(true);
 			waiting = false;
 
-			var userData = UserData.Instance;
+			var userData = CrusadersGame.User.UserData.Instance;
 			// Each starter requires TutorialState to be null, so at most one starts. The order
 			// gives the first-adventure hint priority, then the event hint, then the new-campaign
 			// hint.
@@ -489,7 +489,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 						CampaignSelectorItem newCampaignItem = campaignSelector.EnsureCampaignVisible(newCampaignDef);
 
 						DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem);
+						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem, null, false);
 						// The highlight radius is 0.6 of the arrow bounds' diagonal. For example,
 						// 100×75 bounds give a diagonal of 125 and a radius of 75.
 						tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
@@ -546,7 +546,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							ShowFakeTutorialDialog(state);
 
 							DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-							tutorialArrow.Show(state.ArrowDirection, null, campaignItem);
+							tutorialArrow.Show(state.ArrowDirection, null, campaignItem, null, false);
 							tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
 							BlockMapEvents();
@@ -600,7 +600,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							var indicator = campaignMapDisplay.CenterOnLocation(mapLocation.MapLocationName);
 							if (indicator != null)
 							{
-								tutorialArrow.Show(state.ArrowDirection, null, indicator);
+								tutorialArrow.Show(state.ArrowDirection, null, indicator, null, false);
 								tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));
 							}
 
@@ -795,10 +795,10 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton);
+				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton, null, false);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
-				UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
+				CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
 			}
 
 			if (TutorialState == null)
@@ -806,7 +806,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				SpecialEventHandler specialEvent = userData.SpecialEvents.GetActiveEvent();
 				if (specialEvent != null && specialEvent.Campaign != null && specialEvent.Campaign != null && currentCampaignDef.ID == specialEvent.Campaign.ID)
 				{
-					var currentUserData = UserData.Instance;
+					var currentUserData = CrusadersGame.User.UserData.Instance;
 					if (!currentUserData.CompletedProtipTutorialStates.Contains("start_event_adventure_3"))
 					{
 						TutorialState = "start_event_adventure_3";
@@ -831,7 +831,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
 		private void CheckForOpenNewCampaignTutorial(CampaignDef openCampaign)
 		{
-			if(TutorialState == null && openCampaign.ID != 1 && !openCampaign.IsForEvent && !openCampaign.IsLocked && !UserData.Instance.CompletedProtipTutorialStates.Contains("open_new_campaign"))
+			if(TutorialState == null && openCampaign.ID != 1 && !openCampaign.IsForEvent && !openCampaign.IsLocked && !CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Contains("open_new_campaign"))
 			{
 				TutorialState = "open_new_campaign";
 
@@ -839,7 +839,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency);
+				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency, null, false);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 				tutorialDialog.ShowCloseButton(8f);
 				AddBlocker();
@@ -871,7 +871,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 		public void TutorialAdventureChosen(UserData e)
 		{
 			ClearTutorialState();
-			UserData.Instance.EventDispatcher.ObjectiveChanged -= TutorialAdventureChosen;
+			CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged -= TutorialAdventureChosen;
 		}
 
 		private void ShowFakeTutorialDialog(TutorialStateDef state, Func<string, string> textReplaceFunc = null)
@@ -909,14 +909,14 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			tutorialDialog.Y = (float) state.DialogY.GetPosition(GameSettings.ScreenHeight, 10, GameSettings.ScreenHeight - 10 - tutorialDialog.CurrentHeight, tutorialDialog.CurrentHeight);
 
 			DialogManager.Instance.GetTutorialLayer().addChild(tutorialDialog);
-			// The blocker is added only when the first blocker entry is Full and the dialog is
+			// The blocker is added only when the first blocker entry is All and the dialog is
 			// attached, because AddBlocker needs the dialog's parent.
-			if(state.Blockers.Count > 0 && state.Blockers[0] == TutorialBlocker.Full && tutorialDialog.Parent != null)
+			if(state.Blockers.Count > 0 && state.Blockers[0] == TutorialStateDef.BlockerMode.All && tutorialDialog.Parent != null)
 			{
 				AddBlocker();
 			}
 
-			tutorialDialog.Show();
+			tutorialDialog.Show(state.PopWizard);
 			if (state.ShowCloseButton)
 			{
 				if (state.CloseButtonWaitTimer.HasValue)
@@ -956,8 +956,8 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			{
 				// Closing step 2 records "start_event_adventure_1", the key that
 				// StartEventAdventureTutorial checks, so the chain does not restart.
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_1");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_1");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				//show standard UI again
 				campaignMapDisplay.MapContainer.ScrollWheelEnabled = true;
 				campaignMapDisplay.MapContainer.Enabled = true;
@@ -969,7 +969,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				campaignSelector.ScrollWindow.ScrollBar.AllowScroll = true;
 				// The close button returns only when an adventure is running. This holds even if
 				// allowClose is set.
-				if (UserData.Instance.ObjectiveHandler.CurrentAdventure != null)
+				if (CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure != null)
 				{
 					addChild(close);
 				}
@@ -977,21 +977,21 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			}
 			else if(TutorialState == "start_event_adventure_3")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_3");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_3");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 			else if(TutorialState == "start_event_adventure_4")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_4");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("start_event_adventure_4");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 			else if(TutorialState == "new_campaign_available")
 			{
 				AllowInteractionAfterSelectingNewCampaign();
-				UserData.Instance.CompletedProtipTutorialStates.Add("new_campaign_available");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("new_campaign_available");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 				// Finishing the new-campaign hint can immediately chain into the open_new_campaign
 				// hint for the campaign now shown.
@@ -999,8 +999,8 @@ namespace CrusadersGame.Dialogs.CampaignMap
 			}
 			else if(TutorialState == "open_new_campaign")
 			{
-				UserData.Instance.CompletedProtipTutorialStates.Add("open_new_campaign");
-				UserData.Instance.isDirty = true;
+				CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Add("open_new_campaign");
+				CrusadersGame.User.UserData.Instance.isDirty = true;
 				ClearTutorialState();
 			}
 		}

@@ -112,7 +112,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
         };
 
         // Add in the default buttons
-        SetBottomContextMenu(contextMenuData, showDefaultActions: true);
+        SetBottomContextMenu(contextMenuData, true);
         addChild(bottomContextMenu);
       }
     }
@@ -158,7 +158,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
       // null cost.
       if (selectedAdventure.EventID != null)
       {
-        var eventHandler = UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value);
+        var eventHandler = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value);
         if (selectedAdventure.EventTokenCost.Value > eventHandler.EventToken.UserCount)
         {
           GameDialogs.Instance.ShowPrettyMessageBox("You do not have enough "
@@ -181,7 +181,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
     void AdventureStarted(bool success)
     {
-      UserData.Instance.ResetHandler.NewObjectiveSelected();
+      CrusadersGame.User.UserData.Instance.ResetHandler.NewObjectiveSelected();
       if (OnNewObjectiveStarted != null)
       {
         OnNewObjectiveStarted.Invoke();
@@ -249,7 +249,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
       // 820 - 328 - 4 = 488 wide and 600 - 16 = 584 high, which is the space right of the divider.
       var width = FixedWidth - (int)(FixedWidth * DividerOffset) - BorderPadding / 2;
       var height = FixedHeight - (2 * BorderPadding);
-      detailsPanel.Init(def, background: false, showCampaignName: false, panelWidth: width, panelHeight: height, userCampaignDefs: mapDialog.UserCampaignDefs);
+      detailsPanel.Init(def, false, width: width, height: height, campaignsForRequirements: mapDialog.UserCampaignDefs);
     }
 
     public void CloseClicked()
@@ -501,11 +501,11 @@ namespace CrusadersGame.Dialogs.CampaignMap
             {
               // Delegate to the start button if it's available
               if (GamepadManager.Instance.SelectedElement is LocationAdventureListItem
-                  && UserData.Instance.ObjectiveHandler.CurrentAdventure == null
+                  && CrusadersGame.User.UserData.Instance.ObjectiveHandler.CurrentAdventure == null
                   && !selectedAdventure.Locked
                   && (selectedAdventure.Repeatable || !selectedAdventure.PreviouslyCompleted)
                   && (selectedAdventure.EventID == null
-                      || selectedAdventure.EventTokenCost.Value <= UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value).EventToken.UserCount))
+                      || selectedAdventure.EventTokenCost.Value <= CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(selectedAdventure.EventID.Value).EventToken.UserCount))
               {
                 GamepadManager.Instance.AddControlsLock();
                 detailsPanel.StartClicked();
