@@ -222,6 +222,7 @@ public class GameManager : MonoBehaviour
     protected virtual void GameUpdate() {
 
         Drawable.DoQueuedFrameEvents();
+        BestHTTP.HTTPManager.OnUpdate();
 
     #if UNITY_EDITOR || UNITY_STANDALONE
         if(CrusadersGame.GameSettings.ADMIN && Input.GetKeyDown(KeyCode.KeypadPlus)){
