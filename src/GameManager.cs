@@ -288,7 +288,7 @@ public class GameManager : MonoBehaviour
                 EnterFrameManager.Instance.EnterFrame(realFrameRate, timeMult);
                 mouseUpdater.Update(timeMult);
             } catch (Exception e) {
-                CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace);
+                CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace, null);
             }
         }
         else {
@@ -316,7 +316,7 @@ public class GameManager : MonoBehaviour
     }
 
     static void EnterFrameException(Exception e){
-        if(CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace)){
+        if(CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace, null)){
             if(CrusadersGame.GameSettings.ADMIN){
                 CrusadersGame.Dialogs.GameDialogs.Instance.ShowLoadingError(e.Message + "\n" + e.StackTrace);
             }

@@ -13,12 +13,12 @@ namespace UnityGameEngine.Core
     {
         private static volatile MouseUpdater _instance;
         private static object _lock = new object();
-        private Display.OrthoCamera camera;
+        private UnityGameEngine.Display.OrthoCamera camera;
 
-        private Display.Drawable lastClicked;
-        private Display.Drawable mouseDownObject;
-        private Display.Drawable lastTarget;
-        private Display.Drawable myPrevTarget;
+        private UnityGameEngine.Display.Drawable lastClicked;
+        private UnityGameEngine.Display.Drawable mouseDownObject;
+        private UnityGameEngine.Display.Drawable lastTarget;
+        private UnityGameEngine.Display.Drawable myPrevTarget;
 
         float mouseDownTime;
         public float ClickThreshold = 15.0f;
@@ -43,7 +43,7 @@ namespace UnityGameEngine.Core
         public event MouseEventHandler MouseClick;
         public event MouseWheelEventHandler MouseScrollWheel;
 
-        private Display.Drawable mouseOverObject;
+        private UnityGameEngine.Display.Drawable mouseOverObject;
 
         public static Vector2 MousePos = new Vector2();
         public System.Action<Vector2> MousePreUpdate;
@@ -75,7 +75,7 @@ namespace UnityGameEngine.Core
         /// <summary>
         /// High-density displays double ClickThreshold from 15 to 30.
         /// </summary>
-        public void SetCamera(Display.OrthoCamera camera)
+        public void SetCamera(UnityGameEngine.Display.OrthoCamera camera)
         {
             if (Display.HighDensityDisplay)
             {
@@ -84,7 +84,7 @@ namespace UnityGameEngine.Core
             this.camera = camera;
         }
 
-        public Display.Drawable MouseOverTarget
+        public UnityGameEngine.Display.Drawable MouseOverTarget
         {
             get
             {
@@ -306,12 +306,12 @@ namespace UnityGameEngine.Core
 
 
 
-            Display.Drawable mouseOverTarget = null;
+            UnityGameEngine.Display.Drawable mouseOverTarget = null;
             // Hit testing runs only while pressed or on the release frame. Otherwise the previous
             // target is reused, so hover changes only during a press.
             if (this.buttonPressed || newMouseUp || Input.GetMouseButton(0))
             {
-                mouseOverTarget = Display.Drawable.Root.GetTopDrawableUnderCoord((int)newMx, (int)newMy);
+                mouseOverTarget = UnityGameEngine.Display.Drawable.Root.GetTopDrawableUnderCoord((int)newMx, (int)newMy);
             }
             else
             {
@@ -321,7 +321,7 @@ namespace UnityGameEngine.Core
             // Scroll wheel events
             if (scrollDelta != 0.0f)
             {
-                Display.Drawable drawable = Display.Drawable.Root.GetTopScrollWheelDrawableUnderCoord((int)newMx, (int)newMy);
+                UnityGameEngine.Display.Drawable drawable = UnityGameEngine.Display.Drawable.Root.GetTopScrollWheelDrawableUnderCoord((int)newMx, (int)newMy);
                 if (drawable != null)
                     drawable.Events.FireMouseWheel(scrollDelta);
 
@@ -379,7 +379,7 @@ namespace UnityGameEngine.Core
                                 MouseClick(MousePos);
                             // Container clicks bubble from the target itself up through every
                             // parent to the root.
-                            for (Display.Drawable container = mouseOverTarget; container != null; container = container.Parent)
+                            for (UnityGameEngine.Display.Drawable container = mouseOverTarget; container != null; container = container.Parent)
                             {
                                 container.Events.FireContainerMouseClick();
                             }
@@ -398,7 +398,7 @@ namespace UnityGameEngine.Core
             {
                 // Cleared before firing exit, so exit always fires before the new target's over
                 // event.
-                Display.Drawable args = mouseOverObject;
+                UnityGameEngine.Display.Drawable args = mouseOverObject;
                 mouseOverObject = null;
                 if (args.Events != null)
                 {
@@ -428,10 +428,10 @@ namespace UnityGameEngine.Core
         public struct TouchData
         {
             public Vector2 StartPosition;
-            public Display.Drawable StartDrawable;
-            public Display.Drawable CurrentDrawable;
+            public UnityGameEngine.Display.Drawable StartDrawable;
+            public UnityGameEngine.Display.Drawable CurrentDrawable;
             public float TimeElapsed;
-            public TouchData(Vector2 startPos, Display.Drawable startDrawable)
+            public TouchData(Vector2 startPos, UnityGameEngine.Display.Drawable startDrawable)
             {
                 this.StartPosition = startPos;
                 this.StartDrawable = startDrawable;
@@ -459,9 +459,9 @@ namespace UnityGameEngine.Core
                     Vector2 tPosition = new Vector2();
                     tPosition.x = (t.position.x / camScale);
                     tPosition.y = camera.resolution.y - (t.position.y / camScale);
-                    Display.Drawable target = null;
+                    UnityGameEngine.Display.Drawable target = null;
 
-                    target = Display.Drawable.Root.GetTopDrawableUnderCoord((int)tPosition.x, (int)tPosition.y);
+                    target = UnityGameEngine.Display.Drawable.Root.GetTopDrawableUnderCoord((int)tPosition.x, (int)tPosition.y);
 
                     // query the dictionary for the fingerId
                     // if its not there, then we need to add things -
@@ -506,7 +506,7 @@ namespace UnityGameEngine.Core
                             {
                                 if (target != data.CurrentDrawable)
                                 {
-                                    Display.Drawable previousDrawable = data.CurrentDrawable;
+                                    UnityGameEngine.Display.Drawable previousDrawable = data.CurrentDrawable;
 
                                     data.CurrentDrawable = null;
                                     if (previousDrawable.Events != null)
@@ -550,7 +550,7 @@ namespace UnityGameEngine.Core
                                     target.Events.FireMouseClick();
                                     if (MouseClick != null)
                                         MouseClick(MousePos);
-                                    for (Display.Drawable container = target; container != null; container = container.Parent)
+                                    for (UnityGameEngine.Display.Drawable container = target; container != null; container = container.Parent)
                                     {
                                         container.Events.FireContainerMouseClick();
                                     }

@@ -413,7 +413,7 @@ namespace UnityGameEngine.Dialogs
             this.UILayer.removeChild(this.toolTipBG);
         }
 
-        public Dialog ShowMessageBox(string message, string okText, string closeText, Action<bool> callbackFunction = null, int? width = null, int? height = null, bool overLayer = false)
+        public MessageBox ShowMessageBox(string message, string okText, string closeText, Action<bool> callbackFunction = null, int? width = null, int? height = null, bool overLayer = false)
         {
             // Centred on its current size, before Show receives the new width and height.
             MessageBox dialog = (MessageBox)GetDialog("UnityGameEngine.Dialogs.MessageBox", overLayer ? UseLayer.Over : UseLayer.Dialogs);
@@ -483,6 +483,11 @@ namespace UnityGameEngine.Dialogs
                 exceptionLogDialog.Show(newException);
             }
             return exceptionLogDialog;
+        }
+
+        public T GetDialog<T>(UseLayer layer = UseLayer.Dialogs) where T : Dialog
+        {
+            return (T)GetDialog(typeof(T).FullName, layer);
         }
 
         public Dialog GetDialog(string className, UseLayer layer = UseLayer.Dialogs)

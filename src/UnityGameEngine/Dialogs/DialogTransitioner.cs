@@ -31,7 +31,7 @@ namespace UnityGameEngine.Dialogs
         /// <summary>
         /// Blank transition in method.
         /// </summary>
-        public virtual void TransitionIn(Action transitionInFinished)
+        public virtual void TransitionIn(Action transitionInFinished = null)
         {
            
         }

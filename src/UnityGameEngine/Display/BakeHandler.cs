@@ -137,7 +137,7 @@ namespace UnityGameEngine.Display {
                         // counting.
                         currSecondsToRebake = -1;
 						currentFramesUntilRebake = -1;
-						parentDrawable.BakeLiveEffects (false, onlySelf: false);
+						parentDrawable.BakeLiveEffects (false);
 					} else {
                         if (showLog) {
                             Debug.Log ("BakeHandler::  " + parentDrawable.GetGameObjectName () + " setting currseconds to" + maxSecondsToRebake);

@@ -12,6 +12,11 @@ namespace UnityGameEngine.Display
 {
 	public class Drawable : IAnimationActor
 	{
+		/// <summary>
+		/// Text alignments for SetText.
+		/// </summary>
+		public const string AlignLeft = "left", AlignCenter = "center";
+
 		public enum SortMode
 		{
 			Index,
@@ -2093,7 +2098,7 @@ namespace UnityGameEngine.Display
 				lastAvatarRequest.Playing = false;
 		}
 
-		public void gotoAndPlay(int frame, PlayMode playMode = PlayMode.Forwards)
+		public void gotoAndPlay(int frame = 0, PlayMode playMode = PlayMode.Forwards)
 		{
 			SetFrame(frame);
 			play(playMode);

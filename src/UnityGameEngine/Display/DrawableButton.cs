@@ -488,7 +488,7 @@ namespace UnityGameEngine.Display
 		{
 			// ConstrainText forces centre alignment and centres on the text area width instead of
 			// the text's own width.
-			this.text.SetText(text, font, ConstrainText ? "center" : align, lineSpacing: lineSpacing);
+			this.text.SetText(text, font, ConstrainText ? "center" : align, spacing: lineSpacing);
 			var w = ConstrainText ? this.text.TextAreaWidth : this.text.TextWidth;
 			this.text.X = this.TextOffsetX + ((this.background.Width - w) / 2.0f);
 			this.text.Y = this.TextOffsetY + ((this.background.Height - this.text.TextHeight) / 2.0f);
@@ -505,7 +505,7 @@ namespace UnityGameEngine.Display
 				// The area width is copied before SetText so the shadow wraps the same way as the
 				// text.
 				shadow.TextAreaWidth = this.text.TextAreaWidth;
-				this.shadow.SetText(text, font, ConstrainText ? "center" : align, lineSpacing: lineSpacing);
+				this.shadow.SetText(text, font, ConstrainText ? "center" : align, spacing: lineSpacing);
 				this.shadow.X = this.text.X + this.ShadowOffsetX;
 				this.shadow.Y = this.text.Y + this.ShadowOffsetY;
 			}

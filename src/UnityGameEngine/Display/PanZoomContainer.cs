@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
-using UnityGameEngine.Display.DrawableProperties.Masked;
+using static UnityGameEngine.Display.DrawableProperties.Masked;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display.DrawableProperties;
 

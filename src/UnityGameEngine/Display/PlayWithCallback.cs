@@ -61,7 +61,7 @@ namespace UnityGameEngine.Display
 					Done(true, false);
 					return;
 				}
-				if (g.Graphic.LoadStatus == LoadStatus.UNLOADED)
+				if (g.Graphic.LoadStatus == GraphicDef.LoadState.None)
 				{
 					// Removing before adding keeps a repeated wait from subscribing twice.
 					graphicDef.OnChange -= GraphicChanged;

@@ -460,7 +460,7 @@ namespace UnityGameEngine.Display
 				byte m1 = (byte)((maskLayer % (int) Math.Pow (2, MaterialParameters.InnerMask_NumBits)) << MaterialParameters.OuterMask_NumBits);
 				byte m2 = (byte)(maskedInfo.Layer % (int) Math.Pow (2, MaterialParameters.OuterMask_NumBits));
 				parameters.MaskLayer = (byte)(m1 | m2);
-				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskedType.Inside ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
+				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskType.Mask ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
 				parameters.ReadMask = MaterialParameters.OuterMask_BitMask;
 				parameters.WriteMask = MaterialParameters.InnerMask_BitMask;
 
@@ -479,7 +479,7 @@ namespace UnityGameEngine.Display
 			else if(maskedInfo.Masked && (int)maskedInfo.Level == 0) {
 				//depth 0		Drawing Masked object (Outer)
 				parameters.MaskLayer = (byte) (maskedInfo.Layer % (int) Math.Pow(2, MaterialParameters.OuterMask_NumBits) );
-				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskedType.Inside ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
+				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskType.Mask ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
 				// Depth 0 compares only the outer bits. Inside uses Equal and outside uses
 				// NotEqual.
 				parameters.ReadMask = MaterialParameters.OuterMask_BitMask;
@@ -490,7 +490,7 @@ namespace UnityGameEngine.Display
 			else if(maskedInfo.Masked && maskedInfo.Level == DrawableProperties.Masked.MaskLevel.InnerMask) {
 				//depth 1		Drawing Mask of Masked object last frame
 				parameters.MaskLayer = (byte)((maskedInfo.Layer % (int) Math.Pow (2, MaterialParameters.InnerMask_NumBits)) << MaterialParameters.OuterMask_NumBits);
-				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskedType.Inside ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
+				parameters.MaskCompOp = maskedInfo.Type == DrawableProperties.Masked.MaskType.Mask ? UnityEngine.Rendering.CompareFunction.Equal : UnityEngine.Rendering.CompareFunction.NotEqual;
 				// Depth 1 compares only the inner bits, which the nested mask branch above shifted
 				// into place.
 				parameters.ReadMask = MaterialParameters.InnerMask_BitMask;

@@ -209,7 +209,7 @@ namespace UnityGameEngine.GamePad
 
         private void OnDialogOpenOrClosed(UnityGameEngine.Dialogs.Dialog dialog, UnityGameEngine.Dialogs.DialogManager.TransitionType type)
         {
-            if (type == UnityGameEngine.Dialogs.DialogManager.TransitionType.OpenTransition)
+            if (type == UnityGameEngine.Dialogs.DialogManager.TransitionType.Shown)
             {
                 // Fire event change focus
                 PushOwner(dialog);

@@ -158,7 +158,7 @@ namespace UnityGameEngine.GamePad
 		/// <returns>The engaged.</returns>
 		/// <param name="axis">Left or right analog stick.</param>
 		/// <param name="mode">Axis as Button chosen operation.</param>
-		public Vector2 AnalogStickEngaged(GamepadAxis axis, GamepadAxisMode mode)
+		public Vector2 AnalogStickEngaged(GamepadAxis axis, GamepadAxisMode mode = GamepadAxisMode.Sustain)
 		{
 			// Zero means not engaged in every mode.
 			Vector2 axisEngaged = Vector2.zero;

@@ -191,7 +191,7 @@ namespace UnityGameEngine.GamePad
                 GamepadSelectorWheelItem itemDrawable = itemPool.GetNextObject();
                 holder.addChild(itemDrawable);
                 activeItems.Add(itemDrawable);
-                itemDrawable.SetMasked(BASE_MASK + i, DrawableProperties.Masked.MaskLevel.OuterMask, DrawableProperties.Masked.MaskType.Mask);
+                itemDrawable.SetMasked(BASE_MASK + i, UnityGameEngine.Display.DrawableProperties.Masked.MaskLevel.OuterMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
                 itemDrawable.Greyscale = !currentDetails.Enabled;
                 itemDrawable.X = currentCenterPoint.x;
                 itemDrawable.Y = currentCenterPoint.y;

@@ -8,7 +8,7 @@ namespace UnityGameEngine.Utilities
     /// Holds an item's data and position. The display object is borrowed from getDrawable only
     /// while shown and handed back by Remove, so X and Y persist across borrows.
     /// </summary>
-    public class RecycledScrollItem<TData, TClip> where TClip : Display.Drawable
+    public class RecycledScrollItem<TData, TClip> where TClip : UnityGameEngine.Display.Drawable
     {
         public delegate TClip DrawableSource(TData data);
         public delegate void ReturnDrawable(TClip returned);
@@ -22,7 +22,7 @@ namespace UnityGameEngine.Utilities
         private float y;
         private float x;
 
-        private Display.Drawable parentScrollPane;
+        private UnityGameEngine.Display.Drawable parentScrollPane;
 
         private TClip currentDrawable;
 

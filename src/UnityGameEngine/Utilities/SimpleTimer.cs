@@ -55,7 +55,7 @@ namespace UnityGameEngine.Utilities {
 			Start(time, callback, loop);
 		}
 
-		public void Start(float time, SimpleTimerTick callback, bool loop = false) {
+		public void Start(float time, SimpleTimerTick callback = null, bool loop = false) {
 			hasTime = true;
 			this.loop = loop;
 			OnFinish = callback;
