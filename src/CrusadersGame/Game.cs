@@ -109,6 +109,7 @@ namespace CrusadersGame {
 			UserData.Instance.GameRef = this;
 
 			hotKeyManager = new HotKeyManager();
+			razerManager = new RazerManager();
 
 			loadingScreen = new LoadingScreen(this, screenController);
 			loadingScreen.Show();
