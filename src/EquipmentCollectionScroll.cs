@@ -140,7 +140,7 @@ public class EquipmentCollectionScroll : Drawable
 
             loot[hero][row, col] = lootDef;
         }
-        List<LootDef> inv = UserData.Instance.LootHandler.InventoryLoot;
+        List<LootDef> inv = CrusadersGame.User.UserData.Instance.LootHandler.InventoryLoot;
         // Ownership is then marked from the user's inventory, by Count > 0.
         foreach (LootDef lootDef in inv)
         {

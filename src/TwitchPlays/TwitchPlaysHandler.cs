@@ -1,3 +1,4 @@
+using CrusadersGame;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.CampaignMap;
 using CrusadersGame.Dialogs.Inventory;

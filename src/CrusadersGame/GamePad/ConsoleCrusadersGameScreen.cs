@@ -808,7 +808,7 @@ namespace CrusadersGame.GamePad
                     break;
                 case AreaDirection.PREV:
                     UserOptions.AutoProgressManualToggle(false);
-                    gameController.Area.GotoPrevArea();
+                    gameController.Area.GotoPrevArea(true);
                     break;
             }
         }

@@ -253,7 +253,7 @@ namespace CrusadersGame.GamePad
             {
                 case 0: // new hero in a slot already, this is just a swap... just do it
 
-                    for (int i = 0; i < this.controller.Formation.Slots.Length; i++)
+                    for (int i = 0; i < this.controller.Formation.Slots.Count; i++)
                     {
                         FormationSlot slot = this.controller.Formation.Slots[i];
                         if (slot.HasHero && slot.GetHero() == newHero)
@@ -268,7 +268,7 @@ namespace CrusadersGame.GamePad
 
                 case 1:
 
-                    for (int i = 0; i < this.controller.Formation.Slots.Length; i++)
+                    for (int i = 0; i < this.controller.Formation.Slots.Count; i++)
                     {
                         FormationSlot slot = this.controller.Formation.Slots[i];
                         if (slot.HasHero && slot.GetHero() == newHero)

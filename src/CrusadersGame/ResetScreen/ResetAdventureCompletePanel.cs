@@ -105,7 +105,7 @@ namespace CrusadersGame.ResetScreen
 
             string postfix = " {Complete!}";
             Color tint = new Color(0f, 1f, 0f);
-            if (!UserData.Instance.ResetHandler.WasLastResetObjectiveComplete())
+            if (!CrusadersGame.User.UserData.Instance.ResetHandler.WasLastResetObjectiveComplete())
             {
                 postfix = " {Incomplete!}";
                 tint = new Color(1f, 0f, 0f);
@@ -155,11 +155,11 @@ namespace CrusadersGame.ResetScreen
 
         public void ShowRewards()
         {
-            List<AdventureRewardData> rewards = UserData.Instance.ResetHandler.GetLastResetObjectiveRewards();
+            List<AdventureRewardData> rewards = CrusadersGame.User.UserData.Instance.ResetHandler.GetLastResetObjectiveRewards();
 
             // The reward box appears only for a completed objective with a non-empty reward list.
             // Otherwise the sequence goes straight to the stats.
-            if (UserData.Instance.ResetHandler.WasLastResetObjectiveComplete() && rewards.Count > 0)
+            if (CrusadersGame.User.UserData.Instance.ResetHandler.WasLastResetObjectiveComplete() && rewards.Count > 0)
             {
                 addChild(objectiveRewardBox);
                 objectiveRewardBox.Go(1f, rewards, ShowStats);

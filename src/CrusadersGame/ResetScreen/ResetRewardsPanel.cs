@@ -65,15 +65,15 @@ namespace CrusadersGame.ResetScreen
         public void CounterComplete()
         {
             addChild(objectiveBox);
-            objectiveBox.Go(1f, AdventureDef, UserData.Instance.ResetHandler.WasLastResetObjectiveComplete(), ObjectiveComplete);
+            objectiveBox.Go(1f, AdventureDef, CrusadersGame.User.UserData.Instance.ResetHandler.WasLastResetObjectiveComplete(), ObjectiveComplete);
         }
 
         public void ObjectiveComplete()
         {
-            List<AdventureRewardData> rewards = UserData.Instance.ResetHandler.GetLastResetObjectiveRewards();
+            List<AdventureRewardData> rewards = CrusadersGame.User.UserData.Instance.ResetHandler.GetLastResetObjectiveRewards();
 
             // The reward box appears only for a completed objective with a non-empty reward list.
-            if (UserData.Instance.ResetHandler.WasLastResetObjectiveComplete() && rewards.Count > 0)
+            if (CrusadersGame.User.UserData.Instance.ResetHandler.WasLastResetObjectiveComplete() && rewards.Count > 0)
             {
                 addChild(objectiveRewardBox);
                 objectiveRewardBox.Go(1f, rewards, RewardComplete);

@@ -11,7 +11,7 @@ using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.ResetScreen
 {
-	public class SoftResetScreen : GameScreen, IGamepadElementOwner
+	public class SoftResetScreen : UnityGameEngine.GameScreenController.GameScreen, IGamepadElementOwner
 	{
 		ResetBackground background;
 		ResetAdventureCompletePanel completePanel;

@@ -186,7 +186,7 @@ namespace CrusadersGame.TestScreen
                 // Slots 0-7 show graphic IDs 316-323, and the slot index is the wheel index.
                 details.Init(316 + i, GraphicFactory.Instance.GetGraphicDefByID(316 + i).Name);
 
-                GamepadSelectorWheelDetails gswd = new GamepadSelectorWheelDetails(details, details, i);
+                GamepadSelectorWheelDetails gswd = new GamepadSelectorWheelDetails(details, details, i, true);
 
                 gswd.SetCallbacks(WheelItemActivated, null, null);
 

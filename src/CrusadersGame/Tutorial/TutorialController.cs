@@ -19,7 +19,6 @@ using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Utilities;
-using Extensions = UnityGameEngine.Utilities.Extensions;
 
 namespace CrusadersGame.Tutorial
 {
@@ -129,7 +128,7 @@ namespace CrusadersGame.Tutorial
             AddConditionHandler("hero_ultimate_used", new HeroUltimateUsedCondition());
             AddConditionHandler("tutorial_state_just_completed", new TutorialStateJustCompletedCondition());
             AddConditionHandler("boss_chest_this_session", new BossChestThisSessionCondition());
-            AddConditionHandler("chest_open_screen", new DialogAvailable<OpenChestDialog>(dialog => dialog.state == OpenChestDialog.State.Select && DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs) == null));
+            AddConditionHandler("chest_open_screen", new DialogAvailable<OpenChestDialog>(dialog => dialog.state == OpenChestDialog.State.IDLE && DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs) == null));
             AddConditionHandler("has_any_chests", new HasAnyChestsCondition());
             AddConditionHandler("chest_opened", new ChestOpenedCondition());
             AddConditionHandler("hero_loot_gained", new HeroLootGainedCondition());
