@@ -111,7 +111,7 @@ namespace CrusadersGame.Dialogs
             this.def = def;
             responseButtons.UpdateTexts("Buy", "Cancel");
 
-            icon.SetSize(iconSize, iconSize, updateSize: false);
+            icon.SetSize(iconSize, iconSize);
             icon.SetGraphicByID(def.GraphicID, 1);
 
             // set up cost display
@@ -125,7 +125,7 @@ namespace CrusadersGame.Dialogs
             if (def.GemCost > 0)
             {
                 // Equal counts as affordable: 50 rubies against a cost of 50 allows the purchase.
-                bool hasEnoughRubies = UserData.Instance.RedRubies >= def.GemCost;
+                bool hasEnoughRubies = CrusadersGame.User.UserData.Instance.RedRubies >= def.GemCost;
 
                 costText.SetText("Cost " + def.GemCost.FormatBigNumber(), "Tiamat14", "left");
                 costText.Tint = hasEnoughRubies ? Color.yellow : Color.red; // tint if too gem poor
@@ -158,7 +158,7 @@ namespace CrusadersGame.Dialogs
                 DialogTransitionerExpand animator = (DialogTransitionerExpand)dt;
                 // The end position centres the box on screen: a 1920 wide screen gives (1920 -
                 // 380) / 2 = 770.
-                animator.SetValues((int)startX, (int)startY, (GameSettings.ScreenWidth - w) / 2, (GameSettings.ScreenHeight - h) / 2, animateWidth: false);
+                animator.SetValues((int)startX, (int)startY, (GameSettings.ScreenWidth - w) / 2, (GameSettings.ScreenHeight - h) / 2);
 
             }
 

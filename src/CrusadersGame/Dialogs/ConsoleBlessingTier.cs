@@ -62,7 +62,7 @@ namespace CrusadersGame.Dialogs {
             // Standard upgrades come first, then global ones. Other types are left out.
             // upgradeDefs and upgradeItems share indexes, which the axis handler relies on.
             foreach (ResetUpgradeDef def2 in tierDef.UpgradeDefs) {
-                if (def2.Type == ResetUpgradeDef.ResetUpgradeType.Standard) {
+                if (def2.Type == ResetUpgradeDef.ResetUpgradeType.ForCurrency) {
                     this.upgradeDefs.Add(def2);
                 }
             }
@@ -130,7 +130,7 @@ namespace CrusadersGame.Dialogs {
         private void SetTexts() {
             // The title's campaign name comes from the user's currency with the tier's
             // ResetCurrencyId, not from the currency passed to Init.
-            ResetCurrencyDef resetCurrencyByID = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(this.tierDef.ResetCurrencyId);
+            ResetCurrencyDef resetCurrencyByID = CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(this.tierDef.ResetCurrencyId);
             this.title.SetText(resetCurrencyByID.CampaignName + " - Tier " + this.tierDef.TierID + " Blessings", this.tierFont, "left", 1f);
             this.requirements.SetText(this.tierDef.GetRequirementsString(), this.requirementsFont, "left", 1f);
         }
