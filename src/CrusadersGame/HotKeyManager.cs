@@ -178,7 +178,7 @@ namespace CrusadersGame
 					pressed = true;
 					// Only normal heroes with a special are counted, ordered by seat. With heroes
 					// in seats 2, 5 and 7, key 2 picks seat 5.
-					var heroes = controller.Formation.Slots.Where(slot => slot.HasHero && slot.GetHero().Type == Def.UnitTypes.NORMAL && slot.GetHero().UltimateAttack != null).Select(slot => slot.GetHero()).OrderBy(h => h.Def.SeatID).ToList();
+					var heroes = controller.Formation.Slots.Where(slot => slot.HasHero && slot.GetHero().Type == GameScreen.Hero.HeroType.Hero && slot.GetHero().UltimateAttack != null).Select(slot => slot.GetHero()).OrderBy(h => h.Def.SeatID).ToList();
 					int ultimateNum;
 					if (key == KeyCode.Alpha0)
 						ultimateNum = 9;

@@ -318,11 +318,11 @@ namespace CrusadersGame.User
             {
                 // Soft Currencies
                 { "soft_currency_balance", user.ChestHandler.GetChestCount(
-                        ChestDef.ChestRarity.Rare, UserChestHandler.PackMode.AllChests) },
+                        UserChestHandler.BASE_JEWELED_CHEST_ID, UserChestHandler.PackMode.AllChests) },
                 { "soft_currency_bought", user.StatHandler.RareChestsBoughtPremium },
                 { "soft_currency_spent", 0 /* Handled in event */ },
                 { "soft_currency_earned", user.ChestHandler.GetChestCount(
-                        ChestDef.ChestRarity.Rare, UserChestHandler.PackMode.AllChests) - user.StatHandler.RareChestsBoughtPremium },
+                        UserChestHandler.BASE_JEWELED_CHEST_ID, UserChestHandler.PackMode.AllChests) - user.StatHandler.RareChestsBoughtPremium },
                 { "soft_currency_2_balance", user.RedRubies },
                 { "soft_currency_2_spent", user.RedRubiesSpent },
                 { "soft_currency_2_earned", user.RedRubies + user.RedRubiesSpent },

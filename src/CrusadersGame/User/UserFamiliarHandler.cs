@@ -42,7 +42,7 @@ namespace CrusadersGame.User
                 int count = 0;
                 for (int i = 0; i < Familiars.Count; i++)
                 {
-                    if (Familiars[i].Assignment == eFamiliarAssignment.NONE && Familiars[i].Owned)
+                    if (Familiars[i].Assignment == FamiliarDef.AssignmentType.None && Familiars[i].Owned)
                         count++;
                 }
 
@@ -54,7 +54,7 @@ namespace CrusadersGame.User
         {
             for (int i = 0; i < Familiars.Count; i++)
             {
-                if (Familiars[i].Assignment == eFamiliarAssignment.NONE && Familiars[i].Owned)
+                if (Familiars[i].Assignment == FamiliarDef.AssignmentType.None && Familiars[i].Owned)
                     return Familiars[i];
             }
 

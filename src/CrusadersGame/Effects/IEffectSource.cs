@@ -1,0 +1,9 @@
+namespace CrusadersGame.Effects
+{
+	/// <summary>
+	/// Something that effects come from.
+	/// </summary>
+	public interface IEffectSource : CrusadersGame.GameUtils.ICrusadersObject
+	{
+	}
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using CrusadersGame.Defs;
+using UnityGameEngine.Utilities;
+
+namespace CrusadersGame.User
+{
+	/// <summary>
+	/// The player's stats (kills, gold, areas, resets, flags), kept by name as numbers. The server's
+	/// snake_case keys ("monster_kills") are stored under the names the game reads ("MonsterKills");
+	/// a flag is 1 or 0. Every change is told through StatChanged and saved under "stats".
+	/// </summary>
+	public class UserStatHandler : UserDataHandler
+	{
+		private Dictionary<string, double> stats = new Dictionary<string, double>();
+		private HashSet<string> changedStats = new HashSet<string>();
+		private int adsWatchedSinceSave;
+
+		public UserStatHandler(UserData user) : base(user)
+		{
+		}
+
+		/// <summary>
+		/// "highest_area_completed_ever" gives "HighestAreaCompletedEver"; a name already in that
+		/// form is returned unchanged.
+		/// </summary>
+		public static string TranslateStatNameForBetterAccess(string statName)
+		{
+			return string.Concat(statName.Split('_').Where(part => part.Length > 0).Select(part => char.ToUpperInvariant(part[0]) + part.Substring(1)));
+		}
+
+		public double? TryGetStatValue(string statName)
+		{
+			double value;
+			return stats.TryGetValue(TranslateStatNameForBetterAccess(statName), out value) ? value : (double?)null;
+		}
+
+		/// <summary>
+		/// A stat never set reads as 0.
+		/// </summary>
+		public double GetStatValue(string statName)
+		{
+			return TryGetStatValue(statName) ?? 0;
+		}
+
+		private void SetStat(string statName, double value)
+		{
+			stats[statName] = value;
+			changedStats.Add(statName);
+			if (parentUser.ActiveCampaignData != null)
+				parentUser.ActiveCampaignData.EventDispatcher.FireStatChanged(statName);
+		}
+
+		public void UpdateStatByStatKey(string statKey, object value)
+		{
+			SetStat(TranslateStatNameForBetterAccess(statKey), Convert.ToDouble(value, CultureInfo.InvariantCulture));
+		}
+
+		public void UpdateStatsByStatKey(Dictionary<string, object> statValues)
+		{
+			foreach (var pair in statValues)
+			{
+				UpdateStatByStatKey(pair.Key, pair.Value);
+			}
+		}
+
+		public override void ReadData(Dictionary<string, object> data)
+		{
+			if (data.ContainsKey("stats"))
+			{
+				UpdateStatsByStatKey(SafeRead.DictStrObj(data, "stats"));
+				changedStats.Clear();
+			}
+		}
+
+		public override void AddSaveData(Dictionary<string, object> allData, bool includeAllData)
+		{
+			// Play time grows every frame without a change event, so it is always sent.
+			changedStats.Add("SecondsPlayed");
+			changedStats.Add("SecondsSinceReset");
+			allData["stats"] = (includeAllData ? stats.Keys : (IEnumerable<string>)changedStats)
+				.Where(stats.ContainsKey).ToDictionary(name => name, name => (object)stats[name]);
+		}
+
+		public override void SaveFinished(Dictionary<string, object> details)
+		{
+			changedStats.Clear();
+			adsWatchedSinceSave = 0;
+		}
+
+		public override void Update(float timeElapsed, bool isPaused)
+		{
+			stats["SecondsPlayed"] = SecondsPlayed + timeElapsed;
+			stats["SecondsSinceReset"] = SecondsSinceReset + timeElapsed;
+		}
+
+		public void RecordAdWatched()
+		{
+			adsWatchedSinceSave++;
+			SetStat("AdsWatched", GetStatValue("AdsWatched") + 1);
+		}
+
+		/// <summary>
+		/// Null when no ad was watched since the last save.
+		/// </summary>
+		public Dictionary<string, object> GetAdWatchSaveData()
+		{
+			if (adsWatchedSinceSave == 0)
+				return null;
+			return new Dictionary<string, object> { { "ads_watched", adsWatchedSinceSave } };
+		}
+
+		public void ObjectiveStatusUpdated()
+		{
+			SetStat("ObjectivesCompleted", parentUser.ObjectiveHandler.CountCompletedObjectives());
+		}
+
+		public int CountHeroLevels()
+		{
+			return parentUser.HeroHandler.Heroes.Where(hero => hero.Owned).Sum(hero => hero.Level);
+		}
+
+		public int GetChestsOpenedByType(int chestTypeID)
+		{
+			return (int)GetStatValue("ChestsOpenedType" + chestTypeID);
+		}
+
+		/// <summary>
+		/// The loot count never reads less than the loot the player owns.
+		/// </summary>
+		public void RunLootStatVerification()
+		{
+			int owned = parentUser.LootHandler.CurrentLoot.Count;
+			if (GetStatValue("LootAcquired") < owned)
+				SetStat("LootAcquired", owned);
+		}
+
+		public void UpdateLootAcquiredOffline(List<PremiumItemDef.PremiumItemLoot> loot)
+		{
+			SetStat("LootAcquired", GetStatValue("LootAcquired") + loot.Count);
+		}
+
+		private bool GetFlag(string statName) { return GetStatValue(statName) != 0; }
+		private void SetFlag(string statName, bool value) { SetStat(statName, value ? 1 : 0); }
+
+		public bool ForcedTutorialDone { get { return GetFlag("ForcedTutorialDone"); } set { SetFlag("ForcedTutorialDone", value); } }
+		public bool EverSetAutoprogress { get { return GetFlag("EverSetAutoprogress"); } set { SetFlag("EverSetAutoprogress", value); } }
+		public bool BuffInventoryShown { get { return GetFlag("BuffInventoryShown"); } set { SetFlag("BuffInventoryShown", value); } }
+		public bool AdBonusProtipSeen { get { return GetFlag("AdBonusProtipSeen"); } set { SetFlag("AdBonusProtipSeen", value); } }
+		public bool StrixRevived { get { return GetFlag("StrixRevived"); } set { SetFlag("StrixRevived", value); } }
+
+		public int Resets { get { return (int)GetStatValue("Resets"); } }
+		public int MonsterKills { get { return (int)GetStatValue("MonsterKills"); } }
+		public int TreasureChestsOpened { get { return (int)GetStatValue("TreasureChestsOpened"); } }
+		public int WipesThisReset { get { return (int)GetStatValue("WipesThisReset"); } }
+		public int EscortDeathsThisReset { get { return (int)GetStatValue("EscortDeathsThisReset"); } }
+		public int HeroUpgradesPurchasedThisReset { get { return (int)GetStatValue("HeroUpgradesPurchasedThisReset"); } }
+		public int RareChestsBoughtPremium { get { return (int)GetStatValue("RareChestsBoughtPremium"); } set { SetStat("RareChestsBoughtPremium", value); } }
+		public int RareGenericChestsBoughtPremium { get { return (int)GetStatValue("RareGenericChestsBoughtPremium"); } set { SetStat("RareGenericChestsBoughtPremium", value); } }
+		public int HighestAreaCompletedEver { get { return (int)GetStatValue("HighestAreaCompletedEver"); } }
+		public int HighestAreaCompletedOverAllCampaigns { get { return (int)GetStatValue("HighestAreaCompletedOverAllCampaigns"); } }
+		public int HighestAreaCompletedEverThisCampaign { get { return (int)GetStatValue("HighestAreaCompletedEverThisCampaign"); } set { SetStat("HighestAreaCompletedEverThisCampaign", value); } }
+		public uint LastChooseObjectiveTime { get { return (uint)GetStatValue("LastChooseObjectiveTime"); } }
+		public double GoldGained { get { return GetStatValue("GoldGained"); } }
+		public double HighestGoldHoarded { get { return GetStatValue("HighestGoldHoarded"); } }
+		public double SecondsPlayed { get { return GetStatValue("SecondsPlayed"); } }
+		public double SecondsSinceReset { get { return GetStatValue("SecondsSinceReset"); } }
+
+		public int ThisResetMonsterKills { get { return (int)GetStatValue("ThisResetMonsterKills"); } }
+		public int ThisResetBossKills { get { return (int)GetStatValue("ThisResetBossKills"); } }
+		public int ThisResetDistractionsClicked { get { return (int)GetStatValue("ThisResetDistractionsClicked"); } }
+		public int ThisResetSilverChestsFound { get { return (int)GetStatValue("ThisResetSilverChestsFound"); } }
+		public int ThisResetGoldChestsFound { get { return (int)GetStatValue("ThisResetGoldChestsFound"); } }
+		public int ThisResetGemsEarned { get { return (int)GetStatValue("ThisResetGemsEarned"); } }
+		public double ThisResetDamageDealt { get { return GetStatValue("ThisResetDamageDealt"); } }
+		public double ThisResetDamageTaken { get { return GetStatValue("ThisResetDamageTaken"); } }
+		public double ThisResetDamageHealed { get { return GetStatValue("ThisResetDamageHealed"); } }
+	}
+}
