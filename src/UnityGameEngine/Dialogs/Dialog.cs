@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Corale.Colore.Razer.Keyboard;
-using Corale.Colore.Razer.Keyboard.Effects;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;

@@ -29,7 +29,10 @@ namespace UnityGameEngine.Display
 		
 		public abstract bool CanCombine { get; }
 		
-		public abstract T Combine(T parent, T child);
+		/// <summary>
+		/// Called only when CanCombine is true; properties that never combine keep the child's value.
+		/// </summary>
+		public virtual T Combine(T parent, T child) { return child; }
 		
 		public abstract DrawableInheritedProperty<T> FromDrawable(Drawable clip);
 		public abstract T DefaultValue { get; }
