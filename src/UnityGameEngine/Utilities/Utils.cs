@@ -1080,7 +1080,7 @@ namespace UnityGameEngine.Utilities
 		/// <summary>
 		/// Rotates counterclockwise about the origin.
 		/// </summary>
-		public static UnityEngine.Vector2 RotatePoint(UnityEngine.Vector2 point, float radians)
+		public static UnityEngine.Vector2 RotatePoint(this UnityEngine.Vector2 point, float radians)
 		{
 			float outX = UnityEngine.Mathf.Cos(radians);
 			float outY = UnityEngine.Mathf.Sin(radians);
