@@ -606,8 +606,8 @@ namespace CrusadersGame.GameScreen
 
 		private double CalculateGoldMultiplier()
 		{
-			// An additive adjustment replaces the effect chain entirely, giving 1 + value.
-			if (currentRules.GoldBonusAdjustmentChange != null && currentRules.GoldBonusAdjustmentChange.Type == GameRules.GoldBonusAdjustment.AdjustmentType.Additive)
+			// A set adjustment replaces the effect chain entirely, giving 1 + value.
+			if (currentRules.GoldBonusAdjustmentChange != null && currentRules.GoldBonusAdjustmentChange.Type == GameRules.GoldBonusAdjustment.AdjustmentType.Set)
 			{
 				return 1.0 + currentRules.GoldBonusAdjustmentChange.Value;
 			}

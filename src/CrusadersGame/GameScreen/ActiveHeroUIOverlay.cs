@@ -60,9 +60,9 @@ namespace CrusadersGame.GameScreen
             attackMask.SetMask(MaskOffsetStart + 0);
             healthMask.SetMask(MaskOffsetStart + 1);
             shieldMask.SetMask(MaskOffsetStart + 2);
-            attackBar.SetMaskedBy(attackMask, DrawableProperties.Masked.MaskType.Mask);
-            healthBar.SetMaskedBy(healthMask, DrawableProperties.Masked.MaskType.Mask);
-            shieldBar.SetMaskedBy(shieldMask, DrawableProperties.Masked.MaskType.Mask);
+            attackBar.SetMaskedBy(attackMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
+            healthBar.SetMaskedBy(healthMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
+            shieldBar.SetMaskedBy(shieldMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace CrusadersGame.GameScreen
 
             addChild(bar);
             // The bar shows only inside barMask, whose width TimerStep resizes.
-            bar.SetMaskedBy(barMask, DrawableProperties.Masked.MaskType.Mask);
+            bar.SetMaskedBy(barMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             addChild(powerupText);
 

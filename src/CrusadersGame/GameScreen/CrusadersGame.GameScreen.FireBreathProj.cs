@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
-using CrusadersGame.Game;
+using static CrusadersGame.Game;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityEngine;
 

@@ -2,7 +2,7 @@ using System;
 using UnityGameEngine.Core;
 using UnityGameEngine.Utilities;
 using UnityGameEngine.Display;
-using CrusadersGame.Game;
+using static CrusadersGame.Game;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityEngine;
 

@@ -94,7 +94,7 @@ namespace CrusadersGame.GameScreen {
                 {
                     overlayTintMasked = true;
                     overlayTintHolder.addChildAt(overlayTintMask, 0);
-                    overlayTintDrawable.SetMaskedBy(overlayTintMask, DrawableProperties.Masked.MaskType.Cutout);
+                    overlayTintDrawable.SetMaskedBy(overlayTintMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Cutout);
                 }
 
                 foreach(var cutout in overlayCutoutSlots.Values)

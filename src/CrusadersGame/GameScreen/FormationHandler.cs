@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityGameEngine.Core;
+using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.User;
 

@@ -2280,7 +2280,7 @@ namespace CrusadersGame.GameScreen {
 			double clkDmg = effects.GetEffectChainValue("hero_click_damage_mod", origDefClickDamage, check);
 			// Only click-type heroes scale click damage by XP and disenchant. Example: 100 ×
 			// EXPMult 3 × DisenchantMult 2 gives 600.
-			if (def.HeroDamage == HeroDef.DamageType.Click) {
+			if (def.HeroDamage == HeroDef.DamageType.CLK) {
 				clkDmg *= EXPMult * DisenchantMult;
 			}
 			return Math.Max(0, clkDmg);

@@ -118,7 +118,7 @@ namespace CrusadersGame.GameScreen
 				var graphic = GraphicFactory.Instance.GetGraphicDefByName(generatedPortraitName);
 				// Reuses a portrait already generated for this graphic and size. Otherwise it
 				// loads the sprite, and the load callback builds the portrait.
-				if (graphic.LoadStatus != GraphicLoadHelper.LoadStatus.NotLoaded)
+				if (graphic.LoadStatus != GraphicDef.LoadState.None)
 				{
 					portraitDrawable.SetGraphicDef(graphic);
 				}
@@ -221,7 +221,7 @@ namespace CrusadersGame.GameScreen
 			heroDrawable.Layer = OrthoCamera.RenderToTextureLayer;
 			Drawable.Root.addChild(heroDrawable);
 
-			heroDrawable.SetSequence(DefVersion.WALK, 0);
+			heroDrawable.SetSequence(hero.Def.AnimationFrames.Walk, 0);
 			heroDrawable.gotoAndStop(0);
 			heroDrawable.MatchToSprite();
 			var bounds = heroDrawable.GetBounds();

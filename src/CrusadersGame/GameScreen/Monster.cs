@@ -760,7 +760,7 @@ namespace CrusadersGame.GameScreen
         /// </summary>
         double CalculateMaxHealth()
         {
-            if (CurrentHealthRange.HealthType == MonsterDef.MonsterHealthType.DPS)
+            if (CurrentHealthRange.HealthType == MonsterDef.MonsterHealthType.Normal)
                 return effects.GetEffectChainValue("monster_dynamic_health_mod", CurrentHealthRange.MaxHealth,
                 new EffectKeyQueryParams(controller));
             return CurrentHealthRange.MaxHealth;           
@@ -884,7 +884,7 @@ namespace CrusadersGame.GameScreen
                     innerScale = 2;
                 }
             }
-            else if (CurrentHealthRange.HealthType == MonsterDef.MonsterHealthType.DPS &&
+            else if (CurrentHealthRange.HealthType == MonsterDef.MonsterHealthType.Normal &&
                 (monsterDef.OverrideHealthMultiplier ?? monsterDef.HealthMultiplier) > 30)
             {
                 maxwidth = MonsterHealthBar.DefaultBarWidth * 2f;
@@ -943,7 +943,7 @@ namespace CrusadersGame.GameScreen
             // monster is still waiting.
             if (currentHealthRangeIndex > 0)
                 needsToShow = true;
-            if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.DPS &&
+            if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.Normal &&
                 waitingMonsterKilled != true && waitingMonsterSpawned != true)
                 needsToShow = true;
             if (needsToShow)
@@ -1417,7 +1417,7 @@ namespace CrusadersGame.GameScreen
                 waitingMonsterSpawned = false;
                 if (currentHealthRangeIndex == 0)
                 {
-                    if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.DPS)
+                    if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.Normal)
                         healthBar.Show();
                 }
             }
@@ -1432,7 +1432,7 @@ namespace CrusadersGame.GameScreen
                 waitingMonsterKilled = false;
                 if (currentHealthRangeIndex == 0)
                 {
-                    if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.DPS)
+                    if (CurrentHealthRange.HealthType != MonsterDef.MonsterHealthType.Normal)
                         healthBar.Show();
                 }
                 if (monsterDef.WaitForMonsterDeath.ContainsKey("end_static_when_ready") && IsStaticMonster)

@@ -17,7 +17,7 @@ namespace CrusadersGame.GameScreen
             Speed = 700f;
         }
 
-        public override void Go(CrusadersGame.Controllers.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
+        public override void Go(CrusadersGame.GameScreen.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
         {
             base.Go(controller, target, parentClip, onDone);
             ImpactGraphicName = "Effect_FireballHit";

@@ -28,7 +28,7 @@ namespace CrusadersGame.GameScreen
             targetOffsetX = -15;
         }
 
-        public override void Go(CrusadersGame.Controllers.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
+        public override void Go(CrusadersGame.GameScreen.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
         {
             this.controller = controller;
             this.parentClip = parentClip;

@@ -24,7 +24,7 @@ namespace CrusadersGame.GameScreen
             Speed = 1200f;
         }
 
-        public override void Go(CrusadersGame.Controllers.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
+        public override void Go(CrusadersGame.GameScreen.CrusadersGameController controller, Target target, Drawable parentClip, Action onDone)
         {
             base.Go(controller, target, parentClip, onDone);
             // The line is re-initialised on every Go, with three segment graphics.

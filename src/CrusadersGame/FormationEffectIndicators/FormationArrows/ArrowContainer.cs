@@ -2,7 +2,7 @@ using Prime31;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CrusadersGame.GameScreen.Formation;
+using static CrusadersGame.GameScreen.Formation;
 using CrusadersGame.GameUtils;
 using UnityEngine;
 using UnityGameEngine.Core;

@@ -1,5 +1,5 @@
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Formation;
+using static CrusadersGame.GameScreen.Formation;
 using CrusadersGame.FormationEffectIndicators.FormationArrows;
 using UnityEngine;
 using UnityGameEngine.Core;

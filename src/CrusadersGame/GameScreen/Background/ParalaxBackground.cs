@@ -245,19 +245,19 @@ namespace CrusadersGame.GameScreen.Background
             GraphicDef gDef;
 
             gDef = GraphicFactory.Instance.GetGraphicDefByID(background.NearGraphicID);
-            if (gDef.LoadStatus == GraphicDef.LoadStatusType.Unloaded)
+            if (gDef.LoadStatus == GraphicDef.LoadState.None)
                 GraphicFactory.Instance.LoadGraphicDef(gDef);
             gDef = GraphicFactory.Instance.GetGraphicDefByID(background.MidGraphicID);
-            if (gDef.LoadStatus == GraphicDef.LoadStatusType.Unloaded)
+            if (gDef.LoadStatus == GraphicDef.LoadState.None)
                 GraphicFactory.Instance.LoadGraphicDef(gDef);
             gDef = GraphicFactory.Instance.GetGraphicDefByID(background.FarGraphicID);
-            if (gDef.LoadStatus == GraphicDef.LoadStatusType.Unloaded)
+            if (gDef.LoadStatus == GraphicDef.LoadState.None)
                 GraphicFactory.Instance.LoadGraphicDef(gDef);
             gDef = GraphicFactory.Instance.GetGraphicDefByID(background.FarNightGraphicID);
-            if (gDef.LoadStatus == GraphicDef.LoadStatusType.Unloaded)
+            if (gDef.LoadStatus == GraphicDef.LoadState.None)
                 GraphicFactory.Instance.LoadGraphicDef(gDef);
             gDef = GraphicFactory.Instance.GetGraphicDefByID(background.ForeGraphicID);
-            if (gDef.LoadStatus == GraphicDef.LoadStatusType.Unloaded)
+            if (gDef.LoadStatus == GraphicDef.LoadState.None)
                 GraphicFactory.Instance.LoadGraphicDef(gDef);
         }
 

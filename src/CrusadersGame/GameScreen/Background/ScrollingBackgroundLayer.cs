@@ -259,7 +259,7 @@ namespace CrusadersGame.GameScreen.Background
                 }
             }
 
-            DisplayList targetBgList = obj.GetAllChildren();
+            IEnumerable<Drawable> targetBgList = obj.GetAllChildren();
 
             HashSet<Drawable> foundDoodads = new HashSet<Drawable>();
             // Doodads are collected first because moving them into the holder below changes obj's

@@ -153,7 +153,7 @@ namespace CrusadersGame.GameScreen.Formations
 			mask.SetMask(layerId);
 
 			graphic.ClearMasked();
-			graphic.SetMaskedBy(mask, DrawableProperties.Masked.MaskType.Mask);
+			graphic.SetMaskedBy(mask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
 			// Hover uses the wedge quad, not only the drawn bounds.
 			this.AdditionalMousePoly = polyTest;
@@ -201,7 +201,7 @@ namespace CrusadersGame.GameScreen.Formations
 			addChild(stackContainer);
 
 			graphicMask.SetMask(4);
-			stackContainer.SetMaskedBy(graphicMask, DrawableProperties.Masked.MaskType.Mask);
+			stackContainer.SetMaskedBy(graphicMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 		}
 
 		public override void AddBubble(FormationSlotEffectIndicator bubble)

@@ -11,7 +11,7 @@ using UnityGameEngine.GamePad;
 
 using CrusadersGame.User;
 using CrusadersGame.Defs;
-using CrusadersGame.GameUtils.UIConstants;
+using static CrusadersGame.GameUtils.UIConstants;
 using CrusadersGame.GameScreen.VisualEffects;
 using CrusadersGame.Dialogs.OpenChest;
 using CrusadersGame.Effects;
@@ -134,7 +134,7 @@ namespace CrusadersGame.GameScreen.Loot
             if (GameSettings.IsConsole)
                 iconMask.SetMask(17);
 
-            icon.SetMaskedBy(iconMask, DrawableProperties.Masked.MaskType.Mask);
+            icon.SetMaskedBy(iconMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             // Add order is draw order: mask before icon, then text above the icon.
             backgroundHolder.addChild(background);
@@ -350,7 +350,7 @@ namespace CrusadersGame.GameScreen.Loot
                     }
                     else
                     {
-                        UserData ud = UserData.Instance;
+                        UserData ud = CrusadersGame.User.UserData.Instance;
                         IEffectSource source = lootDef.CardEffectSource;
                         // A LootDef source is replaced by a copy whose Gild matches this card's
                         // shininess, so the descriptions reflect the card's gild. Each call makes
@@ -1105,7 +1105,7 @@ namespace CrusadersGame.GameScreen.Loot
                 /// </summary>
                 private LootDef GetDuplicateLootDef()
                 {
-                    Hero duplicatedItemHero = UserData.Instance.HeroHandler.GetHeroByID(lootDef.CardHeroID);
+                    Hero duplicatedItemHero = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroByID(lootDef.CardHeroID);
 
                     if (duplicatedItemHero == null)
                     {
@@ -1239,7 +1239,7 @@ namespace CrusadersGame.GameScreen.Loot
                 public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
                 {
                     if (button == GamepadButton.A &&
-                        mode == GamepadButtonMode.RELEASED &&
+                        mode == GamepadButtonMode.Up &&
                         !flipped)
                     {
                         // The card leaves gamepad navigation before flipping, so it cannot be

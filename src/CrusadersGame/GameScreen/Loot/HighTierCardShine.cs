@@ -39,7 +39,7 @@ namespace CrusadersGame.GameScreen.Loot
 				maskLayer = 15;
 
 			shineMask.SetMask(maskLayer);
-			brightLine.SetMaskedBy(shineMask, DrawableProperties.Masked.MaskType.Mask);
+			brightLine.SetMaskedBy(shineMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
 			Layout();
 		}

@@ -147,7 +147,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 
                 popUpItems[i].Y = newY;
                 if (newSequenceItem.Type == CinematicDef.CinematicSequenceItemType.Hero ||
-                    newSequenceItem.Type == CinematicDef.CinematicSequenceItemType.Narrator)
+                    newSequenceItem.Type == CinematicDef.CinematicSequenceItemType.NPC)
                 {
                     ++speechShownCount;
                 }
@@ -399,7 +399,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         {
             // Once finished, input is swallowed, so B cannot start another fade.
             if (finished) return true;
-            if (mode == GamepadButtonMode.Press)
+            if (mode == GamepadButtonMode.Down)
             {
                 switch (button)
                 {

@@ -250,7 +250,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         {
             // Input is consumed but ignored while the box is opening or closing.
             if (boxTween.Active) return true;
-            if (mode == GamepadButtonMode.Press)
+            if (mode == GamepadButtonMode.Down)
             {
                 switch (button)
                 {

@@ -7,7 +7,7 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 
 using CrusadersGame.Defs;
-using CrusadersGame.GameUtils.UIConstants;
+using static CrusadersGame.GameUtils.UIConstants;
 
 namespace CrusadersGame.GameScreen.UIComponents
 {

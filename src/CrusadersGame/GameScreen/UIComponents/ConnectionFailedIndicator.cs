@@ -56,7 +56,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             // Don't let them spam the retry button
             this.retryTimer.Start(60.0f, this.RenableRetry);
 
-            UserData.Instance.ForceSave(this.Saved);
+            CrusadersGame.User.UserData.Instance.ForceSave(this.Saved);
         }
 
         private void RenableRetry()

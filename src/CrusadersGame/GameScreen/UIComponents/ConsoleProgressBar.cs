@@ -24,7 +24,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             }
             this.addChild(this.progressBar);
             this.progressBar.NineRect = new Rect(0.2f, 0.5f, 0.8f, 0.501f);
-            this.progressBar.SetMaskedBy(this.progressFill, DrawableProperties.Masked.MaskType.Mask);
+            this.progressBar.SetMaskedBy(this.progressFill, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             this.addChild(this.progressBarMask);
             this.progressBarMask.NineRect = new Rect(0.2f, 0.5f, 0.8f, 0.501f);
@@ -34,7 +34,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             // they stay on top. The border is added last of all.
             this.removeChild(this.progressFillGlow);
             this.addChild(this.progressFillGlow);
-            this.progressFillGlow.SetMaskedBy(this.progressBarMask, DrawableProperties.Masked.MaskType.Mask);
+            this.progressFillGlow.SetMaskedBy(this.progressBarMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             this.removeChild(this.progressTextShadow);
             this.addChild(this.progressTextShadow);

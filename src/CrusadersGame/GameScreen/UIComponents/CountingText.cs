@@ -121,7 +121,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             this.Tint = target > animationStartValue ? ValueUpColor : ValueDownColor;
             
             // Sounds play only while the game is unpaused. The tint still changes either way.
-            if (UserData.Instance.ActiveCampaignData.GameController.Paused == false)
+            if (CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController.Paused == false)
             {
                 //play a sound
                 if (target > animationStartValue)

@@ -74,7 +74,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 
             // The familiars button appears at construction only after the "familiars" tutorial
             // state; otherwise ShowFamiliarButton must be called later.
-            if (UserData.Instance.CompletedProtipTutorialStates.Contains("familiars"))
+            if (CrusadersGame.User.UserData.Instance.CompletedProtipTutorialStates.Contains("familiars"))
                 ShowFamiliarButton();
 
             // Stores -1, -1 as the last size. The background width comes from button widths, not

@@ -169,7 +169,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             achievementNotification.RemoveFromParent();
             welcomeBackNotification.RemoveFromParent();
 
-            if (notificationDef.Type == NotificationDef.NotificationType.LevelUp)
+            if (notificationDef.Type == NotificationDef.NotificationType.Upgrade)
             {
                 contentsClip.addChild(upgradeNotification);
                 upgradeNotification.Init(notificationDef.Upgrade, () => { Clicked(null); });

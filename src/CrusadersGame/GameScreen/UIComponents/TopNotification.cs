@@ -42,7 +42,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             // Subscribes at most once per instance, since Init may run again on the same card.
             if (def.NotificationType == StackDisplayNotificationDef.StackDisplayNotificationType.Event && !addedListeners)
             {
-                UserData.Instance.EventDispatcher.EventTokensChanged += OnEventTokensChanged;
+                CrusadersGame.User.UserData.Instance.EventDispatcher.EventTokensChanged += OnEventTokensChanged;
                 addedListeners = true;
             }
 

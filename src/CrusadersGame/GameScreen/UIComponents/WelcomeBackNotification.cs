@@ -400,7 +400,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 
 		public bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{

@@ -72,7 +72,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			// A zero vector stays zero after Normalize, so the previous rotation is kept.
 			if (line.magnitude > 0) {
 				double angle = Math.Atan2(-line.y, line.x);
-				angle /= MathUtils.DegToRad;
+				angle /= Mathf.Deg2Rad;
 
 				if (line.x < 0) {
 					angle += 180;

@@ -72,7 +72,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			upgradeBarBG.NineRect = Drawable.DefaultNineRect;
 			levelUpgradeBar.NineRect = Drawable.DefaultNineRect;
 
-			iconGraphic.SetGraphicByName("Icon_ClickDamage", Scale.FROM_HEIGHT);
+			iconGraphic.SetGraphicByName("Icon_ClickDamage");
 
 			titleText.SetColors(null, new Color(0.2f,0.2f,0.2f,0.7f));
 			dmgText.SetColors(null, new Color(0.2f, 0.2f, 0.2f, 0.7f));

@@ -7,7 +7,7 @@ using CrusadersGame.GameScreen.UIComponents.TopBar.ObjectiveProgress;
 using CrusadersGame.GameScreen.VisualEffects;
 using UnityGameEngine.Utilities;
 using CrusadersGame.GameScreen.UIComponents.BottomBar;
-using CrusadersGame.GamePad.ConsoleCrusadersGameScreen;
+using static CrusadersGame.GamePad.ConsoleCrusadersGameScreen;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.HeroDialog;
 

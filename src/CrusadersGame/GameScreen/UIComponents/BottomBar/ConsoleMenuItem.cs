@@ -179,7 +179,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
         public virtual bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if ((mode == GamepadButtonMode.Pressed) && (button == GamepadButton.A))
+            if ((mode == GamepadButtonMode.Down) && (button == GamepadButton.A))
             {
                 // activate is only assigned in Init, so Init must have run before A presses
                 // arrive.

@@ -452,7 +452,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         public virtual bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
             // up & down button press.
-            if (mode == GamepadButtonMode.OnDown)
+            if (mode == GamepadButtonMode.Down)
             {
                 // button A 
                 if (button == GamepadButton.A)

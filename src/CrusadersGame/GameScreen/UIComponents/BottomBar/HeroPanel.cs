@@ -423,7 +423,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 clickDamageBox = new ClickDamageBox(gameController);
             }
             clickDamageBox.Layout(itemWidth, itemHeight);
-            clickDamageBox.SetMaskedBy(panelMask, DrawableProperties.Masked.MaskType.Mask);
+            clickDamageBox.SetMaskedBy(panelMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
             clickDamageBox.Init(activeCampaignData, activeCampaignData.Gold);
             clickDamageBox.AttachChangeListener(activeCampaignData);
 
@@ -528,7 +528,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
             activeBoxes.Add(heroBox);
 
-            heroBox.SetMaskedBy(panelMask, DrawableProperties.Masked.MaskType.Mask);
+            heroBox.SetMaskedBy(panelMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
             if (heroBox.Hero == null)
             {
                 heroBox.OnBeginDragHero = BeginDragHero;

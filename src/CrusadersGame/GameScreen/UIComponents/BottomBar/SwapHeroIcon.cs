@@ -122,7 +122,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		private void ShowSwapPanel()
 		{
 			// The panel gets every hero at this seat, owned or not.
-			List<Hero> heroes = UserData.Instance.HeroHandler.GetHeroesBySeatID( hero.Def.SeatID );
+			List<Hero> heroes = CrusadersGame.User.UserData.Instance.HeroHandler.GetHeroesBySeatID( hero.Def.SeatID );
 			
 			DialogManager.Instance.GetUILayer().addChild( swapPanel );
 			swapPanel.Show( controller, hero, heroes);

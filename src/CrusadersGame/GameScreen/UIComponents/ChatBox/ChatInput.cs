@@ -41,7 +41,7 @@ namespace CrusadersGame.GameScreen.UIComponents.ChatBox
             addChild(mask);
             addChild(textfieldReplacement);
             mask.SetMask(10);
-            textfieldReplacement.SetMaskedBy(mask, DrawableProperties.Masked.MaskType.Mask);
+            textfieldReplacement.SetMaskedBy(mask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
             mask.MouseEnabled = false;
             this.textfieldReplacement.MouseEnabled = false;
             this.background.Events.MouseClick += delegate

@@ -60,7 +60,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
             // The glow copy of the icon is masked by the cooldown overlay. UpdateMaskLayer repeats
             // these two calls in the same order when the layer changes.
             cooldownMask.SetMask(maskLayer);
-            iconGlow.SetMaskedBy(cooldownMask, DrawableProperties.Masked.MaskType.Mask);
+            iconGlow.SetMaskedBy(cooldownMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             iconGlow.Alpha = 0.35f;
             
@@ -112,7 +112,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
         {
             maskLayer = layer;
             cooldownMask.SetMask(maskLayer);
-            iconGlow.SetMaskedBy(cooldownMask, DrawableProperties.Masked.MaskType.Mask);
+            iconGlow.SetMaskedBy(cooldownMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
         }
 
         public void Update()

@@ -41,7 +41,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			
 			// Only the part of contents inside dropdownMask is drawn, so moving contents.X from
 			// backgroundWidth to 0 shows the panel sliding in.
-			contents.SetMaskedBy(dropdownMask, DrawableProperties.Masked.MaskType.Mask);
+			contents.SetMaskedBy(dropdownMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 			dropdownMask.SetMask(DrawableMask.MaskTypes.NativeMask);
 			dropdownMask.GetSprite().SetAsBox(410,500,Color.white,Color.white);
 			contents.addChild(detailsPanel);

@@ -393,7 +393,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 			eventBuffNotificationStack.Init(gameController);
 			activeBuffBar.Init(activeCampaignData.UserData,gameController);
 	
-			if (!UserData.Instance.StatHandler.BuffInventoryShown && UISettings.ShowBuffSelectButton)
+			if (!CrusadersGame.User.UserData.Instance.StatHandler.BuffInventoryShown && UISettings.ShowBuffSelectButton)
 			{
 				removeChild(buffButton);
 			}

@@ -123,7 +123,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
                 prestigeGlow.StopGlow();
             }
 
-            UserData.Instance.ResetHandler.ShowSoftResetWarningDialog();
+            CrusadersGame.User.UserData.Instance.ResetHandler.ShowSoftResetWarningDialog();
         }
 
         private void ChestsClicked()

@@ -150,7 +150,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.ObjectiveProgress
 		private void ShowCampaignSelectDialog()
 		{
 			toolTip.Hide();
-			GameDialogs.Instance.ShowCampaignMapDialog(controller, UserData.Instance.ObjectiveHandler, null, true);
+			GameDialogs.Instance.ShowCampaignMapDialog(controller, CrusadersGame.User.UserData.Instance.ObjectiveHandler, null, true);
 		}
 
         /// <summary>
