@@ -148,7 +148,7 @@ namespace CrusadersGame.GameScreen
             return waitingSpawnsByMonsterId.GetValueOrDefault(monsterId, 0);
         }
 
-        protected void SpawnMonster(MonsterDef monsterDef, double delay)
+        protected void SpawnMonster(MonsterDef monsterDef, double delay = 0)
         {
             if (monsterDef == null)
                 return;

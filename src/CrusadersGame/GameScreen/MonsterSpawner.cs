@@ -104,8 +104,8 @@ namespace CrusadersGame.GameScreen
 
         public void SpawnMonster(MonsterGenerator     monsterGenerator,
                                  Defs.MonsterDef      monsterDef,
-                                 double               delay,
-                                 Action <Monster>     onSpawned)
+                                 double               delay = 0,
+                                 Action <Monster>     onSpawned = null)
         {
             // A delay of zero or less spawns the monster within this call.
             if (delay > 0)
