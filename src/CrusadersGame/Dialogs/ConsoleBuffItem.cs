@@ -56,7 +56,7 @@ namespace CrusadersGame.Dialogs
             this.addChild(highlightMask);
             highlightMask.SetMask(53);
             this.addChild(iconHighlight);
-            iconHighlight.SetMaskedBy(highlightMask, DrawableProperties.Masked.MaskType.Mask);
+            iconHighlight.SetMaskedBy(highlightMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             this.addChild(nameText);
             this.addChild(effectText);
@@ -131,7 +131,7 @@ namespace CrusadersGame.Dialogs
             nameText.SetText(eventHandler.Name, nameFont, "center");
 
             Hero hero = controller.ActiveCampaignData.HeroHandler.GetHeroByID(heroDef.ID);
-            EffectDescription desc = new EffectDescription(controller, hero);
+            EffectDescription desc = new EffectDescription(controller, hero, EffectDescription.DescriptionType.Normal);
 
             // A hero with no entry in EffectsByCrusader gets an empty effect line. Several effects
             // are joined with no separator.
