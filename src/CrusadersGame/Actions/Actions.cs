@@ -1,6 +1,8 @@
+using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using System;
+using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Actions
 {

@@ -1,4 +1,4 @@
-using CrusadersGame.GameScreen.Background.BackgroundEffectRegion;
+using static CrusadersGame.GameScreen.Background.BackgroundEffectRegion;
 using System.Collections.Generic;
 using UnityGameEngine.Data;
 using UnityGameEngine.Utilities;

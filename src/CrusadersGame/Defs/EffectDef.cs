@@ -92,7 +92,7 @@ namespace CrusadersGame.Defs
 			ReadDataForSingleEffectString(effectString, data);
 		}
 
-		public static EffectDef GetEffectDefFromString(string effectString, Dictionary<string, object> data)
+		public static EffectDef GetEffectDefFromString(string effectString, Dictionary<string, object> data = null)
 		{
 			// A string under "effect_string" in the data takes precedence over the effectString
 			// argument.

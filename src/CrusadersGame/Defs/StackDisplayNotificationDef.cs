@@ -17,7 +17,8 @@ namespace CrusadersGame.Defs
             Golden,
             Event,
             Sale,
-            Friend
+            Friend,
+            Countdown
         };
         public int count;
 

@@ -6,7 +6,7 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Utilities;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Target;
+using static CrusadersGame.GameScreen.Target;
 
 namespace CrusadersGame.Effects
 {

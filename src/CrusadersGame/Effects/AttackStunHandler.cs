@@ -1,5 +1,5 @@
 using CrusadersGame.GameScreen;
-using CrusadersGame.GameScreen.Target;
+using static CrusadersGame.GameScreen.Target;
 
 namespace CrusadersGame.Effects
 {

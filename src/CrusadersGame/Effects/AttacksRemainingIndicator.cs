@@ -83,7 +83,7 @@ namespace CrusadersGame.Effects
 				graphicDef = GraphicFactory.Instance.GetGraphicDefByID(graphicId);
 				// If the graphic is not loaded yet, the frame is set again once loading finishes.
 				// Loaded ignores a def that has since been replaced.
-				if(graphicDef.LoadStatus == GraphicDef.Status.Init)
+				if(graphicDef.LoadStatus == GraphicDef.LoadState.None)
 				{
 					graphicDef.OnLoaded += Loaded;
 				}

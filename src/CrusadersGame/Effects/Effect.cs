@@ -511,7 +511,7 @@ namespace CrusadersGame.Effects {
 
             CalculateBonus();
             UpdateAdditionalEffects();
-            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Always : ActiveCampaignData.AnimateDPSMode.Never);
+            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace CrusadersGame.Effects {
         private void GlobalTimerHit() {
             UnapplyEffectHandlers();
             ApplyEffectHandlers(false);
-            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Always : ActiveCampaignData.AnimateDPSMode.Never);
+            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
         }
 
         /// <summary>
@@ -564,7 +564,7 @@ namespace CrusadersGame.Effects {
                 additionalEffects.Clear();
             }
 
-            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Always : ActiveCampaignData.AnimateDPSMode.Never);
+            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
         }
 
         /// <summary>
@@ -1114,7 +1114,7 @@ namespace CrusadersGame.Effects {
                 handler.UpdateActiveEffectKeyHandlersBonus(bonusMult, bonusAdditive);
             }
 
-            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Always : ActiveCampaignData.AnimateDPSMode.Never);
+            ActiveCampaign.DisplayValuesUpdated(def.HasDPSEffects ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 
             FireDescriptionUpdated();
 

@@ -738,13 +738,13 @@ namespace CrusadersGame.Effects
 			RemoveMatchingEffectKey();
 			CreateTransferEffectKey();
 			AddMatchingEffectKey();
-			controller.ActiveCampaignData.DisplayValuesUpdated(parentEffectKeyHandler.Def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.PlayerDPS : ActiveCampaignData.AnimateDPSMode.Default);
+			controller.ActiveCampaignData.DisplayValuesUpdated(parentEffectKeyHandler.Def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.Default);
 		}
 
 		private void TimeUp()
 		{
 			controller.ActiveCampaignData.RemoveEffectKey(this);
-			controller.ActiveCampaignData.DisplayValuesUpdated(parentEffectKeyHandler.Def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.PlayerDPS : ActiveCampaignData.AnimateDPSMode.Default);
+			controller.ActiveCampaignData.DisplayValuesUpdated(parentEffectKeyHandler.Def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.Default);
 		}
 
 		public void AddTimerAction(float time, EffectKeyTimedAction action)
@@ -1275,7 +1275,7 @@ namespace CrusadersGame.Effects
 			string retStr = null;
 			// The text is built only when the def shows a bonus, the additive bonus is positive,
 			// or the params force it. Otherwise the result is null.
-			if (parentEffectKeyHandler.Def.BonusDisplay != EffectKeyDef.EffectKeyDisplay.None || BonusAdditive > 0 || ParentEffectKeyHandler.EffectKeyParams.ForceShowBonus) {
+			if (parentEffectKeyHandler.Def.BonusDisplay != EffectKeyDef.BonusDisplayType.None || BonusAdditive > 0 || ParentEffectKeyHandler.EffectKeyParams.ForceShowBonus) {
 				if (parentEffectKeyHandler.Def.Key == "store_dps_for_clk_dmg") {
 					retStr = CrusadersGameDataSet.Instance.GetTextDefineByKey("stored_clk") + ": " + Utils.FormatBigNumber(controller.ActiveCampaignData.StoredClick);
 				} else if (!isApplied) {

@@ -1701,7 +1701,7 @@ namespace CrusadersGame.Effects {
 				    var formation = query.Controller.Formation;
 				    foreach (var slotDef in formation.Def.ProcessTargetsFromKey(formation, targetKey, slot)) {
 						var targetSlot = formation.Slots[slotDef.SlotID];
-						if (targetSlot.HasHero && targetSlot.GetHero().Type == HeroType.Crusader) {
+						if (targetSlot.HasHero && targetSlot.GetHero().Type == Hero.HeroType.Hero) {
 							// Each targeted Crusader subtracts reduce, with a floor of 0 at every
 							// step.
 							amount = Math.Max(0, amount - reduce);
@@ -1922,7 +1922,7 @@ namespace CrusadersGame.Effects {
 		    if (query.Controller != null) {
 			    // Counts Crusader heroes in the formation that are not alive.
 			    return query.Controller.Formation.Slots.Count(s => s.HasHero 
-			                                                       && s.GetHero().Type == HeroType.Crusader 
+			                                                       && s.GetHero().Type == Hero.HeroType.Hero 
 			                                                       && !s.GetHero().Alive) * amount;
 		    }
 

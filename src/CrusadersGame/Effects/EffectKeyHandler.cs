@@ -446,7 +446,7 @@ namespace CrusadersGame.Effects
 
 			if (withEvent)
 			{
-				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 			}
 		}
 
@@ -493,7 +493,7 @@ namespace CrusadersGame.Effects
 			int newIntervalCount = (int)Math.Floor(parent.Controller.Area.TimeSinceLastClickOrAreaStart / updateInterval);
 			if (newIntervalCount != lastIntervalCount)
 			{
-				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 				UpdateBonusDesc(timeElapsed);
 				lastIntervalCount = newIntervalCount;
 			}
@@ -519,7 +519,7 @@ namespace CrusadersGame.Effects
 					key.AmountUpdated();
 			}
 
-			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 			parent.FireDescriptionUpdated();
 
 			if (OnAbilityEffectAmountUpdated != null)
@@ -628,7 +628,7 @@ namespace CrusadersGame.Effects
 					{
 						// Only crusader heroes are scored. An unknown stat or check also rejects
 						// the slot.
-						if (!slot.HasHero || slot.GetHero().Type != HeroType.Crusader)
+						if (!slot.HasHero || slot.GetHero().Type != Hero.HeroType.Hero)
 							return false;
 
 						int heroScore = 0;
@@ -883,7 +883,7 @@ namespace CrusadersGame.Effects
 				{
 					if (!target.GetHero().Alive && !effectKeyParams.TargetDeadHeroes)
 						allow = false;
-					if (target.GetHero().Type != HeroType.Crusader && !effectKeyParams.TargetEscorts)
+					if (target.GetHero().Type != Hero.HeroType.Hero && !effectKeyParams.TargetEscorts)
 						allow = false;
 				}
 				else if (!effectKeyParams.TargetEmptySlots)
@@ -1200,7 +1200,7 @@ namespace CrusadersGame.Effects
 		{
 			RemoveEffectsFromTargets();
 
-			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 		}
 
 		private void SetupEffectKey(EffectKey effectKey)
@@ -1234,7 +1234,7 @@ namespace CrusadersGame.Effects
 		{
 			AddEffectToTargets();
 
-			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+			parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 		}
 		#endregion
 
@@ -1708,7 +1708,7 @@ namespace CrusadersGame.Effects
 						if (stackCount == maxStacks && parent.Def.IsFormationAbility)
 							parent.ActiveCampaign.EventDispatcher.FireFormationAbilityStacksMaxed(parent);
 
-						parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+						parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 					}
 
 					if (effectKeyDuration != null)
@@ -1735,7 +1735,7 @@ namespace CrusadersGame.Effects
 			{
 				AddEffectToTargets();
 
-				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.SlowAnimate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
+				parent.ActiveCampaign.DisplayValuesUpdated(def.IsDPSEffect ? ActiveCampaignData.AnimateDPSMode.Animate : ActiveCampaignData.AnimateDPSMode.DontAnimate);
 			}
 		}
 		#endregion

@@ -32,7 +32,7 @@ namespace CrusadersGame.Effects
 				return (int)value;
 			case EffectKeyDef.ParamType.String:
 				return string.Empty + value;
-			case EffectKeyDef.ParamType.Float:
+			case EffectKeyDef.ParamType.Double:
 			default:
 				return value;
 			}

@@ -80,7 +80,7 @@ namespace CrusadersGame.Effects
 
         void AttackingMonstersChanged(FormationSlot t, FormationSlot.AttackingMonsterChangeType type)
         {
-            if (type == FormationSlot.AttackingMonsterChangeType.Added)
+            if (type == FormationSlot.AttackingMonsterChangeType.MonsterStartedAttacking)
             {
                 AddTime(addTime);
             }

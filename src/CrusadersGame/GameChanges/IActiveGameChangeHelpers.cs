@@ -16,9 +16,9 @@ namespace CrusadersGame.GameChanges
                 (change as IManualActiveGameChange).HandleAreaChanged(areaLevel);
             }
 
-            if (change is IChangeByArea)
+            if (change is GameRules.IChangeByArea)
             {
-                IChangeByArea areaChange = change as IChangeByArea;
+                GameRules.IChangeByArea areaChange = change as GameRules.IChangeByArea;
                 if (areaChange.SetNewAreaAndCheckForChange(areaLevel))
                 {
                     // Remove first so the reapplied effects don't stack on top of the old ones.
@@ -33,9 +33,9 @@ namespace CrusadersGame.GameChanges
 
         public static void InitializeEffects(this IActiveGameChange change, CrusadersGameController controller)
         {
-            if (change is IChangeByArea)
+            if (change is GameRules.IChangeByArea)
             {
-                IChangeByArea areaChange = change as IChangeByArea;
+                GameRules.IChangeByArea areaChange = change as GameRules.IChangeByArea;
                 // Record the starting area before the first apply, so a later AreaChanged to that
                 // same area won't rebuild. The result is ignored because effects are applied
                 // unconditionally below.

@@ -39,7 +39,7 @@ namespace CrusadersGame.GameChanges
 
                 foreach (FormationSlot s in controller.Formation.Slots)
                 {
-                    if (s.HasHero && s.GetHero().Type == HeroDef.HeroType.Hero && s.GetHero().Alive)
+                    if (s.HasHero && s.GetHero().Type == Hero.HeroType.Hero && s.GetHero().Alive)
                     {
                         Hero h = s.GetHero();
                         // Example: MaxHealth 1000 at 5 percent gives 50 damage. With 40 block that

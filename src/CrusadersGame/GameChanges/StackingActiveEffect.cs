@@ -213,7 +213,7 @@ namespace CrusadersGame.GameChanges
 			// nothing.
 			foreach(FormationSlot slot in this.controller.Formation.Slots)
 			{
-				if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Main)
+				if (slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero)
 				{
 					if (!this.heroStackCount.ContainsKey(slot.GetHero()) || this.heroStackCount[ slot.GetHero()] < this.maxStacks)
 					{
