@@ -413,7 +413,7 @@ namespace UnityGameEngine.Dialogs
             this.UILayer.removeChild(this.toolTipBG);
         }
 
-        public MessageBox ShowMessageBox(string message, string okText, string closeText, Action<bool> callbackFunction = null, int? width = null, int? height = null, bool overLayer = false)
+        public MessageBox ShowMessageBox(string message, string okText = "OK", string closeText = "Close", Action<bool> callbackFunction = null, int? width = null, int? height = null, bool overLayer = false)
         {
             // Centred on its current size, before Show receives the new width and height.
             MessageBox dialog = (MessageBox)GetDialog("UnityGameEngine.Dialogs.MessageBox", overLayer ? UseLayer.Over : UseLayer.Dialogs);

@@ -606,6 +606,11 @@ namespace UnityGameEngine.Display
 			SetAsBox((int)(rect.width * unit), (int)(rect.height * unit), screenTexture, false, new Rect(0, 0, 1, 1), Color.white, Color.white);
 		}
 		
+		public void SetAsBox(int width, int height)
+		{
+			SetAsBox(width, height, Color.white, Color.white);
+		}
+
 		public void SetAsBox(int width, int height, Color startColor, Color endColor)
 		{
 			SetAsBox(width, height, null, false, new Rect(), startColor, endColor);

@@ -55,7 +55,7 @@ namespace UnityGameEngine.GamePad
         /// Splits the plane into four 90-degree quadrants around up. Exact 45 and 135 boundaries go
         /// to Up and Down, and a zero vector gives None.
         /// </summary>
-        public static AxisDirection GetDirectionFromVector(Vector2 dir)
+        public static AxisDirection GetDirectionFromVector(this Vector2 dir)
         {
             if(dir == Vector2.zero)
             {

@@ -14,6 +14,16 @@ namespace UnityGameEngine.Utilities
 
         /* Lists */
 
+        /// <summary>
+        /// The short form of a list: "1,2,3" is read as three items and a lone value as one.
+        /// </summary>
+        private static List<object> ShortList(object value)
+        {
+            if (value is string)
+                return ((string)value).Split(',').Select(item => (object)item.Trim()).ToList();
+            return new List<object> { value };
+        }
+
         public static List<object> ListObject(this Dictionary<string, object> dict, string key)
         {
             List<object> list = null;
@@ -183,8 +193,15 @@ namespace UnityGameEngine.Utilities
         }
 
         public static List<string> ListString(this Dictionary<string, object> dict,
-            string key, string singularKey = null, bool withError = true)
+            string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
+            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
+            {
+                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
+                    return new List<string>();
+                if (shortList)
+                    return ListString(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
+            }
             List<string> list = null;
             try
             {
@@ -226,8 +243,15 @@ namespace UnityGameEngine.Utilities
         }
 
         public static List<int> ListInt(this Dictionary<string, object> dict,
-            string key, string singularKey = null, bool withError = true)
+            string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
+            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
+            {
+                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
+                    return new List<int>();
+                if (shortList)
+                    return ListInt(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
+            }
             try
             {
                 // Unlike ListString, singularKey is used only when key is absent. A plural value
@@ -260,8 +284,15 @@ namespace UnityGameEngine.Utilities
         }
 
         public static List<double> ListDouble(Dictionary<string, object> dict,
-            string key, string singularKey = null, bool withError = true)
+            string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
+            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
+            {
+                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
+                    return new List<double>();
+                if (shortList)
+                    return ListDouble(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
+            }
             try
             {
                 // Same rules as ListInt: singularKey is used only when key is absent.

@@ -51,7 +51,7 @@ namespace UnityGameEngine.Utilities {
 
 		}
 
-		public SimpleTimer(float time, SimpleTimerTick callback, bool loop = false) {
+		public SimpleTimer(float time, SimpleTimerTick callback = null, bool loop = false) {
 			Start(time, callback, loop);
 		}
 
