@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using UnityGameEngine.Core;
+using UnityGameEngine.Dialogs;
+using UnityGameEngine.Display;
+using UnityGameEngine.Utilities;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The engine keeps singletons (EnterFrameManager, DialogManager), so these run in one class, one at a time.
+    public class EngineTests
+    {
+        [Fact]
+        public void DrawableTreeKeepsChildrenInOrderAndPlacesThemUnderTheirParent()
+        {
+            var parent = new Drawable();
+            var a = new Drawable();
+            var b = new Drawable();
+            parent.addChild(a);
+            parent.addChild(b);
+            Assert.Equal(2, parent.NumChildren);
+            Assert.Same(parent, b.Parent);
+            Assert.Equal(new[] { 0, 1 }, new[] { parent.getChildIndex(a), parent.getChildIndex(b) });
+
+            parent.setChildIndex(b, 0);
+            Assert.Same(b, parent.getChildAt(0));
+            Assert.Same(a, parent.getChildAt(1));
+
+            parent.X = 100;
+            parent.Y = 40;
+            a.X = 25;
+            a.Y = 5;
+            Assert.Equal(125, a.ScreenX);
+            Assert.Equal(45, a.ScreenY);
+
+            parent.removeChild(a);
+            Assert.False(parent.contains(a));
+            Assert.False(a.HasParent);
+            Assert.Equal(1, parent.NumChildren);
+        }
+
+        [Fact]
+        public void EnterFrameManagerRunsCallbacksFromTheNextFrameUntilRemoved()
+        {
+            var efm = EnterFrameManager.Instance;
+            object scaled = new object(), real = new object(), late = new object();
+            var seen = new List<string>();
+            efm.Add(scaled, t => seen.Add("scaled " + t));
+            efm.Add(real, t =>
+            {
+                seen.Add("real " + t);
+                efm.Add(late, u => seen.Add("late " + u));
+            }, true);
+
+            efm.EnterFrame(0.5f, 1f);
+            Assert.Equal(new[] { "scaled 0.5", "real 1" }, seen);
+
+            seen.Clear();
+            efm.Remove(real);
+            efm.EnterFrame(0.25f, 2f);
+            Assert.Contains("scaled 0.25", seen);
+            Assert.Contains("late 0.25", seen);
+            Assert.DoesNotContain(seen, s => s.StartsWith("real"));
+
+            efm.Remove(scaled);
+            efm.Remove(late);
+            seen.Clear();
+            efm.EnterFrame(1f, 1f);
+            Assert.Empty(seen);
+        }
+
+        [Fact]
+        public void SimpleTweenSkipsItsFirstFrameThenReachesTheEndOnTime()
+        {
+            var values = new List<float>();
+            int finished = 0;
+            var tween = new SimpleTween((float v) => values.Add(v), SimpleTween.EaseLinear, 0, 10, 1f);
+            tween.OnFinish = () => finished++;
+
+            EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+            Assert.Empty(values);
+            EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+            Assert.Equal(5f, values[0], 3);
+            Assert.True(tween.Active);
+            EnterFrameManager.Instance.EnterFrame(0.75f, 0.75f);
+            Assert.Equal(10f, values[1], 3);
+            Assert.False(tween.Active);
+            EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+            Assert.Equal(2, values.Count);
+            Assert.Equal(1, finished);
+        }
+
+        [Fact]
+        public void DialogManagerOpensADialogAndReusesItOnceClosed()
+        {
+            var manager = DialogManager.Instance;
+            manager.SetUILayer(new Drawable());
+            manager.SetOverLayer(new Drawable());
+            int before = manager.ActiveDialogCount;
+
+            MessageBox box = manager.ShowMessageBox("Hello", "OK", "Close");
+            Assert.True(box.Active);
+            Assert.Equal(before + 1, manager.ActiveDialogCount);
+            Assert.Same(box, manager.GetTopDialog());
+
+            box.Hide(true);
+            Assert.False(box.Active);
+            Assert.Equal(before, manager.ActiveDialogCount);
+            Assert.Same(box, manager.GetDialog<MessageBox>());
+        }
+
+        [Fact]
+        public void SafeReadReadsGoodValuesAndFallsBackOnBadOnes()
+        {
+            var data = new Dictionary<string, object>
+            {
+                { "n", 42L }, { "d", 2.5 }, { "flag", true }, { "name", "crusader" },
+                { "ids", new List<object> { 1L, 2L, 3L } }, { "word", "x" }, { "inner", new Dictionary<string, object> { { "k", 1L } } },
+            };
+            Assert.Equal(42, data.Int("n"));
+            Assert.Equal(2.5, data.Double("d"));
+            Assert.Equal(42.0, data.Double("n"));
+            Assert.True(data.Bool("flag"));
+            Assert.Equal("crusader", data.GetString("name"));
+            Assert.Equal(new List<int> { 1, 2, 3 }, data.ListInt("ids"));
+            Assert.Equal(1, data.DictStrObj("inner").Int("k"));
+
+            Assert.Equal(0, data.Int("missing"));
+            Assert.Equal(0, data.Int("word"));
+            Assert.Equal(0.0, data.Double("missing"));
+            Assert.False(data.Bool("n"));
+            Assert.Equal(string.Empty, data.GetString("missing"));
+            Assert.Empty(data.ListInt("word"));
+            Assert.Empty(data.DictStrObj("missing"));
+        }
+    }
+}
