@@ -1,6 +1,8 @@
 // Part of the stand-in for the Unity engine: components, behaviours and the script base class MonoBehaviour.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("UnityPlayer")]
@@ -28,19 +30,23 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        /// <summary>Calls the message method (Awake, Start, Update, OnGUI, …) that this script or a base class declares, public or not.</summary>
+        static readonly Dictionary<(Type, string, int), MethodInfo> messages = new Dictionary<(Type, string, int), MethodInfo>();
+
+        /// <summary>Calls the message method (Awake, Start, Update, OnGUI, …) that this script or a base class declares, public or not; false if there is none.</summary>
         internal bool Call(string message, params object[] args)
         {
-            for (var t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+            var key = (GetType(), message, args.Length);
+            if (!messages.TryGetValue(key, out var m))
             {
-                var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Array.ConvertAll(args, a => a.GetType()), null);
-                if (m == null) continue;
-                try { m.Invoke(this, args); }
-                catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-                return true;
+                for (var t = GetType(); m == null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, Array.ConvertAll(args, a => a.GetType()), null);
+                messages[key] = m;
             }
-            return false;
+            if (m == null) return false;
+            try { m.Invoke(this, args); }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            return true;
         }
     }
 }

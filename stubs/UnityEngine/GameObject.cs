@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -80,6 +79,7 @@ namespace UnityEngine
                 var cc = (Component)c.Copy();
                 cc.gameObject = copy;
                 copy.components.Add(cc);
+                if (cc is MonoBehaviour mb) mb.Call("Awake");
             }
             foreach (Transform child in transform.Children.ToArray())
                 ((GameObject)child.gameObject.Copy()).transform.SetParent(copy.transform, false);

@@ -1,0 +1,59 @@
+// Part of the stand-in for Unity's player: loads the scene's script from the Game assembly and runs it frame by frame.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public static class Player
+{
+    public const float FrameTime = 1f / 30f;
+
+    /// <summary>usage: UnityPlayer [SceneScript] [--frames N]  (default IdleGameManager, 300 frames)</summary>
+    static int Main(string[] args)
+    {
+        int at = Array.IndexOf(args, "--frames");
+        int frames = at >= 0 ? int.Parse(args[at + 1]) : 300;
+        string scene = args.Where((a, i) => !a.StartsWith("--") && (at < 0 || i != at + 1)).FirstOrDefault() ?? "IdleGameManager";
+        try
+        {
+            return Run(scene, frames) ? 0 : 1;
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine(e);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Builds the scene object with the script (Awake runs as it is added), then each frame sets the
+    /// clock and the screen, gives each new script its Start and calls Update, LateUpdate and OnGUI on
+    /// every enabled script of the active objects. Ends after the frames or on Application.Quit; false
+    /// when the script is not in the build.
+    /// </summary>
+    public static bool Run(string scene, int frames)
+    {
+        var type = Assembly.Load("Game").GetType(scene);
+        if (type == null || !typeof(MonoBehaviour).IsAssignableFrom(type))
+        {
+            Console.Error.WriteLine("The scene script " + scene + " is not in the build.");
+            return false;
+        }
+        new GameObject(scene).AddComponent(type);
+        var started = new HashSet<MonoBehaviour>();
+        for (int frame = 0; frame < frames && !Application.quitRequested; frame++)
+        {
+            Time.Advance(FrameTime);
+            Screen.width = 1280;
+            Screen.height = 800;
+            var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
+            foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
+            foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
+                foreach (var s in scripts) if (s && s.enabled) s.Call(message);
+        }
+        foreach (var s in Object.FindObjectsOfType<MonoBehaviour>()) s.Call("OnApplicationQuit");
+        return true;
+    }
+}
