@@ -32,15 +32,20 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        /// <summary>Adds the component and, as Unity does, calls its Awake at once.</summary>
+        /// <summary>Adds the component and, as Unity does, calls its Awake and OnEnable at once; null when the type allows only one and there is one.</summary>
         public Component AddComponent(Type type)
         {
             if (type == typeof(Transform) && transform != null) return transform;
+            if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             c.name = name;
             components.Add(c);
-            if (c is MonoBehaviour mb) mb.Call("Awake");
+            if (c is MonoBehaviour mb)
+            {
+                mb.Call("Awake");
+                mb.Call("OnEnable");
+            }
             return c;
         }
 

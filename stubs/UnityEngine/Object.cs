@@ -55,7 +55,12 @@ namespace UnityEngine
         }
 
         /// <summary>A copy of the object; GameObjects copy their components and children.</summary>
-        internal virtual Object Copy() => (Object)MemberwiseClone();
+        internal virtual Object Copy()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.id = nextId++;
+            return copy;
+        }
 
         public static T Instantiate<T>(T original) where T : Object
         {
@@ -66,7 +71,6 @@ namespace UnityEngine
                 return (T)(Object)go.components[c.gameObject.components.IndexOf(c)];
             }
             var copy = original.Copy();
-            copy.id = nextId++;
             copy.name = original.name + "(Clone)";
             return (T)copy;
         }

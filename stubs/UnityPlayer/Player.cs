@@ -30,8 +30,8 @@ public static class Player
     /// <summary>
     /// Builds the scene object with the script (Awake runs as it is added), then each frame sets the
     /// clock and the screen, gives each new script its Start and calls Update, LateUpdate and OnGUI on
-    /// every enabled script of the active objects. Ends after the frames or on Application.Quit; false
-    /// when the script is not in the build.
+    /// every enabled script of the active objects. Ends after the frames or on Application.Quit, calls
+    /// OnApplicationQuit and clears the scene; false when the script is not in the build.
     /// </summary>
     public static bool Run(string scene, int frames)
     {
@@ -41,19 +41,27 @@ public static class Player
             Console.Error.WriteLine("The scene script " + scene + " is not in the build.");
             return false;
         }
+        Application.CancelQuit();
+        SetScreen();
         new GameObject(scene).AddComponent(type);
         var started = new HashSet<MonoBehaviour>();
         for (int frame = 0; frame < frames && !Application.quitRequested; frame++)
         {
             Time.Advance(FrameTime);
-            Screen.width = 1280;
-            Screen.height = 800;
+            SetScreen();
             var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
             foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
             foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
         }
         foreach (var s in Object.FindObjectsOfType<MonoBehaviour>()) s.Call("OnApplicationQuit");
+        foreach (var g in Object.FindObjectsOfType<GameObject>()) Object.Destroy(g);
         return true;
+    }
+
+    static void SetScreen()
+    {
+        Screen.width = 1280;
+        Screen.height = 800;
     }
 }
