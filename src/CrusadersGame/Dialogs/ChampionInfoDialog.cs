@@ -353,7 +353,7 @@ namespace CrusadersGame.Dialogs
 			}
 
 			// Only Pressed is handled here; other modes go to the base dialog.
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				if (button == GamepadButton.Y) // SWAP HERO
 				{

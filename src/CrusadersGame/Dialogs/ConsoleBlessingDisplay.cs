@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityGameEngine;
 using UnityGameEngine.Display;
 using UnityGameEngine.GamePad;
+using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.Dialogs
 {

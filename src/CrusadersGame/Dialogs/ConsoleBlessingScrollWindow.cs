@@ -171,7 +171,7 @@ namespace CrusadersGame.Dialogs
 
         public bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
-            if (axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Move)
+            if (axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Impulse)
             {
                 CurrentItem.OnGamepadOwnerAxis(axis, mode, vector);
 

@@ -121,7 +121,7 @@ namespace CrusadersGame.Dialogs {
         }
 
         public bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector) {
-            if ((axis == GamepadAxis.LeftStick) && (mode == GamepadAxisMode.Moved)) {
+            if ((axis == GamepadAxis.LeftStick) && (mode == GamepadAxisMode.Impulse)) {
                 GamepadManager.Instance.Moved(vector);
                 Drawable selectedElement = GamepadManager.Instance.SelectedElement as Drawable;
                 Drawable mask = this.window.Mask;

@@ -198,7 +198,7 @@ public class ConsoleModalAchievementPanel : ConsoleModalPanel
 		AxisDirection axisDirection = GamepadUtils.GetDirectionFromVector(vector);
 		if(axisDirection == AxisDirection.Left || axisDirection == AxisDirection.Right)
 		{
-			if(axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Stick)
+			if(axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Impulse)
 			{
 				ShiftMenu(axisDirection == AxisDirection.Left ? -1 : 1);
 				return true;

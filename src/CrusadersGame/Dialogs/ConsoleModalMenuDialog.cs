@@ -333,7 +333,7 @@ internal class ConsoleModalMenuDialog : Dialog
 		
 		if(controllingButtons)
 		{
-			if(axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Stick)
+			if(axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Impulse)
 			{
 				AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
 				if (direction == AxisDirection.Left)

@@ -141,7 +141,7 @@ namespace CrusadersGame.Dialogs
 
 		public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.PressDown)
+			if (mode == GamepadButtonMode.Down)
 			{
 				if (button == GamepadButton.A)
 				{

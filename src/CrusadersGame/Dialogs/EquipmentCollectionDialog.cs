@@ -262,7 +262,7 @@ namespace CrusadersGame.Dialogs
 			{
 				case (GamepadButton.LeftBump):
 				case (GamepadButton.RightBump):
-					if (mode == GamepadButtonMode.PressDown)
+					if (mode == GamepadButtonMode.Down)
 					{
 						// LeftBump gives Vector2(0, 1) and RightBump gives (0, -1): three
 						// selection steps per press.
@@ -297,7 +297,7 @@ namespace CrusadersGame.Dialogs
 		{
 			AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
 
-			if (mode == GamepadAxisMode.Single)
+			if (mode == GamepadAxisMode.Impulse)
 			{
 				if (axis == GamepadAxis.LeftStick)
 				{

@@ -634,7 +634,7 @@ namespace CrusadersGame.Dialogs
         {
             // Only presses are handled; other modes and unmapped buttons return false so the event
             // is left to others.
-            if (mode == GamepadButtonMode.Pressed && consoleButtonActions.ContainsKey(button))
+            if (mode == GamepadButtonMode.Down && consoleButtonActions.ContainsKey(button))
             {
                 consoleButtonActions[button]();
                 return true;

@@ -523,7 +523,7 @@ namespace CrusadersGame.Dialogs
         {
             AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
             // Left or right switches tab on release, not while the stick is held.
-            if (mode == GamepadAxisMode.Up)
+            if (mode == GamepadAxisMode.Release)
             {
                 switch (axis)
                 {

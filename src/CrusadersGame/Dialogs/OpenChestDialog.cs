@@ -1193,7 +1193,7 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (mode == GamepadButtonMode.Pressed)
+            if (mode == GamepadButtonMode.Down)
             {
                 if (button == GamepadButton.A)
                 {
@@ -1242,7 +1242,7 @@ namespace CrusadersGame.Dialogs
         public override bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
             AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
-            if(mode == GamepadAxisMode.Press)
+            if(mode == GamepadAxisMode.Impulse)
             {
                 if(axis == GamepadAxis.LeftStick)
                 {

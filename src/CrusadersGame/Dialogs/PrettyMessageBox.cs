@@ -182,7 +182,7 @@ namespace CrusadersGame.Dialogs
 		
 		public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.Click)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{

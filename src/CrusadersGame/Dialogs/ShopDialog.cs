@@ -1174,7 +1174,7 @@ namespace CrusadersGame.Dialogs
 		/// </summary>
 		public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.KeyUp)
+			if (mode == GamepadButtonMode.Up)
 			{
 				var tab = selectedTab;
 				switch (button)

@@ -270,9 +270,9 @@ namespace CrusadersGame.Dialogs
         /// Other input returns false.
         /// </summary>
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector) {
-			AxisDirection direction = vector.GetDirectionFromVector();
+			AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
 
-	        if (mode == GamepadAxisMode.XY) {
+	        if (mode == GamepadAxisMode.Impulse) {
 	            if (direction == AxisDirection.Left || direction == AxisDirection.Right) {
 	                if (axis == GamepadAxis.LeftStick) {
 	                    SetValue(Value + (direction == AxisDirection.Left ? -1 : 1));

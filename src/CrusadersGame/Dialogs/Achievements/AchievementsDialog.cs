@@ -543,7 +543,7 @@ namespace CrusadersGame.Dialogs.Achievements
 		public override bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
 		{
 			AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
-			if (mode == GamepadAxisMode.DirectionDown)
+			if (mode == GamepadAxisMode.Impulse)
 			{
 				if (dir == AxisDirection.Left || dir == AxisDirection.Right)
 				{

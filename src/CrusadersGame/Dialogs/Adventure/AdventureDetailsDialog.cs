@@ -122,7 +122,7 @@ namespace CrusadersGame.Dialogs.Adventure
 
     public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
     {
-      if (mode == GamepadButtonMode.Click)
+      if (mode == GamepadButtonMode.Down)
       {
         switch (button)
         {

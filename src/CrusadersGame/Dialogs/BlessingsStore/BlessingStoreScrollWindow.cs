@@ -214,7 +214,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
             AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
-            if (mode == GamepadAxisMode.Single && axis == GamepadAxis.LeftStick)
+            if (mode == GamepadAxisMode.Impulse && axis == GamepadAxis.LeftStick)
             {
                 GamepadManager.Instance.Moved(vector);
                 Drawable selected = GamepadManager.Instance.SelectedElement as Drawable;

@@ -279,7 +279,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 				if (justConverted)
 				{
-					convertStr = $"On {{{data.Time.GetDateTimeFromEpochTime().DateTimeToFormattedString()}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
+					convertStr = $"On {{{Utils.DateTimeToFormattedString(data.Time.GetDateTimeFromEpochTime())}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
 							   $"into {{{data.Earned.FormatBigNumber(false)} {CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
 				}
 				else
@@ -697,7 +697,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			// Only A does anything, and it presses the convert button.
 			if (forceConvertFavor)
 			{
-				if (mode == GamepadButtonMode.Pressed)
+				if (mode == GamepadButtonMode.Down)
 				{
 					if (button == GamepadButton.A)
 					{
@@ -709,7 +709,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			}
 
 
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				// Increment the favor divineFavorScroll
 				int oldFavorIndex = divineFavorScroll.selectedFavor;

@@ -1023,7 +1023,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
 		public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{
@@ -1062,7 +1062,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 		{
 			// Y is flipped so that pushing the stick up moves toward smaller screen Y.
 			vector.y = -vector.y;
-			if (mode == GamepadAxisMode.Pressed)
+			if (mode == GamepadAxisMode.Impulse)
 			{
 				if (axis == GamepadAxis.LeftStick)
 				{

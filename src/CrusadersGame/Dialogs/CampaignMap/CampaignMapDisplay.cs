@@ -295,7 +295,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
                         // Any other type ends the sequence at once and does not set doingUnlocks
                         // back to false. The entries behind it stay queued.
                         default:
-                            ServerRequests.Instance.SetResetDetailsSeen();
+                            ServerRequests.Instance.SetResetDetailsSeen(null);
                             parentDialog.RevealsDone();
                             break;
                     }
@@ -304,7 +304,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
             else
             {
                 doingUnlocks = false;
-                ServerRequests.Instance.SetResetDetailsSeen();
+                ServerRequests.Instance.SetResetDetailsSeen(null);
                 parentDialog.RevealsDone();
             }
         }

@@ -493,7 +493,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
     public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
     {
-      if (mode == GamepadButtonMode.PressedNotRepeating)
+      if (mode == GamepadButtonMode.Down)
       {
         switch (button)
         {
@@ -525,7 +525,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
       // Left and right on the left stick move the selection once per push. The right stick scrolls
       // continuously while held, with up giving a positive speed.
-      if (mode == GamepadAxisMode.Active)
+      if (mode == GamepadAxisMode.Impulse)
       {
         switch (dir)
         {

@@ -235,7 +235,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
     public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
     {
-      if (mode == GamepadButtonMode.PressedNotRepeating)
+      if (mode == GamepadButtonMode.Down)
       {
         switch (button)
         {

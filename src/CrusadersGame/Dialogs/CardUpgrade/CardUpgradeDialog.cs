@@ -525,7 +525,7 @@ namespace CrusadersGame.Dialogs.CardUpgrade
 			switch (button)
 			{
 				case GamepadButton.A:
-					if (mode == GamepadButtonMode.PRESSED)
+					if (mode == GamepadButtonMode.Down)
 					{
 						// Goes through the same handler as a click, so the Waiting and
 						// needsConfirm checks still apply.

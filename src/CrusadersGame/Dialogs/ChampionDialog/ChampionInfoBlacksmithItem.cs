@@ -170,7 +170,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if(button == GamepadButton.A && mode == GamepadButtonMode.Press)
+            if(button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
                 this.OnClick();
             }

@@ -115,7 +115,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (button == GamepadButton.A && mode == GamepadButtonMode.Press)
+            if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
                 this.OnClick();
                 // Only an A press is consumed; other buttons return false so enclosing handlers

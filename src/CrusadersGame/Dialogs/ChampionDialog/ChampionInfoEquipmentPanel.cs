@@ -142,7 +142,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
         /// </summary>
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (mode == GamepadButtonMode.Pressed)
+            if (mode == GamepadButtonMode.Down)
             {
                 switch (button)
                 {

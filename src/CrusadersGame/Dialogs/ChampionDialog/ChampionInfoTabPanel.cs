@@ -368,7 +368,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             {
                 return true;
             }
-            if(mode == GamepadButtonMode.Press)
+            if(mode == GamepadButtonMode.Down)
             {
                 if(button == GamepadButton.X)
                 {
@@ -390,7 +390,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
-            AxisDirection direction = vector.GetDirectionFromVector();
+            AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
             // Left gives +magnitude and any other direction gives -magnitude; only left and right
             // reach the scroll calls.
             float moveDelta = (direction == AxisDirection.Left ? 1 : -1) * vector.magnitude;

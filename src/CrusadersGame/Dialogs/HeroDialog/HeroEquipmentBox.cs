@@ -341,7 +341,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
         /// </summary>
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (mode == GamepadButtonMode.Press)
+            if (mode == GamepadButtonMode.Down)
             {
                 HideCardToolTip(this);
             }
@@ -354,7 +354,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
 
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
-            if (mode == GamepadAxisMode.Press)
+            if (mode == GamepadAxisMode.Impulse)
             {
                 HideCardToolTip(this);
             }

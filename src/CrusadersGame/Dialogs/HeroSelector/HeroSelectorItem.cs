@@ -354,7 +354,7 @@ namespace CrusadersGame.Dialogs.HeroSelector
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
             // Pressing A acts the same as a mouse click on the tile.
-            if (button == GamepadButton.A && mode == GamepadButtonMode.Pressed)
+            if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
                 MouseClicked(this);
                 return true;

@@ -333,7 +333,7 @@ namespace CrusadersGame.Dialogs.Inventory
 
 		public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
 		{
-            if (mode == GamepadAxisMode.Hold) HideToolTip(this);
+            if (mode == GamepadAxisMode.Sustain) HideToolTip(this);
             else if (mode == GamepadAxisMode.Release) ConsoleShowToolTip(this);
 
             return false;

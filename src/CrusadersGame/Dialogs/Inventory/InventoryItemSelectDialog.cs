@@ -334,7 +334,7 @@ namespace CrusadersGame.Dialogs.Inventory {
 		public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
 			// Only a press confirms, and it hides the dialog just as a click does.
-			if (mode == GamepadButtonMode.PRESSED)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{

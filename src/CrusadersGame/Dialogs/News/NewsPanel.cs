@@ -103,7 +103,7 @@ namespace CrusadersGame.Dialogs.News
             {
                 // The newest item is shown first and recorded as the last news seen.
                 ShowNews(newsDefs[newsDefs.Count - 1]);
-                userData.SetLastNewsSeen(newsDefs[newsDefs.Count - 1].ID);
+                userData.SetLastNewsSeen(newsDefs[newsDefs.Count - 1].ID, null);
             }
 
             int ypos = (int)(imageBG.Y + imageBG.Height + 3);
@@ -328,7 +328,7 @@ namespace CrusadersGame.Dialogs.News
         #region Gamepad
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if(mode == GamepadButtonMode.Release)
+            if(mode == GamepadButtonMode.Up)
             {
                 switch(button)
                 {

@@ -230,7 +230,7 @@ namespace CrusadersGame.Dialogs.OpenChest
 
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (button == GamepadButton.A && mode == GamepadButtonMode.Pressed)
+            if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
                 if (OpenClicked != null)
                 {

@@ -252,7 +252,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
 
 	public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
 	{
-		if (mode == GamepadAxisMode.Press)
+		if (mode == GamepadAxisMode.Impulse)
 		{
 			this.HideCardToolTip(this);
 		}

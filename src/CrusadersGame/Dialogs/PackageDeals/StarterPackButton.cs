@@ -116,7 +116,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
         /// </summary>
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (button == GamepadButton.A && mode == GamepadButtonMode.Release)
+            if (button == GamepadButton.A && mode == GamepadButtonMode.Up)
             {
                 if (this.MouseClick != null)
                 {

@@ -119,7 +119,7 @@ namespace CrusadersGame.Dialogs.Promo
 
 		public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
 		{
-			if (mode == GamepadAxisMode.Press)
+			if (mode == GamepadAxisMode.Impulse)
 			{
 				HideToolTip(this);
 			}

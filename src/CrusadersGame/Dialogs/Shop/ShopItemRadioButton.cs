@@ -345,7 +345,7 @@ namespace CrusadersGame.Dialogs.Shop
 		{
 			// Returns true only for A pressed, after calling OnClick.
 			if (button == GamepadButton.A
-				&& mode == GamepadButtonMode.PRESSED)
+				&& mode == GamepadButtonMode.Down)
 			{
 				if (OnClick != null)
 				{

@@ -235,7 +235,7 @@ namespace CrusadersGame.Dialogs.Specialization
         {
             AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
 
-            if (mode == GamepadAxisMode.Down)
+            if (mode == GamepadAxisMode.Impulse)
             {
                 if ((dir == AxisDirection.Left || dir == AxisDirection.Right))
                 {

@@ -303,7 +303,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
     public bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
     {
       // One step per stick release. Any other direction is still reported as handled.
-      if (axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Up)
+      if (axis == GamepadAxis.LeftStick && mode == GamepadAxisMode.Release)
       {
         AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
         if (direction == AxisDirection.Left)

@@ -449,7 +449,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
             // The same for the stick: hidden while moving, shown on release.
-            if (mode == GamepadAxisMode.Start)
+            if (mode == GamepadAxisMode.Impulse)
             {
                 HideToolTip(this);
             }
