@@ -188,8 +188,8 @@ IGamepadElement
 
 	public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
 	{
-		// Only A on DOWN clicks. Every other button or mode returns false.
-		if (mode == GamepadButtonMode.DOWN)
+		// Only A on Down clicks. Every other button or mode returns false.
+		if (mode == GamepadButtonMode.Down)
 		{
 			if (button == GamepadButton.A)
 			{

@@ -610,7 +610,7 @@ namespace CrusadersGame.GamePad
                     if (CurrentDragSlot == null)
                     {
                         AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
-                        if (mode == GamepadAxisMode.Up)
+                        if (mode == GamepadAxisMode.Release)
                         {
                             // Down outside Card mode first tries to move the selection. If the
                             // selection is unchanged, there is nothing further down, so the screen

@@ -46,7 +46,7 @@ namespace CrusadersGame.GamePad
 			{
 				return true;
 			}
-			if (mode == GamepadButtonMode.Click)
+			if (mode == GamepadButtonMode.Down)
 			{
 				var screen = (ConsoleCrusadersGameScreen)ParentObject.ParentFormation.GameController.GameScreen;
 				switch (button)

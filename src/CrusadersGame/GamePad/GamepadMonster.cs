@@ -42,7 +42,7 @@ namespace CrusadersGame.GamePad
 			{
 				return false;
 			}
-			if (button == GamepadButton.A && mode == GamepadButtonMode.Click)
+			if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
 			{
 				// A click flagged as a cadence event is ignored. A real click attacks and starts a
 				// 0.25 s timer. A hold does nothing while that timer runs, so holding A attacks at

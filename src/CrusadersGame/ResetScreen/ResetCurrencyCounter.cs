@@ -67,7 +67,7 @@ namespace CrusadersGame.ResetScreen
             icon.SetGraphicByID(graphicID);
             glow.Tint = tint;
             glowMask.SetMask(4);
-            glowCenterHolder.SetMaskedBy(glowMask, DrawableProperties.Masked.MaskType.Mask);
+            glowCenterHolder.SetMaskedBy(glowMask, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
 
             addChild(glowMask);
             addChild(glowCenterHolder);

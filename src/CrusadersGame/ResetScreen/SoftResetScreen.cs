@@ -113,7 +113,7 @@ namespace CrusadersGame.ResetScreen
 
 		public bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{

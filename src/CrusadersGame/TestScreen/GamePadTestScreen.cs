@@ -90,8 +90,8 @@ namespace CrusadersGame.TestScreen
         {
             string compiled = string.Empty;
 
-            // Undefined leaves the line empty.
-            if (button != GamepadButton.Undefined)
+            // None leaves the line empty.
+            if (button != GamepadButton.None)
             {
                 string l = compiled;
                 compiled = l + button + " -> " + mode;
