@@ -37,7 +37,7 @@ namespace TwitchPlays
                 int utlIdx = ultimateIndexPlusOne - 1;
                 // Only crusaders with an ultimate count here, ordered by SeatID. So "2" means the
                 // second such hero by seat, not the second slot.
-                List<Hero> heroes = controller.Formation.Slots.Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Crusader && slot.GetHero().UltimateAttack != null)
+                List<Hero> heroes = controller.Formation.Slots.Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().UltimateAttack != null)
                     .Select(slot => slot.GetHero()).OrderBy(h => h.Def.SeatID).ToList();
 
                 // An index past the list, or an ultimate not yet ready, leaves hero null and

@@ -70,7 +70,7 @@ namespace CrusadersGame.GamePad
             foreach(FormationSlot slot in controller.Formation.Slots)
             {
                 // Slots holding other hero types get no element and cannot be selected here.
-                if (!slot.HasHero || slot.GetHero().Type == Hero.HeroType.Warrior)
+                if (!slot.HasHero || slot.GetHero().Type == Hero.HeroType.Hero)
                 {
                     GamepadFormationSlot element = objPool.GetNextObject();
                     element.Init(slot);

@@ -200,7 +200,7 @@ namespace CrusadersGame.Razer
                 return;
             // Ordered by SeatID so D1 always maps to the lowest seat holding an ultimate.
             List<Hero> ultimates = controller.Formation.Slots
-                .Where(slot => slot.HasHero && slot.GetHero().Type == Enums.HeroType.CRUSADERS_GAME_GAMESCREEN_HERO && slot.GetHero().UltimateAttack != null)
+                .Where(slot => slot.HasHero && slot.GetHero().Type == Hero.HeroType.Hero && slot.GetHero().UltimateAttack != null)
                 .Select(slot => slot.GetHero()).OrderBy(h => h.Def.SeatID).ToList();
 
             int len = ultimates.Count;
