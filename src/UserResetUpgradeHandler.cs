@@ -133,7 +133,7 @@ public class UserResetUpgradeHandler : UserDataHandler
     {
         // Campaign upgrades take effect only while the current campaign uses the same reset
         // currency as the upgrade.
-        if (purchasedUpgrade.Type == ResetUpgradeDef.ResetUpgradeType.Campaign)
+        if (purchasedUpgrade.Type == ResetUpgradeDef.ResetUpgradeType.ForCurrency)
         {
             if (parentUser.ObjectiveHandler.CurrentAdventure == null || parentUser.ObjectiveHandler.CurrentAdventure.CampaignDef == null)
             {
