@@ -1,4 +1,4 @@
-// Stand-in for the Reporter asset: the in-game log viewer, a component that shows nothing here.
+// Part of the stand-in for the Reporter asset: the in-game log viewer, here a plain script that shows nothing.
 using UnityEngine;
 
 public class Reporter : MonoBehaviour

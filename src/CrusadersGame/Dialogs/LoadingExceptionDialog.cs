@@ -50,7 +50,7 @@ namespace CrusadersGame.Dialogs{
         }
 
         void SupportClicked() {
-            UserData.Instance.GameRef.OpenSupportURL();
+            CrusadersGame.User.UserData.Instance.GameRef.OpenSupportURL();
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace CrusadersGame.Dialogs{
             // this line reads its height.
             text.Y = errorText.Y + errorText.TextHeight + 60;
 
-            ServerRequests.Instance.ReportException(exception);
+            ServerRequests.Instance.ReportException(exception, null);
 
             ShowDialog();
         }

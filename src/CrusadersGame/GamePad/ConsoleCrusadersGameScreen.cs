@@ -610,7 +610,7 @@ namespace CrusadersGame.GamePad
                     if (CurrentDragSlot == null)
                     {
                         AxisDirection dir = GamepadUtils.GetDirectionFromVector(vector);
-                        if (mode == GamepadAxisMode.Up)
+                        if (mode == GamepadAxisMode.Release)
                         {
                             // Down outside Card mode first tries to move the selection. If the
                             // selection is unchanged, there is nothing further down, so the screen
@@ -808,7 +808,7 @@ namespace CrusadersGame.GamePad
                     break;
                 case AreaDirection.PREV:
                     UserOptions.AutoProgressManualToggle(false);
-                    gameController.Area.GotoPrevArea();
+                    gameController.Area.GotoPrevArea(true);
                     break;
             }
         }

@@ -42,7 +42,7 @@ namespace CrusadersGame.GamePad
 			{
 				return false;
 			}
-			if (button == GamepadButton.A && mode == GamepadButtonMode.Click)
+			if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
 			{
 				// A click flagged as a cadence event is ignored. A real click attacks and starts a
 				// 0.25 s timer. A hold does nothing while that timer runs, so holding A attacks at
@@ -52,7 +52,7 @@ namespace CrusadersGame.GamePad
 					return false;
 				}
 				this.ParentObject.ParentArea.MonsterClickedDirect(this.ParentObject);
-				this.attackTimer.Start(0.25f);
+				this.attackTimer.Start(0.25f, null);
 				return true;
 			}
 			else if (button == GamepadButton.A && mode == GamepadButtonMode.Hold)
@@ -62,7 +62,7 @@ namespace CrusadersGame.GamePad
 					return false;
 				}
 				this.ParentObject.ParentArea.MonsterClickedDirect(this.ParentObject);
-				this.attackTimer.Start(0.25f);
+				this.attackTimer.Start(0.25f, null);
 				return true;
 			}
 			return false;

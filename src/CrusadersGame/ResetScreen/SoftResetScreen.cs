@@ -11,7 +11,7 @@ using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.ResetScreen
 {
-	public class SoftResetScreen : GameScreen, IGamepadElementOwner
+	public class SoftResetScreen : UnityGameEngine.GameScreenController.GameScreen, IGamepadElementOwner
 	{
 		ResetBackground background;
 		ResetAdventureCompletePanel completePanel;
@@ -113,7 +113,7 @@ namespace CrusadersGame.ResetScreen
 
 		public bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
 		{
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				switch (button)
 				{

@@ -90,8 +90,8 @@ namespace CrusadersGame.TestScreen
         {
             string compiled = string.Empty;
 
-            // Undefined leaves the line empty.
-            if (button != GamepadButton.Undefined)
+            // None leaves the line empty.
+            if (button != GamepadButton.None)
             {
                 string l = compiled;
                 compiled = l + button + " -> " + mode;
@@ -186,7 +186,7 @@ namespace CrusadersGame.TestScreen
                 // Slots 0-7 show graphic IDs 316-323, and the slot index is the wheel index.
                 details.Init(316 + i, GraphicFactory.Instance.GetGraphicDefByID(316 + i).Name);
 
-                GamepadSelectorWheelDetails gswd = new GamepadSelectorWheelDetails(details, details, i);
+                GamepadSelectorWheelDetails gswd = new GamepadSelectorWheelDetails(details, details, i, true);
 
                 gswd.SetCallbacks(WheelItemActivated, null, null);
 

@@ -78,7 +78,7 @@ namespace CrusadersGame.Dialogs.Adventure
     {
       // Hidden first so the map dialog opens without this one still open.
       Hide();
-      GameDialogs.Instance.ShowCampaignMapDialog(controller, UserData.Instance.ObjectiveHandler, null, true);
+      GameDialogs.Instance.ShowCampaignMapDialog(controller, CrusadersGame.User.UserData.Instance.ObjectiveHandler, null, true);
     }
 
     private void ReInit()
@@ -122,7 +122,7 @@ namespace CrusadersGame.Dialogs.Adventure
 
     public override bool OnGamepadOwnerButton(GamepadButton button, GamepadButtonMode mode)
     {
-      if (mode == GamepadButtonMode.Click)
+      if (mode == GamepadButtonMode.Down)
       {
         switch (button)
         {

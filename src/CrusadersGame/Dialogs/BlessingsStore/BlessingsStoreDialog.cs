@@ -279,8 +279,8 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 				if (justConverted)
 				{
-					convertStr = $"On {{{data.Time.GetDateTimeFromEpochTime().DateTimeToFormattedString()}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
-							   $"into {{{data.Earned.FormatBigNumber(false)} {UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
+					convertStr = $"On {{{Utils.DateTimeToFormattedString(data.Time.GetDateTimeFromEpochTime())}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
+							   $"into {{{data.Earned.FormatBigNumber(false)} {CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
 				}
 				else
 				{
@@ -470,7 +470,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 		{
 			// Effects are reapplied after the conversion so the new permanent balance takes effect
 			// in play.
-			UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
+			CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(eventCurrency.ID, permanentCurrency.ID);
 
 			// Recalculate!
 			this.controller.UserData.ObjectiveHandler.ReapplyEffects(controller);
@@ -516,7 +516,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 		/// </summary>
 		private void Reset()
 		{
-			UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(this.currentCurrency.ID, this.ResetCallResponse);
+			CrusadersGame.User.UserData.Instance.ResetUpgradeHandler.ResetResetUpgrades(this.currentCurrency.ID, this.ResetCallResponse);
 		}
 
 		/// <summary>
@@ -579,7 +579,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 			// The favor scroll leaves room for a close-button width on each side plus 8 pixels.
 			// With an 870 width and a close button w wide, that is 870 - 2w - 8.
-			divineFavorScroll.Layout(width - (int)closeButton.Width * 2 - 8);
+			divineFavorScroll.Layout(width - (int)closeButton.Width * 2 - 8, divineFavorScroll.ScrollHeight);
 			this.divineFavorScrollBG.Y = 0;
 			this.divineFavorScrollBG.Width = width;
 
@@ -697,7 +697,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			// Only A does anything, and it presses the convert button.
 			if (forceConvertFavor)
 			{
-				if (mode == GamepadButtonMode.Pressed)
+				if (mode == GamepadButtonMode.Down)
 				{
 					if (button == GamepadButton.A)
 					{
@@ -709,7 +709,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			}
 
 
-			if (mode == GamepadButtonMode.Pressed)
+			if (mode == GamepadButtonMode.Down)
 			{
 				// Increment the favor divineFavorScroll
 				int oldFavorIndex = divineFavorScroll.selectedFavor;

@@ -86,7 +86,7 @@ namespace CrusadersGame.Dialogs.CardUpgrade
 
 		public CardUpgradeDialog(Drawable parentClip) : base(parentClip)
 		{
-			mainBackground = new GenericDialogBackground(string.Empty, 600, 400, ClickedClose, setTitleColor:false);
+			mainBackground = new GenericDialogBackground(string.Empty, 600, 400, ClickedClose);
 			addChild(mainBackground);
 
 			descText.X = 40;
@@ -525,7 +525,7 @@ namespace CrusadersGame.Dialogs.CardUpgrade
 			switch (button)
 			{
 				case GamepadButton.A:
-					if (mode == GamepadButtonMode.PRESSED)
+					if (mode == GamepadButtonMode.Down)
 					{
 						// Goes through the same handler as a click, so the Waiting and
 						// needsConfirm checks still apply.

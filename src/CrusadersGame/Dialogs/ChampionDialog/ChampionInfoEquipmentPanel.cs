@@ -7,7 +7,6 @@ using UnityGameEngine.Display;
 using UnityGameEngine.Display.LiveEffects;
 using UnityGameEngine.GamePad;
 using UnityEngine;
-using static UnityGameEngine.Display.DisplayUtility;
 
 namespace CrusadersGame.Dialogs.ChampionDialog
 {
@@ -143,7 +142,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
         /// </summary>
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (mode == GamepadButtonMode.Pressed)
+            if (mode == GamepadButtonMode.Down)
             {
                 switch (button)
                 {

@@ -224,7 +224,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
                 if(useGreyBox)
                 {
                     equipmentGraphic.SetMask(13);
-                    greyBox.SetMaskedBy(equipmentGraphic, DrawableProperties.Masked.MaskType.Mask);
+                    greyBox.SetMaskedBy(equipmentGraphic, UnityGameEngine.Display.DrawableProperties.Masked.MaskType.Mask);
                     greyBox.Width = equipmentGraphic.MaxWidth;
                     greyBox.GetSprite().SetAsBox(equipmentGraphic.MaxWidth, equipmentGraphic.MaxHeight, darkGrey, darkGrey);
                     addChild(greyBox);
@@ -341,7 +341,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
         /// </summary>
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
-            if (mode == GamepadButtonMode.Press)
+            if (mode == GamepadButtonMode.Down)
             {
                 HideCardToolTip(this);
             }
@@ -354,7 +354,7 @@ namespace CrusadersGame.Dialogs.HeroDialog
 
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
-            if (mode == GamepadAxisMode.Press)
+            if (mode == GamepadAxisMode.Impulse)
             {
                 HideCardToolTip(this);
             }

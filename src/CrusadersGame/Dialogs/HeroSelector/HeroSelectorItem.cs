@@ -200,7 +200,7 @@ namespace CrusadersGame.Dialogs.HeroSelector
                     // Sizing needs the graphic's bounds. It is deferred until the load finishes
                     // when nothing is loaded yet, and runs at once when the graphic is already
                     // loaded.
-                    if (heroGraphic.Graphic.LoadStatus == GraphicDef.LoadState.NotLoaded)
+                    if (heroGraphic.Graphic.LoadStatus == GraphicDef.LoadState.None)
                     {
                         heroGraphic.OnGraphicLoaded += LargeHeroLoaded;
                     }
@@ -354,7 +354,7 @@ namespace CrusadersGame.Dialogs.HeroSelector
         public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode)
         {
             // Pressing A acts the same as a mouse click on the tile.
-            if (button == GamepadButton.A && mode == GamepadButtonMode.Pressed)
+            if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
                 MouseClicked(this);
                 return true;
