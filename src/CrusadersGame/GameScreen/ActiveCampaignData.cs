@@ -645,7 +645,7 @@ namespace CrusadersGame.GameScreen
 		private double CalculateOfflineDPS(bool includeBuffs = false)
 		{
 			double num = 0.0;
-			HeroStatParams statParams = new HeroStatParams(attackOrBuffPlaceholder: true, usePermBuffsOnly: false, useStandardCrit: true, includeBuffs, forceDPS: true, useShortFieldedBuffPerms: false, null);
+			HeroStatParams statParams = new HeroStatParams(true, false, true, includeBuffs, true, false, null);
 			double num2 = 0.0;
 			foreach (Hero value in HeroHandler.HeroesByID.Values)
 			{
@@ -904,7 +904,7 @@ namespace CrusadersGame.GameScreen
 						num = baseAttack.CooldownTime;
 					}
 					num2++;
-					for (int j = 0; j < baseAttack.GetNumTargets(controller, heroes[i].EffectKeys, isPlaceHolderAttack: false); j++)
+					for (int j = 0; j < baseAttack.GetNumTargets(controller, heroes[i].EffectKeys, false); j++)
 					{
 						list.Add(new HeroAttack(damage, baseAttack.GetBaseCooldownTimeForDamage(this)));
 					}

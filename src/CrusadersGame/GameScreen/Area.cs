@@ -1375,7 +1375,7 @@ namespace CrusadersGame.GameScreen
 
                 gameController.ActiveCampaignData.EventDispatcher.FireMonsterClicked(def);
 
-                monster.DamageMonster(damage, Monster.MonsterDamageCategory.Click);
+                monster.DamageMonster(damage, Monster.MonsterDamageCategory.Click, 1);
 
                 AddSlashOverMonster(monster);
             }
@@ -1844,7 +1844,7 @@ namespace CrusadersGame.GameScreen
                 // run once the sack is emptied.
                 waitingForBossChest = false;
                 gameController.Formation.FormationCheer();
-                sackGoober = gameController.GooberManager.AddLootSackGoober(558, "Loot Sack", (int)chestSpawnLoc.x, (int)chestSpawnLoc.y, lootItems, () => { SackGooberOpened(); });
+                sackGoober = gameController.GooberManager.AddLootSackGoober(558, "Loot Sack", (int)chestSpawnLoc.x, (int)chestSpawnLoc.y, lootItems, () => { SackGooberOpened(); }, true);
 
                 int time = 5;
                 if (CrusadersGame.User.UserOptions.SkipChestDrop)
@@ -3069,7 +3069,7 @@ namespace CrusadersGame.GameScreen
             }
 
             AreaLevel newLevel = gameController.ActiveCampaignData.AdventureDef.GetAreaByLevel(gameController.ActiveCampaignData, areaID);
-            gameController.SetActiveArea(newLevel, isUserAction);
+            gameController.SetActiveArea(newLevel, isUserAction, false);
             Clear();
         }
 

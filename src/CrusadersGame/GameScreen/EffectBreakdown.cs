@@ -643,7 +643,7 @@ $contents
                             EffectKeyCollection.HeroDpsMultAdd
                         },
                         hero.Def.GetBaseDPSAtLevel(hero.Level),
-                        new EffectKeyQueryParams(controller, false, debug: true)
+                        new EffectKeyQueryParams(controller, false)
                     ));
 
                 // Added DPS starts from 0 and uses only HeroDpsAdd, so it is kept apart from the
@@ -653,7 +653,7 @@ $contents
                             EffectKeyCollection.HeroDpsAdd
                         },
                         0.0,
-                        new EffectKeyQueryParams(controller, false, debug: true)
+                        new EffectKeyQueryParams(controller, false)
                     ));
             }
 
@@ -720,9 +720,9 @@ $contents
             var byGroup = new Dictionary<string, HashSet<EffectKey>>();
 
             // If no effect passes AllowForQuery, the whole section is skipped.
-            if (effects.Where((effect) => effect.AllowForQuery(new EffectKeyQueryParams(controller, false, debug: true))).None()) return;
+            if (effects.Where((effect) => effect.AllowForQuery(new EffectKeyQueryParams(controller, false))).None()) return;
 
-            StartSection(valueDisplayerByType[groupType](title, owner.ProcessValueWithEffectGroups(effectGroups, initialValue, new EffectKeyQueryParams(controller, false, debug: true))));
+            StartSection(valueDisplayerByType[groupType](title, owner.ProcessValueWithEffectGroups(effectGroups, initialValue, new EffectKeyQueryParams(controller, false))));
 
             // Effects are grouped by their parent's pool name. The HashSet drops duplicates that
             // the parent chain may return.
@@ -740,7 +740,7 @@ $contents
             {
                 // Each pool's value reruns the full groups from initialValue with only that pool's
                 // effects.
-                var value = owner.ProcessValueWithEffectGroups(effectGroups, initialValue, new EffectKeyQueryParams(controller, false, debug: true, filter: (effect) => effect.ParentEffect.PoolName == poolName));
+                var value = owner.ProcessValueWithEffectGroups(effectGroups, initialValue, new EffectKeyQueryParams(controller, false, filterFunc: (effect) => effect.ParentEffect.PoolName == poolName));
 
                 EffectSection effectSection = new EffectSection
                 {
@@ -880,8 +880,8 @@ $contents
                 {
                     // Process this effect through the effect sources
                     var categoryValue = effectSection.Owner.ProcessValueWithEffectGroups(effectSection.Groups, effectSection.InitialValue,
-                        new EffectKeyQueryParams(controller, false, debug: true, 
-                            filter: effect => (sectionEffectKeys.Contains(effect))));
+                        new EffectKeyQueryParams(controller, false, 
+                            filterFunc: effect => (sectionEffectKeys.Contains(effect))));
 
                     // Remove these effectKeys from the main effectKeys so we can just display the remaining entries
                     effectKeys.RemoveRange(sectionEffectKeys);
@@ -938,11 +938,11 @@ $contents
                 // Each line reruns the full groups from InitialValue with this key alone. For
                 // AddDPS it therefore shows the DPS added by this one source, and for Mult_Mult
                 // its own multiplier.
-                if (effectKey.Source is T && effectKey.AllowForQuery(new EffectKeyQueryParams(controller, false, debug: true)))
+                if (effectKey.Source is T && effectKey.AllowForQuery(new EffectKeyQueryParams(controller, false)))
                 {
                     var source = effectKey.Source as T;
                     var incValue = section.Owner.ProcessValueWithEffectGroups(section.Groups, section.InitialValue,
-                        new EffectKeyQueryParams(controller, false, debug: true, filter: (e) => e == effectKey));
+                        new EffectKeyQueryParams(controller, false, filterFunc: (e) => e == effectKey));
 
                     list.Add(new Pair<string, double>(sourceName(effectKey, source), incValue));
                 }

@@ -92,7 +92,7 @@ namespace CrusadersGame.GameScreen
 			if (target.MonsterDef.Boss)
 				damage *= 0.5;
 
-			target.DamageMonster(damage, Monster.MonsterDamageCategory.Other);
+			target.DamageMonster(damage, Monster.MonsterDamageCategory.Other, 1);
 
 			Done();
 		}

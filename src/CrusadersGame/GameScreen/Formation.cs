@@ -973,7 +973,7 @@ namespace CrusadersGame.GameScreen
 
         /// <summary>
         /// Tests whether moving removed out and added in keeps the two tag groups balanced. Only
-        /// Normal-type heroes are counted. removed counts only if it is on the field and added only
+        /// Hero-type heroes are counted. removed counts only if it is on the field and added only
         /// if it comes from the bench, since a move within the formation changes neither count. A
         /// hero that matches both tags or neither shifts nothing.
         /// </summary>
@@ -1086,7 +1086,7 @@ namespace CrusadersGame.GameScreen
             }
 
             // Arrows are built from the dragged slot, so draggingSlot must be set first.
-            dragArrows.Init(draggingSlot);
+            dragArrows.Init(draggingSlot, true);
             ShowFormationAbilityArrows(dragArrows);
 
             GameController.GameScreen.UIController.ShowHeroSummaryPopUp(slot.GetHero());            
@@ -1895,7 +1895,7 @@ namespace CrusadersGame.GameScreen
             {             
                 foreach (var slot in slots)
                     if (slot.HasHero && slot.GetHero().Alive)
-                        slot.ShowFormationCircle(targets.Contains(slot));
+                        slot.ShowFormationCircle(targets.Contains(slot), null);
 
                 if (IsDragging)
                 {                    
@@ -1976,7 +1976,7 @@ namespace CrusadersGame.GameScreen
             arrowsShowing = false;
 
             foreach (var slot in slots)
-                slot.ShowFormationCircle(false);
+                slot.ShowFormationCircle(false, null);
         }
 
         public int NumAttackingMonstersReached

@@ -441,7 +441,7 @@ namespace CrusadersGame.GameScreen
 				// target.
 				draggingOverSlot = null;
 
-				FormationSlot closestSlot = parentFormation.GetClosestSlot(mousePos);
+				FormationSlot closestSlot = parentFormation.GetClosestSlot(mousePos, new Vector2(), true);
 				if (closestSlot != null && !closestSlot.Locked && parentFormation.IsEndDragAllowed(closestSlot, hero))
 				{
 					draggingOverSlot = closestSlot;
@@ -451,7 +451,7 @@ namespace CrusadersGame.GameScreen
 
 				// if we are trying to bench a hero and we have no locked spots, turn on a bench warning icon
 				if (MouseUpdater.MousePos.y > GameSettings.ScreenHeight - UISettings.BottomBarHeight
-					&& HasHero && !hero.Benched && !parentFormation.CheckMatchingTags(this))
+					&& HasHero && !hero.Benched && !parentFormation.CheckMatchingTags(this, null))
 				{
 					// A false value here means the block icon is attached to the drag clip, not
 					// removed.
@@ -2009,7 +2009,7 @@ namespace CrusadersGame.GameScreen
 		{
 			if (hero.HeroGraphic != -1)
 			{
-				heroGraphic.SetHeroGraphicByID(hero.HeroGraphic);
+				heroGraphic.SetHeroGraphicByID(hero.HeroGraphic, true);
 				heroGraphic.SetAnimationFrames(hero.Def.AnimationFrames);
 
 				dragClip.LoadFromGraphicID(hero.HeroGraphic);
@@ -2553,7 +2553,7 @@ namespace CrusadersGame.GameScreen
 
 		/// <summary>
 		/// Temporary HP is removed first so the health change below lands on real health.
-		/// ignoreKillImmunity makes the kill go through.
+		/// canReviveIfDead false makes the kill go through.
 		/// </summary>
 		public void KillHero()
 		{
@@ -2561,7 +2561,7 @@ namespace CrusadersGame.GameScreen
 			{
 				if (hero.TemporaryHP > 0)
 					hero.RemoveTempHP(hero.TemporaryHP);
-				hero.ChangeHealthBy(-hero.Health, ignoreKillImmunity: true);
+				hero.ChangeHealthBy(-hero.Health, canReviveIfDead: false);
 			}
 		}
 

@@ -660,12 +660,12 @@ namespace CrusadersGame.GameScreen
             // DoT. A null amount deals 0.
             if (attackDef.AnimationInfo.DoT != null)
             {
-                result = target.Damage((1.0f - attackDef.AnimationInfo.DoT.PercentOfAttackDamage) * (amount ?? 0), numUniqueHits, source, damagePopup);
+                result = target.Damage((1.0f - attackDef.AnimationInfo.DoT.PercentOfAttackDamage) * (amount ?? 0), numUniqueHits, source, damagePopup, true, null);
                 target.AddDot(attackDef.AnimationInfo.DoT, source, attackDef.AnimationInfo.DoT.PercentOfAttackDamage * (amount ?? 0));
             }
             else
             {
-                result = target.Damage(amount ?? 0, numUniqueHits, source, damagePopup);
+                result = target.Damage(amount ?? 0, numUniqueHits, source, damagePopup, true, null);
             }
 
             //don't do these attack effects if no damage was done (eg because this monster was invulnerable to the attack)

@@ -2911,7 +2911,7 @@ namespace CrusadersGame.GameScreen
                     {
                         Effect effect = meffect.Second;
                         effect.UnApply();
-                        effect.SetEffectTime((double)meffect.First.PersistAfterDeathSeconds);
+                        effect.SetEffectTime((float)meffect.First.PersistAfterDeathSeconds);
                         effect.UpdateSource(new SimpleEffectSource("Monster"));
                         effect.CheckRequirementsAndApply();
                         effect.RemoveOnFinish();
@@ -3423,13 +3423,13 @@ namespace CrusadersGame.GameScreen
                 foreach (EffectKey booster in effects.GetEffectsByKey("increase_monster_damage_from",
                                      EffectKeyCollection.ParentMode.IncludeParents, queryParams))
                 {
-                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes))
+                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes, false))
                         ret *= (1.0 + booster.GetDefaultComputedAmount() / 100);
                 }
                 foreach (EffectKey booster in effects.GetEffectsByKey("decrease_monster_damage_from",
                                      EffectKeyCollection.ParentMode.IncludeParents, queryParams))
                 {
-                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes))
+                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes, false))
                         ret *= (1.0 - booster.GetDefaultComputedAmount() / 100);
                 }
             }

@@ -125,9 +125,7 @@ namespace CrusadersGame.GameScreen
                 //calculate modifier
                 dhadiusStackingMultiplier = dhadiusStackKey.GetEffectKeyValue(
                     1,
-                    new EffectKeyQueryParams(controller,
-                                             effectCount: false, effectKeyCount: true, 
-                                             includeInactive: true, includeSameKeyEffectsOnSameLevel: false, checkConditions: true, queryString: null),
+                    new EffectKeyQueryParams(controller),
                                              EffectKeyCombineMode.Multiplicative, hero);
 
                 //on start of a chain, reset the effects on the hero
@@ -249,7 +247,7 @@ namespace CrusadersGame.GameScreen
             var hero = Source.GetThisAs<Hero>();
             if (source != null && hero != null)
             {
-                var key = hero.EffectKeys.GetEffectsByKey("dhadius_stacking_damage_buff").FirstOrDefault();
+                var key = hero.EffectKeys.GetEffectsByKey("dhadius_stacking_damage_buff", EffectKeyCollection.ParentMode.IncludeParents).FirstOrDefault();
                 if (key != null)
                     return key;
             }

@@ -199,7 +199,7 @@ namespace CrusadersGame.GameScreen
 
                     if (bestResurrector.RepresentativeEffectKey.Data.ContainsKey("pushback"))
                     {
-                        controller.Area.PushBackMonsters(SafeRead.Double(bestResurrector.RepresentativeEffectKey.Data, "pushback"));
+                        controller.Area.PushBackMonsters(SafeRead.Double(bestResurrector.RepresentativeEffectKey.Data, "pushback"), null);
                     }
 
                     if (bestResurrector.RepresentativeEffectKey.Data.ContainsKey("damage_percent"))

@@ -87,12 +87,7 @@ namespace CrusadersGame.GameScreen
 					"storm_of_flame_damage_mult", null,
 					amount,
 					EffectKeyCombineMode.Multiplicative,
-					queryParams: new EffectKeyQueryParams(
-						ownerController: controller,
-						includePurchases: false,
-						includeCustomPerks: true,
-						includeCampaignMods: true,
-						includeUpgrades: false)));
+					queryParams: new EffectKeyQueryParams(controller)));
 			}
 		}
 

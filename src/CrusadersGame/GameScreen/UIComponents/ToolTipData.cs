@@ -394,7 +394,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         {
             attackName = attack.Name;
             attackDescription = hero.Def.Name + "'s Ultimate Attack";
-            EffectDescription eD = new EffectDescription(controller, hero);
+            EffectDescription eD = new EffectDescription(controller, hero, EffectDescription.DescriptionType.Normal);
             eD.InitFromDescriptionString(attack.LongDescription);
             effect = eD.GetDescription();
 
@@ -468,14 +468,14 @@ namespace CrusadersGame.GameScreen.UIComponents
         public void BuildFrom(SpecialEvent.SpecialEventHandler specialEvent, CrusadersGame.Defs.HeroDef hero, bool onNotification = false)
         {
             Hero heroInstance = controller.ActiveCampaignData.HeroHandler.GetHeroByID(hero.ID);
-            EffectDescription eD = new EffectDescription(controller, heroInstance);
+            EffectDescription eD = new EffectDescription(controller, heroInstance, EffectDescription.DescriptionType.Normal);
             // A hero with no entry in EffectsByCrusader gets an empty effect.
             List<string> heroSpecificOverrides = specialEvent.EffectsByCrusader.ContainsKey(hero.ID) ? specialEvent.EffectsByCrusader[hero.ID] : null;
 
             // Uses a fixed title when the event has no buff info. The remaining time is set only
             // if that buff is currently active.
             name = specialEvent.BuffInfo != null ? specialEvent.BuffInfo.Title : "Weekend Promo";
-            BuffDef buffDef = specialEvent.BuffInfo != null ? UserData.Instance.BuffHandler.GetActiveBuff(specialEvent.BuffInfo.BuffID.Value, excludingInventory: false) : null;
+            BuffDef buffDef = specialEvent.BuffInfo != null ? UserData.Instance.BuffHandler.GetActiveBuff(specialEvent.BuffInfo.BuffID.Value) : null;
             if(buffDef != null)
             {
                 buffTimeRemaining = (int)(buffDef.RemainingTime);

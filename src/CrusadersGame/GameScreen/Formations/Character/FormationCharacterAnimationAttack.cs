@@ -243,7 +243,7 @@ namespace CrusadersGame.GameScreen.Formations.Character {
 
             if (attackInstance != null && attackInstance.Hero != null)
             {
-                List<EffectKey> aoeRadiusMods = attackInstance.Hero.EffectKeys.GetEffectsForOutput("add_aoe_targets_mod",
+                IEnumerable<EffectKey> aoeRadiusMods = attackInstance.Hero.EffectKeys.GetEffectsForOutput("add_aoe_targets_mod",
                     EffectKeyCollection.ParentMode.IncludeParents,
                     new EffectKeyQueryParams(character.GameController, false, true, true, false, true));
                 foreach (EffectKey em in aoeRadiusMods)

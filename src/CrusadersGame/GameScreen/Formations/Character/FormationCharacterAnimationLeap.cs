@@ -108,7 +108,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			// The tween is reused, so a callback left from an earlier jump is cleared first.
 			jumpTween.OnFinish = null;
 			if (callback != null)
-				jumpTween.OnFinish = (SimpleTween tween) =>
+				jumpTween.OnFinish = () =>
 				{
 					callback();
 				};

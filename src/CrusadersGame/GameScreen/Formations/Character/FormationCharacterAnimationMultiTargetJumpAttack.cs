@@ -69,7 +69,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			// 1280 units at 6400 take 0.2 s.
 			jumpTime = Math.Abs(startLoc.x - currentTarget.Target.X) / 6400f;
 			jumpTween.Init(JumpUpdate, SimpleTween.EaseLinear, 0, 1, jumpTime);
-			jumpTween.OnFinish = (SimpleTween tween) =>
+			jumpTween.OnFinish = () =>
 			{
 				JumpOutComplete();
 			};
@@ -108,7 +108,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 				SoundPlayer.Instance.PlaySound(attackDef.AnimationInfo.JumpSound, 0.5f);
 				jumpTime = Math.Abs(startLoc.x - currentTarget.Target.X) / 6400f;
 				jumpTween.Init(JumpUpdate, SimpleTween.EaseLinear, 0, 1, jumpTime);
-				jumpTween.OnFinish = (SimpleTween tween) =>
+				jumpTween.OnFinish = () =>
 				{
 					JumpOutComplete();
 				};
@@ -179,7 +179,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 				// returnLoc with a 100-unit arc. For example, 960 units give 0.05 s.
 				jumpTime = (Math.Abs(startLoc.x - (float)character.X)) / 6400;
 				jumpTween.Init(JumpBackUpdate, SimpleTween.EaseLinear, 1, 0, jumpTime / 3);
-				jumpTween.OnFinish = (SimpleTween tween) =>
+				jumpTween.OnFinish = () =>
 				{
 					Complete();
 				};

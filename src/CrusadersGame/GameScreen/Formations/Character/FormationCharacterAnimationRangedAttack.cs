@@ -330,7 +330,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			if (attackInstance != null && attackInstance.Hero != null)
 			{
 				// Radius bonuses are summed onto the base radius. For example, 100 + 25 gives 125.
-				radius += (float)attackInstance.Hero.EffectKeys.GetEffectKeyValue("increase_aoe_radius", null, 0, EffectKeyCombineMode.Sum, new EffectKeyQueryParams(character.GameController, includeParents: false, useParentObject:true, optionalAttackIdsFilter:Defs.AttackDef.GetOptionalAttackIdsFilterFunc(attackInstance.AttackDef)));
+				radius += (float)attackInstance.Hero.EffectKeys.GetEffectKeyValue("increase_aoe_radius", null, 0, EffectKeyCombineMode.Sum, new EffectKeyQueryParams(character.GameController, includeParent: false, filterFunc:Defs.AttackDef.GetOptionalAttackIdsFilterFunc(attackInstance.AttackDef)));
 			}
 
 			targetSource.GetAOETargets(fromTarget.X, fromTarget.Y, radius, (t, baseDamageMod) =>

@@ -171,7 +171,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 				{
 					controller.Game.OpenSupportURL();
 				}
-			}, autoResizeBoth : true);
+			});
 		}
 	}
 }

@@ -365,12 +365,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 					slot.MouseEnter();
 					if (UserOptions.HideFormationCircles)
 					{
-						slot.ShowUI();
+						slot.ShowUI(true);
 					}
 				}
 				else
 				{
-					slot.HideUI();
+					slot.HideUI(true);
 				}
 			}
 			portraitMouseOverShowing = true;
@@ -390,12 +390,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 					slot.MouseExit();
 					if (UserOptions.HideFormationCircles)
 					{
-						slot.HideUI();
+						slot.HideUI(true);
 					}
 				}
 				else if (!UserOptions.HideFormationCircles)
 				{
-					slot.ShowUI();
+					slot.ShowUI(true);
 				}
 			}
 			portraitMouseOverShowing = false;
@@ -784,7 +784,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			boxEffects.AddUpgradeGlow();
 			// Move glow underneath button
 			addChildAt(boxEffects, getChildIndex(magBanner) - 1);
-			boxEffects.UpgradeGlow();
+			boxEffects.UpgradeGlow(0, 1);
 		}
 
 		/// <summary>
