@@ -422,7 +422,7 @@ namespace UnityGameEngine.Dialogs
             return dialog;
         }
 
-        public Dialog ShowLoadingTextBox(string message, float delay = 0f, bool initialTransparent = false, bool alwaysTransparent = false)
+        public LoadingTextBox ShowLoadingTextBox(string message, float delay = 0f, bool initialTransparent = false, bool alwaysTransparent = false)
         {
             LoadingTextBox dialog = (LoadingTextBox)GetDialog("UnityGameEngine.Dialogs.LoadingTextBox");
             Center(dialog);
