@@ -10,7 +10,6 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -25,7 +24,5 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
 
         public int layer;
-        public string tag = "Untagged";
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
@@ -51,7 +50,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         /// <summary>This object's component, else the first found depth-first below it.</summary>
         public T GetComponentInChildren<T>()
@@ -76,7 +74,7 @@ namespace UnityEngine
 
         internal override Object Copy()
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, activeSelf = activeSelf };
+            var copy = new GameObject(name) { layer = layer, activeSelf = activeSelf };
             copy.transform.CopyPose(transform);
             foreach (var c in components)
             {

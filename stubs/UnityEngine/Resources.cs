@@ -1,24 +1,24 @@
 // Part of the stand-in for the Unity engine: loading assets by name from the Resources folder beside the program.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using UnityEngine.Video;
 
 namespace UnityEngine
 {
     public class TextAsset : Object
     {
-        public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text)) { }
         internal TextAsset(byte[] bytes) { this.bytes = bytes; }
 
         public byte[] bytes { get; }
         public string text => new StreamReader(new MemoryStream(bytes), Encoding.UTF8).ReadToEnd();
-        public override string ToString() => text;
     }
 
     public static class Resources
     {
+        static readonly Dictionary<(string, Type), Object> art = new Dictionary<(string, Type), Object>();
+
         /// <summary>The folder the data files ship in (the output folder's Resources).</summary>
         public static string Root { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
@@ -27,8 +27,9 @@ namespace UnityEngine
 
         /// <summary>
         /// A data file (path plus any extension) comes back as a TextAsset. Art that is not shipped comes back
-        /// as a blank placeholder named after the path, except sounds and videos, which are null as when Unity
-        /// finds nothing (their callers check for that).
+        /// as a blank placeholder named after the path, the same one for each load as with a real asset; sounds
+        /// and videos come back null as when Unity finds nothing (their callers check for that). Data files are
+        /// read afresh on each load.
         /// </summary>
         public static Object Load(string path, Type type)
         {
@@ -38,15 +39,15 @@ namespace UnityEngine
                 var file = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*").OrderBy(f => f).FirstOrDefault() : null;
                 return file == null ? null : new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileName(path) };
             }
-            if (type == typeof(AudioClip) || type == typeof(VideoClip)) return null;
+            if (type == typeof(Shader)) return Shader.Find(path);
+            if (art.TryGetValue((path, type), out var loaded) && loaded) return loaded;
             Object placeholder;
             if (type == typeof(Texture2D) || type == typeof(Texture)) placeholder = new Texture2D(2, 2);
-            else if (type == typeof(Shader)) placeholder = new Shader(path);
-            else if (type == typeof(Material)) placeholder = new Material(new Shader(path));
+            else if (type == typeof(Material)) placeholder = new Material(Shader.Find(path));
             else if (type == typeof(GameObject)) GameObject.all.Remove((GameObject)(placeholder = new GameObject(path)));
             else return null;
             placeholder.name = Path.GetFileName(path);
-            return placeholder;
+            return art[(path, type)] = placeholder;
         }
     }
 }

@@ -4,18 +4,12 @@ using UnityEngine.SocialPlatforms;
 
 namespace UnityEngine.SocialPlatforms
 {
-    public interface IAchievement
-    {
-        string id { get; set; }
-        double percentCompleted { get; set; }
-        bool completed { get; }
-    }
+    public interface IAchievement { }
 
     public interface ILocalUser
     {
         string id { get; }
         string userName { get; }
-        bool authenticated { get; }
         void Authenticate(Action<bool> callback);
     }
 }
@@ -28,7 +22,6 @@ namespace UnityEngine
         {
             public string id => "0";
             public string userName => "";
-            public bool authenticated => false;
             public void Authenticate(Action<bool> callback) => callback(false);
         }
 

@@ -11,21 +11,14 @@ namespace UnityEngine
         public int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
     {
         Color[] pixels;
 
-        public TextureFormat format { get; private set; }
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            Reinitialize(width, height);
-            this.format = format;
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Reinitialize(width, height);
 
         void Reinitialize(int w, int h)
         {
@@ -33,8 +26,6 @@ namespace UnityEngine
             height = h;
             pixels = new Color[w * h];
         }
-
-        public bool Resize(int w, int h) { Reinitialize(w, h); return true; }
 
         /// <summary>Pixel (x, y) counted from the bottom-left; outside coordinates clamp to the edge.</summary>
         public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
@@ -125,16 +116,11 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
 
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
         }
-
-        public bool Create() => true;
-        public void Release() { }
     }
 }

@@ -14,14 +14,11 @@ namespace UnityEngine
         readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
 
         public void AddField(string fieldName, string value) => fields.Add(new KeyValuePair<string, string>(fieldName, value));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
-
-        public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
         public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields.Select(f => WWW.EscapeURL(f.Key) + "=" + WWW.EscapeURL(f.Value))));
     }
 
     /// <summary>Starts the request at once; it completes in the background and the game polls isDone each frame.</summary>
-    public class WWW : IDisposable
+    public class WWW
     {
         static readonly HttpClient client = new HttpClient();
         volatile bool done;
@@ -82,7 +79,5 @@ namespace UnityEngine
 
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);
         public static string UnEscapeURL(string s) => WebUtility.UrlDecode(s);
-
-        public void Dispose() { }
     }
 }

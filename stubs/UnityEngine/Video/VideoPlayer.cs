@@ -3,10 +3,7 @@ using System;
 
 namespace UnityEngine.Video
 {
-    public class VideoClip : Object
-    {
-        public double length { get; set; }
-    }
+    public class VideoClip : Object { }
 
     public class VideoPlayer : Behaviour
     {
@@ -26,7 +23,6 @@ namespace UnityEngine.Video
         public VideoAudioOutputMode audioOutputMode { get; set; }
         public Camera targetCamera { get; set; }
         public bool isPrepared { get; private set; }
-        public bool isPlaying { get; private set; }
 
         public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
@@ -39,7 +35,7 @@ namespace UnityEngine.Video
             else errorReceived?.Invoke(this, "VideoPlayer cannot play: no clip is set.");
         }
 
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = isPrepared = false;
+        public void Play() { }
+        public void Stop() => isPrepared = false;
     }
 }
