@@ -93,7 +93,7 @@ namespace CrusadersGame {
 
 		public Game(Drawable root)
 			: base(root) {
-			screenController.transition = new GameScreenController.ScreenTransitionFade();
+			screenController.transition = new UnityGameEngine.GameScreenController.ScreenTransitionFade();
 
 			gameUser = new GameUser();
 			// Only the last assignment is kept: DeviceUser by default, or StupidUser on the

@@ -225,7 +225,7 @@ namespace CrusadersGame
 					// the saved option and on the bar.
 					if (controller.ActiveCampaignData.CurrentAreaLevel > 1)
 					{
-						controller.Area.GotoPrevArea();
+						controller.Area.GotoPrevArea(true);
 						UserOptions.AutoProgress = false;
 						topBar.ObjectiveProgressBox.AreaLevelBar.AutoProgress = false;
 					}
@@ -234,7 +234,7 @@ namespace CrusadersGame
 					if (controller.ActiveCampaignData.CurrentAreaLevel < controller.ActiveCampaignData.HighestAvailableAreaLevel)
 					{
 						controller.TutorialEvents.FireNextAreaArrowClicked();
-						controller.Area.GotoNextArea();
+						controller.Area.GotoNextArea(true);
 
                         if (topBar.NextAreaArrow.HasParent)
                         {

@@ -202,7 +202,7 @@ namespace CrusadersGame
             j.MakeBuiltRequest(response => ParseAndCallBack(response, callback), CrusadersGameDataSet.Instance.GetTextDefineByKey("server_request_waiting_message_hiding_news"), 1.5f);
         }
 
-        public void SetCreditedDLCSeen(int premiumItemID, RequestResponse callback)
+        public void SetCreditedDLCSeen(int premiumItemID, RequestResponse callback = null)
         {
             JSONRequestBase j = ValidatedRequestBestHTTP("setcrediteddlcseen");
 
@@ -570,7 +570,7 @@ namespace CrusadersGame
 
 
 
-        public void SubmitTermsOfServiceAccept(bool accepted, RequestResponse callback)
+        public void SubmitTermsOfServiceAccept(bool accepted, RequestResponse callback = null)
         {
             JSONRequestBase j = ValidatedRequestBestHTTP("termsofserviceaccept");
 
@@ -668,7 +668,7 @@ namespace CrusadersGame
             j.MakeBuiltRequest(response => ParseAndCallBack(response, callback), string.Empty, 0f);
         }
 
-        public bool ReportException(string exceptionText, RequestResponse callback)
+        public bool ReportException(string exceptionText, RequestResponse callback = null)
         {
             string exceptionHash = Utils.md5(exceptionText);
             if (!numExceptionsByHash.ContainsKey(exceptionHash))

@@ -222,7 +222,7 @@ namespace CrusadersGame.ChatHandler {
 			SendMessage(message, callback);
 		}
 
-		public void SendChat(string chatMessage, int roomId, Action<WebSocketMessage> callback)
+		public void SendChat(string chatMessage, int roomId, Action<WebSocketMessage> callback = null)
 		{
 			if(!CheckConnected(false, true))
 				return;

@@ -209,7 +209,7 @@ namespace CrusadersGame.Defs
       if (data.ContainsKey("loot_drops"))
         this.LootDrops = SafeRead.Int(data, "loot_drops");
       if (data.ContainsKey("monsters"))
-        this.Monsters = SafeRead.ListInt(data, "monsters", (List<int>)null, true);
+        this.Monsters = SafeRead.ListInt(data, "monsters", null, true);
       if (data.ContainsKey("area_set_id"))
         this.AreaSetID = SafeRead.Int(data, "area_set_id");
       if (data.ContainsKey("quest_id"))
@@ -301,7 +301,7 @@ namespace CrusadersGame.Defs
       if (this.Properties.ContainsKey("is_fixed"))
         this.isFixed = new bool?(SafeRead.Bool(this.Properties, "is_fixed"));
       if (this.Properties.ContainsKey("area_tags"))
-        this.tags = new HashSet<string>((IEnumerable<string>) SafeRead.ListString(this.Properties, "area_tags", (List<string>) null, true));
+        this.tags = new HashSet<string>((IEnumerable<string>) SafeRead.ListString(this.Properties, "area_tags", null, true));
       // Any value other than "night", including empty, gives Day.
       switch (str1)
       {

@@ -46,7 +46,7 @@ namespace CrusadersGame.Defs
         public int BaseAttackID = 0;
         private AttackDef baseAttack = null;
 
-        public AnimationSequencesDef AnimationFrames = new AnimationSequencesDef(stand: 0, walk: 1, hurt: 2, attack: 3, attackStart: 4, attackEnd: 5, action: 6, idle: 7, actionImpact: 3);
+        public AnimationSequencesDef AnimationFrames = new AnimationSequencesDef();
         public int PortraitOffsetY = 0;
         public List<EffectDef> PermanentEffects = null;
 
@@ -188,7 +188,7 @@ namespace CrusadersGame.Defs
             }
         }
 
-        public bool ParseTagExpression(string tagExpression, bool defaultVal)
+        public bool ParseTagExpression(string tagExpression, bool defaultVal = false)
         {
             return TagParser.Parse(tagExpression, this.Tags, defaultVal);
         }

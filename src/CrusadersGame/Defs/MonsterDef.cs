@@ -268,7 +268,7 @@ namespace CrusadersGame.Defs
             }
         }
 
-        public bool ParseTagExpression(string tagExpression, bool defaultVal)
+        public bool ParseTagExpression(string tagExpression, bool defaultVal = false)
         {
             return TagParser.Parse(tagExpression, Tags, defaultVal);
         }

@@ -1234,7 +1234,7 @@ namespace CrusadersGame.Effects {
 
                 EffectDescription describer = new EffectDescription(controller, source, EffectDescription.DescriptionType.Normal);
                 def.AddEffectLevelParamsTo(describer, new EffectKeyLevelingParam { LevelSource = LevelSource, Growth = EffectLevelGrowth });
-                describer.InitFromEffectString(key.ParentEffectKeyHandler.Def.Key, key.Data, overrideKeyDescription: key.ParentEffectKeyHandler.EffectKeyParams.OverrideKeyDescription);
+                describer.InitFromEffectString(key.ParentEffectKeyHandler.Def.Key, key.Data, overrideDescription: key.ParentEffectKeyHandler.EffectKeyParams.OverrideKeyDescription);
                 describer.Bonus = bonusMult;
                 describer.SetTargetHero(targetHero);
                 string description = describer.GetDescription();
@@ -1271,7 +1271,7 @@ namespace CrusadersGame.Effects {
                 EffectDescription describer = new EffectDescription(controller, key.Source, EffectDescription.DescriptionType.Bonus);
                 def.AddEffectLevelParamsTo(describer, new EffectKeyLevelingParam { LevelSource = LevelSource, Growth = EffectLevelGrowth });
                 describer.Bonus = bonusMult;
-                describer.InitFromEffectString(key.ParentEffectKeyHandler.Def.Key, key.Data, overrideKeyDescription: key.ParentEffectKeyHandler.EffectKeyParams.OverrideKeyDescription);
+                describer.InitFromEffectString(key.ParentEffectKeyHandler.Def.Key, key.Data, overrideDescription: key.ParentEffectKeyHandler.EffectKeyParams.OverrideKeyDescription);
                 if (targetHero != null)
                 {
                     describer.SetTargetHero(targetHero);

@@ -365,7 +365,7 @@ namespace CrusadersGame.Effects
 			}
 		}
 
-		public EffectDescription(CrusadersGameController controller, IEffectSource source, EffectDescription.DescriptionType type)
+		public EffectDescription(CrusadersGameController controller, IEffectSource source, EffectDescription.DescriptionType type = EffectDescription.DescriptionType.Normal)
 		{
 			this.controller = controller;
 			this.source = source;

@@ -796,7 +796,7 @@ namespace CrusadersGame.Effects {
 	    /// Lazy, and the local part is the live list itself. Enumerating while keys are added or
 	    /// removed here throws. An inactive collection yields nothing, and neither do its parents.
 	    /// </summary>
-	    public IEnumerable<EffectKey> GetEffectsByKey(string key, ParentMode parentMode, EffectKeyQueryParams queryParams = null) {
+	    public IEnumerable<EffectKey> GetEffectsByKey(string key, ParentMode parentMode = ParentMode.IncludeParents, EffectKeyQueryParams queryParams = null) {
 		    if (!active) return Enumerable.Empty<EffectKey>();
 
 		    bool hasKeys = effectKeysByKeyName.ContainsKey(key);

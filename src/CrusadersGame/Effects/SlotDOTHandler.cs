@@ -16,7 +16,7 @@ namespace CrusadersGame.Effects
         FormationSlot slot;
         Func<double, double> percentModifier;
 
-        public SlotDOTHandler(bool canKill, double percent, FormationSlot slot, Func<double,double> percentModifier =null)
+        public SlotDOTHandler(bool canKill, double percent, FormationSlot slot = null, Func<double,double> percentModifier =null)
         {
             Active = true;
             this.canKill = canKill;

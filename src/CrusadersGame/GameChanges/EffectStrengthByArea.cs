@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.GameChanges {
-	public class EffectStrengthByArea : IManualActiveGameChange {
+	public class EffectStrengthByArea : IManualActiveGameChange, IEffectSource {
 		public EffectDef EffectDef { get; internal set; }
 		private CrusadersGameController controller;
 		private string effectString;

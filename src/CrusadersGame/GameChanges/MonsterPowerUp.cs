@@ -105,7 +105,7 @@ namespace CrusadersGame.GameChanges
             }
         }
 
-        private void MonsterSpawned(ActiveCampaignData e, Monster monster)
+        private void MonsterSpawned(ActiveCampaignData campaignData, Monster monster)
         {
             if(monsterPowerupValues.ContainsKey(monster) == false)
             {

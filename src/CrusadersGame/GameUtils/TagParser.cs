@@ -22,7 +22,7 @@ namespace CrusadersGame.GameUtils
         /// Any syntax error, including an empty expression, gives defaultVal instead of throwing.
         /// tagExpression must not be null.
         /// </summary>
-        public static bool Parse(string tagExpression, HashSet<string> trueTags, bool defaultVal)
+        public static bool Parse(string tagExpression, HashSet<string> trueTags, bool defaultVal = false)
         {
             var visitor = new TruthVisitor(trueTags, defaultVal);
             return VisitWith(tagExpression, visitor);

@@ -135,7 +135,7 @@ namespace CrusadersGame.User
             resetSaveDone = false;
             currentReset = new ResetInfo();
             parentUser.GameRef.ResetLocalNotificationTimer();
-            parentUser.GameRef.ClearAndReload(fastload: false);
+            parentUser.GameRef.ClearAndReload();
         }
 
         public void StartReset(bool resetConfirmed)
