@@ -1,0 +1,57 @@
+using TestAdGame;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class RestTests
+    {
+        static Business LemonadeStand(AdCapGame game)
+        {
+            var def = new BusinessDef();
+            def.SetValues(1, "Lemonade Stand", 3.738, 1, .6, 1.07, 2);
+            return new Business(game, def);
+        }
+
+        [Fact]
+        public void AdGameBusinessBuysLevelsAndPaysOncePerManualRun()
+        {
+            var game = new AdCapGame();
+            var stand = LemonadeStand(game);
+            Assert.Equal(3.738, stand.NextLevelCost, 6);
+
+            stand.LevelUp();
+            stand.LevelUp();
+            Assert.Equal(2, stand.Level);
+            Assert.Equal(3.738 * 1.07 * 1.07, stand.NextLevelCost, 6);
+
+            stand.BeginProduction();
+            stand.Update(0.3f);
+            Assert.Equal(0, game.Cash);
+            Assert.Equal(0.5f, stand.ProgressToNextRevenue, 3);
+            stand.Update(0.31f);
+            Assert.Equal(2, game.Cash);
+            stand.Update(5f);
+            Assert.Equal(2, game.Cash);
+        }
+
+        [Fact]
+        public void AdGameMilestoneDoublesSpeedAndTurnsOnAutoProduction()
+        {
+            var game = new AdCapGame();
+            var stand = LemonadeStand(game);
+            for (int i = 0; i < 10; i++)
+                stand.LevelUp();
+            Assert.Equal(0.4f, stand.ProgressToNextUpdate, 3);
+            for (int i = 0; i < 15; i++)
+                stand.LevelUp();
+            Assert.Equal(50, stand.NextUpgrade.LevelRequirement);
+
+            // Now one run takes 0.3 s and restarts by itself, carrying the overshoot.
+            stand.BeginProduction();
+            stand.Update(0.65f);
+            Assert.Equal(50, game.Cash);
+            stand.Update(0.3f);
+            Assert.Equal(75, game.Cash);
+        }
+    }
+}
