@@ -19,7 +19,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public int vertexCount => vertices.Length;
 
         public void Clear()

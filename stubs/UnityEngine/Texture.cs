@@ -7,8 +7,8 @@ namespace UnityEngine
 {
     public class Texture : Object
     {
-        public int width { get; set; }
-        public int height { get; set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }

@@ -57,8 +57,11 @@ namespace UnityEngine
             position = pos;
             rotation = rot;
             var ps = p == null ? Vector3.one : p.lossyScale;
-            localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
+            localScale = new Vector3(SafeDiv(scale.x, ps.x), SafeDiv(scale.y, ps.y), SafeDiv(scale.z, ps.z));
         }
+
+        /// <summary>As Unity's safe inverse: under a parent scaled to zero the child's scale becomes zero, not infinite.</summary>
+        static float SafeDiv(float a, float b) => b == 0f ? 0f : a / b;
 
         public Vector3 lossyScale
         {

@@ -1,6 +1,4 @@
 // Part of the stand-in for the Unity engine: a video player that keeps its settings and shows no picture.
-using System;
-
 namespace UnityEngine.Video
 {
     public class VideoClip : Object { }
