@@ -310,7 +310,7 @@ namespace CrusadersGame
             string resourcesKey = string.Empty;
             foreach (var item in LocalResourcesToLoad)
             {
-                GraphicFactory.Instance.LoadFromResource<SpriteSheetLoader>(item.Key, item.Value, loadTintsIfAvailable: true);
+                GraphicFactory.Instance.LoadFromResource<SpriteSheetLoader>(item.Key, item.Value);
                 resourcesKey = item.Key;
                 loadingProgress+=10;
                 SetLoadingText(loadingString + ": " + resourcesKey);

@@ -28,10 +28,12 @@ public static class Player
     }
 
     /// <summary>
-    /// Builds the scene object with the script (Awake runs as it is added), then each frame sets the
-    /// clock and the screen, gives each new script its Start and calls Update, LateUpdate and OnGUI on
-    /// every enabled script of the active objects. Ends after the frames or on Application.Quit, calls
-    /// OnApplicationQuit and clears the scene; false when the script is not in the build.
+    /// Sets the screen to 1280x800 and builds the scene object with the script (Awake runs as it is
+    /// added), then each frame sets the clock, gives each new script its Start, calls Update,
+    /// LateUpdate and OnGUI on every enabled script of the active objects and ends the frame's input.
+    /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
+    /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
+    /// cleared; false when the script is not in the build.
     /// </summary>
     public static bool Run(string scene, int frames)
     {
@@ -42,26 +44,30 @@ public static class Player
             return false;
         }
         Application.CancelQuit();
-        SetScreen();
+        Screen.width = 1280;
+        Screen.height = 800;
         new GameObject(scene).AddComponent(type);
         var started = new HashSet<MonoBehaviour>();
-        for (int frame = 0; frame < frames && !Application.quitRequested; frame++)
+        bool quit = false;
+        for (int frame = 0; frame < frames && !quit; frame++)
         {
             Time.Advance(FrameTime);
-            SetScreen();
             var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
             foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
             foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
+            Input.EndFrame();
+            if (Application.quitRequested) quit = CallQuit();
         }
-        foreach (var s in Object.FindObjectsOfType<MonoBehaviour>()) s.Call("OnApplicationQuit");
+        if (!quit) CallQuit();
         foreach (var g in Object.FindObjectsOfType<GameObject>()) Object.Destroy(g);
         return true;
     }
 
-    static void SetScreen()
+    /// <summary>OnApplicationQuit to every script; true when the quit still stands afterwards.</summary>
+    static bool CallQuit()
     {
-        Screen.width = 1280;
-        Screen.height = 800;
+        foreach (var s in Object.FindObjectsOfType<MonoBehaviour>()) s.Call("OnApplicationQuit");
+        return Application.quitRequested;
     }
 }

@@ -133,5 +133,17 @@ namespace Game.Tests
             Assert.Empty(data.ListInt("word"));
             Assert.Empty(data.DictStrObj("missing"));
         }
+
+        [Fact]
+        public void TextureScalePointResizesTakingTheNearestSourcePixel()
+        {
+            var red = UnityEngine.Color.red;
+            var blue = UnityEngine.Color.blue;
+            var tex = new UnityEngine.Texture2D(2, 1);
+            tex.SetPixels(new[] { red, blue });
+            TextureScale.Point(tex, 4, 2);
+            Assert.Equal((4, 2), (tex.width, tex.height));
+            Assert.Equal(new[] { red, red, blue, blue, red, red, blue, blue }, tex.GetPixels());
+        }
     }
 }

@@ -17,6 +17,9 @@ namespace UnityGameEngine.Display
 		/// </summary>
 		public const string AlignLeft = "left", AlignCenter = "center";
 
+		/// <summary>Mask layers for SetMask (see MaskLayers.cs).</summary>
+		public enum MaskType { ProgressBar = 23, ProgressBarOutline = 24 }
+
 		public enum SortMode
 		{
 			Index,

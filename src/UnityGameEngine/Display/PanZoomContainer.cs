@@ -38,7 +38,7 @@ namespace UnityGameEngine.Display
 			set
 			{
 				maskLayer = value;
-				panLayer.SetMasked(maskLayer, DrawableProperties.Masked.MaskLevel.OuterMask, MaskType.Mask);
+				panLayer.SetMasked(maskLayer, DrawableProperties.Masked.MaskLevel.OuterMask, Masked.MaskType.Mask);
 				mask.SetMask(maskLayer);
 			}
 		}
@@ -66,7 +66,7 @@ namespace UnityGameEngine.Display
 			addChild(mask);
 			addChild(panLayer);
 
-			panLayer.SetMasked(maskLayer, DrawableProperties.Masked.MaskLevel.OuterMask, MaskType.Mask);
+			panLayer.SetMasked(maskLayer, DrawableProperties.Masked.MaskLevel.OuterMask, Masked.MaskType.Mask);
 			mask.SetMask(maskLayer);
 
 			Enabled = true;

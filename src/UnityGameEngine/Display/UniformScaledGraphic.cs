@@ -100,6 +100,15 @@ namespace UnityGameEngine.Display
 		}
 
 
+		/// <summary>Constrained: the graphic only shrinks to fit the box, never grows past its own size.</summary>
+		public enum ScalingConstraint { Constrained }
+
+		public void SetGraphicByID(int graphic_id, ScalingConstraint constraint)
+		{
+			allowUpScale = 1f;
+			SetGraphicByID(graphic_id);
+		}
+
 		public void SetGraphicByName(string graphicName, int frame =1)
         {
 			Clear();

@@ -257,7 +257,7 @@ namespace UnityGameEngine.GamePad
       return EmbedValid(index) && embeds[index].HasParent;
     }
 
-    public void StartPulseEmbed(int index)
+    public void StartPulseEmbed(int index = 0)
     {
       // Rebuilt only when the highlight shows a different graphic or frame. It copies the embed's
       // size and position, draws additively in white, and starts at alpha 0 so the pulse fades in.

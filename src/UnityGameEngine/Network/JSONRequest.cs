@@ -125,6 +125,9 @@ namespace UnityGameEngine.Network
 
 	public abstract class JSONRequestBase
 	{
+		/// <summary>Server error_code values. 6: the identifiers (instance id) are no longer valid.</summary>
+		public enum ErrorType { ECD_INVALID_IDENTIFIERS = 6 }
+
 		protected Dictionary<string, object> JSONResult;
 		protected JSONRequestReturn callback;
 		protected LoadingTextBox loadingBox;

@@ -1342,6 +1342,12 @@ namespace UnityGameEngine.Utilities
 			set.ExceptWith(items);
 		}
 
+		public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+		{
+			HashSet<T> remove = new HashSet<T>(items);
+			list.RemoveAll(remove.Contains);
+		}
+
 		/// <summary>
 		/// Lays the drawables out left to right from start, padding apart, each itemWidth wide (its own
 		/// Width when null). With center the row is centred in containerWidth. y, when given, is set

@@ -133,7 +133,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 			}
 			else if(hero != null)
 			{
-				topHeroContainer.LoadFromGraphicID(hero.Def.PortraitGraphic, -1, -1, false);
+				topHeroContainer.LoadFromGraphicID(hero.Def.PortraitGraphic, -1, -1);
 				topLeftIconGraphic.Clear();
 			}
 			else
@@ -147,7 +147,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 			}
 
 			// The target must be non-null here and in DescriptionUpdated.
-			bottomHeroContainer.LoadFromGraphicID(target.Def.PortraitGraphic, -1, -1, false);
+			bottomHeroContainer.LoadFromGraphicID(target.Def.PortraitGraphic, -1, -1);
 		}
 
 		private void DescriptionUpdated(CrusadersGame.Effects.Effect e)

@@ -55,7 +55,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 
 
 
-            upgradeUnlockedText.SetText("UPGRADE UNLOCKED", titleFont, DrawableConstants.TEXT_ALIGN_CENTER, 1);
+            upgradeUnlockedText.SetText("UPGRADE UNLOCKED", titleFont, Drawable.AlignCenter, 1);
             upgradeUnlockedText.Tint = new Color(211.0f / 255.0f, 5.0f / 255.0f, 5.0f / 255.0f);
             descriptionText.Tint = new Color(1, 206.0f / 255.0f, 0.0f / 255.0f);
 
@@ -97,8 +97,8 @@ namespace CrusadersGame.GameScreen.UIComponents
             HeroDef hero = CrusadersGameDataSet.Instance.GetHeroDefByID(upgrade.HeroID);
 
             heroGraphic.LoadFromGraphicID(hero.GraphicLarge, -1, -1);
-            levelText.SetText("LEVEL " + upgrade.RequiredLevel + " UPGRADE", levelFont, DrawableConstants.TEXT_ALIGN_CENTER, 1);
-            descriptionText.SetText(upgrade.EffectDef.GetEffectDescription(null, upgrade), descFont, DrawableConstants.TEXT_ALIGN_CENTER, 1);
+            levelText.SetText("LEVEL " + upgrade.RequiredLevel + " UPGRADE", levelFont, Drawable.AlignCenter, 1);
+            descriptionText.SetText(upgrade.EffectDef.GetEffectDescription(null, upgrade), descFont, Drawable.AlignCenter, 1);
 
             this.OnClick = OnClick;
         }
