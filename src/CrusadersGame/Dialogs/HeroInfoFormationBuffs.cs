@@ -1,3 +1,4 @@
+using CrusadersGame.Defs;
 using CrusadersGame.Effects;
 using CrusadersGame.GameScreen;
 using System.Collections.Generic;
@@ -88,9 +89,9 @@ namespace CrusadersGame.Dialogs
       foreach (Effect e in hero.IncomingFormationAbilities.Sources)
       {
         hasFormationBuffs = true;
-        EffectBuffDebuffType bDT = e.GetBuffOrDebuffOn(hero);
+        EffectDef.EffectBuffType bDT = e.GetBuffOrDebuffOn(hero);
         
-        if (bDT == EffectBuffDebuffType.Buff)
+        if (bDT == EffectDef.EffectBuffType.Buff)
         {
           // Past the cap the effect only raises the overflow flag, so each side holds at most
           // maxArrows arrows plus one icon.

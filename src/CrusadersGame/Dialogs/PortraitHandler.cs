@@ -74,9 +74,9 @@ namespace CrusadersGame.Dialogs
 
         private Drawable AddOverlay(Hero.OverlayGraphic overlay)
         {
-			// Only overlays flagged Fullscreen are shown. A greyscale overlay sets the flag and
+			// Only overlays flagged Portrait are shown. A greyscale overlay sets the flag and
 			// gets no clip.
-			if ((overlay.ShowFlags & Defs.EffectOverlayFlags.Fullscreen) > 0)
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0)
 			{
 				if (overlay.GreyscalePortrait)
 				{

@@ -467,7 +467,7 @@ namespace CrusadersGame.Dialogs.CampaignSelect
                 startButton.SetButtonText("", "Tiamat14", "left", 1.0f);
                 startButtonEventCost.SetText("x" + AdventureDef.EventTokenCost.Value, "Tiamat12", "left", 1.0f);
                 SpecialEvent.SpecialEventHandler specialEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetEvent(AdventureDef.EventID.Value);
-                startButtonEventIcon.SetGraphicByID(specialEvent.EventToken.GraphicID, UniformScaledGraphic.ScalingConstraint.Constrained);
+                startButtonEventIcon.SetGraphicByID(specialEvent.EventToken.GraphicID);
 
                 bool satisfiesCosts = adventureDef.UserSatisfiesCosts();
                 Color color = satisfiesCosts ? Color.white : Color.gray;
