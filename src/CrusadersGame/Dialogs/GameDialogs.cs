@@ -91,7 +91,7 @@ namespace CrusadersGame.Dialogs
         /// Dialogs, so it can appear above ordinary dialogs. The return value is the base Dialog
         /// type, so callers need no knowledge of which variant was chosen.
         /// </summary>
-        public UnityGameEngine.Dialogs.Dialog ShowPrettyMessageBox(string message, string okText, string closeText, Action<bool> callbackFunction = null, CrusadersGameController controller = null, bool overLayer = false)
+        public UnityGameEngine.Dialogs.Dialog ShowPrettyMessageBox(string message, string okText = "", string closeText = "Ok", Action<bool> callbackFunction = null, CrusadersGameController controller = null, bool overLayer = false)
         {
             UnityGameEngine.Dialogs.Dialog dialog;
 
@@ -697,7 +697,7 @@ namespace CrusadersGame.Dialogs
             dialog.Show(def, promo);
         }
 
-        public void ShowHeroSelectorDialog(CrusadersGameController controller, string descText, IEnumerable<Hero> heroes, Action<Hero> callback, HeroSelectorItem.DisplayType mode, bool showLoot = false, bool showSpecializations = false)
+        public void ShowHeroSelectorDialog(CrusadersGameController controller, string descText, IEnumerable<Hero> heroes, Action<Hero> callback, HeroSelectorItem.DisplayType mode = HeroSelectorItem.DisplayType.LargeHero, bool showLoot = false, bool showSpecializations = false)
         {
             var dialog = UnityGameEngine.Dialogs.DialogManager.Instance.GetDialog<HeroSelectorDialog>(UnityGameEngine.Dialogs.DialogManager.UseLayer.Dialogs);
             dialog.Show(controller, descText, heroes, callback, mode, showLoot, showSpecializations);
