@@ -27,6 +27,13 @@ namespace UnityEngine
             pixels = new Color[w * h];
         }
 
+        /// <summary>Gives the texture a new size; its pixels start transparent.</summary>
+        public bool Resize(int width, int height)
+        {
+            Reinitialize(width, height);
+            return true;
+        }
+
         /// <summary>Pixel (x, y) counted from the bottom-left; outside coordinates clamp to the edge.</summary>
         public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color)
