@@ -88,9 +88,9 @@ namespace CrusadersGame.Dialogs
       foreach (Effect e in hero.IncomingFormationAbilities.Sources)
       {
         hasFormationBuffs = true;
-        EffectBuffDebuffType bDT = e.GetBuffOrDebuffOn(hero);
+        Defs.EffectDef.EffectBuffType bDT = e.GetBuffOrDebuffOn(hero);
         
-        if (bDT == EffectBuffDebuffType.Buff)
+        if (bDT == Defs.EffectDef.EffectBuffType.Buff)
         {
           // Past the cap the effect only raises the overflow flag, so each side holds at most
           // maxArrows arrows plus one icon.

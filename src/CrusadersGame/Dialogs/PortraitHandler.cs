@@ -76,7 +76,7 @@ namespace CrusadersGame.Dialogs
         {
 			// Only overlays flagged Fullscreen are shown. A greyscale overlay sets the flag and
 			// gets no clip.
-			if ((overlay.ShowFlags & Defs.EffectOverlayFlags.Fullscreen) > 0)
+			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0)
 			{
 				if (overlay.GreyscalePortrait)
 				{

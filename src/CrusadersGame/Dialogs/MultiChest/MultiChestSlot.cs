@@ -193,7 +193,7 @@ namespace CrusadersGame.Dialogs.MultiChest {
 			// The first card always draws, because numCards 0 passes every test, so the list is
 			// never empty here; a thinned-out card flashes on the last drawn one.
 			Drawable newCard = cardGraphics[cardGraphics.Count - 1];
-			if (newCard != null && rarity > Rarity.A) {
+			if (newCard != null && rarity > Rarity.Common) {
                 // Show a bursting glow if we're an appropriate rarity
                 if (flash == null)
                     flash = new EffectGlowBoxFlash();
