@@ -1002,7 +1002,7 @@ namespace CrusadersGame.Tutorial
                     }
                 }
             }
-            clipWaiters.RemoveAll(removals.Contains);
+            clipWaiters.RemoveRange(removals);
         }
 
         /// <summary>
@@ -1630,7 +1630,7 @@ namespace CrusadersGame.Tutorial
 
             // Only waiters added for conditions are removed here. Waiters for arrows and allowed
             // UI are cleared by ClearState.
-            clipWaiters.RemoveAll(conditionUIWaiters.Contains);
+            clipWaiters.RemoveRange(conditionUIWaiters);
             // Every flag waiter belongs to a condition, so all of them are dropped.
             flagWaiters.Clear();
         }
