@@ -1,9 +1,12 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
+using CrusadersGame.Dialogs.SoftReset;
 using CrusadersGame.GameScreen.UIComponents;
+using CrusadersGame.User;
 using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
@@ -17,6 +20,15 @@ namespace Game.Tests
         public DialogsTests()
         {
             CrusadersGame.GameSettings.Instance.Load();
+        }
+
+        // A new player as the server stand-in serves it: its definitions and starting details, read
+        // through the same call that reads the server's answer.
+        static void LoadNewPlayer()
+        {
+            var root = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
+            var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(root));
+            UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", json["definitions"] }, { "details", json["new_player"] } });
         }
 
         static T Child<T>(Drawable parent) where T : Drawable
@@ -68,6 +80,22 @@ namespace Game.Tests
             email.SetText("friend@example.org");
             dialog.Update(0.1f);
             Assert.True(send.Enabled);
+        }
+    
+        [Fact]
+        public void SoftResetWarningConfirmedAsksForTheResetOnce()
+        {
+            LoadNewPlayer();
+            var info = new UserResetHandler.ResetInfo { AdventureBeforeReset = CrusadersGameDataSet.Instance.GetAdventureDefByID(1), ResetCurrency = 40 };
+            var answers = new List<bool>();
+            var dialog = new SoftResetWarningDialog(new Drawable());
+            dialog.Show(info, answers.Add, false);
+
+            dialog.ClickedOK();
+            Assert.Equal(new[] { true }, answers);
+            var buttons = Enumerable.Range(0, dialog.NumChildren).Select(dialog.getChildAt).OfType<DrawableButton>().ToList();
+            Assert.Equal(2, buttons.Count);
+            Assert.All(buttons, b => Assert.False(b.Enabled));
         }
     }
 }
