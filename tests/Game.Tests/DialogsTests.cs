@@ -2,9 +2,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CrusadersGame.Defs;
+using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Dialogs.SoftReset;
+using CrusadersGame.GameScreen;
 using CrusadersGame.GameScreen.UIComponents;
 using CrusadersGame.User;
 using UnityEngine;
@@ -16,19 +18,28 @@ namespace Game.Tests
 {
     public class DialogsTests
     {
-        // As the game manager does at start: settings, whose host is the local server stand-in.
-        public DialogsTests()
+        // As the game manager does at start: settings (whose host is the local server stand-in),
+        // the 2D camera and the root of the drawable tree, once.
+        static DialogsTests()
         {
             CrusadersGame.GameSettings.Instance.Load();
+            var camera = new GameObject("2D Camera");
+            camera.AddComponent<Camera>();
+            EngineSettings.Default2DCamera = camera.AddComponent<OrthoCamera>();
+            Drawable.SetRoot(new Drawable());
         }
 
         // A new player as the server stand-in serves it: its definitions and starting details, read
         // through the same call that reads the server's answer.
-        static void LoadNewPlayer()
+        static void LoadNewPlayer(string extraDefines = null, object extra = null)
         {
             var root = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
             var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(root));
-            UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", json["definitions"] }, { "details", json["new_player"] } });
+            var defines = (Dictionary<string, object>)json["definitions"];
+            if (extraDefines != null)
+                defines[extraDefines] = extra;
+            UserData.Instance.ResetData();
+            UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", defines }, { "details", json["new_player"] } });
         }
 
         static T Child<T>(Drawable parent) where T : Drawable
@@ -39,9 +50,6 @@ namespace Game.Tests
         [Fact]
         public void RedeemCodeShorterThanACodeKeepsSubmitDisabled()
         {
-            var camera = new GameObject();
-            camera.AddComponent<Camera>();
-            EngineSettings.Default2DCamera = camera.AddComponent<OrthoCamera>();
             var display = new RedeemCodeDisplay();
             var submit = Child<DrawableButton>(display);
 
@@ -96,6 +104,29 @@ namespace Game.Tests
             var buttons = Enumerable.Range(0, dialog.NumChildren).Select(dialog.getChildAt).OfType<DrawableButton>().ToList();
             Assert.Equal(2, buttons.Count);
             Assert.All(buttons, b => Assert.False(b.Enabled));
+        }
+    
+        [Fact]
+        public void ShopPurchaseAnsweredUnpaidLeavesTheCurrencyAsItWas()
+        {
+            LoadNewPlayer("premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            var shop = new ShopDialog(new Drawable());
+            shop.Show(UserData.Instance.ActiveCampaignData, controller, null, null, false);
+            shop.ShopLoaded(new UserChestHandler.ChestShopData(new Dictionary<string, object>
+            {
+                { "items", new List<object> { new Dictionary<string, object> { { "item_id", 7L }, { "chest_type_id", 2L }, { "cost", 5L }, { "name", "10 Gold Chests" }, { "rare_chest_count", 10L } } } },
+            }));
+            var rubies = UserData.Instance.RedRubies;
+            var chests = UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests);
+
+            shop.AllUsedButtons.First().OnClick();
+            var buy = Child<DrawableButton>(shop);
+            Assert.True(buy.Enabled);
+            buy.OnClick();
+
+            Assert.Equal(rubies, UserData.Instance.RedRubies);
+            Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
         }
     }
 }
