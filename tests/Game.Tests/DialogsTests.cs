@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.BlessingsStore;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Dialogs.SoftReset;
@@ -13,6 +14,10 @@ using UnityEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using Xunit;
+
+// The game keeps singletons (user data, dialog manager) that these tests and the engine's share:
+// test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Game.Tests
 {
@@ -29,17 +34,33 @@ namespace Game.Tests
             Drawable.SetRoot(new Drawable());
         }
 
-        // A new player as the server stand-in serves it: its definitions and starting details, read
-        // through the same call that reads the server's answer.
-        static void LoadNewPlayer(string extraDefines = null, object extra = null)
+        // A new player as the server stand-in serves it, its definitions and starting details read
+        // through the call that reads the server's answer, on the first adventure (whose areas
+        // have no quest, so one default quest is added); favor is the player's Favor.
+        static void LoadNewPlayer(double favor = 0, string extraDefines = null, object extra = null)
         {
-            var root = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
-            var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(root));
+            var path = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
+            var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(path));
             var defines = (Dictionary<string, object>)json["definitions"];
+            defines["quest_defines"] = new List<object> { new Dictionary<string, object> { { "id", -1L }, { "type", 1L }, { "goal_amount", 10L } } };
             if (extraDefines != null)
                 defines[extraDefines] = extra;
+            var details = (Dictionary<string, object>)json["new_player"];
+            details["current_adventure_id"] = 1L;
+            details["adventure_data"] = new Dictionary<string, object> { { "gold_growth_rate", 2.0 }, { "currency_growth_rate", 1.25 }, { "first_currency", 163840.0 } };
+            details["reset_currencies"] = new List<object> { new Dictionary<string, object> { { "currency_id", 1L }, { "current_amount", favor }, { "total_spent", 0L }, { "total_earned", favor } } };
             UserData.Instance.ResetData();
-            UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", defines }, { "details", json["new_player"] } });
+            UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", defines }, { "details", details } });
+        }
+
+        // The game screen's controller, set up on the loaded player as the game does before it starts.
+        static CrusadersGameController StartController()
+        {
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            UserData.Instance.ActiveCampaignData.InitActive();
+            return controller;
         }
 
         static T Child<T>(Drawable parent) where T : Drawable
@@ -109,8 +130,8 @@ namespace Game.Tests
         [Fact]
         public void ShopPurchaseAnsweredUnpaidLeavesTheCurrencyAsItWas()
         {
-            LoadNewPlayer("premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
-            var controller = new CrusadersGameScreen(null, null).gameController;
+            LoadNewPlayer(0, "premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
+            var controller = StartController();
             var shop = new ShopDialog(new Drawable());
             shop.Show(UserData.Instance.ActiveCampaignData, controller, null, null, false);
             shop.ShopLoaded(new UserChestHandler.ChestShopData(new Dictionary<string, object>
@@ -127,6 +148,24 @@ namespace Game.Tests
 
             Assert.Equal(rubies, UserData.Instance.RedRubies);
             Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
+        }
+    
+        [Fact]
+        public void BlessingBoughtSpendsItsFavor()
+        {
+            // Favor as a currency kept across adventures, the kind the store sells blessings for.
+            LoadNewPlayer(1000, "reset_currency_defines", new List<object> { new Dictionary<string, object> { { "id", 1L }, { "name", "Favor" }, { "graphic_id", 1L }, { "properties", new Dictionary<string, object> { { "can_convert_to", true } } } } });
+            var dialog = new BlessingsStoreDialog(new Drawable());
+            dialog.Show(StartController());
+            var blessing = new ResetUpgradeDef();
+            blessing.ReadData(new Dictionary<string, object> { { "id", 1L }, { "reset_currency_id", 1L }, { "tier_id", 1L }, { "type", 1L }, { "levels", 5L }, { "cost", new Dictionary<string, object> { { "base_cost", 8L }, { "scaling", 2L } } } });
+            var favor = UserData.Instance.ObjectiveHandler.ResetCurrency;
+
+            dialog.OnPurchase(blessing);
+
+            Assert.Equal(992, favor.CurrentAmount);
+            Assert.Equal(8, favor.AmountSpent);
+            Assert.Equal(1, blessing.Progress);
         }
     }
 }
