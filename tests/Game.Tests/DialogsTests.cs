@@ -82,7 +82,7 @@ namespace Game.Tests
             display.OnGUI();
             Assert.True(submit.Enabled);
         }
-    
+
         [Fact]
         public void ReferralToAnInvalidEmailCannotBeSent()
         {
@@ -110,7 +110,7 @@ namespace Game.Tests
             dialog.Update(0.1f);
             Assert.True(send.Enabled);
         }
-    
+
         [Fact]
         public void SoftResetWarningConfirmedAsksForTheResetOnce()
         {
@@ -126,7 +126,7 @@ namespace Game.Tests
             Assert.Equal(2, buttons.Count);
             Assert.All(buttons, b => Assert.False(b.Enabled));
         }
-    
+
         [Fact]
         public void ShopPurchaseAnsweredUnpaidLeavesTheCurrencyAsItWas()
         {
@@ -149,7 +149,7 @@ namespace Game.Tests
             Assert.Equal(rubies, UserData.Instance.RedRubies);
             Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
         }
-    
+
         [Fact]
         public void BlessingBoughtSpendsItsFavor()
         {
@@ -166,6 +166,32 @@ namespace Game.Tests
             Assert.Equal(992, favor.CurrentAmount);
             Assert.Equal(8, favor.AmountSpent);
             Assert.Equal(1, blessing.Progress);
+        }
+
+        [Fact]
+        public void OpeningAChestAddsItsCards()
+        {
+            LoadNewPlayer();
+            var controller = StartController();
+            // The game the chest dialog pauses; it leaves the frame loop, since its loading screen
+            // has no server to load from here.
+            controller.Game = new CrusadersGame.Game(Drawable.Root);
+            EnterFrameManager.Instance.Remove(controller.Game);
+            var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
+            {
+                { "loot_details", new List<object> { new Dictionary<string, object> { { "loot_action", "equip" }, { "add_item_id", 1L }, { "rarity", 1L } } } },
+            });
+            var dialog = new OpenChestDialog(new Drawable());
+            dialog.Show(controller);
+            Assert.Empty(UserData.Instance.LootHandler.CurrentLoot);
+
+            dialog.LootDataReceived(loot);
+            for (int i = 0; i < 60; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            dialog.FinishedViewingCards(false);
+
+            Assert.Equal(new[] { 1 }, UserData.Instance.LootHandler.CurrentLoot.Select(l => l.ID));
+            // Nothing the cards left running breaks the frames that follow (the loop is shared).
+            for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
         }
     }
 }
