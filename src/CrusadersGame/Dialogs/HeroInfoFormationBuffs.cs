@@ -89,15 +89,9 @@ namespace CrusadersGame.Dialogs
       foreach (Effect e in hero.IncomingFormationAbilities.Sources)
       {
         hasFormationBuffs = true;
-<<<<<<< HEAD
         EffectDef.EffectBuffType bDT = e.GetBuffOrDebuffOn(hero);
         
         if (bDT == EffectDef.EffectBuffType.Buff)
-=======
-        Defs.EffectDef.EffectBuffType bDT = e.GetBuffOrDebuffOn(hero);
-        
-        if (bDT == Defs.EffectDef.EffectBuffType.Buff)
->>>>>>> core
         {
           // Past the cap the effect only raises the overflow flag, so each side holds at most
           // maxArrows arrows plus one icon.

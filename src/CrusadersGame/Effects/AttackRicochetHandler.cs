@@ -147,7 +147,7 @@ namespace CrusadersGame.Effects
 				// Damage is applied on arrival. The callback that returns the object to the pool
 				// runs last, after stop and FinishedUse.
 				RemoveFromParent();
-				baseAttack.DamageMonsterTarget(target, amount);
+				baseAttack.DamageMonsterTarget(target, amount, 0);
 				stop();
 				baseAttack.FinishedUse();
 				

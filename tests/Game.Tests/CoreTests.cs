@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using CrusadersGame;
+using CrusadersGame.Defs;
+using CrusadersGame.Effects;
+using CrusadersGame.GameScreen;
+using CrusadersGame.User;
+using UnityGameEngine.Core;
+using Xunit;
+
+// The engine and the game keep their state in singletons (EnterFrameManager, UserData, ...), so no two test classes run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    public class CoreTests
+    {
+        static Dictionary<string, object> Json(string text)
+        {
+            return (Dictionary<string, object>)MiniJSON.Json.Deserialize(text.Replace('\'', '"'));
+        }
+
+        const string Defines = @"{
+            'text_defines': [{'id': 1, 'key': 'hello', 'contents': 'Hi there'}],
+            'effect_defines': [{'id': 2345, 'effect_keys': [{'effect_string': 'global_dps_multiplier_mult,100'}]}],
+            'campaign_defines': [{'id': 1, 'name': 'Road', 'requirements': [], 'game_changes': []}],
+            'adventure_defines': [{'id': 1, 'name': 'Ogres', 'campaign_id': 1, 'area_set_id': 1, 'game_changes': [], 'requirements': [], 'costs': [],
+                'objectives': [{'condition': 'reach_area', 'area': 10}]}],
+            'area_set_defines': [{'id': 1}],
+            'adventure_area_defines': [{'id': 1, 'area_set_id': 1, 'background_id': 1, 'quest_id': 1, 'monsters': []}],
+            'quest_defines': [{'id': 1, 'goal_amount': 10}],
+            'background_defines': [{'id': 1}],
+            'hero_defines': [
+                {'id': 1, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
+                 'tags': ['male'], 'cost_curves': {'1': 1.07, '10': 1.1}, 'health_curves': {'1': 2}},
+                {'id': 2, 'name': 'Archer', 'seat_id': 2, 'base_cost': 100}]
+        }";
+
+        // A user is read once: reading again would add its heroes twice.
+        static readonly Lazy<UserData> User = new Lazy<UserData>(() =>
+        {
+            var user = UserData.Instance;
+            user.ReadUserData(Json(@"{
+                'defines': " + Defines + @",
+                'current_time': 5000,
+                'details': {
+                    'gold': '1.5e3', 'red_rubies': 25, 'current_area': 3, 'current_adventure_id': 1, 'highest_area': 7, 'show_tos': false,
+                    'heroes': [{'hero_id': 1, 'level': 12, 'owned': 1}, {'hero_id': 99, 'level': 5}],
+                    'stats': {'monster_kills': 40, 'resets': 2, 'forced_tutorial_done': 1}
+                }
+            }"));
+
+            return user;
+        });
+
+        [Fact]
+        public void DataSetParsesDefinitionsAndLinksThemById()
+        {
+            var data = CrusadersGameDataSet.Instance;
+            data.ReadData(Json(Defines));
+
+            Assert.Equal("Hi there", data.GetTextDefineByKey("hello"));
+            HeroDef knight = data.GetHeroDefByID(1);
+            Assert.Equal("Knight", knight.Name);
+            Assert.Same(data.GetHeroDefByID(2), knight.NextHero);
+            Assert.Contains("male", knight.Tags);
+            // Seat 1 is odd: top row, and every other one from it.
+            Assert.Contains("top_row", knight.Tags);
+            Assert.Contains("every_other_top_row", knight.Tags);
+            Assert.NotNull(data.GetEffectDefByID(2345));
+            // Effects made at run time are numbered from the next thousand above the loaded ones.
+            Assert.Equal(3000, EffectDef.NextAvailableTmpID);
+        }
+
+        [Fact]
+        public void HeroCostAndHealthCompoundThroughTheirCurvesAndDamageIsLinear()
+        {
+            CrusadersGameDataSet.Instance.ReadData(Json(Defines));
+            HeroDef knight = CrusadersGameDataSet.Instance.GetHeroDefByID(1);
+
+            Assert.Equal(10, knight.GetLevelUpCost(0));
+            Assert.Equal(10, knight.GetLevelUpCost(1));
+            Assert.Equal(10 * Math.Pow(1.07, 4), knight.GetLevelUpCost(5), 9);
+            Assert.Equal(10 * Math.Pow(1.07, 9), knight.GetLevelUpCost(10), 9);
+            Assert.Equal(10 * Math.Pow(1.07, 9) * Math.Pow(1.1, 5), knight.GetLevelUpCost(15), 9);
+            Assert.Equal(50 * 8, knight.GetHealthAtLevel(4));
+            Assert.Equal(40, knight.GetBaseDPSAtLevel(10));
+            // A hero without curves costs its base cost at every level.
+            Assert.Equal(100, CrusadersGameDataSet.Instance.GetHeroDefByID(2).GetLevelUpCost(30));
+        }
+
+        [Fact]
+        public void UserDataReadsDetailsIntoItsHandlers()
+        {
+            var user = User.Value;
+            Assert.True(user.Loaded);
+            Assert.Equal(1500, user.ActiveCampaignData.Gold);
+            Assert.Equal(25, user.RedRubies);
+            Assert.Equal(7, user.ActiveCampaignData.HighestAvailableAreaLevel);
+            // The server time read moves on with the local clock.
+            Assert.InRange(user.ServerReferenceTime, 5000u, 5060u);
+            Assert.False(user.ShouldShowToS);
+            // Every defined hero gets an object; saved entries of unknown heroes are skipped.
+            Assert.Equal(2, user.HeroHandler.Heroes.Count);
+            Assert.Equal(12, user.HeroHandler.GetHeroByID(1).Level);
+            Assert.True(user.HeroHandler.GetHeroByID(1).Owned);
+            Assert.False(user.HeroHandler.GetHeroByID(2).Owned);
+            // Server stat keys are read under the names the game asks for.
+            Assert.Equal(40, user.StatHandler.MonsterKills);
+            Assert.Equal(40, user.StatHandler.GetStatValue("MonsterKills"));
+            Assert.Equal(2, user.StatHandler.Resets);
+            Assert.True(user.StatHandler.ForcedTutorialDone);
+            Assert.Null(user.StatHandler.TryGetStatValue("boss_kills"));
+        }
+
+        [Fact]
+        public void ServerReplyWithoutSuccessReachesTheErrorPathAndTheCallbackGetsNull()
+        {
+            var listener = new HttpListener();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            listener.BeginGetContext(result =>
+            {
+                var context = listener.EndGetContext(result);
+                byte[] body = Encoding.UTF8.GetBytes("{\"success\":false,\"failure_reason\":\"Outdated client\"}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }, null);
+            EngineSettings.WebRoot = "http://127.0.0.1:" + port + "/";
+
+            bool called = false;
+            Dictionary<string, object> reply = new Dictionary<string, object>();
+            ServerRequests.Instance.ClearUnfinishedTransactions(details => { called = true; reply = details; });
+            for (int frame = 0; frame < 500 && !called; frame++)
+            {
+                Thread.Sleep(10);
+                BestHTTP.HTTPManager.OnUpdate();
+                EnterFrameManager.Instance.EnterFrame(0.01f, 0.01f);
+            }
+            listener.Stop();
+
+            Assert.True(called);
+            Assert.Null(reply);
+            Assert.Equal("Failure_Reason: Outdated client", ServerRequests.Instance.SystemFailMessage);
+        }
+
+        [Fact]
+        public void EffectKeysCombineAdditivelyMultiplicativelyAndByPools()
+        {
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(User.Value);
+            var campaign = controller.ActiveCampaignData;
+            var query = new EffectKeyQueryParams(controller);
+            Func<string, string, Effect> apply = (source, effectString) =>
+            {
+                var effect = new Effect(controller, new SimpleEffectSource(source), EffectDef.GetEffectDefFromString(effectString), campaign);
+                effect.CheckRequirementsAndApply();
+                return effect;
+            };
+
+            apply("a", "test_add_key,10");
+            apply("b", "test_add_key,15");
+            Assert.Equal(125, campaign.EffectKeys.GetEffectKeyValue("test_add_key", null, 100, EffectKeyCombineMode.Additive, query));
+
+            // Percent bonuses compound: 100 * 1.1 * 1.5.
+            apply("a", "test_mult_key,10");
+            var fifty = apply("b", "test_mult_key,50");
+            Assert.Equal(165, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.Multiplicative, query), 9);
+            // Keys from one source share a pool and add up; pools multiply: (1 + 0.1 + 0.2) * (1 + 0.5).
+            apply("a", "test_mult_key,20");
+            Assert.Equal(195, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
+            fifty.UnApply();
+            Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
+        }
+    }
+}
