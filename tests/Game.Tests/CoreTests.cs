@@ -94,7 +94,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void UserDataReadsDetailsIntoItsHandlers()
+        public void UserDataReadsDetailsIntoItsHandlersAndPlayCountsIntoTheStats()
         {
             var user = User.Value;
             Assert.True(user.Loaded);
@@ -115,6 +115,24 @@ namespace Game.Tests
             Assert.Equal(2, user.StatHandler.Resets);
             Assert.True(user.StatHandler.ForcedTutorialDone);
             Assert.Null(user.StatHandler.TryGetStatValue("boss_kills"));
+
+            // Play then counts gold gained, kills and areas into the stats.
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(user);
+            user.InitActive(controller);
+            var campaign = controller.ActiveCampaignData;
+            campaign.AddGold(100);
+            campaign.AddGold(-30);
+            campaign.EventDispatcher.FireMonsterKilled(null);
+            campaign.EventDispatcher.FireAreaCompleted(new AreaLevel(campaign, CrusadersGameDataSet.Instance.AreaDefines[0], 0, 9));
+            user.ResetActive(controller);
+            campaign.EventDispatcher.FireMonsterKilled(null);
+
+            // Spending is no gain; the hoard high mark stays at the most ever held.
+            Assert.Equal(100, user.StatHandler.GoldGained);
+            Assert.Equal(1600, user.StatHandler.HighestGoldHoarded);
+            Assert.Equal(41, user.StatHandler.MonsterKills);
+            Assert.Equal(9, user.StatHandler.HighestAreaCompletedEver);
         }
 
         [Fact]

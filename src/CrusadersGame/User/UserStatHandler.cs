@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using CrusadersGame.Defs;
+using CrusadersGame.GameScreen;
 using UnityGameEngine.Utilities;
 
 namespace CrusadersGame.User
@@ -10,7 +11,8 @@ namespace CrusadersGame.User
 	/// <summary>
 	/// The player's stats (kills, gold, areas, resets, flags), kept by name as numbers. The server's
 	/// snake_case keys ("monster_kills") are stored under the names the game reads ("MonsterKills");
-	/// a flag is 1 or 0. Every change is told through StatChanged and saved under "stats".
+	/// a flag is 1 or 0. Play counts gold, kills and areas; every change is told through StatChanged
+	/// and saved under "stats".
 	/// </summary>
 	public class UserStatHandler : UserDataHandler
 	{
@@ -96,10 +98,62 @@ namespace CrusadersGame.User
 			stats["SecondsSinceReset"] = SecondsSinceReset + timeElapsed;
 		}
 
+		public override void InitActive(CrusadersGameController controller)
+		{
+			var events = parentUser.ActiveCampaignData.EventDispatcher;
+			events.GoldGained += GoldGainedInPlay;
+			events.GoldChanged += GoldChanged;
+			events.MonsterKilled += MonsterKilled;
+			events.AreaCompleted += AreaCompleted;
+		}
+
+		public override void ResetActive(CrusadersGameController controller)
+		{
+			var events = parentUser.ActiveCampaignData.EventDispatcher;
+			events.GoldGained -= GoldGainedInPlay;
+			events.GoldChanged -= GoldChanged;
+			events.MonsterKilled -= MonsterKilled;
+			events.AreaCompleted -= AreaCompleted;
+		}
+
+		private void AddToStat(string statName, double amount)
+		{
+			SetStat(statName, GetStatValue(statName) + amount);
+		}
+
+		/// <summary>
+		/// Spending comes through as a negative gain and is not counted.
+		/// </summary>
+		private void GoldGainedInPlay(ActiveCampaignData campaign, double amount, bool gainedAtCurrentTime)
+		{
+			if (amount > 0)
+				AddToStat("GoldGained", amount);
+		}
+
+		private void GoldChanged(ActiveCampaignData campaign, double amount)
+		{
+			if (campaign.Gold > HighestGoldHoarded)
+				SetStat("HighestGoldHoarded", campaign.Gold);
+		}
+
+		private void MonsterKilled(ActiveCampaignData campaign, MonsterDef monster)
+		{
+			AddToStat("MonsterKills", 1);
+			AddToStat("ThisResetMonsterKills", 1);
+		}
+
+		private void AreaCompleted(ActiveCampaignData campaign, AreaLevel area)
+		{
+			if (area.Level > HighestAreaCompletedEver)
+				SetStat("HighestAreaCompletedEver", area.Level);
+			if (area.Level > HighestAreaCompletedOverAllCampaigns)
+				SetStat("HighestAreaCompletedOverAllCampaigns", area.Level);
+		}
+
 		public void RecordAdWatched()
 		{
 			adsWatchedSinceSave++;
-			SetStat("AdsWatched", GetStatValue("AdsWatched") + 1);
+			AddToStat("AdsWatched", 1);
 		}
 
 		/// <summary>
@@ -139,7 +193,7 @@ namespace CrusadersGame.User
 
 		public void UpdateLootAcquiredOffline(List<PremiumItemDef.PremiumItemLoot> loot)
 		{
-			SetStat("LootAcquired", GetStatValue("LootAcquired") + loot.Count);
+			AddToStat("LootAcquired", loot.Count);
 		}
 
 		private bool GetFlag(string statName) { return GetStatValue(statName) != 0; }
