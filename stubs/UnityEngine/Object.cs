@@ -27,7 +27,6 @@ namespace UnityEngine
         internal virtual void OnDestroyed() { }
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;

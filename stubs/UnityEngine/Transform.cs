@@ -16,7 +16,7 @@ namespace UnityEngine
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
-        public Matrix4x4 localToWorldMatrix
+        Matrix4x4 localToWorldMatrix
         {
             get
             {
@@ -41,7 +41,6 @@ namespace UnityEngine
         static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
 
@@ -63,7 +62,7 @@ namespace UnityEngine
         /// <summary>As Unity's safe inverse: under a parent scaled to zero the child's scale becomes zero, not infinite.</summary>
         static float SafeDiv(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 lossyScale
+        Vector3 lossyScale
         {
             get
             {
