@@ -74,7 +74,7 @@ namespace CrusadersGame.Dialogs
 
         private Drawable AddOverlay(Hero.OverlayGraphic overlay)
         {
-			// Only overlays flagged Fullscreen are shown. A greyscale overlay sets the flag and
+			// Only overlays flagged Portrait are shown. A greyscale overlay sets the flag and
 			// gets no clip.
 			if ((overlay.ShowFlags & Hero.OverlayShowFlags.Portrait) > 0)
 			{
