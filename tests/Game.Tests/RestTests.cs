@@ -1,10 +1,55 @@
+using System.Linq;
+using CrusadersGame.Tutorial;
+using CrusadersGame.Tutorial.Conditions;
+using CrusadersGame.User;
 using TestAdGame;
+using TwitchPlays;
 using Xunit;
 
 namespace Game.Tests
 {
     public class RestTests
     {
+        // Reads the chat commands the handler has run, in order.
+        class ChatLog : TwitchPlaysHandler
+        {
+            public string[] Executed => commands.ToArray();
+        }
+
+        [Fact]
+        public void TwitchPlaysRunsWellFormedChatCommandsAndDropsMalformedOnes()
+        {
+            var handler = new ChatLog();
+            var parser = new TwitchCommandParser(handler);
+            foreach (var line in new[] { "vote 1", "!", "!dance", "!vote", "!vote maybe", "!3", "!VOTE   Yes ", "!v 2" })
+                parser.Parse(line, "ann");
+            for (int i = 0; i < 8; i++)
+                handler.Update(0f);
+            Assert.Equal(new[] { "ann: !vote yes", "ann: !v 2" }, handler.Executed);
+        }
+
+        [Fact]
+        public void TutorialAutoProgressConditionCompletesOnlyOnceAutoProgressIsOn()
+        {
+            UserOptions.AutoProgress = false;
+            var condition = new AutoProgressCondition();
+            condition.Init("auto_progress", null, null);
+            int updates = 0;
+            condition.OnConditionUpdate = () => updates++;
+            var autoProgress = new TutorialStateDef.NameAndParams { Name = "auto_progress", Params = new string[0] };
+
+            condition.WaitOnCondition(autoProgress);
+            Assert.False(condition.CheckCondition(autoProgress));
+            UserOptions.AutoProgress = true;
+            Assert.Equal(1, updates);
+            Assert.True(condition.CheckCondition(autoProgress));
+
+            // Once the state has moved on, a change is no longer reported.
+            condition.ClearWaiting();
+            UserOptions.AutoProgress = false;
+            Assert.Equal(1, updates);
+        }
+
         static Business LemonadeStand(AdCapGame game)
         {
             var def = new BusinessDef();
