@@ -30,7 +30,8 @@ public static class Player
     /// <summary>
     /// Sets the screen to 1280x800 and builds the scene object with the script (Awake runs as it is
     /// added), then each frame sets the clock, gives each new script its Start, calls Update,
-    /// LateUpdate and OnGUI on every enabled script of the active objects and ends the frame's input.
+    /// LateUpdate and OnGUI on every enabled script of the active objects, ends the frame's input and
+    /// waits out the frame time, so the web replies the game waits for arrive as in a real player.
     /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
     /// cleared; false when the script is not in the build.
@@ -49,6 +50,7 @@ public static class Player
         new GameObject(scene).AddComponent(type);
         var started = new HashSet<MonoBehaviour>();
         bool quit = false;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (int frame = 0; frame < frames && !quit; frame++)
         {
             Time.Advance(FrameTime);
@@ -58,6 +60,8 @@ public static class Player
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
             Input.EndFrame();
             if (Application.quitRequested) quit = CallQuit();
+            var wait = TimeSpan.FromSeconds((frame + 1) * FrameTime) - clock.Elapsed;
+            if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
         }
         if (!quit) CallQuit();
         foreach (var g in Object.FindObjectsOfType<GameObject>()) Object.Destroy(g);
