@@ -34,6 +34,7 @@ namespace Game.Tests
             'adventure_area_defines': [{'id': 1, 'area_set_id': 1, 'background_id': 1, 'quest_id': 1, 'monsters': []}],
             'quest_defines': [{'id': 1, 'goal_amount': 10}],
             'background_defines': [{'id': 1}],
+            'premium_item_defines': [{'id': 1, 'name': 'Gems', 'mobile_sku': 'gems_1'}],
             'hero_defines': [
                 {'id': 1, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
                  'tags': ['male'], 'cost_curves': {'1': 1.07, '10': 1.1}, 'health_curves': {'1': 2}},
@@ -197,6 +198,25 @@ namespace Game.Tests
             Assert.Equal(195, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
             fifty.UnApply();
             Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
+        }
+
+        [Fact]
+        public void PurchasesGoToTheStoreWhichAnswersUnpaidAndPricesShowTheirCurrency()
+        {
+            CrusadersGameDataSet.Instance.ReadData(Json(Defines));
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.PaymentsController.Init();
+            bool? paid = null;
+            controller.PaymentsController.MakePurchase(1, ok => paid = ok);
+            Assert.False(paid);
+
+            var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(1);
+            item.DisplayCost = "4.99";
+            item.Currency = "EUR";
+            Assert.Equal("€4.99", item.DisplayCost);
+            // A price that names its own symbol is kept as it is.
+            item.DisplayCost = "4,99 zł";
+            Assert.Equal("4,99 zł", item.DisplayCost);
         }
     }
 }
