@@ -29,7 +29,7 @@ namespace ClipperLib
     {
         private readonly Clipper2Lib.ClipperOffset offset;
 
-        public ClipperOffset(double miterLimit = 2.0, double arcTolerance = 0.25)
+        public ClipperOffset(double miterLimit, double arcTolerance)
         {
             offset = new Clipper2Lib.ClipperOffset(miterLimit, arcTolerance, false, false);
         }
@@ -68,7 +68,7 @@ namespace ClipperLib
         /// Drops the vertices of a closed polygon that lie within distance of the line through
         /// their neighbours (near duplicates and near-collinear points).
         /// </summary>
-        public static List<IntPoint> CleanPolygon(List<IntPoint> poly, double distance = 1.415)
+        public static List<IntPoint> CleanPolygon(List<IntPoint> poly, double distance)
         {
             return ClipperOffset.FromPath(Clipper2Lib.Clipper.SimplifyPath(ClipperOffset.ToPath(poly), distance, true));
         }

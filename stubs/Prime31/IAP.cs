@@ -8,21 +8,21 @@ namespace Prime31
     {
         public static List<GooglePurchase> androidPurchasedItems;
 
-        public static void requestProductData(string[] productIdentifiers, Action<List<IAPProduct>> completionHandler)
+        public static void loadProducts(string[] skus, Action<List<IAPProduct>> onLoaded)
         {
-            completionHandler(new List<IAPProduct>());
+            onLoaded(new List<IAPProduct>());
         }
 
-        public static void purchaseConsumableProduct(string productId, Action<bool, string> completionHandler)
+        public static void buyProduct(string sku, Action<bool, string> onDone)
         {
-            completionHandler(false, "not paid");
+            onDone(false, "not paid");
         }
     }
 
     public class IAPProduct
     {
-        public string productId;
+        public string sku;
         public string price;
-        public string currencyCode;
+        public string currency;
     }
 }

@@ -42,7 +42,7 @@ namespace CrusadersGame.Payments
             {
                 skus.Add(GetSku(def.ID));
             }
-            IAP.requestProductData(skus.ToArray(), InitComplete);
+            IAP.loadProducts(skus.ToArray(), InitComplete);
         }
 
         /// <summary>
@@ -78,11 +78,11 @@ namespace CrusadersGame.Payments
                 return;
             foreach (IAPProduct product in products)
             {
-                if (CrusadersGameDataSet.Instance.PremiumItemDefinesBySku.ContainsKey(product.productId))
+                if (CrusadersGameDataSet.Instance.PremiumItemDefinesBySku.ContainsKey(product.sku))
                 {
-                    PremiumItemDef def = CrusadersGameDataSet.Instance.PremiumItemDefinesBySku[product.productId];
+                    PremiumItemDef def = CrusadersGameDataSet.Instance.PremiumItemDefinesBySku[product.sku];
                     def.DisplayCost = product.price;
-                    def.Currency = product.currencyCode;
+                    def.Currency = product.currency;
                 }
             }
         }
@@ -109,7 +109,7 @@ namespace CrusadersGame.Payments
             current_payment_guid = Guid.NewGuid().ToString();
             string sku = GetSku(premiumItemID);
             currentPurchaseData = new Dictionary<string, object> { { "sku", sku } };
-            IAP.purchaseConsumableProduct(sku, delegate (bool didSucceed, string error)
+            IAP.buyProduct(sku, delegate (bool didSucceed, string error)
             {
                 if (!didSucceed)
                 {
