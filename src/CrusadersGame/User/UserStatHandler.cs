@@ -47,12 +47,18 @@ namespace CrusadersGame.User
 			return TryGetStatValue(statName) ?? 0;
 		}
 
+		private double Stat(string statName)
+		{
+			double value;
+			stats.TryGetValue(statName, out value);
+			return value;
+		}
+
 		private void SetStat(string statName, double value)
 		{
 			stats[statName] = value;
 			changedStats.Add(statName);
-			if (parentUser.ActiveCampaignData != null)
-				parentUser.ActiveCampaignData.EventDispatcher.FireStatChanged(statName);
+			parentUser.ActiveCampaignData.EventDispatcher.FireStatChanged(statName);
 		}
 
 		public void UpdateStatByStatKey(string statKey, object value)
@@ -118,7 +124,7 @@ namespace CrusadersGame.User
 
 		private void AddToStat(string statName, double amount)
 		{
-			SetStat(statName, GetStatValue(statName) + amount);
+			SetStat(statName, Stat(statName) + amount);
 		}
 
 		/// <summary>
@@ -178,7 +184,7 @@ namespace CrusadersGame.User
 
 		public int GetChestsOpenedByType(int chestTypeID)
 		{
-			return (int)GetStatValue("ChestsOpenedType" + chestTypeID);
+			return (int)Stat("ChestsOpenedType" + chestTypeID);
 		}
 
 		/// <summary>
@@ -187,7 +193,7 @@ namespace CrusadersGame.User
 		public void RunLootStatVerification()
 		{
 			int owned = parentUser.LootHandler.CurrentLoot.Count;
-			if (GetStatValue("LootAcquired") < owned)
+			if (Stat("LootAcquired") < owned)
 				SetStat("LootAcquired", owned);
 		}
 
@@ -205,31 +211,31 @@ namespace CrusadersGame.User
 		public bool AdBonusProtipSeen { get { return GetFlag("AdBonusProtipSeen"); } set { SetFlag("AdBonusProtipSeen", value); } }
 		public bool StrixRevived { get { return GetFlag("StrixRevived"); } set { SetFlag("StrixRevived", value); } }
 
-		public int Resets { get { return (int)GetStatValue("Resets"); } }
-		public int MonsterKills { get { return (int)GetStatValue("MonsterKills"); } }
-		public int TreasureChestsOpened { get { return (int)GetStatValue("TreasureChestsOpened"); } }
-		public int WipesThisReset { get { return (int)GetStatValue("WipesThisReset"); } }
-		public int EscortDeathsThisReset { get { return (int)GetStatValue("EscortDeathsThisReset"); } }
-		public int HeroUpgradesPurchasedThisReset { get { return (int)GetStatValue("HeroUpgradesPurchasedThisReset"); } }
-		public int RareChestsBoughtPremium { get { return (int)GetStatValue("RareChestsBoughtPremium"); } set { SetStat("RareChestsBoughtPremium", value); } }
-		public int RareGenericChestsBoughtPremium { get { return (int)GetStatValue("RareGenericChestsBoughtPremium"); } set { SetStat("RareGenericChestsBoughtPremium", value); } }
-		public int HighestAreaCompletedEver { get { return (int)GetStatValue("HighestAreaCompletedEver"); } }
-		public int HighestAreaCompletedOverAllCampaigns { get { return (int)GetStatValue("HighestAreaCompletedOverAllCampaigns"); } }
-		public int HighestAreaCompletedEverThisCampaign { get { return (int)GetStatValue("HighestAreaCompletedEverThisCampaign"); } set { SetStat("HighestAreaCompletedEverThisCampaign", value); } }
-		public uint LastChooseObjectiveTime { get { return (uint)GetStatValue("LastChooseObjectiveTime"); } }
-		public double GoldGained { get { return GetStatValue("GoldGained"); } }
-		public double HighestGoldHoarded { get { return GetStatValue("HighestGoldHoarded"); } }
-		public double SecondsPlayed { get { return GetStatValue("SecondsPlayed"); } }
-		public double SecondsSinceReset { get { return GetStatValue("SecondsSinceReset"); } }
+		public int Resets { get { return (int)Stat("Resets"); } }
+		public int MonsterKills { get { return (int)Stat("MonsterKills"); } }
+		public int TreasureChestsOpened { get { return (int)Stat("TreasureChestsOpened"); } }
+		public int WipesThisReset { get { return (int)Stat("WipesThisReset"); } }
+		public int EscortDeathsThisReset { get { return (int)Stat("EscortDeathsThisReset"); } }
+		public int HeroUpgradesPurchasedThisReset { get { return (int)Stat("HeroUpgradesPurchasedThisReset"); } }
+		public int RareChestsBoughtPremium { get { return (int)Stat("RareChestsBoughtPremium"); } set { SetStat("RareChestsBoughtPremium", value); } }
+		public int RareGenericChestsBoughtPremium { get { return (int)Stat("RareGenericChestsBoughtPremium"); } set { SetStat("RareGenericChestsBoughtPremium", value); } }
+		public int HighestAreaCompletedEver { get { return (int)Stat("HighestAreaCompletedEver"); } }
+		public int HighestAreaCompletedOverAllCampaigns { get { return (int)Stat("HighestAreaCompletedOverAllCampaigns"); } }
+		public int HighestAreaCompletedEverThisCampaign { get { return (int)Stat("HighestAreaCompletedEverThisCampaign"); } set { SetStat("HighestAreaCompletedEverThisCampaign", value); } }
+		public uint LastChooseObjectiveTime { get { return (uint)Stat("LastChooseObjectiveTime"); } }
+		public double GoldGained { get { return Stat("GoldGained"); } }
+		public double HighestGoldHoarded { get { return Stat("HighestGoldHoarded"); } }
+		public double SecondsPlayed { get { return Stat("SecondsPlayed"); } }
+		public double SecondsSinceReset { get { return Stat("SecondsSinceReset"); } }
 
-		public int ThisResetMonsterKills { get { return (int)GetStatValue("ThisResetMonsterKills"); } }
-		public int ThisResetBossKills { get { return (int)GetStatValue("ThisResetBossKills"); } }
-		public int ThisResetDistractionsClicked { get { return (int)GetStatValue("ThisResetDistractionsClicked"); } }
-		public int ThisResetSilverChestsFound { get { return (int)GetStatValue("ThisResetSilverChestsFound"); } }
-		public int ThisResetGoldChestsFound { get { return (int)GetStatValue("ThisResetGoldChestsFound"); } }
-		public int ThisResetGemsEarned { get { return (int)GetStatValue("ThisResetGemsEarned"); } }
-		public double ThisResetDamageDealt { get { return GetStatValue("ThisResetDamageDealt"); } }
-		public double ThisResetDamageTaken { get { return GetStatValue("ThisResetDamageTaken"); } }
-		public double ThisResetDamageHealed { get { return GetStatValue("ThisResetDamageHealed"); } }
+		public int ThisResetMonsterKills { get { return (int)Stat("ThisResetMonsterKills"); } }
+		public int ThisResetBossKills { get { return (int)Stat("ThisResetBossKills"); } }
+		public int ThisResetDistractionsClicked { get { return (int)Stat("ThisResetDistractionsClicked"); } }
+		public int ThisResetSilverChestsFound { get { return (int)Stat("ThisResetSilverChestsFound"); } }
+		public int ThisResetGoldChestsFound { get { return (int)Stat("ThisResetGoldChestsFound"); } }
+		public int ThisResetGemsEarned { get { return (int)Stat("ThisResetGemsEarned"); } }
+		public double ThisResetDamageDealt { get { return Stat("ThisResetDamageDealt"); } }
+		public double ThisResetDamageTaken { get { return Stat("ThisResetDamageTaken"); } }
+		public double ThisResetDamageHealed { get { return Stat("ThisResetDamageHealed"); } }
 	}
 }
