@@ -1,4 +1,6 @@
 using System.Linq;
+using CrusadersGame;
+using CrusadersGame.Razer;
 using CrusadersGame.Tutorial;
 using CrusadersGame.Tutorial.Conditions;
 using CrusadersGame.User;
@@ -26,6 +28,24 @@ namespace Game.Tests
             for (int i = 0; i < 8; i++)
                 handler.Update(0f);
             Assert.Equal(new[] { "ann: !vote yes", "ann: !v 2" }, handler.Executed);
+        }
+
+        [Fact]
+        public void RazerSettingLightsTheDevicesAndTheLoadingBarFillsTheChromaLink()
+        {
+            GameSettings.RazerSupport = false;
+            var razer = new RazerManager();
+            Assert.True(RazerManager.ShowInSettingsPanel);
+            razer.LoadingScreenUpdate(1f);
+            Assert.Equal(UnityEngine.Color.clear, ChromaLinkTester.Instance.LEDs[0]);
+
+            GameSettings.RazerSupport = true;
+            // Halfway rounds to 2, so only the first LED shows the half-red, half-green colour.
+            razer.LoadingScreenUpdate(0.5f);
+            var leds = ChromaLinkTester.Instance.LEDs;
+            Assert.Equal(new UnityEngine.Color(127 / 255f, 127 / 255f, 0), leds[0]);
+            Assert.All(leds.Skip(1), c => Assert.Equal(UnityEngine.Color.black, c));
+            GameSettings.RazerSupport = false;
         }
 
         [Fact]
