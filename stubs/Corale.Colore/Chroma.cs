@@ -41,7 +41,6 @@ namespace Corale.Colore.Core
 
             public Color this[int index]
             {
-                get { return leds[index]; }
                 set { leds[index] = value; }
             }
 
