@@ -18,7 +18,9 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
-        public int[] triangles { get; set; } = new int[0];
+        int[] tris = new int[0];
+        /// <summary>Setting the triangles recomputes the bounds, as in Unity.</summary>
+        public int[] triangles { get => tris; set { tris = value; RecalculateBounds(); } }
         public Bounds bounds { get; private set; }
         public int vertexCount => vertices.Length;
 

@@ -10,15 +10,21 @@ public static class Player
 {
     public const float FrameTime = 1f / 30f;
 
-    /// <summary>usage: UnityPlayer [SceneScript] [--frames N]  (default IdleGameManager, 300 frames)</summary>
+    /// <summary>
+    /// usage: UnityPlayer [SceneScript] [--frames N] [--click X,Y@FRAME ...]  (default IdleGameManager,
+    /// 300 frames); a click presses the left mouse button at screen pixel X,Y (origin bottom left) on
+    /// that frame and lets go two frames later.
+    /// </summary>
     static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "--frames");
         int frames = at >= 0 ? int.Parse(args[at + 1]) : 300;
-        string scene = args.Where((a, i) => !a.StartsWith("--") && (at < 0 || i != at + 1)).FirstOrDefault() ?? "IdleGameManager";
+        var clicks = args.Select((a, i) => i > 0 && args[i - 1] == "--click" ? a.Split(',', '@') : null).Where(c => c != null)
+            .Select(c => (new Vector2(float.Parse(c[0]), float.Parse(c[1])), int.Parse(c[2]))).ToArray();
+        string scene = args.Where((a, i) => !a.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).FirstOrDefault() ?? "IdleGameManager";
         try
         {
-            return Run(scene, frames) ? 0 : 1;
+            return Run(scene, frames, clicks) ? 0 : 1;
         }
         catch (Exception e)
         {
@@ -36,7 +42,7 @@ public static class Player
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
     /// cleared; false when the script is not in the build.
     /// </summary>
-    public static bool Run(string scene, int frames)
+    public static bool Run(string scene, int frames, params (Vector2 at, int frame)[] clicks)
     {
         var type = Assembly.Load("Game").GetType(scene);
         if (type == null || !typeof(MonoBehaviour).IsAssignableFrom(type))
@@ -54,6 +60,15 @@ public static class Player
         for (int frame = 0; frame < frames && !quit; frame++)
         {
             Time.Advance(FrameTime);
+            foreach (var c in clicks)
+            {
+                if (c.frame == frame)
+                {
+                    Input.mousePosition = c.at;
+                    Input.PressMouse(0);
+                }
+                if (c.frame + 2 == frame) Input.ReleaseMouse(0);
+            }
             var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
             foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
             foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
