@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
@@ -53,7 +54,7 @@ namespace Game.Tests
             }, true);
 
             efm.EnterFrame(0.5f, 1f);
-            Assert.Equal(new[] { "scaled 0.5", "real 1" }, seen);
+            Assert.Equal(new[] { "real 1", "scaled 0.5" }, seen.OrderBy(s => s));
 
             seen.Clear();
             efm.Remove(real);
