@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using CrusadersGame.Defs;
+using CrusadersGame.GameScreen;
+using CrusadersGame.User;
+using UnityGameEngine.Core;
+using UnityGameEngine.Display;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The battle as the game starts it: definitions and player read, the screen built, its controller
+    // started on the player's adventure, then driven frame by frame as the player loop does.
+    public class ScreenTests : IDisposable
+    {
+        const string Defines = @"{
+            'game_rule_defines': [{'id': 1, 'rule_name': 'click_damage_settings', 'rule': {'base_cost': 5, 'base_power': 1, 'cost_curve': 1.07, 'power_curve': 1.05}}],
+            'attack_defines': [{'id': 1, 'name': 'Strike', 'target': 'front', 'damage_modifier': 1, 'num_targets': 1, 'cooldown': 2, 'animations': [{'type': 'melee_attack'}]},
+                {'id': 3, 'name': 'Claw', 'target': 'front', 'damage_modifier': 1, 'num_targets': 1, 'cooldown': 3, 'animations': [{'type': 'melee_attack'}]}],
+            'hero_defines': [{'id': 1, 'name': 'Aria', 'seat_id': 1, 'base_cost': 5, 'base_damage': 60, 'base_health': 400, 'base_attack_id': 1,
+                'tags': [], 'cost_curves': {'1': 1.07}, 'health_curves': {'1': 1.02}, 'properties': {}}],
+            'monster_defines': [{'id': 1, 'name': 'Kobold', 'health_modifier': 1, 'gold_modifier': 1, 'damage_modifier': 1, 'speed_modifier': 1, 'attack_id': 3, 'tags': [], 'properties': {}},
+                {'id': 3, 'name': 'Ogre', 'health_modifier': 2, 'gold_modifier': 10, 'damage_modifier': 1, 'speed_modifier': 1, 'attack_id': 3, 'tags': ['boss'], 'properties': {}}],
+            'campaign_defines': [{'id': 1, 'name': 'Road', 'requirements': [], 'game_changes': []}],
+            'adventure_defines': [{'id': 1, 'name': 'Ogres', 'campaign_id': 1, 'area_set_id': 1, 'game_changes': [], 'requirements': [], 'costs': [],
+                'objectives': [{'condition': 'reach_area', 'area': 10}]}],
+            'area_set_defines': [{'id': 1}],
+            'quest_defines': [{'id': 1, 'type': 2, 'goal_amount': 3}, {'id': 2, 'type': 3, 'goal_amount': 1}],
+            'adventure_area_defines': [AREAS],
+            'background_defines': [{'id': 1}],
+            'effect_defines': [{'id': 1, 'effect_keys': [{'effect_string': 'hero_dps_multiplier_mult,25'}]}]
+        }";
+
+        const string Player = @"{'details': {'current_adventure_id': 1, 'current_area': 1, 'highest_area': 1, 'gold': '1000', 'click_level': 1,
+            'heroes': [{'hero_id': 1, 'level': 1, 'owned': 1, 'in_seat': 1, 'upgrades': []}], 'formation': [1], 'stats': {'ForcedTutorialDone': 1},
+            'seconds_since_last_save': 0, 'chests': {}, 'buffs': [], 'loot': []}}";
+
+        const float Frame = 1 / 30f;
+        // Built once and reused on every start, as the game does with its screen.
+        static CrusadersGameScreen screen;
+        CrusadersGameController game;
+        ActiveCampaignData Campaign { get { return game.ActiveCampaignData; } }
+
+        // Areas 1-4 ask for three kills, area 5 is the boss area with an ogre wave.
+        static readonly string Areas = string.Join(",", Enumerable.Range(1, 5).Select(id => "{'id': " + id + ", 'area_set_id': 1, 'background_id': 1, 'monsters': [1], "
+            + (id == 5 ? "'quest_id': 2, 'waves': [[3]], 'loot_drops': 1" : "'quest_id': 1") + ", 'properties': {'spawn_time': 1, 'min_spawns': 1, 'max_spawns': 2}}"));
+
+        static Dictionary<string, object> Json(string text)
+        {
+            return (Dictionary<string, object>)MiniJSON.Json.Deserialize(text.Replace('\'', '"'));
+        }
+
+        readonly int screenWidth = EngineSettings.ScreenWidth, screenHeight = EngineSettings.ScreenHeight;
+
+        public ScreenTests()
+        {
+            EngineSettings.ScreenWidth = 1920;
+            EngineSettings.ScreenHeight = 1080;
+            CrusadersGameDataSet.Instance.ReadData(Json(Defines.Replace("AREAS", Areas)));
+            if (screen == null)
+            {
+                UserData.Instance.ResetData();
+                screen = new CrusadersGameScreen(null, null);
+            }
+            UserData.Instance.ReadUserData(Json(Player));
+            game = screen.gameController;
+            // The game object only lends its time scale to the battle here; building it would start the loading screen.
+            var owner = (CrusadersGame.Game)RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
+            owner.CurrentTimeScaleMultiplier = 1;
+            game.Init(UserData.Instance);
+            game.Game = owner;
+            UserData.Instance.GameRef = owner;
+            UserData.Instance.InitActive(game);
+            Campaign.InitActive();
+            game.Start();
+            screen.Resize(1920, 1080);
+        }
+
+        // As a reload does: the campaign leaves the battle, the controller tears it down and events stay off until the next read.
+        public void Dispose()
+        {
+            Campaign.ResetActive();
+            game.Clear();
+            Campaign.EventDispatcher.Active = false;
+            EngineSettings.ScreenWidth = screenWidth;
+            EngineSettings.ScreenHeight = screenHeight;
+        }
+
+        bool RunUntil(Func<bool> done, float seconds = 60)
+        {
+            for (float t = 0; t < seconds; t += Frame)
+            {
+                if (done())
+                    return true;
+                Drawable.DoQueuedFrameEvents();
+                EnterFrameManager.Instance.EnterFrame(Frame, Frame);
+                screen.Update(Frame);
+                Drawable.DoDrawableUpdate(Frame, false);
+                EnterFrameManager.Instance.PostFrame(Frame, Frame);
+            }
+            return done();
+        }
+
+        Monster Front { get { return game.Area.ActiveMonsters.Where(m => m.IsAlive).OrderBy(m => m.X).FirstOrDefault(); } }
+
+        [Fact]
+        public void HeroAttackHitsTheFrontMonsterAndAKillPaysGold()
+        {
+            Monster front = null, hit = null;
+            Assert.True(RunUntil(() =>
+            {
+                hit = game.Area.ActiveMonsters.FirstOrDefault(m => m.Health < m.MaxHealth);
+                if (hit == null)
+                    front = Front;
+                return hit != null;
+            }));
+            Assert.Same(front, hit);
+
+            Assert.True(RunUntil(() => game.Area.AreaLevel.QuestRemaining < 3));
+            double gold = Campaign.Gold;
+            // The dropped gold counts once it is picked up off the ground, as a mouse-over does.
+            Assert.True(RunUntil(() =>
+            {
+                game.GooberManager.PickupAllActiveGoobers();
+                return Campaign.Gold > gold;
+            }, 10));
+        }
+
+        [Fact]
+        public void AClickDamagesTheMonsterAndIgnoresADeadOne()
+        {
+            Assert.True(RunUntil(() => Front != null && !Front.Transitioning));
+            Monster monster = Front;
+            double health = monster.Health;
+            game.Area.MonsterClicked(monster);
+            Assert.Contains(health - monster.Health, new[] { Campaign.ClickDamage, Campaign.ClickDamage * Campaign.CritMultiplier });
+
+            Assert.True(RunUntil(() => !monster.IsAlive));
+            double gold = Campaign.Gold;
+            game.Area.MonsterClicked(monster);
+            Assert.Equal(gold, Campaign.Gold);
+        }
+
+        [Fact]
+        public void LevellingAHeroCostsGoldAndRaisesItsDPSUnlessGoldIsShort()
+        {
+            Hero hero = Campaign.HeroHandler.GetHeroByID(1);
+            double dps = hero.DPS, cost = hero.FutureLevelCost(10);
+            hero.BulkLevelUp(10);
+            Assert.Equal(11, hero.Level);
+            Assert.Equal(1000 - cost, Campaign.Gold, 6);
+            Assert.True(RunUntil(() => hero.DPS > dps, 1));
+
+            hero.BulkLevelUp(500);
+            Assert.Equal(11, hero.Level);
+            Assert.Equal(1000 - cost, Campaign.Gold, 6);
+        }
+
+        [Fact]
+        public void CompletingTheQuestOpensTheNextArea()
+        {
+            Assert.Equal(1, Campaign.HighestAvailableAreaLevel);
+            Assert.True(RunUntil(() => game.Area.AreaLevel.IsComplete));
+            Assert.Equal(2, Campaign.HighestAvailableAreaLevel);
+
+            game.Area.GotoNextArea(true);
+            Assert.True(RunUntil(() => Campaign.CurrentAreaLevel == 2 && !game.Transistioning));
+            Assert.True(RunUntil(() => game.Area.Active));
+            Assert.False(game.Area.AreaLevel.IsComplete);
+        }
+    }
+}
