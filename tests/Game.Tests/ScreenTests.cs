@@ -33,7 +33,7 @@ namespace Game.Tests
             'effect_defines': [{'id': 1, 'effect_keys': [{'effect_string': 'hero_dps_multiplier_mult,25'}]}]
         }";
 
-        const string Player = @"{'details': {'current_adventure_id': 1, 'current_area': 1, 'highest_area': 1, 'gold': '1000', 'click_level': 1,
+        const string Player = @"{'details': {'current_adventure_id': 1, 'current_area': AREA, 'highest_area': AREA, 'gold': '1000', 'click_level': 1,
             'heroes': [{'hero_id': 1, 'level': 1, 'owned': 1, 'in_seat': 1, 'upgrades': []}], 'formation': [1], 'stats': {'ForcedTutorialDone': 1},
             'seconds_since_last_save': 0, 'chests': {}, 'buffs': [], 'loot': []}}";
 
@@ -56,6 +56,11 @@ namespace Game.Tests
 
         public ScreenTests()
         {
+            Boot(1);
+        }
+
+        void Boot(int area)
+        {
             EngineSettings.ScreenWidth = 1920;
             EngineSettings.ScreenHeight = 1080;
             CrusadersGameDataSet.Instance.ReadData(Json(Defines.Replace("AREAS", Areas)));
@@ -64,7 +69,7 @@ namespace Game.Tests
                 UserData.Instance.ResetData();
                 screen = new CrusadersGameScreen(null, null);
             }
-            UserData.Instance.ReadUserData(Json(Player));
+            UserData.Instance.ReadUserData(Json(Player.Replace("AREA", "" + area)));
             game = screen.gameController;
             // The game object only lends its time scale to the battle here; building it would start the loading screen.
             var owner = (CrusadersGame.Game)RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
@@ -169,6 +174,21 @@ namespace Game.Tests
             Assert.True(RunUntil(() => Campaign.CurrentAreaLevel == 2 && !game.Transistioning));
             Assert.True(RunUntil(() => game.Area.Active));
             Assert.False(game.Area.AreaLevel.IsComplete);
+        }
+
+        [Fact]
+        public void KillingTheBossHoldsTheBossAreaForItsChest()
+        {
+            Dispose();
+            Boot(5);
+            Assert.True(game.Area.AreaLevel.IsBossArea);
+            Assert.True(RunUntil(() => game.Area.AreaLevel.IsComplete));
+            // The area stops and asks the server for the boss loot; it does not move on before the chest is given.
+            Assert.False(game.Area.Active);
+            Assert.True(game.Area.WaitingForBossChest);
+            game.Area.GotoNextArea(true);
+            Assert.False(RunUntil(() => game.Transistioning, 2));
+            Assert.Equal(5, Campaign.CurrentAreaLevel);
         }
     }
 }
