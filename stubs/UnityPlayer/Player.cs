@@ -10,15 +10,21 @@ public static class Player
 {
     public const float FrameTime = 1f / 30f;
 
-    /// <summary>usage: UnityPlayer [SceneScript] [--frames N]  (default IdleGameManager, 300 frames)</summary>
+    /// <summary>
+    /// usage: UnityPlayer [SceneScript] [--frames N] [--click X,Y@FRAME ...]  (default IdleGameManager,
+    /// 300 frames); a click presses the left mouse button at screen pixel X,Y (origin bottom left) on
+    /// that frame and lets go two frames later.
+    /// </summary>
     static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "--frames");
         int frames = at >= 0 ? int.Parse(args[at + 1]) : 300;
-        string scene = args.Where((a, i) => !a.StartsWith("--") && (at < 0 || i != at + 1)).FirstOrDefault() ?? "IdleGameManager";
+        var clicks = args.Select((a, i) => i > 0 && args[i - 1] == "--click" ? a.Split(',', '@') : null).Where(c => c != null)
+            .Select(c => (new Vector2(float.Parse(c[0]), float.Parse(c[1])), int.Parse(c[2]))).ToArray();
+        string scene = args.Where((a, i) => !a.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).FirstOrDefault() ?? "IdleGameManager";
         try
         {
-            return Run(scene, frames) ? 0 : 1;
+            return Run(scene, frames, clicks) ? 0 : 1;
         }
         catch (Exception e)
         {
@@ -30,12 +36,13 @@ public static class Player
     /// <summary>
     /// Sets the screen to 1280x800 and builds the scene object with the script (Awake runs as it is
     /// added), then each frame sets the clock, gives each new script its Start, calls Update,
-    /// LateUpdate and OnGUI on every enabled script of the active objects and ends the frame's input.
+    /// LateUpdate and OnGUI on every enabled script of the active objects, ends the frame's input and
+    /// waits out the frame time, so the web replies the game waits for arrive as in a real player.
     /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
     /// cleared; false when the script is not in the build.
     /// </summary>
-    public static bool Run(string scene, int frames)
+    public static bool Run(string scene, int frames, params (Vector2 at, int frame)[] clicks)
     {
         var type = Assembly.Load("Game").GetType(scene);
         if (type == null || !typeof(MonoBehaviour).IsAssignableFrom(type))
@@ -49,15 +56,27 @@ public static class Player
         new GameObject(scene).AddComponent(type);
         var started = new HashSet<MonoBehaviour>();
         bool quit = false;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (int frame = 0; frame < frames && !quit; frame++)
         {
             Time.Advance(FrameTime);
+            foreach (var c in clicks)
+            {
+                if (c.frame == frame)
+                {
+                    Input.mousePosition = c.at;
+                    Input.PressMouse(0);
+                }
+                if (c.frame + 2 == frame) Input.ReleaseMouse(0);
+            }
             var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
             foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
             foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
             Input.EndFrame();
             if (Application.quitRequested) quit = CallQuit();
+            var wait = TimeSpan.FromSeconds((frame + 1) * FrameTime) - clock.Elapsed;
+            if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
         }
         if (!quit) CallQuit();
         foreach (var g in Object.FindObjectsOfType<GameObject>()) Object.Destroy(g);

@@ -34,6 +34,7 @@ namespace Game.Tests
             'adventure_area_defines': [{'id': 1, 'area_set_id': 1, 'background_id': 1, 'quest_id': 1, 'monsters': []}],
             'quest_defines': [{'id': 1, 'goal_amount': 10}],
             'background_defines': [{'id': 1}],
+            'premium_item_defines': [{'id': 1, 'name': 'Gems', 'mobile_sku': 'gems_1'}],
             'hero_defines': [
                 {'id': 1, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
                  'tags': ['male'], 'cost_curves': {'1': 1.07, '10': 1.1}, 'health_curves': {'1': 2}},
@@ -94,7 +95,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void UserDataReadsDetailsIntoItsHandlers()
+        public void UserDataReadsDetailsIntoItsHandlersAndPlayCountsIntoTheStats()
         {
             var user = User.Value;
             Assert.True(user.Loaded);
@@ -115,6 +116,24 @@ namespace Game.Tests
             Assert.Equal(2, user.StatHandler.Resets);
             Assert.True(user.StatHandler.ForcedTutorialDone);
             Assert.Null(user.StatHandler.TryGetStatValue("boss_kills"));
+
+            // Play then counts gold gained, kills and areas into the stats.
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(user);
+            user.InitActive(controller);
+            var campaign = controller.ActiveCampaignData;
+            campaign.AddGold(100);
+            campaign.AddGold(-30);
+            campaign.EventDispatcher.FireMonsterKilled(null);
+            campaign.EventDispatcher.FireAreaCompleted(new AreaLevel(campaign, CrusadersGameDataSet.Instance.AreaDefines[0], 0, 9));
+            user.ResetActive(controller);
+            campaign.EventDispatcher.FireMonsterKilled(null);
+
+            // Spending is no gain; the hoard high mark stays at the most ever held.
+            Assert.Equal(100, user.StatHandler.GoldGained);
+            Assert.Equal(1600, user.StatHandler.HighestGoldHoarded);
+            Assert.Equal(41, user.StatHandler.MonsterKills);
+            Assert.Equal(9, user.StatHandler.HighestAreaCompletedEver);
         }
 
         [Fact]
@@ -179,6 +198,25 @@ namespace Game.Tests
             Assert.Equal(195, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
             fifty.UnApply();
             Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
+        }
+
+        [Fact]
+        public void PurchasesGoToTheStoreWhichAnswersUnpaidAndPricesShowTheirCurrency()
+        {
+            CrusadersGameDataSet.Instance.ReadData(Json(Defines));
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.PaymentsController.Init();
+            bool? paid = null;
+            controller.PaymentsController.MakePurchase(1, ok => paid = ok);
+            Assert.False(paid);
+
+            var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(1);
+            item.DisplayCost = "4.99";
+            item.Currency = "EUR";
+            Assert.Equal("€4.99", item.DisplayCost);
+            // A price that names its own symbol is kept as it is.
+            item.DisplayCost = "4,99 zł";
+            Assert.Equal("4,99 zł", item.DisplayCost);
         }
     }
 }
