@@ -38,6 +38,8 @@ public static class Player
     /// added), then each frame sets the clock, gives each new script its Start, calls Update,
     /// LateUpdate and OnGUI on every enabled script of the active objects, ends the frame's input and
     /// waits out the frame time, so the web replies the game waits for arrive as in a real player.
+    /// Each scripted click presses the left button at its point on its frame and lets go two frames
+    /// later. When the active objects named "...Screen" change, one "Screen: ..." line is printed.
     /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
     /// cleared; false when the script is not in the build.
@@ -56,6 +58,7 @@ public static class Player
         new GameObject(scene).AddComponent(type);
         var started = new HashSet<MonoBehaviour>();
         bool quit = false;
+        string screens = "";
         var clock = System.Diagnostics.Stopwatch.StartNew();
         for (int frame = 0; frame < frames && !quit; frame++)
         {
@@ -74,6 +77,8 @@ public static class Player
             foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
             Input.EndFrame();
+            string now = string.Join(", ", Object.FindObjectsOfType<GameObject>().Where(g => g.activeInHierarchy && g.name.EndsWith("Screen")).Select(g => g.name));
+            if (now != screens) Console.WriteLine("Screen: " + (screens = now));
             if (Application.quitRequested) quit = CallQuit();
             var wait = TimeSpan.FromSeconds((frame + 1) * FrameTime) - clock.Elapsed;
             if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
