@@ -15,10 +15,6 @@ using UnityGameEngine.Core;
 using UnityGameEngine.Display;
 using Xunit;
 
-// The game keeps singletons (user data, dialog manager) that these tests and the engine's share:
-// test classes run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Game.Tests
 {
     public class DialogsTests

@@ -7,9 +7,6 @@ using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
-// The game keeps its state in singletons, so no two tests run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Game.Tests
 {
     public class StartTests
