@@ -27,18 +27,18 @@ namespace Game.Tests
             var camera = new GameObject("2D Camera");
             camera.AddComponent<Camera>();
             EngineSettings.Default2DCamera = camera.AddComponent<OrthoCamera>();
-            Drawable.SetRoot(new Drawable());
+            if (Drawable.Root == null)
+                Drawable.SetRoot(new Drawable());
         }
 
         // A new player as the server stand-in serves it, its definitions and starting details read
-        // through the call that reads the server's answer, on the first adventure (whose areas
-        // have no quest, so one default quest is added); favor is the player's Favor.
+        // through the call that reads the server's answer, on the first adventure; favor is the
+        // player's Favor.
         static void LoadNewPlayer(double favor = 0, string extraDefines = null, object extra = null)
         {
             var path = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
             var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(path));
             var defines = (Dictionary<string, object>)json["definitions"];
-            defines["quest_defines"] = new List<object> { new Dictionary<string, object> { { "id", -1L }, { "type", 1L }, { "goal_amount", 10L } } };
             if (extraDefines != null)
                 defines[extraDefines] = extra;
             var details = (Dictionary<string, object>)json["new_player"];
@@ -169,10 +169,9 @@ namespace Game.Tests
         {
             LoadNewPlayer();
             var controller = StartController();
-            // The game the chest dialog pauses; it leaves the frame loop, since its loading screen
-            // has no server to load from here.
-            controller.Game = new CrusadersGame.Game(Drawable.Root);
-            EnterFrameManager.Instance.Remove(controller.Game);
+            // The game only lends the chest dialog its time scale; building it would start loading.
+            controller.Game = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
+            controller.Game.CurrentTimeScaleMultiplier = 1;
             var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
             {
                 { "loot_details", new List<object> { new Dictionary<string, object> { { "loot_action", "equip" }, { "add_item_id", 1L }, { "rarity", 1L } } } },
