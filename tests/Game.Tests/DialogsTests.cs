@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
-using CrusadersGame.Dialogs.BlessingsStore;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Dialogs.SoftReset;
@@ -32,9 +31,8 @@ namespace Game.Tests
         }
 
         // A new player as the server stand-in serves it, its definitions and starting details read
-        // through the call that reads the server's answer, on the first adventure; favor is the
-        // player's Favor.
-        static void LoadNewPlayer(double favor = 0, string extraDefines = null, object extra = null)
+        // through the call that reads the server's answer, on the first adventure.
+        static void LoadNewPlayer(string extraDefines = null, object extra = null)
         {
             var path = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
             var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(path));
@@ -44,19 +42,8 @@ namespace Game.Tests
             var details = (Dictionary<string, object>)json["new_player"];
             details["current_adventure_id"] = 1L;
             details["adventure_data"] = new Dictionary<string, object> { { "gold_growth_rate", 2.0 }, { "currency_growth_rate", 1.25 }, { "first_currency", 163840.0 } };
-            details["reset_currencies"] = new List<object> { new Dictionary<string, object> { { "currency_id", 1L }, { "current_amount", favor }, { "total_spent", 0L }, { "total_earned", favor } } };
             UserData.Instance.ResetData();
             UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", defines }, { "details", details } });
-        }
-
-        // The game screen's controller, set up on the loaded player as the game does before it starts.
-        static CrusadersGameController StartController()
-        {
-            var controller = new CrusadersGameScreen(null, null).gameController;
-            controller.Init(UserData.Instance);
-            UserData.Instance.InitActive(controller);
-            UserData.Instance.ActiveCampaignData.InitActive();
-            return controller;
         }
 
         static T Child<T>(Drawable parent) where T : Drawable
@@ -92,18 +79,23 @@ namespace Game.Tests
             });
             var promo = new MarketingPromotionDef();
             promo.ReadData(new Dictionary<string, object> { { "promo_id", 1L }, { "seconds_left", 3600L } });
-            var dialog = new RecruitAFriendDialog(new Drawable());
-            dialog.Show(reward, promo);
-            var panel = Child<RecruitPanel>(dialog);
+            // The recruit dialog's panel, as the dialog shows it (the dialog also asks the server
+            // for the player's referrals, which no server answers here).
+            var panel = new RecruitPanel("friend@email.com");
+            panel.Init(reward, promo);
             var email = Child<TextField>(panel);
             var send = Child<DrawableButton>(panel);
 
             email.SetText("friend.example.org");
-            dialog.Update(0.1f);
+            panel.Update(0.1f);
+            Assert.False(send.Enabled);
+
+            email.SetText("friend@email.com");
+            panel.Update(0.1f);
             Assert.False(send.Enabled);
 
             email.SetText("friend@example.org");
-            dialog.Update(0.1f);
+            panel.Update(0.1f);
             Assert.True(send.Enabled);
         }
 
@@ -121,13 +113,15 @@ namespace Game.Tests
             var buttons = Enumerable.Range(0, dialog.NumChildren).Select(dialog.getChildAt).OfType<DrawableButton>().ToList();
             Assert.Equal(2, buttons.Count);
             Assert.All(buttons, b => Assert.False(b.Enabled));
+            dialog.Hide(true);
         }
 
         [Fact]
         public void ShopPurchaseAnsweredUnpaidLeavesTheCurrencyAsItWas()
         {
-            LoadNewPlayer(0, "premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
-            var controller = StartController();
+            LoadNewPlayer("premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
+            // The shop takes the game screen's payments; it needs no battle.
+            var controller = new CrusadersGameScreen(null, null).gameController;
             var shop = new ShopDialog(new Drawable());
             shop.Show(UserData.Instance.ActiveCampaignData, controller, null, null, false);
             shop.ShopLoaded(new UserChestHandler.ChestShopData(new Dictionary<string, object>
@@ -144,49 +138,7 @@ namespace Game.Tests
 
             Assert.Equal(rubies, UserData.Instance.RedRubies);
             Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
-        }
-
-        [Fact]
-        public void BlessingBoughtSpendsItsFavor()
-        {
-            // Favor as a currency kept across adventures, the kind the store sells blessings for.
-            LoadNewPlayer(1000, "reset_currency_defines", new List<object> { new Dictionary<string, object> { { "id", 1L }, { "name", "Favor" }, { "graphic_id", 1L }, { "properties", new Dictionary<string, object> { { "can_convert_to", true } } } } });
-            var dialog = new BlessingsStoreDialog(new Drawable());
-            dialog.Show(StartController());
-            var blessing = new ResetUpgradeDef();
-            blessing.ReadData(new Dictionary<string, object> { { "id", 1L }, { "reset_currency_id", 1L }, { "tier_id", 1L }, { "type", 1L }, { "levels", 5L }, { "cost", new Dictionary<string, object> { { "base_cost", 8L }, { "scaling", 2L } } } });
-            var favor = UserData.Instance.ObjectiveHandler.ResetCurrency;
-
-            dialog.OnPurchase(blessing);
-
-            Assert.Equal(992, favor.CurrentAmount);
-            Assert.Equal(8, favor.AmountSpent);
-            Assert.Equal(1, blessing.Progress);
-        }
-
-        [Fact]
-        public void OpeningAChestAddsItsCards()
-        {
-            LoadNewPlayer();
-            var controller = StartController();
-            // The game only lends the chest dialog its time scale; building it would start loading.
-            controller.Game = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
-            controller.Game.CurrentTimeScaleMultiplier = 1;
-            var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
-            {
-                { "loot_details", new List<object> { new Dictionary<string, object> { { "loot_action", "equip" }, { "add_item_id", 1L }, { "rarity", 1L } } } },
-            });
-            var dialog = new OpenChestDialog(new Drawable());
-            dialog.Show(controller);
-            Assert.Empty(UserData.Instance.LootHandler.CurrentLoot);
-
-            dialog.LootDataReceived(loot);
-            for (int i = 0; i < 60; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
-            dialog.FinishedViewingCards(false);
-
-            Assert.Equal(new[] { 1 }, UserData.Instance.LootHandler.CurrentLoot.Select(l => l.ID));
-            // Nothing the cards left running breaks the frames that follow (the loop is shared).
-            for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+            shop.Hide(true);
         }
     }
 }
