@@ -7,16 +7,25 @@ using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
-// The game keeps its state in singletons, so no two tests run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Game.Tests
 {
     public class StartTests
     {
-        // The start job: the player runs IdleGameManager against the server stand-in on 127.0.0.1,
-        // goes through loading to the campaign map, clicks the map's location and then the start
-        // button, and the game screen opens and saves the player to the server.
+        static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+            info.ArgumentList.Add(dll);
+            foreach (var a in args) info.ArgumentList.Add(a);
+            var p = Process.Start(info);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            p.BeginOutputReadLine();
+            return p;
+        }
+
+        // The start job: the player (in its own process, as the engine's statics are shared by the
+        // tests here) runs IdleGameManager against the server stand-in on 127.0.0.1, loads, opens
+        // the campaign map, clicks the map's location and the start button, and the game screen
+        // opens and saves the player to the server.
         [Fact]
         public void StartReachesTheGameScreenAndSavesToTheServer()
         {
@@ -24,33 +33,28 @@ namespace Game.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            string dir = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string state = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "settings-override.txt"), "{\"host\": \"http://127.0.0.1:" + port + "/\"}");
-            Application.persistentDataPath = dir;
 
             string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
             var calls = new ConcurrentQueue<string>();
-            var server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { serverDll, "--port", port.ToString(), "--state", Path.Combine(dir, "state.json") }, RedirectStandardOutput = true });
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) calls.Enqueue(e.Data); };
-            server.BeginOutputReadLine();
-            var output = new StringWriter();
-            var console = Console.Out;
+            var output = new ConcurrentQueue<string>();
+            var server = Start(calls, serverDll, "--port", port.ToString(), "--state", state);
             try
             {
                 var clock = Stopwatch.StartNew();
                 while (calls.IsEmpty && clock.Elapsed.TotalSeconds < 10) System.Threading.Thread.Sleep(50);
-                Console.SetOut(output);
-                Assert.True(Player.Run("IdleGameManager", 560, (new Vector2(630, 356), 200), (new Vector2(810, 250), 330)));
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "560", "--click", "630,356@200", "--click", "810,250@330");
+                if (!player.WaitForExit(50000)) player.Kill();
+                player.WaitForExit();
             }
             finally
             {
-                Console.SetOut(console);
                 server.Kill();
                 server.WaitForExit();
-                Directory.Delete(dir, true);
+                File.Delete(state);
             }
-            Assert.Contains("Screen: CrusadersGameScreen", output.ToString());
+            Assert.Contains("Screen: CrusadersGameScreen", output);
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith("-> ok"));
         }
