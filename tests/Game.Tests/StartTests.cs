@@ -44,7 +44,7 @@ namespace Game.Tests
             {
                 var clock = Stopwatch.StartNew();
                 while (calls.IsEmpty && clock.Elapsed.TotalSeconds < 10) System.Threading.Thread.Sleep(50);
-                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "560", "--click", "630,356@200", "--click", "810,250@330");
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,250@420");
                 if (!player.WaitForExit(50000)) player.Kill();
                 player.WaitForExit();
             }
