@@ -83,6 +83,7 @@ class GameServer
             {
                 reply = new JsonObject { ["success"] = false, ["failure_reason"] = e.Message };
             }
+            // One line per call; a save shows the gold and area it leaves.
             string extra = call == "saveuserdetails" ? $"gold={Details["gold"]} area={Details["current_area"]}"
                 : string.Join(" ", v.Where(p => !BaseVariables.Contains(p.Key)).Select(p => p.Key + "=" + p.Value)).ReplaceLineEndings(" ");
             Console.WriteLine($"{DateTime.Now:HH:mm:ss} {call} {(extra.Length > 100 ? extra[..100] + "…" : extra)} -> " + ((bool)reply["success"] ? "ok" : "failed: " + reply["failure_reason"]));
