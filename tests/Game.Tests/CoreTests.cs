@@ -17,40 +17,49 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class CoreTests
+    public class CoreTests : IClassFixture<CoreTests.UserReset>
     {
+        public class UserReset : IDisposable
+        {
+            public void Dispose()
+            {
+                UserData.Instance.ResetData();
+            }
+        }
+
         static Dictionary<string, object> Json(string text)
         {
             return (Dictionary<string, object>)MiniJSON.Json.Deserialize(text.Replace('\'', '"'));
         }
 
         const string Defines = @"{
-            'text_defines': [{'id': 1, 'key': 'hello', 'contents': 'Hi there'}],
-            'effect_defines': [{'id': 2345, 'effect_keys': [{'effect_string': 'global_dps_multiplier_mult,100'}]}],
-            'campaign_defines': [{'id': 1, 'name': 'Road', 'requirements': [], 'game_changes': []}],
-            'adventure_defines': [{'id': 1, 'name': 'Ogres', 'campaign_id': 1, 'area_set_id': 1, 'game_changes': [], 'requirements': [], 'costs': [],
+            'text_defines': [{'id': 901, 'key': 'core_hello', 'contents': 'Hi there'}],
+            'effect_defines': [{'id': 92345, 'effect_keys': [{'effect_string': 'global_dps_multiplier_mult,100'}]}],
+            'campaign_defines': [{'id': 901, 'name': 'Road', 'requirements': [], 'game_changes': []}],
+            'adventure_defines': [{'id': 901, 'name': 'Ogres', 'campaign_id': 901, 'area_set_id': 901, 'game_changes': [], 'requirements': [], 'costs': [],
                 'objectives': [{'condition': 'reach_area', 'area': 10}]}],
-            'area_set_defines': [{'id': 1}],
-            'adventure_area_defines': [{'id': 1, 'area_set_id': 1, 'background_id': 1, 'quest_id': 1, 'monsters': []}],
-            'quest_defines': [{'id': 1, 'goal_amount': 10}],
-            'background_defines': [{'id': 1}],
-            'premium_item_defines': [{'id': 1, 'name': 'Gems', 'mobile_sku': 'gems_1'}],
+            'area_set_defines': [{'id': 901}],
+            'adventure_area_defines': [{'id': 901, 'area_set_id': 901, 'background_id': 901, 'quest_id': 901, 'monsters': []}],
+            'quest_defines': [{'id': 901, 'goal_amount': 10}],
+            'background_defines': [{'id': 901}],
+            'premium_item_defines': [{'id': 901, 'name': 'Gems', 'mobile_sku': 'core_gems'}],
             'hero_defines': [
-                {'id': 1, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
+                {'id': 901, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
                  'tags': ['male'], 'cost_curves': {'1': 1.07, '10': 1.1}, 'health_curves': {'1': 2}},
-                {'id': 2, 'name': 'Archer', 'seat_id': 2, 'base_cost': 100}]
+                {'id': 902, 'name': 'Archer', 'seat_id': 2, 'base_cost': 100}]
         }";
 
-        // A user is read once: reading again would add its heroes twice.
+        // The user is read once for this class, after the program's reset, and reset again when the class is done.
         static readonly Lazy<UserData> User = new Lazy<UserData>(() =>
         {
             var user = UserData.Instance;
+            user.ResetData();
             user.ReadUserData(Json(@"{
                 'defines': " + Defines + @",
                 'current_time': 5000,
                 'details': {
-                    'gold': '1.5e3', 'red_rubies': 25, 'current_area': 3, 'current_adventure_id': 1, 'highest_area': 7, 'show_tos': false,
-                    'heroes': [{'hero_id': 1, 'level': 12, 'owned': 1}, {'hero_id': 99, 'level': 5}],
+                    'gold': '1.5e3', 'red_rubies': 25, 'current_area': 3, 'current_adventure_id': 901, 'highest_area': 7, 'show_tos': false,
+                    'heroes': [{'hero_id': 901, 'level': 12, 'owned': 1}, {'hero_id': 9999, 'level': 5}],
                     'stats': {'monster_kills': 40, 'resets': 2, 'forced_tutorial_done': 1}
                 }
             }"));
@@ -64,24 +73,25 @@ namespace Game.Tests
             var data = CrusadersGameDataSet.Instance;
             data.ReadData(Json(Defines));
 
-            Assert.Equal("Hi there", data.GetTextDefineByKey("hello"));
-            HeroDef knight = data.GetHeroDefByID(1);
+            Assert.Equal("Hi there", data.GetTextDefineByKey("core_hello"));
+            HeroDef knight = data.GetHeroDefByID(901);
             Assert.Equal("Knight", knight.Name);
-            Assert.Same(data.GetHeroDefByID(2), knight.NextHero);
+            Assert.Same(data.GetHeroDefByID(902), knight.NextHero);
             Assert.Contains("male", knight.Tags);
             // Seat 1 is odd: top row, and every other one from it.
             Assert.Contains("top_row", knight.Tags);
             Assert.Contains("every_other_top_row", knight.Tags);
-            Assert.NotNull(data.GetEffectDefByID(2345));
-            // Effects made at run time are numbered from the next thousand above the loaded ones.
-            Assert.Equal(3000, EffectDef.NextAvailableTmpID);
+            Assert.NotNull(data.GetEffectDefByID(92345));
+            // Effects made at run time are numbered from the next thousand above the loaded ones
+            // (linking defs read earlier may already have taken a few).
+            Assert.InRange(EffectDef.NextAvailableTmpID, 93000, 93999);
         }
 
         [Fact]
         public void HeroCostAndHealthCompoundThroughTheirCurvesAndDamageIsLinear()
         {
             CrusadersGameDataSet.Instance.ReadData(Json(Defines));
-            HeroDef knight = CrusadersGameDataSet.Instance.GetHeroDefByID(1);
+            HeroDef knight = CrusadersGameDataSet.Instance.GetHeroDefByID(901);
 
             Assert.Equal(10, knight.GetLevelUpCost(0));
             Assert.Equal(10, knight.GetLevelUpCost(1));
@@ -91,7 +101,7 @@ namespace Game.Tests
             Assert.Equal(50 * 8, knight.GetHealthAtLevel(4));
             Assert.Equal(40, knight.GetBaseDPSAtLevel(10));
             // A hero without curves costs its base cost at every level.
-            Assert.Equal(100, CrusadersGameDataSet.Instance.GetHeroDefByID(2).GetLevelUpCost(30));
+            Assert.Equal(100, CrusadersGameDataSet.Instance.GetHeroDefByID(902).GetLevelUpCost(30));
         }
 
         [Fact]
@@ -106,10 +116,11 @@ namespace Game.Tests
             Assert.InRange(user.ServerReferenceTime, 5000u, 5060u);
             Assert.False(user.ShouldShowToS);
             // Every defined hero gets an object; saved entries of unknown heroes are skipped.
-            Assert.Equal(2, user.HeroHandler.Heroes.Count);
-            Assert.Equal(12, user.HeroHandler.GetHeroByID(1).Level);
-            Assert.True(user.HeroHandler.GetHeroByID(1).Owned);
-            Assert.False(user.HeroHandler.GetHeroByID(2).Owned);
+            Assert.Equal(CrusadersGameDataSet.Instance.HeroDefines.Count, user.HeroHandler.Heroes.Count);
+            Assert.Null(user.HeroHandler.GetHeroByID(9999));
+            Assert.Equal(12, user.HeroHandler.GetHeroByID(901).Level);
+            Assert.True(user.HeroHandler.GetHeroByID(901).Owned);
+            Assert.False(user.HeroHandler.GetHeroByID(902).Owned);
             // Server stat keys are read under the names the game asks for.
             Assert.Equal(40, user.StatHandler.MonsterKills);
             Assert.Equal(40, user.StatHandler.GetStatValue("MonsterKills"));
@@ -125,7 +136,7 @@ namespace Game.Tests
             campaign.AddGold(100);
             campaign.AddGold(-30);
             campaign.EventDispatcher.FireMonsterKilled(null);
-            campaign.EventDispatcher.FireAreaCompleted(new AreaLevel(campaign, CrusadersGameDataSet.Instance.AreaDefines[0], 0, 9));
+            campaign.EventDispatcher.FireAreaCompleted(new AreaLevel(campaign, CrusadersGameDataSet.Instance.AreaDefines.Find(a => a.ID == 901), 0, 9));
             user.ResetActive(controller);
             campaign.EventDispatcher.FireMonsterKilled(null);
 
@@ -207,10 +218,10 @@ namespace Game.Tests
             var controller = new CrusadersGameScreen(null, null).gameController;
             controller.PaymentsController.Init();
             bool? paid = null;
-            controller.PaymentsController.MakePurchase(1, ok => paid = ok);
+            controller.PaymentsController.MakePurchase(901, ok => paid = ok);
             Assert.False(paid);
 
-            var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(1);
+            var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(901);
             item.DisplayCost = "4.99";
             item.Currency = "EUR";
             Assert.Equal("€4.99", item.DisplayCost);

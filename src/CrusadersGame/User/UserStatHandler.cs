@@ -83,6 +83,12 @@ namespace CrusadersGame.User
 			}
 		}
 
+		public override void ResetData()
+		{
+			stats.Clear();
+			changedStats.Clear();
+		}
+
 		public override void AddSaveData(Dictionary<string, object> allData, bool includeAllData)
 		{
 			// Play time grows every frame without a change event, so it is always sent.
