@@ -53,6 +53,8 @@ namespace Game.Tests
         }
 
         readonly int screenWidth = EngineSettings.ScreenWidth, screenHeight = EngineSettings.ScreenHeight;
+        readonly Action<Exception> onException = EnterFrameManager.Instance.OnException;
+        readonly CrusadersGame.Game gameRef = UserData.Instance.GameRef;
 
         public ScreenTests()
         {
@@ -81,6 +83,8 @@ namespace Game.Tests
             Campaign.InitActive();
             game.Start();
             screen.Resize(1920, 1080);
+            // A started game reports a failing frame callback and goes on (a reply left over from another test ends up here).
+            EnterFrameManager.Instance.OnException = e => Console.WriteLine(e);
         }
 
         // As a reload does: the campaign leaves the battle, the controller tears it down and events stay off until the next read.
@@ -91,6 +95,8 @@ namespace Game.Tests
             Campaign.EventDispatcher.Active = false;
             EngineSettings.ScreenWidth = screenWidth;
             EngineSettings.ScreenHeight = screenHeight;
+            EnterFrameManager.Instance.OnException = onException;
+            UserData.Instance.GameRef = gameRef;
         }
 
         bool RunUntil(Func<bool> done, float seconds = 60)
