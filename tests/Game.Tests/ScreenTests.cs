@@ -148,7 +148,11 @@ namespace Game.Tests
             game.Area.MonsterClicked(monster);
             Assert.Contains(health - monster.Health, new[] { Campaign.ClickDamage, Campaign.ClickDamage * Campaign.CritMultiplier });
 
-            Assert.True(RunUntil(() => !monster.IsAlive));
+            Assert.True(RunUntil(() =>
+            {
+                game.Area.MonsterClicked(monster);
+                return !monster.IsAlive;
+            }));
             double gold = Campaign.Gold;
             game.Area.MonsterClicked(monster);
             Assert.Equal(gold, Campaign.Gold);
