@@ -140,5 +140,30 @@ namespace Game.Tests
             Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
             shop.Hide(true);
         }
+
+        [Fact]
+        public void OpeningAChestAddsItsCards()
+        {
+            LoadNewPlayer();
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            // The game only lends the chest dialog its time scale; building it would start loading.
+            controller.Game = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
+            controller.Game.CurrentTimeScaleMultiplier = 1;
+            var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
+            {
+                { "loot_details", new List<object> { new Dictionary<string, object> { { "add_item_id", 1L }, { "rarity", 1L } } } },
+            });
+            var dialog = new OpenChestDialog(new Drawable());
+            dialog.Show(controller);
+            dialog.LootDataReceived(loot);
+            for (int i = 0; i < 60; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            Assert.Empty(UserData.Instance.LootHandler.CurrentLoot);
+
+            dialog.FinishedViewingCards(false);
+            Assert.Equal(new[] { 1 }, UserData.Instance.LootHandler.CurrentLoot.Select(l => l.ID));
+            dialog.Hide(true);
+            // Nothing the cards left running breaks the frames that follow (the loop is shared).
+            for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+        }
     }
 }
