@@ -1,8 +1,11 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
+using CrusadersGame.Dialogs.BlessingsStore;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Dialogs.SoftReset;
@@ -31,8 +34,9 @@ namespace Game.Tests
         }
 
         // A new player as the server stand-in serves it, its definitions and starting details read
-        // through the call that reads the server's answer, on the first adventure.
-        static void LoadNewPlayer(string extraDefines = null, object extra = null)
+        // through the call that reads the server's answer, on the first adventure, holding favor Favor;
+        // returns the details read.
+        static Dictionary<string, object> LoadNewPlayer(string extraDefines = null, object extra = null, double favor = 0)
         {
             var path = Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json");
             var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(path));
@@ -42,13 +46,20 @@ namespace Game.Tests
             var details = (Dictionary<string, object>)json["new_player"];
             details["current_adventure_id"] = 1L;
             details["adventure_data"] = new Dictionary<string, object> { { "gold_growth_rate", 2.0 }, { "currency_growth_rate", 1.25 }, { "first_currency", 163840.0 } };
+            ((Dictionary<string, object>)((List<object>)details["reset_currencies"])[0])["current_amount"] = favor;
             UserData.Instance.ResetData();
             UserData.Instance.ReadUserData(new Dictionary<string, object> { { "defines", defines }, { "details", details } });
+            return details;
         }
 
         static T Child<T>(Drawable parent) where T : Drawable
         {
             return Enumerable.Range(0, parent.NumChildren).Select(parent.getChildAt).OfType<T>().First();
+        }
+
+        static T Descendant<T>(Drawable parent) where T : Drawable
+        {
+            return parent as T ?? Enumerable.Range(0, parent.NumChildren).Select(i => Descendant<T>(parent.getChildAt(i))).FirstOrDefault(d => d != null);
         }
 
         [Fact]
@@ -139,6 +150,53 @@ namespace Game.Tests
             Assert.Equal(rubies, UserData.Instance.RedRubies);
             Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
             shop.Hide(true);
+        }
+
+        [Fact]
+        public void BlessingBoughtSpendsItsFavor()
+        {
+            // The server stand-in keeps the same player, and the client's host is the server.
+            var details = LoadNewPlayer(favor: 1000);
+            string state = Path.GetTempFileName();
+            File.WriteAllText(state, MiniJSON.Json.Serialize(new Dictionary<string, object> { { "details", details } }));
+            var calls = new ConcurrentQueue<string>();
+            var server = StartTests.StartServer(calls, state);
+            CrusadersGame.GameSettings.Instance.Load();
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            var dialog = new BlessingsStoreDialog(new Drawable());
+            bool bought = false;
+            UserEventDispatcher.EventHandler onBought = u => bought = true;
+            UserData.Instance.EventDispatcher.ResetUpgradePurchased += onBought;
+            try
+            {
+                dialog.Show(controller);
+                var favor = UserData.Instance.ObjectiveHandler.ResetCurrency;
+                var item = Descendant<BlessingsUpgradeItem>(dialog);
+
+                item.BuyButtonClicked();
+                // As the engine's frames do: the reply's callback, then the frame that reads it.
+                for (var clock = Stopwatch.StartNew(); !bought && clock.Elapsed.TotalSeconds < 10; System.Threading.Thread.Sleep(20))
+                {
+                    BestHTTP.HTTPManager.OnUpdate();
+                    EnterFrameManager.Instance.EnterFrame(0.02f, 0.02f);
+                }
+
+                Assert.True(bought);
+                Assert.Equal(992, favor.CurrentAmount);
+                Assert.Equal(8, favor.AmountSpent);
+                Assert.Equal(1, item.ResetUpgradeDef.Progress);
+            }
+            finally
+            {
+                UserData.Instance.EventDispatcher.ResetUpgradePurchased -= onBought;
+                dialog.Hide(true);
+                UserData.Instance.ResetActive(controller);
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
         }
 
         [Fact]

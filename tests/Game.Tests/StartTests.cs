@@ -22,6 +22,22 @@ namespace Game.Tests
             return p;
         }
 
+        // The server stand-in as a process on a free port of 127.0.0.1, keeping its player in state,
+        // with the client's host pointed at it; its lines (one per call) go to calls.
+        internal static Process StartServer(ConcurrentQueue<string> calls, string state)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "settings-override.txt"), "{\"host\": \"http://127.0.0.1:" + port + "/\"}");
+            string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
+            var server = Start(calls, serverDll, "--port", port.ToString(), "--state", state);
+            var clock = Stopwatch.StartNew();
+            while (calls.IsEmpty && clock.Elapsed.TotalSeconds < 10) System.Threading.Thread.Sleep(50);
+            return server;
+        }
+
         // The start job: the player (in its own process, as the engine's statics are shared by the
         // tests here) runs IdleGameManager against the server stand-in on 127.0.0.1, loads, opens
         // the campaign map, clicks the map's location and the start button, and the game screen
@@ -29,21 +45,12 @@ namespace Game.Tests
         [Fact]
         public void StartReachesTheGameScreenAndSavesToTheServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string state = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "settings-override.txt"), "{\"host\": \"http://127.0.0.1:" + port + "/\"}");
-
-            string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
             var calls = new ConcurrentQueue<string>();
             var output = new ConcurrentQueue<string>();
-            var server = Start(calls, serverDll, "--port", port.ToString(), "--state", state);
+            var server = StartServer(calls, state);
             try
             {
-                var clock = Stopwatch.StartNew();
-                while (calls.IsEmpty && clock.Elapsed.TotalSeconds < 10) System.Threading.Thread.Sleep(50);
                 var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,250@420");
                 if (!player.WaitForExit(50000)) player.Kill();
                 player.WaitForExit();
