@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using CrusadersGame.Defs;
 using CrusadersGame.GameScreen;
 using CrusadersGame.User;
@@ -187,18 +193,53 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void KillingTheBossHoldsTheBossAreaForItsChest()
+        public void KillingTheBossHoldsTheAreaTillTheSaveForItsChestIsAnswered()
         {
-            Dispose();
-            Boot(5);
-            Assert.True(game.Area.AreaLevel.IsBossArea);
-            Assert.True(RunUntil(() => game.Area.AreaLevel.IsComplete));
-            // The area stops and asks the server for the boss loot; it does not move on before the chest is given.
-            Assert.False(game.Area.Active);
-            Assert.True(game.Area.WaitingForBossChest);
-            game.Area.GotoNextArea(true);
-            Assert.False(RunUntil(() => game.Transistioning, 2));
-            Assert.Equal(5, Campaign.CurrentAreaLevel);
+            // The game server's stand-in on a free local port is the client's host.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string state = Path.Combine(Path.GetTempPath(), "screen-test-" + Guid.NewGuid().ToString("N") + ".json");
+            string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
+            var server = Process.Start(new ProcessStartInfo("dotnet", new[] { serverDll, "--port", "" + port, "--state", state }) { RedirectStandardOutput = true });
+            string webRoot = EngineSettings.WebRoot;
+            try
+            {
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 20; Thread.Sleep(50))
+                    try { new TcpClient("127.0.0.1", port).Dispose(); break; } catch (SocketException) { }
+                EngineSettings.WebRoot = "http://127.0.0.1:" + port + "/";
+                Dispose();
+                Boot(5);
+                // Saves go out only once the game has started, and show their indicator on its screen.
+                UserData.Instance.PreventSave = false;
+                typeof(CrusadersGame.Game).GetField("gameStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game.Game, true);
+                typeof(CrusadersGame.Game).GetField("gameScreen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game.Game, screen);
+                Assert.True(game.Area.AreaLevel.IsBossArea);
+                Assert.True(RunUntil(() => game.Area.AreaLevel.IsComplete));
+                // The area stops and saves, telling the server to expect boss loot; it does not move on before the chest is given.
+                Assert.False(game.Area.Active);
+                Assert.True(game.Area.WaitingForBossChest);
+                game.Area.GotoNextArea(true);
+                Assert.False(RunUntil(() => game.Transistioning, 2));
+                Assert.Equal(5, Campaign.CurrentAreaLevel);
+                // Once the save is answered (the loop pumps the HTTP callbacks), the stand-in owing no loot, the battle goes on in the boss area.
+                Assert.True(RunUntil(() =>
+                {
+                    Thread.Sleep(5);
+                    BestHTTP.HTTPManager.OnUpdate();
+                    return game.Area.Active;
+                }, 30));
+                Assert.Equal(5, Campaign.CurrentAreaLevel);
+            }
+            finally
+            {
+                EngineSettings.WebRoot = webRoot;
+                UserData.Instance.PreventSave = true;
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
         }
     }
 }
