@@ -1,9 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -195,20 +195,16 @@ namespace Game.Tests
         [Fact]
         public void KillingTheBossHoldsTheAreaTillTheSaveForItsChestIsAnswered()
         {
-            // The game server's stand-in on a free local port is the client's host.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            // The game server's stand-in on a free local port is the client's host; it is up once its port takes connections.
             string state = Path.Combine(Path.GetTempPath(), "screen-test-" + Guid.NewGuid().ToString("N") + ".json");
-            string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
-            var server = Process.Start(new ProcessStartInfo("dotnet", new[] { serverDll, "--port", "" + port, "--state", state }) { RedirectStandardOutput = true });
+            var calls = new ConcurrentQueue<string>();
+            var server = StartTests.StartServer(calls, state);
             string webRoot = EngineSettings.WebRoot;
             try
             {
-                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 20; Thread.Sleep(50))
-                    try { new TcpClient("127.0.0.1", port).Dispose(); break; } catch (SocketException) { }
-                EngineSettings.WebRoot = "http://127.0.0.1:" + port + "/";
+                CrusadersGame.GameSettings.Instance.Load();
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 10; Thread.Sleep(50))
+                    try { new TcpClient("127.0.0.1", new Uri(EngineSettings.WebRoot).Port).Dispose(); break; } catch (SocketException) { }
                 Dispose();
                 Boot(5);
                 // Saves go out only once the game has started, and show their indicator on its screen.
@@ -230,6 +226,7 @@ namespace Game.Tests
                     BestHTTP.HTTPManager.OnUpdate();
                     return game.Area.Active;
                 }, 30));
+                Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith(" area=5 -> ok"));
                 Assert.Equal(5, Campaign.CurrentAreaLevel);
             }
             finally
