@@ -113,8 +113,16 @@ class GameServer
             case "getuserdetails":
                 return UserDetails();
             case "saveuserdetails":
-                Merge(JsonNode.Parse(v["details"]).AsObject());
-                return new JsonObject { ["actions"] = new JsonArray() };
+            {
+                // A boss kill's save expects the loot of the area it left, its loot_drops opened at once
+                // (the save carries no gold rate, so a card that is no upgrade gives no gold).
+                var save = JsonNode.Parse(v["details"]).AsObject();
+                int drops = save.Remove("expect_boss_loot") ? BossDrops(Int(save, "current_area")) : 0;
+                Merge(save);
+                var actions = new JsonArray();
+                if (drops > 0) actions.Add(new JsonObject { ["action"] = "award_boss_loot", ["loot"] = OpenChests(drops, 0) });
+                return new JsonObject { ["actions"] = actions };
+            }
             case "getcampaigndetails":
                 return CampaignDetails();
             case "setcurrentobjective":
@@ -131,15 +139,7 @@ class GameServer
                 return SoftReset(v.GetValueOrDefault("abandon_objective") == "true");
             case "addnormalchest":
             {
-                // A boss area gives its loot_drops once: areas at or below the last rewarded one give none.
-                int level = int.Parse(v["area_id"]);
-                var areas = Areas(CurrentAdventure() ?? throw new Failure("No adventure in progress"));
-                int gained = 0;
-                if (level > Int(state, "chest_area") && areas.Count > 0)
-                {
-                    gained = Int(areas[(level - 1) % areas.Count], "loot_drops");
-                    state["chest_area"] = level;
-                }
+                int gained = BossDrops(int.Parse(v["area_id"]));
                 AddChests(1, gained);
                 return new JsonObject
                 {
@@ -153,9 +153,7 @@ class GameServer
                 double gold = double.Parse(v.GetValueOrDefault("gold_per_second", "0"), CultureInfo.InvariantCulture);
                 if (count < 1 || ChestCount(type) < count) throw new Failure("Not enough chests to open");
                 AddChests(type, -count);
-                var loot = new JsonArray();
-                for (int i = 0; i < count; i++) loot.Add(OpenChest(gold));
-                return new JsonObject { ["loot_details"] = loot, ["chests_remaining"] = ChestCount(type), ["actions"] = new JsonArray() };
+                return new JsonObject { ["loot_details"] = OpenChests(count, gold), ["chests_remaining"] = ChestCount(type), ["actions"] = new JsonArray() };
             }
             case "buysoftcurrencychest":
             {
@@ -420,6 +418,22 @@ class GameServer
         }
         reset["actions"] = new JsonArray();
         return reset;
+    }
+
+    // A boss area gives its loot_drops once: areas at or below the last rewarded one give none.
+    int BossDrops(int level)
+    {
+        var areas = Areas(CurrentAdventure() ?? throw new Failure("No adventure in progress"));
+        if (level <= Int(state, "chest_area") || areas.Count == 0) return 0;
+        state["chest_area"] = level;
+        return Int(areas[(level - 1) % areas.Count], "loot_drops");
+    }
+
+    JsonArray OpenChests(int count, double gold)
+    {
+        var loot = new JsonArray();
+        for (int i = 0; i < count; i++) loot.Add(OpenChest(gold));
+        return loot;
     }
 
     // One card per chest: a loot item from the definitions' loot, weighted by odds, when it beats

@@ -36,7 +36,8 @@ namespace Game.Tests
             'quest_defines': [{'id': 1, 'type': 2, 'goal_amount': 3}, {'id': 2, 'type': 3, 'goal_amount': 1}],
             'adventure_area_defines': [AREAS],
             'background_defines': [{'id': 1}],
-            'effect_defines': [{'id': 1, 'effect_keys': [{'effect_string': 'hero_dps_multiplier_mult,25'}]}]
+            'effect_defines': [{'id': 1, 'effect_keys': [{'effect_string': 'hero_dps_multiplier_mult,25'}]}],
+            'loot_defines': [{'id': 1, 'effects': []}, {'id': 2, 'effects': []}, {'id': 3, 'effects': []}, {'id': 4, 'effects': []}]
         }";
 
         const string Player = @"{'details': {'current_adventure_id': 1, 'current_area': AREA, 'highest_area': AREA, 'gold': '1000', 'click_level': 1,
@@ -205,6 +206,8 @@ namespace Game.Tests
                 CrusadersGame.GameSettings.Instance.Load();
                 for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 10; Thread.Sleep(50))
                     try { new TcpClient("127.0.0.1", new Uri(EngineSettings.WebRoot).Port).Dispose(); break; } catch (SocketException) { }
+                // The server's player plays the adventure whose boss area pays loot.
+                new System.Net.Http.HttpClient().Send(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, EngineSettings.WebRoot + "post.php?call=setcurrentobjective&adventure_id=1"));
                 Dispose();
                 Boot(5);
                 // Saves go out only once the game has started, and show their indicator on its screen.
@@ -219,15 +222,16 @@ namespace Game.Tests
                 game.Area.GotoNextArea(true);
                 Assert.False(RunUntil(() => game.Transistioning, 2));
                 Assert.Equal(5, Campaign.CurrentAreaLevel);
-                // Once the save is answered (the loop pumps the HTTP callbacks), the stand-in owing no loot, the battle goes on in the boss area.
+                // Once the save is answered with the boss area's loot (the loop pumps the HTTP callbacks), its sack drops, opens and the area moves on.
                 Assert.True(RunUntil(() =>
                 {
                     Thread.Sleep(5);
                     BestHTTP.HTTPManager.OnUpdate();
-                    return game.Area.Active;
+                    return !game.Area.WaitingForBossChest;
                 }, 30));
                 Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith(" area=5 -> ok"));
-                Assert.Equal(5, Campaign.CurrentAreaLevel);
+                Assert.NotNull(game.GooberManager.GetActiveGooberOfType(CrusadersGame.GameScreen.Goobers.GooberPayload.PayloadType.Goobers));
+                Assert.True(RunUntil(() => Campaign.CurrentAreaLevel == 6, 30));
             }
             finally
             {
