@@ -24,6 +24,21 @@ namespace UnityGameEngine.Utilities
             return new List<object> { value };
         }
 
+        /// <summary>
+        /// The dictionary to read key from as a list: with skipNullOrEmptyString a null or "" value
+        /// reads as an empty list, with shortList a value that is no list reads as its short form.
+        /// </summary>
+        private static Dictionary<string, object> AsList(Dictionary<string, object> dict, string key, bool shortList, bool skipNullOrEmptyString)
+        {
+            if (!dict.ContainsKey(key) || dict[key] is System.Collections.IList)
+                return dict;
+            if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
+                return new Dictionary<string, object> { { key, new List<object>() } };
+            if (shortList)
+                return new Dictionary<string, object> { { key, ShortList(dict[key]) } };
+            return dict;
+        }
+
         public static List<object> ListObject(this Dictionary<string, object> dict, string key)
         {
             List<object> list = null;
@@ -195,13 +210,7 @@ namespace UnityGameEngine.Utilities
         public static List<string> ListString(this Dictionary<string, object> dict,
             string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
-            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
-            {
-                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
-                    return new List<string>();
-                if (shortList)
-                    return ListString(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
-            }
+            dict = AsList(dict, key, shortList, skipNullOrEmptyString);
             List<string> list = null;
             try
             {
@@ -245,13 +254,7 @@ namespace UnityGameEngine.Utilities
         public static List<int> ListInt(this Dictionary<string, object> dict,
             string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
-            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
-            {
-                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
-                    return new List<int>();
-                if (shortList)
-                    return ListInt(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
-            }
+            dict = AsList(dict, key, shortList, skipNullOrEmptyString);
             try
             {
                 // Unlike ListString, singularKey is used only when key is absent. A plural value
@@ -286,13 +289,7 @@ namespace UnityGameEngine.Utilities
         public static List<double> ListDouble(Dictionary<string, object> dict,
             string key, string singularKey = null, bool withError = true, bool shortList = false, bool skipNullOrEmptyString = false)
         {
-            if (dict.ContainsKey(key) && (shortList || skipNullOrEmptyString) && !(dict[key] is System.Collections.IList))
-            {
-                if (skipNullOrEmptyString && (dict[key] == null || dict[key] as string == ""))
-                    return new List<double>();
-                if (shortList)
-                    return ListDouble(new Dictionary<string, object> { { key, ShortList(dict[key]) } }, key, null, withError);
-            }
+            dict = AsList(dict, key, shortList, skipNullOrEmptyString);
             try
             {
                 // Same rules as ListInt: singularKey is used only when key is absent.
