@@ -78,9 +78,9 @@ namespace CrusadersGame.Payments
                 return;
             foreach (IAPProduct product in products)
             {
-                if (CrusadersGameDataSet.Instance.PremiumItemDefinesBySku.ContainsKey(product.sku))
+                PremiumItemDef def = CrusadersGameDataSet.Instance.GetPremiumItemDefBySku(product.sku);
+                if (def != null)
                 {
-                    PremiumItemDef def = CrusadersGameDataSet.Instance.PremiumItemDefinesBySku[product.sku];
                     def.DisplayCost = product.price;
                     def.Currency = product.currency;
                 }

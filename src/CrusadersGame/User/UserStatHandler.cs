@@ -208,7 +208,7 @@ namespace CrusadersGame.User
 			AddToStat("LootAcquired", loot.Count);
 		}
 
-		private bool GetFlag(string statName) { return GetStatValue(statName) != 0; }
+		private bool GetFlag(string statName) { return Stat(statName) != 0; }
 		private void SetFlag(string statName, bool value) { SetStat(statName, value ? 1 : 0); }
 
 		public bool ForcedTutorialDone { get { return GetFlag("ForcedTutorialDone"); } set { SetFlag("ForcedTutorialDone", value); } }
