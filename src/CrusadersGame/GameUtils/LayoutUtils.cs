@@ -55,16 +55,16 @@ namespace CrusadersGame.GameUtils
 		
 		//Lays the objects out in a row, spaced apart, then
 		//optionally shifts them all over by some factor to center them.
-		public static void RepeatObjectsHorizontally<T>(List<T> objects, int startingX, int spacing, int? boxWidth = null, int? yPos = null, bool center = false, int centerWidth = 0) where T : Drawable
+		public static void RepeatObjectsHorizontally<T>(this List<T> objects, int startingX, int spacing, int? boxWidth = null, int? y = null, bool center = false, int centerWidth = 0) where T : Drawable
 		{
 			int totalWidth = startingX;
 			//sets each object's x position and increments the total width of the lot, so we can center it later
 			foreach (var drawable in objects)
 			{
 				drawable.X = totalWidth;
-				if (yPos.HasValue)
+				if (y.HasValue)
 				{
-					drawable.Y = yPos.Value;
+					drawable.Y = y.Value;
 				}
 				// boxWidth, when given, replaces each object's own Width, which is otherwise
 				// truncated to int.

@@ -1347,25 +1347,5 @@ namespace UnityGameEngine.Utilities
 			HashSet<T> remove = new HashSet<T>(items);
 			list.RemoveAll(remove.Contains);
 		}
-
-		/// <summary>
-		/// Lays the drawables out left to right from start, padding apart, each itemWidth wide (its own
-		/// Width when null). With center the row is centred in containerWidth. y, when given, is set
-		/// on each.
-		/// </summary>
-		public static void RepeatObjectsHorizontally<T>(this IList<T> items, float start, float padding, float? itemWidth = null, float? y = null, bool center = false, float containerWidth = 0) where T : Display.Drawable
-		{
-			float total = 0;
-			foreach (T item in items)
-				total += (itemWidth ?? item.Width) + padding;
-			float x = center ? start + (containerWidth - (total - padding)) / 2 : start;
-			foreach (T item in items)
-			{
-				item.X = x;
-				if (y.HasValue)
-					item.Y = y.Value;
-				x += (itemWidth ?? item.Width) + padding;
-			}
-		}
 	}
 }
