@@ -288,7 +288,7 @@ public class GameManager : MonoBehaviour
                 EnterFrameManager.Instance.EnterFrame(realFrameRate, timeMult);
                 mouseUpdater.Update(timeMult);
             } catch (Exception e) {
-                CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace, null);
+                CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace);
             }
         }
         else {

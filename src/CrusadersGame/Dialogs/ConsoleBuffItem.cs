@@ -131,7 +131,7 @@ namespace CrusadersGame.Dialogs
             nameText.SetText(eventHandler.Name, nameFont, "center");
 
             Hero hero = controller.ActiveCampaignData.HeroHandler.GetHeroByID(heroDef.ID);
-            EffectDescription desc = new EffectDescription(controller, hero, EffectDescription.DescriptionType.Normal);
+            EffectDescription desc = new EffectDescription(controller, hero);
 
             // A hero with no entry in EffectsByCrusader gets an empty effect line. Several effects
             // are joined with no separator.

@@ -90,7 +90,7 @@ namespace CrusadersGame.Dialogs{
             // this line reads its height.
             text.Y = errorText.Y + errorText.TextHeight + 60;
 
-            ServerRequests.Instance.ReportException(exception, null);
+            ServerRequests.Instance.ReportException(exception);
 
             ShowDialog();
         }

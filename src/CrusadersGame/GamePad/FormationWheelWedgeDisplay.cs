@@ -18,7 +18,7 @@ namespace CrusadersGame.GamePad
 		private UniformScaledGraphic heroPortraitFlash = new UniformScaledGraphic();
 
 		private SimpleTween flashHeroAvailable = new SimpleTween();
-		private SimpleTimer flashTimer = new SimpleTimer(2f, null);
+		private SimpleTimer flashTimer = new SimpleTimer(2f);
 
 		/// <summary>
 		/// The flash is an additive yellow copy of the portrait that starts invisible.

@@ -52,7 +52,7 @@ namespace CrusadersGame.GamePad
 					return false;
 				}
 				this.ParentObject.ParentArea.MonsterClickedDirect(this.ParentObject);
-				this.attackTimer.Start(0.25f, null);
+				this.attackTimer.Start(0.25f);
 				return true;
 			}
 			else if (button == GamepadButton.A && mode == GamepadButtonMode.Hold)
@@ -62,7 +62,7 @@ namespace CrusadersGame.GamePad
 					return false;
 				}
 				this.ParentObject.ParentArea.MonsterClickedDirect(this.ParentObject);
-				this.attackTimer.Start(0.25f, null);
+				this.attackTimer.Start(0.25f);
 				return true;
 			}
 			return false;

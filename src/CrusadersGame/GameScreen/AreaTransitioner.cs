@@ -206,7 +206,7 @@ namespace CrusadersGame.GameScreen
             if (error != null && CrusadersGame.User.UserData.Instance.DebugHeroHealth)
             {
                 UnityEngine.Debug.LogError("(" + CrusadersGame.GameSettings.Instance.InstanceID + ")   " + error);
-                CrusadersGame.ServerRequests.Instance.ReportException("(" + CrusadersGame.GameSettings.Instance.InstanceID + ")   " + error, null);
+                CrusadersGame.ServerRequests.Instance.ReportException("(" + CrusadersGame.GameSettings.Instance.InstanceID + ")   " + error);
             }
         }
 

@@ -279,7 +279,7 @@ namespace CrusadersGame.GameScreen
               comma = ",";
               allLoot.AddRange(premiumItemDef.Loot);
               // tell server we saw it so we don't tell the client again
-              ServerRequests.Instance.SetCreditedDLCSeen(premiumItemDef.ID, null);
+              ServerRequests.Instance.SetCreditedDLCSeen(premiumItemDef.ID);
             }
           }
           Dialogs.GameDialogs.Instance.ShowPrettyMessageBox(message, "", "Ok");

@@ -178,7 +178,7 @@ namespace CrusadersGame.GameScreen {
 			}
 			if (Type == HeroType.Hero && health == 0 && _level > 0 && reportedRead0Health > 0 && activeCampaign.UserData.DebugHeroHealth && controller != null && controller.Transistioning) {
 				--reportedRead0Health;
-				ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") ReadUserData() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace, null);
+				ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") ReadUserData() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace);
 			}
 			if (data.ContainsKey("grind_time")) {
 				GrindTime = data.Int("grind_time");
@@ -1216,7 +1216,7 @@ namespace CrusadersGame.GameScreen {
 				SetHealth(max);
 				if (Type == HeroType.Hero && health == 0 && !Benched && _level > 0 && reportedInit0Health > 0 && activeCampaign.UserData.DebugHeroHealth && controller != null && controller.Transistioning) {
 					--reportedInit0Health;
-					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") InitHealth() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace, null);
+					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") InitHealth() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace);
 				}
 			}
 			if (!Benched) {
@@ -1232,7 +1232,7 @@ namespace CrusadersGame.GameScreen {
 							debuggedRestoreHealth.Add(def.ID, 0);
 						}
 						++debuggedRestoreHealth[def.ID];
-						ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RestoreHealth() Hero " + def.Name + "(" + Level + ") had weird health stuff: " + MaxHealth.FormatBigNumber() + " (" + Injured + ")", null);
+						ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RestoreHealth() Hero " + def.Name + "(" + Level + ") had weird health stuff: " + MaxHealth.FormatBigNumber() + " (" + Injured + ")");
 					}
 				}
 			}
@@ -1243,7 +1243,7 @@ namespace CrusadersGame.GameScreen {
 						debuggedRestoreHealthPost.Add(def.ID, 0);
 					}
 					++debuggedRestoreHealthPost[def.ID];
-					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RestoreHealth()-post Hero " + def.Name + "(" + Level + ") had weird health stuff: " + health.FormatBigNumber() + "/" + MaxHealth.FormatBigNumber() + " (" + Injured + ")", null);
+					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RestoreHealth()-post Hero " + def.Name + "(" + Level + ") had weird health stuff: " + health.FormatBigNumber() + "/" + MaxHealth.FormatBigNumber() + " (" + Injured + ")");
 				}
 			}
 			activeCampaign.EventDispatcher.FireHeroRevived(this);
@@ -1327,7 +1327,7 @@ namespace CrusadersGame.GameScreen {
 			}
 			if (Type == HeroType.Hero && health == 0 && MaxHealth > 0 && reportedSet0Health > 0 && activeCampaign.UserData.DebugHeroHealth && controller != null && controller.Transistioning) {
 				--reportedSet0Health;
-				ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") SetHealth() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace, null);
+				ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") SetHealth() Hero " + def.Name + ", set to 0/" + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace);
 			}
 			if (prevHP != health) {
 				MarkAsDirty();
@@ -1665,7 +1665,7 @@ namespace CrusadersGame.GameScreen {
 			if (health < 0) {
 				if (Type == HeroType.Hero && health <= 0 && MaxHealth > 0 && reportedInjured > 0 && activeCampaign.UserData.DebugHeroHealth && controller != null && controller.Transistioning) {
 					--reportedInjured;
-					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RegenHealth() Hero " + def.Name + ", seemed injured? (health " + health + "), max " + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace, null);
+					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") RegenHealth() Hero " + def.Name + ", seemed injured? (health " + health + "), max " + MaxHealth.FormatBigNumber() + "\n" + Environment.StackTrace);
 				}
 				++health;
 				CrusadersGame.User.UserData.Instance.ActiveCampaignData.EventDispatcher.FireHeroHealed(this, 1, 1);
@@ -1754,7 +1754,7 @@ namespace CrusadersGame.GameScreen {
 			return CheckEffectIntFlag("disable_hero_properties", "attacks_flag");
 		}
 		private bool CheckEffectIntFlag(string key, string flagName) {
-			foreach (var effect in effects.GetEffectsByKey(key, EffectKeyCollection.ParentMode.IncludeParents)) {
+			foreach (var effect in effects.GetEffectsByKey(key)) {
 				if (effect.Data.ContainsKey(flagName) && effect.Data.Int(flagName) == 1) {
 					return true;
 				}
@@ -2308,7 +2308,7 @@ namespace CrusadersGame.GameScreen {
 		/// lose one per attack and are removed when the count reaches 0.
 		/// </summary>
 		private void CheckEffectKeyForRemoval(string key, List<EffectKey> removalList) {
-			foreach (var effect in effects.GetEffectsByKey(key, EffectKeyCollection.ParentMode.IncludeParents)) {
+			foreach (var effect in effects.GetEffectsByKey(key)) {
 				if (effect.Data.ContainsKey("attacks_remaining")) {
 					var eHandler = effect.ParentEffectKeyHandler;
 					int maxAttacks = eHandler.EffectData.Int("attacks_remaining");
@@ -2629,7 +2629,7 @@ namespace CrusadersGame.GameScreen {
 			if (Double.NaN.Equals(health)) {
 				UnityEngine.Debug.LogError("Hero health was NaN for " + Def.Name + "(" + Def.ID + ") somebody yell at somebody");
 				if (!everReportedNaNHealth && CrusadersGame.User.UserData.Instance.DebugHeroHealth) {
-					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") GetSaveData() Hero " + def.Name + " had health NaN (only reporting once this session)", null);
+					ServerRequests.Instance.ReportException("(" + GameSettings.Instance.InstanceID + ") GetSaveData() Hero " + def.Name + " had health NaN (only reporting once this session)");
 					everReportedNaNHealth = true;
 				}
 				health = 0;

@@ -247,7 +247,7 @@ namespace CrusadersGame.GameScreen
             var hero = Source.GetThisAs<Hero>();
             if (source != null && hero != null)
             {
-                var key = hero.EffectKeys.GetEffectsByKey("dhadius_stacking_damage_buff", EffectKeyCollection.ParentMode.IncludeParents).FirstOrDefault();
+                var key = hero.EffectKeys.GetEffectsByKey("dhadius_stacking_damage_buff").FirstOrDefault();
                 if (key != null)
                     return key;
             }

@@ -274,9 +274,9 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             UpgradeDef = upgradeDef.Copy();
             // The group's summed amount is written into the EffectDef assigned here. If lookup by
             // ID finds nothing, the original effect string is used instead.
-            UpgradeDef.EffectDef = EffectDef.GetEffectDefFromString("effect_def," + upgradeDef.EffectDef.ID, null);
+            UpgradeDef.EffectDef = EffectDef.GetEffectDefFromString("effect_def," + upgradeDef.EffectDef.ID);
             if (UpgradeDef.EffectDef == null) {
-                UpgradeDef.EffectDef = EffectDef.GetEffectDefFromString(upgradeDef.EffectDef.BaseEffectKeyParams.OriginalEffectString, null);
+                UpgradeDef.EffectDef = EffectDef.GetEffectDefFromString(upgradeDef.EffectDef.BaseEffectKeyParams.OriginalEffectString);
             }
             // The amount starts at 0. The upgrade passed here is not counted until Add is called
             // with it, as Init does.

@@ -394,7 +394,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         {
             attackName = attack.Name;
             attackDescription = hero.Def.Name + "'s Ultimate Attack";
-            EffectDescription eD = new EffectDescription(controller, hero, EffectDescription.DescriptionType.Normal);
+            EffectDescription eD = new EffectDescription(controller, hero);
             eD.InitFromDescriptionString(attack.LongDescription);
             effect = eD.GetDescription();
 
@@ -468,7 +468,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         public void BuildFrom(SpecialEvent.SpecialEventHandler specialEvent, CrusadersGame.Defs.HeroDef hero, bool onNotification = false)
         {
             Hero heroInstance = controller.ActiveCampaignData.HeroHandler.GetHeroByID(hero.ID);
-            EffectDescription eD = new EffectDescription(controller, heroInstance, EffectDescription.DescriptionType.Normal);
+            EffectDescription eD = new EffectDescription(controller, heroInstance);
             // A hero with no entry in EffectsByCrusader gets an empty effect.
             List<string> heroSpecificOverrides = specialEvent.EffectsByCrusader.ContainsKey(hero.ID) ? specialEvent.EffectsByCrusader[hero.ID] : null;
 

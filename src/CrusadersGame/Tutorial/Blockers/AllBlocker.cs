@@ -18,7 +18,7 @@ namespace CrusadersGame.Tutorial.Blockers
 
         protected override void InitBlocker(int width, int height)
         {
-            all.GetSprite().SetAsBox(width, height, UnityEngine.Color.white, UnityEngine.Color.white);
+            all.GetSprite().SetAsBox(width, height);
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace CrusadersGame.Tutorial.Blockers
             // 200 and tabs 40 put the box at Y 920.
             int bottomBounds = (int)(blocker.UIController.BottomBar.GetScreenHeightUsed() - GameScreen.UISettings.BottomBarTabHeight);
 
-            bottomBar.GetSprite().SetAsBox(width, height, UnityEngine.Color.white, UnityEngine.Color.white);
+            bottomBar.GetSprite().SetAsBox(width, height);
 
             bottomBar.Y = height - bottomBounds;
         }

@@ -21,7 +21,7 @@ namespace CrusadersGame.Tutorial.Blockers
             // The bounds are read only at construction and on Resize, so later formation moves are
             // not followed.
             Rect formationRect = blocker.Controller.Formation.FormationBounds;
-            formation.GetSprite().SetAsBox((int)formationRect.width, (int)formationRect.height, UnityEngine.Color.white, UnityEngine.Color.white);
+            formation.GetSprite().SetAsBox((int)formationRect.width, (int)formationRect.height);
 
             formation.X = formationRect.x;
             formation.Y = formationRect.y;

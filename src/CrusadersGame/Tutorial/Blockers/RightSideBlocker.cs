@@ -19,7 +19,7 @@ namespace CrusadersGame.Tutorial.Blockers
             // Starts 32 px right of the formation's right edge and runs to the screen edge. For
             // example, xMax 600 on a width of 1920 gives X 632 and width 1288.
             int rightSideStartX = (int)(blocker.Controller.Formation.FormationBounds.xMax + 32.0f);
-            rightSide.GetSprite().SetAsBox(width - rightSideStartX, height, UnityEngine.Color.white, UnityEngine.Color.white);
+            rightSide.GetSprite().SetAsBox(width - rightSideStartX, height);
 
             rightSide.X = rightSideStartX;
         }

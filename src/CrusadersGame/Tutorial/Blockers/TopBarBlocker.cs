@@ -15,7 +15,7 @@ namespace CrusadersGame.Tutorial.Blockers
         protected override void InitBlocker(int width, int height)
         {
             // Full width and as tall as the top bar currently uses. Y stays at 0.
-            topBar.GetSprite().SetAsBox(width, (int)blocker.UIController.TopBar.GetScreenHeightUsed(), UnityEngine.Color.white, UnityEngine.Color.white);
+            topBar.GetSprite().SetAsBox(width, (int)blocker.UIController.TopBar.GetScreenHeightUsed());
         }
     }
 }
