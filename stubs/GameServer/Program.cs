@@ -431,17 +431,18 @@ class GameServer
 
     JsonArray OpenChests(int count, double gold)
     {
+        var pool = List("loot_defines").Where(l => Int(l, "odds") > 0).ToList();
+        int odds = Math.Max(1, pool.Sum(l => Int(l, "odds")));
         var loot = new JsonArray();
-        for (int i = 0; i < count; i++) loot.Add(OpenChest(gold));
+        for (int i = 0; i < count; i++) loot.Add(OpenChest(pool, odds, gold));
         return loot;
     }
 
     // One card per chest: a loot item from the definitions' loot, weighted by odds, when it beats
     // what that hero's slot holds; otherwise the chest's gold.
-    JsonObject OpenChest(double gold)
+    JsonObject OpenChest(List<JsonObject> pool, int odds, double gold)
     {
-        var pool = List("loot_defines").Where(l => Int(l, "odds") > 0).ToList();
-        int roll = random.Next(Math.Max(1, pool.Sum(l => Int(l, "odds"))));
+        int roll = random.Next(odds);
         var item = pool.FirstOrDefault(l => (roll -= Int(l, "odds")) < 0);
         if (item != null)
         {
