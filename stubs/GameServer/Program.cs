@@ -1,18 +1,22 @@
 // Stand-in for the game's HTTP server (post.php): answers each call the client makes, serves the
 // definitions from definitions.json and keeps one player's state in memory and in a JSON file.
-// Usage: GameServer [--port 5080] [--state <file>]
+// Usage: GameServer [--port 5080] [--state <file>] [--chat-port 5090]
 using System.Globalization;
 using System.Text.Json.Nodes;
 
 int port = 5080;
+int chatPort = 5090;
 string statePath = Path.Combine(Path.GetTempPath(), "gameserver", "state.json");
 for (int i = 0; i + 1 < args.Length; i++)
 {
     if (args[i] == "--port") port = int.Parse(args[++i]);
     else if (args[i] == "--state") statePath = args[++i];
+    else if (args[i] == "--chat-port") chatPort = int.Parse(args[++i]);
 }
 
 var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath);
+// The chat server stand-in (stubs/ChatServer) that the login names.
+server.ChatServer = $"127.0.0.1:{chatPort}";
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls(server.BaseUrl);
@@ -44,6 +48,7 @@ class GameServer
     static readonly HashSet<string> BaseVariables = new() { "call", "language_id", "user_id", "hash", "timestamp", "request_id", "mobile_client_version", "instance_id", "network_id", "details", "checksum", "data" };
 
     public readonly string BaseUrl;
+    public string ChatServer;
     readonly string statePath;
     readonly JsonObject defs, newPlayer, state;
     readonly Random random = new();
@@ -106,6 +111,7 @@ class GameServer
                     ["user_id"] = Int(state, "user_id"), ["hash"] = (string)state["hash"], ["unlinked_user_id"] = Int(state, "user_id"),
                     ["play_server"] = BaseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
                     ["rate_url_ios"] = "", ["rate_url_android"] = "",
+                    ["chat_server_list"] = new JsonArray(new JsonObject { ["id"] = 1, ["name"] = "Tavern", ["server_addess"] = ChatServer }),
                 };
             case "initializemobilesession":
                 d["instance_id"] = Int(d, "instance_id") + 1;

@@ -11,7 +11,7 @@ namespace Game.Tests
 {
     public class StartTests
     {
-        static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
+        internal static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
             info.ArgumentList.Add(dll);

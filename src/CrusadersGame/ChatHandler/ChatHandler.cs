@@ -602,6 +602,8 @@ namespace CrusadersGame.ChatHandler
 
         public void RefreshServerList(Action callback = null)
         {
+            foreach (ChatServerDetails server in servers.Values)
+                ServerRequests.Instance.ChatServerStatus(server.BaseAddress, status => HandleServerStatus(status, callback));
         }
 
         private void ServerListUpdated(WebSocketMessage message, Action callback)

@@ -117,6 +117,12 @@ namespace CrusadersGame.UserLogin
 					GameSettings.UnlinkedUserID 	= UnlinkedID;
 				}
 				
+				// The chat servers come with the login, as for a Steam user.
+				ChatHandler.ChatSettings.UserID = currentUserID;
+				ChatHandler.ChatSettings.ServerList.Clear();
+				foreach (var item in SafeRead.ListDictStrObj(details, "chat_server_list"))
+					ChatHandler.ChatSettings.ServerList.Add(new ChatHandler.ChatServerDetails(item));
+
 				//device account data (only needed for now to link to facebook in the future
 				DeviceAccountUserID 	= currentUserID;
 				DeviceAccountUnlinkedUserID 	= currentUnlinkedID;

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using CrusadersGame.ChatHandler;
+using UnityGameEngine.Core;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class ChatTests
+    {
+        static ChatServerDetails Server(string address)
+        {
+            return new ChatServerDetails(new Dictionary<string, object> { { "id", 1 }, { "name", "Tavern" }, { "server_addess", address } });
+        }
+
+        // The game screens that the tests build have had no login to name a chat server; their chat
+        // asks a closed local port instead of the built-in server.
+        [ModuleInitializer]
+        internal static void NoLoginChatServer()
+        {
+            ChatSettings.ServerList.Add(Server("127.0.0.1:1"));
+        }
+
+        static bool Pump(Func<bool> done)
+        {
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 15; Thread.Sleep(20))
+            {
+                if (done())
+                    return true;
+                BestHTTP.HTTPManager.OnUpdate();
+                EnterFrameManager.Instance.EnterFrame(0.02f, 0.02f);
+            }
+            return done();
+        }
+
+        // The handler asks the chat server stand-in's status, connects to its web socket, validates
+        // the user, and a line it sends comes back into the room's messages.
+        [Fact]
+        public void ALineSentComesBackIntoTheRoomsMessages()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "ChatServer")), "ChatServer.dll");
+            var lines = new ConcurrentQueue<string>();
+            var server = StartTests.Start(lines, dll, "--port", port.ToString());
+            var servers = ChatSettings.ServerList.ToList();
+            ChatSettings.ServerList.Clear();
+            ChatSettings.ServerList.Add(Server("127.0.0.1:" + port));
+            ChatSettings.UserID = 7;
+            ChatHandler chat = null;
+            try
+            {
+                Assert.True(Pump(() => !lines.IsEmpty));
+                chat = new ChatHandler();
+                chat.Connect();
+                Assert.True(Pump(() => chat.ActiveRoom.HasUser(7)));
+                chat.SendMessage("Well met", chat.ActiveRoom.RoomID);
+                Assert.True(Pump(() => chat.ActiveRoom.Messages.Any(m => m.UserID == 7 && m.Message == "Well met")));
+                Assert.Equal("Player 7", chat.ActiveRoom.LastMessage.Name);
+            }
+            finally
+            {
+                if (chat != null)
+                {
+                    chat.Disconnect();
+                    Pump(() => !chat.IsConnected);
+                }
+                server.Kill();
+                ChatSettings.ServerList.Clear();
+                ChatSettings.ServerList.AddRange(servers);
+            }
+        }
+    }
+}
