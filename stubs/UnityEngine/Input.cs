@@ -1,5 +1,6 @@
-// Part of the stand-in for the Unity engine: input state. The player loop sets it (Press/Release,
-// mousePosition, SetAxis, touches, joystickNames) and calls EndFrame after each frame's Update.
+// Part of the stand-in for the Unity engine: input state. The player (stubs/UnityPlayer) sets it from
+// its scripted clicks, moves, keys, typed text and axes (Press/Release, PressMouse/ReleaseMouse,
+// mousePosition, inputString, SetAxis) and calls EndFrame after each frame's Update and OnGUI.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -19,6 +20,8 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static Touch[] touches { get; set; } = new Touch[0];
         public static string[] joystickNames { get; set; } = new string[0];
+        /// <summary>The text typed this frame.</summary>
+        public static string inputString { get; set; } = "";
 
         public static int touchCount => touches.Length;
         public static Touch GetTouch(int index) => touches[index];
@@ -49,6 +52,7 @@ namespace UnityEngine
             up.Clear();
             mouseDown.Clear();
             mouseUp.Clear();
+            inputString = "";
             axes.Remove("Mouse ScrollWheel");
             touches = touches.Where(t => t.phase != TouchPhase.Ended && t.phase != TouchPhase.Canceled).ToArray();
         }

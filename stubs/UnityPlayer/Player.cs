@@ -11,20 +11,39 @@ public static class Player
     public const float FrameTime = 1f / 30f;
 
     /// <summary>
-    /// usage: UnityPlayer [SceneScript] [--frames N] [--click X,Y@FRAME ...]  (default IdleGameManager,
-    /// 300 frames); a click presses the left mouse button at screen pixel X,Y (origin bottom left) on
-    /// that frame and lets go two frames later.
+    /// usage: UnityPlayer [SceneScript] [--frames N] [--click X,Y@FRAME ...] [--move X,Y@FRAME ...]
+    /// [--key NAME@FRAME ...] [--type TEXT@FRAME ...] [--axis NAME=VALUE@FRAME ...]  (default
+    /// IdleGameManager, 300 frames). A click presses the left mouse button at screen pixel X,Y (origin
+    /// bottom left) on that frame and lets go two frames later; a move only puts the mouse there. A key
+    /// is a KeyCode name, '+' joining keys held together (LeftControl+A, JoystickButton7); they are
+    /// pressed on that frame and let go two frames later. Typed text goes to the focused text field;
+    /// an axis (a trigger or stick) keeps its value from that frame on.
     /// </summary>
     static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "--frames");
         int frames = at >= 0 ? int.Parse(args[at + 1]) : 300;
-        var clicks = args.Select((a, i) => i > 0 && args[i - 1] == "--click" ? a.Split(',', '@') : null).Where(c => c != null)
-            .Select(c => (new Vector2(float.Parse(c[0]), float.Parse(c[1])), int.Parse(c[2]))).ToArray();
+        var input = new List<Scripted>();
+        for (int i = 1; i < args.Length; i++)
+        {
+            int sign = args[i].LastIndexOf('@');
+            if (!args[i - 1].StartsWith("--") || sign < 0) continue;
+            string what = args[i].Substring(0, sign);
+            int frame = int.Parse(args[i].Substring(sign + 1));
+            string[] xy = what.Split(',');
+            switch (args[i - 1])
+            {
+                case "--click": input.Add(new Scripted(frame) { At = new Vector2(float.Parse(xy[0]), float.Parse(xy[1])), Click = true }); break;
+                case "--move": input.Add(new Scripted(frame) { At = new Vector2(float.Parse(xy[0]), float.Parse(xy[1])) }); break;
+                case "--key": input.Add(new Scripted(frame) { Keys = what.Split('+').Select(k => Enum.Parse<KeyCode>(k)).ToArray() }); break;
+                case "--type": input.Add(new Scripted(frame) { Text = what }); break;
+                case "--axis": input.Add(new Scripted(frame) { Axis = what.Substring(0, what.IndexOf('=')), Value = float.Parse(what.Substring(what.IndexOf('=') + 1)) }); break;
+            }
+        }
         string scene = args.Where((a, i) => !a.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).FirstOrDefault() ?? "IdleGameManager";
         try
         {
-            return Run(scene, frames, clicks) ? 0 : 1;
+            return Run(scene, frames, input.ToArray()) ? 0 : 1;
         }
         catch (Exception e)
         {
@@ -38,13 +57,14 @@ public static class Player
     /// added), then each frame sets the clock, gives each new script its Start, calls Update,
     /// LateUpdate and OnGUI on every enabled script of the active objects, ends the frame's input and
     /// waits out the frame time, so the web replies the game waits for arrive as in a real player.
-    /// Each scripted click presses the left button at its point on its frame and lets go two frames
-    /// later. When the active objects named "...Screen" change, one "Screen: ..." line is printed.
+    /// Each scripted click and key is pressed on its frame and let go two frames later. Each OnGUI
+    /// round is given the frame's events first (a mouse press at its point, each key down, each
+    /// typed character), one Event.current each, then a Repaint. When the active objects named "...Screen" change, one "Screen: ..." line is printed.
     /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
     /// cleared; false when the script is not in the build.
     /// </summary>
-    public static bool Run(string scene, int frames, params (Vector2 at, int frame)[] clicks)
+    public static bool Run(string scene, int frames, params Scripted[] input)
     {
         var type = Assembly.Load("Game").GetType(scene);
         if (type == null || !typeof(MonoBehaviour).IsAssignableFrom(type))
@@ -63,19 +83,45 @@ public static class Player
         for (int frame = 0; frame < frames && !quit; frame++)
         {
             Time.Advance(FrameTime);
-            foreach (var c in clicks)
+            var events = new List<Event>();
+            foreach (var c in input)
             {
-                if (c.frame == frame)
+                if (c.Frame == frame)
                 {
-                    Input.mousePosition = c.at;
-                    Input.PressMouse(0);
+                    if (c.At != null) Input.mousePosition = c.At.Value;
+                    if (c.Click)
+                    {
+                        Input.PressMouse(0);
+                        events.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(c.At.Value.x, Screen.height - c.At.Value.y) });
+                    }
+                    foreach (var k in c.Keys)
+                    {
+                        Input.Press(k);
+                        events.Add(new Event { type = EventType.KeyDown, keyCode = k });
+                    }
+                    if (c.Text != null)
+                    {
+                        Input.inputString += c.Text;
+                        events.AddRange(c.Text.Select(ch => new Event { type = EventType.KeyDown, character = ch }));
+                    }
+                    if (c.Axis != null) Input.SetAxis(c.Axis, c.Value);
                 }
-                if (c.frame + 2 == frame) Input.ReleaseMouse(0);
+                if (c.Frame + 2 == frame)
+                {
+                    if (c.Click) Input.ReleaseMouse(0);
+                    foreach (var k in c.Keys) Input.Release(k);
+                }
             }
+            events.Add(new Event { type = EventType.Repaint });
             var scripts = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.enabled).ToArray();
             foreach (var s in scripts) if (started.Add(s)) s.Call("Start");
-            foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
+            foreach (var message in new[] { "Update", "LateUpdate" })
                 foreach (var s in scripts) if (s && s.enabled) s.Call(message);
+            foreach (var e in events)
+            {
+                Event.current = e;
+                foreach (var s in scripts) if (s && s.enabled) s.Call("OnGUI");
+            }
             Input.EndFrame();
             string now = string.Join(", ", Object.FindObjectsOfType<GameObject>().Where(g => g.activeInHierarchy && g.name.EndsWith("Screen")).Select(g => g.name));
             if (now != screens) Console.WriteLine("Screen: " + (screens = now));
@@ -93,5 +139,19 @@ public static class Player
     {
         foreach (var s in Object.FindObjectsOfType<MonoBehaviour>()) s.Call("OnApplicationQuit");
         return Application.quitRequested;
+    }
+
+    /// <summary>One piece of the player's scripted input, given on its frame.</summary>
+    public class Scripted
+    {
+        public Scripted(int frame) { Frame = frame; }
+
+        public int Frame;
+        public Vector2? At;
+        public bool Click;
+        public KeyCode[] Keys = new KeyCode[0];
+        public string Text;
+        public string Axis;
+        public float Value;
     }
 }
