@@ -316,7 +316,7 @@ public class GameManager : MonoBehaviour
     }
 
     static void EnterFrameException(Exception e){
-        if(CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace, null)){
+        if(CrusadersGame.ServerRequests.Instance.ReportException(e.Message + "\n" + e.StackTrace)){
             if(CrusadersGame.GameSettings.ADMIN){
                 CrusadersGame.Dialogs.GameDialogs.Instance.ShowLoadingError(e.Message + "\n" + e.StackTrace);
             }

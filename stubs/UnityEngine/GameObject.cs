@@ -12,7 +12,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
 
         public int layer;
-        public bool activeSelf { get; private set; } = true;
+        bool activeSelf { get; set; } = true;
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
 

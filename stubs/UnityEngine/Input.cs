@@ -18,7 +18,7 @@ namespace UnityEngine
 
         /// <summary>Pointer position in pixels, origin at the bottom left of the screen.</summary>
         public static Vector3 mousePosition { get; set; }
-        public static Touch[] touches { get; set; } = new Touch[0];
+        static Touch[] touches = new Touch[0];
         public static string[] joystickNames { get; set; } = new string[0];
         /// <summary>The text typed this frame.</summary>
         public static string inputString { get; set; } = "";

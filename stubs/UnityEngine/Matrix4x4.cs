@@ -10,7 +10,6 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public static Matrix4x4 zero => new Matrix4x4();
 
         public static Matrix4x4 identity
         {
@@ -45,7 +44,7 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
             float xx = q.x * x, yy = q.y * y, zz = q.z * z;
@@ -85,7 +84,7 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+        internal Vector3 MultiplyVector(Vector3 v) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z,
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);
@@ -106,7 +105,7 @@ namespace UnityEngine
             a.m30 * v.x + a.m31 * v.y + a.m32 * v.z + a.m33 * v.w);
 
         /// <summary>The inverse by cofactors; all zeros when the matrix is singular.</summary>
-        public Matrix4x4 inverse
+        internal Matrix4x4 inverse
         {
             get
             {

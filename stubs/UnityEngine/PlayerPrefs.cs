@@ -41,7 +41,7 @@ namespace UnityEngine
             Save();
         }
 
-        public static void Save() =>
+        static void Save() =>
             File.WriteAllLines(FilePath, Values.Select(kv => kv.Key + "\t" + kv.Value));
     }
 }

@@ -10,7 +10,5 @@ namespace UnityEngine
 
         /// <summary>A float from min to max, both inclusive.</summary>
         public static float Range(float min, float max) => min + (float)source.NextDouble() * (max - min);
-
-        public static float value => (float)source.NextDouble();
     }
 }

@@ -20,7 +20,7 @@ namespace UnityEngine
         static readonly Dictionary<(string, Type), Object> art = new Dictionary<(string, Type), Object>();
 
         /// <summary>The folder the data files ship in (the output folder's Resources).</summary>
-        public static string Root { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
+        static string Root { get; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path) => Load(path, typeof(Object));

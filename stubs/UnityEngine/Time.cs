@@ -7,18 +7,13 @@ namespace UnityEngine
         public static float time { get; set; }
         /// <summary>Scaled seconds the last frame took.</summary>
         public static float deltaTime { get; set; }
-        public static float unscaledDeltaTime { get; set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup { get; set; }
         public static int frameCount { get; set; }
 
         /// <summary>Moves on one frame that took the given real seconds.</summary>
         public static void Advance(float realSeconds)
         {
-            unscaledDeltaTime = realSeconds;
-            deltaTime = realSeconds * timeScale;
+            deltaTime = realSeconds;
             time += deltaTime;
-            realtimeSinceStartup += realSeconds;
             frameCount++;
         }
     }

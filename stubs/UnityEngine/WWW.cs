@@ -26,7 +26,6 @@ namespace UnityEngine
 
         public string url { get; }
         public string error { get; private set; }
-        public Dictionary<string, string> responseHeaders { get; } = new Dictionary<string, string>();
 
         public WWW(string url) : this(url, (byte[])null) { }
         public WWW(string url, WWWForm form) : this(url, form.data) { }
@@ -45,9 +44,6 @@ namespace UnityEngine
                 {
                     using var response = await client.SendAsync(request);
                     body = await response.Content.ReadAsByteArrayAsync();
-                    responseHeaders["STATUS"] = "HTTP/" + response.Version + " " + (int)response.StatusCode + " " + response.ReasonPhrase;
-                    foreach (var h in response.Headers.Concat(response.Content.Headers))
-                        responseHeaders[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
                     if (!response.IsSuccessStatusCode) error = (int)response.StatusCode + " " + response.ReasonPhrase;
                 }
                 catch (Exception e)

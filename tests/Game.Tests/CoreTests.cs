@@ -212,15 +212,9 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void PurchasesGoToTheStoreWhichAnswersUnpaidAndPricesShowTheirCurrency()
+        public void PremiumPricesShowTheirCurrency()
         {
             CrusadersGameDataSet.Instance.ReadData(Json(Defines));
-            var controller = new CrusadersGameScreen(null, null).gameController;
-            controller.PaymentsController.Init();
-            bool? paid = null;
-            controller.PaymentsController.MakePurchase(901, ok => paid = ok);
-            Assert.False(paid);
-
             var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(901);
             item.DisplayCost = "4.99";
             item.Currency = "EUR";

@@ -228,7 +228,7 @@ namespace CrusadersGame.Dialogs
             // animations run at the base speed. The saved value is reapplied in Hide.
             controller.Pause(false);
             closeTimeScale = controller.Game.CurrentTimeScaleMultiplier;
-            controller.Game.MultTimeScale(1.0f / controller.Game.CurrentTimeScaleMultiplier);
+            controller.Game.TimeScaleMult(1.0f / controller.Game.CurrentTimeScaleMultiplier);
 
             Active = true;
             SetInitalLoot(initalLootSource);
@@ -338,7 +338,7 @@ namespace CrusadersGame.Dialogs
             packDisplayShowTween.Stop();
             OpenChestDialog.IsOpen = false;
             base.Hide(instant);
-            controller.Game.MultTimeScale(closeTimeScale);
+            controller.Game.TimeScaleMult(closeTimeScale);
             controller.Resume(false);
             inventoryPanel.StopParticleSystem();
             if(twitchWindow != null)

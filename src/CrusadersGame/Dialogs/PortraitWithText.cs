@@ -165,7 +165,7 @@ namespace CrusadersGame.Dialogs
             {
                 Alpha = 1;
                 textBackground.Width = TextBackgroundMaxSize;
-                textMask.GetSprite().SetAsBox(TextBackgroundMaxSize, (int)textBackground.Height, Color.clear, Color.clear);
+                textMask.GetSprite().SetAsBox(TextBackgroundMaxSize, (int)textBackground.Height);
                 textBackground.X = portrait.X;
                 textMask.X       = portrait.X;
             }
@@ -196,7 +196,7 @@ namespace CrusadersGame.Dialogs
         void Expand(float a)
         {
             textBackground.Width = a;
-            textMask.GetSprite().SetAsBox((int)a, (int)textBackground.Height, Color.clear, Color.clear);
+            textMask.GetSprite().SetAsBox((int)a, (int)textBackground.Height);
         }
 
         private int TextBackgroundMaxSize
@@ -274,7 +274,7 @@ namespace CrusadersGame.Dialogs
             textBackground.Height = assumedHeight < portraitContentsMaxHeight - 14 ? portraitContentsMaxHeight + 4 : assumedHeight + 15;
 
             // The mask is cut to the collapsed size, so the text stays hidden until it expands.
-            textMask.GetSprite().SetAsBox((int)textBackground.Width, (int)textBackground.Height, Color.clear, Color.clear);
+            textMask.GetSprite().SetAsBox((int)textBackground.Width, (int)textBackground.Height);
 
             if (isPortraitOnLeft)
             {

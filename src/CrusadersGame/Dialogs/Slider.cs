@@ -270,7 +270,7 @@ namespace CrusadersGame.Dialogs
         /// Other input returns false.
         /// </summary>
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector) {
-			AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
+			AxisDirection direction = vector.GetDirectionFromVector();
 
 	        if (mode == GamepadAxisMode.Impulse) {
 	            if (direction == AxisDirection.Left || direction == AxisDirection.Right) {

@@ -1754,7 +1754,7 @@ namespace CrusadersGame.GameScreen {
 			return CheckEffectIntFlag("disable_hero_properties", "attacks_flag");
 		}
 		private bool CheckEffectIntFlag(string key, string flagName) {
-			foreach (var effect in effects.GetEffectsByKey(key)) {
+			foreach (var effect in effects.GetEffectsByKey(key, EffectKeyCollection.ParentMode.IncludeParents)) {
 				if (effect.Data.ContainsKey(flagName) && effect.Data.Int(flagName) == 1) {
 					return true;
 				}
@@ -2308,7 +2308,7 @@ namespace CrusadersGame.GameScreen {
 		/// lose one per attack and are removed when the count reaches 0.
 		/// </summary>
 		private void CheckEffectKeyForRemoval(string key, List<EffectKey> removalList) {
-			foreach (var effect in effects.GetEffectsByKey(key)) {
+			foreach (var effect in effects.GetEffectsByKey(key, EffectKeyCollection.ParentMode.IncludeParents)) {
 				if (effect.Data.ContainsKey("attacks_remaining")) {
 					var eHandler = effect.ParentEffectKeyHandler;
 					int maxAttacks = eHandler.EffectData.Int("attacks_remaining");

@@ -3423,13 +3423,13 @@ namespace CrusadersGame.GameScreen
                 foreach (EffectKey booster in effects.GetEffectsByKey("increase_monster_damage_from",
                                      EffectKeyCollection.ParentMode.IncludeParents, queryParams))
                 {
-                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes, false))
+                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes))
                         ret *= (1.0 + booster.GetDefaultComputedAmount() / 100);
                 }
                 foreach (EffectKey booster in effects.GetEffectsByKey("decrease_monster_damage_from",
                                      EffectKeyCollection.ParentMode.IncludeParents, queryParams))
                 {
-                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes, false))
+                    if (booster.Data.ContainsKey("damage_types") && TagParser.Parse(SafeRead.GetString(booster.Data, "damage_types"), chainedSourceAttack.DamageTypes))
                         ret *= (1.0 - booster.GetDefaultComputedAmount() / 100);
                 }
             }

@@ -17,7 +17,6 @@ namespace CrusadersGame.Payments
     /// </summary>
     public class PaymentsController
     {
-        protected CrusadersGameController controller;
         protected Dictionary<string, object> currentPurchaseData = new Dictionary<string, object>();
         protected string current_payment_guid = string.Empty;
         protected int currentPremiumItemId;
@@ -29,7 +28,6 @@ namespace CrusadersGame.Payments
 
         public PaymentsController(CrusadersGameController controller)
         {
-            this.controller = controller;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace CrusadersGame.Tutorial
 		private Drawable clip;
 		private Rect? rect;
 
-		public void Show(TutorialStateDef.Direction direction, string clipName, Drawable clip, Rect? rect, bool addCircle)
+		public void Show(TutorialStateDef.Direction direction, string clipName, Drawable clip, Rect? rect = null, bool addCircle = false)
 		{
 			// A second Show while active is ignored. Call Hide first to retarget.
 			if (active)

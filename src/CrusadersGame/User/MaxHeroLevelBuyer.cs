@@ -70,7 +70,7 @@ namespace CrusadersGame.User
             if (this.costs.Count > 0)
             {
                 string processingText = CrusadersGameDataSet.Instance.GetTextDefineByKey("max_hero_levels_computing");
-                processingBox = (LoadingTextBox)DialogManager.Instance.ShowLoadingTextBox(processingText);
+                processingBox = DialogManager.Instance.ShowLoadingTextBox(processingText);
 
                 //Sort by cheapest first, generally this should be strict in the beginning, but it helps
                 //smooth some stuff out along the way.

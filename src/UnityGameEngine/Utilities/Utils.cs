@@ -1148,7 +1148,7 @@ namespace UnityGameEngine.Utilities
 			return new DateTime(int.Parse(year), int.Parse(month), int.Parse(day), int.Parse(hour), int.Parse(minute), int.Parse(second));
 		}
 
-		public static string DateTimeToFormattedString(DateTime date)
+		public static string DateTimeToFormattedString(this DateTime date)
 		{
 			string yearString = date.Year.ToString();
 			string monthString = MonthPrefix(date.Month);
@@ -1347,5 +1347,5 @@ namespace UnityGameEngine.Utilities
 			HashSet<T> remove = new HashSet<T>(items);
 			list.RemoveAll(remove.Contains);
 		}
-	}
+    }
 }

@@ -279,7 +279,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 				if (justConverted)
 				{
-					convertStr = $"On {{{Utils.DateTimeToFormattedString(data.Time.GetDateTimeFromEpochTime())}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
+					convertStr = $"On {{{data.Time.GetDateTimeFromEpochTime().DateTimeToFormattedString()}}} you converted {{{data.Converted.FormatBigNumber(true)} {def.Name}}} " +
 							   $"into {{{data.Earned.FormatBigNumber(false)} {CrusadersGame.User.UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(data.ResetCurrencyID).Name}}}";
 				}
 				else

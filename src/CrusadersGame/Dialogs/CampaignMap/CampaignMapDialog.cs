@@ -489,7 +489,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 						CampaignSelectorItem newCampaignItem = campaignSelector.EnsureCampaignVisible(newCampaignDef);
 
 						DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem, null, false);
+						tutorialArrow.Show(state.ArrowDirection, null, newCampaignItem);
 						// The highlight radius is 0.6 of the arrow bounds' diagonal. For example,
 						// 100×75 bounds give a diagonal of 125 and a radius of 75.
 						tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
@@ -546,7 +546,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							ShowFakeTutorialDialog(state);
 
 							DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-							tutorialArrow.Show(state.ArrowDirection, null, campaignItem, null, false);
+							tutorialArrow.Show(state.ArrowDirection, null, campaignItem);
 							tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
 							BlockMapEvents();
@@ -600,7 +600,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							var indicator = campaignMapDisplay.CenterOnLocation(mapLocation.MapLocationName);
 							if (indicator != null)
 							{
-								tutorialArrow.Show(state.ArrowDirection, null, indicator, null, false);
+								tutorialArrow.Show(state.ArrowDirection, null, indicator);
 								tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));
 							}
 
@@ -795,7 +795,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton, null, false);
+				tutorialArrow.Show(state.ArrowDirection, null, dialog.StartButton);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 
 				CrusadersGame.User.UserData.Instance.EventDispatcher.ObjectiveChanged += TutorialAdventureChosen;
@@ -839,7 +839,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				ShowFakeTutorialDialog(state);
 
 				DialogManager.Instance.GetTutorialLayer().addChildAt(tutorialHighlight, 0);
-				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency, null, false);
+				tutorialArrow.Show(state.ArrowDirection, null, divineCurrency);
 				tutorialHighlight.Layout((int) tutorialArrow.CurrentClipBounds.center.x, (int) tutorialArrow.CurrentClipBounds.center.y, (int) (tutorialArrow.CurrentClipBounds.size.magnitude * 0.6f));							
 				tutorialDialog.ShowCloseButton(8f);
 				AddBlocker();

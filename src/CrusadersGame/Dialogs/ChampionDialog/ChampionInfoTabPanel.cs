@@ -390,7 +390,7 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
         {
-            AxisDirection direction = GamepadUtils.GetDirectionFromVector(vector);
+            AxisDirection direction = vector.GetDirectionFromVector();
             // Left gives +magnitude and any other direction gives -magnitude; only left and right
             // reach the scroll calls.
             float moveDelta = (direction == AxisDirection.Left ? 1 : -1) * vector.magnitude;

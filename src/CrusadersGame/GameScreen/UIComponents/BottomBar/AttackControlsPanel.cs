@@ -98,7 +98,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             
             // The level hint pulses only on the attack options and only while it is enabled.
             if (options == attackOptions && buttons[2].Enabled)
-                buttons[2].StartPulseEmbed(0);
+                buttons[2].StartPulseEmbed();
             else
                 buttons[2].StopPulseEmbed();
         }
