@@ -207,6 +207,8 @@ namespace Game.Tests
             // The game only lends the chest dialog its time scale; building it would start loading.
             controller.Game = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
             controller.Game.CurrentTimeScaleMultiplier = 1;
+            // IdleGameManager hands the game its time-scale hook, which the dialog calls.
+            controller.Game.TimeScaleMult = mult => { };
             var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
             {
                 { "loot_details", new List<object> { new Dictionary<string, object> { { "add_item_id", 1L }, { "rarity", 1L } } } },
