@@ -16,17 +16,22 @@ namespace Game.Tests
 {
     public class ChatTests
     {
-        static ChatServerDetails Server(string address)
-        {
-            return new ChatServerDetails(new Dictionary<string, object> { { "id", 1 }, { "name", "Tavern" }, { "server_addess", address } });
-        }
-
-        // The game screens that the tests build have had no login to name a chat server; their chat
-        // asks a closed local port instead of the built-in server.
+        // The chat server stand-in runs for the whole test run on a free local port, and the chat's
+        // server list names it: the game screens that the tests build (with no login to name one) ask it
+        // for its status, and the test below chats on it.
         [ModuleInitializer]
-        internal static void NoLoginChatServer()
+        internal static void StartChatServer()
         {
-            ChatSettings.ServerList.Add(Server("127.0.0.1:1"));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "ChatServer")), "ChatServer.dll");
+            var lines = new ConcurrentQueue<string>();
+            var server = StartTests.Start(lines, dll, "--port", port.ToString());
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
+            for (var clock = Stopwatch.StartNew(); lines.IsEmpty && clock.Elapsed.TotalSeconds < 10; Thread.Sleep(50)) { }
+            ChatSettings.ServerList.Add(new ChatServerDetails(new Dictionary<string, object> { { "id", 1 }, { "name", "Tavern" }, { "server_addess", "127.0.0.1:" + port } }));
         }
 
         static bool Pump(Func<bool> done)
@@ -46,22 +51,10 @@ namespace Game.Tests
         [Fact]
         public void ALineSentComesBackIntoTheRoomsMessages()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "ChatServer")), "ChatServer.dll");
-            var lines = new ConcurrentQueue<string>();
-            var server = StartTests.Start(lines, dll, "--port", port.ToString());
-            var servers = ChatSettings.ServerList.ToList();
-            ChatSettings.ServerList.Clear();
-            ChatSettings.ServerList.Add(Server("127.0.0.1:" + port));
             ChatSettings.UserID = 7;
-            ChatHandler chat = null;
+            var chat = new ChatHandler();
             try
             {
-                Assert.True(Pump(() => !lines.IsEmpty));
-                chat = new ChatHandler();
                 chat.Connect();
                 Assert.True(Pump(() => chat.ActiveRoom.HasUser(7)));
                 chat.SendMessage("Well met", chat.ActiveRoom.RoomID);
@@ -70,14 +63,8 @@ namespace Game.Tests
             }
             finally
             {
-                if (chat != null)
-                {
-                    chat.Disconnect();
-                    Pump(() => !chat.IsConnected);
-                }
-                server.Kill();
-                ChatSettings.ServerList.Clear();
-                ChatSettings.ServerList.AddRange(servers);
+                chat.Disconnect();
+                Pump(() => !chat.IsConnected);
             }
         }
     }
