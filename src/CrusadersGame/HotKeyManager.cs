@@ -84,7 +84,7 @@ namespace CrusadersGame
 			else if (Input.GetKeyDown(KeyCode.M))
 			{
 				if (!CrusadersGame.Dialogs.CampaignMap.CampaignMapDialog.IsOpen && (topDialog == null))
-					GameDialogs.Instance.ShowCampaignMapDialog(controller, controller.UserData.ObjectiveHandler);
+					GameDialogs.Instance.ShowCampaignMapDialog(controller, controller.UserData.ObjectiveHandler, null, true);
 				else if (!topDialog.IsTransitioning){
 					CampaignMapDialog mapDialog = topDialog as CampaignMapDialog;
                     if (mapDialog != null && mapDialog.AllowClose) mapDialog.Hide();
