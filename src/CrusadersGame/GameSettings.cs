@@ -85,6 +85,8 @@ namespace CrusadersGame
 		static public string TwitchPlaysListenChannel = string.Empty;
 		static public string TwitchPlaysNickname = string.Empty;
 		static public string TwitchPlaysOAuth = string.Empty;
+		static public string TwitchPlaysHost = "irc.twitch.tv";
+		static public int TwitchPlaysPort = 6667;
 		static public int PercentOfParticlesSpawned = 25;
 
 		static public bool IsXBox = false;
@@ -390,6 +392,13 @@ namespace CrusadersGame
 				if (data.ContainsKey("twitch_plays_oauth")) {
 					TwitchPlaysOAuth = SafeRead.GetString(data, "twitch_plays_oauth");
 					IsTwitchPlays = true;
+				}
+
+				if (data.ContainsKey("twitch_plays_host")) {
+					TwitchPlaysHost = SafeRead.GetString(data, "twitch_plays_host");
+				}
+				if (data.ContainsKey("twitch_plays_port")) {
+					TwitchPlaysPort = SafeRead.Int(data, "twitch_plays_port");
 				}
 
 				if (data.ContainsKey("twitch_plays_nickname")) {

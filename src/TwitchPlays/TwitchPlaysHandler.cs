@@ -265,7 +265,7 @@ namespace TwitchPlays{
 		string[] channels;
 		string oauthtoken;
 		string nickname;
-		int port = 6667;
+		int port = GameSettings.TwitchPlaysPort;
 
 		TcpClient client;
 		NetworkStream stream;
@@ -312,7 +312,7 @@ namespace TwitchPlays{
 		public void Init()
 		{
 			reinit = false;
-			client = new TcpClient("irc.twitch.tv", port);
+			client = new TcpClient(GameSettings.TwitchPlaysHost, port);
 			stream = client.GetStream();
 
 			string connectMsg = "PASS oauth:" + oauthtoken + "\r\n" +
@@ -377,8 +377,8 @@ namespace TwitchPlays{
 					ThreadStart starter = WaitForCommands;
 
 					Thread writeThread = new Thread(starter);
-					writeThread.Start();
 					running = true;
+					writeThread.Start();
 				}
 				catch (Exception e)
 				{
@@ -397,7 +397,7 @@ namespace TwitchPlays{
 
 		public void WaitForCommands()
 		{
-			while (true)
+			while (running)
 			{
 				byte[] readData = new byte[1024];
 				StringBuilder readBuilder = new StringBuilder();
@@ -417,7 +417,7 @@ namespace TwitchPlays{
 					}
 					readBuilder.AppendFormat("{0}", Encoding.ASCII.GetString(readData, 0, bytes));
 
-				} while (stream.DataAvailable);
+				} while (running && stream.DataAvailable);
 
 
 
@@ -523,9 +523,9 @@ namespace TwitchPlays{
 		public void Disconnect(bool shouldReinit = true)
 		{
 			LogToFile("LOG: Disconnecting should reinit is: "+ (shouldReinit ? "true": "false"));
+			running = false;
 			stream.Close();
 			client.Close();
-			running = false;
 			reinit = shouldReinit;
 		}
 
