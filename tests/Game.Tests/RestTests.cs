@@ -1,4 +1,11 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using System.Threading;
 using CrusadersGame;
 using CrusadersGame.Razer;
 using CrusadersGame.Tutorial;
@@ -28,6 +35,61 @@ namespace Game.Tests
             for (int i = 0; i < 8; i++)
                 handler.Update(0f);
             Assert.Equal(new[] { "ann: !vote yes", "ann: !v 2" }, handler.Executed);
+        }
+
+        // The chat stand-in on a free port and the client pointed at it by the settings, for a player
+        // already in the adventure with gold to spend: a line typed on the stand-in's console reaches
+        // the player over the socket and levels the hero (the handler records it among the commands
+        // that succeeded), and the player still quits cleanly, its reader thread stopped.
+        [Fact]
+        public void TwitchPlaysChatLineFromTheStandInLevelsAHeroAndThePlayerQuitsCleanly()
+        {
+            string Stub(string name) => AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", name));
+            string state = Path.Combine(Path.GetTempPath(), "twitch-test-" + Guid.NewGuid().ToString("N"));
+            var details = JsonNode.Parse(File.ReadAllText(Path.Combine(Stub("GameServer"), "definitions.json")))["new_player"];
+            details["current_adventure_id"] = 1;
+            details["gold"] = "100";
+            File.WriteAllText(state + ".json", new JsonObject { ["user_id"] = 1, ["hash"] = "h", ["last_save"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["chest_area"] = 0,
+                ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = details.DeepClone() }.ToJsonString());
+            var calls = new ConcurrentQueue<string>();
+            var chatLines = new ConcurrentQueue<string>();
+            var output = new ConcurrentQueue<string>();
+            var server = StartTests.StartServer(calls, state + ".json");
+            string settings = Path.Combine(UnityEngine.Application.streamingAssetsPath, "settings-override.txt");
+            string hostOnly = File.ReadAllText(settings);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            File.WriteAllText(settings, hostOnly.TrimEnd('}') + ", \"twitch_plays_oauth\": \"-\", \"twitch_plays_nickname\": \"bot\", \"twitch_plays_listen_channel\": \"stream\", \"twitch_plays_host\": \"127.0.0.1\", \"twitch_plays_port\": " + port + "}");
+            var chat = StartTests.Start(chatLines, Path.Combine(Stub("TwitchChat"), "TwitchChat.dll"), "--port", port.ToString());
+            // The player keeps its files (the commands that succeeded among them) in a folder of its own.
+            Directory.CreateDirectory(state);
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                SpinWait.SpinUntil(() => !chatLines.IsEmpty, 10000);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", state);
+                var player = StartTests.Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "300");
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                SpinWait.SpinUntil(() => output.Contains("Screen: CrusadersGameScreen"), 30000);
+                chat.StandardInput.WriteLine("ann: !level aria 1");
+                if (!player.WaitForExit(40000)) player.Kill();
+                player.WaitForExit();
+                Assert.Equal(0, player.ExitCode);
+                Assert.Equal("ann: !level aria 1", File.ReadAllText(Path.Combine(state, "UnityPlayer", "executed_commands_list.txt")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                File.WriteAllText(settings, hostOnly);
+                chat.Kill();
+                server.Kill();
+                chat.WaitForExit();
+                server.WaitForExit();
+                File.Delete(state + ".json");
+                Directory.Delete(state, true);
+            }
         }
 
         [Fact]

@@ -11,9 +11,9 @@ namespace Game.Tests
 {
     public class StartTests
     {
-        static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
+        internal static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = AppContext.BaseDirectory };
             info.ArgumentList.Add(dll);
             foreach (var a in args) info.ArgumentList.Add(a);
             var p = Process.Start(info);
