@@ -61,6 +61,7 @@ namespace CrusadersGame.Dialogs.OpenChest
 		}
 		this.addChild(this.mainTitle);
 		this.addChild(this.chestScroll);
+		this.addChild(this.multiChestSelect);
 		this.addChild(this.visitShopButton);
 		if (GameSettings.IsConsole)
 		{
