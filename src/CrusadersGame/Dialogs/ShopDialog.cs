@@ -108,6 +108,7 @@ namespace CrusadersGame.Dialogs
 			addChild(chestDropDisplay);
 			addChild(currencyInvDisplay);
 			addChild(chestInvDisplay);
+			addChild(redeemCodeDisplay);
 			addChild(itemButtons);
 			addChild(buyButton);
 			addChild(salePanel);
