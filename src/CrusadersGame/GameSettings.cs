@@ -373,6 +373,11 @@ namespace CrusadersGame
 
 				if (data.ContainsKey("platform")) {
 					Platform = SafeRead.Int(data, "platform");
+					IsXBox = Platform == XBOX_ONE;
+					IsPlayStation = Platform == PS4;
+				}
+				if (data.ContainsKey("gamepad_desktop")) {
+					IsGamepadDesktop = SafeRead.Bool(data, "gamepad_desktop");
 				}
 				if (data.ContainsKey("platform_user_id")) {
 					PlatformID = SafeRead.GetString(data, "platform_user_id");

@@ -12,17 +12,20 @@ public static class Player
 
     /// <summary>
     /// usage: UnityPlayer [SceneScript] [--frames N] [--click X,Y@FRAME ...] [--move X,Y@FRAME ...]
-    /// [--key NAME@FRAME ...] [--type TEXT@FRAME ...] [--axis NAME=VALUE@FRAME ...]  (default
+    /// [--key NAME@FRAME ...] [--type TEXT@FRAME ...] [--axis NAME=VALUE@FRAME ...] [--joystick NAME]  (default
     /// IdleGameManager, 300 frames). A click presses the left mouse button at screen pixel X,Y (origin
     /// bottom left) on that frame and lets go two frames later; a move only puts the mouse there. A key
     /// is a KeyCode name, '+' joining keys held together (LeftControl+A, JoystickButton7); they are
     /// pressed on that frame and let go two frames later. Typed text goes to the focused text field;
-    /// an axis (a trigger or stick) keeps its value from that frame on.
+    /// an axis (a trigger or stick) keeps its value from that frame on. [--joystick NAME] plugs in a
+    /// gamepad of that name from the start.
     /// </summary>
     static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "--frames");
         int frames = at >= 0 ? int.Parse(args[at + 1]) : 300;
+        int joystick = Array.IndexOf(args, "--joystick");
+        if (joystick >= 0) Input.joystickNames = new[] { args[joystick + 1] };
         var input = new List<Scripted>();
         for (int i = 1; i < args.Length; i++)
         {
