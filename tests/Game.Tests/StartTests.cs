@@ -65,5 +65,32 @@ namespace Game.Tests
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith("-> ok"));
         }
+
+        // The setting gamepad_desktop turns the console mode on: with a gamepad plugged in, A picks
+        // the map's location and A starts its adventure, and the console game screen opens.
+        [Fact]
+        public void GamepadSettingOpensTheConsoleScreenAtStart()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "gamepad-test-" + Guid.NewGuid().ToString("N") + ".json");
+            string settings = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
+            var output = new ConcurrentQueue<string>();
+            var server = StartServer(new ConcurrentQueue<string>(), state);
+            string host = File.ReadAllText(settings);
+            File.WriteAllText(settings, host.Replace("}", ", \"gamepad_desktop\": true}"));
+            try
+            {
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "600", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "JoystickButton0@300", "--key", "JoystickButton0@420");
+                if (!player.WaitForExit(50000)) player.Kill();
+                player.WaitForExit();
+            }
+            finally
+            {
+                File.WriteAllText(settings, host);
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
+            Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
+        }
     }
 }
