@@ -840,7 +840,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
             scrollPaneController.SetHeight(greaterWidth, 0, 0);
             int columns = 1;
-            heroScrollPane.Init(greaterWidth, columns);
+            heroScrollPane.Init(greaterWidth, columns, true);
             heroScrollPane.UpdateItemPositions();
             heroScrollPane.X = (width - greaterWidth) / 2;
             heroScrollPane.Y = heroBoxSpacing;
