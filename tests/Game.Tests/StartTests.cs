@@ -51,7 +51,7 @@ namespace Game.Tests
             var server = StartServer(calls, state);
             try
             {
-                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,250@420");
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
                 if (!player.WaitForExit(50000)) player.Kill();
                 player.WaitForExit();
             }
