@@ -85,6 +85,8 @@ namespace CrusadersGame
 		static public string TwitchPlaysListenChannel = string.Empty;
 		static public string TwitchPlaysNickname = string.Empty;
 		static public string TwitchPlaysOAuth = string.Empty;
+		static public string TwitchPlaysHost = "irc.twitch.tv";
+		static public int TwitchPlaysPort = 6667;
 		static public int PercentOfParticlesSpawned = 25;
 
 		static public bool IsXBox = false;
@@ -373,6 +375,11 @@ namespace CrusadersGame
 
 				if (data.ContainsKey("platform")) {
 					Platform = SafeRead.Int(data, "platform");
+					IsXBox = Platform == XBOX_ONE;
+					IsPlayStation = Platform == PS4;
+				}
+				if (data.ContainsKey("gamepad_desktop")) {
+					IsGamepadDesktop = SafeRead.Bool(data, "gamepad_desktop");
 				}
 				if (data.ContainsKey("platform_user_id")) {
 					PlatformID = SafeRead.GetString(data, "platform_user_id");
@@ -390,6 +397,13 @@ namespace CrusadersGame
 				if (data.ContainsKey("twitch_plays_oauth")) {
 					TwitchPlaysOAuth = SafeRead.GetString(data, "twitch_plays_oauth");
 					IsTwitchPlays = true;
+				}
+
+				if (data.ContainsKey("twitch_plays_host")) {
+					TwitchPlaysHost = SafeRead.GetString(data, "twitch_plays_host");
+				}
+				if (data.ContainsKey("twitch_plays_port")) {
+					TwitchPlaysPort = SafeRead.Int(data, "twitch_plays_port");
 				}
 
 				if (data.ContainsKey("twitch_plays_nickname")) {
