@@ -108,7 +108,6 @@ namespace CrusadersGame.Dialogs
 			addChild(chestDropDisplay);
 			addChild(currencyInvDisplay);
 			addChild(chestInvDisplay);
-			addChild(redeemCodeDisplay);
 			addChild(itemButtons);
 			addChild(buyButton);
 			addChild(salePanel);
