@@ -39,8 +39,6 @@ class GameServer
 {
     // The client's own reset currency curve (UserObjectiveHandler), sent as adventure_data.
     const double GoldGrowthRate = 2, CurrencyGrowthRate = 1.25, FirstCurrency = 1024 * 160;
-    // Above 1800 s away the client adds its away buffs 44/47/48, which the definitions don't carry.
-    const long MaxSecondsAway = 1800;
     static readonly HashSet<string> BaseVariables = new() { "call", "language_id", "user_id", "hash", "timestamp", "request_id", "mobile_client_version", "instance_id", "network_id", "details", "checksum", "data" };
 
     public readonly string BaseUrl;
@@ -114,13 +112,20 @@ class GameServer
                 return UserDetails();
             case "saveuserdetails":
             {
-                // A boss kill's save expects the loot of the area it left, its loot_drops opened at once
-                // (the save carries no gold rate, so a card that is no upgrade gives no gold).
+                // A boss kill's save expects the loot of the area it left: its loot_drops as silver chests,
+                // in the form the loot sack reads, with the chest count the client then shows.
                 var save = JsonNode.Parse(v["details"]).AsObject();
-                int drops = save.Remove("expect_boss_loot") ? BossDrops(Int(save, "current_area")) : 0;
+                int area = Int(save, "current_area"), drops = save.Remove("expect_boss_loot") ? BossDrops(area) : 0;
                 Merge(save);
                 var actions = new JsonArray();
-                if (drops > 0) actions.Add(new JsonObject { ["action"] = "award_boss_loot", ["loot"] = OpenChests(drops, 0) });
+                if (drops > 0)
+                {
+                    AddChests(1, drops);
+                    var loot = new JsonArray(new JsonObject { ["add_chest"] = 1, ["count"] = drops });
+                    actions.Add(new JsonObject { ["action"] = "award_boss_loot", ["loot"] = loot });
+                    actions.Add(ChestCountAction(1));
+                    History(17, new JsonObject { ["area_id"] = area, ["loot"] = loot.DeepClone() });
+                }
                 return new JsonObject { ["actions"] = actions };
             }
             case "getcampaigndetails":
@@ -144,7 +149,7 @@ class GameServer
                 return new JsonObject
                 {
                     ["chest_details"] = new JsonObject { ["normal_chests_gained"] = gained, ["rare_chests_gained"] = 0 },
-                    ["actions"] = new JsonArray(new JsonObject { ["action"] = "update_chest_count", ["chest_type_id"] = 1, ["count"] = ChestCount(1) }),
+                    ["actions"] = new JsonArray(ChestCountAction(1)),
                 };
             }
             case "openGenericChest":
@@ -153,7 +158,7 @@ class GameServer
                 double gold = double.Parse(v.GetValueOrDefault("gold_per_second", "0"), CultureInfo.InvariantCulture);
                 if (count < 1 || ChestCount(type) < count) throw new Failure("Not enough chests to open");
                 AddChests(type, -count);
-                return new JsonObject { ["loot_details"] = OpenChests(count, gold), ["chests_remaining"] = ChestCount(type), ["actions"] = new JsonArray() };
+                return new JsonObject { ["loot_details"] = OpenChests(count, gold), ["chests_remaining"] = ChestCount(type), ["actions"] = new JsonArray(ChestCountAction(type)) };
             }
             case "buysoftcurrencychest":
             {
@@ -232,7 +237,19 @@ class GameServer
                 var buff = (d["buffs"] as JsonArray)?.FirstOrDefault(b => Int(b, "buff_id") == int.Parse(v["buff_id"]));
                 if (buff == null || Int(buff, "inventory_amount") < 1) throw new Failure("No such buff to use");
                 buff["inventory_amount"] = Int(buff, "inventory_amount") - 1;
-                return new JsonObject { ["actions"] = new JsonArray() };
+                // A level_up_loot buff raises a random piece of the chosen hero's loot by its amount.
+                var actions = new JsonArray();
+                string[] effect = ((string)Def("buff_defines", Int(buff, "buff_id"))?["effect"] ?? "").Split(',');
+                if (effect[0] == "level_up_loot" && v.TryGetValue("hero_id", out string heroId))
+                {
+                    var pieces = (d["loot"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(l => Int(l, "hero_id") == int.Parse(heroId)).ToList();
+                    if (pieces.Count == 0) throw new Failure("That hero has no loot");
+                    var piece = pieces[random.Next(pieces.Count)];
+                    int levels = int.Parse(effect[1]);
+                    piece["enchant"] = Int(piece, "enchant") + levels;
+                    actions.Add(new JsonObject { ["action"] = "level_up_loot", ["hero_id"] = Int(piece, "hero_id"), ["slot_id"] = Int(piece, "slot_id"), ["amount"] = levels, ["enchant_level"] = Int(piece, "enchant") });
+                }
+                return new JsonObject { ["actions"] = actions, ["buffs_remaining"] = Int(buff, "inventory_amount") };
             }
             case "termsofserviceaccept":
                 d["show_tos"] = v.GetValueOrDefault("accepted") != "true";
@@ -255,7 +272,24 @@ class GameServer
             case "checkdlcpurchase":
                 return new JsonObject();
             case "getshop":
-                return new JsonObject { ["items"] = new JsonArray() };
+            {
+                // The premium items of the definitions (real money: each a pack of chests named in its
+                // properties), then the chests that cost gems, by ten.
+                var items = new JsonArray();
+                foreach (var item in List("premium_item_defines"))
+                    items.Add(new JsonObject
+                    {
+                        ["item_id"] = Int(item, "id"), ["name"] = (string)item["name"], ["description"] = (string)item["description"], ["rubies"] = false,
+                        ["chest_type_id"] = Int(item["properties"], "chest_type_id"), ["rare_chest_count"] = Int(item["properties"], "chest_count"), ["cost"] = Int(item["properties"], "cost"),
+                    });
+                foreach (var chest in List("chest_type_defines").Where(c => Int(c["details"]?["cost"], "soft_currency") > 0))
+                    items.Add(new JsonObject
+                    {
+                        ["chest_type_id"] = Int(chest, "id"), ["name"] = "10 " + (string)chest["name"] + "s", ["description"] = (string)chest["details"]["card_description"],
+                        ["rubies"] = true, ["rare_chest_count"] = 10, ["cost"] = 10 * Int(chest["details"]["cost"], "soft_currency"),
+                    });
+                return new JsonObject { ["items"] = items };
+            }
             case "redeemcoupon":
                 return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
             case "claimAutoCreditCoupons":
@@ -268,21 +302,51 @@ class GameServer
             case "linkaccount":
                 return new JsonObject { ["okay"] = false };
             case "getPlayHistory":
-                return new JsonObject { ["entries"] = new JsonArray(), ["date"] = Now };
+            {
+                // The journal's entries kept in the state, newest first, 50 a page, of the type asked for (-1: all).
+                int page = int.Parse(v.GetValueOrDefault("page", "1")), type = int.Parse(v.GetValueOrDefault("type", "-1"));
+                var entries = (state["play_history"] as JsonArray ?? new JsonArray()).Reverse().Where(e => type < 0 || Int(e, "type") == type);
+                return new JsonObject { ["entries"] = new JsonArray(entries.Skip((page - 1) * 50).Take(50).Select(e => e.DeepClone()).ToArray()), ["date"] = Date(Now) };
+            }
             case "getreferralstatus":
                 return new JsonObject { ["referrals"] = new JsonObject() };
             case "sendreferralemails":
                 return new JsonObject { ["active_referrals"] = new JsonObject() };
-            default:
+            // Calls the client only reports (events, actions, exceptions, newsletter and dialog-shown
+            // notices) and reads nothing from their answer; the referral reward claim as before.
+            case "reportaction":
+            case "reportException":
+            case "newsletterdialogshown":
+            case "submitnewsletteremail":
+            case "unsubscribenewsletteremail":
+            case "claimreferralrewards":
+            case "seenratingsdialog":
+            case "seenresetdetails":
+            case "setcrediteddlcseen":
+            case "triggerchatannouncement":
                 return new JsonObject();
+            default:
+                throw new Failure("Unknown call " + call);
         }
     }
+
+    JsonObject ChestCountAction(int type) => new() { ["action"] = "update_chest_count", ["chest_type_id"] = type, ["count"] = ChestCount(type) };
+
+    // A journal entry as the client's play history reads it.
+    void History(int type, JsonObject info)
+    {
+        var history = state["play_history"] as JsonArray ?? (JsonArray)(state["play_history"] = new JsonArray());
+        history.Add(new JsonObject { ["play_history_id"] = history.Count + 1, ["type"] = type, ["history_date"] = Date(Now), ["info"] = info });
+    }
+
+    // Server dates as the client reads them (Utils.ServerDateStringToDateTime), in UTC.
+    static string Date(long unixSeconds) => DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     JsonObject UserDetails()
     {
         var d = Details.DeepClone().AsObject();
         long now = Now;
-        d["seconds_since_last_save"] = Math.Clamp(now - (long)Num(state, "last_save"), 0, MaxSecondsAway);
+        d["seconds_since_last_save"] = Math.Max(now - (long)Num(state, "last_save"), 0);
         var adventure = CurrentAdventure();
         if (adventure != null)
         {
@@ -301,8 +365,8 @@ class GameServer
         };
     }
 
-    // A save holds only what changed: heroes and buffs are merged by id, familiars carry their
-    // assignments by id, everything else replaces the stored value.
+    // A save holds only what changed: heroes and buffs are merged by id, stats by name, the owned
+    // familiars take their familiar_assignments by id, everything else replaces the stored value.
     void Merge(JsonObject save)
     {
         var d = Details;
@@ -319,7 +383,12 @@ class GameServer
                     else foreach (var (field, fieldValue) in item) old[field] = fieldValue?.DeepClone();
                 }
             }
-            else if (value is JsonObject assignments && key == "familiars")
+            else if (value is JsonObject stats && key == "stats")
+            {
+                var stored = d["stats"] as JsonObject ?? (JsonObject)(d["stats"] = new JsonObject());
+                foreach (var (name, stat) in stats) stored[name] = stat?.DeepClone();
+            }
+            else if (value is JsonObject assignments && key == "familiar_assignments")
             {
                 foreach (var familiar in (d["familiars"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                     if (assignments[Int(familiar, "familiar_id").ToString()] is JsonNode assignment)
@@ -359,7 +428,8 @@ class GameServer
     }
 
     // Ends the adventure: a met objective pays the adventure's rewards (the repeat ones after the
-    // first time), the gold earns the campaign's reset currency, and the run starts over.
+    // first time), the gold gained this run earns the campaign's reset currency by the client's own
+    // rule (its GoldGained stat), the run starts over and the journal keeps the reset.
     JsonObject SoftReset(bool abandon)
     {
         var d = Details;
@@ -369,6 +439,7 @@ class GameServer
         var completedIds = state["completed_adventure_ids"].AsArray();
         bool first = !completedIds.Any(n => (int)n == id);
         var rewards = new JsonObject();
+        int rubiesBefore = Int(d, "red_rubies");
         if (done)
         {
             foreach (var reward in (adventure[first ? "rewards" : "repeat_rewards"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
@@ -393,9 +464,16 @@ class GameServer
             }
             if (first) completedIds.Add(id);
         }
-        double gold = Num(d, "gold");
+        var stats = d["stats"] as JsonObject ?? (JsonObject)(d["stats"] = new JsonObject());
+        double gold = Num(stats, "GoldGained");
         double earned = gold > 0 ? Math.Floor(Math.Pow(CurrencyGrowthRate, Math.Log(gold, GoldGrowthRate) - Math.Log(FirstCurrency, GoldGrowthRate))) : 0;
         var currency = Currency(Int(Def("campaign_defines", Int(adventure, "campaign_id")), "reset_currency_id"));
+        History(1, new JsonObject
+        {
+            ["adventure_id"] = id, ["objective_completed"] = done,
+            ["adventure_rewards"] = new JsonObject { ["red_rubies_before"] = rubiesBefore, ["total_red_rubies"] = Int(d, "red_rubies") },
+            ["reset_currency"] = new JsonObject { ["current"] = Num(currency, "current_amount"), ["after"] = Num(currency, "current_amount") + earned },
+        });
         currency["current_amount"] = Num(currency, "current_amount") + earned;
         currency["total_earned"] = Num(currency, "total_earned") + earned;
         var reset = new JsonObject
@@ -410,6 +488,8 @@ class GameServer
         d["highest_area"] = 1;
         d["gold"] = "0";
         state["chest_area"] = 0;
+        stats["Resets"] = Int(stats, "Resets") + 1;
+        foreach (string name in new[] { "GoldGained", "ThisResetMonsterKills", "SecondsSinceReset" }) stats[name] = 0;
         foreach (var hero in (d["heroes"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
         {
             hero["level"] = 0;
@@ -431,19 +511,27 @@ class GameServer
 
     JsonArray OpenChests(int count, double gold)
     {
-        var pool = List("loot_defines").Where(l => Int(l, "odds") > 0).ToList();
+        var pool = List("loot_defines").Concat(List("buff_defines")).Where(l => Int(l, "odds") > 0).ToList();
         int odds = Math.Max(1, pool.Sum(l => Int(l, "odds")));
         var loot = new JsonArray();
         for (int i = 0; i < count; i++) loot.Add(OpenChest(pool, odds, gold));
         return loot;
     }
 
-    // One card per chest: a loot item from the definitions' loot, weighted by odds, when it beats
-    // what that hero's slot holds; otherwise the chest's gold.
+    // One card per chest: a loot item or buff from the definitions, weighted by odds; a loot item
+    // when it beats what that hero's slot holds, otherwise the chest's gold.
     JsonObject OpenChest(List<JsonObject> pool, int odds, double gold)
     {
         int roll = random.Next(odds);
         var item = pool.FirstOrDefault(l => (roll -= Int(l, "odds")) < 0);
+        if (item != null && List("buff_defines").Contains(item))
+        {
+            var buffs = Details["buffs"] as JsonArray ?? (JsonArray)(Details["buffs"] = new JsonArray());
+            var owned = buffs.OfType<JsonObject>().FirstOrDefault(b => Int(b, "buff_id") == Int(item, "id"));
+            if (owned == null) buffs.Add(owned = new JsonObject { ["buff_id"] = Int(item, "id") });
+            owned["inventory_amount"] = Int(owned, "inventory_amount") + 1;
+            return new JsonObject { ["add_inventory_buff_id"] = Int(item, "id"), ["count"] = 1 };
+        }
         if (item != null)
         {
             int hero = Int(item, "hero_id"), slot = Int(item, "slot_id"), rarity = Int(item, "rarity");

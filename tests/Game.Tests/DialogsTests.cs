@@ -199,6 +199,44 @@ namespace Game.Tests
             }
         }
 
+        // The chest dialog's open call against the server stand-in: the count the client shows drops by the chest opened.
+        [Fact]
+        public void OpenedChestLowersTheChestCount()
+        {
+            var details = LoadNewPlayer();
+            details["chests"] = new Dictionary<string, object> { { "1", 2L } };
+            string state = Path.GetTempFileName();
+            File.WriteAllText(state, MiniJSON.Json.Serialize(new Dictionary<string, object> { { "details", details } }));
+            var calls = new ConcurrentQueue<string>();
+            var server = StartTests.StartServer(calls, state);
+            CrusadersGame.GameSettings.Instance.Load();
+            UserData.Instance.ChestHandler.SetChestCount(1, 2);
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            try
+            {
+                List<UserLootHandler.ChestLootDetails> loot = null;
+                UserData.Instance.LootHandler.OpenGenericChest(CrusadersGameDataSet.Instance.GetChestTypeDefByID(1), 1, l => loot = l);
+                for (var clock = Stopwatch.StartNew(); loot == null && clock.Elapsed.TotalSeconds < 10; System.Threading.Thread.Sleep(20))
+                {
+                    BestHTTP.HTTPManager.OnUpdate();
+                    EnterFrameManager.Instance.EnterFrame(0.02f, 0.02f);
+                }
+
+                Assert.True(loot != null, string.Join("\n", calls));
+                Assert.Single(loot);
+                Assert.Equal(1, UserData.Instance.ChestHandler.GetChestCount(1, UserChestHandler.PackMode.AllChests));
+            }
+            finally
+            {
+                UserData.Instance.ResetActive(controller);
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
+        }
+
         [Fact]
         public void OpeningAChestAddsItsCards()
         {

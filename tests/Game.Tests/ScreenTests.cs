@@ -37,6 +37,7 @@ namespace Game.Tests
             'adventure_area_defines': [AREAS],
             'background_defines': [{'id': 1}],
             'effect_defines': [{'id': 1, 'effect_keys': [{'effect_string': 'hero_dps_multiplier_mult,25'}]}],
+            'chest_type_defines': [{'id': 1, 'name': 'Silver Chest', 'graphic_id': 1, 'details': {}}],
             'loot_defines': [{'id': 1, 'effects': []}, {'id': 2, 'effects': []}, {'id': 3, 'effects': []}, {'id': 4, 'effects': []}]
         }";
 
@@ -222,7 +223,8 @@ namespace Game.Tests
                 game.Area.GotoNextArea(true);
                 Assert.False(RunUntil(() => game.Transistioning, 2));
                 Assert.Equal(5, Campaign.CurrentAreaLevel);
-                // Once the save is answered with the boss area's loot (the loop pumps the HTTP callbacks), its sack drops, opens and the area moves on.
+                // Once the save is answered with the boss area's loot (the loop pumps the HTTP callbacks), its sack drops with the area's chest,
+                // the chest reaches the player's count, the sack opens and the area moves on.
                 Assert.True(RunUntil(() =>
                 {
                     Thread.Sleep(5);
@@ -230,7 +232,9 @@ namespace Game.Tests
                     return !game.Area.WaitingForBossChest;
                 }, 30));
                 Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith(" area=5 -> ok"));
-                Assert.NotNull(game.GooberManager.GetActiveGooberOfType(CrusadersGame.GameScreen.Goobers.GooberPayload.PayloadType.Goobers));
+                var sack = game.GooberManager.GetActiveGooberOfType(CrusadersGame.GameScreen.Goobers.GooberPayload.PayloadType.Goobers);
+                Assert.Equal(new[] { CrusadersGame.GameScreen.Goobers.GooberPayload.PayloadType.Chest }, sack.GooberDataObj.Payload.Goobers.Select(g => g.Payload.Type));
+                Assert.Equal(1, UserData.Instance.ChestHandler.GetChestCount(1, UserChestHandler.PackMode.AllChests));
                 Assert.True(RunUntil(() => Campaign.CurrentAreaLevel == 6, 30));
             }
             finally
