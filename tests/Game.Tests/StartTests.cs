@@ -11,9 +11,9 @@ namespace Game.Tests
 {
     public class StartTests
     {
-        static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
+        internal static Process Start(ConcurrentQueue<string> lines, string dll, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = AppContext.BaseDirectory };
             info.ArgumentList.Add(dll);
             foreach (var a in args) info.ArgumentList.Add(a);
             var p = Process.Start(info);
@@ -51,7 +51,7 @@ namespace Game.Tests
             var server = StartServer(calls, state);
             try
             {
-                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,250@420");
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
                 if (!player.WaitForExit(50000)) player.Kill();
                 player.WaitForExit();
             }
@@ -64,6 +64,33 @@ namespace Game.Tests
             Assert.Contains("Screen: CrusadersGameScreen", output);
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith("-> ok"));
+        }
+
+        // The setting gamepad_desktop turns the console mode on: with a gamepad plugged in, A picks
+        // the map's location and A starts its adventure, and the console game screen opens.
+        [Fact]
+        public void GamepadSettingOpensTheConsoleScreenAtStart()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "gamepad-test-" + Guid.NewGuid().ToString("N") + ".json");
+            string settings = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
+            var output = new ConcurrentQueue<string>();
+            var server = StartServer(new ConcurrentQueue<string>(), state);
+            string host = File.ReadAllText(settings);
+            File.WriteAllText(settings, host.Replace("}", ", \"gamepad_desktop\": true}"));
+            try
+            {
+                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "600", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "JoystickButton0@300", "--key", "JoystickButton0@420");
+                if (!player.WaitForExit(50000)) player.Kill();
+                player.WaitForExit();
+            }
+            finally
+            {
+                File.WriteAllText(settings, host);
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
+            Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
         }
     }
 }
