@@ -241,6 +241,8 @@ namespace Game.Tests
         public void OpeningAChestAddsItsCards()
         {
             LoadNewPlayer();
+            // The chest is opened by a player who holds no loot yet (the stand-in's new player holds Aria's six pieces).
+            UserData.Instance.LootHandler.ReadData(new Dictionary<string, object> { { "loot", new List<object>() } });
             var controller = new CrusadersGameScreen(null, null).gameController;
             // The game only lends the chest dialog its time scale; building it would start loading.
             controller.Game = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
