@@ -22,13 +22,18 @@ builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => 
 var app = builder.Build();
 // GET carries the variables in the query; POST (saveuserdetails, verifypremium) carries them in an
 // urlencoded or multipart form, with only "call" in the query.
-app.Map("/post.php", async (HttpContext ctx) =>
+// post.php is served under any path (a host such as http://127.0.0.1:5080/dev3/ turns on the
+// client's admin tools); play_server answers with the address the call came to.
+app.Map("/{**path}", async (HttpContext ctx) =>
 {
+    string path = ctx.Request.Path.Value;
+    if (!path.EndsWith("/post.php")) return Results.NotFound();
     var vars = new Dictionary<string, string>();
     foreach (var q in ctx.Request.Query) vars[q.Key] = q.Value.ToString();
     if (ctx.Request.HasFormContentType)
         foreach (var f in await ctx.Request.ReadFormAsync()) vars[f.Key] = f.Value.ToString();
-    return Results.Text(server.Handle(vars).ToJsonString(), "application/json");
+    string baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{path[..^"post.php".Length]}";
+    return Results.Text(server.Handle(vars, baseUrl).ToJsonString(), "application/json");
 });
 Console.WriteLine($"Game server on {server.BaseUrl}post.php, state in {statePath}");
 app.Run();
@@ -46,6 +51,7 @@ class GameServer
     public readonly string BaseUrl;
     readonly string statePath;
     readonly JsonObject defs, newPlayer, state;
+    readonly JsonArray referralRewards;
     readonly Random random = new();
     readonly object gate = new();
 
@@ -56,6 +62,7 @@ class GameServer
         var file = JsonNode.Parse(File.ReadAllText(definitionsPath)).AsObject();
         defs = file["definitions"].AsObject();
         newPlayer = file["new_player"].AsObject();
+        referralRewards = file["referral_rewards"]?.AsArray() ?? new JsonArray();
         state = File.Exists(statePath) ? JsonNode.Parse(File.ReadAllText(statePath)).AsObject() : new JsonObject
         {
             ["user_id"] = 1, ["hash"] = Guid.NewGuid().ToString("N"), ["last_save"] = Now, ["chest_area"] = 0,
@@ -66,7 +73,7 @@ class GameServer
     JsonObject Details => state["details"].AsObject();
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-    public JsonObject Handle(Dictionary<string, string> v)
+    public JsonObject Handle(Dictionary<string, string> v, string baseUrl)
     {
         string call = v.GetValueOrDefault("call", "");
         lock (gate)
@@ -74,8 +81,14 @@ class GameServer
             JsonObject reply;
             try
             {
-                reply = Answer(call, v);
+                reply = Answer(call, v, baseUrl);
                 reply["success"] = true;
+                // Pending actions kept in the state go once, with the next reply that carries actions.
+                if (reply["actions"] is JsonArray actions && state["pending_actions"] is JsonArray pending)
+                {
+                    foreach (var action in pending) actions.Add(action.DeepClone());
+                    state.Remove("pending_actions");
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
                 File.WriteAllText(statePath, state.ToJsonString());
             }
@@ -91,20 +104,20 @@ class GameServer
         }
     }
 
-    JsonObject Answer(string call, Dictionary<string, string> v)
+    JsonObject Answer(string call, Dictionary<string, string> v, string baseUrl)
     {
         var d = Details;
         switch (call)
         {
             case "getPlayServerForDefinitions":
-                return new JsonObject { ["play_server"] = BaseUrl };
+                return new JsonObject { ["play_server"] = baseUrl };
             case "getDefinitions":
                 return defs.DeepClone().AsObject();
             case "getuserdetailsfromplatformid":
                 return new JsonObject
                 {
                     ["user_id"] = Int(state, "user_id"), ["hash"] = (string)state["hash"], ["unlinked_user_id"] = Int(state, "user_id"),
-                    ["play_server"] = BaseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
+                    ["play_server"] = baseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
                     ["rate_url_ios"] = "", ["rate_url_android"] = "",
                 };
             case "initializemobilesession":
@@ -270,13 +283,38 @@ class GameServer
             case "getPlayHistory":
                 return new JsonObject { ["entries"] = new JsonArray(), ["date"] = Now };
             case "getreferralstatus":
-                return new JsonObject { ["referrals"] = new JsonObject() };
+                return new JsonObject { ["referrals"] = Referrals() };
             case "sendreferralemails":
-                return new JsonObject { ["active_referrals"] = new JsonObject() };
+            {
+                // A referral is kept for an address not used before, under the reward's max_referrals.
+                int rewardId = int.Parse(v["referral_reward_id"]);
+                var reward = referralRewards.OfType<JsonObject>().FirstOrDefault(r => Int(r, "id") == rewardId) ?? throw new Failure("Unknown referral reward " + rewardId);
+                var sent = state["referrals"] as JsonArray ?? (JsonArray)(state["referrals"] = new JsonArray());
+                string email = v["email"];
+                if (sent.Count < Int(reward["properties"], "max_referrals") && !sent.Any(r => (string)r["sent_to"] == email))
+                {
+                    var stages = (reward["reward_requirements"] as JsonArray ?? new JsonArray()).Select(stage => (JsonNode)new JsonArray(((JsonArray)stage).Select(c =>
+                        (JsonNode)new JsonObject { ["display"] = (string)c["condition"], ["req"] = Int(c, "count"), ["progress"] = 0 }).ToArray())).ToArray();
+                    sent.Add(new JsonObject
+                    {
+                        ["id"] = sent.Count + 1, ["created_by_me"] = true, ["sent_to"] = email, ["referral_reward_id"] = rewardId,
+                        ["code"] = Guid.NewGuid().ToString("N")[..16].ToUpperInvariant(), ["code_redeemed"] = 0, ["current_reward_index"] = 0,
+                        ["reward_status"] = new JsonArray(stages.Select(_ => (JsonNode)0).ToArray()), ["reward_progress"] = new JsonArray(stages),
+                    });
+                }
+                return new JsonObject { ["active_referrals"] = Referrals() };
+            }
             default:
                 return new JsonObject();
         }
     }
+
+    // The referral rewards on offer and the referrals this player sent.
+    JsonObject Referrals() => new()
+    {
+        ["defines"] = referralRewards.DeepClone(),
+        ["referral_data"] = state["referrals"]?.DeepClone() ?? new JsonArray(),
+    };
 
     JsonObject UserDetails()
     {
