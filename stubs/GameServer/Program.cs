@@ -1,18 +1,21 @@
 // Stand-in for the game's HTTP server (post.php): answers each call the client makes, serves the
 // definitions from definitions.json and keeps one player's state in memory and in a JSON file.
-// Usage: GameServer [--port 5080] [--state <file>]
+// Usage: GameServer [--port 5080] [--state <file>] [--action <json>]...
+// Each --action (e.g. '{"action":"show_ratings_dialog"}') is kept in the state as pending, for the player.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
 int port = 5080;
 string statePath = Path.Combine(Path.GetTempPath(), "gameserver", "state.json");
+var actions = new JsonArray();
 for (int i = 0; i + 1 < args.Length; i++)
 {
     if (args[i] == "--port") port = int.Parse(args[++i]);
     else if (args[i] == "--state") statePath = args[++i];
+    else if (args[i] == "--action") actions.Add(JsonNode.Parse(args[++i]));
 }
 
-var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath);
+var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath, actions);
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls(server.BaseUrl);
@@ -55,7 +58,7 @@ class GameServer
     readonly Random random = new();
     readonly object gate = new();
 
-    public GameServer(string baseUrl, string definitionsPath, string statePath)
+    public GameServer(string baseUrl, string definitionsPath, string statePath, JsonArray actions)
     {
         BaseUrl = baseUrl;
         this.statePath = statePath;
@@ -68,6 +71,11 @@ class GameServer
             ["user_id"] = 1, ["hash"] = Guid.NewGuid().ToString("N"), ["last_save"] = Now, ["chest_area"] = 0,
             ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = newPlayer.DeepClone(),
         };
+        if (actions.Count > 0)
+        {
+            var pending = state["pending_actions"] as JsonArray ?? (JsonArray)(state["pending_actions"] = new JsonArray());
+            foreach (var action in actions) pending.Add(action.DeepClone());
+        }
     }
 
     JsonObject Details => state["details"].AsObject();
@@ -362,6 +370,13 @@ class GameServer
                 foreach (var familiar in (d["familiars"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                     if (assignments[Int(familiar, "familiar_id").ToString()] is JsonNode assignment)
                         familiar["assignment"] = assignment.DeepClone();
+            }
+            else if (value is JsonArray events && key == "events")
+            {
+                // An event's tokens are kept in its user_data, as the client reads them.
+                foreach (var saved in events.OfType<JsonObject>().Where(e => e.ContainsKey("event_tokens")))
+                    foreach (var e in (d["event_details"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(e => Int(e, "event_id") == Int(saved, "event_id")))
+                        e["user_data"] = new JsonObject { ["event_tokens"] = Int(saved, "event_tokens") };
             }
             else d[key] = value?.DeepClone();
         }
