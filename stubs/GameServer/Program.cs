@@ -280,7 +280,16 @@ class GameServer
             case "redeemcoupon":
                 return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
             case "claimAutoCreditCoupons":
+                // The coupons are claimed once; they carry no loot here.
+                d["autocredit_coupons_available"] = 0;
                 return new JsonObject { ["loot_details"] = new JsonArray() };
+            case "setcrediteddlcseen":
+            {
+                int id = int.Parse(v["premium_item_id"]);
+                var credited = d["credited_dlc_packages"] as JsonArray ?? new JsonArray();
+                foreach (var seen in credited.Where(n => (int)n == id).ToList()) credited.Remove(seen);
+                return new JsonObject();
+            }
             // One local player: there is no other account to link to.
             case "getlinkcode":
                 return new JsonObject { ["link_code"] = new JsonObject { ["code"] = "", ["seconds_left"] = 0 } };
