@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
@@ -23,8 +24,9 @@ namespace Game.Tests
         }
 
         // The server stand-in as a process on a free port of 127.0.0.1, keeping its player in state,
-        // with the client's host pointed at it; its lines (one per call) go to calls.
-        internal static Process StartServer(ConcurrentQueue<string> calls, string state)
+        // with the client's host pointed at it and the extra arguments given; its lines (one per
+        // call) go to calls.
+        internal static Process StartServer(ConcurrentQueue<string> calls, string state, params string[] args)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -32,7 +34,7 @@ namespace Game.Tests
             listener.Stop();
             File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "settings-override.txt"), "{\"host\": \"http://127.0.0.1:" + port + "/\"}");
             string serverDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "GameServer.dll");
-            var server = Start(calls, serverDll, "--port", port.ToString(), "--state", state);
+            var server = Start(calls, serverDll, new[] { "--port", port.ToString(), "--state", state }.Concat(args).ToArray());
             var clock = Stopwatch.StartNew();
             while (calls.IsEmpty && clock.Elapsed.TotalSeconds < 10) System.Threading.Thread.Sleep(50);
             return server;
