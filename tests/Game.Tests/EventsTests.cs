@@ -50,8 +50,8 @@ namespace Game.Tests
         [Fact]
         public void AdminToolsUnderADev3HostAddGoldAndAreas()
         {
-            var (calls, state) = Play("dev3/", true, new string[0], "--frames", "700", "--click", "630,356@300", "--click", "810,250@420",
-                "--key", "LeftControl+A@550", "--click", "645,593@600", "--click", "645,548@630");
+            var (calls, state) = Play("dev3/", true, new string[0], "--frames", "700", "--click", "630,356@300", "--click", "810,187@420",
+                "--key", "LeftControl+A@550", "--click", "645,614@600", "--click", "645,572@630");
 
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.True(double.Parse(state["details"]["gold"].ToString(), System.Globalization.CultureInfo.InvariantCulture) >= 1e10);
