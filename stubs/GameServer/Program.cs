@@ -283,6 +283,10 @@ class GameServer
                 // The coupons are claimed once; they carry no loot here.
                 d["autocredit_coupons_available"] = 0;
                 return new JsonObject { ["loot_details"] = new JsonArray() };
+            case "submitnewsletteremail":
+                d["signed_up_for_newsletter"] = true;
+                d["newsletter_email"] = v["email"];
+                return new JsonObject();
             case "setcrediteddlcseen":
             {
                 int id = int.Parse(v["premium_item_id"]);
