@@ -1,20 +1,23 @@
 // Stand-in for the game's HTTP server (post.php): answers each call the client makes, serves the
 // definitions from definitions.json and keeps one player's state in memory and in a JSON file.
-// Usage: GameServer [--port 5080] [--state <file>] [--chat-port 5090]
+// Usage: GameServer [--port 5080] [--state <file>] [--chat-port 5090] [--action <json>]...
+// Each --action (e.g. '{"action":"show_ratings_dialog"}') is kept in the state as pending, for the player.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
 int port = 5080;
 int chatPort = 5090;
 string statePath = Path.Combine(Path.GetTempPath(), "gameserver", "state.json");
+var actions = new JsonArray();
 for (int i = 0; i + 1 < args.Length; i++)
 {
     if (args[i] == "--port") port = int.Parse(args[++i]);
     else if (args[i] == "--state") statePath = args[++i];
     else if (args[i] == "--chat-port") chatPort = int.Parse(args[++i]);
+    else if (args[i] == "--action") actions.Add(JsonNode.Parse(args[++i]));
 }
 
-var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath);
+var server = new GameServer($"http://127.0.0.1:{port}/", Path.Combine(AppContext.BaseDirectory, "definitions.json"), statePath, actions);
 // The chat server stand-in (stubs/ChatServer) that the login names.
 server.ChatServer = $"127.0.0.1:{chatPort}";
 var builder = WebApplication.CreateSlimBuilder();
@@ -26,13 +29,18 @@ builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => 
 var app = builder.Build();
 // GET carries the variables in the query; POST (saveuserdetails, verifypremium) carries them in an
 // urlencoded or multipart form, with only "call" in the query.
-app.Map("/post.php", async (HttpContext ctx) =>
+// post.php is served under any path (a host such as http://127.0.0.1:5080/dev3/ turns on the
+// client's admin tools); play_server answers with the address the call came to.
+app.Map("/{**path}", async (HttpContext ctx) =>
 {
+    string path = ctx.Request.Path.Value;
+    if (!path.EndsWith("/post.php")) return Results.NotFound();
     var vars = new Dictionary<string, string>();
     foreach (var q in ctx.Request.Query) vars[q.Key] = q.Value.ToString();
     if (ctx.Request.HasFormContentType)
         foreach (var f in await ctx.Request.ReadFormAsync()) vars[f.Key] = f.Value.ToString();
-    return Results.Text(server.Handle(vars).ToJsonString(), "application/json");
+    string baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{path[..^"post.php".Length]}";
+    return Results.Text(server.Handle(vars, baseUrl).ToJsonString(), "application/json");
 });
 Console.WriteLine($"Game server on {server.BaseUrl}post.php, state in {statePath}");
 app.Run();
@@ -49,27 +57,34 @@ class GameServer
     public string ChatServer;
     readonly string statePath;
     readonly JsonObject defs, newPlayer, state;
+    readonly JsonArray referralRewards;
     readonly Random random = new();
     readonly object gate = new();
 
-    public GameServer(string baseUrl, string definitionsPath, string statePath)
+    public GameServer(string baseUrl, string definitionsPath, string statePath, JsonArray actions)
     {
         BaseUrl = baseUrl;
         this.statePath = statePath;
         var file = JsonNode.Parse(File.ReadAllText(definitionsPath)).AsObject();
         defs = file["definitions"].AsObject();
         newPlayer = file["new_player"].AsObject();
+        referralRewards = file["referral_rewards"]?.AsArray() ?? new JsonArray();
         state = File.Exists(statePath) ? JsonNode.Parse(File.ReadAllText(statePath)).AsObject() : new JsonObject
         {
             ["user_id"] = 1, ["hash"] = Guid.NewGuid().ToString("N"), ["last_save"] = Now, ["chest_area"] = 0,
             ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = newPlayer.DeepClone(),
         };
+        if (actions.Count > 0)
+        {
+            var pending = state["pending_actions"] as JsonArray ?? (JsonArray)(state["pending_actions"] = new JsonArray());
+            foreach (var action in actions) pending.Add(action.DeepClone());
+        }
     }
 
     JsonObject Details => state["details"].AsObject();
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-    public JsonObject Handle(Dictionary<string, string> v)
+    public JsonObject Handle(Dictionary<string, string> v, string baseUrl)
     {
         string call = v.GetValueOrDefault("call", "");
         lock (gate)
@@ -77,8 +92,14 @@ class GameServer
             JsonObject reply;
             try
             {
-                reply = Answer(call, v);
+                reply = Answer(call, v, baseUrl);
                 reply["success"] = true;
+                // Pending actions kept in the state go once, with the next reply that carries actions.
+                if (reply["actions"] is JsonArray actions && state["pending_actions"] is JsonArray pending)
+                {
+                    foreach (var action in pending) actions.Add(action.DeepClone());
+                    state.Remove("pending_actions");
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
                 File.WriteAllText(statePath, state.ToJsonString());
             }
@@ -94,20 +115,20 @@ class GameServer
         }
     }
 
-    JsonObject Answer(string call, Dictionary<string, string> v)
+    JsonObject Answer(string call, Dictionary<string, string> v, string baseUrl)
     {
         var d = Details;
         switch (call)
         {
             case "getPlayServerForDefinitions":
-                return new JsonObject { ["play_server"] = BaseUrl };
+                return new JsonObject { ["play_server"] = baseUrl };
             case "getDefinitions":
                 return defs.DeepClone().AsObject();
             case "getuserdetailsfromplatformid":
                 return new JsonObject
                 {
                     ["user_id"] = Int(state, "user_id"), ["hash"] = (string)state["hash"], ["unlinked_user_id"] = Int(state, "user_id"),
-                    ["play_server"] = BaseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
+                    ["play_server"] = baseUrl, ["support_url"] = "", ["is_new_account"] = Int(d, "is_new_game") == 1,
                     ["rate_url_ios"] = "", ["rate_url_android"] = "",
                     ["chat_server_list"] = new JsonArray(new JsonObject { ["id"] = 1, ["name"] = "Tavern", ["server_addess"] = ChatServer }),
                 };
@@ -299,7 +320,20 @@ class GameServer
             case "redeemcoupon":
                 return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
             case "claimAutoCreditCoupons":
+                // The coupons are claimed once; they carry no loot here.
+                d["autocredit_coupons_available"] = 0;
                 return new JsonObject { ["loot_details"] = new JsonArray() };
+            case "submitnewsletteremail":
+                d["signed_up_for_newsletter"] = true;
+                d["newsletter_email"] = v["email"];
+                return new JsonObject();
+            case "setcrediteddlcseen":
+            {
+                int id = int.Parse(v["premium_item_id"]);
+                var credited = d["credited_dlc_packages"] as JsonArray ?? new JsonArray();
+                foreach (var seen in credited.Where(n => (int)n == id).ToList()) credited.Remove(seen);
+                return new JsonObject();
+            }
             // One local player: there is no other account to link to.
             case "getlinkcode":
                 return new JsonObject { ["link_code"] = new JsonObject { ["code"] = "", ["seconds_left"] = 0 } };
@@ -315,26 +349,49 @@ class GameServer
                 return new JsonObject { ["entries"] = new JsonArray(entries.Skip((page - 1) * 50).Take(50).Select(e => e.DeepClone()).ToArray()), ["date"] = Date(Now) };
             }
             case "getreferralstatus":
-                return new JsonObject { ["referrals"] = new JsonObject() };
+                return new JsonObject { ["referrals"] = Referrals() };
             case "sendreferralemails":
-                return new JsonObject { ["active_referrals"] = new JsonObject() };
+            {
+                // A referral is kept for an address not used before, under the reward's max_referrals.
+                int rewardId = int.Parse(v["referral_reward_id"]);
+                var reward = referralRewards.OfType<JsonObject>().FirstOrDefault(r => Int(r, "id") == rewardId) ?? throw new Failure("Unknown referral reward " + rewardId);
+                var sent = state["referrals"] as JsonArray ?? (JsonArray)(state["referrals"] = new JsonArray());
+                string email = v["email"];
+                if (sent.Count < Int(reward["properties"], "max_referrals") && !sent.Any(r => (string)r["sent_to"] == email))
+                {
+                    var stages = (reward["reward_requirements"] as JsonArray ?? new JsonArray()).Select(stage => (JsonNode)new JsonArray(((JsonArray)stage).Select(c =>
+                        (JsonNode)new JsonObject { ["display"] = (string)c["condition"], ["req"] = Int(c, "count"), ["progress"] = 0 }).ToArray())).ToArray();
+                    sent.Add(new JsonObject
+                    {
+                        ["id"] = sent.Count + 1, ["created_by_me"] = true, ["sent_to"] = email, ["referral_reward_id"] = rewardId,
+                        ["code"] = Guid.NewGuid().ToString("N")[..16].ToUpperInvariant(), ["code_redeemed"] = 0, ["current_reward_index"] = 0,
+                        ["reward_status"] = new JsonArray(stages.Select(_ => (JsonNode)0).ToArray()), ["reward_progress"] = new JsonArray(stages),
+                    });
+                }
+                return new JsonObject { ["active_referrals"] = Referrals() };
+            }
             // Calls the client only reports (events, actions, exceptions, newsletter and dialog-shown
             // notices) and reads nothing from their answer; the referral reward claim as before.
             case "reportaction":
             case "reportException":
             case "newsletterdialogshown":
-            case "submitnewsletteremail":
             case "unsubscribenewsletteremail":
             case "claimreferralrewards":
             case "seenratingsdialog":
             case "seenresetdetails":
-            case "setcrediteddlcseen":
             case "triggerchatannouncement":
                 return new JsonObject();
             default:
                 throw new Failure("Unknown call " + call);
         }
     }
+
+    // The referral rewards on offer and the referrals this player sent.
+    JsonObject Referrals() => new()
+    {
+        ["defines"] = referralRewards.DeepClone(),
+        ["referral_data"] = state["referrals"]?.DeepClone() ?? new JsonArray(),
+    };
 
     JsonObject ChestCountAction(int type) => new() { ["action"] = "update_chest_count", ["chest_type_id"] = type, ["count"] = ChestCount(type) };
 
@@ -399,6 +456,13 @@ class GameServer
                 foreach (var familiar in (d["familiars"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                     if (assignments[Int(familiar, "familiar_id").ToString()] is JsonNode assignment)
                         familiar["assignment"] = assignment.DeepClone();
+            }
+            else if (value is JsonArray events && key == "events")
+            {
+                // An event's tokens are kept in its user_data, as the client reads them.
+                foreach (var saved in events.OfType<JsonObject>().Where(e => e.ContainsKey("event_tokens")))
+                    foreach (var e in (d["event_details"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(e => Int(e, "event_id") == Int(saved, "event_id")))
+                        e["user_data"] = new JsonObject { ["event_tokens"] = Int(saved, "event_tokens") };
             }
             else d[key] = value?.DeepClone();
         }
