@@ -17,12 +17,7 @@ namespace Game.Tests
         {
             string state = Path.Combine(Path.GetTempPath(), "events-test-" + Guid.NewGuid().ToString("N") + ".json");
             if (!fresh)
-            {
-                var details = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/GameServer/definitions.json")))["new_player"];
-                details["current_adventure_id"] = 1;
-                details["is_new_game"] = 0;
-                File.WriteAllText(state, new JsonObject { ["user_id"] = 1, ["hash"] = "h", ["last_save"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["chest_area"] = 0, ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = details.DeepClone() }.ToJsonString());
-            }
+                StartTests.WriteAdventureState(state, details => details["is_new_game"] = 0);
             string settings = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
             var calls = new ConcurrentQueue<string>();
             var server = StartTests.StartServer(calls, state, serverArgs);

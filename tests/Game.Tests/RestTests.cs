@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using System.Threading;
 using CrusadersGame;
 using CrusadersGame.Razer;
@@ -46,11 +45,7 @@ namespace Game.Tests
         {
             string Stub(string name) => AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", name));
             string state = Path.Combine(Path.GetTempPath(), "twitch-test-" + Guid.NewGuid().ToString("N"));
-            var details = JsonNode.Parse(File.ReadAllText(Path.Combine(Stub("GameServer"), "definitions.json")))["new_player"];
-            details["current_adventure_id"] = 1;
-            details["gold"] = "100";
-            File.WriteAllText(state + ".json", new JsonObject { ["user_id"] = 1, ["hash"] = "h", ["last_save"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["chest_area"] = 0,
-                ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = details.DeepClone() }.ToJsonString());
+            StartTests.WriteAdventureState(state + ".json", details => details["gold"] = "100");
             var calls = new ConcurrentQueue<string>();
             var chatLines = new ConcurrentQueue<string>();
             var output = new ConcurrentQueue<string>();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
@@ -21,6 +22,18 @@ namespace Game.Tests
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
             p.BeginOutputReadLine();
             return p;
+        }
+
+        // A server state for a player already on the first adventure: the definitions' new player,
+        // with what the test changes in its details.
+        internal static void WriteAdventureState(string path, Action<JsonNode> change)
+        {
+            string definitions = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Game.Tests"), Path.Combine("stubs", "GameServer")), "definitions.json");
+            var details = JsonNode.Parse(File.ReadAllText(definitions))["new_player"].DeepClone();
+            details["current_adventure_id"] = 1;
+            change(details);
+            File.WriteAllText(path, new JsonObject { ["user_id"] = 1, ["hash"] = "h", ["last_save"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["chest_area"] = 0,
+                ["completed_adventure_ids"] = new JsonArray(), ["reset_details"] = new JsonObject(), ["details"] = details }.ToJsonString());
         }
 
         // The server stand-in as a process on a free port of 127.0.0.1, keeping its player in state,
