@@ -477,16 +477,20 @@ class GameServer
         foreach (var campaign in List("campaign_defines"))
         {
             var adventures = List("adventure_defines").Where(a => Int(a, "campaign_id") == Int(campaign, "id")).ToList();
+            // An adventure_complete requirement holds once that adventure is completed (the others
+            // are left to the client); an adventure with one unmet stays locked and its location hidden.
             var conditions = new JsonObject();
             foreach (var a in adventures)
-                conditions[Int(a, "id").ToString()] = new JsonArray((a["requirements"] as JsonArray ?? new JsonArray()).Select(_ => (JsonNode)true).ToArray());
+                conditions[Int(a, "id").ToString()] = new JsonArray((a["requirements"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Select(r => (JsonNode)((string)r["condition"] != "adventure_complete" || completed.Contains(Int(r, "adventure_id")))).ToArray());
+            var available = adventures.Where(a => conditions[Int(a, "id").ToString()].AsArray().All(met => (bool)met)).ToList();
             campaigns.Add(new JsonObject
             {
                 ["campaign_id"] = Int(campaign, "id"),
-                ["available_adventure_ids"] = Ints(adventures.Select(a => Int(a, "id"))),
+                ["available_adventure_ids"] = Ints(available.Select(a => Int(a, "id"))),
                 ["completed_adventure_ids"] = Ints(adventures.Select(a => Int(a, "id")).Where(completed.Contains)),
-                ["locked_adventure_ids"] = new JsonArray(),
-                ["visible_location_ids"] = Ints(adventures.Select(a => Int(a, "location_id")).Distinct()),
+                ["locked_adventure_ids"] = Ints(adventures.Except(available).Select(a => Int(a, "id"))),
+                ["visible_location_ids"] = Ints(available.Select(a => Int(a, "location_id")).Distinct()),
                 ["visible_path_ids"] = new JsonArray(),
                 ["adventure_difficulties"] = new JsonObject(),
                 ["adventure_conditions"] = conditions,

@@ -53,20 +53,15 @@ namespace Game.Tests
             return server;
         }
 
-        // The start job: the player (in its own process, as the engine's statics are shared by the
-        // tests here) runs IdleGameManager against the server stand-in on 127.0.0.1, loads, opens
-        // the campaign map, clicks the map's location and the start button, and the game screen
-        // opens and saves the player to the server.
-        [Fact]
-        public void StartReachesTheGameScreenAndSavesToTheServer()
+        // The player (in its own process, as the engine's statics are shared by the tests here) runs
+        // IdleGameManager with the arguments given against the server stand-in keeping its player in
+        // state, which is deleted afterwards; the server's lines go to calls, the player's to output.
+        static void Play(string state, ConcurrentQueue<string> calls, ConcurrentQueue<string> output, params string[] args)
         {
-            string state = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N") + ".json");
-            var calls = new ConcurrentQueue<string>();
-            var output = new ConcurrentQueue<string>();
             var server = StartServer(calls, state);
             try
             {
-                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
+                var player = Start(output, "UnityPlayer.dll", new[] { "IdleGameManager" }.Concat(args).ToArray());
                 if (!player.WaitForExit(50000)) player.Kill();
                 player.WaitForExit();
             }
@@ -76,6 +71,18 @@ namespace Game.Tests
                 server.WaitForExit();
                 File.Delete(state);
             }
+        }
+
+        // The start job: the player runs IdleGameManager against the server stand-in on 127.0.0.1,
+        // loads, opens the campaign map, clicks the map's location and the start button, and the
+        // game screen opens and saves the player to the server.
+        [Fact]
+        public void StartReachesTheGameScreenAndSavesToTheServer()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N") + ".json");
+            var calls = new ConcurrentQueue<string>();
+            var output = new ConcurrentQueue<string>();
+            Play(state, calls, output, "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
             Assert.Contains("Screen: CrusadersGameScreen", output);
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith("-> ok"));
@@ -106,6 +113,21 @@ namespace Game.Tests
                 File.Delete(state);
             }
             Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
+        }
+
+        // Once the first adventure is completed the second one's location (the Spine Pass) shows on
+        // the map, where a click on it and on the start button begins that adventure.
+        [Fact]
+        public void FinishedFirstAdventureOpensTheSecondOnTheMap()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "map-test-" + Guid.NewGuid().ToString("N") + ".json");
+            WriteAdventureState(state, details => details.AsObject().Remove("current_adventure_id"));
+            var saved = JsonNode.Parse(File.ReadAllText(state));
+            saved["completed_adventure_ids"] = new JsonArray(1);
+            File.WriteAllText(state, saved.ToJsonString());
+            var calls = new ConcurrentQueue<string>();
+            Play(state, calls, new ConcurrentQueue<string>(), "--frames", "600", "--click", "870,416@300", "--click", "810,187@420");
+            Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=2 -> ok"));
         }
     }
 }
