@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Text.Json.Nodes;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -18,25 +16,8 @@ namespace Game.Tests
             string state = Path.Combine(Path.GetTempPath(), "events-test-" + Guid.NewGuid().ToString("N") + ".json");
             if (!fresh)
                 StartTests.WriteAdventureState(state, details => details["is_new_game"] = 0);
-            string settings = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
             var calls = new ConcurrentQueue<string>();
-            var server = StartTests.StartServer(calls, state, serverArgs);
-            string host = File.ReadAllText(settings);
-            File.WriteAllText(settings, host.Replace("/\"}", "/" + path + "\"}"));
-            try
-            {
-                var player = StartTests.Start(new ConcurrentQueue<string>(), "UnityPlayer.dll", new[] { "IdleGameManager" }.Concat(playerArgs).ToArray());
-                if (!player.WaitForExit(80000)) player.Kill();
-                player.WaitForExit();
-            }
-            finally
-            {
-                File.WriteAllText(settings, host);
-                server.Kill();
-                server.WaitForExit();
-            }
-            var kept = JsonNode.Parse(File.ReadAllText(state));
-            File.Delete(state);
+            var kept = StartTests.Play(state, calls, new ConcurrentQueue<string>(), serverArgs, host => host.Replace("/\"}", "/" + path + "\"}"), 80000, playerArgs);
             return (calls, kept);
         }
 

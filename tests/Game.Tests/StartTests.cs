@@ -54,21 +54,34 @@ namespace Game.Tests
         }
 
         // The player (in its own process, as the engine's statics are shared by the tests here) runs
-        // IdleGameManager with the arguments given against the server stand-in keeping its player in
-        // state, which is deleted afterwards; the server's lines go to calls, the player's to output.
-        static void Play(string state, ConcurrentQueue<string> calls, ConcurrentQueue<string> output, params string[] args)
+        // IdleGameManager with the arguments given (killed after wait ms) against the server
+        // stand-in, given the server's extra arguments and keeping its player in state, with the
+        // client's settings changed by settings for the run; the server's lines go to calls, the
+        // player's to output. Returns the state the server kept; its file is deleted.
+        internal static JsonNode Play(string state, ConcurrentQueue<string> calls, ConcurrentQueue<string> output, string[] serverArgs, Func<string, string> settings, int wait, params string[] args)
         {
-            var server = StartServer(calls, state);
+            string settingsPath = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
+            var server = StartServer(calls, state, serverArgs);
+            string host = File.ReadAllText(settingsPath);
+            File.WriteAllText(settingsPath, settings(host));
             try
             {
                 var player = Start(output, "UnityPlayer.dll", new[] { "IdleGameManager" }.Concat(args).ToArray());
-                if (!player.WaitForExit(50000)) player.Kill();
+                if (!player.WaitForExit(wait)) player.Kill();
                 player.WaitForExit();
             }
             finally
             {
+                File.WriteAllText(settingsPath, host);
                 server.Kill();
                 server.WaitForExit();
+            }
+            try
+            {
+                return JsonNode.Parse(File.ReadAllText(state));
+            }
+            finally
+            {
                 File.Delete(state);
             }
         }
@@ -82,7 +95,7 @@ namespace Game.Tests
             string state = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N") + ".json");
             var calls = new ConcurrentQueue<string>();
             var output = new ConcurrentQueue<string>();
-            Play(state, calls, output, "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
+            Play(state, calls, output, new string[0], host => host, 50000, "--frames", "700", "--click", "630,356@300", "--click", "810,187@420");
             Assert.Contains("Screen: CrusadersGameScreen", output);
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.Contains(calls, line => line.Contains(" saveuserdetails ") && line.EndsWith("-> ok"));
@@ -94,24 +107,9 @@ namespace Game.Tests
         public void GamepadSettingOpensTheConsoleScreenAtStart()
         {
             string state = Path.Combine(Path.GetTempPath(), "gamepad-test-" + Guid.NewGuid().ToString("N") + ".json");
-            string settings = Path.Combine(Application.streamingAssetsPath, "settings-override.txt");
             var output = new ConcurrentQueue<string>();
-            var server = StartServer(new ConcurrentQueue<string>(), state);
-            string host = File.ReadAllText(settings);
-            File.WriteAllText(settings, host.Replace("}", ", \"gamepad_desktop\": true}"));
-            try
-            {
-                var player = Start(output, "UnityPlayer.dll", "IdleGameManager", "--frames", "600", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "JoystickButton0@300", "--key", "JoystickButton0@420");
-                if (!player.WaitForExit(50000)) player.Kill();
-                player.WaitForExit();
-            }
-            finally
-            {
-                File.WriteAllText(settings, host);
-                server.Kill();
-                server.WaitForExit();
-                File.Delete(state);
-            }
+            Play(state, new ConcurrentQueue<string>(), output, new string[0], host => host.Replace("}", ", \"gamepad_desktop\": true}"), 50000,
+                "--frames", "600", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "JoystickButton0@300", "--key", "JoystickButton0@420");
             Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
         }
 
@@ -126,7 +124,7 @@ namespace Game.Tests
             saved["completed_adventure_ids"] = new JsonArray(1);
             File.WriteAllText(state, saved.ToJsonString());
             var calls = new ConcurrentQueue<string>();
-            Play(state, calls, new ConcurrentQueue<string>(), "--frames", "600", "--click", "870,416@300", "--click", "810,187@420");
+            Play(state, calls, new ConcurrentQueue<string>(), new string[0], host => host, 50000, "--frames", "600", "--click", "870,416@300", "--click", "810,187@420");
             Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=2 -> ok"));
         }
     }
