@@ -614,8 +614,9 @@ namespace CrusadersGame
 					ChatInstanceID = SafeRead.Int(localSettings, "LastChatInstanceID");
 				}
 
-				// Chat always starts docked, and particles at 25%, whatever was saved.
+				// Chat always starts closed and docked, and particles at 25%, whatever was saved.
 				PercentOfParticlesSpawned = 25;
+				ChatOpen = false;
                 ChatPoppedOut = false;
 
 				// Volume

@@ -387,7 +387,7 @@ namespace CrusadersGame
                 Debug.Log("InitException: MobileNotificationsManager:\n" + ex.StackTrace);
             }
 
-            // Loading stops here when the user did not load; the message box and the support button are shown.
+            // Loading stops here when the user did not load; only the message box is shown.
             if (e.Loaded)
             {
                 LoadUser();
@@ -396,7 +396,6 @@ namespace CrusadersGame
             else
             {
                 UnityGameEngine.Dialogs.DialogManager.Instance.ShowMessageBox("Could not connect to Steam.", "", "Ok", null);
-                AddSupportButton();
             }
         }
 
