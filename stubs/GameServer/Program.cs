@@ -317,8 +317,6 @@ class GameServer
                     });
                 return new JsonObject { ["items"] = items };
             }
-            case "redeemcoupon":
-                return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
             case "claimAutoCreditCoupons":
                 // The coupons are claimed once; they carry no loot here.
                 d["autocredit_coupons_available"] = 0;
@@ -334,13 +332,6 @@ class GameServer
                 foreach (var seen in credited.Where(n => (int)n == id).ToList()) credited.Remove(seen);
                 return new JsonObject();
             }
-            // One local player: there is no other account to link to.
-            case "getlinkcode":
-                return new JsonObject { ["link_code"] = new JsonObject { ["code"] = "", ["seconds_left"] = 0 } };
-            case "validatelinkcode":
-                return new JsonObject { ["code_ok"] = false, ["message"] = "That code is not valid." };
-            case "linkaccount":
-                return new JsonObject { ["okay"] = false };
             case "getPlayHistory":
             {
                 // The journal's entries kept in the state, newest first, 50 a page, of the type asked for (-1: all).
@@ -371,15 +362,13 @@ class GameServer
                 return new JsonObject { ["active_referrals"] = Referrals() };
             }
             // Calls the client only reports (events, actions, exceptions, newsletter and dialog-shown
-            // notices) and reads nothing from their answer; the referral reward claim as before.
+            // notices) and reads nothing from their answer.
             case "reportaction":
             case "reportException":
             case "newsletterdialogshown":
             case "unsubscribenewsletteremail":
-            case "claimreferralrewards":
             case "seenratingsdialog":
             case "seenresetdetails":
-            case "triggerchatannouncement":
                 return new JsonObject();
             default:
                 throw new Failure("Unknown call " + call);
