@@ -1,10 +1,10 @@
 namespace CrusadersGame.Defs
 {
-	/// <summary>
-	/// Values of an objective's "complete" count.
-	/// </summary>
-	public static class CampaignObjectiveStatus
-	{
-		public const int NONE = 0;
-	}
+    /// <summary>
+    /// Values of an objective's "complete" count.
+    /// </summary>
+    public static class CampaignObjectiveStatus
+    {
+        public const int NONE = 0;
+    }
 }

@@ -1,12 +1,12 @@
 namespace CrusadersGame.Defs
 {
-	/// <summary>
-	/// Gild level of a card, as the server's "gild" int.
-	/// </summary>
-	public enum Shininess
-	{
-		Bronze,
-		Shiny,
-		Gold,
-	}
+    /// <summary>
+    /// Gild level of a card, as the server's "gild" int.
+    /// </summary>
+    public enum Shininess
+    {
+        Bronze,
+        Shiny,
+        Gold,
+    }
 }
