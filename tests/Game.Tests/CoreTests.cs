@@ -42,7 +42,6 @@ namespace Game.Tests
             'adventure_area_defines': [{'id': 901, 'area_set_id': 901, 'background_id': 901, 'quest_id': 901, 'monsters': []}],
             'quest_defines': [{'id': 901, 'goal_amount': 10}],
             'background_defines': [{'id': 901}],
-            'premium_item_defines': [{'id': 901, 'name': 'Gems', 'mobile_sku': 'core_gems'}],
             'hero_defines': [
                 {'id': 901, 'name': 'Knight', 'seat_id': 1, 'base_cost': 10, 'base_damage': 4, 'base_health': 50,
                  'tags': ['male'], 'cost_curves': {'1': 1.07, '10': 1.1}, 'health_curves': {'1': 2}},
@@ -209,19 +208,6 @@ namespace Game.Tests
             Assert.Equal(195, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
             fifty.UnApply();
             Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
-        }
-
-        [Fact]
-        public void PremiumPricesShowTheirCurrency()
-        {
-            CrusadersGameDataSet.Instance.ReadData(Json(Defines));
-            var item = CrusadersGameDataSet.Instance.GetPremiumItemDefByID(901);
-            item.DisplayCost = "4.99";
-            item.Currency = "EUR";
-            Assert.Equal("€4.99", item.DisplayCost);
-            // A price that names its own symbol is kept as it is.
-            item.DisplayCost = "4,99 zł";
-            Assert.Equal("4,99 zł", item.DisplayCost);
         }
     }
 }

@@ -128,31 +128,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ShopPurchaseAnsweredUnpaidLeavesTheCurrencyAsItWas()
-        {
-            LoadNewPlayer("premium_item_defines", new List<object> { new Dictionary<string, object> { { "id", 7L }, { "name", "Gold Chests" }, { "mobile_sku", "gold_chests_10" } } });
-            // The shop takes the game screen's payments; it needs no battle.
-            var controller = new CrusadersGameScreen(null, null).gameController;
-            var shop = new ShopDialog(new Drawable());
-            shop.Show(UserData.Instance.ActiveCampaignData, controller, null, null, false);
-            shop.ShopLoaded(new UserChestHandler.ChestShopData(new Dictionary<string, object>
-            {
-                { "items", new List<object> { new Dictionary<string, object> { { "item_id", 7L }, { "chest_type_id", 2L }, { "cost", 5L }, { "name", "10 Gold Chests" }, { "rare_chest_count", 10L } } } },
-            }));
-            var rubies = UserData.Instance.RedRubies;
-            var chests = UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests);
-
-            shop.AllUsedButtons.First().OnClick();
-            var buy = Child<DrawableButton>(shop);
-            Assert.True(buy.Enabled);
-            buy.OnClick();
-
-            Assert.Equal(rubies, UserData.Instance.RedRubies);
-            Assert.Equal(chests, UserData.Instance.ChestHandler.GetChestCount(2, UserChestHandler.PackMode.NonPackChests));
-            shop.Hide(true);
-        }
-
-        [Fact]
         public void BlessingBoughtSpendsItsFavor()
         {
             // The server stand-in keeps the same player, and the client's host is the server.

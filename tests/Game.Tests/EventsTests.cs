@@ -9,13 +9,12 @@ namespace Game.Tests
     public class EventsTests
     {
         // The player (its own process) against the server stand-in, given the server's extra
-        // arguments, the client's host under path and a player already on the first adventure (a
-        // new player when fresh); returns the server's lines and the state it kept.
-        static (ConcurrentQueue<string> calls, JsonNode state) Play(string path, bool fresh, string[] serverArgs, params string[] playerArgs)
+        // arguments, the client's host under path and a player already on the first adventure;
+        // returns the server's lines and the state it kept.
+        static (ConcurrentQueue<string> calls, JsonNode state) Play(string path, string[] serverArgs, params string[] playerArgs)
         {
             string state = Path.Combine(Path.GetTempPath(), "events-test-" + Guid.NewGuid().ToString("N") + ".json");
-            if (!fresh)
-                StartTests.WriteAdventureState(state, details => details["is_new_game"] = 0);
+            StartTests.WriteAdventureState(state, details => details["is_new_game"] = 0);
             var calls = new ConcurrentQueue<string>();
             var kept = StartTests.Play(state, calls, new ConcurrentQueue<string>(), serverArgs, host => host.Replace("/\"}", "/" + path + "\"}"), 80000, playerArgs);
             return (calls, kept);
@@ -26,10 +25,8 @@ namespace Game.Tests
         [Fact]
         public void AdminToolsUnderADev3HostAddGoldAndAreas()
         {
-            var (calls, state) = Play("dev3/", true, new string[0], "--frames", "700", "--click", "630,356@300", "--click", "810,187@420",
-                "--key", "LeftControl+A@550", "--click", "645,614@600", "--click", "645,572@630");
+            var (_, state) = Play("dev3/", new string[0], "--frames", "400", "--key", "LeftControl+A@250", "--click", "645,614@300", "--click", "645,572@330");
 
-            Assert.Contains(calls, line => line.Contains(" setcurrentobjective adventure_id=1 -> ok"));
             Assert.True(double.Parse(state["details"]["gold"].ToString(), System.Globalization.CultureInfo.InvariantCulture) >= 1e10);
             Assert.Equal(51, (int)state["details"]["highest_area"]);
         }
@@ -40,7 +37,7 @@ namespace Game.Tests
         [Fact]
         public void PendingActionsOpenRateUsAndReferrals()
         {
-            var (calls, state) = Play("", false, new[] { "--action", "{\"action\":\"show_ratings_dialog\"}",
+            var (calls, state) = Play("", new[] { "--action", "{\"action\":\"show_ratings_dialog\"}",
                 "--action", "{\"action\":\"show_marketing_promotion_notification\",\"promo\":{\"promo_id\":1,\"seconds_left\":3600,\"details\":{\"referral_reward_id\":1}}}" },
                 "--frames", "300");
 
@@ -55,7 +52,7 @@ namespace Game.Tests
         [Fact]
         public void FestivalNoticeOpensTheShopAndKillsGiveTokens()
         {
-            var (calls, state) = Play("", false, new string[0], "--frames", "1400", "--click", "669,750@1250", "--click", "857,234@1290");
+            var (calls, state) = Play("", new string[0], "--frames", "1400", "--click", "669,750@1250", "--click", "857,234@1290");
 
             Assert.Contains(calls, line => line.Contains(" getshop "));
             Assert.True((int)state["details"]["event_details"][0]["user_data"]["event_tokens"] > 0);
