@@ -18,7 +18,8 @@ public static class Player
     /// is a KeyCode name, '+' joining keys held together (LeftControl+A, JoystickButton7); they are
     /// pressed on that frame and let go two frames later. Typed text goes to the focused text field;
     /// an axis (a trigger or stick) keeps its value from that frame on. [--joystick NAME] plugs in a
-    /// gamepad of that name from the start.
+    /// gamepad of that name from the start. [--set NAME=VALUE ...] sets a public field of the scene
+    /// script (bool, int, float, string) before its Start, as the scene file gives it.
     /// </summary>
     static int Main(string[] args)
     {
@@ -27,8 +28,10 @@ public static class Player
         int joystick = Array.IndexOf(args, "--joystick");
         if (joystick >= 0) Input.joystickNames = new[] { args[joystick + 1] };
         var input = new List<Scripted>();
+        var set = new List<string>();
         for (int i = 1; i < args.Length; i++)
         {
+            if (args[i - 1] == "--set") { set.Add(args[i]); continue; }
             int sign = args[i].LastIndexOf('@');
             if (!args[i - 1].StartsWith("--") || sign < 0) continue;
             string what = args[i].Substring(0, sign);
@@ -46,7 +49,7 @@ public static class Player
         string scene = args.Where((a, i) => !a.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).FirstOrDefault() ?? "IdleGameManager";
         try
         {
-            return Run(scene, frames, input.ToArray()) ? 0 : 1;
+            return Run(scene, frames, set.ToArray(), input.ToArray()) ? 0 : 1;
         }
         catch (Exception e)
         {
@@ -65,9 +68,10 @@ public static class Player
     /// typed character), one Event.current each, then a Repaint. When the active objects named "...Screen" change, one "Screen: ..." line is printed.
     /// On Application.Quit the scripts get OnApplicationQuit and the run stops if the quit still
     /// stands (a script may cancel it); after the last frame they get it once more. Then the scene is
-    /// cleared; false when the script is not in the build.
+    /// cleared; false when the script is not in the build. Each NAME=VALUE of set is given to the
+    /// script's public field of that name right after its Awake, before its Start.
     /// </summary>
-    public static bool Run(string scene, int frames, params Scripted[] input)
+    public static bool Run(string scene, int frames, string[] set, params Scripted[] input)
     {
         var type = Assembly.Load("Game").GetType(scene);
         if (type == null || !typeof(MonoBehaviour).IsAssignableFrom(type))
@@ -78,7 +82,8 @@ public static class Player
         Application.CancelQuit();
         Screen.width = 1280;
         Screen.height = 800;
-        new GameObject(scene).AddComponent(type);
+        var script = new GameObject(scene).AddComponent(type);
+        foreach (var field in set.Select(s => s.Split('=', 2))) type.GetField(field[0]).SetValue(script, Convert.ChangeType(field[1], type.GetField(field[0]).FieldType));
         var started = new HashSet<MonoBehaviour>();
         bool quit = false;
         string screens = "";
