@@ -57,9 +57,21 @@ namespace Game.Tests
             return Enumerable.Range(0, parent.NumChildren).Select(parent.getChildAt).OfType<T>().First();
         }
 
-        static T Descendant<T>(Drawable parent) where T : Drawable
+        static T Descendant<T>(Drawable parent, System.Func<T, bool> match = null) where T : Drawable
         {
-            return parent as T ?? Enumerable.Range(0, parent.NumChildren).Select(i => Descendant<T>(parent.getChildAt(i))).FirstOrDefault(d => d != null);
+            return parent is T t && (match == null || match(t)) ? t : Enumerable.Range(0, parent.NumChildren).Select(i => Descendant(parent.getChildAt(i), match)).FirstOrDefault(d => d != null);
+        }
+
+        // A click at the middle of Target as the mouse gives it: press, release and click on the
+        // drawable on top at that point under Top, a tree at the origin (the hit test takes the
+        // engine's y, which grows upward, where the tree's grows downward).
+        static void Click(Drawable top, Drawable target)
+        {
+            var at = target.ScreenBounds.center;
+            var hit = top.GetTopDrawableUnderCoord((int)at.x, -(int)at.y);
+            hit.Events.FireMouseDown();
+            hit.Events.FireMouseUp();
+            hit.Events.FireMouseClick();
         }
 
         [Fact]
@@ -253,13 +265,20 @@ namespace Game.Tests
             {
                 { "loot_details", new List<object> { new Dictionary<string, object> { { "add_item_id", 1L }, { "rarity", 1L } } } },
             });
+            // The card's back is a frame of the UI sheet that the game loads at start.
+            GraphicFactory.Instance.LoadFromResource<SpriteSheetLoader>("sharedUI", false, false, true);
             var dialog = new OpenChestDialog(new Drawable());
             dialog.Show(controller);
             dialog.LootDataReceived(loot);
             for (int i = 0; i < 60; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
             Assert.Empty(UserData.Instance.LootHandler.CurrentLoot);
 
-            dialog.FinishedViewingCards(false);
+            // The player turns the card with a click on it, then clicks Done, which shows once it is turned.
+            Click(dialog, Descendant<CrusadersGame.GameScreen.Loot.ChestCard>(dialog));
+            for (int i = 0; i < 30; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            var done = Descendant<DrawableButton>(dialog, b => b.Text.GetText() == "Done");
+            Assert.NotNull(done);
+            Click(dialog, done);
             Assert.Equal(new[] { 1 }, UserData.Instance.LootHandler.CurrentLoot.Select(l => l.ID));
             dialog.Hide(true);
             // Nothing the cards left running breaks the frames that follow (the loop is shared).
