@@ -320,9 +320,13 @@ class GameServer
             case "redeemcoupon":
                 return new JsonObject { ["okay"] = false, ["fail_message"] = "That code is not valid." };
             case "claimAutoCreditCoupons":
-                // The coupons are claimed once; they carry no loot here.
+            {
+                // The coupons are claimed once, each for the loot of one silver chest (type 1), drawn
+                // and kept as openGenericChest does; the call sends no gold rate, so a gold card holds none.
+                int coupons = Int(d, "autocredit_coupons_available");
                 d["autocredit_coupons_available"] = 0;
-                return new JsonObject { ["loot_details"] = new JsonArray() };
+                return new JsonObject { ["loot_details"] = OpenChests(coupons, 0) };
+            }
             case "submitnewsletteremail":
                 d["signed_up_for_newsletter"] = true;
                 d["newsletter_email"] = v["email"];
