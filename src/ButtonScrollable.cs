@@ -149,8 +149,8 @@ public class ButtonScrollable<T> : Drawable
         // In loop mode there is always a neighbour, so both buttons stay enabled.
         if (!shouldLoop)
         {
-            nextButton.Enabled = CurrentNode.Next != null;
-            prevButton.Enabled = CurrentNode.Previous != null;
+            nextButton.Enabled = CurrentNode != null && CurrentNode.Next != null;
+            prevButton.Enabled = CurrentNode != null && CurrentNode.Previous != null;
             nextButtonIcon.Greyscale = !nextButton.Enabled;
             prevButtonIcon.Greyscale = !prevButton.Enabled;
         }
@@ -195,7 +195,7 @@ public class ButtonScrollable<T> : Drawable
 
     void SetString()
     {
-        currentNodeText.SetText(NodeValueToString(CurrentNode.Value), textFont, "left");
+        currentNodeText.SetText(CurrentNode == null ? string.Empty : NodeValueToString(CurrentNode.Value), textFont, "left");
         // The text width changes with each value, so the layout is redone with the last size given
         // to Layout.
         Layout(lastWidth, lastHeight);
