@@ -82,7 +82,7 @@ namespace CrusadersGame.Abilities
 
 			foreach (string effectString in additionalEffectStrings)
 			{
-				Effect effect = new Effect(controller, this, def.EffectDef, activeCampaignData);
+				Effect effect = new Effect(controller, this, EffectDef.GetEffectDefFromString(effectString), activeCampaignData);
 				effect.Name = def.Name;
 				effect.Owner = abilityEffect.Owner;
 				effect.CheckRequirementsAndApply();
