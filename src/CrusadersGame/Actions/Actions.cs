@@ -70,8 +70,8 @@ namespace CrusadersGame.Actions
 				}
 				critParams["for_time"] = time;
 				
-				// Damage then chance go into the string, formatted with the current culture.
-				EffectDef ed = EffectDef.GetEffectDefFromString("monster_crit_hit_chance," + damageMult + "," + chance, critParams);
+				// Damage then chance go into the string, formatted with the invariant culture.
+				EffectDef ed = EffectDef.GetEffectDefFromString("monster_crit_hit_chance," + damageMult.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + chance.ToString(System.Globalization.CultureInfo.InvariantCulture), critParams);
 
 				Effect critEffect = new Effect(controller, sourceHero, ed, targetMonster);
 				critEffect.Owner = sourceHero;
