@@ -499,6 +499,7 @@ namespace CrusadersGame.ChatHandler
                 // serverID must be a known server, or the lookup throws.
                 ChatSettings.SocketServer       = servers[serverID].WebsocketAddress;
 
+                active                          = true;
                 ConnectAndValidate(Connected, () => { FinishChangeRoom(roomId, instanceId); } );
             }
             else
