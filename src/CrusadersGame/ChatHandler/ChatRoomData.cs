@@ -89,10 +89,10 @@ namespace CrusadersGame.ChatHandler {
 			chatMessage.Room=this;
 
 			// The history is emptied, not trimmed: with MAXMESSAGES 400 the list grows to 401, and
-			// the next add leaves only that new message.
+			// the next add leaves only the sticky messages and that new message.
 			if(Messages.Count > MAXMESSAGES)
 			{
-				Messages.Clear();
+				Messages.RemoveRange(stickyMessages, Messages.Count-stickyMessages);
             }
 
 			Messages.Add(chatMessage);
@@ -110,7 +110,7 @@ namespace CrusadersGame.ChatHandler {
 
 			if(Messages.Count > MAXMESSAGES)
 			{
-				Messages.Clear();
+				Messages.RemoveRange(stickyMessages, Messages.Count-stickyMessages);
 			}
 
 			Messages.Add(announcement);
