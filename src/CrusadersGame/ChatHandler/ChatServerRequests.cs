@@ -107,7 +107,8 @@ namespace CrusadersGame.ChatHandler {
 
 		public void Disconnect()
 		{
-			network.Deactivate();
+			if(network!=null)
+				network.Deactivate();
 		}
 
 		protected void SendPing()
