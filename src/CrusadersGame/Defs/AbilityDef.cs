@@ -187,7 +187,7 @@ namespace CrusadersGame.Defs {
 		{
 			Dictionary<string, object> saveData=new Dictionary<string, object>() {
 				{ "ability_id", ID },
-				{ "cooldown_remaining", 0 },
+				{ "cooldown_remaining", CooldownRemaining },
 				{ "use_count", UseCount }
 			};
 
