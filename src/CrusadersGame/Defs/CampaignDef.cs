@@ -48,9 +48,9 @@ namespace CrusadersGame.Defs
 		{
 			get
 			{
-				// Requires Requirements to be set. It stays null unless ReadData saw a
+				// Reads as false when Requirements is unset. It stays null unless ReadData saw a
 				// "requirements" key.
-				return this.Requirements.Any((Dictionary<string, object> r) => r.ContainsKey("condition") && SafeRead.GetString(r, "condition") == "event_active");
+				return this.Requirements != null && this.Requirements.Any((Dictionary<string, object> r) => r.ContainsKey("condition") && SafeRead.GetString(r, "condition") == "event_active");
 			}
 		}
 
