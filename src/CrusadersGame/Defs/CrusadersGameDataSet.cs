@@ -97,13 +97,15 @@ namespace CrusadersGame.Defs {
             // further down, only to set the temp ID counter.
             if (details.ContainsKey("effect_defines")) {
                 var defines = SafeRead.ListDictStrObj(details, "effect_defines");
-                var maxID = defines.Max(d => SafeRead.Int(d, "id"));
-                // The temp ID counter starts at the next multiple of 1000 at or above the largest
-                // incoming effect id, so IDs made at runtime sit above the loaded ones. For
-                // example, a max id of 2345 gives 2.345, which rounds up to 3, so the counter is
-                // 3000. A max of 3000 stays at 3000. Only this call's effect_defines are scanned,
-                // not effects loaded earlier.
-                EffectDef.NextAvailableTmpID = (int)Math.Ceiling(maxID / 1000.0) * 1000;
+                if (defines.Any()) {
+                    var maxID = defines.Max(d => SafeRead.Int(d, "id"));
+                    // The temp ID counter starts at the next multiple of 1000 at or above the largest
+                    // incoming effect id, so IDs made at runtime sit above the loaded ones. For
+                    // example, a max id of 2345 gives 2.345, which rounds up to 3, so the counter is
+                    // 3000. A max of 3000 stays at 3000. Only this call's effect_defines are scanned,
+                    // not effects loaded earlier.
+                    EffectDef.NextAvailableTmpID = (int)Math.Ceiling(maxID / 1000.0) * 1000;
+                }
             }
             if (details.ContainsKey("text_defines")) {
                 var defines = SafeRead.ListDictStrObj(details, "text_defines");
