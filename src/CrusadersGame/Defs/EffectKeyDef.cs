@@ -561,23 +561,23 @@ namespace CrusadersGame.Defs
                     string currentParamStr = splitEffectString[j];
 
                     // A token equal to the leveling placeholder is not parsed. A zero of the
-                    // parameter's type is stored under the parameter's name, and the suffixed name
-                    // is returned as LevelReplacementParamName.
+                    // parameter's type is stored under the suffixed parameter name, which is also
+                    // returned as LevelReplacementParamName.
                     if (param.IsList == false && currentParamStr == levelingParamReplacementKey)
                     {
                         levelParameterName = param.Name + keySuffix;
 
                         if (param.Type == ParamType.Double)
                         {
-                            data[param.Name] = (double)0;
+                            data[levelParameterName] = (double)0;
                         }
                         else if (param.Type == ParamType.Int)
                         {
-                            data[param.Name] = (int)0;
+                            data[levelParameterName] = (int)0;
                         }
                         else if (param.Type == ParamType.String)
                         {
-                            data[param.Name] = (string)"0";
+                            data[levelParameterName] = (string)"0";
                         }
                     }
                     else if (param.Name == "amount" && param.IsList == false && param.Type == ParamType.Double)
