@@ -59,6 +59,7 @@ namespace CrusadersGame.Defs
 	        Slots = new List<FormationSlotDef>();
 	        FarthestSlotX = -1;
 	        ColumnXPositions = new Dictionary<int, int>();
+	        ColumnYEdges = new Dictionary<int, Pair<int,int>>();
 	        if (details.ContainsKey("name"))
 			{
 		        Name = SafeRead.GetString(details, "name");
