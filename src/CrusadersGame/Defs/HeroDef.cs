@@ -377,7 +377,7 @@ namespace CrusadersGame.Defs
                 CardDuration = 0,
                 CardRarity = Rarity.Epic,
                 ChestCardType = CardType.Hero,
-                CardHeroID = 0,
+                CardHeroID = this.ID,
                 CardLootAction = string.Empty,
                 CardShininess = Shininess.Bronze,
             };
