@@ -73,6 +73,8 @@ namespace CrusadersGame.Defs
         public string GetRequirementsString()
         {
             string requirementString = string.Empty;
+            if (Requirements == null)
+                return requirementString;
             foreach (var requirement in Requirements)
             {
                 if (requirement.ContainsKey("type"))
@@ -100,6 +102,8 @@ namespace CrusadersGame.Defs
         public bool RequirementsSatisfied()
         {
             bool reqsSatisfied = true;
+            if (Requirements == null)
+                return reqsSatisfied;
             foreach (var requirement in Requirements)
             {
                 if (requirement.ContainsKey("type"))
