@@ -34,7 +34,7 @@ namespace CrusadersGame.Defs
 
         public StackDisplayNotificationDef(StackDisplayNotificationType type = StackDisplayNotificationType.Event, int backgroundGraphicID = -1, int iconID = -1, string desc = "", int Count = 0, bool duringEvents = true)
         {
-            SetData(type, backgroundGraphicID, iconID, desc, count, duringEvents);
+            SetData(type, backgroundGraphicID, iconID, desc, Count, duringEvents);
         }
 
         /// <summary>
@@ -66,6 +66,7 @@ namespace CrusadersGame.Defs
             Description = desc.Replace("$(nl)", "\n");
             DuringEvents = duringEvents;
             Dismissed = false;
+            this.Count = Count;
         }
 
         public bool Dismissed
