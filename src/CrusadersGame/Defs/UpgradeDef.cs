@@ -356,7 +356,7 @@ namespace CrusadersGame.Defs
         /// </summary>
         private UpgradeType GetTypeFromEffectDef(EffectDef def)
         {
-            switch (def.BaseEffectKeyParams.OriginalEffectKey)
+            switch (def.BaseEffectKeyParams != null ? def.BaseEffectKeyParams.OriginalEffectKey : null)
             {
                 case "hero_dps_multiplier_mult":
                     // The DPS multiplier counts as SelfDPS when it targets the owner or has no
