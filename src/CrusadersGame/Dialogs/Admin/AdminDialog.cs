@@ -591,17 +591,20 @@ namespace CrusadersGame.Dialogs.Admin
 
             // Without current rules the monster text is not set, so it keeps whatever an earlier
             // Show wrote.
-            if (controller.CurrentRules != null)
+            if (controller != null && controller.CurrentRules != null)
             {
                 debugMonsterHealth.SetText(Utils.FormatBigNumber(controller.ActiveCampaignData.CurrentArea.Health, true) + " MHealth\n"
             + Utils.FormatBigNumber(controller.Area.AreaLevel.ComputeMonsterAttackDPS(null, controller.CurrentRules.MonsterLevelOffsets.Damage), true) + " DPS", "Tiamat14", "Center", 1);
             }
 
-            double actualGoldPerUpdate = controller.ActiveCampaignData.AdminGoldRatePerMinute();
+            if (controller != null)
+            {
+                double actualGoldPerUpdate = controller.ActiveCampaignData.AdminGoldRatePerMinute();
 
-            // The first figure is multiplied by 60 before formatting; the second is printed as
-            // returned.
-            debugIdleGold.SetText("Idle Gold Rate " + Utils.FormatBigNumber(controller.ActiveCampaignData.CalculateIdleGoldRate(1, true) * 60, true) + " Actual " + Utils.FormatBigNumber(actualGoldPerUpdate, true) + " ", "Tiamat14", "Center", 1f);
+                // The first figure is multiplied by 60 before formatting; the second is printed as
+                // returned.
+                debugIdleGold.SetText("Idle Gold Rate " + Utils.FormatBigNumber(controller.ActiveCampaignData.CalculateIdleGoldRate(1, true) * 60, true) + " Actual " + Utils.FormatBigNumber(actualGoldPerUpdate, true) + " ", "Tiamat14", "Center", 1f);
+            }
 
             Active = true;
 
