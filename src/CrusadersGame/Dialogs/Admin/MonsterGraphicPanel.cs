@@ -410,9 +410,12 @@ namespace CrusadersGame.Dialogs.Admin
             
             graphic.X = width / 2 + 25;
             graphic.Y = height - 20;
-            // walkParticles is used here, so AddWalkParticles must have run before Layout.
-            walkParticles.X = graphic.X;
-            walkParticles.Y = graphic.Y;
+            // walkParticles exists only once AddWalkParticles has run.
+            if (walkParticles != null)
+            {
+                walkParticles.X = graphic.X;
+                walkParticles.Y = graphic.Y;
+            }
 
             attackParams.X = 7;
             attackParams.Y = 5;
