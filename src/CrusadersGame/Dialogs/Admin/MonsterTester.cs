@@ -223,6 +223,7 @@ namespace CrusadersGame.Dialogs.Admin
 
       // Remove the UI
       MouseUpdater.Instance.MouseMove -= this.OnMouseMove;
+      controller.Area.DisableClickAttack = false;
       // These detachments must mirror the subscriptions in Init, or the handlers keep firing after
       // close.
       background.Events.MouseDown -= this.DragMouseDown;
