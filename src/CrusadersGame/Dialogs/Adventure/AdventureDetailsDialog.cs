@@ -29,6 +29,7 @@ namespace CrusadersGame.Dialogs.Adventure
     public AdventureDetailsDialog(Drawable parentClip) : base(parentClip)
     {
       background = new GenericDialogBackground("Adventure Details", FixedWidth, FixedHeight, OnCloseButtonClicked);
+      addChild(background);
       addChild(detailsPanel);
 
       // Set up console buttons
