@@ -272,15 +272,23 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
     public IGamepadElement GetDefaultGamepadElement()
     {
       // Looked up by Def because null defs have no box. Returns null if no box matches.
+      if (this.currentSelectedDeity < 0 || this.currentSelectedDeity >= selectableDefs.Count)
+        return null;
       return this.selectableDeitys.Find(d => d.Def == selectableDefs[this.currentSelectedDeity]);
     }
 
     void ShiftSelected(int shift)
     {
       // Clamped to the list ends, with no wrap-around. At index 0, a shift of -1 stays at 0.
-      this.currentSelectedDeity += shift;
+      int next = this.currentSelectedDeity + shift;
+      while (next >= 0 && next < this.selectableDefs.Count && this.selectableDefs[next] == null)
+        next += shift;
+      if (next >= 0 && next < this.selectableDefs.Count)
+        this.currentSelectedDeity = next;
       this.currentSelectedDeity = Math.Max(0, currentSelectedDeity);
       this.currentSelectedDeity = Math.Min(this.currentSelectedDeity, this.selectableDefs.Count - 1);
+      if (this.selectableDefs[this.currentSelectedDeity] == null)
+        return;
 
       DeitySelected(this.selectableDefs[this.currentSelectedDeity]);
       GamepadManager.Instance.SelectElement(this.selectableDeitys.Find(d => d.Def == selectableDefs[this.currentSelectedDeity]));
