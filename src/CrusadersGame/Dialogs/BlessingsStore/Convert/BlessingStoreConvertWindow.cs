@@ -139,7 +139,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
       else
       {
         secondaryText = string.Empty;
-        canConvert = eventCurrency.CurrentAmount > 0;
+        canConvert = false;
       }
 
       // The countdown goes in the note's main line and the restriction reason in its secondary
