@@ -219,6 +219,8 @@ namespace CrusadersGame.Dialogs {
             }
             if (a.ID > b.ID) {
                 num--;
+            } else if (a.ID < b.ID) {
+                num++;
             }
             return num;
         }

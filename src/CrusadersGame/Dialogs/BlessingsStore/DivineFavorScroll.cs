@@ -122,9 +122,9 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 
 			scrollWindow.Clear();
 			selectedDef = selected;
-			SetButtons();
 
 			defs.Sort(SortCurrencyDefs);
+			SetButtons();
 			defs.ForEach(def => scrollWindow.AddItem(def, ResetCurrencyBox.BoxWidth + 5, ResetCurrencyBox.BoxHeight));
 
 			if (GameSettings.IsConsole)
@@ -166,6 +166,10 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			if (a.ID > b.ID)
 			{
 				result--;
+			}
+			else if (a.ID < b.ID)
+			{
+				result++;
 			}
 
 			return result;
@@ -259,13 +263,13 @@ namespace CrusadersGame.Dialogs.BlessingsStore
 			// Math.Abs keeps the mirror from flipping back on repeated layouts. A mirrored graphic
 			// extends left of its X, so X is set to the right edge of the centred area: (W - M)/2
 			// + M = (W + M)/2.
-			rightButtonIcon.ScaleX = -1 * Math.Abs(rightButtonIcon.ScaleX);
-			rightButtonIcon.X = rightButton.X + (rightButton.Width + rightButtonIcon.MaxWidth) / 2 + 1;
-			rightButtonIcon.Y = rightButton.Y + (rightButton.Height - rightButtonIcon.MaxHeight) / 2;
-
 			rightButton.SetWidth(30);
 			rightButton.SetHeight(ResetCurrencyBox.BoxHeight);
 			rightButton.X = width - 30;
+
+			rightButtonIcon.ScaleX = -1 * Math.Abs(rightButtonIcon.ScaleX);
+			rightButtonIcon.X = rightButton.X + (rightButton.Width + rightButtonIcon.MaxWidth) / 2 + 1;
+			rightButtonIcon.Y = rightButton.Y + (rightButton.Height - rightButtonIcon.MaxHeight) / 2;
 
 			scrollWindow.X = leftButton.X + leftButton.Width + 5;
 			scrollWindow.Y = 2;
