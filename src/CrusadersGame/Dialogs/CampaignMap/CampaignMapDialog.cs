@@ -190,6 +190,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 
 			this.parentClip.addChild(this);
 
+			this.close.OnClick -= this.CloseClicked;
 			this.close.OnClick += this.CloseClicked;
 			IsOpen = true;
 
