@@ -79,7 +79,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
             CampaignSelectorItem returnValue = itemPool.GetNextObject();
             returnValue.Init(data, scrollItemIndent, ItemSelected, SetButtonStates);
             returnValue.Selected = data == selectedDef;
-            returnValue.SetState(returnValue.Selected && enabled);
+            returnValue.SetState(!returnValue.Selected && enabled);
             activeItems.Add(returnValue);
             return returnValue;
         }
