@@ -629,11 +629,12 @@ namespace CrusadersGame.Dialogs.CampaignSelect
             // Centred vertically in the space between the bottom of the panels and CurrentHeight.
             this.startButton.Y = bottomHeight + (CurrentHeight - bottomHeight - this.ButtonHeight) / 2.0f;
             // In top-bar mode, if the button ends within 2 * padding (20 px) of the bottom, the
-            // panel grows by the overflow and the layout runs again with the new height, which
-            // re-checks this condition.
+            // panel grows by twice the overflow, rounded up, since the centred button moves down by
+            // half the growth, and the layout runs again with the new height, which re-checks this
+            // condition.
             if (fromTopBar && this.startButton.Y + this.ButtonHeight > this.CurrentHeight - 2.0f * this.padding)
             {
-                this.CurrentHeight += (int)(this.startButton.Y + this.ButtonHeight - (this.CurrentHeight - 2.0f * this.padding));
+                this.CurrentHeight += (int)Math.Ceiling(2.0f * (this.startButton.Y + this.ButtonHeight - (this.CurrentHeight - 2.0f * this.padding)));
                 this.background.Height = this.CurrentHeight;
                 this.Layout(this.CurrentWidth, this.CurrentHeight);
             }
