@@ -114,10 +114,10 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
 		public void ShiftSelectedHero(int i)
 		{
-			// The target index is clamped to 0 to (active boxes - 1). For example, index 3 with i
+			// The target index is clamped to 0 to (heroes - 1). For example, index 3 with i
 			// = -1 gives 2. A hero missing from the list has index -1, so +1 lands on index 0. It
 			// only notifies; selectedHero changes on the next Init.
-			var newIndex = Mathf.Max(0, Mathf.Min(activeCharacterBoxes.Count - 1, heroes.IndexOf(selectedHero) + i));
+			var newIndex = Mathf.Max(0, Mathf.Min(heroes.Count - 1, heroes.IndexOf(selectedHero) + i));
 
 			if (heroes.IndexOf(selectedHero) != newIndex)
 			{
