@@ -55,8 +55,8 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             title.X = titleBG.X + (titleBG.Width - title.TextWidth) / 2f;
             title.Y = titleBG.Y + (titleBG.Height - title.TextHeight) / 2f;
             description.TextAreaWidth = width - 2 * padding;
-            // With height 155 and padding 10: 155 - (10 + 30 - 20) = 135.
-            int descriptionHeight = (int)(height - (titleBG.Y + titleBG.Height - 2 * padding));
+            // With height 155 and padding 10: 155 - (10 + 30 + 20) = 95.
+            int descriptionHeight = (int)(height - (titleBG.Y + titleBG.Height + 2 * padding));
             description.SetText(description.GetText(), descriptionHeight, descriptionFonts, description.GetAlignment());
             description.X = padding;
             description.Y = titleBG.Y + titleBG.Height + padding;
