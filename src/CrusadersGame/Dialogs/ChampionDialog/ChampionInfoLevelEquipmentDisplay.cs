@@ -146,9 +146,9 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             for (int i = 0; i < userContracts.Count(); i++)
             {
                 blacksmithItems[i].Init(controller, userContracts[i]);
-                // A button disabled for missing equipment stays disabled. An enabled one turns off
-                // when the user holds none of that contract.
-                if (blacksmithItems[i].Enabled)
+                // A button disabled for missing equipment stays disabled. Otherwise it is enabled
+                // only while the user holds some of that contract.
+                if (hero.Loot.Count >= 6)
                 {
                     blacksmithItems[i].Enabled = blacksmithItems[i].BuffDef.InventoryAmount > 0 ? true : false;
                 }
