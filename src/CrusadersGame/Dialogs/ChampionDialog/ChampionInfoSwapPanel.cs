@@ -136,11 +136,8 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             if (OnHeroSelected != null)
                 OnHeroSelected(hero);
 
-            // These flags change even when a check below returns early. An early return also skips
-            // both seat events.
-            seatedHero.InSeat = false;
-            hero.InSeat = true;
-
+            // The seat flags change only once the swap goes ahead. An early return skips both
+            // seat events.
             if (!seatedHero.Benched)
             {
                 FormationSlot slot = controller.Formation.Slots[seatedHero.SlotID];
@@ -155,6 +152,9 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
                 if (!controller.Formation.CheckMatchingTags(seatedHero, hero))
                     return;
+
+                seatedHero.InSeat = false;
+                hero.InSeat = true;
 
                 // The slot is cleared and the old hero benched before the new hero is placed. If
                 // the new hero cannot be placed, the slot stays empty.
@@ -174,6 +174,11 @@ namespace CrusadersGame.Dialogs.ChampionDialog
                 }
 
                 controller.ActiveCampaignData.DisplayValuesUpdated();
+            }
+            else
+            {
+                seatedHero.InSeat = false;
+                hero.InSeat = true;
             }
 
             //Hero has been cleared out of his seat
