@@ -101,7 +101,7 @@ namespace CrusadersGame.Dialogs
             }
             contentTextList.Clear();
 
-            // Text is split into drawables of about 10000 characters. Pieces after the first end
+            // Text is split into drawables of about 10000 characters. Pieces before the last end
             // at their last line break and start skips that break, so no line is split across two
             // drawables.
             int mod = tempString.Length / 10000;
@@ -111,17 +111,23 @@ namespace CrusadersGame.Dialogs
             for (int j = 0; j <= mod; j++)
             {
                 stringLength = j == mod ? (tempString.Length - start) : 10000;
-                if (j > 0)
+                int skip = 0;
+                if (j < mod)
                 {
                     var subString = tempString.Substring(start, stringLength);
-                    stringLength = subString.LastIndexOf('\n');
+                    int breakIndex = subString.LastIndexOf('\n');
+                    if (breakIndex >= 0)
+                    {
+                        stringLength = breakIndex;
+                        skip = 1;
+                    }
                 }
                 var drawable = new Drawable();
                 addChild(drawable);
                 drawable.TextAreaWidth = (width - paddingX);
                 drawable.SetText(tempString.Substring(start, stringLength), UISettings.LargeChangeLogFont || GameSettings.IsConsole ? "Verdana16" : "Verdana11", "left");
                 contentTextList.Add(drawable);
-                start += stringLength + 1;
+                start += stringLength + skip;
             }
         }
 
