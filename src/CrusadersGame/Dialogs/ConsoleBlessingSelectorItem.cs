@@ -78,7 +78,7 @@ namespace CrusadersGame.Dialogs {
 
         public bool OnGamepadSelectionChanged(bool wasSelected) {
             if (wasSelected) {
-                base.addChild(this.background);
+                base.addChildAt(this.background, 0);
                 this.nameText.Tint = Color.red;
                 this.amountText.Tint = Color.red;
                 return true;
