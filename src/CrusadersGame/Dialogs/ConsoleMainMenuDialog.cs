@@ -141,8 +141,10 @@ namespace CrusadersGame.Dialogs {
 
             versionNumber.SetText("v0." + GameSettings.MobileClientVersion, "Verdana9");
 
-            newsPanel.Init(controller.UserData);
-            settingsPanel.Init(controller.ActiveCampaignData);
+            if (controller != null) {
+                newsPanel.Init(controller.UserData);
+                settingsPanel.Init(controller.ActiveCampaignData);
+            }
 
             showPanel.addChild(newsPanel);
 
