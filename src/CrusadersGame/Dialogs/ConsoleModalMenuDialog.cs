@@ -94,6 +94,8 @@ internal class ConsoleModalMenuDialog : Dialog
 		// re-inits it here to refresh its data.
 		if(mode == currentMode)
 		{
+			contentPanel.RemoveAllChildren();
+			contentPanel.addChild(panels[mode]);
 			panels[mode].Init(controller);
 		}
 		
