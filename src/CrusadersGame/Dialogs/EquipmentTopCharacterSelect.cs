@@ -201,6 +201,8 @@ namespace CrusadersGame.Dialogs
         {
             // Wraps around: shifting -1 from index 0 picks the last box. This needs at least one
             // active box.
+            int current = activeCharacterBoxes.FindIndex(b => b.Hero == selectedHero);
+            if (current >= 0) characterSelectedIndex = current;
             HeroClicked(activeCharacterBoxes[(characterSelectedIndex + shift + activeCharacterBoxes.Count) % activeCharacterBoxes.Count]);
         }
 
