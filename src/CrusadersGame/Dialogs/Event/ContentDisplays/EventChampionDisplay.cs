@@ -8,6 +8,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
     public class EventChampionDisplay : EventContentDisplay
     {
         private Dictionary<int, int> silhouettes;
+        private HeroDef silhouetteHero;
 
         /// <summary>
         /// Box 0 is the large hero box, boxes 1 to 6 are gear slots indexed by loot SlotID, and box
@@ -39,10 +40,11 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 gear[item.SlotID] = item;
             }
 
-            // Silhouettes are built on the first Init only and reused by later calls.
-            if (silhouettes == null)
+            // Silhouettes are built on the first Init and rebuilt only when the featured hero changes.
+            if (silhouettes == null || silhouetteHero != hero)
             {
                 silhouettes = new Dictionary<int, int>();
+                silhouetteHero = hero;
                 List<LootDef> lootDefList = CrusadersGameDataSet.Instance.LootDefines;
                 for (int i = 0; i < lootDefList.Count; i++)
                 {
