@@ -19,6 +19,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
         private ToolTipData toolTipData;
         private readonly ColoredGameToolTip coloredGameToolTip = new ColoredGameToolTip();
         private bool listenersAdded;
+        private bool chestIconRemoved;
         bool showingTooltip;
 
         public EventChestEquipmentDisplay() : base(Context.EquipmentAndChest)
@@ -57,6 +58,11 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 toolTipData.BuildFromDescription(specialEvent.ShopDesc);
                 // The flag keeps the hover handlers from being added twice when Init runs again;
                 // they are removed when an event has no chests.
+                if (chestIconRemoved)
+                {
+                    addChild(chestIcon);
+                    chestIconRemoved = false;
+                }
                 if (!listenersAdded)
                 {
                     chestIcon.Events.MouseEnter += ShowToolTip;
@@ -68,9 +74,16 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             {
                 if (listenersAdded)
                 {
+                    if (showingTooltip)
+                        HideToolTip(chestIcon);
                     chestIcon.Events.MouseEnter -= ShowToolTip;
                     chestIcon.Events.MouseExit -= HideToolTip;
                     listenersAdded = false;
+                }
+                if (!chestIconRemoved)
+                {
+                    removeChild(chestIcon);
+                    chestIconRemoved = true;
                 }
             }
         }
