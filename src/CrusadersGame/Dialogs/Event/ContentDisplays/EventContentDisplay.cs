@@ -198,15 +198,15 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
         }
 
         /// <summary>
-        /// Returns (complete, total); total counts every created box, attached or not.
+        /// Returns (complete, total); total counts only the attached boxes.
         /// </summary>
         public UnityGameEngine.Utilities.Pair<int, int> CheckBoxesForCompletion()
         {
-            int total = boxes.Count;
+            int total = activeBoxes;
             int complete = 0;
-            foreach (EventContentIconBox box in boxes)
+            for (int i = 0; i < activeBoxes; i++)
             {
-                if (box.IsComplete)
+                if (boxes[i].IsComplete)
                     complete++;
             }
             return new UnityGameEngine.Utilities.Pair<int, int>(complete, total);
