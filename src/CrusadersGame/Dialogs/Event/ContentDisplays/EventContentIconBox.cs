@@ -131,6 +131,8 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             addChild(icon);
             if (isComplete)
                 addChild(checkmark);
+            else
+                removeChild(checkmark);
 
             SpecialEventHandler specEvent = CrusadersGame.User.UserData.Instance.SpecialEvents.GetActiveEvent();
 
@@ -169,6 +171,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             // A null achievement leaves the slot empty.
             if (def == null)
             {
+                removeChild(checkmark);
                 EmptyBox();
                 return;
             }
@@ -179,6 +182,8 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             addChild(icon);
             if (isComplete)
                 addChild(checkmark);
+            else
+                removeChild(checkmark);
 
             // Baseline for RefreshTooltip, which rebuilds the text only when the value changes.
             previousAchieveAmount = CrusadersGame.User.UserData.Instance.AchievementHandler.GetUserAchievementValue(def.ID);
@@ -206,6 +211,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 removeChild(tokenIcon);
                 removeChild(tokenCount);
                 removeChild(gradient);
+                removeChild(checkmark);
                 EmptyBox();
                 return;
             }
@@ -216,6 +222,8 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             addChild(icon);
             if (isComplete)
                 addChild(checkmark);
+            else
+                removeChild(checkmark);
 
             // The strip is a third of the icon height less 3px; e.g. icon 64 gives 21 - 3 = 18px,
             // shading between 60% black and clear.
@@ -304,6 +312,7 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
                 }
 
                 gradient.RemoveFromParent();
+                removeChild(checkmark);
                 toolTipData = new ToolTipData(CrusadersGame.User.UserData.Instance.ActiveCampaignData.GameController);
                 toolTipData.BuildFromDescription("Gear up " + heroName + " by opening event chests!");
                 return;
