@@ -54,20 +54,21 @@ namespace CrusadersGame.Dialogs.Event.ContentDisplays
             if (context == Context.Specialization)
             {
                 count = specialEvent.Specializations.Count;
-                // Indexes 0 and 1 are read before count is checked, so the chosen list must hold
-                // at least two entries or Init throws.
-                titleStrings.Add(specialEvent.Specializations[0].SpecializationName);
-                titleStrings.Add(specialEvent.Specializations[1].SpecializationName);
-                descStrings.Add(specialEvent.Specializations[0].SpecializationDescription);
-                descStrings.Add(specialEvent.Specializations[1].SpecializationDescription);
+                // A list shorter than two entries leaves the missing slots blank.
+                for (int i = 0; i < 2; ++i)
+                {
+                    titleStrings.Add(i < count ? specialEvent.Specializations[i].SpecializationName : string.Empty);
+                    descStrings.Add(i < count ? specialEvent.Specializations[i].SpecializationDescription : string.Empty);
+                }
             }
             else
             {
                 count = specialEvent.Upgrades.Count;
-                titleStrings.Add(specialEvent.Upgrades[0].Name);
-                titleStrings.Add(specialEvent.Upgrades[1].Name);
-                descStrings.Add(specialEvent.Upgrades[0].Description);
-                descStrings.Add(specialEvent.Upgrades[1].Description);
+                for (int i = 0; i < 2; ++i)
+                {
+                    titleStrings.Add(i < count ? specialEvent.Upgrades[i].Name : string.Empty);
+                    descStrings.Add(i < count ? specialEvent.Upgrades[i].Description : string.Empty);
+                }
             }
 
 			RemoveAllBoxes();
