@@ -48,7 +48,7 @@ namespace CrusadersGame.Dialogs.Event
                 removeChild(fill);
             else
             {
-                addChildAt(fill, getChildIndex(text) - 1);
+                addChildAt(fill, getChildIndex(background) + 1);
 
                 //MIN 3% width for visibility purposes:
                 fill.Width = (int) ((FixedWidth - 6) * System.Math.Max(0.03f, fillPercent));
