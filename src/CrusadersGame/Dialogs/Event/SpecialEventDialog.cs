@@ -140,6 +140,7 @@ namespace CrusadersGame.Dialogs.Event
 			tabs[1].SetActive(false);
 
 			// Show always opens on the summary panel; only one panel is attached at a time.
+			selectedTab = 0;
 			removeChild(championPanel);
 			addChild(summaryPanel);
 
@@ -289,7 +290,7 @@ namespace CrusadersGame.Dialogs.Event
 		#region Default Gamepad Element 
 		public override IGamepadElement GetDefaultGamepadElement()
 		{
-			// selectedTab is only changed by the bumper handling below.
+			// selectedTab is changed by the bumper handling below and reset to 0 by Show.
 			switch (selectedTab)
 			{
 				case 0:
