@@ -48,7 +48,7 @@ namespace CrusadersGame.Dialogs
         protected DescriptionType type;
         
         public float BoxHeight { 
-            get { return Height; }
+            get { return boxHeight; }
         }
 
         public enum DescriptionType { 
