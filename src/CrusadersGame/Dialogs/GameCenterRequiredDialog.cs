@@ -23,6 +23,8 @@ namespace CrusadersGame.Dialogs
 			addChild (background);
 			addChild (titleText);
 			addChild (descText);
+			addChild (allowButton);
+			addChild (closeButton);
 
 			allowButton.OnClick = ClickedAllow;
 			closeButton.OnClick = ClickedClose;
@@ -46,6 +48,7 @@ namespace CrusadersGame.Dialogs
 
 		private void ClickedClose ()
 		{
+			Close ();
 		}
 
 		private void Close ()
@@ -102,7 +105,7 @@ namespace CrusadersGame.Dialogs
 
 			Rect allowButtonBounds = allowButton.GetBounds ();
 			allowButton.X = ((width - allowButtonBounds.width) / 2.0f) - allowButtonBounds.xMin;
-			allowButton.Y = -allowButtonBounds.yMax - 10.0f;
+			allowButton.Y = height - allowButtonBounds.yMax - 10.0f;
 
 			descText.X = 25.0f;
 			descText.Y = 85.0f;
