@@ -32,6 +32,7 @@ namespace CrusadersGame.Dialogs
 
 		// Timer for auto dismiss
 		private SimpleTimer dismissTimer = new SimpleTimer();
+		private int showCount = 0;
 
 		// Helpful integer values.
 		private int iconSize = 64;
@@ -68,6 +69,7 @@ namespace CrusadersGame.Dialogs
 		/// </summary>
 		private void ClickedCancel()
 		{
+			showCount++;
 			if (OnCancel != null) OnCancel();
 
 			Hide(false);
@@ -75,6 +77,7 @@ namespace CrusadersGame.Dialogs
 
 		private void ClickedConfirm()
 		{ 
+			showCount++;
 			if (OnAccept != null) OnAccept();
 
 			Hide(false);
@@ -97,6 +100,7 @@ namespace CrusadersGame.Dialogs
 						 float? autoConfirmTime = null)
 		{
 			// Set the callbacks.
+			int thisShow = ++showCount;
 			OnAccept = confirmCallback;
 			OnCancel = cancelCallback;
 
@@ -174,7 +178,7 @@ namespace CrusadersGame.Dialogs
 			{
 				// When the timer fires it takes the confirm path, so OnAccept runs and the dialog
 				// hides.
-				dismissTimer.Start((float)autoConfirmTime, ClickedConfirm);
+				dismissTimer.Start((float)autoConfirmTime, () => { if (thisShow == showCount) ClickedConfirm(); });
 			}
 		}
 
