@@ -135,8 +135,10 @@ namespace CrusadersGame.Dialogs.HeroDialog
         {
             Hide(); 
 
-            seatedHero.InSeat = false;
-            swapSeat.Hero.InSeat = true;
+            if (seatedHero.Benched) {
+                seatedHero.InSeat = false;
+                swapSeat.Hero.InSeat = true;
+            }
 
             // When the seated hero is benched, no slot is changed. Only the seat events below
             // fire.
@@ -156,6 +158,9 @@ namespace CrusadersGame.Dialogs.HeroDialog
                 {
                     return;
                 }
+
+                seatedHero.InSeat = false;
+                swapSeat.Hero.InSeat = true;
 
                 // The slot is emptied and the old hero benched before the new hero is placed. If
                 // placement is refused, the slot stays empty.
