@@ -180,9 +180,9 @@ namespace CrusadersGame.Dialogs.HeroDialog
             }
             else
             {
+                addChildAt(background, 0);
                 addChild(equipmentName);
                 addChild(equipmentDescription);
-                addChild(background);
             }            
 
             if (lootDef == null)
