@@ -104,15 +104,14 @@ namespace CrusadersGame.Dialogs.HeroDialog
 		}
 
 		/// <summary>
-		/// The label uses levelAmount, but the enabled check always uses the cost of levelUpAmount
-		/// levels.
+		/// The label and the enabled check both use the cost of levelAmount levels.
 		/// </summary>
 		void SetlevelUpButtonText(int levelAmount, double gold)
 		{
 			if (hero == null)
 				return;
 
-			var futureCost = hero.FutureLevelCost(levelUpAmount);
+			var futureCost = hero.FutureLevelCost(levelAmount);
 
 			string levelUpTextString = "Lvl";
 
