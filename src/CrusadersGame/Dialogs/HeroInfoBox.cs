@@ -180,9 +180,10 @@ namespace CrusadersGame.Dialogs
 
         public void InitEmpty(Hero heroBySeat)
         {
-             addChild(background);
+             removeChild(innerContainer);
             
-             innerContainer.removeChild(highlightOutline);
+             highlightOutline.Y = background.Y;
+             addChild(highlightOutline);
         }
 
         public void ReshowChildren()
@@ -235,7 +236,7 @@ namespace CrusadersGame.Dialogs
             // Only owned heroes count, so swapping needs at least one other owned hero in the same
             // seat.
             heroes.RemoveAll((h) => { return h.Owned == false; });
-            swapButton.Enabled = heroes.Count > 1;
+            swapButton.Enabled = heroes.Count > 1 && swapPanel != null;
 
             equipmentDisplay.Init(hero, controller, detailsDisplay);
             formationBuffs.Init(hero, controller.Formation.Slots);
@@ -252,7 +253,7 @@ namespace CrusadersGame.Dialogs
 
             Layout();
 
-            innerContainer.removeChild(highlightOutline);
+            removeChild(highlightOutline);
         }
 
         private void HealthChanged(ActiveCampaignData e, Hero data)
