@@ -171,6 +171,11 @@ namespace CrusadersGame.Dialogs
 
 			this.parentClip.addChild(this);
 			this.Active = true;
+			if (this.controller != null)
+			{
+				this.controller.ActiveCampaignData.EventDispatcher.SeatChanged -= SeatSwapped;
+				this.controller.ActiveCampaignData.EventDispatcher.SeatChanged += SeatSwapped;
+			}
 
 			// Pop in
 			this.PopIn(x, y);
@@ -248,6 +253,11 @@ namespace CrusadersGame.Dialogs
 			}
 
 			this.hiding = true;
+
+			if (this.controller != null)
+			{
+				this.controller.ActiveCampaignData.EventDispatcher.SeatChanged -= SeatSwapped;
+			}
 
 			if (GameSettings.IsConsole)
 			{

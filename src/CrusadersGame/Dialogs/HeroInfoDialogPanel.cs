@@ -179,6 +179,11 @@ namespace CrusadersGame.Dialogs
 			Layout();
 			parentClip.addChild(this);
 			Active = true;
+			if (controller != null)
+			{
+				controller.ActiveCampaignData.EventDispatcher.SeatChanged -= SeatChanged;
+				controller.ActiveCampaignData.EventDispatcher.SeatChanged += SeatChanged;
+			}
 			PopIn (x, y);
 
 			SoundPlayer.Instance.PlaySound(66, 0.5f, true);
@@ -203,6 +208,11 @@ namespace CrusadersGame.Dialogs
 			}
 			
 			hiding = true;
+
+			if (controller != null)
+			{
+				controller.ActiveCampaignData.EventDispatcher.SeatChanged -= SeatChanged;
+			}
 			
 			if (GameSettings.IsConsole)
 			{
