@@ -105,6 +105,7 @@ namespace CrusadersGame.Dialogs
           addChild(d);
           d.MouseEnabled = false;
           positiveBuffBubbles.Add(d);
+          width = d.Width;
           height += d.Height;
         }
         else
@@ -119,6 +120,7 @@ namespace CrusadersGame.Dialogs
           addChild(d);
           d.MouseEnabled = false;
           negativeBuffBubbles.Add(d);
+          width = d.Width;
           height += d.Height; 
         }
       }
