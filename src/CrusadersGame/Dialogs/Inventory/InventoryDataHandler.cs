@@ -110,14 +110,17 @@ namespace CrusadersGame.Dialogs.Inventory
         }
 
         /// <summary>
-        /// Only an existing gem entry is updated. If none is in the list, nothing is added.
+        /// An existing gem entry is updated. If none is in the list and gems are held, one is added at the top.
         /// </summary>
         private void RedRubiesUpdated(UserData e)
         {
+            var inventoryContainsGem = false;
+
             for (int i = 0; i < inventory.Count; ++i)
             {
                 if (inventory[i].Type == InventoryItemData.ItemType.Gem)
                 {
+                    inventoryContainsGem = true;
                     var updatedInventoryItem = inventory[i];
                     updatedInventoryItem.Amount = e.RedRubies;
                     inventory[i] = updatedInventoryItem;
@@ -131,6 +134,11 @@ namespace CrusadersGame.Dialogs.Inventory
 
                     break;
                 }
+            }
+
+            if (!inventoryContainsGem && e.RedRubies > 0)
+            {
+                inventory.Insert(0, new InventoryItemData(InventoryItemData.ItemType.Gem, null, e.RedRubies, 0));
             }
 
             writeInventoryJSON();
