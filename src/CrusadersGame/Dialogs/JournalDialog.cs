@@ -46,6 +46,7 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         private const int itemsPerPage = 50;
         private bool waitingForResponse;
+        private int historyRequestGeneration;
 
         // Cinematic History Tab
         private List<PlayHistoryDef> cinematicPlayHistoryDefs = new List<PlayHistoryDef>();
@@ -120,8 +121,8 @@ namespace CrusadersGame.Dialogs
                 var reversedDefs = new List<PlayHistoryDef>(HistoryDefs);
                 reversedDefs.Reverse();
                 playhistoryList.SetPlayHistory(reversedDefs, true);
-                // A full page (50 > 49) means more entries may exist.
-                shouldSendMoreRequests = reversedDefs.Count > (itemsPerPage - 1);
+                // No end marker means a full page, so more entries may exist.
+                shouldSendMoreRequests = !reversedDefs.Any(def => def.NoDataLeft);
                 this.Layout();
             });
         }
@@ -141,7 +142,14 @@ namespace CrusadersGame.Dialogs
             // Set before sending, so further scroll events during the request do not ask for a
             // page twice. The page number is bumped before the call.
             waitingForLootResponse = true;
-            ServerRequests.Instance.GetPlayHistory(++lootPageNumber, LootPageLoaded);
+            int generation = historyRequestGeneration;
+            ServerRequests.Instance.GetPlayHistory(++lootPageNumber, details =>
+            {
+                if (generation == historyRequestGeneration)
+                    LootPageLoaded(details);
+                else
+                    waitingForLootResponse = false;
+            });
         }
 
         private void LootPageLoaded(Dictionary<string, object> details)
@@ -366,6 +374,7 @@ namespace CrusadersGame.Dialogs
         private void SetHistoryDefsFromServer(int minNumberOfItems, Action onPlayHistoryDefsSet)
         {
             waitingForResponse = true;
+            int generation = ++historyRequestGeneration;
             // Clearing before the requests drops whatever the other tab had loaded.
             ClearHistoryDefs();
 
@@ -375,6 +384,8 @@ namespace CrusadersGame.Dialogs
                 ServerRequests.Instance.GetPlayHistory(pageNumber,
                     responseDict =>
                     {
+                        if (generation != historyRequestGeneration)
+                            return;
                         AddPageToPlayHistory(responseDict);
                         onPlayHistoryDefsSet();
                     });
