@@ -292,10 +292,10 @@ namespace CrusadersGame.Dialogs {
 
 			ShowDialog();
 
-			// Paste is offered when the user ID differs from the unlinked ID or more than one
+			// Paste is offered when the user ID equals the unlinked ID and no more than one
 			// account is linked; otherwise the see-links button and already-linked note take its
 			// place.
-			if (GameSettings.UserID != GameSettings.UnlinkedUserID || controller.UserData.LinkedAccounts.Count > 1)
+			if (GameSettings.UserID == GameSettings.UnlinkedUserID && controller.UserData.LinkedAccounts.Count <= 1)
 			{
 				addChild(pasteCodeButton);
 				removeChild(seeLinksButton);
