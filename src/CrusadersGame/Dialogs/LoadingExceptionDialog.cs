@@ -37,6 +37,8 @@ namespace CrusadersGame.Dialogs{
 
             addChild(text);
             addChild(errorText);
+            addChild(sadFeng);
+            addChild(supportButton);
 
             errorText.TextAreaWidth = 600;
 
