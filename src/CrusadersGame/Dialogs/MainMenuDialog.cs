@@ -181,7 +181,7 @@ namespace CrusadersGame.Dialogs
 			{
 				if (ok)
 				{
-					controller.Game.OpenSupportURL();
+					(controller != null ? controller.Game : CrusadersGame.User.UserData.Instance.GameRef).OpenSupportURL();
 				}
 			});
 		}
