@@ -382,6 +382,7 @@ namespace CrusadersGame.Dialogs {
 				delay += 0.07f;
 			}
 			lootShown += amount;
+			chestsLeft--;
 		} // DoMoreCards
 
 		protected void DelayCard(MultiChestSlot slot, float delay, int lootIndex) {
