@@ -87,8 +87,11 @@ namespace CrusadersGame.Dialogs
         /// </summary>
         public override void Hide(bool instant = false)
         {
-            if (callbackFunction != null)
-                callbackFunction();
+            dismissTimer.Stop();
+            Action callback = callbackFunction;
+            callbackFunction = null;
+            if (callback != null)
+                callback();
 
             base.Hide(instant);
         }
