@@ -153,7 +153,7 @@ namespace CrusadersGame.Dialogs.OpenChest
 		if (GameSettings.IsConsole)
 		{
 			this.consoleBackground.ScaleY = 1f;
-			this.consoleBackground.ScaleY = (float)GameSettings.ScreenHeight / this.consoleBackground.ScaleY;
+			this.consoleBackground.ScaleY = (float)GameSettings.ScreenHeight / this.consoleBackground.Height;
 			this.consoleBackground.X = (float)(-(float)GameSettings.UnsafeSpaceSide);
 			this.mainTitle.SetText(this.mainTitle.GetText(), "Tiamat26", this.mainTitle.GetAlignment(), 1f);
 			this.mainTitle.Y = (float)GameSettings.UnsafeSpaceEnd;
