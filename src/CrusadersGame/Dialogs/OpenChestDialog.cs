@@ -1139,7 +1139,7 @@ namespace CrusadersGame.Dialogs
         public override void ResolutionChanged(int width, int height)
         {
             UpdateCardPositions();
-            for(int i = 0; i < activeChestItems.Count; i++)
+            for(int i = 0; i < Math.Min(activeChestItems.Count, cardPositions.Count); i++)
             {
                 activeChestItems[i].MoveTo(cardPositions[i].x, cardPositions[i].y);
             }
