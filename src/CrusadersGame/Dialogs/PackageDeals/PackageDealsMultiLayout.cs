@@ -102,8 +102,8 @@ namespace CrusadersGame.Dialogs.PackageDeals
 
             this.chests.Init(packageDeal.Chests);
             // Index 3 is the first slot of the second column, because Layout wraps after three
-            // cells. Insert needs the list to already hold at least three entries.
-            this.items.Insert(3, this.chests);
+            // cells. With fewer than three crusaders the chests tile follows the last crusader tile.
+            this.items.Insert(Math.Min(3, index), this.chests);
             this.addChild(this.chests);
             this.addChild(this.valueText);
 
@@ -126,6 +126,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
             // registered.
             this.saleStrikeThrough.RemoveFromParent();
             this.salePriceText.RemoveFromParent();
+            this.timeLeftInSaleText.RemoveFromParent();
             EnterFrameManager.Instance.Remove(this);
             if (packageDeal.Sale)
             {
@@ -136,6 +137,7 @@ namespace CrusadersGame.Dialogs.PackageDeals
                 this.salePriceText.SetText(string.Format("${0}!", packageDeal.Cost), UIConstants.TiamatFont.Tiamat22);
                 this.addChild(this.saleStrikeThrough);
                 this.addChild(this.salePriceText);
+                this.addChild(this.timeLeftInSaleText);
                 // Fill the countdown now instead of leaving it blank for the first second.
                 this.UpdateSaleText();
                 EnterFrameManager.Instance.Add(this, this.Update);
