@@ -166,8 +166,8 @@ namespace CrusadersGame.Dialogs.PackageDeals
             this.lootBoxes.ForEach(box => box.Layout(lootBoxSize, lootBoxSize, 15));
             this.chests.Layout(lootBoxSize, lootBoxSize, 15);
             this.chests.Y = lootBoxY;
-            // The chests box follows the loot boxes. With 3 entries in Loot: 10 + 3 * 86 = 268.
-            this.chests.X = lootBoxPad + this.details.Loot.Count * (lootBoxSize + lootBoxMargin);
+            // The chests box follows the loot boxes. With 3 entries in PackageLoot: 10 + 3 * 86 = 268.
+            this.chests.X = lootBoxPad + this.details.PackageLoot.Count * (lootBoxSize + lootBoxMargin);
             this.contains.Y = lootBoxY - this.contains.TextHeight;
             this.contains.X = lootBoxPad;
 
