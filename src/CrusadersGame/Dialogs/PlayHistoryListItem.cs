@@ -738,7 +738,12 @@ namespace CrusadersGame.Dialogs
                     {
                         continue;
                     }
-                    icons.Add(new List<double>() { CrusadersGameDataSet.Instance.GetChestTypeDefByID(int.Parse(chestEntry.Key)).GraphicID, before, after });
+                    ChestTypeDef chestDef = CrusadersGameDataSet.Instance.GetChestTypeDefByID(int.Parse(chestEntry.Key));
+                    if (chestDef == null)
+                    {
+                        continue;
+                    }
+                    icons.Add(new List<double>() { chestDef.GraphicID, before, after });
                 }
                 item.Init(controller, icons, def.PremiumInfoInstance.Loot);
             }
@@ -1132,6 +1137,12 @@ namespace CrusadersGame.Dialogs
                 // further down each time.
                 contentList.ForEach((Drawable d) => d.Y = 0);
                 contentList.Clear();
+                arrows.ForEach(delegate (UniformScaledGraphic oldArrow)
+                {
+                    arrowPool.ReturnObject(oldArrow);
+                    oldArrow.RemoveFromParent();
+                });
+                arrows.Clear();
 
                 for (int j = 0; j < gainedIcons.Count; j++)
                 {
