@@ -29,6 +29,7 @@ namespace CrusadersGame.Dialogs
         private int maskLayer = 2;
 
         private int width;
+        private int layoutWidth;
         private int height;
 
         private bool enabled;
@@ -186,7 +187,7 @@ namespace CrusadersGame.Dialogs
         public void Init()
         {
             // This re-applies the last stored size with default columns and spacing.
-            Layout(width, height);
+            Layout(layoutWidth, height);
         }
 
         public HashSet<int> HeaderIndices { get { return headerIndices; } }
@@ -247,7 +248,19 @@ namespace CrusadersGame.Dialogs
             // The copy is taken before ClearPane so the remaining items survive the clear and are
             // re-added in their original order.
             List<RecycledScrollItem<TData, TClip>> newItems = new List<RecycledScrollItem<TData, TClip>>(scrollPane.Items);
+            int removedIndex = newItems.IndexOf(item);
             newItems.Remove(item);
+            if (removedIndex >= 0)
+            {
+                HashSet<int> shifted = new HashSet<int>();
+                foreach (int index in headerIndices)
+                {
+                    if (index != removedIndex)
+                        shifted.Add(index > removedIndex ? index - 1 : index);
+                }
+                headerIndices.Clear();
+                headerIndices.UnionWith(shifted);
+            }
             scrollPane.ClearPane();
             for (int i = 0; i < newItems.Count; i++)
             {
@@ -263,6 +276,7 @@ namespace CrusadersGame.Dialogs
 
         public void SetItems(List<TData> data, int itemWidth, int itemHeight)
         {
+            headerIndices.Clear();
             scrollPane.ClearPane();
             foreach (TData def in data)
             {
@@ -307,6 +321,7 @@ namespace CrusadersGame.Dialogs
         {
             this.height = height;
             this.width = width;
+            this.layoutWidth = width;
 
             SetScrollBarRect(scrollX, scrollY, scrollWidth, scrollHeight, scrollButtonSpacing);
 
