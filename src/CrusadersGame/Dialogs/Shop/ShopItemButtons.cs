@@ -41,7 +41,7 @@ namespace CrusadersGame.Dialogs.Shop
 			float incrementX = 140;
 			if (SmallItems.Count > 0)
 			{
-				left = (width - (incrementX * Items.Count)) / 2;
+				left = (width - (incrementX * SmallItems.Count)) / 2;
 				foreach (ShopItemRadioButton button in SmallButtons)
 				{
 					button.X = left;
