@@ -276,7 +276,9 @@ namespace CrusadersGame.Dialogs
 	            if (direction == AxisDirection.Left || direction == AxisDirection.Right) {
 	                if (axis == GamepadAxis.LeftStick) {
 	                    SetValue(Value + (direction == AxisDirection.Left ? -1 : 1));
-	                    OnChange(Value);
+	                    if (OnChange != null) {
+	                        OnChange(Value);
+	                    }
 	                    return true;
 	                }
 	            }
