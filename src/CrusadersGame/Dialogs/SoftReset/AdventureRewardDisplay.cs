@@ -74,6 +74,7 @@ namespace CrusadersGame.Dialogs.SoftReset
                 // Repeat rewards are shown in the same two slots as the first-time rewards,
                 // replacing them.
                 this.objectiveRewardItem1.Init(adventureDef.RepeatRewards[0], true);
+                this.removeChild(this.objectiveRewardItem2);
 
                 if (adventureDef.RepeatRewards.Count > 1)
                 {
