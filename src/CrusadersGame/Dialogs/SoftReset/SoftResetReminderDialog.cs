@@ -86,6 +86,7 @@ namespace CrusadersGame.Dialogs.SoftReset
 
         private void OnConfirm()
         {
+            this.twitchDismiss.Stop();
             if (this.ConfirmCallback != null)
             {
                 this.ConfirmCallback();
@@ -97,6 +98,7 @@ namespace CrusadersGame.Dialogs.SoftReset
         private void OnCancel()
         {
             // The controller is set in Show, so OnCancel must not run before Show has been called.
+            this.twitchDismiss.Stop();
             this.controller.TutorialEvents.FireResetReminderDismissed();
             this.Hide();
         }
@@ -183,11 +185,13 @@ namespace CrusadersGame.Dialogs.SoftReset
                 switch (button)
                 {
                     case GamepadButton.A:
+                        this.twitchDismiss.Stop();
                         if (this.ConfirmCallback != null)
                         {
                             this.ConfirmCallback();
                         }
 
+                        this.Hide();
                         return true;
                 }
             }
