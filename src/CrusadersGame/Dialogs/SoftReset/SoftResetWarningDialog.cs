@@ -412,7 +412,8 @@ namespace CrusadersGame.Dialogs.SoftReset
                 switch (button)
                 {
                     case GamepadButton.A:
-                        ClickedOK();
+                        if (okButton.Enabled)
+                            ClickedOK();
                         return true;
                 }
             }
