@@ -92,17 +92,17 @@ namespace CrusadersGame.Dialogs.Stats
             }
 
             //Spacing for the left and right display columns
-            LeftDisplayWidth += 20;
+            int leftColumnWidth = LeftDisplayWidth + 20;
 
             // This is integer division before the float conversion. For example, width 600, left
             // 220 and right 150 give 230 / 2 = 115, and a remainder of 231 would also give 115.
-            float RightSpacing = ((DrawableWidth - LeftDisplayWidth - RightDisplayWidth) / 2);
+            float RightSpacing = ((DrawableWidth - leftColumnWidth - RightDisplayWidth) / 2);
 
             // The label's right edge sits on the column edge and the value starts 10 px after it.
             // For example, column 220 and label width 80 put the label at 140 and the value at
             // 230.
-            leftStatDisplay.X = LeftDisplayWidth - leftStatDisplay.TextWidth;
-            leftStatValue.X = LeftDisplayWidth + 10;
+            leftStatDisplay.X = leftColumnWidth - leftStatDisplay.TextWidth;
+            leftStatValue.X = leftColumnWidth + 10;
 
             // The right label ends 10 px before its value, mirroring the left side.
             rightStatDisplay.X = DrawableWidth - RightSpacing - rightStatDisplay.TextWidth - 10;
