@@ -44,9 +44,12 @@ namespace CrusadersGame.Dialogs
             }
             set
             {
+                int y = 0;
                 foreach (var activeString in activeStrings)
                 {
                     activeString.TextAreaWidth = value;
+                    activeString.Y = y;
+                    y += activeString.GetHeight();
                 }
             }
         }
