@@ -181,6 +181,7 @@ namespace CrusadersGame.Dialogs.TermsOfService
         {
             scrollWindow.Enabled = false;
             removeChild(scrollWindow);
+            showTween.Stop();
 
             hideTween.Init(ShowTweenUpdate, SimpleTween.EaseLinear, currHeight, 0, 0.1f, false);
             hideTween.OnFinish = Hidden;
