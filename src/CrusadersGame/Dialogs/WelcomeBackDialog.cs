@@ -141,6 +141,7 @@ namespace CrusadersGame.Dialogs
 		{
 			this.secondsAway = secondsAway;
 			this.goldAmount = goldAmount;
+			this.xp = 0;
 			
 			
 			// Default icon for 1000 gold or less. The tests are strict "greater than", so exactly
