@@ -39,7 +39,7 @@ namespace CrusadersGame.Actions
         {
             // The damage increase is appended to the effect string as its last value, so the built
             // effect def carries it.
-            this.effectDef = EffectDef.GetEffectDefFromString(effectString + "," + damageIncrease, new Dictionary<string, object>() { { "active_graphic_id", 664 } });
+            this.effectDef = EffectDef.GetEffectDefFromString(effectString + "," + damageIncrease.ToString(System.Globalization.CultureInfo.InvariantCulture), new Dictionary<string, object>() { { "active_graphic_id", 664 } });
             this.source = source;
             this.numEnemiesLeft = numEnemies;
             this.attackTime = attackTime;

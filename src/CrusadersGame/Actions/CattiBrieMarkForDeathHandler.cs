@@ -68,7 +68,7 @@ namespace CrusadersGame.Actions
         private void StartEffects()
         {
             // The bonus amount comes from the source effect key's sample amount.
-            var damageBonusDef = EffectDef.GetEffectDefFromString("increase_monster_damage," + sourceEffectKey.GetSampleEffectAmount());
+            var damageBonusDef = EffectDef.GetEffectDefFromString("increase_monster_damage," + sourceEffectKey.GetSampleEffectAmount().ToString(System.Globalization.CultureInfo.InvariantCulture));
             damageBonus = new Effect(controller, source, damageBonusDef, target);
             damageBonus.Owner = source;
             damageBonus.CheckRequirementsAndApply();

@@ -587,7 +587,7 @@ namespace CrusadersGame.Defs
                         try
                         {
                             // Text that cannot be parsed becomes an amount of 0.
-                            amount = Double.Parse(currentParamStr);
+                            amount = Double.Parse(currentParamStr, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         catch (FormatException)
                         {
@@ -671,7 +671,7 @@ namespace CrusadersGame.Defs
                         {
                             try
                             {
-                                val = Double.Parse(currentParamStr);
+                                val = Double.Parse(currentParamStr, System.Globalization.CultureInfo.InvariantCulture);
                             }
                             catch (FormatException)
                             {

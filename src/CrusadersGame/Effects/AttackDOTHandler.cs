@@ -50,7 +50,7 @@ namespace CrusadersGame.Effects
 				
 				// The damage_over_time value is percentAmount / time / 100 * damageAmount. For 50
 				// percent over 5 seconds on a 1000 hit, that gives 100.
-				Effect effect = new Effect(controller, attack.Source, EffectDef.GetEffectDefFromString("damage_over_time," + (percentAmount/time/100D*damageAmount), details), target.TargetMonster);
+				Effect effect = new Effect(controller, attack.Source, EffectDef.GetEffectDefFromString("damage_over_time," + (percentAmount/time/100D*damageAmount).ToString(System.Globalization.CultureInfo.InvariantCulture), details), target.TargetMonster);
 				effect.Owner = source;
 				effect.SetEffectTime((float)time);
 				// Every landed attack makes its own separate effect, with no time stacking onto an

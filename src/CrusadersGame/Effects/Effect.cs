@@ -662,7 +662,7 @@ namespace CrusadersGame.Effects {
                     // The child def is built from the text "key,amount". For example, key "dps"
                     // with amount 25 gives "dps,25". One child is created per target, sharing this
                     // effect's source, name and owner.
-                    string effectString = effectKeyName + "," + additionalEffectAmount;
+                    string effectString = effectKeyName + "," + additionalEffectAmount.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     EffectDef newEffectDef = EffectDef.GetEffectDefFromString(effectString);
                     foreach (IEffectOwner target in targets) {
                         Effect newEffect = new Effect(controller, source, newEffectDef, target);

@@ -268,7 +268,7 @@ namespace CrusadersGame.Effects
 			if (key == "absorb_and_buff_dps_percent" && Data.ContainsKey("absorb") && ParentEffect.Owner != null) {
 
 				target.IfThis<Hero>((hero) => {
-					matchingEffect = new Effect(controller, Source, EffectDef.GetEffectDefFromString("add_hero_percent_dps," + SafeRead.Double(Data, "absorb") + "," + hero.Def.ID), target);
+					matchingEffect = new Effect(controller, Source, EffectDef.GetEffectDefFromString("add_hero_percent_dps," + SafeRead.Double(Data, "absorb").ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + hero.Def.ID), target);
 					matchingEffect.Name = ParentEffect.Name;
 					matchingEffect.SetStaticBonusMult(this.BonusMult);
 				});

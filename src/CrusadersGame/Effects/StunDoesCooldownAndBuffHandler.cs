@@ -49,7 +49,7 @@ namespace CrusadersGame.Effects
                 // a limit of 25 gives 25.
                 bonus = System.Math.Min(limit, bonus * numStunned);
 
-                var effectDef = EffectDef.GetEffectDefFromString("next_attack_bonus_damage," + bonus);
+                var effectDef = EffectDef.GetEffectDefFromString("next_attack_bonus_damage," + bonus.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 var effect = new Effect(controller, effectKey.Source, effectDef, source);
                 effect.Owner = source;
                 effect.RemoveOnFinish();

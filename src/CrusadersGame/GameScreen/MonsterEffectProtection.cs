@@ -34,7 +34,7 @@ namespace CrusadersGame.GameScreen
             // Each effect is built from the result of CopyObject rather than from the shared
             // copyData field.
             Dictionary<string, object> effectData = Utils.CopyObject(copyData);
-            Effect effect = new Effect(controller, source, EffectDef.GetEffectDefFromString("reduce_monster_damage," + amount, effectData), monster);
+            Effect effect = new Effect(controller, source, EffectDef.GetEffectDefFromString("reduce_monster_damage," + amount.ToString(System.Globalization.CultureInfo.InvariantCulture), effectData), monster);
             return effect.ToSingleEnumerable();
         }
     }
