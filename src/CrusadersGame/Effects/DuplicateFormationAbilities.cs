@@ -98,7 +98,9 @@ namespace CrusadersGame.Effects
 		{
 			// An ability owned by the source hero is never copied, so the source doesn't boost
 			// itself.
-			if (!mapTargetToSourceAbilities.ContainsKey(ability) && (object)ability.Owner != (object)source)
+			if (!mapTargetToSourceAbilities.ContainsKey(ability) && (object)ability.Owner != (object)source
+				&& ability.Def.IsDuplicatable && ability.Def.BuffType != EffectDef.EffectBuffType.Debuff
+				&& !ability.BlockedFromDuplication)
 			{
 				Effect duplicate = new Effect(controller, effectSource, ability.Def, targetHero);
 				duplicate.Name = ability.Name;
