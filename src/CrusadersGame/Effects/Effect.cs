@@ -614,7 +614,7 @@ namespace CrusadersGame.Effects {
         /// target the campaign itself.
         /// </summary>
         private void UpdateAdditionalEffects() {
-            if (effectBonuses == null) {
+            if (effectBonuses == null || !effectActive) {
                 return;
             }
 
