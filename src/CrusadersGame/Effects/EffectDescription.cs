@@ -786,7 +786,7 @@ namespace CrusadersGame.Effects
 							return "\n\n" + desc;
 						}
 
-						break;
+						return string.Empty;
 
 					case "idols_bonus_text":
 						return controller.UserData.ResetHandler.GetIdolsBonusString();
