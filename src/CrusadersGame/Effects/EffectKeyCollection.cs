@@ -138,8 +138,8 @@ namespace CrusadersGame.Effects {
 		    this.activeCampaign = activeCampaign;
 		    this.owner = owner;
 		    Parent = parent;
-		    // Every collection constructed is kept in AllEffectKeyCollections, which
-		    // DebugNumEffectKeys sums over.
+		    // Every collection is kept in AllEffectKeyCollections until Remove, and
+		    // DebugNumEffectKeys sums over them.
 		    AllEffectKeyCollections.Add(this);
 	    }
 
@@ -316,8 +316,9 @@ namespace CrusadersGame.Effects {
 		    EffectKeyCollection node = this;
 		    var sum = Enumerable.Empty<Pair<EffectKeyCollection, EffectKey>>();
 		    while (node != null && node.Active && (sharedParent == null || !node.IsParentOfOrEqual(sharedParent))) {
-			    sum = sum.Concat(node.effectKeysByKeyName.Values.SelectMany(list =>
-				    list.Select(e => new Pair<EffectKeyCollection, EffectKey>(node, e))));
+			    var current = node;
+			    sum = sum.Concat(current.effectKeysByKeyName.Values.SelectMany(list =>
+				    list.Select(e => new Pair<EffectKeyCollection, EffectKey>(current, e))));
 			    node = node.Parent;
 		    }
 
@@ -438,6 +439,7 @@ namespace CrusadersGame.Effects {
 		    callbacks.Clear();
 			ClearEffectKeys();
 		    SetParent(null, false);
+		    AllEffectKeyCollections.Remove(this);
 	    }
 
 	    /// <summary>
