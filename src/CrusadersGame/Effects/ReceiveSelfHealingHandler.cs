@@ -53,7 +53,7 @@ namespace CrusadersGame.Effects
                 else
                 {
                     var slot = controller.Formation.Slots[source.SlotID];
-                    slot.HealHero(totalHeal * (effect.GetDefaultComputedAmount()), effect.ParentEffect);
+                    slot.HealHero(totalHeal * (effect.GetDefaultComputedAmount()) / 100d, effect.ParentEffect);
                 }
                 // Reset so each performed heal is returned only once.
                 totalHeal = 0d;
