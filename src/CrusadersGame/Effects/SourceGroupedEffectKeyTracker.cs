@@ -175,7 +175,15 @@ namespace CrusadersGame.Effects
         {
             T source = getSource(effectKey);
 
-            if (source != null && keysBySource.ContainsKey(source) && keysBySource[source].Contains(effectKey))
+            if (source != null)
+            {
+                EffectKeyRemovedInternal(effectKey, source);
+            }
+        }
+
+        private void EffectKeyRemovedInternal(EffectKey effectKey, T source)
+        {
+            if (keysBySource.ContainsKey(source) && keysBySource[source].Contains(effectKey))
             {
                 keysBySource[source].Remove(effectKey);
 
@@ -199,23 +207,25 @@ namespace CrusadersGame.Effects
             }
 
             HashSet<EffectKey> toRecheck = new HashSet<EffectKey>();
+            List<KeyValuePair<T, EffectKey>> toRemove = new List<KeyValuePair<T, EffectKey>>();
 
-            foreach (var set in keysBySource.Values)
+            foreach (var pair in keysBySource)
             {
-                foreach (var key in set)
+                foreach (var key in pair.Value)
                 {
                     T source = getSource(key);
 
                     if (source == null)
                     {
                         toRecheck.Add(key);
+                        toRemove.Add(new KeyValuePair<T, EffectKey>(pair.Key, key));
                     }
                 }
             }
 
-            foreach (EffectKey key in toRecheck)
+            foreach (var pair in toRemove)
             {
-                EffectKeyRemoved(null, key);
+                EffectKeyRemovedInternal(pair.Value, pair.Key);
             }
 
             // Adding every current key again leaves keys already under their source unchanged,
