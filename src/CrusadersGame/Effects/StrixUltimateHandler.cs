@@ -433,7 +433,10 @@ namespace CrusadersGame.Effects
         private void CompleteBackTransitionEnd(bool animationFinished)
         {
             var characterGraphic = hero.Slot == null ? null : hero.Slot.HeroGraphic;
-            characterGraphic.SetNormalGraphicState();
+            if (characterGraphic != null)
+            {
+                characterGraphic.SetNormalGraphicState();
+            }
 
             // Cleared before invoking, so the callback runs once.
             var action = OnReturnedFromUltimate;
