@@ -36,6 +36,7 @@ namespace CrusadersGame.Effects
             // Locks on removal whatever the tracked state is, so the ability cannot stay unlocked
             // after the effect ends.
             activeCampaign.UserData.AbilityHandler.LockAbility(abilityId);
+            unlocked = false;
         }
 
         private void HeroBenchedChanged(ActiveCampaignData e, Hero data)
