@@ -485,8 +485,8 @@ namespace CrusadersGame {
 		/// Displays the cannot load data message if a resume case fails 3 times in a row.
 		/// </summary>
 		public void DisplayCannotLoadDataMessage() {
-			// Requires resumingBox to be set, as it is on the resume path.
-			if(resumingBox.Active) {
+			// resumingBox is only set on the long-resume path.
+			if(resumingBox != null && resumingBox.Active) {
 				resumingBox.Hide(false);
 			}
 			GameDialogs.Instance.ShowPrettyMessageBox(CrusadersGameDataSet.Instance.GetTextDefineByKey("could_not_load_user"));
