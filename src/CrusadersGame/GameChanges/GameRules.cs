@@ -99,16 +99,16 @@ namespace CrusadersGame.GameChanges
 
             public bool SetNewAreaAndCheckForChange(int areaLevel)
             {
-                // LoopAt must be greater than 1. A LoopAt of 1 makes the modulus zero, and the
-                // integer remainder then throws DivideByZeroException.
+                // LoopAt must be greater than LoopStartsAt. Equal values make the modulus zero, and
+                // the integer remainder then throws DivideByZeroException.
                 if(Loop != null && areaLevel >= Loop.LoopAt)
                 {
                     // Areas at or past LoopAt are folded back onto earlier areas before lookup.
                     // With LoopAt 888 and the default LoopStartsAt 1, area 888 maps to 887 % 887 +
                     // 1 = 1, and area 1000 maps to 999 % 887 + 1 = 113. With LoopAt 440 and
-                    // LoopStartsAt 400, area 440 maps to 400, and area 500 maps to 499 % 439 + 400
-                    // = 460.
-                    areaLevel = ((areaLevel - 1) % (Loop.LoopAt - 1)) + Loop.LoopStartsAt;
+                    // LoopStartsAt 400, area 440 maps to 400, and area 500 maps to 100 % 40 + 400
+                    // = 420.
+                    areaLevel = ((areaLevel - Loop.LoopStartsAt) % (Loop.LoopAt - Loop.LoopStartsAt)) + Loop.LoopStartsAt;
                 }
                 // The cache compares the folded area. Two real areas that fold onto the same value
                 // report no change and keep the current entry.
@@ -2158,6 +2158,10 @@ namespace CrusadersGame.GameChanges
             {
                 // A tint of 0 clears this change's darkening.
                 controller.Formation.SetOverlayTint(this, 0.0);
+                if (exceptWithEffects != null)
+                {
+                    controller.ActiveCampaignData.EventDispatcher.HeroSlotChanged -= HeroSlotChanged;
+                }
                 if (listeningHeroes != null)
                 {
                     foreach (var hero in listeningHeroes)
