@@ -272,6 +272,12 @@ namespace CrusadersGame.GameChanges
 			// same controller.
 			CrusadersGameController oldController = this.controller;
 
+			// Effects already removed stay removed when a pending timer fires.
+			if (oldController == null)
+			{
+				return;
+			}
+
 			this.RemoveEffects();
 
 			this.ApplyEffects(oldController);
