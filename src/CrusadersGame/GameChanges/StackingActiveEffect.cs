@@ -127,7 +127,7 @@ namespace CrusadersGame.GameChanges
 			} else {
 				if (!heroOverlays.ContainsKey(hero))
 				{
-					if (heroStackCount.ContainsKey(hero))
+					if (this.overlayGraphicId != null && heroStackCount.ContainsKey(hero))
 					{
 						AddOverlay(hero);
 
