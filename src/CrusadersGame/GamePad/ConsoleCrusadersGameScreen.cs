@@ -446,6 +446,7 @@ namespace CrusadersGame.GamePad
                         break;
                     case GamepadButton.DPadLeft:
                     case GamepadButton.DPadRight:
+                        DPadDialogHotkey(button);
                         break;
                     case GamepadButton.A:
                         if (activeMode == ScreenMode.Card)
@@ -461,6 +462,7 @@ namespace CrusadersGame.GamePad
                                 if (hero.Benched && hero.Level > 0)
                                 {
                                     // Lock and move the card into place
+                                    rememberedElement = GamepadManager.Instance.SelectedElement;
                                     uiController.BottomBar.CardPanel.CardDisplay.Drag(true);
                                     selectedCard = true;
                                     return true;
