@@ -161,9 +161,9 @@ namespace CrusadersGame.GamePad
 
         public bool HeroInFormation(Hero hero)
         {
-            foreach (IGamepadElement element in objList)
+            foreach (FormationSlot slot in controller.Formation.Slots)
             {
-                if (hero == ((GamepadFormationSlot)element).ParentObject.GetHero())
+                if (hero == slot.GetHero())
                 {
                     return true;
                 }
