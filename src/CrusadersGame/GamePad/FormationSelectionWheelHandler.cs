@@ -346,8 +346,11 @@ namespace CrusadersGame.GamePad
         private void SwapSeatedHero(Hero current, Hero swap)
         {
             // Set new/old heroes from UI states
-            current.InSeat = false;
-            swap.InSeat = true;
+            if (current.Benched)
+            {
+                current.InSeat = false;
+                swap.InSeat = true;
+            }
 
             // Only a fielded hero changes a slot. A benched hero just trades InSeat flags before
             // the seat events fire.
@@ -364,6 +367,9 @@ namespace CrusadersGame.GamePad
                 {
                     return;
                 }
+
+                current.InSeat = false;
+                swap.InSeat = true;
 
                 // Remove hero and simulate dragging it off the slot
                 slot.Init(null);
