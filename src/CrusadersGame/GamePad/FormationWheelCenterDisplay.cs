@@ -112,6 +112,7 @@ namespace CrusadersGame.GamePad
 			{
 				// A fielded hero that is not the one selected in the bottom bar offers Swap. The
 				// selected hero gets Bench, and a benched one gets Unbench.
+				contextButtonA.Enabled = true;
 				if (!hero.Benched && hero != controller.GameScreen.UIController.BottomBar.SelectedHero)
 				{
 					contextButtonA.Init(cmbSwap);
