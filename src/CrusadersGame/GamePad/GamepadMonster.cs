@@ -25,7 +25,7 @@ namespace CrusadersGame.GamePad
 		public override void Init(Monster parentObject)
 		{
 			base.Init(parentObject);
-			this.ParentObject.addChildAt(this.highlight, this.getChildIndex(this.ParentObject.MonsterGraphic) - 1);
+			this.ParentObject.addChildAt(this.highlight, this.ParentObject.getChildIndex(this.ParentObject.MonsterGraphic));
 			// Runs the deselected path so the highlight starts at sequence 0 and its alpha matches
 			// the monster's own selection result.
 			OnGamepadSelectionChanged(false);
