@@ -113,6 +113,8 @@ namespace CrusadersGame.GamePad
         /// </summary>
         void UpdateTextsDefault()
         {
+            title.SetText(string.Empty, title_font, "center", 0.9f);
+            cooldown.SetText(string.Empty, cooldown_font, "center", 1f);
             heroDesc.SetText(hero.Def.Name + "'s Ultimate Attack", title_font, "center", 0.9f);
             desc.SetText("Level up " + hero.Def.Name + " to unlock their ultimate attack!", desc_font, "center", 1f);
             damage.SetText("Locked",desc_font, "center", 1f);
