@@ -913,6 +913,10 @@ namespace CrusadersGame.GameScreen
 			List<double> monsterHealthByLevel = currentRules.MonsterHealthByLevel;
 			List<float> list2 = new List<float>();
 			list2.Add(1f);
+			if (num2 == 0)
+			{
+				return 0.0;
+			}
 			float num4 = num3 / (float)num2;
 			foreach (double item in monsterHealthByLevel)
 			{
