@@ -740,6 +740,14 @@ namespace CrusadersGame.GameScreen
 
             SetupClickArea();
 
+            // Spawners and generators built by an earlier call are still in place when the area
+            // was only deactivated, so scrolling simply resumes.
+            if (monsterSpawners.Count > 0)
+            {
+                paralaxBackground.Resume();
+                return;
+            }
+
             // The standard spawner is always registered as "area". Unknown spawner types, and
             // spawners whose doodad or static monster is missing, are skipped.
             monsterSpawners.Add("area", standardMonsterSpawner);
@@ -1987,7 +1995,7 @@ namespace CrusadersGame.GameScreen
                     createGoldParticle.X = x;
                     createGoldParticle.Y = y;
                     createGoldParticle.StopAtEnd = true;
-                    createGoldParticle.AnimationCompleted += (d) =>
+                    createGoldParticle.AnimationCompleted = (d) =>
                     {
                         d.RemoveFromParent();
                         killingBlowGoldGraphics.ReturnObject(d);
@@ -2878,7 +2886,7 @@ namespace CrusadersGame.GameScreen
                     gameController.ActiveCampaignData.EventDispatcher.FireFormationResumedWalking();
                 }
             }
-            else
+            else if (pause)
             {
                 pausedForBackgroundEffectRegion = true;
                 if (!paralaxBackground.Paused)
