@@ -20,8 +20,8 @@ namespace CrusadersGame
         private CrusadersGameController controller;
         private GraphicDef currentGraphicDef;
         /// <summary>
-        /// The newest defs, at most maxCachedGraphics, stay loaded. The oldest is unloaded on
-        /// overflow.
+        /// At most maxCachedGraphics defs stay loaded. The oldest other than the one on screen is
+        /// unloaded on overflow.
         /// </summary>
         private List<GraphicDef> recentBackgrounds = new List<GraphicDef>();
         private List<GraphicDef> adjustedDefs = new List<GraphicDef>();
@@ -93,8 +93,9 @@ namespace CrusadersGame
 
             if (recentBackgrounds.Count > maxCachedGraphics)
             {
-                GraphicDef g = recentBackgrounds[0];
-                recentBackgrounds.RemoveAt(0);
+                int evictIndex = recentBackgrounds[0] == currentGraphicDef ? 1 : 0;
+                GraphicDef g = recentBackgrounds[evictIndex];
+                recentBackgrounds.RemoveAt(evictIndex);
                 GraphicFactory.Instance.UnloadGraphicDef(g);
             }
         }

@@ -184,7 +184,8 @@ namespace CrusadersGame.GameScreen.Background
 
         /// <summary>
         /// Loads the def into a hidden drawable so a later Init finds it ready. It counts toward
-        /// the same two-entry cache, so the oldest entry is unloaded when a third arrives.
+        /// the same two-entry cache, so the oldest entry other than the one on screen is unloaded
+        /// when a third arrives.
         /// </summary>
         public void PreCache(int graphic_id)
         {
@@ -199,8 +200,9 @@ namespace CrusadersGame.GameScreen.Background
 
             if (this.recentBackgrounds.Count > this.maxCachedGraphics)
             {
-                GraphicDef oldBg = this.recentBackgrounds[0];
-                this.recentBackgrounds.RemoveAt(0);
+                int evictIndex = this.recentBackgrounds[0] == currentGraphicDef ? 1 : 0;
+                GraphicDef oldBg = this.recentBackgrounds[evictIndex];
+                this.recentBackgrounds.RemoveAt(evictIndex);
 
                 GraphicFactory.Instance.UnloadGraphicDef(oldBg);
             }
