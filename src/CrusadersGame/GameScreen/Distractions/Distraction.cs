@@ -237,8 +237,8 @@ namespace CrusadersGame.GameScreen.Distractions
             var bonus = 0.0;
             if(bonus_rate > 1){
                 // The bonus is added on top of the base drop and is split over 2 goobers. For
-                // example, a base of 50 at ×1.5 adds 75, so 125 drops in total.
-                bonus = System.Math.Ceiling((double)(finalReward * bonus_rate));                
+                // example, a base of 50 at ×1.5 adds 25, so 75 drops in total.
+                bonus = System.Math.Ceiling((double)(finalReward * (bonus_rate - 1)));
                 parentArea.GameController.GooberManager.AddGoldGoobers(bonus, (int)xOffset, (int)yOffset, 2, 25, 70, 0.0f, true, PortalOnRight);
             }
 
