@@ -66,6 +66,11 @@ namespace CrusadersGame.GameScreen.Distractions
             {
                 container.LoadFromGraphicID(Def.Graphic_id);
             }
+            if (MainGraphic == null)
+            {
+                this.Completed();
+                return;
+            }
             Graphic.Alpha = 1;
             // Detach first so the particle system has a single parent.
             // SetUpGraphicAndParticleSystem then moves it under MainGraphic.
