@@ -349,7 +349,7 @@ function layoutSuffix()
 <a href='$file_name' download>Save</a>
 </div>
 <div style='padding-bottom:10px'>
-DPS Breakdown of User 1464, Lvl 51 of Get Me Out of Here! (Descent into Darkness) Friday, July 15, 2016 9:24:39 AM
+$header
 </div>
 </div>
 <div class='suffix' id='suffix'>
@@ -600,6 +600,7 @@ $contents
         {
             // Each breakdown adds its own root to allContents, so DPS appears above gold in the
             // page.
+            allContents.Clear();
             BreakdownDPS();
             BreakdownGold();
 
@@ -901,7 +902,7 @@ $contents
 
         private Section CreateSectionFromList(string name, List<Section> subsections, List<Pair<string, double>> values, GroupType groupType, GroupType subType, double categoryValue)
         {
-            var section = new Section(current, valueDisplayerByType[groupType](name, categoryValue));
+            var section = new Section(current, valueDisplayerByType[groupType](name, groupType == GroupType.Mult_Add ? categoryValue - 1 : categoryValue));
             foreach (var subsection in subsections)
             {
                 section.AddSection(subsection);
@@ -910,8 +911,8 @@ $contents
             // Each individual value comes from running the groups from 1.0 with that one key, so
             // it already includes the base of 1. The base is shown once here and 1 is taken off
             // each entry. For example, sources of 1.5 and 1.25 are listed as Base 1, +0.5 and
-            // +0.25. Nested sections receive Mult_Add as groupType, so they get neither the base
-            // line nor the subtraction.
+            // +0.25. Nested sections receive Mult_Add as groupType, so they get no base line but
+            // still have 1 taken off each entry.
             if (groupType == GroupType.Mult_MultAddGroups)
             {
                 section.AddLine(valueDisplayerByType[subType]("Base", 1.0));
@@ -920,7 +921,7 @@ $contents
             foreach (var pair in values)
             {
                 double incValue = pair.Second;
-                if (groupType == GroupType.Mult_MultAddGroups)
+                if (groupType == GroupType.Mult_MultAddGroups || groupType == GroupType.Mult_Add)
                 {
                     // Subtract 1 for mult add because 1 is not a "mult", it's "base"
                     incValue -= 1;
