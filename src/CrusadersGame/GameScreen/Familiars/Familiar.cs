@@ -72,6 +72,7 @@ namespace CrusadersGame.GameScreen.Familiars
             {
                 // StopAtEnd plus AnimationCompleted make the one-shot sequence 1 finish once and
                 // then hand back to the idle loop on sequence 0.
+                clicking = true;
                 familiarGraphic.StopAtEnd = true;
                 familiarGraphic.SetSequence(1, 0, false);
                 familiarGraphic.gotoAndPlay(1, Drawable.PlayMode.Forwards);
