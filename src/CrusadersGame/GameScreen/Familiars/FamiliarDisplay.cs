@@ -84,17 +84,18 @@ namespace CrusadersGame.GameScreen.Familiars
 			for (int i = 0; i < userFamiliars.Count; i++)
 			{
 				FamiliarDef def = userFamiliars[i];
-				// Pool entries line up by index with userFamiliars; a repeated ID is skipped and
+				// Pool entries are filled in order of first appearance; a repeated ID is skipped and
 				// gets no entry in familiarsByID.
 				if (!familiarsByID.ContainsKey(def.ID))
 				{
+					int poolIndex = familiarsByID.Count;
 					// The pool only grows; after Clear the old Familiar objects are re-inited
 					// rather than replaced.
-					if (familiars.Count <= i)
+					if (familiars.Count <= poolIndex)
 					{
 						familiars.Add(new Familiar());
 					}
-					Familiar f = familiars[i];
+					Familiar f = familiars[poolIndex];
 					f.Init(def);
 					familiarsByID.Add(f.Def.ID, f);
 				}
@@ -152,7 +153,7 @@ namespace CrusadersGame.GameScreen.Familiars
 			{
 				// First pass reserves hidden indices already claimed, so the second pass hands out
 				// only free ones.
-				if (familiar.Def.Assignment == FamiliarDef.AssignmentType.None && familiar.Def.AssignmentSlot != -1)
+				if (familiar.Def != null && familiar.Def.Assignment == FamiliarDef.AssignmentType.None && familiar.Def.AssignmentSlot != -1)
 				{
 					availableSlots.Remove(familiar.Def.AssignmentSlot);
 				}
@@ -161,7 +162,7 @@ namespace CrusadersGame.GameScreen.Familiars
 			// set up all unassigned familiars to an open assigned slot
 			foreach (Familiar familiar in familiars)
 			{
-				if (familiar.Def.Assignment == FamiliarDef.AssignmentType.None && familiar.Def.AssignmentSlot == -1)
+				if (familiar.Def != null && familiar.Def.Assignment == FamiliarDef.AssignmentType.None && familiar.Def.AssignmentSlot == -1)
 				{
 					// Assumes no more than six familiars sit in the hidden area; indexing an empty
 					// list throws.
