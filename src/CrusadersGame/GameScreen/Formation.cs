@@ -458,7 +458,8 @@ namespace CrusadersGame.GameScreen
 
         private void ResizeFormation(int width, int height)
         {
-            UpdateSlotPositions();
+            if (formationDef != null)
+                UpdateSlotPositions();
             UpdateTintOverlay();
         }
 
