@@ -125,6 +125,7 @@ namespace CrusadersGame.GameScreen
 			{
 				if (ShouldShowBubble(b))
 				{
+					addChild(b);
 					b.MoveTo(BubblePosX(b.BubbleIndex), BubblePosY(b.BubbleIndex));
 				}
 			}
