@@ -672,7 +672,7 @@ namespace CrusadersGame.GameScreen.Formations.Character {
                 double delay = 0;
                 if (match.Groups.Count >= 3)
                 {
-                    delay = match.Groups[2].Success ? double.Parse(match.Groups[2].Value) : 0;
+                    delay = match.Groups[2].Success ? double.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
                 }
                 if(delay > 0)
                 {
