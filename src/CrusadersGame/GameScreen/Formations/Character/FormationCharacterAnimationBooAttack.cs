@@ -224,6 +224,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 				else if (jumpedToCenter)
 				{
 					this.character.GameController.ActiveCampaignData.EventDispatcher.MonsterOnScreen += new ActiveCampaignEventDispatcher.EventHandler<int>(this.NewMonsterOnScreen);
+					return;
 				}
 				else
 				{
