@@ -92,6 +92,11 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		private void JumpBackDone()
 		{
 			this.character.HeroGraphic.ScaleX = 1f;
+			if (this.attackDef.AnimationInfo.PowerUpSequence == null)
+			{
+				this.Complete();
+				return;
+			}
 			this.character.HeroGraphic.StopAtEnd = true;
 			this.character.HeroGraphic.AnimationCompleted = new Action<Drawable>(this.TransitionBackCompleted);
 			// Plays the power-up sequence backwards from its end frame. Complete runs when it
