@@ -17,6 +17,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		private Vector2 endLoc = new Vector2();
 		private BlurLine blur = new BlurLine();
 		private float moveTime = 1.5f;
+		private bool stopped;
 
 		// ===============================================================================
 		// Methods: Construction
@@ -32,6 +33,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		public override void Start(AnimationSequencesDef sequencesDef, HeroAttackInstance attack, MonsterTargetSource targetSource, double dmg, Action<bool> completeCallback)
 		{
 			base.Start(sequencesDef, attack, targetSource, dmg, completeCallback);
+			stopped = false;
 			blur.Init(35, 0.45f, -1);
 			target = targets[0];
 			// Damage is queued here and dealt in MoveOutComplete.
@@ -58,6 +60,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		private void DoAttackAnimation()
 		{
+			if (stopped) return;
 			character.HeroGraphic.SetSequence(3);
 			character.HeroGraphic.gotoAndPlay(0, UnityGameEngine.Display.Drawable.PlayMode.Forwards);
 			character.HeroGraphic.AnimationCompleted = AttackAnimationComplete;
@@ -72,6 +75,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		private void MoveOutComplete()
 		{
+			if (stopped) return;
 			target.Target.AddHitEffect();
 			// ScaleX is reset because the spin leaves it near sin(20π), roughly 0, at the end of
 			// the move.
@@ -82,6 +86,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		public void StartJumpBack()
 		{
+			if (stopped) return;
 			startLoc = character.DefaultPosition;
 			// The tween runs from 1 to 0, so the hero moves from endLoc back to the default
 			// position. For example, moveTime 0.5 gives about 0.17 s.
@@ -91,6 +96,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		public void MoveUpdate(float percent)
 		{
+			if (stopped) return;
 			var pos = startLoc * (1 - percent) + endLoc * percent;
 			// Flips the graphic through 10 full cycles over the move, giving the spin.
 			character.HeroGraphic.ScaleX = (float) Math.Sin(percent * Math.PI * 20);
@@ -103,6 +109,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		public void JumpBackUpdate(float percent)
 		{
+			if (stopped) return;
 			var pos = startLoc * (1 - percent) + endLoc * percent;
 			// The arc is 100 at the midpoint and zero at both ends.
 			pos.y += (float) Math.Sin(percent * Mathf.PI) * -100;
@@ -118,6 +125,8 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		public override void Stop()
 		{
+			stopped = true;
+			moveTween.OnFinish = () => { };
 			character.HeroGraphic.SetSequence(0);
 			character.HeroGraphic.gotoAndStop(0);
 			character.HeroGraphic.AnimationCompleted = null;
