@@ -43,7 +43,10 @@ namespace CrusadersGame.GameScreen
                     // exist.
                     mg.AddChainedMonster(source, golem);
                 }
-                golem.DoneTransitioning();
+                if (golem != null)
+                {
+                    golem.DoneTransitioning();
+                }
             }
 
             return true;
