@@ -164,6 +164,7 @@ namespace CrusadersGame.GameScreen.Goobers
 			{
 				MouseChildren = true;
 				MouseEnabled = true;
+				graphic.Events.MouseDown -= OnClick;
 				graphic.Events.MouseDown += OnClick;
 			}
 			else
@@ -769,6 +770,7 @@ namespace CrusadersGame.GameScreen.Goobers
 				ActivationType = ActivateType.MouseOver;
 				DropGraphicID = dropGraphicID;
 				PickupGraphicID = pickupGraphicID;
+				Text = text;
 				
 				FlyX = flyX;
 				FlyY = flyY;
