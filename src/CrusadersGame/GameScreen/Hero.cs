@@ -734,6 +734,7 @@ namespace CrusadersGame.GameScreen {
 			}
 
 			OverlaySource og = new OverlaySource(effectKey.Data);
+			og.Frame = frame;
 			AddOverlayGraphic(og,
 				 effectKey.Data.ContainsKey("active_graphic_x") ? effectKey.Data.Double("active_graphic_x") : 0,
 				 effectKey.Data.ContainsKey("active_graphic_y") ? effectKey.Data.Double("active_graphic_y") : 0,
@@ -775,6 +776,9 @@ namespace CrusadersGame.GameScreen {
 		}
 		private void RemoveGraphicOverlayForEffect(EffectKey effectKey) {
 			OverlaySource og = new OverlaySource(effectKey.Data);
+			if (effectKey.Data.ContainsKey("active_graphic_any_amount_frame")) {
+				og.Frame = effectKey.GetDefaultComputedAmount() == 0 ? 0 : 1;
+			}
 			RemoveOverlayGraphic(og);
 		}
 		public void SetOverrideHeroGraphic(int? graphic) {
@@ -1537,7 +1541,7 @@ namespace CrusadersGame.GameScreen {
 			ChangeHealthBy(amount);
 			// Ally heal procs fire only on a real gain from another source.
 			if (origHealth < health) {
-				Hero other = source.GetThisAs<Hero>();
+				Hero other = source != null ? source.GetThisAs<Hero>() : null;
 				if (other == null || other != this) {
 					foreach (var key in effects.GetEffectsByKey("add_ally_effective_heal_effects", EffectKeyCollection.ParentMode.IncludeParents, new EffectKeyQueryParams(controller, false, true, true, false, true))) {
 						if (key.Data.ContainsKey("heal_effect")) {
@@ -2118,7 +2122,7 @@ namespace CrusadersGame.GameScreen {
 			properties.NumLevels = levels;
 			properties.Cost = totalCost;
 			properties.FinalLevel = Level + levels;
-			properties.CanAfford = userGold.HasValue && totalCost <= userGold.Value;
+			properties.CanAfford = userGold.HasValue && levels > 0 && totalCost <= userGold.Value;
 			// At least one level ahead, so the stat increases are still shown when no level is
 			// affordable.
 			int targetLevel = Level + Math.Max(1, levels);
