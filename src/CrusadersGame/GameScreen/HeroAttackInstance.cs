@@ -914,20 +914,24 @@ namespace CrusadersGame.GameScreen
             {
                 SimpleTimer timer = bonusDamageTimerPool.GetNextObject();
 
+                KeepInUse();
+                // The source is taken now, so a later link of the chain does not get the credit.
+                AttackSource bonusSource = source;
                 timer.Start(delay, () =>
                 {
-                    BonusDamageWithPopupInternal(target, damageAmount, basePopup, customPopup);
+                    BonusDamageWithPopupInternal(target, damageAmount, basePopup, customPopup, bonusSource);
                     bonusDamageTimerPool.ReturnObject(timer);
+                    FinishedUse();
                 });
             }
             else
             {
-                BonusDamageWithPopupInternal(target, damageAmount, basePopup, customPopup);
+                BonusDamageWithPopupInternal(target, damageAmount, basePopup, customPopup, source);
             }
 
         }
 
-        private void BonusDamageWithPopupInternal(MonsterTarget target, double damageAmount, DamageText basePopup, Monster.CustomDamagePopup? customPopup)
+        private void BonusDamageWithPopupInternal(MonsterTarget target, double damageAmount, DamageText basePopup, Monster.CustomDamagePopup? customPopup, AttackSource bonusSource)
         {
             // The target may have lost its monster during the delay.
             if (!target.HasRealMonster)
@@ -937,7 +941,7 @@ namespace CrusadersGame.GameScreen
 
             // If the bonus did not register as a hit, a popup is still shown: custom if given,
             // otherwise merged into the base popup, otherwise a plain DPS popup.
-            Target.DamageResult result = target.Damage(damageAmount, 0, source, customPopup, true, basePopup);
+            Target.DamageResult result = target.Damage(damageAmount, 0, bonusSource, customPopup, true, basePopup);
             if (!result.Hit)
             {
                 if (customPopup != null)
