@@ -155,7 +155,7 @@ namespace CrusadersGame.GameScreen
 
       if (DamageCallback != null)
       {
-        DamageCallback(target, 1, this);
+        DamageCallback(target, 0, this);
       }
 
       ShakeScreen(5, 0.2f);
@@ -180,9 +180,9 @@ namespace CrusadersGame.GameScreen
       {
         if (impactCount < damageImpacts)
         {
-          // Reports the share that was not yet dealt. For example, after 30 impacts: (50 - 30 + 1)
-          // / 50 = 0.42.
-          DamageCallback(target, 1f / damageImpacts * (damageImpacts - impactCount + 1), this);
+          // Reports the share that was not yet dealt. For example, after 30 impacts: (50 - 30) / 50
+          // = 0.4.
+          DamageCallback(target, 1f / damageImpacts * (damageImpacts - impactCount), this);
         }
       }
 
