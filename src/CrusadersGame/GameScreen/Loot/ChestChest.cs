@@ -59,7 +59,7 @@ namespace CrusadersGame.GameScreen.Loot
 			Dismiss();
 		}
 
-		public void Dismiss()
+		public override void Dismiss()
 		{
 			SoundPlayer.Instance.PlaySound(64, 0.5f);
 			// Fades from the current alpha to 0 over 0.5 s, then notifies and detaches.
