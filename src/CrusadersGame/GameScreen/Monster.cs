@@ -548,6 +548,7 @@ namespace CrusadersGame.GameScreen
             hasAlreadySwitchedToStatic = false;
             this.IsStaticMonster = monsterDef.StaticMonster;
             this.StaticPosition = monsterDef.StaticPosition;
+            specialHandlerOverrides = null;
 
 
             // Special attack and ability types come from config. One override provider per type is
@@ -3605,7 +3606,8 @@ namespace CrusadersGame.GameScreen
                             monsterGenerator.AddChainedMonster(this, newMon);
                         // Spawned monsters skip the walk-in from the screen edge and act at once
                         // where they appear.
-                        newMon.DoneTransitioning();
+                        if (newMon != null)
+                            newMon.DoneTransitioning();
                     }
                 }
             }
@@ -3764,7 +3766,7 @@ namespace CrusadersGame.GameScreen
             explosion.Y = y;
             explosion.ScaleX = explosion.ScaleY = scale;
             explosion.StopAtEnd = true;
-            explosion.AnimationCompleted += (Drawable d) =>
+            explosion.AnimationCompleted = (Drawable d) =>
                 {
                     d.RemoveFromParent();
                     explosionGraphics.ReturnObject(d);
