@@ -541,9 +541,13 @@ namespace CrusadersGame.GameScreen
 				
 				double hStart = HealthStart;
 				int healthChunk = GetHealthChunk(health);
+				if (healthChunk > 0) {
+					hStart = chunks [healthChunk - 1].HealthEnd;
+				}
 				
-				// The blend runs from XStart to XEnd. The fraction is measured from the bar's
-				// HealthStart, not from the chunk's start, up to the chunk's HealthEnd. For
+				// The blend runs from XStart to XEnd. The fraction is measured from the chunk's
+				// start (the previous chunk's HealthEnd, or the bar's HealthStart for chunk 0) up
+				// to the chunk's HealthEnd. For
 				// example, with HealthStart 0, HealthEnd 25, health 12.5, XStart 0 and XEnd 7, the
 				// fraction is 0.5 and the result is x 3.5.
 				float chunkPerc = (float)((health - hStart) / (chunks [healthChunk].HealthEnd - hStart));
