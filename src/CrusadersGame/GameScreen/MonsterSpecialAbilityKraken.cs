@@ -46,6 +46,9 @@ namespace CrusadersGame.GameScreen
 
         private bool active;
 
+        // Raised by Deactivate, so spawns still pending from an earlier activation are dropped.
+        private int activation;
+
         public MonsterSpecialAbilityKraken(CrusadersGameController controller) : base(controller) { }
 
         public override void Activate(Dictionary <string, object> details)
@@ -119,9 +122,13 @@ namespace CrusadersGame.GameScreen
             }
 
             // Each spawn is delayed by a random 0 to 1.1 seconds.
+            int spawnActivation = activation;
             spawnDelays.AddNew((float)Utils.RandomDouble() * 1.1f, () =>
             {
-                SpawnNewTentacleInternal(baseDef, checkTimer);
+                if (spawnActivation == activation)
+                {
+                    SpawnNewTentacleInternal(baseDef, checkTimer);
+                }
             });
         }
 
@@ -226,6 +233,7 @@ namespace CrusadersGame.GameScreen
         public override void Deactivate()
         {
             active = false;
+            activation++;
             spawnTimer.Stop();
             foreach (var spot in spots)
             {
