@@ -125,6 +125,7 @@ namespace CrusadersGame.GameScreen
                 {
                     OnDone(this);
                 }
+                return;
             }
             progressBar.X = (float)source.X - 80;
             progressBar.Y = (float)source.Y - 200;
