@@ -29,7 +29,7 @@ namespace CrusadersGame.GameScreen
 
         public override Area GetArea()
         {
-            return targetMonster.ParentArea;
+            return targetMonster != null ? targetMonster.ParentArea : null;
         }
 
         /// <summary>
