@@ -175,7 +175,8 @@ namespace CrusadersGame.GameScreen {
 				float fallOffsetX = (float)(-140 + (Utils.RandomDouble() * 190));
 				Vector2 jumpPos = new Vector2(source.X + offsetX + fallOffsetX * 0.5f, fallingPos.y - 120 - (float)Utils.RandomDouble() * 70);
 				float jumpSpeed = 500;
-				monster.WalkTo((int)jumpPos.x, (int)jumpPos.y, (m) => ContinueFall(m, (int)(source.X + offsetX + fallOffsetX), actualSpawnY), jumpSpeed, "idle");
+				int fallX = (int)(source.X + offsetX + fallOffsetX);
+				monster.WalkTo((int)jumpPos.x, (int)jumpPos.y, (m) => ContinueFall(m, fallX, actualSpawnY), jumpSpeed, "idle");
 				// The monster draws at its landing depth for the whole arc; TransitionWalkComplete
 				// clears this.
 				monster.ForceStaticZ = actualSpawnY;
