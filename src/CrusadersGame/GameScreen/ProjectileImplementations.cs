@@ -51,18 +51,21 @@ namespace CrusadersGame.GameScreen {
 			if (effect.TotalFrames > 1) {
 				effect.gotoAndPlay(0);
 				effect.StopAtEnd = true;
-				effect.AnimationCompleted += (Drawable d) => {
-					d.stop();
-					d.RemoveFromParent();
-					usedHitEffects.Remove(d);
-					hitEffectPool.ReturnObject(d);
-				};
+				effect.AnimationCompleted -= OnHitEffectCompleted;
+				effect.AnimationCompleted += OnHitEffectCompleted;
 
 				usedHitEffects.Add(effect);
 				t.AddClipToMonster(effect);
 			} else {
 				hitEffectPool.ReturnObject(effect);
 			}
+		}
+
+		private void OnHitEffectCompleted(Drawable d) {
+			d.stop();
+			d.RemoveFromParent();
+			usedHitEffects.Remove(d);
+			hitEffectPool.ReturnObject(d);
 		}
 
 		protected override void UpdateMove(float val) {
@@ -207,6 +210,7 @@ namespace CrusadersGame.GameScreen {
 			this.target = target;
 			startPos = new Vector2(X - 100, Y);
 			targetPos = new Vector2(X + 1200, target.Y + targetOffsetY);
+			floatStartPos = new Vector2(startPos.x, startPos.y - floatHeight);
 			projectileGraphic.SetSequence(3, 0, false);
 			projectileGraphic.gotoAndPlay(1);
 
@@ -217,8 +221,8 @@ namespace CrusadersGame.GameScreen {
 		}
 
 		protected void FloatDownUpdate(float p) {
-			Y = floatStartPos.y + startPos.y * p;
-			X = floatStartPos.x + startPos.x * p;
+			Y = floatStartPos.y + (startPos.y - floatStartPos.y) * p;
+			X = floatStartPos.x + (startPos.x - floatStartPos.x) * p;
 		}
 
 		private void StartAttack() {
@@ -311,6 +315,7 @@ namespace CrusadersGame.GameScreen {
 				hitEffectPool.ReturnObject(d);
 				d.RemoveFromParent();
 			}
+			usedHitEffects.Clear();
 
 			// Damage is applied here, after the hit effects are returned, not when the move
 			// completes.
