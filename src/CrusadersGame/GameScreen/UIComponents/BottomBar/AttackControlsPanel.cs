@@ -33,6 +33,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         
         List<ConsoleButtonData> attackOptions = new List<ConsoleButtonData>();
         private ConsoleButtonData levelButtonData;
+        private bool levelAffordable = true;
 
 
 
@@ -71,7 +72,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             
             string buyMessage = "$Level +" + amount + " for [DPSBar_Coin]{" + Utils.FormatBigNumber(cost) + "}";
             levelButtonData = new ConsoleButtonData(GamepadButton.X, buyMessage, "Tiamat26", embedHeight, canAfford ? Color.yellow : Color.red);
-            buttons[2].Enabled = canAfford;
+            levelAffordable = canAfford;
             attackOptions[2] = levelButtonData; 
 
             setButtons(attackOptions);
@@ -92,7 +93,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
                 buttons[i].Init(options[i]);
                 // While a menu or wheel holds input, every hint is shown disabled.
-                buttons[i].Enabled = !menuShowing;
+                buttons[i].Enabled = !menuShowing && (i != 2 || levelAffordable);
                 addChild(buttons[i]);
             }
             
