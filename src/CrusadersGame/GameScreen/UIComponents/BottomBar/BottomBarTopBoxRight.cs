@@ -107,7 +107,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             int textOffset = (int)(50 * scale);
         	
         	// Flips the background horizontally so it mirrors the left box.
-        	background.ScaleX = -1;
+        	background.ScaleX = -scale;
             background.X = width;
             background.X =  selected ? -background.Width : -background.Width * 2;
             
