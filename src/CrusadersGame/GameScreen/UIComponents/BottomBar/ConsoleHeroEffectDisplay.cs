@@ -32,6 +32,10 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar {
 
 		public void Init(CrusadersGameController controller, Hero hero) {
 			this.controller = controller;
+			if (this.hero != null) {
+				this.hero.IncomingFormationAbilities.OnSourceAdded -= this.AddEffect;
+				this.hero.IncomingFormationAbilities.OnSourceRemoved -= this.RemoveEffect;
+			}
 			this.hero = hero;
 			//clear the old effects
 			foreach (Effect eff in this.heroEffects.ToList()) {
