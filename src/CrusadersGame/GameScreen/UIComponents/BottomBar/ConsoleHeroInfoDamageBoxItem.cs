@@ -59,6 +59,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
     Drawable percentText = new Drawable();
     List<UniformScaledGraphic> damageTypeIcons = new List<UniformScaledGraphic>();
     int baseHeight = 184;
+    int activeIconCount;
 
     int previousWidth;
     int previousHeight;
@@ -88,6 +89,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
       {
         icon.RemoveFromParent();
       }
+      activeIconCount = 0;
       // A hero with no base attack shows only the background. The icons were already detached
       // above.
       if ( atk == null )
@@ -122,6 +124,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         this.addChild( icon );
         i++;
       }
+      activeIconCount = i;
 
       this.addChild( attackName );
       this.addChild( statsText );
@@ -208,6 +211,10 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
       // Three icons land at (x,y), (x,y+s) and (x+s,y).
       foreach ( var icon in damageTypeIcons )
       {
+        if ( damageTypeIndex >= activeIconCount )
+        {
+          break;
+        }
         icon.SetHeight( (int)iconSize );
         icon.X = currX;
         icon.Y = currY;
