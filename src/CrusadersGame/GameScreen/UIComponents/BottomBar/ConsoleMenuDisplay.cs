@@ -169,7 +169,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             if (items.Count == 0)
                 return null;
 
-            if (items.Count < selectedIndex)
+            if (items.Count <= selectedIndex)
                 selectedIndex = items.Count - 1;
 
             return items[selectedIndex];
