@@ -488,7 +488,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			{
 				//Get our set hero for the formation save.
 				Hero savedFormationHero = null;
-				if (data[i] != -1)
+				if (data[i] != -1 && validHeroSetForSlot[i])
 				{
 					savedFormationHero = controller.UserData.HeroHandler.GetHeroByID(data[i]);
 					if (savedFormationHero != null)
