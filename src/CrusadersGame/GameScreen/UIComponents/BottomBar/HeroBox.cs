@@ -572,11 +572,11 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 		}
 
 		/// <summary>
-		/// Expects hero to be set. Only loot for this box's hero rebuilds the equipment display.
+		/// Hero may be null for an empty seat. Only loot for this box's hero rebuilds the equipment display.
 		/// </summary>
 		public virtual void OnLootEquipped(ActiveCampaignData e, LootDef data)
 		{
-			if (data.HeroID == hero.Def.ID)
+			if (hero != null && data.HeroID == hero.Def.ID)
 			{
 				equipmentDisplay.Init(controller, hero);
 			}
