@@ -67,7 +67,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         public void Init(CinematicDef.CinematicSequence sequenceDef, System.Action OnFinished, int width, int height)
         {
             // On console the panel takes gamepad ownership so B can skip. Finished releases it.
-            if (GameSettings.IsConsole)
+            if (GameSettings.IsConsole && sequenceDef.SequenceItems.Count > 0)
             {
                 GamepadManager.Instance.PushOwner(this);
                 GamepadManager.Instance.EventDispatcher.ChangeFocus += ChangeFocusEvent;
