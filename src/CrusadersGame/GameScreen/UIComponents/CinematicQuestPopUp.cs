@@ -256,6 +256,7 @@ namespace CrusadersGame.GameScreen.UIComponents
                 {
                     case GamepadButton.B:
                         StartHide(OnFinish);
+                        hideTimer.Stop();
                         return true;
                     default:
                         break;
