@@ -177,6 +177,9 @@ namespace CrusadersGame.GameScreen.UIComponents {
                     if (Y + toolTipBG.Height > GameSettings.ScreenHeight) {
                         Y = GameSettings.ScreenHeight - toolTipBG.Height;
                     }
+                } else {
+                    x = (int) X;
+                    y = (int) Y;
                 }
 
                 //Reset the arrow first
