@@ -99,6 +99,11 @@ namespace CrusadersGame.GameScreen.UIComponents
 
             if (!animate || (newValue == target && !valueTween.Active))
             {
+                if (valueTween.Active)
+                {
+                    valueTween.Stop();
+                }
+                target = newValue;
                 // Marking true and then false gives listeners a start/stop pair even for an
                 // instant set.
                 MarkAsAnimating(true);
