@@ -64,6 +64,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             {
                 drawablepool.ReturnObject(items[i]);
             }
+            items.Clear();
 
             this.graphicSequence = graphics;
 
@@ -176,6 +177,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             for (int i = 0; i < items.Count; i++) {
                 drawablepool.ReturnObject(items[i]);
             }
+            items.Clear();
 
             this.graphicSequence = graphics;
 
