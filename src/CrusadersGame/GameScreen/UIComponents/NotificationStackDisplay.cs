@@ -75,6 +75,7 @@ namespace CrusadersGame.GameScreen.UIComponents
                 if (notifications[i].NotificationDef == notificationDef)
                 {
                     RemoveNotification(notifications[i]);
+                    i--;
                 }
             }
         }
@@ -97,7 +98,7 @@ namespace CrusadersGame.GameScreen.UIComponents
                 Rect rect = notification.GetBounds();
                 for (int i = index; i < notifications.Count; i++)
                 {
-                    notifications[i].Y += rect.height - SPACING;
+                    notifications[i].Y += rect.height + SPACING;
                 }
             }
         }
