@@ -122,7 +122,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             // Converts the holder from 2D-camera units to GUI pixels. With scale 2, ScreenX 100
             // and offset 3, x = 206, and a 200-wide holder gives width 2 * 194 = 388.
             float scale = GameSettings.Default2DCamera.scale;
-            textfieldRect.Set(scale * (textFieldHolder.ScreenX + offset.x), scale * (textFieldHolder.ScreenY + offset.y), scale * (textFieldHolder.Width - offset.x * 2f), (textFieldHolder.Height - offset.y * 2f));
+            textfieldRect.Set(scale * (textFieldHolder.ScreenX + offset.x), scale * (textFieldHolder.ScreenY + offset.y), scale * (textFieldHolder.Width - offset.x * 2f), scale * (textFieldHolder.Height - offset.y * 2f));
             textFieldText = GUI.TextField(textfieldRect, textFieldText);
         }
 
