@@ -224,9 +224,10 @@ namespace CrusadersGame.GameScreen.UIComponents
                         icon = UnityGameEngine.Display.GraphicFactory.Instance.GetGraphicDefByID(possibleGraphicDefID).Name;
                     }
 
+                    string text = embeddedDesc[1];
                     itemListIcons.Add(icon);
 
-                    itemListDescs.Add(embeddedDesc[1]);
+                    itemListDescs.Add(text);
                 }
                 catch (Exception)
                 {
