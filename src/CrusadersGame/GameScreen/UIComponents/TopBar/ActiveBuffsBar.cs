@@ -132,7 +132,8 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
                     if (buffBox.Def.RemainingTime <= 0)
                     {
                         this.RemoveBuff(buffBox);
-                        return;
+                        if (!boxList.Contains(buffBox))
+                            return;
                     }
 				}
 			}
@@ -246,8 +247,8 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
                     } else {
                         buffBox.CoveredHeight = 0;
                     }
-                    MaxWidth = (int)buffBox.X + ActiveBuffBox.BoxSize;
                     buffBox.X = this.index * (ActiveBuffBox.BoxSize + 4);
+                    MaxWidth = (int)buffBox.X + ActiveBuffBox.BoxSize;
                     buffBox.Y = yOffset;
                     yOffset += yAmount;
                     count++;
