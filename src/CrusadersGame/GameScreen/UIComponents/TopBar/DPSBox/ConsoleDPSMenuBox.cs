@@ -28,7 +28,8 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
             removeChild(rightGarnish);
             // The base display is removed first. The replacement is added after the background in
             // child order.
-            dpsDisplay = new ConsoleDpsDisplay(controller);
+            consoleDpsDisplay = new ConsoleDpsDisplay(controller);
+            dpsDisplay = consoleDpsDisplay;
             addChild(consoleBackground);
             addChild(dpsDisplay);
         }
