@@ -47,9 +47,9 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
             critDmgText.SetText(string.Empty, goldFindFont, "center");
             tooltipBox.Events.MouseEnter += ShowToolTip;
             tooltipBox.Events.MouseExit += delegate(Drawable e) { tooltip.Hide(); };
-            // Re-renders from the last campaign data, so UpdateDisplay must have received non-null
-            // data first.
-            UserOptions.OnForceScientificChanged += delegate(bool b) { UpdateDisplay(null); };
+            // Re-renders from the last campaign data, once UpdateDisplay has received non-null
+            // data.
+            UserOptions.OnForceScientificChanged += delegate(bool b) { if (acd != null) UpdateDisplay(null); };
         }
         
         public virtual Vector2 GoldIconPosition
