@@ -90,6 +90,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
             if (currentEvents.Contains(handler))
                 return;
             currentEvents.Add(handler);
+            ClearNotifications();
             ShowNotificaitons();
         }
 
