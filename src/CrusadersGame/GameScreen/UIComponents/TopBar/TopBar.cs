@@ -466,7 +466,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar
 				// v runs from 0 to π, so sin(v)*15 goes 0 to 15 to 0. The arrow pushes up to 15
 				// units past its end position and back every 1.2 s.
 				arrowAnim.Init(v => {SetNextAreaArrowX((float)Math.Sin(v) * 15f + nextAreaArrowEndPos);},SimpleTween.QuadEaseInOut,0,(float)(Math.PI),1.2f, false);
-				arrowAnim.OnFinish += AnimateArrow;
+				arrowAnim.OnFinish = AnimateArrow;
 				
 				// The stick prompt is added once, on the first bob, 10 units left of the arrow's
 				// position at that moment.
