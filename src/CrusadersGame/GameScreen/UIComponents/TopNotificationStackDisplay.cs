@@ -68,6 +68,7 @@ namespace CrusadersGame.GameScreen.UIComponents
                 if (notifications[i].NotificationDef == notificationDef)
                 {
                     RemoveNotification(notifications[i]);
+                    i--;
                 }
             }
         }
@@ -136,6 +137,7 @@ namespace CrusadersGame.GameScreen.UIComponents
         /// </summary>
         public void ClearItems(bool makeCallbacks = true)
         {
+            queuedNotifications.Clear();
 			for (int i = notifications.Count - 1; i >= 0; i--)
 			{
 				var target = notifications [i];
