@@ -227,8 +227,9 @@ namespace CrusadersGame.GameScreen.UIComponents.UltimatesBar
 
             if (cooldown > 0)
             {
-                addChildAt(cooldownOverlay, getChildIndex(cooldownText) - 1);
+                removeChild(cooldownOverlay);
                 addChild(cooldownText);
+                addChildAt(cooldownOverlay, getChildIndex(cooldownText));
 
                 int remainder = 0;
                 int remainderMinutes = cooldown / 60;
