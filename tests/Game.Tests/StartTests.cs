@@ -113,6 +113,19 @@ namespace Game.Tests
             Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
         }
 
+        // In the console mode a new player's first map has no game yet: Escape there opens the
+        // console main menu without an error reported to the server.
+        [Fact]
+        public void GamepadEscapeOnTheFirstMapOpensTheMenu()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "gamepad-menu-test-" + Guid.NewGuid().ToString("N") + ".json");
+            var calls = new ConcurrentQueue<string>();
+            Play(state, calls, new ConcurrentQueue<string>(), new string[0], host => host.Replace("}", ", \"gamepad_desktop\": true}"), 50000,
+                "--frames", "400", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "Escape@300");
+            Assert.Contains(calls, line => line.Contains(" seenresetdetails "));
+            Assert.DoesNotContain(calls, line => line.Contains(" reportException "));
+        }
+
         // Once the first adventure is completed the second one's location (the Spine Pass) shows on
         // the map, where a click on it and on the start button begins that adventure.
         [Fact]
