@@ -6,6 +6,7 @@ using System.Linq;
 using CrusadersGame.Defs;
 using CrusadersGame.Dialogs;
 using CrusadersGame.Dialogs.BlessingsStore;
+using CrusadersGame.Dialogs.Event.ContentDisplays;
 using CrusadersGame.Dialogs.Referrals;
 using CrusadersGame.Dialogs.Shop;
 using CrusadersGame.Dialogs.SoftReset;
@@ -120,6 +121,23 @@ namespace Game.Tests
             email.SetText("friend@example.org");
             panel.Update(0.1f);
             Assert.True(send.Enabled);
+        }
+
+        // The event dialog's specializations box for an event that names one specialization (the
+        // served festival's list cut to its first): that one is shown.
+        [Fact]
+        public void EventWithOneSpecializationShowsIt()
+        {
+            LoadNewPlayer();
+            var festival = UserData.Instance.SpecialEvents.GetActiveEvent();
+            festival.Specializations.RemoveRange(1, festival.Specializations.Count - 1);
+            var display = new EventUpgradeDisplay(EventContentDisplay.Context.Specialization);
+
+            display.Init(festival);
+            display.Layout(345, 115);
+
+            var box = Child<EventContentIconBox>(display);
+            Assert.Same(festival.Specializations[0], box.Def);
         }
 
         [Fact]
