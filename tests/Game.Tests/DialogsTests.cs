@@ -140,6 +140,30 @@ namespace Game.Tests
             Assert.Same(festival.Specializations[0], box.Def);
         }
 
+        // The event dialog's achievements box for the served festival, which names one
+        // achievement: the progress counts that one, not the four boxes the display holds.
+        [Fact]
+        public void EventProgressCountsOnlyTheShownAchievements()
+        {
+            LoadNewPlayer();
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            try
+            {
+                var festival = UserData.Instance.SpecialEvents.GetActiveEvent();
+                var display = new EventAchievementDisplay();
+
+                display.Init(festival);
+
+                Assert.Equal(festival.Achievements.Count, display.CheckBoxesForCompletion().Second);
+            }
+            finally
+            {
+                UserData.Instance.ResetActive(controller);
+            }
+        }
+
         [Fact]
         public void SoftResetWarningConfirmedAsksForTheResetOnce()
         {
