@@ -126,6 +126,20 @@ namespace Game.Tests
             Assert.DoesNotContain(calls, line => line.Contains(" reportException "));
         }
 
+        // On the console game screen a press on the d-pad's left goes to its hotkey's dialog: with
+        // none chosen yet the inventory's (10) becomes the left hotkey, which the save keeps.
+        [Fact]
+        public void DPadLeftOpensItsHotkeyDialogOnTheConsoleScreen()
+        {
+            string state = Path.Combine(Path.GetTempPath(), "dpad-test-" + Guid.NewGuid().ToString("N") + ".json");
+            var output = new ConcurrentQueue<string>();
+            var saved = Play(state, new ConcurrentQueue<string>(), output, new string[0], host => host.Replace("}", ", \"gamepad_desktop\": true}"), 50000,
+                "--frames", "700", "--joystick", "Controller (XBOX 360 For Windows)", "--key", "JoystickButton0@300", "--key", "JoystickButton0@420",
+                "--axis", "J_XB360Win_DPad_X=-1@600", "--axis", "J_XB360Win_DPad_X=0@605");
+            Assert.Contains("Screen: ConsoleCrusadersGameScreen", output);
+            Assert.Equal(10, (int)saved["details"]["options"]["left_dpad_hotkey"]);
+        }
+
         // Once the first adventure is completed the second one's location (the Spine Pass) shows on
         // the map, where a click on it and on the start button begins that adventure.
         [Fact]
