@@ -195,6 +195,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnAreaStoppedForABossSaveWithoutLootScrollsOnWhenActivatedAgain()
+        {
+            Assert.True(RunUntil(() => game.Area.Active && !game.Area.ScrollingBackground.Paused));
+            // The boss kill stops the area for its save; a save that brings no loot activates it again.
+            game.Area.Deactivate();
+            game.Area.Activate();
+            Assert.True(game.Area.Active);
+            Assert.False(game.Area.ScrollingBackground.Paused);
+        }
+
+        [Fact]
         public void KillingTheBossHoldsTheAreaTillTheSaveForItsChestIsAnswered()
         {
             // The game server's stand-in on a free local port is the client's host; it is up once its port takes connections.
