@@ -182,6 +182,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheDPSShownAtOnceDuringACountUpStaysShown()
+        {
+            var topBar = screen.UIController.TopBar;
+            var display = topBar.DPSMenuDisplay.DPSDisplay;
+            var dpsText = Enumerable.Range(0, display.NumChildren).Select(display.getChildAt).OfType<CrusadersGame.GameScreen.UIComponents.CountingText>().First();
+            // A DPS rise counts up; a refresh of the top bar (as an area change does) sets the campaign's DPS at once.
+            Assert.True(RunUntil(() => Campaign.AttackBasedDPS > 0, 1));
+            topBar.UpdateDPS(Campaign.AttackBasedDPS * 10, true);
+            RunUntil(() => false, 0.5f);
+            topBar.UpdateDisplay(Campaign);
+            RunUntil(() => false, 2);
+            Assert.Equal(UnityGameEngine.Utilities.Utils.FormatBigNumber(Campaign.AttackBasedDPS), dpsText.GetText());
+        }
+
+        [Fact]
         public void CompletingTheQuestOpensTheNextArea()
         {
             Assert.Equal(1, Campaign.HighestAvailableAreaLevel);
