@@ -301,5 +301,30 @@ namespace Game.Tests
             // Nothing the cards left running breaks the frames that follow (the loop is shared).
             for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
         }
+
+        // Two chests opened at once with three cards: the second chest brings the card left over,
+        // and the close button shows once all three have landed.
+        [Fact]
+        public void MultiChestShowsEveryCardAndItsCloseButton()
+        {
+            LoadNewPlayer();
+            UserData.Instance.LootHandler.ReadData(new Dictionary<string, object> { { "loot", new List<object>() } });
+            var loot = UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
+            {
+                { "loot_details", new List<object> { 1L, 2L, 3L }.Select(id => (object)new Dictionary<string, object> { { "add_item_id", id }, { "rarity", 1L } }).ToList() },
+            });
+            GraphicFactory.Instance.LoadFromResource<SpriteSheetLoader>("sharedUI", false, false, true);
+            var dialog = new MultiChestOpenDialog(new Drawable());
+            dialog.Show(CrusadersGameDataSet.Instance.GetChestTypeDefByID(1), 2, loot, null);
+            for (int i = 0; i < 100; i++)
+            {
+                EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+                dialog.Update(0.1f);
+            }
+            var close = Enumerable.Range(0, dialog.NumChildren).Select(dialog.getChildAt).OfType<DrawableButton>().Single();
+            Assert.True(close.Visible);
+            dialog.Hide(true);
+            for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
+        }
     }
 }
