@@ -167,6 +167,36 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AKillWhoseDeathSpawnFindsNoRoomStillEnds()
+        {
+            Assert.True(RunUntil(() => Front != null && !Front.Transitioning));
+            Monster monster = Front;
+            var spawns = monster.MonsterDef.SpawnsOnDeath;
+            // The monster brings another on death, but the field is full, so none comes.
+            monster.MonsterDef.SpawnsOnDeath = new Dictionary<string, object> { { "monster_id", 1 } };
+            bool killed = false;
+            Action<Monster, Monster.LastHitInfo, bool> onKilled = (m, blow, deactivate) => killed = true;
+            monster.OnKilled += onKilled;
+            int limit = game.CurrentRules.ActiveMonsterLimit;
+            game.CurrentRules.ActiveMonsterLimit = game.Area.ActiveMonsters.Count();
+            try
+            {
+                Assert.True(RunUntil(() =>
+                {
+                    if (monster.IsAlive)
+                        game.Area.MonsterClicked(monster);
+                    return killed;
+                }));
+            }
+            finally
+            {
+                game.CurrentRules.ActiveMonsterLimit = limit;
+                monster.MonsterDef.SpawnsOnDeath = spawns;
+                monster.OnKilled -= onKilled;
+            }
+        }
+
+        [Fact]
         public void LevellingAHeroCostsGoldAndRaisesItsDPSUnlessGoldIsShort()
         {
             Hero hero = Campaign.HeroHandler.GetHeroByID(1);
