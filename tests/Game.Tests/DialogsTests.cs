@@ -53,7 +53,7 @@ namespace Game.Tests
             return details;
         }
 
-        static T Child<T>(Drawable parent) where T : Drawable
+        internal static T Child<T>(Drawable parent) where T : Drawable
         {
             return Enumerable.Range(0, parent.NumChildren).Select(parent.getChildAt).OfType<T>().First();
         }

@@ -216,7 +216,7 @@ namespace Game.Tests
         {
             var topBar = screen.UIController.TopBar;
             var display = topBar.DPSMenuDisplay.DPSDisplay;
-            var dpsText = Enumerable.Range(0, display.NumChildren).Select(display.getChildAt).OfType<CrusadersGame.GameScreen.UIComponents.CountingText>().First();
+            var dpsText = DialogsTests.Child<CrusadersGame.GameScreen.UIComponents.CountingText>(display);
             // A DPS rise counts up; a refresh of the top bar (as an area change does) sets the campaign's DPS at once.
             Assert.True(RunUntil(() => Campaign.AttackBasedDPS > 0, 1));
             topBar.UpdateDPS(Campaign.AttackBasedDPS * 10, true);
