@@ -217,7 +217,7 @@ namespace CrusadersGame.GameScreen.VisualEffects
 			if (updateScale < max_scale)
 				updateScale += 0.05f;
 
-			px = startX - parentMonster.X;
+			px = parentStartX - parentMonster.X;
 
 			if (parentMonster != null)
 			{
