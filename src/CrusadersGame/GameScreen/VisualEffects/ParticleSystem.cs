@@ -362,7 +362,7 @@ namespace CrusadersGame.GameScreen.VisualEffects
             if (!Active) { return; }
             Active = false;
 
-            if (particleFinishSpawners != null)
+            if (particleFinishSpawners != null && particles.Count == 0)
             {
                 foreach (var spawner in particleFinishSpawners)
                 {
@@ -450,6 +450,13 @@ namespace CrusadersGame.GameScreen.VisualEffects
             // notifies, and removes its own layers.
             if (!Active) {
                 if (particles.Count == 0) {
+                    if (particleFinishSpawners != null)
+                    {
+                        foreach (var spawner in particleFinishSpawners)
+                        {
+                            spawner.Deactivate();
+                        }
+                    }
                     EnterFrameManager.Instance.Remove(this);
                     if (OnFinished != null)
                     {
