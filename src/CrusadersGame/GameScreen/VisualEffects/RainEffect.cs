@@ -173,7 +173,10 @@ namespace CrusadersGame.GameScreen.VisualEffects
                 StartRateTween();
             }
 
-            WaitToStartLightning();
+            if (useLightning && !UserOptions.DisableFlashingEffects)
+            {
+                WaitToStartLightning();
+            }
 
             rain.Activate();
             bgRain.Activate();
