@@ -203,7 +203,7 @@ namespace CrusadersGame.GameScreen.VisualEffects
         protected override void StopEffect()
         {
             waitForFinish.Init(Stopped, CountWaiter.CountWaiterMode.WaitForGo);
-            waitForFinish.WaitMany(2);
+            waitForFinish.WaitMany(3);
 
             fadeTween.Stop();
             fadeTween.Init(UpdateFade, SimpleTween.EaseLinear, Alpha, 0, Alpha);
