@@ -343,6 +343,7 @@ namespace CrusadersGame
 			// replaces the saved language.
 			LoadLocalSettings();
 			LoadFromResource();
+			EngineSettings.JSONDefaults["network_id"] = string.Empty+Platform;
 		}
 
 		/// <summary>
