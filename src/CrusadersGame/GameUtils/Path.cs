@@ -71,7 +71,7 @@ namespace CrusadersGame.GameUtils {
 		            //add to the total distance
 		            distanceAlongPathCovered += distance.magnitude;
 
-		            if (currentIndex < i)
+		            if (i < currentIndex)
 		            {
 		                remainingDistanceAlongPath += distance.magnitude;
 		            }
@@ -158,6 +158,7 @@ namespace CrusadersGame.GameUtils {
 					distanceAlongCurrentNodePair = 0;
 					//move to the next node pairing in our path
 					currentIndex += 1;
+					retVal = currentPathNode;
 				}
 			}
 			return retVal;
@@ -186,7 +187,9 @@ namespace CrusadersGame.GameUtils {
 		/// fires OnComplete.
 		/// </summary>
 		public Vector2 GetPositionIn(float distance) {
-			Vector2 retVal = new Vector2();
+			Vector2 retVal = pathNodes.Count == 0 ? new Vector2() : currentIndex < pathNodes.Count - 1
+				? pathNodes[currentIndex] + (pathNodes[currentIndex + 1] - pathNodes[currentIndex]).normalized * distanceAlongCurrentNodePair
+				: pathNodes[currentIndex];
 			int curIndex = currentIndex;
 			float curDistance = distanceAlongCurrentNodePair;
 			while (distance > 0)
@@ -222,6 +225,7 @@ namespace CrusadersGame.GameUtils {
 					curDistance = 0;
 					//move to the next node pairing in our path
 					curIndex += 1;
+					retVal = currentPathNode;
 				}
 			}
 			return retVal;
