@@ -340,6 +340,9 @@ namespace CrusadersGame.GameUtils
             /// </summary>
             public override string SubExpression(string valueOfExpression)
             {
+                if (IsError(valueOfExpression))
+                    return valueOfExpression;
+
                 return "(" + valueOfExpression + ")";
             }
         }
