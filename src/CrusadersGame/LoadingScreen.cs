@@ -352,6 +352,7 @@ namespace CrusadersGame
             {
                 return;
             }
+            loadUserReady = false;
             loadingGameUser = true;
             SetLoadingText(CrusadersGame.Defs.CrusadersGameDataSet.Instance.GetTextDefineByKey("connecting_to_server"));
 
