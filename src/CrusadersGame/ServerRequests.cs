@@ -87,7 +87,7 @@ namespace CrusadersGame
             JSONRequestBase j = ValidatedRequestBestHTTP("getkongdetails");
 
             j.Variables["kong_user_id"] = string.Empty + kongUserId;
-            j.Variables["kong_auth_token"] = "orderBy" + kongAuthToken;
+            j.Variables["kong_auth_token"] = string.Empty + kongAuthToken;
 
             j.MakeBuiltRequest(response => ParseAndCallBack(response, callback), CrusadersGameDataSet.Instance.GetTextDefineByKey("server_request_waiting_message_getting_kong_info"), 1.5f);
         }
@@ -347,7 +347,7 @@ namespace CrusadersGame
 
             j.Variables["call"] = "getPlayHistory";
             j.Variables["page"] = string.Empty + page;
-            if (type != 1) { j.Variables["type"] = string.Empty + type; }
+            if (type != -1) { j.Variables["type"] = string.Empty + type; }
 
             j.MakeBuiltRequest(response => ParseAndCallBack(response, callback), CrusadersGameDataSet.Instance.GetTextDefineByKey("server_request_waiting_message_getting_play_history"), 2f);
         }
