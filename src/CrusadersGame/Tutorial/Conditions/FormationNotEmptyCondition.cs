@@ -10,7 +10,7 @@ namespace CrusadersGame.Tutorial.Conditions
 
 		public override bool CheckCondition(TutorialStateDef.NameAndParams condition)
 		{
-			return controller.Formation.Slots.Any(s => !s.HasHero);
+			return controller.Formation.Slots.Any(s => s.HasHero);
 		}
 
 		protected override void StartWaiting()
