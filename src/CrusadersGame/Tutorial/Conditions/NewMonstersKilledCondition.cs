@@ -13,7 +13,7 @@ namespace CrusadersGame.Tutorial.Conditions
 	public class NewMonstersKilledCondition : MultiConditionHandler<int>
 	{
 		/// <summary>
-		/// Only kills heard while subscribed add to this. The value is kept across StopWaiting and
+		/// Only kills heard while subscribed add to this. The value is reset to zero in
 		/// StartWaiting.
 		/// </summary>
 		private int numMonstersKilled = 0;
@@ -30,6 +30,7 @@ namespace CrusadersGame.Tutorial.Conditions
 		
 		protected override void StartWaiting ()
 		{
+			numMonstersKilled = 0;
 			controller.ActiveCampaignData.EventDispatcher.MonsterKilled += MonsterKilled;
 		}
 		
