@@ -59,6 +59,7 @@ namespace CrusadersGame.Tutorial
         private AreaLevel fakeArea;
 
         private SimpleTimer blockerTimer = new SimpleTimer();
+        private bool blockerTimerPending = false;
 
         /// <summary>
         /// In the middle of tear down (cancelling)
@@ -415,7 +416,8 @@ namespace CrusadersGame.Tutorial
                 {
                     // With a delay, blockers appear only when the timer fires. Without one they
                     // are activated at once.
-                    blockerTimer.Start((float)activeState.BlockerDelay.Value, DoBlockers, false);
+                    blockerTimerPending = true;
+                    blockerTimer.Start((float)activeState.BlockerDelay.Value, DelayedBlockers, false);
                 }
                 else
                 {
@@ -489,6 +491,16 @@ namespace CrusadersGame.Tutorial
             controller.TutorialBlocker.Activate(activeState.Blockers);
         }
 
+        private void DelayedBlockers()
+        {
+            if (!blockerTimerPending)
+            {
+                return;
+            }
+            blockerTimerPending = false;
+            DoBlockers();
+        }
+
         private void FinishActiveState()
         {
             // These options are removed before the UI teardown and before the next state starts.
@@ -539,6 +551,7 @@ namespace CrusadersGame.Tutorial
             }
 
             ClearConditionListeners();
+            blockerTimerPending = false;
             controller.TutorialBlocker.Deactivate();
 
             // Matches the pause made in StartActiveState.
