@@ -218,6 +218,11 @@ namespace CrusadersGame.Tutorial
 									ignoreLines = false;
 									conditionLevel = null;															
 									ifMetStack.Pop();
+									// Track the enclosing multi-line IF again, if there is one.
+									if ( ifMetStack.Count > 0 )
+									{
+										conditionLevel = conditionLevelCurrent - 1;
+									}
 								}
 								// get us out a level
 								conditionLevelCurrent --;
