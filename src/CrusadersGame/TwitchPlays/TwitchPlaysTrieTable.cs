@@ -13,6 +13,7 @@ namespace CrusadersGame.TwitchPlays
         public char Char;
         public T Payload;
         public bool HasPayload = false;
+        public bool IsKey = false;
         public Dictionary<char, TrieNode<T>> Children = new Dictionary<char, TrieNode<T>>();
     }
 
@@ -25,7 +26,7 @@ namespace CrusadersGame.TwitchPlays
 
         /// <summary>
         /// Keys are lowercased. A node's payload is cleared once it already has two or more
-        /// children when a later key passes through it.
+        /// children when a later key passes through it, unless an earlier key ends there.
         /// </summary>
         public TrieTable(string[] keys, T[] values)
         {
@@ -45,9 +46,19 @@ namespace CrusadersGame.TwitchPlays
                     }
 
                     node = node.Children[key[j]];
-                    // each child now has payload only if the child is the only one, or it has no children.
+                    // each child now has payload only if a key ends at it, the child is the only one, or it has no children.
                     // this determines strictness
-                    if (node.Children.Count > 1)
+                    if (j == len - 1)
+                    {
+                        node.Payload = value;
+                        node.HasPayload = true;
+                        node.IsKey = true;
+                    }
+                    else if (node.IsKey)
+                    {
+                        // an earlier key ends here; keep its payload
+                    }
+                    else if (node.Children.Count > 1)
                     {
                         node.Payload = default(T);
                         node.HasPayload = false;
