@@ -77,7 +77,7 @@ namespace CrusadersGame.User
                 this.costs.Sort(
                     delegate(LevelUpProperties a, LevelUpProperties b)
                     {
-                        return (a.Cost > b.Cost ? 1 : -1);
+                        return (a.Cost > b.Cost ? 1 : (a.Cost < b.Cost ? -1 : 0));
                     }
                 ); 
 

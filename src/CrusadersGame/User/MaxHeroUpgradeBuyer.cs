@@ -85,7 +85,9 @@ namespace CrusadersGame.User
                 this.upgrades.Sort(
                     delegate(UpgradeDef a, UpgradeDef b)
                     {
-                        return (a.GetFinalCost(activeCampaignData) > b.GetFinalCost(activeCampaignData) ? 1 : -1);
+                        var costA = a.GetFinalCost(activeCampaignData);
+                        var costB = b.GetFinalCost(activeCampaignData);
+                        return (costA > costB ? 1 : (costA < costB ? -1 : 0));
                     }
                 ); 
 
