@@ -68,6 +68,7 @@ namespace CrusadersGame.User
         {
             this.controller = controller;
             this.userValues.Clear();
+            this.unlockedAchievements.Clear();
 
             List<AchievementDef> metaDefs = new List<AchievementDef>();
             foreach (AchievementDef achievementDef in CrusadersGameDataSet.Instance.AchievementDefines.Values)
@@ -103,6 +104,7 @@ namespace CrusadersGame.User
                 effect.UnApply();
             }
 
+            this.activeEffects.Clear();
             this.parentUser.ActiveCampaignData.EventDispatcher.StatChanged -= this.StatChanged;
         }
 
