@@ -594,7 +594,7 @@ namespace CrusadersGame.User
 
                 // we recompute based incoming timeElapsed instead of wall clock so that the tests
                 // continue to function accurately with large time ticks
-                time--;
+                time = 0;
             }
         }
 
