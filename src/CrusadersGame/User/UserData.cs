@@ -897,11 +897,11 @@ namespace CrusadersGame.User
             {
                 // Set all of the Last_seen IDs, since the player won't see any of the changelog from before if it's a new game
                 List<ChangeLogDef> changelogList = CrusadersGameDataSet.Instance.ChangeLogDefines;
-                // The list is sorted oldest first, so index 0 is the earliest entry.
+                // The list is sorted oldest first, so the last index is the newest entry.
                 changelogList.Sort((ChangeLogDef a, ChangeLogDef b) => { return a.Timestamp.CompareTo(b.Timestamp); });
                 if (changelogList.Count > 0)
                 {
-                    SetLastChangelogSeen(changelogList[0].ID, null);
+                    SetLastChangelogSeen(changelogList[changelogList.Count - 1].ID, null);
                 }
 
                 List<NewsDef> newsList = CrusadersGameDataSet.Instance.NewsDefines;
