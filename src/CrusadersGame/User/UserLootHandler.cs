@@ -757,8 +757,6 @@ namespace CrusadersGame.User
         public List<ChestLootDetails> ProcessChestLoot(Dictionary<string, object> lootDetails,
                                                        Action<List<ChestLootDetails>> callback = null)
         {
-            this.parentUser.ReadActions(lootDetails);
-
             // NOTE: DO NOT COMBINE THESE
             // If we read pack details first, we've already cleared the count
             this.parentUser.ReadActions(lootDetails);
@@ -828,11 +826,11 @@ namespace CrusadersGame.User
                     int bparam = 0;
                     if (a.AddLootID != 0)
                     {
-                        aparam = -4;
+                        aparam = 1;
                     }
                     if (b.AddLootID != 0)
                     {
-                        bparam = -4;
+                        bparam = 1;
                     }
 
                     if (a.RemoveLootID != 0)
