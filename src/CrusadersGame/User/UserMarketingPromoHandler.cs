@@ -59,7 +59,8 @@ namespace CrusadersGame.User
                 // before the promo is removed.
                 if (timeValue < 0)
                 {
-                    marketingPromotionDef.OnFinish(marketingPromotionDef);
+                    if (marketingPromotionDef.OnFinish != null)
+                        marketingPromotionDef.OnFinish(marketingPromotionDef);
 
                     CurrentMarketingPromotions.Remove(marketingPromotionDef);
                 }
