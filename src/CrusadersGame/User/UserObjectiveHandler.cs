@@ -166,7 +166,10 @@ namespace CrusadersGame.User
                 // Both flags start equal after a full read. ReadObjectiveCompleteData keeps them
                 // in step afterwards.
                 ObjectiveCompletedLocal = ObjectiveCompleted = SafeRead.Bool(data, "completed");
-                CurrentAdventure.PreviouslyCompleted = SafeRead.Bool(data, "previously_completed");
+                if (CurrentAdventure != null)
+                {
+                    CurrentAdventure.PreviouslyCompleted = SafeRead.Bool(data, "previously_completed");
+                }
             }
             //force progress of choose Adventure protip (the ui element it points to will no longer be back)
             if(CurrentAdventure!=null && CurrentAdventure.ID == 2)
@@ -354,9 +357,11 @@ namespace CrusadersGame.User
                 this.secondsCounter = 0;
                 EnterFrameUpdate timeUpdate = Update;
                 EnterFrameManager.Instance.Add(this, timeUpdate, false);
+                timeUpdateRegistered = true;
             }
         }
 
+        private bool timeUpdateRegistered = false;
         private float secondsCounter = 0;
         /// <summary>
         /// Rechecks the objective about once per second. The fractional remainder is kept: 1.3 s
@@ -390,10 +395,10 @@ namespace CrusadersGame.User
             
             UnApplyEffects();
 
-            if (CurrentAdventure != null &&
-                CurrentAdventure.ObjectiveConditions.Any(c => c.Condition == ObjectiveCondition.ConditionType.TimeLimit))
+            if (timeUpdateRegistered)
             {
                 EnterFrameManager.Instance.Remove(this);
+                timeUpdateRegistered = false;
             }
         }
         
