@@ -38,6 +38,10 @@ namespace CrusadersGame.User
         /// Seconds left until Update next checks for expired sales.
         /// </summary>
         private float timeUntilUpdate = 1f;
+        /// <summary>
+        /// Deals whose own notification has already been posted to the current top bar.
+        /// </summary>
+        private HashSet<PackageDealDetails> postedDeals = new HashSet<PackageDealDetails>();
 
         /// <summary>
         /// Linear search that returns the first deal with this item id, or null when none matches.
@@ -270,6 +274,7 @@ namespace CrusadersGame.User
             // The controller must be stored before UpdateNotifications, because that method reads
             // controller.GameScreen.
             this.controller = controller;
+            postedDeals.Clear();
             base.InitActive(controller);
             UpdateNotifications();
         }
@@ -293,7 +298,7 @@ namespace CrusadersGame.User
                 {
                     if (pack.StarterPackDialogGraphicID != 0)
                         starterPacks.Add(pack);
-                    else
+                    else if (postedDeals.Add(pack))
                     {
                         //create a notification to go w/ each deal
                         TopNotification<PackageDealDetails> tempNotification = new TopNotification<PackageDealDetails>();
