@@ -49,14 +49,14 @@ namespace CrusadersGame.User
 
         public SpecialEventHandler GetActiveEvent()
         {
-            // Moves events that have a token ahead of those without. This reorders the stored list
-            // itself, and List.Sort does not keep the order of equal items.
-            events.Sort((a, b) => (a.EventToken == null ? 1 : 0) - (b.EventToken == null ? 1 : 0));
-            for (int i = 0; i < events.Count; i++)
+            // Checks events that have a token ahead of those without, using an ordered copy so the
+            // stored list keeps its order.
+            List<SpecialEventHandler> ordered = events.OrderBy(e => e.EventToken == null ? 1 : 0).ToList();
+            for (int i = 0; i < ordered.Count; i++)
             {
-                if (events[i].Active)
+                if (ordered[i].Active)
                 {
-                    return events[i];
+                    return ordered[i];
                 }
             }
 

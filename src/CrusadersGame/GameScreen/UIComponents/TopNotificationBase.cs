@@ -179,8 +179,8 @@ namespace CrusadersGame.GameScreen.UIComponents
 
         protected void OnEventTokensChanged(UserData e)
         {
-            // Reads the first special event only, so Events must not be empty when this fires.
-            UpdateTokenCount(e.SpecialEvents.Events[0].EventToken.DisplayCount);
+            // Reads the first special event that has a token, so one must be listed when this fires.
+            UpdateTokenCount(e.SpecialEvents.Events.Find(ev => ev.EventToken != null).EventToken.DisplayCount);
         }
 
         int lastCount = -1;
