@@ -141,16 +141,18 @@ namespace TwitchPlays
                                     if (heroInSeat.Slot != null &&
                                         heroInSeat.Slot.Locked == true)
                                     {
+                                        heroToSeat.InSeat = false;
                                         success = false;
                                         return;
                                     }
 
-                                    // The swap is refused when the rules list the incoming hero's
+                                    // The swap is refused when the rules list the seated hero's
                                     // ID in ForceUseHeroes.
                                     if (controller.CurrentRules != null 
                                         && controller.CurrentRules.ForceUseHeroes != null
-                                        && controller.CurrentRules.ForceUseHeroes.Contains(heroToSeat.Def.ID))
+                                        && controller.CurrentRules.ForceUseHeroes.Contains(heroInSeat.Def.ID))
                                     {
+                                        heroToSeat.InSeat = false;
                                         success = false;
                                         return;
                                     }
@@ -169,6 +171,7 @@ namespace TwitchPlays
                                         // blocked crusaders.
                                         bool addHeroToBearer = heroToSeat.Level >= 1;
                                         if (heroToSeat.Blocked
+                                            && controller.CurrentRules != null
                                             && controller.CurrentRules.HeroesBlockedByArea != null)
                                         {
                                             if(!controller.CurrentRules.HeroesBlockedByArea.CanFieldBlockedCrusaders)
