@@ -63,6 +63,10 @@ namespace TwitchPlays
             // Both targets are reset so a reused command keeps nothing from the previous message.
             this.ultimateIndexPlusOne = -1;
             this.hero = null;
+            if (tokens.Length < 2)
+            {
+                return;
+            }
             string tok = tokens[1];
             lastTokenParsed = 1;
 
