@@ -112,8 +112,8 @@ namespace UnityGameEngine.Core
 		    }
 
 		    /// <summary>
-		    /// An object still waiting in addQueue is just dropped. Otherwise it is removed before
-		    /// the next update, so it is not called again.
+		    /// An object waiting in addQueue and not yet registered is just dropped. Otherwise it is
+		    /// removed before the next update, so it is not called again.
 		    /// </summary>
 		    public void Remove(object obj)
 		    {
@@ -121,7 +121,7 @@ namespace UnityGameEngine.Core
 			    if (addQueue.ContainsKey(obj))
 			    {
 				    addQueue.Remove(obj);
-				    return;
+				    if (!enterFrameCallbacks.ContainsKey(obj)) return;
 			    }
 			    if (!removeQueue.Contains(obj)) removeQueue.Add(obj);
 		    }
