@@ -451,7 +451,7 @@ namespace UnityGameEngine.Core
 
             if (Input.touchCount > 0)
             {
-                for (int i = 1; i < Input.touchCount; i++)
+                for (int i = 0; i < Input.touchCount; i++)
                 {
                     Touch t = Input.GetTouch(i);
 
