@@ -144,7 +144,7 @@ namespace UnityGameEngine.Dialogs
       {
         GamepadManager.Instance.EventDispatcher.ChangeFocus -= ChangeFocusEvent;
         GamepadManager.Instance.EventDispatcher.WheelShown -= WheelShownEvent;
-        GamepadManager.Instance.RemoveControlsLock();
+        if (!(this is LoadingTextBox)) GamepadManager.Instance.RemoveControlsLock();
       }
     }
 
@@ -177,7 +177,7 @@ namespace UnityGameEngine.Dialogs
       if (CrusadersGame.GameSettings.IsConsole)
       {
         // Releases the lock taken in ShowDialog once the dialog is in place.
-        GamepadManager.Instance.RemoveControlsLock();
+        if (!(this is LoadingTextBox)) GamepadManager.Instance.RemoveControlsLock();
 
         //Tell our current focused gamepad control that we didn't actually navigate away from it.
         if (GamepadManager.Instance.SelectedElement != null && GamepadManager.Instance.Input.AnalogStickEngaged(GamepadAxis.LeftStick) == Vector2.zero)
