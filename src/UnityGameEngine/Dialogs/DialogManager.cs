@@ -456,7 +456,7 @@ namespace UnityGameEngine.Dialogs
 
         public Dialog ShowUnityGameEngineStatsDialog()
         {
-            UnityGameEngineStatsDialog dialog = (UnityGameEngineStatsDialog)GetDialog("UnityGameEngine.Dialogs.EngineStats.EngineStatsDialog");
+            UnityGameEngineStatsDialog dialog = (UnityGameEngineStatsDialog)GetDialog(typeof(UnityGameEngineStatsDialog).FullName);
             Center(dialog);
             dialog.Show();
             return dialog;
