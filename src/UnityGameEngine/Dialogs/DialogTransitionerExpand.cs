@@ -28,7 +28,7 @@ namespace UnityGameEngine.Dialogs
         private bool dontSettle;
 
         private float popInTime = 0.3f;
-        private float startX;
+        private float startX = -1;
         private float startY = -1;
         private float endX;
         private float endY = -1;
