@@ -121,9 +121,10 @@ namespace UnityGameEngine.Dialogs
 			cancelButton.Init("Button_Red", closeText, buttonFont);
 
 			float textSpace = 0.0f;
+			enableHide = true;
 
-			// With no buttons, enableHide becomes false and Hide is ignored for this instance from
-			// then on.
+			// With no buttons, enableHide becomes false and Hide is ignored until a message with
+			// buttons is shown.
 			if(okText == string.Empty && closeText == string.Empty)
 			{
 				removeChild(okButton);
@@ -171,7 +172,7 @@ namespace UnityGameEngine.Dialogs
 		}
 
 		/// <summary>
-		/// Ignored once a message without buttons has been shown.
+		/// Ignored while a message without buttons is shown.
 		/// </summary>
 		public override void Hide (bool instant = false)
 		{
