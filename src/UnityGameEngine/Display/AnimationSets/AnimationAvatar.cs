@@ -84,7 +84,9 @@ namespace UnityGameEngine.Display.AnimationSets
 				if (!waitingCallbacks.ContainsKey (animations [name])) {
 					waitingCallbacks [animations [name]] = new List<Action<SkeletalAnimationSequenceData>> ();
 				}
-				waitingCallbacks [animations [name]].Add (callback);
+				if (callback != null) {
+					waitingCallbacks [animations [name]].Add (callback);
+				}
 				GraphicFactory.Instance.LoadFromDef<AnimationSetLoader> (animations [name].Source);
 				return true;
 			}
