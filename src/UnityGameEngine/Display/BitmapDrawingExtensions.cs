@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityGameEngine.Display {
     /// <summary>
     /// Drawing helpers that take y measured from the top; each y is flipped to Unity's bottom-based
-    /// rows as height - y.
+    /// rows as height - 1 - y.
     /// </summary>
     public static class BitmapDrawingExtensions {
         
@@ -324,11 +324,11 @@ namespace UnityGameEngine.Display {
         #endregion
 
         /// <summary>
-        /// For example, height 64 and y 10 give 54.
+        /// For example, height 64 and y 10 give 53.
         /// </summary>
         private static int TransformToLeftTop_y(int y, int height)
         {
-            return height - y;
+            return height - 1 - y;
         }
 
         private static int TransformToLeftTop_y(float y, int height)
