@@ -335,10 +335,7 @@ namespace UnityGameEngine.Display
             {
                 int thisLastSpaceWidth = GetCodepointWidth(state.LastSpace.Value, prevCodepoint);
                 wordWidth += thisLastSpaceWidth;
-                if (lastWord)
-                {
-                    lastSpaceWidth = thisLastSpaceWidth;
-                }
+                lastSpaceWidth = thisLastSpaceWidth;
                 prevCodepoint = state.LastSpace.Value;
             }
             wordWidth += GetStringWidth(state.CurrentWord, prevCodepoint);
@@ -347,10 +344,7 @@ namespace UnityGameEngine.Display
             // never wraps, however wide it is.
             if (state.CurrentLineWidth + wordWidth >= state.TextAreaWidth && !state.IsFirstWordOfLine)
             {
-                if (lastWord)
-                {
-                    wordWidth -= lastSpaceWidth;
-                }
+                wordWidth -= lastSpaceWidth;
                 LineDone(state);
             }
             // A one-codepoint word is never split. Longer words wider than the whole area are cut
@@ -358,6 +352,7 @@ namespace UnityGameEngine.Display
             if (state.CurrentWord.Count != 1 && GetStringWidth(state.CurrentWord, prevCodepoint) > state.TextAreaWidth)
             {
                 BreakLineApart(state);
+                return;
             }
 
             state.CurrentLineWidth += wordWidth;
@@ -369,7 +364,8 @@ namespace UnityGameEngine.Display
             }
             for (int j = 0; j < state.CurrentWord.Count; ++j)
             {
-                AddLineSymbol(state, state.CurrentWord[j], index + j);
+                AddLineSymbol(state, state.CurrentWord[j], index);
+                index += char.ConvertFromUtf32(state.CurrentWord[j]).Length;
             }
 
             // After every word one space is assumed to come next. ComputeSprites collapses runs of
@@ -483,13 +479,13 @@ namespace UnityGameEngine.Display
                     List<int> originalSecondHalf = state.CurrentWord.Take(state.CurrentWord.Count).ToList();
                     state.CurrentWord.Clear();
                     state.CurrentWord = firstHalf;
-                    state.Index += firstHalf.Count;
+                    state.Index += string.Concat(firstHalf.Select(char.ConvertFromUtf32)).Length;
                     WordDone(state);
                     state.CurrentWordStartIndex = state.Index;
 
                     List<int> secondHalf = originalSecondHalf.Skip(j).ToList();
                     state.CurrentWord = secondHalf;
-                    state.Index += secondHalf.Count;
+                    state.Index += string.Concat(secondHalf.Select(char.ConvertFromUtf32)).Length;
                     WordDone(state);
                     return;
                 }
@@ -543,7 +539,7 @@ namespace UnityGameEngine.Display
                 {
                     state.CurrentWord.Add(codepoint);
                 }
-                state.Index += 1;
+                state.Index += char.IsSurrogatePair(text, state.Index) ? 2 : 1;
             }
 
             // The final word and line are always flushed. Empty text still gives NumLines = 1 and
