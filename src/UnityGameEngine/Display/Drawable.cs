@@ -930,6 +930,8 @@ namespace UnityGameEngine.Display
 			for(var node = children.GetMinimumElement(); node != null; node = node.GetNext())
 			{
 				var d = node.Value;
+				if(hasMouseRollListeners)
+					SetAllChildRollListeners(d, false);
 				ClearChildRelationship(d);
 			}
 			children.Clear(true);
