@@ -299,13 +299,13 @@ namespace UnityGameEngine.Display
 			set
 			{
 				
+				useDropShadow = value;
 				if (value && this.shadow == null){
 					shadow = new Drawable();
 					shadow.Tint = dropShadowTint;
 					shadow.MouseEnabled = false;
 					SetButtonText(text.GetText(), text.GetFont(), text.GetAlignment(), text.GetLineSpacing());
 				}
-				useDropShadow = value;
 			}
 		}
 		public Color DropShadowTint
@@ -415,7 +415,7 @@ namespace UnityGameEngine.Display
 				}
 				else if (this.clickRegionPosition == MinClickRegionPosition.RIGHT_ALIGN)
 				{
-					clickRect.x += (this.minimumClickRegionSize - widthMissing);
+					clickRect.x -= widthMissing;
 				}
 				clickRect.width = this.minimumClickRegionSize;
 			
