@@ -61,7 +61,9 @@ namespace UnityGameEngine.Display.Filters
 
             //Render it to a texture
             var textureSize = 128;
-            // Always 128x128 here, unlike the size search in CacheHelper.
+            while ((baseBounds.width + width > textureSize || baseBounds.height + height > textureSize) && textureSize < 1024) textureSize *= 2;
+            // As in CacheHelper: the smallest of 128, 256, 512 or 1024 that holds the bounds plus
+            // padding.
             var renderedTexture = EngineSettings.Default2DCamera.RenderToTexture(1 << OrthoCamera.RenderToTextureLayer, textureSize, textureSize);
 
             // Filters run in list order on the same texture, each seeing the previous result.
