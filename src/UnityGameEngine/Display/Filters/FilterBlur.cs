@@ -129,6 +129,7 @@ namespace UnityGameEngine.Display.Filters
 
             // Uploads the changed pixels so the next pass and the cache see them.
             image.Apply();
+            UnityEngine.Object.Destroy(blurred);
         }
 
         void AddPixel(Color pixel)
