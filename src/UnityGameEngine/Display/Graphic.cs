@@ -745,6 +745,10 @@ namespace UnityGameEngine.Display
             this.allowUnload = allowUnload;
 
             TextAsset textAsset = Resources.Load(name, typeof(TextAsset)) as TextAsset;
+            if (textAsset)
+            {
+                FoundResource = true;
+            }
 
             // A missing resource passes null to LoadFromBytes, and FoundResource stays false.
             LoadFromBytes(textAsset ? textAsset.bytes : null);
