@@ -271,7 +271,7 @@ namespace UnityGameEngine.Display
                     // Folder is empty.
                     return EngineSettings.LocalAssetRoot + (Folder != string.Empty ? Folder + Name : Name);
                 }
-                return EngineSettings.AssetRoot + Folder + '/' + Name;
+                return EngineSettings.AssetRoot + Folder + Name;
             }
         }
 
