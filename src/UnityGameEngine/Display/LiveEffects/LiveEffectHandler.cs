@@ -698,6 +698,8 @@ namespace UnityGameEngine.Display.LiveEffects
                     Graphics.Blit(renderTargets[i % 2].Texture, next, materials[i]);
 
                     PassComplete(i, materials[i], next);
+
+                    last = next;
                 }
 
                 if (!renderFinalToTexture)
