@@ -84,7 +84,8 @@ namespace UnityGameEngine.Display
 		public void GetKey( StringBuilder b)
 		{
 			b.Append(MaskLayer).Append(',').Append(Grayscale?'1':'0').Append(',').Append(AdditiveBlending?'1':'0').
-				Append(',').Append((int)ZTest).Append(',').Append(ReadMask).Append(',').Append(WriteMask).Append(',').Append((int)MaskCompOp).Append(',');
+				Append(',').Append((int)ZTest).Append(',').Append(ReadMask).Append(',').Append(WriteMask).Append(',').Append((int)MaskCompOp).Append(',').
+				Append((int)SrcMode).Append(',').Append((int)DstMode).Append(',');
 		}
 	}
 
