@@ -131,7 +131,7 @@ namespace UnityGameEngine.Display
 					var tween = tweens.GetNextObject();
 					// moveFactor scales only the target X and Y, not the start. X 10 to 20 with
 					// moveFactor 2 tweens from 10 to 40.
-					tween.Init( (float x) => { drawable.X = x; }, SimpleTween.EaseLinear, currentTransform.X.Value, next.X.Value * moveFactor, time );
+					tween.Init( (float x) => { drawable.X = x; }, SimpleTween.EaseLinear, currentTransform.X ?? drawable.X, next.X.Value * moveFactor, time );
 					tween.OnFinish = CheckAllTweensComplete;
 					currentTweens.Add( tween );
 				} 
@@ -141,7 +141,7 @@ namespace UnityGameEngine.Display
 				if( next.Y != currentTransform.Y )
 				{
 					var tween = tweens.GetNextObject();
-					tween.Init( (float y) => { drawable.Y = y; }, SimpleTween.EaseLinear, currentTransform.Y.Value, next.Y.Value * moveFactor, time );
+					tween.Init( (float y) => { drawable.Y = y; }, SimpleTween.EaseLinear, currentTransform.Y ?? drawable.Y, next.Y.Value * moveFactor, time );
 					tween.OnFinish = CheckAllTweensComplete;
 					currentTweens.Add( tween );
 				} 
@@ -150,7 +150,7 @@ namespace UnityGameEngine.Display
 				if( next.ScaleX != currentTransform.ScaleX )
 				{
 					var tween = tweens.GetNextObject();
-					tween.Init( (float scaleX) => { drawable.ScaleX = scaleX; }, SimpleTween.EaseLinear, currentTransform.ScaleX.Value, next.ScaleX.Value, time );
+					tween.Init( (float scaleX) => { drawable.ScaleX = scaleX; }, SimpleTween.EaseLinear, currentTransform.ScaleX ?? drawable.ScaleX, next.ScaleX.Value, time );
 					tween.OnFinish = CheckAllTweensComplete;
 					currentTweens.Add( tween );
 				} 
@@ -160,7 +160,7 @@ namespace UnityGameEngine.Display
 				if( next.ScaleY != currentTransform.ScaleY )
 				{
 					var tween = tweens.GetNextObject();
-					tween.Init( (float scaleY) => { drawable.ScaleY = scaleY; }, SimpleTween.EaseLinear, currentTransform.ScaleY.Value, next.ScaleY.Value, time );
+					tween.Init( (float scaleY) => { drawable.ScaleY = scaleY; }, SimpleTween.EaseLinear, currentTransform.ScaleY ?? drawable.ScaleY, next.ScaleY.Value, time );
 					tween.OnFinish = CheckAllTweensComplete;
 					currentTweens.Add( tween );
 				}
@@ -170,10 +170,17 @@ namespace UnityGameEngine.Display
 				if( next.Rotation != currentTransform.Rotation )
 				{
 					var tween = tweens.GetNextObject();
-					tween.Init( (float rotation) => { drawable.Rotation = rotation; }, SimpleTween.EaseLinear, currentTransform.Rotation.Value, next.Rotation.Value, time );
+					tween.Init( (float rotation) => { drawable.Rotation = rotation; }, SimpleTween.EaseLinear, currentTransform.Rotation ?? drawable.Rotation, next.Rotation.Value, time );
 					tween.OnFinish = CheckAllTweensComplete;
 					currentTweens.Add( tween );
 				} 
+			}
+			if( currentTweens.Count == 0 )
+			{
+				var tween = tweens.GetNextObject();
+				tween.Init( (float unused) => { }, SimpleTween.EaseLinear, 0.0f, 1.0f, time );
+				tween.OnFinish = CheckAllTweensComplete;
+				currentTweens.Add( tween );
 			}
 			// The next step starts from this keyframe.
 			currentTransform = next;
