@@ -136,7 +136,7 @@ namespace UnityGameEngine.Display
 			float z33 = -2.0f / (far - near);
 			float xt = -(pixelRight + pixelLeft + offset ) / pixelWidth;
 			float yt = -(pixelTop + pixelBottom - offset ) / pixelHeight;
-			float z34 = -(2.0f * far * near) / (far - near);
+			float z34 = -(far + near) / (far - near);
 			Matrix4x4 projectionMatrix = new Matrix4x4();
 			
 			projectionMatrix[ 0, 0 ] = x11;
