@@ -140,7 +140,7 @@ namespace UnityGameEngine.Display
 				}
 				if (panPosition.x > -boundsInnerPadding && diffx < 0)
 				{
-					rubberBanding.x = RubberBanding(panPosition.x - boundsInnerPadding);
+					rubberBanding.x = RubberBanding(panPosition.x + boundsInnerPadding);
 					panPosition.x = -boundsInnerPadding + rubberBanding.x;
 				}
 				if (panPosition.y < panBounds.y)
@@ -151,7 +151,7 @@ namespace UnityGameEngine.Display
 
 				if (panPosition.y > -boundsInnerPadding)
 				{
-					rubberBanding.y = RubberBanding(panPosition.y - boundsInnerPadding);
+					rubberBanding.y = RubberBanding(panPosition.y + boundsInnerPadding);
 					panPosition.y = -boundsInnerPadding + rubberBanding.y;
 				}
 
@@ -180,7 +180,7 @@ namespace UnityGameEngine.Display
 				return 0;
 			}
 
-			return (1 + (float)Math.Log10(distance / 15f)) * 15 * zoom;
+			return Math.Max(0f, (1 + (float)Math.Log10(distance / 15f)) * 15 * zoom);
 
 		}
 
@@ -423,6 +423,8 @@ namespace UnityGameEngine.Display
 				{
 					minZoom = requestedMinZoom;
 				}
+
+				maxZoom = requestedMaxZoom;
 
 				// Keeps maxZoom from falling below minZoom, so the clamp below has a valid range.
 				if (requestedMaxZoom < minZoom)
