@@ -119,7 +119,8 @@ namespace UnityGameEngine.Display
 				// Invalidates every cancel delegate handed out for this activation.
 				activationNumber++;
 				g.AnimationCompleted -= AnimationCompleted;
-				this.graphicDef.OnChange -= GraphicChanged;
+				if (lastStopAtEnd.HasValue) g.StopAtEnd = lastStopAtEnd.Value;
+				if (this.graphicDef != null) this.graphicDef.OnChange -= GraphicChanged;
 				g = null;
 				graphicDef = null;
 				// Pooled before the callback, so the callback may start another Play. callback is
