@@ -404,6 +404,7 @@ namespace UnityGameEngine.Display
 		void ClearSpriteInfo() {
 			this.RemoveTemporaryFrame();
 			isText = false;
+			baseColors = null;
 			sequences.Clear();
 			currentSeq = null;
 			currentSequenceLength = 0;
@@ -1025,8 +1026,9 @@ namespace UnityGameEngine.Display
 			}
 			
 
+			currentBufferSize = -1;
 			// 16 vertices in a 4x4 grid give 9 cells of 6 indices each.
-			if(vertices.Length != 16)
+			if(vertices.Length != 16 || triIndices.Length != 6 * 9)
 			{
 				vertices = new Vector3[16];
 				UVs = new Vector2[16];
@@ -1075,7 +1077,7 @@ namespace UnityGameEngine.Display
 			float unscaledBottomHeight = absImgHeight*(1-nR.height);
 			float scaledCenterHeight = customSpriteHeight - (unscaledTopHeight + unscaledBottomHeight);
 			
-			vcY[0] = -cp.y;
+			vcY[0] = cp.y;
 			vcY[1] = vcY[0] - unscaledTopHeight;
 			vcY[2] = vcY[1] - scaledCenterHeight;
 			vcY[3] = vcY[0] - customSpriteHeight;
@@ -1121,6 +1123,7 @@ namespace UnityGameEngine.Display
 			if (sequences.Count == 0) {
 				return;
 			}
+			baseColors = null;
 			currentSeq = sequences[seq];
 			currentSequenceLength = currentSeq.Length;
 			// Reset so the requested frame is rebuilt even if its index matches the previous
@@ -1147,6 +1150,7 @@ namespace UnityGameEngine.Display
 			}
 			Mesh oldMesh;
 			Material oldMaterial;
+			Vector2 oldTextureSize;
 			Action<Texture> returnTemporaryTextureCallback;
 			SimpleSprite owner;
 			Material tempMaterial;
@@ -1171,6 +1175,7 @@ namespace UnityGameEngine.Display
 
 
 				owner.frameDirty = false;
+				oldTextureSize = owner.textureSize;
 				owner.textureSize.x = texture.width;
 				owner.textureSize.y = texture.height;
 
@@ -1267,6 +1272,7 @@ namespace UnityGameEngine.Display
 				owner.triIndices = owner.mesh.triangles;
 
 				owner.material = oldMaterial;
+				owner.textureSize = oldTextureSize;
 				owner.meshRenderer.GetComponent<Renderer>().sharedMaterial = oldMaterial;
 
 				// Re-synced so ChangeBufferSize compares against the restored arrays.
@@ -1380,6 +1386,7 @@ namespace UnityGameEngine.Display
 		                              out Vector3[] outVertices, out Vector2[] outUVs, out Color[] outColors, out int[] outTriIndices)
 		{
 			this.ClearSpriteInfo();
+			currentBufferSize = -1;
 			if (vertices.Length != numVerts) {
 				vertices = new Vector3 [numVerts];
 				UVs = new Vector2 [numVerts];
@@ -1539,7 +1546,7 @@ namespace UnityGameEngine.Display
 
 			textDimensions.x = 0;
 			textDimensions.y = 0;
-			float minX = 999;
+			float minX = float.MaxValue;
 
 
 			// Counted first so each layer's buffers are sized once before filling.
@@ -1628,9 +1635,8 @@ namespace UnityGameEngine.Display
 				this.SetRendererEnabled (false);
 			}
 
-			// Width is measured from the leftmost glyph. The 999 start value assumes glyph x stays
-			// below it.
-			textDimensions.x = textDimensions.x - minX;
+			// Width is measured from the leftmost glyph, and is zero when there are no glyphs.
+			textDimensions.x = minX == float.MaxValue ? 0 : textDimensions.x - minX;
 		}
 		
 		private Rect CalculateVerticesRect()
