@@ -199,8 +199,11 @@ namespace UnityGameEngine.Display
             this.data = data;
 
             active = true;
+            // Drop the current sequence so the next InitSequence rebuilds from the new data.
+            ClearSequence();
             // EmptyCache() so that we don't reuse any old sprites (if data changed!)
             EmptyCache();
+            pieces.Clear();
             if (OnNumPiecesChanged != null)
                 OnNumPiecesChanged();
         }
