@@ -121,7 +121,7 @@ namespace UnityGameEngine.Display
 								var pos = seqData.Frames[frame];
 
 								var vd = parent.GlobalToLocal(target.LocalToGlobal(new Utilities.VectorD(pos.X, pos.Y)));
-								SetXYUnrounded((float)pos.X, (float)pos.Y);
+								SetXYUnrounded((float)vd.x, (float)vd.y);
 								ScaleX = (float)pos.ScaleX;
 								ScaleY = (float)pos.ScaleY;
 								// Frame rotation is in radians with the opposite sign; e.g. PI/2
