@@ -219,9 +219,9 @@ namespace UnityGameEngine.GamePad
       // A null text keeps its slot but is never parented, so Layout skips it.
       if (text != null)
       {
-        // TextHighlights[index] must hold a value here; it is null only for a brace piece built
-        // without a highlightColor.
-        texts[index].SetTextWithHighlightFormating(text, data.TextHighlights[index].Value, font);
+        // TextHighlights[index] is null only for a brace piece built without a highlightColor;
+        // such a piece uses white.
+        texts[index].SetTextWithHighlightFormating(text, data.TextHighlights[index] ?? Color.white, font);
         textHeight = Math.Max(texts[index].TextHeight, textHeight);
         addChild(texts[index]);
       }
@@ -505,7 +505,7 @@ namespace UnityGameEngine.GamePad
 
       for (int i = 0; i < EmbededGraphicNames.Length; i++)
       {
-        if (EmbededGraphicNames[i] == "BUTTON_ICON")
+        if (EmbededGraphicNames[i] == "BUTTON_ICON" && InputGraphicStates.Length > 0)
         {
           // Input icons are used in order and wrap around: two buttons with three "$" give icons
           // 0, 1, 0.
