@@ -399,6 +399,7 @@ namespace UnityGameEngine.GamePad
         public void RemoveOwner(IGamepadElementOwner owner)
         {
             int priority = GetPriority(owner);
+            delayedOwnerQueue = new Queue<IGamepadElementOwner>(delayedOwnerQueue.Where(o => o != owner));
             if (owner == ActiveOwner)
             {
                 PopOwner(priority);
@@ -515,6 +516,7 @@ namespace UnityGameEngine.GamePad
             float yAngleModifier = 0.5f;
             for (int i = 0; i < AllElements.Count; i++)
             {
+                if (AllElements[i] == SelectedElement) continue;
                 Rect rect = GamepadUtils.GetElementRect(AllElements[i]);
                 Vector2 center = rect.center;
                 Vector2 centerDiff = center - selectedCenter;
