@@ -167,15 +167,16 @@ namespace UnityGameEngine.GamePad
         }
 
         // Without an icon the right text is never parented, so only the left part shows.
-        if (includeIcon && halves.Length > 1)
+        if (includeIcon)
         {
-          textRight.SetText(halves[1], font, "left");
+          textRight.SetText(halves.Length > 1 ? halves[1] : string.Empty, font, "left");
         }
       }
     }
 
     private GamepadElementLabelDetails details;
     private Drawable parentClip;
+    private bool onLayer;
     private TextIconContainer label = new TextIconContainer();
 
     public GamepadElementLabel()
@@ -192,6 +193,7 @@ namespace UnityGameEngine.GamePad
       this.details = details;
 
       // A given layer hosts the label; otherwise it is added to the element itself.
+      onLayer = layer != null;
       if (layer != null)
       {
         layer.addChild(label);
@@ -249,6 +251,7 @@ namespace UnityGameEngine.GamePad
       }
 
       //position the y value of the label
+      offset = details.padding;
       switch (details.position)
       {
         case LabelPosition.Top:
@@ -284,9 +287,9 @@ namespace UnityGameEngine.GamePad
           break;
       }
 
-      // Bounds are relative to the element, so the element's screen position is added.
-      label.X = parentClip.ScreenX + x;
-      label.Y = parentClip.ScreenY + y;
+      // Bounds are relative to the element, so on a separate layer the element's screen position is added.
+      label.X = (onLayer ? parentClip.ScreenX : 0) + x;
+      label.Y = (onLayer ? parentClip.ScreenY : 0) + y;
     }
 
 
