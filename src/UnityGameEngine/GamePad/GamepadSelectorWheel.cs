@@ -171,7 +171,10 @@ namespace UnityGameEngine.GamePad
             int degreeDivision = 360;
             // Rounds 360 down to a multiple of the segment count so each wedge gets a whole number
             // of divisions. 7 segments give 357, or 51 each, while 8 keep 360.
-            degreeDivision = degreeDivision - (degreeDivision % currentSegments);
+            if (currentSegments > 0)
+            {
+                degreeDivision = degreeDivision - (degreeDivision % currentSegments);
+            }
             
             ShapeDrawer.DrawCircle(blocker, outerRadius, outerRadius, degreeDivision);
             DrawWedges(currentSegments, outerRadius, thickness, degreeDivision);
