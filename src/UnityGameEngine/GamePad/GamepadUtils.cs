@@ -71,7 +71,7 @@ namespace UnityGameEngine.GamePad
                 return AxisDirection.Down;
             }
 
-            bool right = Vector2.Dot(Vector2.right, dir) < 0;
+            bool right = Vector2.Dot(Vector2.right, dir) > 0;
             return right ? AxisDirection.Right : AxisDirection.Left;
         }
         /// <summary>
@@ -96,7 +96,7 @@ namespace UnityGameEngine.GamePad
             }
             else if(angle >= 75 && angle <= 105)
             {
-                bool right = Vector2.Dot(Vector2.right, dir) < 0;
+                bool right = Vector2.Dot(Vector2.right, dir) > 0;
                 return right ? AxisDirection.Right : AxisDirection.Left;
             }
             return AxisDirection.None;
