@@ -71,6 +71,8 @@ namespace UnityGameEngine
 			data.RemoveAt(this.Count - 1);
 
 			HeapDown(index);
+			if (index < this.Count)
+				HeapUp(index);
 		}
 
 		void HeapUp(int childIndex)
