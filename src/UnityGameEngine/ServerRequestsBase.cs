@@ -97,7 +97,9 @@ namespace UnityGameEngine
 							message = "Unable to contact server. Check your internet connection and try again.";
 							if(activeErrorMessage == null)
 							{
-								activeErrorMessage = DialogManager.Instance.ShowMessageBox(message, string.Empty, "Ok");
+								activeErrorMessage = DialogManager.Instance.ShowMessageBox(message, string.Empty, "Ok", delegate(bool b) {
+									activeErrorMessage = null;
+								});
 							}
 							systemFailMessage = message;
 						}
