@@ -80,7 +80,7 @@ namespace UnityGameEngine.Utilities
 
 					// change count stuff
 					last.firstItem.Count++;
-					UpdateCountsUpTree(last.firstItem);
+					UpdateCountsUpTree(last.firstItem.Parent);
 				}
 				else if (compare > 0)
 				{
@@ -206,7 +206,7 @@ namespace UnityGameEngine.Utilities
 
 					// change count stuff
 					node.firstItem.Count--;
-					UpdateCountsUpTree(node.firstItem);
+					UpdateCountsUpTree(node.firstItem.Parent);
 
 					node.Clear();
 					return;
@@ -228,7 +228,7 @@ namespace UnityGameEngine.Utilities
 
 					// change count stuff
 					node.nextItem.Count--;
-					UpdateCountsUpTree(node.nextItem);
+					UpdateCountsUpTree(node.nextItem.Parent);
 
 					node.Clear();
 					return;
@@ -815,6 +815,8 @@ namespace UnityGameEngine.Utilities
 			{
 				// Only Tree is reset; the links stay, and Insert wipes them through Clear.
 				node.Tree = null;
+				for (var dup = node.nextItem; dup != null; dup = dup.nextItem)
+					dup.Tree = null;
 				if (node.Left != null) ClearNode(node.Left);
 				if (node.Right != null) ClearNode(node.Right);
 			}
