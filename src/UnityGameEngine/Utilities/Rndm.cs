@@ -38,10 +38,10 @@ namespace UnityGameEngine.Utilities
 
         public double random()
         {
-            // The step is seed * 16807 mod 2147483647, but the multiply is on uint and wraps mod
-            // 2^32 first. Seed 1 gives 16807, which is about 0.0000078 after division.
-            uint t = _currentSeed * 16807;
-            uint t1 = t % 2147483647;
+            // The step is seed * 16807 mod 2147483647, with the multiply done on ulong so it
+            // does not wrap. Seed 1 gives 16807, which is about 0.0000078 after division.
+            ulong t = (ulong)_currentSeed * 16807;
+            uint t1 = (uint)(t % 2147483647);
 
             _currentSeed = t1;
 
