@@ -706,8 +706,7 @@ namespace UnityGameEngine.Utilities
                     string[] arr = ((string)dict[name]).Split(',');
                     if (arr.Length == 2)
                     {
-                        // double.Parse uses the current culture's number format.
-                        return new Pair<double, double>(double.Parse(arr[0]), double.Parse(arr[1]));
+                        return new Pair<double, double>(double.Parse(arr[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(arr[1], System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
                 else if (dict.ContainsKey(name))
@@ -736,7 +735,7 @@ namespace UnityGameEngine.Utilities
                     string[] arr = ((string)dict[prefix + "_range"]).Split(',');
                     if (arr.Length == 2)
                     {
-                        return new Pair<double, double>(double.Parse(arr[0]), double.Parse(arr[1]));
+                        return new Pair<double, double>(double.Parse(arr[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(arr[1], System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
                 else if (dict.ContainsKey(prefix))
@@ -765,7 +764,7 @@ namespace UnityGameEngine.Utilities
                     string[] arr = ((string)dict[prefix + "_range"]).Split(',');
                     if (arr.Length == 2)
                     {
-                        return new RefPair<double, double>(double.Parse(arr[0]), double.Parse(arr[1]));
+                        return new RefPair<double, double>(double.Parse(arr[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(arr[1], System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
                 else if (dict.ContainsKey(prefix))
