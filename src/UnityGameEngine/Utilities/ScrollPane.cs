@@ -158,8 +158,8 @@ namespace UnityGameEngine.Utilities
 			int clipEnd = (visibleLine + linesToShow) * cols;
 
             // Example: itemHeight 50, scroll 120 and visibleHeight 130 give row 2 with a 20-pixel
-            // shim. (130 + 20) / 50 = 3 > 2, so one more row is attached.
-            if ((visibleHeight + tileShim)/ itemHeight > linesToShow)
+            // shim. 130 + 20 exceeds 2 * 50, so one more row is attached.
+            if (Math.Max(visibleHeight, linesToShow * itemHeight) + tileShim > linesToShow * itemHeight)
             {
                 clipEnd = (visibleLine + linesToShow + 1) * cols;
             }
@@ -205,11 +205,11 @@ namespace UnityGameEngine.Utilities
 				this.vel = 1600;
 			}
 
-			// The braking direction follows the sign of the velocity just added, and Update only
+			// The braking direction follows the sign of the total velocity, and Update only
 			// brakes while vel has that same sign. Example: 1600 stops after about 2.7 s at 600
 			// per second squared.
-			if (vel > 0) decelleration = 600f;
-			if (vel < 0) decelleration = -600f;
+			if (this.vel > 0) decelleration = 600f;
+			if (this.vel < 0) decelleration = -600f;
             Debug.Log(vel);
         }
 
