@@ -363,8 +363,8 @@ namespace UnityGameEngine.Utilities {
 
 			index = Math.Max(0, Math.Min(Items.Count - 1, index));
 
-			float startY = Items[index].X;
-			float endY = Items[index].X + Items[index].Width;
+			float startY = Horz ? Items[index].X : Items[index].Y;
+			float endY = startY + (Horz ? Items[index].Width : Items[index].Height);
 
 			int scrollHeight = GetScrollHeight();
 
