@@ -57,6 +57,7 @@ namespace UnityGameEngine.Utilities {
 
 		public void Start(float time, SimpleTimerTick callback = null, bool loop = false) {
 			hasTime = true;
+			pauseCount = 0;
 			this.loop = loop;
 			OnFinish = callback;
 			duration = time;
