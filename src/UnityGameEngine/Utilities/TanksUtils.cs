@@ -97,7 +97,7 @@ namespace UnityGameEngine.Utilities
 				{
 					return new RefPair<VectorD, VectorD>(points[count - 2], TanksUtils.SplineEvaluate(points[count - 4], points[count - 3], points[count - 2], points[count - 1], 0.0, null, null));
 				}
-				Pair<double?, double?> pair = TanksUtils.FollowSingleCurve(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], offset, 0.01, value, forward);
+				Pair<double?, double?> pair = TanksUtils.FollowSingleCurve(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], Math.Abs(offset) - num, 0.01, value, forward);
 				// Only the first segment starts at 0.5; later ones start at their entry end.
 				value = null;
 				if (pair.First == null)
