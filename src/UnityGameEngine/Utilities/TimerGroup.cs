@@ -15,6 +15,7 @@ namespace UnityGameEngine.Utilities
 		{
 			foreach (SimpleTimer current in this.activeTimers)
 			{
+				current.OnStop = null;
 				current.Stop();
 				current.OnFinish = null;
 				TimerGroup.timerPool.ReturnObject(current);
