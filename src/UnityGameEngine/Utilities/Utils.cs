@@ -70,8 +70,8 @@ namespace UnityGameEngine.Utilities
 		}
 
 		/// <summary>
-		/// Strings are quoted, nested Dictionary&lt;string, object&gt; values recurse, and anything
-		/// else is written with its ToString().
+		/// Strings are quoted, nested Dictionary&lt;string, object&gt; values recurse, booleans and
+		/// null are written as JSON literals, and anything else is written with its ToString().
 		/// </summary>
 		public static string ToJSONString<K>(this Dictionary<K, object> dict)
 		{
@@ -81,11 +81,19 @@ namespace UnityGameEngine.Utilities
 				result += "\"" + key.ToString() + "\":";
 				if ((dict[key] as string) != null)
 				{
-					result += "\"" + dict[key] + "\"";
+					result += "\"" + ((string)dict[key]).Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t") + "\"";
 				}
 				else if ((dict[key] as Dictionary<string, object>) != null)
 				{
 					result += (dict[key] as Dictionary<string, object>).ToJSONString();
+				}
+				else if (dict[key] == null)
+				{
+					result += "null";
+				}
+				else if (dict[key] is bool)
+				{
+					result += (bool)dict[key] ? "true" : "false";
 				}
 				else
 				{
@@ -94,7 +102,8 @@ namespace UnityGameEngine.Utilities
 				result += ",";
 			}
 			// Removes the comma after the last pair.
-			result = result.Substring(0, result.Length - 1);
+			if (dict.Count > 0)
+				result = result.Substring(0, result.Length - 1);
 			result += "}";
 
 			return result;
@@ -114,10 +123,10 @@ namespace UnityGameEngine.Utilities
 			return (uint)(GetTimer() / 1000);
 		}
 
-		static System.Text.RegularExpressions.Regex BigNumberRegex = new System.Text.RegularExpressions.Regex(@"(\d*),?(\d*)(.*)");
+		static System.Text.RegularExpressions.Regex BigNumberRegex = new System.Text.RegularExpressions.Regex(@"([\d,]*)\.?(\d*)(.*)");
 
 		/// <summary>
-		/// Example: "12,345K" gives left 12000 and right 345, so (12345) * 1000 = 12,345,000.
+		/// Example: "12,345K" gives left 12345 and right 0, so (12345) * 1000 = 12,345,000.
 		/// Without a suffix, IndexOf returns -1 and the multiplier is 1000^0 = 1, so "250" gives
 		/// 250.
 		/// </summary>
@@ -126,8 +135,8 @@ namespace UnityGameEngine.Utilities
 			var match = BigNumberRegex.Match(number);
 
 			var symbolIndex = 0;
-			var left = 0;
-			var right = 0;
+			var left = 0.0;
+			var right = 0.0;
 			// Exponent forms, as FormatBigNumber writes them past its last suffix, skip the suffix
 			// lookup.
 			if (number.Contains('e') || number.Contains('E'))
@@ -140,18 +149,15 @@ namespace UnityGameEngine.Utilities
 				symbolIndex = Array.IndexOf(symbols, symbol);
 				if (match.Groups[1].Value != null)
 				{
-					left = int.Parse(match.Groups[1].Value);
+					left = double.Parse(match.Groups[1].Value.Replace(",", string.Empty), System.Globalization.CultureInfo.InvariantCulture);
 
-					if (match.Groups[2].Value != string.Empty)
-					{
-						left *= 1000;
-					}
+
 				}
 				else
 				{
 					left = 0;
 				}
-				right = match.Groups[2].Value != string.Empty ? int.Parse(match.Groups[2].Value) : 0;
+				right = match.Groups[2].Value != string.Empty ? double.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / Math.Pow(10.0, match.Groups[2].Value.Length) : 0;
 			}
 			return ((left + right) * Math.Pow(1000.0, symbolIndex + 1));
 		}
@@ -716,7 +722,7 @@ namespace UnityGameEngine.Utilities
             double u1, u2;
             double q, z0, z1;
 
-            Random random = new Random();
+            Random random = Utils.random;
 
             // Box-Muller algorithm
             do
@@ -1155,9 +1161,11 @@ namespace UnityGameEngine.Utilities
 			string dayString = date.Day.ToString();
 			string minuteString = date.Minute.ToString();
 			int hour = date.Hour;
-			string dayMarker = hour > 12 ? "pm" : "am";
+			string dayMarker = hour >= 12 ? "pm" : "am";
 			if (hour > 12)
 				hour -= 12;
+			else if (hour == 0)
+				hour = 12;
 			if (minuteString.Length < 2)
 				minuteString = "0" + minuteString;
 
