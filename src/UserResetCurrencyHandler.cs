@@ -144,16 +144,21 @@ public class UserResetCurrencyHandler : UserDataHandler
 
     private void OnConversionFinished(Dictionary<string, object> response, ResetCurrencyDef targetDef, ResetCurrencyDef convertedDef, double amountTargetIsGetting, double amountConverted)
     {
-        if (response.ContainsKey("okay") && SafeRead.Bool(response, "okay"))
+        // A rejected request calls back with null.
+        if (response != null && response.ContainsKey("okay") && SafeRead.Bool(response, "okay"))
         {
             if (response.ContainsKey("reset_currency"))
             {
                 double resetCurrency = SafeRead.Double(response, "reset_currency");
                 // The server total must equal the local balance after the optimistic add. For
-                // example, 100 plus 25 locally must come back as 125. Otherwise the conversion
-                // event is not fired.
+                // example, 100 plus 25 locally must come back as 125. Otherwise the server's total
+                // is kept, as the server did convert, and the conversion event is not fired.
                 if (targetDef == null || targetDef.CurrentAmount != resetCurrency)
                 {
+                    if (targetDef != null)
+                    {
+                        targetDef.CurrentAmount = resetCurrency;
+                    }
                     HandleError();
                 }
                 else
@@ -168,8 +173,20 @@ public class UserResetCurrencyHandler : UserDataHandler
         }
         else
         {
+            RollBackConversion(targetDef, convertedDef, amountTargetIsGetting, amountConverted);
             HandleError();
         }
+    }
+
+    private void RollBackConversion(ResetCurrencyDef targetDef, ResetCurrencyDef convertedDef, double amountTargetIsGetting, double amountConverted)
+    {
+        if (targetDef != null)
+        {
+            targetDef.AmountEarned -= amountTargetIsGetting;
+            targetDef.CurrentAmount -= amountTargetIsGetting;
+        }
+        convertedDef.AmountSpent -= amountConverted;
+        convertedDef.CurrentAmount += amountConverted;
     }
 
     private void HandleError()
