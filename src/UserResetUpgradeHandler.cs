@@ -194,16 +194,21 @@ public class UserResetUpgradeHandler : UserDataHandler
     // Remove all effects on the controller given out by user reset data.
     private void UnapplyEffects(int resetCurrencyId = -1)
     {
+        List<ResetUpgradeDef.ResetEffect> removedEffects = new List<ResetUpgradeDef.ResetEffect>();
         foreach (ResetUpgradeDef.ResetEffect resetEffect in activeEffects.Keys)
         {
             // -1 selects every currency.
             if (resetCurrencyId == -1 || resetEffect.ParentUpgrade.ResetCurrencyID == resetCurrencyId)
             {
                 activeEffects[resetEffect].UnApply();
+                removedEffects.Add(resetEffect);
             }
         }
 
-        activeEffects.Clear();
+        for (int i = 0; i < removedEffects.Count; i++)
+        {
+            activeEffects.Remove(removedEffects[i]);
+        }
     }
 
     public void PurchaseResetUpgrade(ResetUpgradeDef resetUpgradeDef, Action<ResetUpgradeDef, bool> onResponse)
@@ -290,12 +295,13 @@ public class UserResetUpgradeHandler : UserDataHandler
     {
         bool success = false, okay = false;
 
-        if (response.ContainsKey("success"))
+        // A rejected request calls back with null, which counts as a failed reset.
+        if (response != null && response.ContainsKey("success"))
         {
             success = SafeRead.Bool(response, "success");
         }
 
-        if (response.ContainsKey("okay"))
+        if (response != null && response.ContainsKey("okay"))
         {
             okay = SafeRead.Bool(response, "okay");
         }
@@ -328,6 +334,21 @@ public class UserResetUpgradeHandler : UserDataHandler
             }
 
             UserData.Instance.EventDispatcher.FireResetUpgradesReset(resetCurrencyID);
+        }
+        else
+        {
+            // The reset did not happen, so the effects removed before the request are applied again.
+            for (int i = 0; i < ResetTierDefs.Count; i++)
+            {
+                for (int j = 0; j < ResetTierDefs[i].UpgradeDefs.Count; j++)
+                {
+                    ResetUpgradeDef upgrade = ResetTierDefs[i].UpgradeDefs[j];
+                    if (upgrade.ResetCurrencyID == resetCurrencyID)
+                    {
+                        CheckAndApplyNewEffect(upgrade);
+                    }
+                }
+            }
         }
 
         // The callback is optional. It receives the combined result and the currency ID.
