@@ -240,6 +240,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APathReportsWhereItStandsAndHowFarAlongItIs()
+        {
+            var path = new CrusadersGame.GameUtils.Path();
+            path.AddNode(new UnityEngine.Vector2(100, 50));
+            path.AddNode(new UnityEngine.Vector2(0, 50));
+            path.AddNode(new UnityEngine.Vector2(0, 0));
+            path.Move(40);
+            // A monster that stands still is aimed at where it stands; a look or a step ending on a corner gives the corner.
+            Assert.Equal(new UnityEngine.Vector2(60, 50), path.GetPositionIn(0));
+            Assert.Equal(new UnityEngine.Vector2(0, 50), path.GetPositionIn(60));
+            Assert.Equal(new UnityEngine.Vector2(0, 50), path.Move(60));
+            Assert.Equal(100 / 150f, path.PercentAlongPath, 4);
+        }
+
+        [Fact]
         public void AnAreaStoppedForABossSaveWithoutLootScrollsOnWhenActivatedAgain()
         {
             Assert.True(RunUntil(() => game.Area.Active && !game.Area.ScrollingBackground.Paused));
