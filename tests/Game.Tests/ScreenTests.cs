@@ -255,6 +255,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AFollowerSystemOutlivesTheParticlesThatSpawnIt()
+        {
+            var rain = new CrusadersGame.GameScreen.VisualEffects.ParticleSystem { TimeToLive = 0.5f };
+            var splash = new CrusadersGame.GameScreen.VisualEffects.ParticleSystem { TimeToLive = 0.2f };
+            rain.SetParticleGraphic("Effect_Rain");
+            splash.SetParticleGraphic("Effect_Rain_Splash");
+            rain.AddParticleFinishSpawner(splash);
+            bool splashDone = false;
+            splash.OnFinished = ps => splashDone = true;
+            rain.Activate();
+            RunUntil(() => false, 0.3f);
+            // Stopped with drops still falling: their splashes come later and are still played out.
+            rain.Deactivate();
+            Assert.True(RunUntil(() => rain.FullyInactive, 2));
+            Assert.False(splashDone);
+            Assert.True(RunUntil(() => splash.FullyInactive && splashDone, 2));
+        }
+
+        [Fact]
         public void AnAreaStoppedForABossSaveWithoutLootScrollsOnWhenActivatedAgain()
         {
             Assert.True(RunUntil(() => game.Area.Active && !game.Area.ScrollingBackground.Paused));
