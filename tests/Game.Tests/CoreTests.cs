@@ -146,6 +146,32 @@ namespace Game.Tests
             Assert.Equal(9, user.StatHandler.HighestAreaCompletedEver);
         }
 
+        // An active buff loses the time played and no more: 5 s, then half a second more (below the
+        // one-second tick), leave 5 of its 10 s.
+        [Fact]
+        public void ActiveBuffCountsDownOnlyTheTimePlayed()
+        {
+            var user = User.Value;
+            CrusadersGameDataSet.Instance.ReadData(Json("{'buff_defines': [{'id': 901, 'name': 'Haste', 'effect': 'global_dps_multiplier_mult,50', 'duration': 10}]}"));
+            user.GameRef = (CrusadersGame.Game)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(CrusadersGame.Game));
+            user.GameRef.CurrentTimeScaleMultiplier = 1;
+            var buff = user.BuffHandler.GetActiveBuff(901, true);
+            try
+            {
+                // A first tick ends what earlier tests left of the handler's count.
+                user.BuffHandler.Update(1.5f, false);
+                buff.RemainingTime = 10;
+                user.BuffHandler.Update(5f, false);
+                user.BuffHandler.Update(0.5f, false);
+                Assert.Equal(5f, buff.RemainingTime);
+            }
+            finally
+            {
+                buff.RemainingTime = 0;
+                user.GameRef = null;
+            }
+        }
+
         [Fact]
         public void ServerReplyWithoutSuccessReachesTheErrorPathAndTheCallbackGetsNull()
         {
