@@ -266,6 +266,31 @@ namespace Game.Tests
             }
         }
 
+        // The actions that come with a chest's answer are applied once: boss loot of 5 rubies,
+        // granted at once, gives 5.
+        [Fact]
+        public void ChestAnswerActionsAreAppliedOnce()
+        {
+            LoadNewPlayer();
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            try
+            {
+                int rubies = UserData.Instance.RedRubies;
+                var bossLoot = new Dictionary<string, object> { { "add_soft_currency", 5L }, { "show_present", false } };
+                UserData.Instance.LootHandler.ProcessChestLoot(new Dictionary<string, object>
+                {
+                    { "actions", new List<object> { new Dictionary<string, object> { { "action", "award_boss_loot" }, { "loot", new List<object> { bossLoot } } } } },
+                });
+                Assert.Equal(rubies + 5, UserData.Instance.RedRubies);
+            }
+            finally
+            {
+                UserData.Instance.ResetActive(controller);
+            }
+        }
+
         [Fact]
         public void OpeningAChestAddsItsCards()
         {
