@@ -111,6 +111,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ChildrenRemovedAllAtOnceNoLongerRollTheirOldParent()
+        {
+            var parent = new Drawable();
+            var child = new Drawable();
+            int rolls = 0;
+            parent.Events.AddMouseRollOver(d => rolls++);
+            parent.addChild(child);
+            child.Events.FireMouseOver();
+            Assert.Equal(1, rolls);
+
+            parent.RemoveAllChildren();
+            child.Events.FireMouseExit();
+            child.Events.FireMouseOver();
+            Assert.Equal(1, rolls);
+        }
+
+        [Fact]
         public void SafeReadReadsGoodValuesAndFallsBackOnBadOnes()
         {
             var data = new Dictionary<string, object>
