@@ -127,6 +127,28 @@ namespace Game.Tests
             Assert.Equal(1, rolls);
         }
 
+        // A font of 95 glyphs 10 px wide, frame i standing for the character 32 + i.
+        static BitmapFont TenPixelFont()
+        {
+            var frames = new SpriteSequenceDef();
+            int texture = GraphicFactory.Instance.AddTextureToCache(new UnityEngine.Texture2D(16, 16));
+            for (int i = 0; i < 95; i++)
+                frames.AddFrame(UnityEngine.Vector2.zero, new UnityEngine.Rect(), new UnityEngine.Rect(0, 0, 10, 10), texture);
+            var def = new GraphicDef { Name = "TenPixelFont" };
+            def.Loaded(new List<SpriteSequenceDef> { frames });
+            return new BitmapFont(def);
+        }
+
+        [Fact]
+        public void TextWithACharacterOutsideTheBasicPlaneIsLaidOut()
+        {
+            var font = TenPixelFont();
+            font.ComputeSprites("a\U0001F600b", 800, 100);
+            Assert.Equal(new[] { 'a', 0x1F600, 'b' }, font.Sprites.Select(s => s.codepoint));
+            Assert.Equal(new[] { 0f, 10f, 20f }, font.Sprites.Select(s => s.x));
+            Assert.Equal(new[] { 0, 1, 3 }, font.Sprites.Select(s => s.stringIndex));
+        }
+
         [Fact]
         public void SafeReadReadsGoodValuesAndFallsBackOnBadOnes()
         {
