@@ -185,5 +185,22 @@ namespace Game.Tests
             Assert.Equal((4, 2), (tex.width, tex.height));
             Assert.Equal(new[] { red, red, blue, blue, red, red, blue, blue }, tex.GetPixels());
         }
+
+        [Fact]
+        public void MultiTransformTweenerPassesAHoldStepAndStartsAPropertyTheLastKeyframeLeftOut()
+        {
+            var d = new Drawable();
+            bool done = false;
+            var tweener = new MultiTransformTweener();
+            tweener.Init(d, new List<MultiTransformTweener.Transform> {
+                new MultiTransformTweener.Transform(0f, x: 5), new MultiTransformTweener.Transform(0.1f, x: 5),
+                new MultiTransformTweener.Transform(0.2f, x: 5, y: 6) });
+            tweener.FinalCallback = () => done = true;
+            for (int i = 0; i < 10 && !done; i++)
+                EnterFrameManager.Instance.EnterFrame(0.05f, 0.05f);
+            Assert.True(done);
+            Assert.Equal((5f, 6f), (d.X, d.Y));
+        }
+
     }
 }
