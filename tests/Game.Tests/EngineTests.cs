@@ -202,5 +202,13 @@ namespace Game.Tests
             Assert.Equal((5f, 6f), (d.X, d.Y));
         }
 
+        [Fact]
+        public void PlayWithCallbackOnADrawableWithoutGraphicReportsUnplayed()
+        {
+            bool? played = null;
+            PlayWithCallback.Play(new Drawable(), 0, p => played = p);
+            Assert.False(played);
+        }
+
     }
 }
