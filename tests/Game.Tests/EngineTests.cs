@@ -210,5 +210,15 @@ namespace Game.Tests
             Assert.False(played);
         }
 
+        [Fact]
+        public void SimpleSpriteBoxCanBeRebuiltWithMorePieces()
+        {
+            var sprite = new Drawable().GetSprite();
+            sprite.SetAsBox(100, 100);
+            sprite.SetAsBox(100, 100, (UnityEngine.Texture2D)null, false, new UnityEngine.Rect(), UnityEngine.Color.white, UnityEngine.Color.white,
+                true, new[] { new UnityEngine.Rect(40, 40, 20, 20) });
+            Assert.Equal(sprite.GetVertices().Length, sprite.GetCustomColors().Length);
+        }
+
     }
 }
