@@ -220,5 +220,12 @@ namespace Game.Tests
             Assert.Equal(sprite.GetVertices().Length, sprite.GetCustomColors().Length);
         }
 
+        [Fact]
+        public void GraphicDefAssetUrlJoinsTheFolderAndNameWithOneSlash()
+        {
+            var def = new GraphicDef();
+            def.ReadData(new Dictionary<string, object> { { "graphic", "ui/star" } });
+            Assert.Equal(EngineSettings.AssetRoot + "ui/star", def.AssetURL);
+        }
     }
 }
