@@ -3,6 +3,7 @@ using System.Linq;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
+using UnityGameEngine.GamePad;
 using UnityGameEngine.Utilities;
 using Xunit;
 
@@ -226,6 +227,15 @@ namespace Game.Tests
             var def = new GraphicDef();
             def.ReadData(new Dictionary<string, object> { { "graphic", "ui/star" } });
             Assert.Equal(EngineSettings.AssetRoot + "ui/star", def.AssetURL);
+        }
+
+        [Fact]
+        public void GamepadStickDirectionsKeepLeftAndRight()
+        {
+            Assert.Equal(AxisDirection.Right, GamepadUtils.GetDirectionFromVector(new UnityEngine.Vector2(1, 0.2f)));
+            Assert.Equal(AxisDirection.Left, GamepadUtils.GetDirectionFromVector(new UnityEngine.Vector2(-1, 0.2f)));
+            Assert.Equal(AxisDirection.Right, GamepadUtils.GetHardDirectionFromVector(new UnityEngine.Vector2(1, 0)));
+            Assert.Equal(AxisDirection.Left, GamepadUtils.GetHardDirectionFromVector(new UnityEngine.Vector2(-1, 0)));
         }
     }
 }
