@@ -237,5 +237,27 @@ namespace Game.Tests
             Assert.Equal(AxisDirection.Right, GamepadUtils.GetHardDirectionFromVector(new UnityEngine.Vector2(1, 0)));
             Assert.Equal(AxisDirection.Left, GamepadUtils.GetHardDirectionFromVector(new UnityEngine.Vector2(-1, 0)));
         }
+
+        // A plain drawable the gamepad can select; it draws its own selection.
+        class PadSpot : Drawable, IGamepadElement
+        {
+            public bool OnGamepadButton(GamepadButton button, GamepadButtonMode mode) => false;
+            public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, UnityEngine.Vector2 vector) => false;
+            public bool OnGamepadSelectionChanged(bool wasSelected) => true;
+        }
+
+        [Fact]
+        public void GamepadStickMovesTheSelectionToTheElementOnThatSide()
+        {
+            var pad = GamepadManager.Instance;
+            var left = new PadSpot();
+            var right = new PadSpot { X = 200 };
+            pad.AllElements = new List<IGamepadElement> { left, right };
+            pad.SelectElement(left);
+            pad.Moved(new UnityEngine.Vector2(1, 0));
+            Assert.Same(right, pad.SelectedElement);
+            pad.DeselectElement();
+            pad.AllElements = new List<IGamepadElement>();
+        }
     }
 }
