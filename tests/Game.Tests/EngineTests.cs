@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using UnityGameEngine;
 using UnityGameEngine.Core;
 using UnityGameEngine.Dialogs;
 using UnityGameEngine.Display;
@@ -258,6 +259,36 @@ namespace Game.Tests
             Assert.Same(right, pad.SelectedElement);
             pad.DeselectElement();
             pad.AllElements = new List<IGamepadElement>();
+        }
+
+        class Requests : ServerRequestsBase { }
+
+        // A reply as the web request makes it when the server cannot be reached.
+        class Unreached : UnityGameEngine.Network.JSONRequestBase
+        {
+            public Unreached() { JSONResult = new Dictionary<string, object> { { "failure_reason", "WWW Error: refused" }, { "internet_error", true } }; }
+            public override string GetRawResult() => string.Empty;
+            protected override void MakeBuiltRequestInternal() { }
+            protected override bool CheckCompleteInternal(float timeElapsed) => true;
+        }
+
+        [Fact]
+        public void ConnectionErrorBoxShowsAgainOnceTheFirstIsClosed()
+        {
+            var manager = DialogManager.Instance;
+            manager.SetUILayer(new Drawable());
+            manager.SetOverLayer(new Drawable());
+            int before = manager.ActiveDialogCount;
+            var requests = new Requests();
+            requests.ParseAndCallBack(new Unreached(), null);
+            ((MessageBox)manager.GetTopDialog()).ClickedCancel();
+            for (int i = 0; i < 30 && manager.ActiveDialogCount > before; i++)
+                EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            Assert.Equal(before, manager.ActiveDialogCount);
+
+            requests.ParseAndCallBack(new Unreached(), null);
+            Assert.Equal(before + 1, manager.ActiveDialogCount);
+            manager.GetTopDialog().Hide(true);
         }
     }
 }
