@@ -93,6 +93,21 @@ namespace Game.Tests
             Assert.Equal(1, finished);
         }
 
+        // A timer stopped while paused (as an area stops its spawn timer) and started again runs.
+        [Fact]
+        public void SimpleTimerStoppedWhilePausedRunsWhenStartedAgain()
+        {
+            int fired = 0;
+            var timer = new SimpleTimer(1f, () => fired++);
+            timer.Pause();
+            timer.Stop();
+            timer.Start(1f, () => fired++);
+
+            for (int i = 0; i < 3; i++) EnterFrameManager.Instance.EnterFrame(0.6f, 0.6f);
+            Assert.Equal(1, fired);
+            Assert.False(timer.Active);
+        }
+
         [Fact]
         public void DialogManagerOpensADialogAndReusesItOnceClosed()
         {
