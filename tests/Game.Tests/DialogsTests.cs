@@ -228,6 +228,43 @@ namespace Game.Tests
             }
         }
 
+        // A conversion that the server stand-in refuses (Glory converts to nothing there) leaves
+        // both balances as they were.
+        [Fact]
+        public void RefusedConversionKeepsBothBalances()
+        {
+            var currencies = new List<object> { new Dictionary<string, object> { { "id", 1L }, { "name", "Favor" } }, new Dictionary<string, object> { { "id", 2L }, { "name", "Glory" } } };
+            string state = Path.GetTempFileName();
+            File.WriteAllText(state, MiniJSON.Json.Serialize(new Dictionary<string, object> { { "details", LoadNewPlayer("reset_currency_defines", currencies, 1000) } }));
+            var server = StartTests.StartServer(new ConcurrentQueue<string>(), state);
+            CrusadersGame.GameSettings.Instance.Load();
+            // As in the game, where the blessings store converts.
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(UserData.Instance);
+            UserData.Instance.InitActive(controller);
+            var favor = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(1);
+            var glory = UserData.Instance.ResetCurrencyHandler.GetResetCurrencyByID(2);
+            glory.CurrentAmount = 500;
+            try
+            {
+                UserData.Instance.ResetCurrencyHandler.ConvertResetCurrency(2, 1);
+                for (var clock = Stopwatch.StartNew(); glory.CurrentAmount == 0 && clock.Elapsed.TotalSeconds < 10; System.Threading.Thread.Sleep(20))
+                {
+                    BestHTTP.HTTPManager.OnUpdate();
+                    EnterFrameManager.Instance.EnterFrame(0.02f, 0.02f);
+                }
+                Assert.Equal((500.0, 0.0, 1000.0), (glory.CurrentAmount, glory.AmountSpent, favor.CurrentAmount));
+            }
+            finally
+            {
+                CrusadersGameDataSet.Instance.ResetCurrencyDefines.RemoveAll(d => d.ID == 2);
+                UserData.Instance.ResetActive(controller);
+                server.Kill();
+                server.WaitForExit();
+                File.Delete(state);
+            }
+        }
+
         // The chest dialog's open call against the server stand-in: the count the client shows drops by the chest opened.
         [Fact]
         public void OpenedChestLowersTheChestCount()
