@@ -72,6 +72,21 @@ namespace Game.Tests
             Assert.Empty(seen);
         }
 
+        // An object added again while registered, then removed, is called no more.
+        [Fact]
+        public void EnterFrameManagerRemovesACallbackAddedAgainWhileRegistered()
+        {
+            var efm = EnterFrameManager.Instance;
+            object owner = new object();
+            int calls = 0;
+            efm.Add(owner, t => calls++);
+            efm.EnterFrame(0.1f, 0.1f);
+            efm.Add(owner, t => calls++);
+            efm.Remove(owner);
+            efm.EnterFrame(0.1f, 0.1f);
+            Assert.Equal(1, calls);
+        }
+
         [Fact]
         public void SimpleTweenSkipsItsFirstFrameThenReachesTheEndOnTime()
         {
