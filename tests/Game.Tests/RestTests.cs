@@ -36,6 +36,15 @@ namespace Game.Tests
             Assert.Equal(new[] { "ann: !vote yes", "ann: !v 2" }, handler.Executed);
         }
 
+        // A bare "!u" names no hero: it parses to nothing rather than throwing (which drops the chat).
+        [Fact]
+        public void TwitchPlaysUltimateWithoutAHeroParsesToNothing()
+        {
+            var command = new UltimateCommand(null);
+            command.Init("ann", new[] { "u" });
+            Assert.False(command.Success);
+        }
+
         // The chat stand-in on a free port and the client pointed at it by the settings, for a player
         // already in the adventure with gold to spend: a line typed on the stand-in's console reaches
         // the player over the socket and levels the hero (the handler records it among the commands
