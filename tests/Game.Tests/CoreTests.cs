@@ -172,6 +172,23 @@ namespace Game.Tests
             }
         }
 
+        // A marketing promotion without a referral, once ended, is dropped on the next frame.
+        [Fact]
+        public void EndedMarketingPromotionWithoutAReferralIsDropped()
+        {
+            var promos = new UserMarketingPromoHandler(User.Value);
+            try
+            {
+                promos.ReadAction(Json("{'promo': {'promo_id': 3, 'seconds_left': -5}}"));
+                EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+                Assert.Empty(promos.CurrentMarketingPromotions);
+            }
+            finally
+            {
+                EnterFrameManager.Instance.Remove(promos);
+            }
+        }
+
         [Fact]
         public void ServerReplyWithoutSuccessReachesTheErrorPathAndTheCallbackGetsNull()
         {
