@@ -189,6 +189,21 @@ namespace Game.Tests
             }
         }
 
+        // Looking up the active event (token events first) leaves each event handler with its own
+        // server entry at the next read.
+        [Fact]
+        public void EventHandlerKeepsItsOwnEntryAfterTheActiveEventIsLookedUp()
+        {
+            var events = new UserSpecialEvents(User.Value);
+            var details = Json(@"{'event_details': [{'event_id': 7, 'active': 1, 'ends_in': 3600, 'details': {}},
+                {'event_id': 8, 'active': 1, 'ends_in': 3600, 'details': {'event_token': {'name': 'Acorn'}}}]}");
+            events.ReadData(details);
+            var festival = events.GetActiveEvent();
+            events.ReadData(details);
+            events.Events.ForEach(e => e.updateTimer.Stop());
+            Assert.Equal(8, festival.EventID);
+        }
+
         [Fact]
         public void ServerReplyWithoutSuccessReachesTheErrorPathAndTheCallbackGetsNull()
         {
