@@ -59,7 +59,6 @@ namespace CrusadersGame.Tutorial
         private AreaLevel fakeArea;
 
         private SimpleTimer blockerTimer = new SimpleTimer();
-        private bool blockerTimerPending = false;
 
         /// <summary>
         /// In the middle of tear down (cancelling)
@@ -416,8 +415,7 @@ namespace CrusadersGame.Tutorial
                 {
                     // With a delay, blockers appear only when the timer fires. Without one they
                     // are activated at once.
-                    blockerTimerPending = true;
-                    blockerTimer.Start((float)activeState.BlockerDelay.Value, DelayedBlockers, false);
+                    blockerTimer.Start((float)activeState.BlockerDelay.Value, DoBlockers, false);
                 }
                 else
                 {
@@ -491,16 +489,6 @@ namespace CrusadersGame.Tutorial
             controller.TutorialBlocker.Activate(activeState.Blockers);
         }
 
-        private void DelayedBlockers()
-        {
-            if (!blockerTimerPending)
-            {
-                return;
-            }
-            blockerTimerPending = false;
-            DoBlockers();
-        }
-
         private void FinishActiveState()
         {
             // These options are removed before the UI teardown and before the next state starts.
@@ -551,7 +539,7 @@ namespace CrusadersGame.Tutorial
             }
 
             ClearConditionListeners();
-            blockerTimerPending = false;
+            blockerTimer.Stop();
             controller.TutorialBlocker.Deactivate();
 
             // Matches the pause made in StartActiveState.
