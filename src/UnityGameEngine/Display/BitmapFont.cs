@@ -322,10 +322,18 @@ namespace UnityGameEngine.Display
         }
 
         /// <summary>
+        /// The number of UTF-16 units the codepoint takes in the text: 2 outside the basic plane.
+        /// </summary>
+        private static int Utf16Length(int codepoint)
+        {
+            return codepoint > 0xFFFF ? 2 : 1;
+        }
+
+        /// <summary>
         /// The pending space in front of a word is measured as part of that word, so the space and
         /// the word go to the next line together.
         /// </summary>
-        private void WordDone(WordParserState state, bool lastWord = false)
+        private void WordDone(WordParserState state)
         {
             int wordWidth = 0;
             int lastSpaceWidth = 0;
@@ -365,7 +373,7 @@ namespace UnityGameEngine.Display
             for (int j = 0; j < state.CurrentWord.Count; ++j)
             {
                 AddLineSymbol(state, state.CurrentWord[j], index);
-                index += char.ConvertFromUtf32(state.CurrentWord[j]).Length;
+                index += Utf16Length(state.CurrentWord[j]);
             }
 
             // After every word one space is assumed to come next. ComputeSprites collapses runs of
@@ -479,13 +487,13 @@ namespace UnityGameEngine.Display
                     List<int> originalSecondHalf = state.CurrentWord.Take(state.CurrentWord.Count).ToList();
                     state.CurrentWord.Clear();
                     state.CurrentWord = firstHalf;
-                    state.Index += string.Concat(firstHalf.Select(char.ConvertFromUtf32)).Length;
+                    state.Index += firstHalf.Sum(c => Utf16Length(c));
                     WordDone(state);
                     state.CurrentWordStartIndex = state.Index;
 
                     List<int> secondHalf = originalSecondHalf.Skip(j).ToList();
                     state.CurrentWord = secondHalf;
-                    state.Index += string.Concat(secondHalf.Select(char.ConvertFromUtf32)).Length;
+                    state.Index += secondHalf.Sum(c => Utf16Length(c));
                     WordDone(state);
                     return;
                 }
@@ -544,7 +552,7 @@ namespace UnityGameEngine.Display
 
             // The final word and line are always flushed. Empty text still gives NumLines = 1 and
             // no sprites.
-            WordDone(state, true);
+            WordDone(state);
             LineDone(state);
 
             numLines = state.NumLines;
