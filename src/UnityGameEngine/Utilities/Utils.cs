@@ -150,8 +150,6 @@ namespace UnityGameEngine.Utilities
 				if (match.Groups[1].Value != null)
 				{
 					left = double.Parse(match.Groups[1].Value.Replace(",", string.Empty), System.Globalization.CultureInfo.InvariantCulture);
-
-
 				}
 				else
 				{
