@@ -70,10 +70,10 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             {
                 int level = this.hero.Level;
                 this.hero.BulkLevelUp(this.levelUpAmount, true, true);
-                int num2 = this.hero.Level;
+                int levelAfter = this.hero.Level;
                 // Levels before and after are compared so notices cover only what this purchase
                 // crossed. Going from 10 to 35 queries from 10 with length 25.
-                list = this.hero.GetTooltipUpgradesInRange(level, num2 - level);
+                list = this.hero.GetTooltipUpgradesInRange(level, levelAfter - level);
             }
             foreach (UpgradeDef def in list)
             {
@@ -89,19 +89,19 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             base.Layout();
             UnityGameEngine.GamePad.ConsoleButton selectButton = this.selectButton;
             // The Details button follows SetScale only, not the tween factors.
-            float num = this.selectButton.ScaleY = this.SetScale;
-            selectButton.ScaleX = num;
+            float scale = this.selectButton.ScaleY = this.SetScale;
+            selectButton.ScaleX = scale;
             this.selectButton.X = (this.title.X + this.title.TextAreaWidth) - this.selectButton.Width;
             this.selectButton.Y = this.title.Y + ((this.title.TextHeight - this.selectButton.Height) / 2f);
-            int num3 = 0x24;
-            this.nextUpgradeIcon.SetSize((int) (num3 * this.SetScale), (int) (num3 * this.SetScale), 4f, false);
+            int iconSize = 0x24;
+            this.nextUpgradeIcon.SetSize((int) (iconSize * this.SetScale), (int) (iconSize * this.SetScale), 4f, false);
             this.nextUpgradeIcon.X = (this.title.X + this.title.TextAreaWidth) - this.nextUpgradeIcon.Width;
             // Laid out in base units and then scaled: column width minus the 36-unit icon minus
             // inner padding 10.
-            this.levelBar.Layout(((this.secondColumnBaseWidth - num3) - this.BaseInnerPadding), num3);
+            this.levelBar.Layout(((this.secondColumnBaseWidth - iconSize) - this.BaseInnerPadding), iconSize);
             ConsoleProgressBar levelBar = this.levelBar;
-            num = this.levelBar.ScaleY = this.SetScale;
-            levelBar.ScaleX = num;
+            scale = this.levelBar.ScaleY = this.SetScale;
+            levelBar.ScaleX = scale;
             this.levelBar.X = this.title.X;
             this.purchaseButtonData.Font = this.levelUpFont;
             // purchaseButtonData is replaced when gold changes. Layout reapplies the current font
@@ -128,8 +128,8 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 Pair<int, int> progressToNextUpgrade = this.hero.GetProgressToNextUpgrade();
                 // Fraction toward the next upgrade. For example, 15 of 25 gives 0.6. It animates
                 // unless instant.
-                float num = ((float)progressToNextUpgrade.First) / ((float)progressToNextUpgrade.Second);
-                this.levelBar.UpdateBar(num, !instant);
+                float progress = ((float)progressToNextUpgrade.First) / ((float)progressToNextUpgrade.Second);
+                this.levelBar.UpdateBar(progress, !instant);
             }
         }
 
@@ -138,12 +138,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             // Gold and level-amount events are ignored until Init(Hero) has set a hero.
             if (this.hero != null)
             {
-                double num = 0.0;
+                double cost = 0.0;
                 string text = string.Empty;
                 if (this.hero.Level == 0)
                 {
-                    num = this.hero.LevelCost;
-                    text = "$Recruit for [DPSBar_Coin] {" + Utils.FormatBigNumber(num, false) + "}";
+                    cost = this.hero.LevelCost;
+                    text = "$Recruit for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
                 }
                 else if ((this.upgrades.Count > 0) && (this.upgrades[0].RequiredLevel <= this.hero.Level))
                 {
@@ -152,16 +152,16 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 }
                 else
                 {
-                    bool flag = false;
-                    bool flag2 = false;
+                    bool levelToUpgrade = false;
+                    bool allUpgradesUnlocked = false;
                     // Level-to-upgrade buys exactly the levels needed for the next upgrade. Level
                     // 18 with required level 25 gives +7.
                     if (this.selectedLevelUpAmount == BottomBar.LEVEL_TO_UPGRADE)
                     {
-                        flag = true;
+                        levelToUpgrade = true;
                         if (this.upgrades.Count == 0)
                         {
-                            flag2 = true;
+                            allUpgradesUnlocked = true;
                             this.levelUpAmount = 0;
                         }
                         else
@@ -173,23 +173,23 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                     {
                         this.levelUpAmount = this.selectedLevelUpAmount;
                     }
-                    if (flag2)
+                    if (allUpgradesUnlocked)
                     {
                         // No upgrade remains, so the cost is pushed to double.MaxValue and the
                         // button shows as unaffordable.
-                        num = double.MaxValue;
+                        cost = double.MaxValue;
                         text = "$All upgrades unlocked";
                     }
                     else
                     {
-                        num = this.hero.FutureLevelCost(this.levelUpAmount);
-                        text = "$Level " + (flag ? ("to Upg (+" + this.levelUpAmount + ") ") : ("+" + this.levelUpAmount)) + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(num, false) + "}";
+                        cost = this.hero.FutureLevelCost(this.levelUpAmount);
+                        text = "$Level " + (levelToUpgrade ? ("to Upg (+" + this.levelUpAmount + ") ") : ("+" + this.levelUpAmount)) + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
                     }
                 }
                 // Enabled state and colour follow gold: yellow when affordable, red when not.
-                bool flag3 = gold >= num;
-                this.consolePurchaseButton.Enabled = flag3;
-                this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, text, this.levelUpFont, new int?(-1), new Color?(flag3 ? Color.yellow : Color.red));
+                bool canAfford = gold >= cost;
+                this.consolePurchaseButton.Enabled = canAfford;
+                this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, text, this.levelUpFont, new int?(-1), new Color?(canAfford ? Color.yellow : Color.red));
                 this.Layout();
             }
         }
