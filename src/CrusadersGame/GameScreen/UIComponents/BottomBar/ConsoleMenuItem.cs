@@ -62,9 +62,9 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         {
             if (this.barSelected)
             {
-                return ((float) (SelectedWidth * this.scale));
+                return SelectedWidth * this.scale;
             }
-            return ((float) (BaseWidth * this.scale));
+            return BaseWidth * this.scale;
         }
 
         public void Init(bool selected, Action<MenuType> activate)
@@ -101,7 +101,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             // Scale comes from height alone. For example, height 96 gives 96 / 64 = 1.5, so
             // padding 15, base width 96 and selected width 288.
             this.scale = ((float) this.height) / ((float) BaseHeight);
-            float num = this.BasePadding * this.scale;
+            float padding = this.BasePadding * this.scale;
             this.background.Width = this.GetWidth();
             this.background.Height = BaseHeight * this.scale;
             this.background.X = 0f;
@@ -115,12 +115,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 // Width follows the selection tween and height the mode tween. Each shifts X/Y by
                 // half the change so the background grows about its centre: width 192 at 1.2
                 // becomes 230.4 and X moves by -19.2.
-                float num4 = this.background.Width;
+                float widthBefore = this.background.Width;
                 this.background.Width *= this.stepSelectedScale;
-                this.background.X += (num4 - this.background.Width) / 2f;
-                float num5 = this.background.Height;
+                this.background.X += (widthBefore - this.background.Width) / 2f;
+                float heightBefore = this.background.Height;
                 this.background.Height *= this.stepModeScale;
-                this.background.Y += (num5 - this.background.Height) / 2f;
+                this.background.Y += (heightBefore - this.background.Height) / 2f;
             }
             // The glow is 30 larger in each direction and centred on the background, then nudged
             // by the offset scaled with the button.
@@ -135,8 +135,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             this.menuIcon.X = 3f;
             this.menuIcon.Y = this.background.Y + ((this.background.Height - this.menuIcon.Height) / 2f);
             // The label gets the unscaled width left to the right of the icon.
-            int num6 = (int) ((width - 6f) - this.menuIcon.Width);
-            this.menuName.TextAreaWidth = num6;
+            this.menuName.TextAreaWidth = (int) ((width - 6f) - this.menuIcon.Width);
             this.menuName.SetText(this.menuName.GetText(), this.textFont, "center", 1f);
             this.menuName.X = this.menuIcon.X + this.menuIcon.Width;
             this.menuName.Y = this.background.Y + ((this.background.Height - this.menuName.TextHeight) / 2f);
