@@ -115,13 +115,13 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             this.highlight.Y = this.background.Y + ((this.background.Height - this.highlight.Height) / 2f);
             this.highlight.X += this.glowOffsetX * this.scaleX;
             this.highlight.Y += this.glowOffsetY * this.scaleY;
-            // num is the extra width added by selection. Half of it cancels background.X, so the
+            // extraWidth is the extra width added by selection. Half of it cancels background.X, so the
             // portrait stays about 3 units from the card's left edge while the background grows.
-            int num = (int) ((BaseWidth * this.scaleX) - (BaseWidth * this.SetScale));
-            int num2 = (int) (BaseHeight * this.SetScale);
+            int extraWidth = (int) ((BaseWidth * this.scaleX) - (BaseWidth * this.SetScale));
+            int scaledHeight = (int) (BaseHeight * this.SetScale);
             // The portrait is sized from the unscaled height, so the tweens do not resize it.
             this.portrait.SetWidth((int) ((BaseHeight * this.SetScale) - 5f), 2f, false);
-            this.portrait.X = (this.background.X + (num / 2f)) + 3f;
+            this.portrait.X = (this.background.X + (extraWidth / 2f)) + 3f;
             this.portrait.Y = (this.background.Y + ((this.background.Height - this.portrait.Height) / 2f)) + 3f;
             // Column width = 680 - portrait column (BaseHeight - 40) - three paddings (60), all in
             // base units.
@@ -165,9 +165,9 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
         {
             // Background and glow share one tint: green when highlighted, otherwise white.
             Drawable background = this.background;
-            Color color2 = highlighted ? Color.green : Color.white;
-            this.highlight.Tint = color2;
-            background.Tint = color2;
+            Color tint = highlighted ? Color.green : Color.white;
+            this.highlight.Tint = tint;
+            background.Tint = tint;
         }
 
         private void GoldChangedEvent(ActiveCampaignData e, double amount)
