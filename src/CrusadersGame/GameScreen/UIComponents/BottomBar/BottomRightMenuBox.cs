@@ -119,19 +119,19 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			supportButton.Layout(37, 36);
 
 			int pad = 13;
-			int num = 4;
-			int space = (int)((height - 2 - (pad + newsButton.Height * num)) / (num - 1));
+			int buttonCount = 4;
+			int space = (int)((height - 2 - (pad + newsButton.Height * buttonCount)) / (buttonCount - 1));
 			if (space < 0)
 			{
-				pad += space * (num - 1);
+				pad += space * (buttonCount - 1);
 				space = 0;
 			}
 
-			num = 3;
+			buttonCount = 3;
 			int extra = 10;
 			// Example with height 245 and 36 px buttons: space = 61, pad = 61 - 23 = 38, gap = 61
 			// - 26 = 35, giving Y values 38, 109 and 180.
-			space = (int)(height / (num + 1));
+			space = (int)(height / (buttonCount + 1));
 			pad = space - (int)(newsButton.Height + extra) / 2;
 			space = space - (int)(newsButton.Height - extra);
 
