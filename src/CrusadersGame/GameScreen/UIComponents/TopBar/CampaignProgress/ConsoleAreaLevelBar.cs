@@ -66,13 +66,13 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.CampaignProgress
 			int numComplete = 0;
 			for (int i = 0; i < 5; i++)
 			{
-				int num = this.firstMapNodeLevel + i;
-				numComplete += num <= highestAvailableAreaLevel ? 1 : 0;
+				int nodeLevel = this.firstMapNodeLevel + i;
+				numComplete += nodeLevel <= highestAvailableAreaLevel ? 1 : 0;
 				// Only the highest available level glows, and not when it is the current level.
-				bool glow = num == highestAvailableAreaLevel && num != currentArea.Level; ;
-				bool completed = num < highestAvailableAreaLevel;
+				bool glow = nodeLevel == highestAvailableAreaLevel && nodeLevel != currentArea.Level; ;
+				bool completed = nodeLevel < highestAvailableAreaLevel;
 				// The fifth marker of each group shows the skull.
-				this.consoleAreaLevelIcons[i].Init(num, num <= highestAvailableAreaLevel, num == currentArea.Level, i == 4, completed, glow);
+				this.consoleAreaLevelIcons[i].Init(nodeLevel, nodeLevel <= highestAvailableAreaLevel, nodeLevel == currentArea.Level, i == 4, completed, glow);
 			}
 
 			if (numComplete < 5 && numComplete != 0)
