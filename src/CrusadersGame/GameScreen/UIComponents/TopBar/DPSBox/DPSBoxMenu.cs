@@ -410,9 +410,9 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
             foreach (KeyValuePair<int, int> chestPair in controller.UserData.ChestHandler.AllChestCounts)
             {
                 int chestType = chestPair.Key;
-                int num = chestPair.Value;
+                int chestCount = chestPair.Value;
                 // Chest types with a count of zero, and ids with no definition, are left out.
-                if (num < 1)
+                if (chestCount < 1)
                 {
                     continue;
                 }
@@ -423,7 +423,7 @@ namespace CrusadersGame.GameScreen.UIComponents.TopBar.DPSBox
                     continue;
                 }
                 
-                tooltipString += "\n" + def.GraphicID + "|" + def.ShortName + ": " + UnityGameEngine.Utilities.Utils.FormatBigNumber(num, false);
+                tooltipString += "\n" + def.GraphicID + "|" + def.ShortName + ": " + UnityGameEngine.Utilities.Utils.FormatBigNumber(chestCount, false);
             }
 
             return tooltipString;
