@@ -25,8 +25,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             {
                 levelAmount = 1;
             }
-            double num = this.controller.ActiveCampaignData.FutureClickLevelCost(levelAmount);
-            return num;
+            return this.controller.ActiveCampaignData.FutureClickLevelCost(levelAmount);
         }
     }
 }
