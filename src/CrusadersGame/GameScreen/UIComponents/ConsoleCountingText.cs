@@ -74,9 +74,7 @@ namespace CrusadersGame.GameScreen.UIComponents
             lastFont = font;
             lastAlign = align;
             
-            string str = this.prefix + text + this.postfix;
-
-            base.SetText(str, font, align, spacing);
+            base.SetText(this.prefix + text + this.postfix, font, align, spacing);
         }
 
         public void SetValues(double newValue, double newPercent, bool animate, string font = null, string align = null)
