@@ -88,9 +88,9 @@ namespace CrusadersGame.GameScreen.UIComponents
 				else
 				{
 					int dim = 40;
-					UniformScaledGraphic temp = new UniformScaledGraphic( dim, dim );
-					temp.SetGraphicByName( tabGraphics[i] );
-                    tabIcon = temp;
+					UniformScaledGraphic scaledIcon = new UniformScaledGraphic( dim, dim );
+					scaledIcon.SetGraphicByName( tabGraphics[i] );
+                    tabIcon = scaledIcon;
                     // Centers the 40x40 icon horizontally. With a button width of 80, X is 20 and
                     // Y is 5 - 20 = -15.
                     tabIcon.Y = yOffset - (dim/2);
