@@ -248,10 +248,10 @@ namespace CrusadersGame.GameScreen.UIComponents.ChatBox
             scrollWindow.ScrollBar.SetScrollerIcon("Icon_ScrollBar");
         }
 
-        private void ReturnChatRoomListItem(Drawable obj)
+        private void ReturnChatRoomListItem(Drawable item)
         {
-            itemPool.ReturnObject(obj);
-            activeItems.Remove((ChatRoomListItem)obj);
+            itemPool.ReturnObject(item);
+            activeItems.Remove((ChatRoomListItem)item);
         }
 
         private Drawable GetChatRoomListItem(ChatRoomDef data)
@@ -264,9 +264,9 @@ namespace CrusadersGame.GameScreen.UIComponents.ChatBox
             return item;
         }
 
-        private void RoomClicked(ChatRoomDef obj)
+        private void RoomClicked(ChatRoomDef room)
         {
-            OnRoomSelected?.Invoke(obj);
+            OnRoomSelected?.Invoke(room);
         }
 
         public void AddRoom(ChatRoomDef chatRoomDef)
