@@ -108,10 +108,10 @@ namespace CrusadersGame.GameScreen.UIComponents.ChatBox
         /// The scroll window calls this when a row leaves view. The row goes back to the pool and
         /// out of activeItems.
         /// </summary>
-        private void ReturnChatMessageItem(Drawable obj)
+        private void ReturnChatMessageItem(Drawable item)
         {
-            itemPool.ReturnObject(obj);
-            activeItems.Remove((ChatMessageItem)obj);
+            itemPool.ReturnObject(item);
+            activeItems.Remove((ChatMessageItem)item);
         }
 
         ObjectPool<ChatMessageItem> itemPool = new ObjectPool<ChatMessageItem>();
