@@ -64,10 +64,10 @@ namespace CrusadersGame.GameScreen.UIComponents.ChatBox
             addChild(scrollDownArrow);
         }
 
-        private void ReturnChatMessageItem(Drawable obj)
+        private void ReturnChatMessageItem(Drawable item)
         {
-            itemPool.ReturnObject(obj);
-            activeItems.Remove((ChatMessageItem)obj);
+            itemPool.ReturnObject(item);
+            activeItems.Remove((ChatMessageItem)item);
         }
 
         ObjectPool<ChatMessageItem> itemPool = new ObjectPool<ChatMessageItem>();
