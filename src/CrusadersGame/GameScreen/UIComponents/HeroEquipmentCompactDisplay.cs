@@ -74,7 +74,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 			this.width = (int)width;
 
 			float layoutWidth = width - 15;
-			float defWidth = (itemWidth * 6);
+			float defWidth = (itemWidth * max_items);
 	
 			// Example: width 150 gives a layout width of 135 over 84 px of base row, so scale is
 			// about 1.607 and each slot is 22 px. The row starts at (150 - 132 - 15) / 2 = 1.5,
@@ -85,7 +85,7 @@ namespace CrusadersGame.GameScreen.UIComponents
 			// covert scale into int
 			int scaledWidth = (int)(itemWidth * scale);
 
-			float iconX = ((float)((int)((width - ((float)scaledWidth*(float)max_items) - (float)(itemSpacing*5))/(float)2.0)));
+			float iconX = ((float)((int)((width - ((float)scaledWidth*(float)max_items) - (float)(itemSpacing*5))/2f)));
 		
 			for(int i = 0; i<max_items;i++)
 			{
