@@ -175,16 +175,16 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 			topRightGarnish.X = saveBackground.X + saveBackground.Width + 6;
 			topRightGarnish.Y = topLeftGarnish.Y;
 
-			int count = 0;
+			int nextY = 0;
 			// Stacks all eight buttons in one column at height / 4 each, e.g. height 148 gives Y
 			// 0, 37, 74, 111 for the first four; 4..7 are moved into the popup row below.
 			for (int i = 0; i < formationButtons.Count; i++)
 			{
 				formationButtons[i].SetWidth(width);
 				formationButtons[i].SetHeight(height / 4);
-				formationButtons[i].Y = count;
+				formationButtons[i].Y = nextY;
 
-				count += (int)formationButtons[i].Height;
+				nextY += (int)formationButtons[i].Height;
 			}
 
 			thirdLoadSlot.TextOffsetY = -2;
@@ -194,11 +194,11 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
 			// Centers a 215 px row in the 260 px popup: (260 - 215) / 2 = 22, so the first save
 			// slot is at X 22.
-			int count2 = (int)(saveBackground.X + (saveBackground.Width - 215) / 2);
+			int nextX = (int)(saveBackground.X + (saveBackground.Width - 215) / 2);
 			for (int i = 4; i < 8; i++)
 			{
 				formationButtons[i].Y = saveText.Y + saveText.TextHeight + 5;
-				formationButtons[i].X = count2;
+				formationButtons[i].X = nextX;
 
 				formationButtons[i].TextOffsetY = -1;
 
@@ -213,7 +213,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 					formationButtons[i].SetHeight(h);
 				}
 
-				count2 += (int)(formationButtons[i].Width + 5);
+				nextX += (int)(formationButtons[i].Width + 5);
 			}
 
 			UpdateOccupiedTints();
