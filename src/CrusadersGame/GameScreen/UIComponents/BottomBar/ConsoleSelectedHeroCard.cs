@@ -53,7 +53,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 
         public override void LevelUp()
         {
-            List<UpgradeDef> list = new List<UpgradeDef>();
+            List<UpgradeDef> newUpgrades = new List<UpgradeDef>();
             // These three cases mirror the button text: recruit at level 0 with one level, unlock
             // upgrades already reached, or buy levelUpAmount levels.
             if (this.hero.Level == 0)
@@ -68,14 +68,14 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             }
             else
             {
-                int level = this.hero.Level;
+                int levelBefore = this.hero.Level;
                 this.hero.BulkLevelUp(this.levelUpAmount, true, true);
                 int levelAfter = this.hero.Level;
                 // Levels before and after are compared so notices cover only what this purchase
                 // crossed. Going from 10 to 35 queries from 10 with length 25.
-                list = this.hero.GetTooltipUpgradesInRange(level, levelAfter - level);
+                newUpgrades = this.hero.GetTooltipUpgradesInRange(levelBefore, levelAfter - levelBefore);
             }
-            foreach (UpgradeDef def in list)
+            foreach (UpgradeDef def in newUpgrades)
             {
                 // Every notice is anchored at the centre of the level bar.
                 Vector2 globalOffset = new Vector2(0f, this.toolTip.Height + this.levelBar.Y);
@@ -139,16 +139,16 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
             if (this.hero != null)
             {
                 double cost = 0.0;
-                string text = string.Empty;
+                string buttonText = string.Empty;
                 if (this.hero.Level == 0)
                 {
                     cost = this.hero.LevelCost;
-                    text = "$Recruit for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
+                    buttonText = "$Recruit for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
                 }
                 else if ((this.upgrades.Count > 0) && (this.upgrades[0].RequiredLevel <= this.hero.Level))
                 {
                     // The cost stays 0 here, so the button is enabled and yellow at any gold.
-                    text = "$Choose Specilization";
+                    buttonText = "$Choose Specilization";
                 }
                 else
                 {
@@ -178,18 +178,18 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                         // No upgrade remains, so the cost is pushed to double.MaxValue and the
                         // button shows as unaffordable.
                         cost = double.MaxValue;
-                        text = "$All upgrades unlocked";
+                        buttonText = "$All upgrades unlocked";
                     }
                     else
                     {
                         cost = this.hero.FutureLevelCost(this.levelUpAmount);
-                        text = "$Level " + (levelToUpgrade ? ("to Upg (+" + this.levelUpAmount + ") ") : ("+" + this.levelUpAmount)) + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
+                        buttonText = "$Level " + (levelToUpgrade ? ("to Upg (+" + this.levelUpAmount + ") ") : ("+" + this.levelUpAmount)) + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
                     }
                 }
                 // Enabled state and colour follow gold: yellow when affordable, red when not.
                 bool canAfford = gold >= cost;
                 this.consolePurchaseButton.Enabled = canAfford;
-                this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, text, this.levelUpFont, new int?(-1), new Color?(canAfford ? Color.yellow : Color.red));
+                this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, buttonText, this.levelUpFont, new int?(-1), new Color?(canAfford ? Color.yellow : Color.red));
                 this.Layout();
             }
         }
