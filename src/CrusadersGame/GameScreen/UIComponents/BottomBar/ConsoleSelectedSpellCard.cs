@@ -71,12 +71,12 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
                 this.levelUpAmount = this.selectedLevelUpAmount;
             }
             double cost = this.controller.ActiveCampaignData.FutureClickLevelCost(this.levelUpAmount);
-            string text = "$Level +" + this.levelUpAmount + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
+            string buttonText = "$Level +" + this.levelUpAmount + " for [DPSBar_Coin] {" + Utils.FormatBigNumber(cost, false) + "}";
             bool canAfford = gold >= cost;
             this.consolePurchaseButton.Enabled = canAfford;
             // The embed height is taken from the title's text height at this moment. Layout later
             // overrides it with the current value.
-            this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, text, this.levelUpFont, new int?((int) this.title.TextHeight), new Color?(canAfford ? Color.yellow : Color.red));
+            this.purchaseButtonData = new ConsoleButtonData(GamepadButton.X, buttonText, this.levelUpFont, new int?((int) this.title.TextHeight), new Color?(canAfford ? Color.yellow : Color.red));
             this.Layout();
         }
     }
