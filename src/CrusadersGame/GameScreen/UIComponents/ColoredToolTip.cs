@@ -573,11 +573,11 @@ namespace CrusadersGame.GameScreen.UIComponents
 
                     int i = 0;
 
-                    foreach (string str in data.ItemListDescs)
+                    foreach (string itemDesc in data.ItemListDescs)
                     {
                         // The entries are joined with newlines and no trailing newline, so there
                         // is one text line per entry.
-                        itemList += str + ((i < data.ItemListDescs.Count - 1) ? "\n" : string.Empty);
+                        itemList += itemDesc + ((i < data.ItemListDescs.Count - 1) ? "\n" : string.Empty);
                         i++;
                     }
 
