@@ -139,7 +139,7 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar
 				removeChild(levelUpAmountButton);
 				removeChild(formationSaveMenu);
 				removeChild(rightPanel);
-				panels.Remove((BottomBarPanel)heroPanel);
+				panels.Remove(heroPanel);
 				// consoleBackground is declared lower down, but field initializers run before the
 				// constructor body, so it already exists.
 				addChild(consoleBackground);
