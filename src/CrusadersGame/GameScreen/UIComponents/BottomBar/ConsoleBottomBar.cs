@@ -70,13 +70,13 @@ namespace CrusadersGame.GameScreen.UIComponents.BottomBar {
 			this.addChild (this.consoleBackground);
 			// The base hero panel is dropped from the list, so Layout and TabChanged only ever
 			// touch the three console panels.
-			this.panels.Remove((BottomBarPanel)this.heroPanel);
+			this.panels.Remove(this.heroPanel);
 			this.defaultPanel = new ConsoleDefaultPanel(controller);
 			this.attackPanel = new ConsoleAttackPanel(controller);
 			this.consoleHeroPanel = new ConsoleHeroPanel(controller);
-			this.panels.Add((BottomBarPanel)this.defaultPanel);
-			this.panels.Add((BottomBarPanel)this.attackPanel);
-			this.panels.Add((BottomBarPanel)this.consoleHeroPanel);
+			this.panels.Add(this.defaultPanel);
+			this.panels.Add(this.attackPanel);
+			this.panels.Add(this.consoleHeroPanel);
 
 			this.bottomBarTopBoxLeft = new BottomBarTopBoxLeft (controller);
 			this.modeLayer.addChild (this.bottomBarTopBoxLeft);
