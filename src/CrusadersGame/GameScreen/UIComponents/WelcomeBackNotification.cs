@@ -486,10 +486,10 @@ namespace CrusadersGame.GameScreen.UIComponents
 		{
 			// The panel's height fits the taller of the icon box and the text, plus padding above
 			// and below. The height argument is not used.
-			int mh = (int)Math.Max(icon.MaxHeight, text.TextHeight);
+			int contentHeight = (int)Math.Max(icon.MaxHeight, text.TextHeight);
 
 			this.background.Width = width;
-			this.background.Height = mh + padding * 2;
+			this.background.Height = contentHeight + padding * 2;
 
 			this.icon.X = padding;
 			this.icon.Y = (this.background.Height - icon.MaxHeight) / 2;
