@@ -695,11 +695,11 @@ namespace CrusadersGame.GameScreen.UIComponents
                 {
                     d.TextAreaWidth = toolTipWidth;
 
-                    int tah = (int)d.TextHeight;
+                    int previousTextHeight = (int)d.TextHeight;
 
                     d.SetText(d.GetText(), d.GetFont(), textAlignment);
 
-                    if (tah < d.TextHeight)
+                    if (previousTextHeight < d.TextHeight)
                     {
                         d.TextAreaWidth = toolTipWidth + 1f;
                         d.SetText(d.GetText(), d.GetFont(), textAlignment);
