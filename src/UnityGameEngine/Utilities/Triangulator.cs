@@ -16,103 +16,100 @@ namespace UnityGameEngine.Utilities
 
 		public int[] Triangulate()
 		{
-			List<int> list = new List<int>();
+			List<int> triangles = new List<int>();
 			int count = this.m_points.Count;
 			// Fewer than 3 points gives an empty array.
 			if (count < 3)
 			{
-				return list.ToArray();
+				return triangles.ToArray();
 			}
-			int[] array = new int[count];
+			int[] vertexIndices = new int[count];
 			// A positive signed area means counter-clockwise order. Otherwise the order is
 			// reversed, so ears are always tested counter-clockwise.
 			if (this.Area() > 0f)
 			{
 				for (int i = 0; i < count; i++)
 				{
-					array[i] = i;
+					vertexIndices[i] = i;
 				}
 			}
 			else
 			{
 				for (int j = 0; j < count; j++)
 				{
-					array[j] = count - 1 - j;
+					vertexIndices[j] = count - 1 - j;
 				}
 			}
-			int num = count;
+			int remaining = count;
 			// Allows 2 × remaining attempts without finding an ear, then returns the triangles
 			// found so far. This ends the loop on degenerate or self-intersecting input.
-			int num2 = 2 * num;
+			int attemptsLeft = 2 * remaining;
 			int k = 0;
-			int num3 = num - 1;
-			while (num > 2)
+			int v = remaining - 1;
+			while (remaining > 2)
 			{
-				if (num2-- <= 0)
+				if (attemptsLeft-- <= 0)
 				{
-					return list.ToArray();
+					return triangles.ToArray();
 				}
-				int num4 = num3;
-				if (num <= num4)
+				int u = v;
+				if (remaining <= u)
 				{
-					num4 = 0;
+					u = 0;
 				}
-				num3 = num4 + 1;
-				if (num <= num3)
+				v = u + 1;
+				if (remaining <= v)
 				{
-					num3 = 0;
+					v = 0;
 				}
-				int num5 = num3 + 1;
-				if (num <= num5)
+				int w = v + 1;
+				if (remaining <= w)
 				{
-					num5 = 0;
+					w = 0;
 				}
-				if (this.Snip(num4, num3, num5, num, array))
+				if (this.Snip(u, v, w, remaining, vertexIndices))
 				{
-					int num6 = array[num4];
-					int num7 = array[num3];
-					int num8 = array[num5];
-					list.Add(num6);
-					list.Add(num7);
-					list.Add(num8);
+					triangles.Add(vertexIndices[u]);
+					triangles.Add(vertexIndices[v]);
+					triangles.Add(vertexIndices[w]);
 					k++;
 					// Removes the ear tip v by shifting the later entries left.
-					int num9 = num3;
-					for (int l = num3 + 1; l < num; l++)
+					int target = v;
+					for (int l = v + 1; l < remaining; l++)
 					{
-						array[num9] = array[l];
-						num9++;
+						vertexIndices[target] = vertexIndices[l];
+						target++;
 					}
-					num--;
-					num2 = 2 * num;
+					remaining--;
+					attemptsLeft = 2 * remaining;
 				}
 			}
 			// Reversing the whole list also reverses each triple, which flips the winding of every
 			// triangle.
-			list.Reverse();
-			return list.ToArray();
+			triangles.Reverse();
+			return triangles.ToArray();
 		}
 
 		private float Area()
 		{
 			int count = this.m_points.Count;
-			float num = 0f;
+			float doubleArea = 0f;
 			int index = count - 1;
 			int i = 0;
 			while (i < count)
 			{
-				Vector2 vector = this.m_points[index];
-				Vector2 vector2 = this.m_points[i];
+				Vector2 previousPoint = this.m_points[index];
+				Vector2 point = this.m_points[i];
 				// Shoelace sum: the unit square (0,0),(1,0),(1,1),(0,1) gives an area of +1.
-				num += vector.x * vector2.y - vector2.x * vector.y;
+				doubleArea += previousPoint.x * point.y - point.x * previousPoint.y;
 				index = i++;
 			}
-			return num * 0.5f;
+			return doubleArea * 0.5f;
 		}
 
 		private bool Snip(int u, int v, int w, int n, int[] V)
 		{
-			int num = 0;
+			int pointIndex = 0;
 			Vector2 a = this.m_points[V[u]];
 			Vector2 b = this.m_points[V[v]];
 			Vector2 c = this.m_points[V[w]];
@@ -121,20 +118,20 @@ namespace UnityGameEngine.Utilities
 			{
 				return false;
 			}
-			while (num < n)
+			while (pointIndex < n)
 			{
-				if (num == u || num == v || num == w)
+				if (pointIndex == u || pointIndex == v || pointIndex == w)
 				{
-					num++;
+					pointIndex++;
 				}
 				else
 				{
-					Vector2 p = this.m_points[V[num]];
+					Vector2 p = this.m_points[V[pointIndex]];
 					if (this.InsideTriangle(a, b, c, p))
 					{
 						return false;
 					}
-					num++;
+					pointIndex++;
 				}
 			}
 			return true;
@@ -142,23 +139,23 @@ namespace UnityGameEngine.Utilities
 
 		private bool InsideTriangle(Vector2 A, Vector2 B, Vector2 C, Vector2 P)
 		{
-			float num = C.x - B.x;
-			float num2 = C.y - B.y;
-			float num3 = A.x - C.x;
-			float num4 = A.y - C.y;
-			float num5 = B.x - A.x;
-			float num6 = B.y - A.y;
-			float num7 = P.x - A.x;
-			float num8 = P.y - A.y;
-			float num9 = P.x - B.x;
-			float num10 = P.y - B.y;
-			float num11 = P.x - C.x;
-			float num12 = P.y - C.y;
-			float num13 = num * num10 - num2 * num9;
-			float num14 = num5 * num8 - num6 * num7;
-			float num15 = num3 * num12 - num4 * num11;
+			float bcX = C.x - B.x;
+			float bcY = C.y - B.y;
+			float caX = A.x - C.x;
+			float caY = A.y - C.y;
+			float abX = B.x - A.x;
+			float abY = B.y - A.y;
+			float apX = P.x - A.x;
+			float apY = P.y - A.y;
+			float bpX = P.x - B.x;
+			float bpY = P.y - B.y;
+			float cpX = P.x - C.x;
+			float cpY = P.y - C.y;
+			float bcCrossBp = bcX * bpY - bcY * bpX;
+			float abCrossAp = abX * apY - abY * apX;
+			float caCrossCp = caX * cpY - caY * cpX;
 			// A point lying on an edge counts as inside, which rejects that ear.
-			return num13 >= 0f && num15 >= 0f && num14 >= 0f;
+			return bcCrossBp >= 0f && caCrossCp >= 0f && abCrossAp >= 0f;
 		}
 
 		private List<Vector2> m_points = new List<Vector2>();
