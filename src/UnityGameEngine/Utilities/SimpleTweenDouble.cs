@@ -174,7 +174,7 @@ namespace UnityGameEngine.Utilities
 			this.t = 0.0;
 			this.c = end - start;
 			this.b = start;
-			this.d = (double)time;
+			this.d = time;
 			// With zero duration the easing is given t = d = 1 rather than 0/0, so the first
 			// counted update yields the end value and finishes.
 			this.instant = (this.d == 0.0);
@@ -205,21 +205,21 @@ namespace UnityGameEngine.Utilities
 			{
 				return;
 			}
-			this.t += (double)(timeElapsed * this.timeScale);
+			this.t += timeElapsed * this.timeScale;
 			// Clamp so the last value is exactly the end and the t == d check below fires.
 			if (this.t >= this.d)
 			{
 				this.t = this.d;
 			}
-			double num = 0.0;
-			num = this.thisTween(this.instant ? 1.0 : this.t, this.b, this.c, this.instant ? 1.0 : this.d);
+			double easedValue = 0.0;
+			easedValue = this.thisTween(this.instant ? 1.0 : this.t, this.b, this.c, this.instant ? 1.0 : this.d);
 			// Truncates toward zero: 2.7 gives 2 and -2.7 gives -2.
-			int num2 = (int)num;
+			int truncatedValue = (int)easedValue;
 			if (this.toInt)
 			{
-				num = (double)num2;
+				easedValue = truncatedValue;
 			}
-			this.tweenValue = num;
+			this.tweenValue = easedValue;
 			if (this.OnUpdate != null)
 			{
 				this.OnUpdate(this.tweenValue);
@@ -254,18 +254,16 @@ namespace UnityGameEngine.Utilities
 
 		public static double QuadEaseIn(double t, double b, double c, double d)
 		{
-			double num = c;
-			double num2 = t / d;
-			t = num2;
-			return num * num2 * t + b;
+			double newT = t / d;
+			t = newT;
+			return c * newT * t + b;
 		}
 
 		public static double QuadEaseOut(double t, double b, double c, double d)
 		{
-			double num = -c;
-			double num2 = t / d;
-			t = num2;
-			return num * num2 * (t - 2.0) + b;
+			double newT = t / d;
+			t = newT;
+			return -c * newT * (t - 2.0) + b;
 		}
 
 		public static double QuadEaseInOut(double t, double b, double c, double d)
@@ -275,10 +273,9 @@ namespace UnityGameEngine.Utilities
 			{
 				return c * 0.5 * t * t + b;
 			}
-			double num = -c * 0.5;
-			double num2 = t - 1.0;
-			t = num2;
-			return num * (num2 * (t - 2.0) - 1.0) + b;
+			double newT = t - 1.0;
+			t = newT;
+			return -c * 0.5 * (newT * (t - 2.0) - 1.0) + b;
 		}
 
 		/// <summary>
@@ -286,18 +283,16 @@ namespace UnityGameEngine.Utilities
 		/// </summary>
 		public static double StrongEaseIn(double t, double b, double c, double d)
 		{
-			double num = c;
-			double num2 = t / d;
-			t = num2;
-			return num * num2 * t * t * t * t + b;
+			double newT = t / d;
+			t = newT;
+			return c * newT * t * t * t * t + b;
 		}
 
 		public static double StrongEaseOut(double t, double b, double c, double d)
 		{
-			double num = c;
-			double num2 = t / d - 1.0;
-			t = num2;
-			return num * (num2 * t * t * t * t + 1.0) + b;
+			double newT = t / d - 1.0;
+			t = newT;
+			return c * (newT * t * t * t * t + 1.0) + b;
 		}
 
 		public static double StrongEaseInOut(double t, double b, double c, double d)
@@ -306,10 +301,9 @@ namespace UnityGameEngine.Utilities
 			{
 				return c * 0.5 * t * t * t * t * t + b;
 			}
-			double num = c * 0.5;
-			double num2 = t - 2.0;
-			t = num2;
-			return num * (num2 * t * t * t * t + 2.0) + b;
+			double newT = t - 2.0;
+			t = newT;
+			return c * 0.5 * (newT * t * t * t * t + 2.0) + b;
 		}
 
 		public delegate double TweenFunction(double t, double b, double c, double d);
