@@ -16,15 +16,15 @@ namespace UnityGameEngine.Utilities
 		/// </summary>
 		public static string HexFromBytes(byte[] bytes)
 		{
-			string text = string.Empty;
+			string hex = string.Empty;
 			for (int i = 0; i < bytes.Length; i++)
 			{
-				byte b = (byte)((bytes[i] & 240) >> 4);
-				byte b2 = (byte)(bytes[i] & 15);
-				text += TanksUtils.hexValues[(int)b];
-				text += TanksUtils.hexValues[(int)b2];
+				byte highNibble = (byte)((bytes[i] & 240) >> 4);
+				byte lowNibble = (byte)(bytes[i] & 15);
+				hex += TanksUtils.hexValues[highNibble];
+				hex += TanksUtils.hexValues[lowNibble];
 			}
-			return text;
+			return hex;
 		}
 
 		public static string DtoH(double i)
@@ -79,15 +79,15 @@ namespace UnityGameEngine.Utilities
 		/// </summary>
 		public static RefPair<VectorD, VectorD> FollowCurve(List<VectorD> points, int segment, double offset)
 		{
-			double num = 0.0;
+			double travelled = 0.0;
 			bool forward = offset >= 0.0;
-			double? value = new double?(0.5);
+			double? startT = new double?(0.5);
 			int count = points.Count;
 			if (offset == 0.0)
 			{
 				return new RefPair<VectorD, VectorD>(TanksUtils.SplineEvaluate(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], 0.5, null, null), TanksUtils.SplineEvaluateDeriv(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], 0.5, null, null));
 			}
-			while (num < Math.Abs(offset))
+			while (travelled < Math.Abs(offset))
 			{
 				if (segment < 0)
 				{
@@ -97,28 +97,18 @@ namespace UnityGameEngine.Utilities
 				{
 					return new RefPair<VectorD, VectorD>(points[count - 2], TanksUtils.SplineEvaluate(points[count - 4], points[count - 3], points[count - 2], points[count - 1], 0.0, null, null));
 				}
-				Pair<double?, double?> pair = TanksUtils.FollowSingleCurve(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], Math.Abs(offset) - num, 0.01, value, forward);
+				Pair<double?, double?> segmentResult = TanksUtils.FollowSingleCurve(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], Math.Abs(offset) - travelled, 0.01, startT, forward);
 				// Only the first segment starts at 0.5; later ones start at their entry end.
-				value = null;
-				if (pair.First == null)
+				startT = null;
+				if (segmentResult.First == null)
 				{
 					segment += ((offset >= 0.0) ? 1 : -1);
-					num += Math.Abs(pair.Second.Value);
+					travelled += Math.Abs(segmentResult.Second.Value);
 				}
 				else
 				{
-					VectorD p = points[segment];
-					VectorD p2 = points[segment + 1];
-					VectorD p3 = points[segment + 2];
-					VectorD p4 = points[segment + 3];
-					double? num2 = pair.First;
-					VectorD vectorD = TanksUtils.SplineEvaluate(p, p2, p3, p4, num2.Value, null, null);
-					VectorD p5 = points[segment];
-					VectorD p6 = points[segment + 1];
-					VectorD p7 = points[segment + 2];
-					VectorD p8 = points[segment + 3];
-					num2 = pair.First;
-					return new RefPair<VectorD, VectorD>(vectorD, TanksUtils.SplineEvaluateDeriv(p5, p6, p7, p8, num2.Value, null, null));
+					VectorD position = TanksUtils.SplineEvaluate(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], segmentResult.First.Value, null, null);
+					return new RefPair<VectorD, VectorD>(position, TanksUtils.SplineEvaluateDeriv(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], segmentResult.First.Value, null, null));
 				}
 			}
 			return null;
@@ -130,41 +120,41 @@ namespace UnityGameEngine.Utilities
 		/// </summary>
 		public static Pair<double?, double?> FollowSingleCurve(VectorD p1, VectorD p2, VectorD p3, VectorD p4, double dist, double interval = 0.01, double? startT = null, bool forward = true)
 		{
-			double num;
+			double t;
 			if (startT != null)
 			{
-				num = startT.Value;
+				t = startT.Value;
 			}
 			else
 			{
-				num = (forward ? 0.0 : 1.0);
+				t = (forward ? 0.0 : 1.0);
 			}
-			VectorD p5 = (p3 - p1) * 0.5;
-			VectorD p6 = (p4 - p2) * 0.5;
-			VectorD a = TanksUtils.SplineEvaluate(p1, p2, p3, p4, num, new VectorD?(p5), new VectorD?(p6));
-			double num2 = 0.0;
+			VectorD tangent1 = (p3 - p1) * 0.5;
+			VectorD tangent2 = (p4 - p2) * 0.5;
+			VectorD previousPoint = TanksUtils.SplineEvaluate(p1, p2, p3, p4, t, new VectorD?(tangent1), new VectorD?(tangent2));
+			double length = 0.0;
 			for (;;)
 			{
-				num += interval * (double)(forward ? 1 : -1);
+				t += interval * (double)(forward ? 1 : -1);
 				// The clamp makes the last step land exactly on 0 or 1, which ends the loop.
-				num = Math.Min(Math.Max(num, 0.0), 1.0);
-				VectorD b = TanksUtils.SplineEvaluate(p1, p2, p3, p4, num, new VectorD?(p5), new VectorD?(p6));
-				num2 += (a - b).Length;
-				a = b;
-				if (num2 > dist)
+				t = Math.Min(Math.Max(t, 0.0), 1.0);
+				VectorD point = TanksUtils.SplineEvaluate(p1, p2, p3, p4, t, new VectorD?(tangent1), new VectorD?(tangent2));
+				length += (previousPoint - point).Length;
+				previousPoint = point;
+				if (length > dist)
 				{
-					return new Pair<double?, double?>(new double?(num), new double?(num2));
+					return new Pair<double?, double?>(new double?(t), new double?(length));
 				}
-				if (num >= 1.0)
+				if (t >= 1.0)
 				{
 					break;
 				}
-				if (num <= 0.0)
+				if (t <= 0.0)
 				{
 					break;
 				}
 			}
-			return new Pair<double?, double?>((double?)null, new double?(num2));
+			return new Pair<double?, double?>(null, new double?(length));
 		}
 
 		public static VectorD SplineEvaluateDeriv(VectorD p1, VectorD p2, VectorD p3, VectorD p4, double t)
@@ -210,19 +200,19 @@ namespace UnityGameEngine.Utilities
 
 		public static void GetCatmullRom(VectorD p1, VectorD p2, VectorD p3, VectorD p4, List<VectorD> points, int? useSegments = null, List<VectorD> normals = null)
 		{
-			VectorD p5 = (p3 - p1) * 0.5;
-			VectorD p6 = (p4 - p2) * 0.5;
-			int num = (useSegments == null) ? 10 : useSegments.Value;
-			for (int i = 0; i < num; i++)
+			VectorD tangent1 = (p3 - p1) * 0.5;
+			VectorD tangent2 = (p4 - p2) * 0.5;
+			int segments = (useSegments == null) ? 10 : useSegments.Value;
+			for (int i = 0; i < segments; i++)
 			{
 				// Samples t = 1/n through 1 and skips 0, so adjacent segments do not repeat their
 				// shared point. The default is 10 samples. Each normal is the unit tangent turned
 				// left.
-				double num2 = (double)(i + 1) * (1.0 / (double)num);
-				points.Add(TanksUtils.SplineEvaluate(p1, p2, p3, p4, num2, new VectorD?(p5), new VectorD?(p6)));
+				double t = (double)(i + 1) * (1.0 / (double)segments);
+				points.Add(TanksUtils.SplineEvaluate(p1, p2, p3, p4, t, new VectorD?(tangent1), new VectorD?(tangent2)));
 				if (normals != null)
 				{
-					normals.Add(TanksUtils.SplineEvaluateDeriv(p1, p2, p3, p4, num2, new VectorD?(p5), new VectorD?(p6)).Normalized().PerpLeft());
+					normals.Add(TanksUtils.SplineEvaluateDeriv(p1, p2, p3, p4, t, new VectorD?(tangent1), new VectorD?(tangent2)).Normalized().PerpLeft());
 				}
 			}
 		}
