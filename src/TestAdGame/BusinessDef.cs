@@ -51,8 +51,8 @@
 
 				 // For the last key, or when index stops inside this segment, count up to index;
 				 // otherwise count the whole segment.
-				 int num = i == keys.Count - 1 || index < keys[i + 1] ? index - keys[i] : keys[i + 1] - keys[i];
-				 ret *= Math.Pow(multiplier, num);
+				 int countInSegment = i == keys.Count - 1 || index < keys[i + 1] ? index - keys[i] : keys[i + 1] - keys[i];
+				 ret *= Math.Pow(multiplier, countInSegment);
 			 }
 
 			 return ret;
