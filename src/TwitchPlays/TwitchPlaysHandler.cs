@@ -664,7 +664,7 @@ namespace TwitchPlays{
 			UserData.Instance.ObjectiveHandler.GetCampaignDetails(RealStartCampaignVote);
 		}
 
-		private void RealStartCampaignVote(List<CampaignDef> userCamapigns, ResetDetailsData arg2)
+		private void RealStartCampaignVote(List<CampaignDef> userCamapigns, ResetDetailsData resetDetailsData)
 		{
 			List<KeyValuePair<AdventureDef, int>> adventureListForVote = new List<KeyValuePair<AdventureDef, int>>();
 
