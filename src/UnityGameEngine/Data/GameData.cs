@@ -64,12 +64,12 @@ namespace UnityGameEngine.Data
             string cached = LocalFiles.Instance.GetFileContentsFromCache("cached_definitions.json");
             if (cached != null)
             {
-                object obj = Json.Deserialize(cached);
+                object parsed = Json.Deserialize(cached);
                 // Only a JSON object root counts as cached definitions. Any other content falls
                 // through to a full request.
-                if (obj != null && obj is Dictionary<string, object>)
+                if (parsed != null && parsed is Dictionary<string, object>)
                 {
-                    this.cachedDefinitions = (Dictionary<string, object>)obj;
+                    this.cachedDefinitions = (Dictionary<string, object>)parsed;
                     if (this.cachedDefinitions.ContainsKey("checksum"))
                     {
                         foundMatch = true;
