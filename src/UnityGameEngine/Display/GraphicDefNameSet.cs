@@ -277,12 +277,12 @@ namespace UnityGameEngine.Display
                 {
                     score = 5.0 / score;
                 }
-                double temp = (double)newDef.Size.Height / (double)height;
-                if (temp < 1 && temp > 0)
+                double heightScore = (double)newDef.Size.Height / (double)height;
+                if (heightScore < 1 && heightScore > 0)
                 {
-                    temp = 5.0 / temp;
+                    heightScore = 5.0 / heightScore;
                 }
-                score = score * temp;
+                score = score * heightScore;
 
                 // match image size to supplied width, but use a smaller if one isn't available
                 if (bestDef == null || score < bestScore)
