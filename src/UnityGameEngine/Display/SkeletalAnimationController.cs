@@ -771,9 +771,9 @@ namespace UnityGameEngine.Display
             {
                 if (!p.Visible)
                     continue; // don't count hidden things
-                Matrix4x4 temp = m * Utils.MatrixFromLocalTransform(p.GetSprite().transform);
+                Matrix4x4 pieceMatrix = m * Utils.MatrixFromLocalTransform(p.GetSprite().transform);
 
-                container = Utils.MergeRect(container, p.ChildBoundsRect(temp));
+                container = Utils.MergeRect(container, p.ChildBoundsRect(pieceMatrix));
             }
 
             return container;
