@@ -45,7 +45,7 @@ namespace UnityGameEngine.Display
 			{
 				// Sheets are halved, e.g. 1024x512 becomes 512x256. Frame rects stay in the
 				// original pixels.
-				textureScale = (float)0.5;
+				textureScale = 0.5f;
 			}
 			for (int i = 0; i < numSheets; i++)
 			{
