@@ -35,10 +35,10 @@ namespace UnityGameEngine.Utilities
             }
             else if (constructor == null)
             {
-                string str = "Can't construct an ObjectPool<" + objectType.Name + "> with constructor params (";
-                str += string.Join(", ", Array.ConvertAll(constructorParams, t => t.Name));
-                str += "): No such constructor exists!";
-                Debug.LogError(str);
+                string message = "Can't construct an ObjectPool<" + objectType.Name + "> with constructor params (";
+                message += string.Join(", ", Array.ConvertAll(constructorParams, t => t.Name));
+                message += "): No such constructor exists!";
+                Debug.LogError(message);
             }
             else
             {
