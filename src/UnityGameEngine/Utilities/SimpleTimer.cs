@@ -75,11 +75,11 @@ namespace UnityGameEngine.Utilities {
 		/// shown value changes.
 		/// </summary>
 		void SetTSeconds() {
-			var temp = tSeconds;
+			var previousSeconds = tSeconds;
 
 			tSeconds = Math.Max(0, (int) Math.Ceiling(t));
 
-			if (temp != tSeconds && OnSecondsChanged != null) {
+			if (previousSeconds != tSeconds && OnSecondsChanged != null) {
 				OnSecondsChanged(tSeconds);
 			}
 		}
