@@ -118,8 +118,8 @@ namespace UnityGameEngine.Utilities
 				this.lastSoundPlayTime[name] = 0L;
 			}
 			long timer = Utils.GetTimer();
-			long num = this.lastSoundPlayTime[name];
-			return timer - num > 100L;
+			long lastPlayTime = this.lastSoundPlayTime[name];
+			return timer - lastPlayTime > 100L;
 		}
 
 		public AudioSource PlaySound(string name, float volumeScale = 0.5f, bool oneShot = true, float volume = 1f)
@@ -289,7 +289,7 @@ namespace UnityGameEngine.Utilities
 		private AudioSource GetSource(bool oneShot, bool isMusic)
 		{
 			AudioSource audioSource = null;
-			bool flag = false;
+			bool foundReusable = false;
 			for (int i = 0; i < this.players.Count; i++)
 			{
 				audioSource = this.players[i].GetComponent<AudioSource>();
@@ -297,11 +297,11 @@ namespace UnityGameEngine.Utilities
 				// one is reusable even while it plays, because PlayOneShot layers sounds on it.
 				if (!audioSource.isPlaying || (oneShot && audioSource != this.bgMusic))
 				{
-					flag = true;
+					foundReusable = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!foundReusable)
 			{
 				GameObject player = this.NewPlayer();
 				audioSource = player.GetComponent<AudioSource>();
