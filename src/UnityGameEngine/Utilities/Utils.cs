@@ -559,18 +559,18 @@ namespace UnityGameEngine.Utilities
 			{
 				if (number < Math.Pow(10.0, (i + 1) * 3))
 				{
-					var num = number / Math.Pow(10.0, i * 3);
+					var scaledNumber = number / Math.Pow(10.0, i * 3);
 					decimals = string.Empty;
-					if (num < Math.Pow(10.0, 2))
+					if (scaledNumber < Math.Pow(10.0, 2))
 					{
 						decimals += "0";
 					}
-					if (num < 10)
+					if (scaledNumber < 10)
 					{
 						decimals += "0";
 					}
 					// symbols[i - 1] because symbols[0] already stands for 10^3.
-					return num.ToString("##0." + decimals) + symbols[i - 1];
+					return scaledNumber.ToString("##0." + decimals) + symbols[i - 1];
 				}
 			}
 
@@ -1132,8 +1132,8 @@ namespace UnityGameEngine.Utilities
 		/// </summary>
 		public static DateTime GetDateTimeFromEpochTime(this long epochTime)
 		{
-			var tmp = DateTime.UtcNow.Subtract(DateTime.Now);
-			return new DateTime(1970, 1, 1).AddSeconds(epochTime) - tmp;
+			var utcMinusLocal = DateTime.UtcNow.Subtract(DateTime.Now);
+			return new DateTime(1970, 1, 1).AddSeconds(epochTime) - utcMinusLocal;
 		}
 
 		/// <summary>
