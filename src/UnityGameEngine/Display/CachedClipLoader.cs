@@ -144,7 +144,7 @@ namespace UnityGameEngine.Display
                 if (pp)
                 {
                     // Both pivot coordinates are negated.
-                    pvec = new Vector2(-((float)ba.ReadDouble()), (float)((float)-ba.ReadDouble()));
+                    pvec = new Vector2(-((float)ba.ReadDouble()), (float)-ba.ReadDouble());
                 }
                 int idx = ba.ReadInt32();
                 // A frame index of -1 has no rectangle and adds no frame, so the sequence can hold
