@@ -472,7 +472,7 @@ namespace UnityGameEngine.Display
 			{
 				float px = EngineSettings.ScreenWidth / panLayer.Width;
 				float py = EngineSettings.ScreenHeight / panLayer.Height;
-				float max = (float)Math.Max(px, py);
+				float max = Math.Max(px, py);
 				panLayer.ScaleX *= max;
 				panLayer.ScaleY *= max;
 			}
