@@ -174,7 +174,7 @@ namespace UnityGameEngine.Display
 			else if (allowUpScale > 1)
 			{
 				scale = Math.Min((float)(maxWidth) / (float)origWidth, (float)(maxHeight) / (float)origHeight);
-				scale = Math.Min((float)allowUpScale, (float)scale);
+				scale = Math.Min(allowUpScale, scale);
 			}
 
 			contents.ScaleX = scale;
