@@ -38,12 +38,12 @@ namespace UnityGameEngine.Utilities
 				// Clamped to 0..1 and applied to every pooled source except the current music
 				// source.
 				this.soundVolume = (float)Math.Max(0.0, Math.Min((double)value, 1.0));
-				foreach (GameObject current in this.players)
+				foreach (GameObject player in this.players)
 				{
-					AudioSource component = current.GetComponent<AudioSource>();
-					if (component != this.bgMusic)
+					AudioSource source = player.GetComponent<AudioSource>();
+					if (source != this.bgMusic)
 					{
-						component.volume = this.soundVolume;
+						source.volume = this.soundVolume;
 					}
 				}
 			}
