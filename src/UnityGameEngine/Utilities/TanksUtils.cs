@@ -42,7 +42,7 @@ namespace UnityGameEngine.Utilities
 
 		public static double R2D(double radians)
 		{
-			return radians * 180.0 / 3.1415926535897931;
+			return radians * 180.0 / Math.PI;
 		}
 
 		public static byte[] LoadOrStreamBytes(string path)
@@ -68,7 +68,7 @@ namespace UnityGameEngine.Utilities
 
 		public static double D2R(double degrees)
 		{
-			return degrees * 3.1415926535897931 / 180.0;
+			return degrees * Math.PI / 180.0;
 		}
 
 		/// <summary>
