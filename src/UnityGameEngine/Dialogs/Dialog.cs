@@ -245,7 +245,7 @@ namespace UnityGameEngine.Dialogs
     protected float ShakeTween(float t, float b, float c, float d)
     {
       t = t / d;
-      return (b + (float)(Math.Sin(t * 3.141592653589793 * 13) * c * (1f - t * 0.6f)));
+      return (b + (float)(Math.Sin(t * Math.PI * 13) * c * (1f - t * 0.6f)));
     }
 
     public void ShakeUpdate(float value)
