@@ -304,7 +304,7 @@ namespace UnityGameEngine.GamePad
         },
         SimpleTween.EaseLinear,
         0f,
-        3.1415926535897931f,
+        Mathf.PI,
         2f);
       embedPulse.OnFinish = PulseEmbed;
     }
