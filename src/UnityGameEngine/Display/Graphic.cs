@@ -610,8 +610,7 @@ namespace UnityGameEngine.Display
 				fontDef = GetGraphicDefByName("Verdana16");
 			}
 
-			BitmapFont newBitmapFont = new BitmapFont(fontDef);
-			return newBitmapFont;
+			return new BitmapFont(fontDef);
 		}
 	}
 
