@@ -1436,8 +1436,7 @@ namespace UnityGameEngine.Display
 		}
 		public BakeInfo GetBakedTexture()
 		{
-			BakeInfo info = GetBakedTextureInternal(false, false);
-			return info;
+			return GetBakedTextureInternal(false, false);
 		}
 
 		private BakeInfo GetBakedTextureInternal(bool? clipToScreen, bool permanent)
