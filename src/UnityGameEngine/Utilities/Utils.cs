@@ -189,8 +189,7 @@ namespace UnityGameEngine.Utilities
 			if (sec < 10)
 				secondsString = "0" + secondsString;
 
-			var final = hoursSt + minuteString + secondsString;
-			return final;
+			return hoursSt + minuteString + secondsString;
 		}
 
 		/// <summary>
@@ -670,8 +669,7 @@ namespace UnityGameEngine.Utilities
             float yMin = (y1 < y3 ? y1 : y3);
             float yMax = (y2 > y4 ? y2 : y4);
 
-            var rect = new UnityEngine.Rect(xMin, yMin, xMax - xMin, yMax - yMin);
-            return rect;
+            return new UnityEngine.Rect(xMin, yMin, xMax - xMin, yMax - yMin);
         }
 
         /// <summary>
@@ -686,8 +684,7 @@ namespace UnityGameEngine.Utilities
 
             float x = Math.Min(r1.x, r2.x);
             float y = Math.Min(r1.y, r2.y);
-            var merged = new UnityEngine.Rect(x, y, Math.Max(r1.width + r1.x, r2.width + r2.x) - x, Math.Max(r1.height + r1.y, r2.height + r2.y) - y);
-            return merged;
+            return new UnityEngine.Rect(x, y, Math.Max(r1.width + r1.x, r2.width + r2.x) - x, Math.Max(r1.height + r1.y, r2.height + r2.y) - y);
         }
 
         /// <summary>
@@ -1077,8 +1074,7 @@ namespace UnityGameEngine.Utilities
 			if (seconds < 10)
 				secondsString = "0" + secondsString;
 
-			var final = hoursSt + minuteString + secondsString;
-			return final;
+			return hoursSt + minuteString + secondsString;
 		}
 
 		/// <summary>
