@@ -17,16 +17,16 @@ public class GameWorldTest : MonoBehaviour {
 
 	public void AssignShaderToObjects(GameObject zonePrefab) {
 		List<GameObject> gameObjects = GetAllChildren(zonePrefab);
-		foreach (GameObject obj in gameObjects) {
+		foreach (GameObject child in gameObjects) {
 		}
 	}
 
 	/// <summary>
-	/// Depth-first walk, as in Card3d; obj itself is not included.
+	/// Depth-first walk, as in Card3d; parent itself is not included.
 	/// </summary>
-	public List<GameObject> GetAllChildren(GameObject obj) {
+	public List<GameObject> GetAllChildren(GameObject parent) {
 		List<GameObject> results = new List<GameObject>();
-		foreach (Transform child in obj.transform) {
+		foreach (Transform child in parent.transform) {
 			results.Add(child.gameObject);
 			List<GameObject> subResults = GetAllChildren(child.gameObject);
 			results = results.Concat(subResults).ToList();
