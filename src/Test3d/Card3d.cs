@@ -100,12 +100,12 @@
 
 
 		 /// <summary>
-		 /// Depth-first list of every descendant, excluding obj itself; each child comes just
+		 /// Depth-first list of every descendant, excluding parent itself; each child comes just
 		 /// before its own subtree.
 		 /// </summary>
-		 public List<GameObject> GetAllChildren(GameObject obj) {
+		 public List<GameObject> GetAllChildren(GameObject parent) {
 			 List<GameObject> results = new List<GameObject>();
-			foreach (Transform child in obj.transform) {
+			foreach (Transform child in parent.transform) {
 				results.Add(child.gameObject);
 				List<GameObject> subResults = GetAllChildren(child.gameObject);
 				results = results.Concat(subResults).ToList();
