@@ -21,8 +21,8 @@ namespace TestAdGame {
 			game.Show(this);
 		}
 
-		void MapLoaded(Drawable obj) {
-			mapContainer.SetContents(obj);
+		void MapLoaded(Drawable map) {
+			mapContainer.SetContents(map);
 			mapContainer.SetZoomLevels(.01f, 2);
 			mapContainer.SetSize(EngineSettings.ScreenWidth - 400, EngineSettings.ScreenHeight - 200);
 			mapContainer.X = 200;
