@@ -782,12 +782,12 @@ namespace CrusadersGame.Tutorial
                     clip = controller.GooberManager.GetActiveGooberOfType(GooberPayload.PayloadType.Event);
                     break;
                 case "first_seat_crusader_button":
-                    var fseatInfo = (HeroInfoDialogPanel)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.HeroInfoDialogPanel", DialogManager.UseLayer.Dialogs);
+                    var firstSeatInfo = (HeroInfoDialogPanel)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.HeroInfoDialogPanel", DialogManager.UseLayer.Dialogs);
                     // The panel is only targeted after its show animation ends, so the clip bounds
                     // are final.
-                    if (fseatInfo != null && fseatInfo.ShowAnimationDone)
+                    if (firstSeatInfo != null && firstSeatInfo.ShowAnimationDone)
                     {
-                        clip = fseatInfo.CurrentInfoBox.GetFirstSeatSwapButton();
+                        clip = firstSeatInfo.CurrentInfoBox.GetFirstSeatSwapButton();
                     }
                     break;
                 case "swap_button":
@@ -848,12 +848,12 @@ namespace CrusadersGame.Tutorial
                     break;
                 case "hero_info_upgrade_confirm":
                     int infoUpgradeID = int.Parse(clipParams[0]);
-                    var heroInfo2 = (HeroInfoDialogPanel)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.HeroInfoDialogPanel", DialogManager.UseLayer.Dialogs);
-                    if (heroInfo2 != null && heroInfo2.ShowAnimationDone)
+                    var confirmHeroInfo = (HeroInfoDialogPanel)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.HeroInfoDialogPanel", DialogManager.UseLayer.Dialogs);
+                    if (confirmHeroInfo != null && confirmHeroInfo.ShowAnimationDone)
                     {
-                        if (heroInfo2.UpgradeDetails.UpgradeDef != null && heroInfo2.UpgradeDetails.UpgradeDef.ID == infoUpgradeID && heroInfo2.UpgradeDetails.BuyButton.Enabled)
+                        if (confirmHeroInfo.UpgradeDetails.UpgradeDef != null && confirmHeroInfo.UpgradeDetails.UpgradeDef.ID == infoUpgradeID && confirmHeroInfo.UpgradeDetails.BuyButton.Enabled)
                         {
-                            clip = heroInfo2.UpgradeDetails.BuyButton;
+                            clip = confirmHeroInfo.UpgradeDetails.BuyButton;
                         }
                     }
                     else
@@ -932,10 +932,10 @@ namespace CrusadersGame.Tutorial
                     }
                     break;
                 case "buy_chests_button":
-                    var shopDialog2 = (ShopDialog)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs);
-                    if (shopDialog2 != null)
+                    var buyChestsDialog = (ShopDialog)DialogManager.Instance.GetActiveDialog("CrusadersGame.Dialogs.ShopDialog", DialogManager.UseLayer.Dialogs);
+                    if (buyChestsDialog != null)
                     {
-                        clip = shopDialog2.BuyButton;
+                        clip = buyChestsDialog.BuyButton;
                     }
                     break;
                 case "inventory_button":
@@ -1035,8 +1035,7 @@ namespace CrusadersGame.Tutorial
                     var swappableSeatIndex = controller.UserData.HeroHandler.GetFirstSwappableSeat();
                     if (swappableSeatIndex != null)
                     {
-                        int seat = swappableSeatIndex.Value;
-                        uiController.BottomBar.HeroPanel.ScrollToItemIndex(seat);
+                        uiController.BottomBar.HeroPanel.ScrollToItemIndex(swappableSeatIndex.Value);
                     }
                     break;
                 case "do_finger_animation":
@@ -1359,8 +1358,7 @@ namespace CrusadersGame.Tutorial
             if (conditionHandlers.ContainsKey(condition.Name))
             {
                 var handler = conditionHandlers[condition.Name];
-                var val = handler.CheckCondition(condition);
-                return val;
+                return handler.CheckCondition(condition);
             }
 
             switch (condition.Name)
@@ -1401,40 +1399,40 @@ namespace CrusadersGame.Tutorial
                     }
                     break;
                 case "enough_gold_for_next_level_mult_by":
-                    Hero heroNLBM = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
+                    Hero nextLevelHero = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
                     double mult = double.Parse(condition.Params[1]);
                     // Gold must cover the cost at the hero's current level times the multiplier. A
                     // cost of 100 with multiplier 2 needs 200 gold.
-                    if (controller.ActiveCampaignData.Gold >= (heroNLBM.GetCostOfLevelUpAtLevel(heroNLBM.Level) * mult))
+                    if (controller.ActiveCampaignData.Gold >= (nextLevelHero.GetCostOfLevelUpAtLevel(nextLevelHero.Level) * mult))
                     {
                         return true;
                     }
                     break;
                 case "hero_level":
-                    Hero hero2 = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
-                    int heroLevel2 = int.Parse(condition.Params[1]);
-                    if (hero2.Level >= heroLevel2)
+                    Hero levelHero = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
+                    int requiredLevel = int.Parse(condition.Params[1]);
+                    if (levelHero.Level >= requiredLevel)
                     {
                         return true;
                     }
                     break;
                 case "hero_upgrade_purchase_available":
                 case "hero_upgrade_available":
-                    Hero hero3 = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
+                    Hero upgradeHero = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
                     int upgradeID = int.Parse(condition.Params[1]);
                     UpgradeDef upgradeDef = CrusadersGameDataSet.Instance.GetUpgradeDefByID(upgradeID);
                     // "hero_upgrade_available" is also met once the upgrade is owned.
                     // "hero_upgrade_purchase_available" is met only while it can still be bought.
-                    if ((condition.Name == "hero_upgrade_available" && hero3.IsUpgradePurchased(upgradeID)) || hero3.CanPurchaseUpgrade(upgradeID))
+                    if ((condition.Name == "hero_upgrade_available" && upgradeHero.IsUpgradePurchased(upgradeID)) || upgradeHero.CanPurchaseUpgrade(upgradeID))
                     {
                         return true;
                     }
                     break;
                 case "hero_has_upgrade":
-                    Hero hero4 = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
+                    Hero ownerHero = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
                     int purchaseUpgradeID = int.Parse(condition.Params[1]);
                     UpgradeDef purchasedUpgradeDef = CrusadersGameDataSet.Instance.GetUpgradeDefByID(purchaseUpgradeID);
-                    if (hero4.IsUpgradePurchased(purchaseUpgradeID))
+                    if (ownerHero.IsUpgradePurchased(purchaseUpgradeID))
                     {
                         return true;
                     }
@@ -1451,8 +1449,8 @@ namespace CrusadersGame.Tutorial
                     }
                     break;
                 case "hero_in_slot":
-                    Hero hero5 = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
-                    if (hero5 != null && !hero5.Benched && hero5.SlotID == int.Parse(condition.Params[1]))
+                    Hero slotHero = controller.UserData.HeroHandler.GetHeroByID(int.Parse(condition.Params[0]));
+                    if (slotHero != null && !slotHero.Benched && slotHero.SlotID == int.Parse(condition.Params[1]))
                     {
                         return true;
                     }
