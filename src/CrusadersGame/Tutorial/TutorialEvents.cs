@@ -278,28 +278,28 @@ namespace CrusadersGame.Tutorial
 		/// Reused each frame to avoid allocation. Removals are collected first because the
 		/// dictionary cannot change while its values are enumerated.
 		/// </summary>
-		private HashSet< FlagInfo > tmpToRemove = new HashSet<FlagInfo>();
+		private HashSet< FlagInfo > flagsToRemove = new HashSet<FlagInfo>();
 
 		private void Update( float timeElapsed )
 		{
-			foreach (var flag in gameFlags.Values)
+			foreach (var flagInfo in gameFlags.Values)
 			{
-				if ( flag.Count <= 0 )
+				if ( flagInfo.Count <= 0 )
 				{
-					tmpToRemove.Add( flag );
+					flagsToRemove.Add( flagInfo );
 					// Fired during enumeration, so a handler that adds a new flag here would throw
 					// InvalidOperationException.
-					if ( OnGameFlagRemoved != null ) OnGameFlagRemoved( flag.Flag );
+					if ( OnGameFlagRemoved != null ) OnGameFlagRemoved( flagInfo.Flag );
 				}
 			}
 
-			if ( tmpToRemove.Count > 0 )
+			if ( flagsToRemove.Count > 0 )
 			{
-				foreach (var flag in tmpToRemove)
+				foreach (var flagInfo in flagsToRemove)
 				{
-					gameFlags.Remove( flag.Flag );
+					gameFlags.Remove( flagInfo.Flag );
 				}
-				tmpToRemove.Clear();
+				flagsToRemove.Clear();
 			}
 		}
 	}
