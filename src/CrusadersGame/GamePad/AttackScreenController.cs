@@ -77,10 +77,10 @@ namespace CrusadersGame.GamePad
                     //Clear distraction previously selected if no longer active
                     if (GamepadManager.Instance.SelectedElement != null)
                     {
-                        GamepadDistraction temp = GamepadManager.Instance.SelectedElement as GamepadDistraction;
-                        if (temp != null && !temp.ParentObject.Active)
+                        GamepadDistraction selectedDistraction = GamepadManager.Instance.SelectedElement as GamepadDistraction;
+                        if (selectedDistraction != null && !selectedDistraction.ParentObject.Active)
                         {
-                            RemoveDistraction(temp);
+                            RemoveDistraction(selectedDistraction);
                         }
                     }
 
@@ -113,60 +113,60 @@ namespace CrusadersGame.GamePad
 
         private void ClearElements()
         {
-            bool test1 = false;
-            bool test2 = false;
-            bool test3 = false;
+            bool monsterSetCorrupted = false;
+            bool distractionSetCorrupted = false;
+            bool distractionToAddSetCorrupted = false;
             // Each pass takes First() and removes it, because the Remove helpers change the set,
             // so a foreach cannot be used here. An element of the wrong type is removed directly
             // so the loop still ends, and it is reported once afterwards.
             while (monsterSet.Count > 0)
             {
-                GamepadMonster temp = monsterSet.First() as GamepadMonster;
-                if (temp!=null)
+                GamepadMonster firstMonster = monsterSet.First() as GamepadMonster;
+                if (firstMonster!=null)
                 {
-                    RemoveMonster(temp);
+                    RemoveMonster(firstMonster);
                 }
                 else
                 {
                     monsterSet.Remove(monsterSet.First());
-                    test1 = true;
+                    monsterSetCorrupted = true;
                 }
             }
             while (distractionSet.Count > 0)
             {
-                GamepadDistraction temp = distractionSet.First() as GamepadDistraction;
-                if (temp!=null)
+                GamepadDistraction firstDistraction = distractionSet.First() as GamepadDistraction;
+                if (firstDistraction!=null)
                 {
-                    RemoveDistraction(temp);
+                    RemoveDistraction(firstDistraction);
                 }
                 else
                 {
                     distractionSet.Remove(distractionSet.First());
-                    test2 = true;
+                    distractionSetCorrupted = true;
                 }
             }
             while (distractionToAddSet.Count > 0)
             {
-                GamepadDistraction temp = distractionToAddSet.First() as GamepadDistraction;
-                if (temp!=null)
+                GamepadDistraction firstPendingDistraction = distractionToAddSet.First() as GamepadDistraction;
+                if (firstPendingDistraction!=null)
                 {
-                    RemoveDistractionToAdd(temp);
+                    RemoveDistractionToAdd(firstPendingDistraction);
                 }
                 else
                 {
                     distractionToAddSet.Remove(distractionToAddSet.First());
-                    test3 = true;
+                    distractionToAddSetCorrupted = true;
                 }
             }
-            if (test1)
+            if (monsterSetCorrupted)
             {
                 Debug.LogError("WARNING: monsterSet was corrupted with non-GamepadMonster element.");
             }
-            if (test2)
+            if (distractionSetCorrupted)
             {
                 Debug.LogError("WARNING: distractionSet was corrupted with non-GamepadDistraction element.");
             }
-            if (test3)
+            if (distractionToAddSetCorrupted)
             {
                 Debug.LogError("WARNING: distractionSetToAdd was corrupted with non-GamepadDistraction element.");
             }
@@ -239,12 +239,12 @@ namespace CrusadersGame.GamePad
             //Clear monster previously selected if no longer active
             if (GamepadManager.Instance.SelectedElement != null)
             {
-                GamepadMonster temp = GamepadManager.Instance.SelectedElement as GamepadMonster;
+                GamepadMonster selectedMonster = GamepadManager.Instance.SelectedElement as GamepadMonster;
                 // A selected element whose monster is no longer active is removed when the next
                 // monster spawns.
-                if (temp != null && !temp.ParentObject.Active)
+                if (selectedMonster != null && !selectedMonster.ParentObject.Active)
                 {
-                    RemoveMonster(temp);
+                    RemoveMonster(selectedMonster);
                 }
             }
 
@@ -254,12 +254,12 @@ namespace CrusadersGame.GamePad
                 GamepadManager.Instance.AddElement(monsterGamepad);
         }
 
-        private void OnMonsterKilled(ActiveCampaignData e, Monster data1, Monster.LastHitInfo data2)
+        private void OnMonsterKilled(ActiveCampaignData e, Monster monster, Monster.LastHitInfo lastHit)
         {
             if (!active)
                 return;
             //Remove gamepad component for monster
-            RemoveMonster(data1);
+            RemoveMonster(monster);
         }
 
         private GamepadDistraction CreateDistraction(Distraction distraction)
@@ -326,7 +326,7 @@ namespace CrusadersGame.GamePad
             if (!active)
                 return;
             //Create gamepad component for distraction
-            GamepadDistraction distractionGp = CreateDistraction(data);
+            CreateDistraction(data);
         }
 
         private void OnDistractionRemoved(ActiveCampaignData e, Distraction data)
@@ -340,7 +340,7 @@ namespace CrusadersGame.GamePad
         /// <summary>
         /// This clears even when the controller is inactive, since there is no active check here.
         /// </summary>
-        private void OnAreaChanged(ActiveCampaignData e, AreaLevel data1, bool data2)
+        private void OnAreaChanged(ActiveCampaignData e, AreaLevel area, bool wasUserAction)
         {
             ClearElements();
         }
