@@ -163,13 +163,13 @@ namespace CrusadersGame.GamePad
                 // Y moves the seat to the next owned hero with a higher ID, wrapping to the
                 // lowest. For example, with IDs 3, 7 and 12 sharing a seat, 3 goes to 7 and 12
                 // goes back to 3.
-                Hero nextHero = wheelItemLookup[id];
+                Hero selectedHero = wheelItemLookup[id];
                 List<Hero> seaterHeroes = new List<Hero>();
 
                 // Is there another hero at the seat ?
-                foreach (Hero h in this.controller.ActiveCampaignData.HeroHandler.HeroesBySeatID[nextHero.Def.SeatID])
+                foreach (Hero h in this.controller.ActiveCampaignData.HeroHandler.HeroesBySeatID[selectedHero.Def.SeatID])
                 {
-                    if (h.Def.ID != nextHero.Def.ID && h.Owned)
+                    if (h.Def.ID != selectedHero.Def.ID && h.Owned)
                     {
                         seaterHeroes.Add(h);
                     }
@@ -182,13 +182,13 @@ namespace CrusadersGame.GamePad
                 // choose the next hero ID (after this selected hero) at this seat
 
                 seaterHeroes.Sort( (Hero a, Hero b) => a.Def.ID.CompareTo(b.Def.ID));
-                Hero h2 = seaterHeroes.Find((Hero a) => a.Def.ID > nextHero.Def.ID);
-                if (h2 == null)
+                Hero nextHero = seaterHeroes.Find((Hero a) => a.Def.ID > selectedHero.Def.ID);
+                if (nextHero == null)
                 {
-                    h2 = seaterHeroes.First();
+                    nextHero = seaterHeroes.First();
                 }
 
-                SwapSeatedHero(nextHero, h2);
+                SwapSeatedHero(selectedHero, nextHero);
                 this.RequestRefresh();
                 return;
             }
@@ -305,10 +305,10 @@ namespace CrusadersGame.GamePad
         }
 
         /// <summary>
-        /// Rebuilds once per unrecruited hero whose LevelCost is below the gained amount data1.
+        /// Rebuilds once per unrecruited hero whose LevelCost is below the gained amount.
         /// checkedRecruitHeros stops repeat refreshes until the next Clear.
         /// </summary>
-        private void OnGoldGained(ActiveCampaignData e, double data1, bool data2)
+        private void OnGoldGained(ActiveCampaignData e, double amount, bool gainedAtCurrentTime)
         {
             foreach (Hero hero in this.wheelItemLookup.Values)
             {
@@ -317,7 +317,7 @@ namespace CrusadersGame.GamePad
                     continue;
                 }
 
-                if (hero.LevelCost < data1)
+                if (hero.LevelCost < amount)
                 {
                     this.checkedRecruitHeros.Add(hero);
                     this.RequestRefresh();
