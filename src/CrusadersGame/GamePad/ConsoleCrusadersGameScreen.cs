@@ -544,8 +544,8 @@ namespace CrusadersGame.GamePad
             {
                 UserOptions.RightDPadHotkey = 5;
             }
-            int val = isLeft ? UserOptions.LeftDPadHotkey : UserOptions.RightDPadHotkey;
-            menuWheelHandler.TryOpenDialog(val);
+            int menuID = isLeft ? UserOptions.LeftDPadHotkey : UserOptions.RightDPadHotkey;
+            menuWheelHandler.TryOpenDialog(menuID);
         }
 
         public bool OnGamepadOwnerAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector)
