@@ -76,12 +76,10 @@ namespace CrusadersGame.TestScreen
         void ChangeAxisText(params Vector2[] axes)
         {
             string compiled = "L Stick -> (" + Round(axes[0].x) + ", " + Round(axes[0].y) + ")";
-            string l = compiled;
 
-            compiled = l + "\nR Stick -> (" + Round(axes[1].x) + ", " + Round(axes[1].y) + ")";
-            l = compiled;
+            compiled = compiled + "\nR Stick -> (" + Round(axes[1].x) + ", " + Round(axes[1].y) + ")";
 
-            compiled = l + "\nD Pad -> (" + Round(axes[2].x) + ", " + Round(axes[2].y) + ")";
+            compiled = compiled + "\nD Pad -> (" + Round(axes[2].x) + ", " + Round(axes[2].y) + ")";
 
             axisText.SetText(compiled, "Tiamat26", "left", 1.3f);
         }
@@ -93,8 +91,7 @@ namespace CrusadersGame.TestScreen
             // None leaves the line empty.
             if (button != GamepadButton.None)
             {
-                string l = compiled;
-                compiled = l + button + " -> " + mode;
+                compiled = compiled + button + " -> " + mode;
             }
 
             triggerAxisText.SetText(compiled, "Tiamat26", "left", 1.2f);
