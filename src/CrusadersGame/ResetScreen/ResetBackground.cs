@@ -45,7 +45,7 @@ namespace CrusadersGame.ResetScreen
             panMaxYOffset = -(int)((Y+5)/scale);
         }
 
-        void GraphicLoaded(Drawable obj)
+        void GraphicLoaded(Drawable graphic)
         {
             loaded = true;
 

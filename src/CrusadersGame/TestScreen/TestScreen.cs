@@ -38,7 +38,7 @@ namespace CrusadersGame.TestScreen
 
         public void Init()
         {
-            int c = 0;
+            int spriteCount = 0;
             // The grid uses Unity's Screen size, not GameSettings. Rows start at 150 and step 150,
             // columns start at 100 and step 250. On 1920x1080 that gives 7 rows and 8 columns, so
             // 56 sprites.
@@ -46,16 +46,16 @@ namespace CrusadersGame.TestScreen
             {
                 for (int x = 100; x < Screen.width; x += 250)
                 {
-                    Drawable duude = new Drawable(2);
-                    duude.FlattenedAlpha = true;
-                    duude.SetSequence(1, 0);
-                    duude.gotoAndPlay(0);
-                    duude.X = x;
-                    duude.Y = y;
-                    duude.Alpha = 0.5f;
+                    Drawable sprite = new Drawable(2);
+                    sprite.FlattenedAlpha = true;
+                    sprite.SetSequence(1, 0);
+                    sprite.gotoAndPlay(0);
+                    sprite.X = x;
+                    sprite.Y = y;
+                    sprite.Alpha = 0.5f;
 
-                    addChild(duude);
-                    ++c;
+                    addChild(sprite);
+                    ++spriteCount;
                 }
             }
         }
@@ -222,9 +222,9 @@ namespace CrusadersGame.TestScreen
         /// The zoom range is 0.01 to 2. The view is inset 200 on the sides and 100 top and bottom;
         /// for example 1920x1080 gives 1520x880 at (200, 100).
         /// </summary>
-        void MapLoaded(Drawable obj)
+        void MapLoaded(Drawable map)
         {
-            mapContainer.SetContents(obj);
+            mapContainer.SetContents(map);
 
             mapContainer.SetZoomLevels(0.01f, 2);
 
