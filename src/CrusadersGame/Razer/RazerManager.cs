@@ -209,11 +209,11 @@ namespace CrusadersGame.Razer
             for (; i < len; ++i)
             {
                 // CooldownPercent 0 gives red and 1 gives green; 0.5 is halfway between.
-                Color c = RazerUtils.LerpColoreColor(UnityEngine.Color.red, UnityEngine.Color.green, ultimates[i].UltimateAttack.CooldownPercent);
+                Color keyColor = RazerUtils.LerpColoreColor(UnityEngine.Color.red, UnityEngine.Color.green, ultimates[i].UltimateAttack.CooldownPercent);
                 // Dead heroes show dark grey whatever the cooldown.
                 if (!ultimates[i].Alive)
-                    c = new Color(20, 20, 20);
-                manager.SetKey((Key)((int)Key.D1 + i), RazerKeyboardManager.KeyboardLayer.MidKeyLayer, c);
+                    keyColor = new Color(20, 20, 20);
+                manager.SetKey((Key)((int)Key.D1 + i), RazerKeyboardManager.KeyboardLayer.MidKeyLayer, keyColor);
             }
             // the rest are ignored - 10 is max :-\
             for (; i < 10; ++i)
@@ -242,11 +242,11 @@ namespace CrusadersGame.Razer
             if (!GameSettings.RazerSupport || neverRun || !chromaAndEffectsInitialized)
                 return;
             // progress runs red at 0 to green at 1.
-            Color c = RazerUtils.ToCoraleColor(UnityEngine.Color.Lerp(UnityEngine.Color.red, UnityEngine.Color.green, progress));
-            Chroma.Instance.Headset.SetAll(c);
-            Chroma.Instance.Mousepad.SetAll(c);
-            Chroma.Instance.Mouse.SetAll(c);
-            Chroma.Instance.Keyboard.SetAll(c);
+            Color progressColor = RazerUtils.ToCoraleColor(UnityEngine.Color.Lerp(UnityEngine.Color.red, UnityEngine.Color.green, progress));
+            Chroma.Instance.Headset.SetAll(progressColor);
+            Chroma.Instance.Mousepad.SetAll(progressColor);
+            Chroma.Instance.Mouse.SetAll(progressColor);
+            Chroma.Instance.Keyboard.SetAll(progressColor);
 
             // ChromaLink index 0 is left untouched; only LEDs 1 to 4 show progress, mirrored one
             // lower in the tester.
@@ -255,8 +255,8 @@ namespace CrusadersGame.Razer
             // gives 2 as well; 1.0 gives 5, lighting LEDs 1 to 4.
             for (; i < Math.Round(5 * progress); ++i)
             {
-                Chroma.Instance.ChromaLink[i] = c;
-                ChromaLinkTester.Instance.LEDs[i - 1] = RazerUtils.ToUnityEngineColor(c);
+                Chroma.Instance.ChromaLink[i] = progressColor;
+                ChromaLinkTester.Instance.LEDs[i - 1] = RazerUtils.ToUnityEngineColor(progressColor);
             }
 
             for (; i < 5; ++i)
@@ -315,26 +315,26 @@ namespace CrusadersGame.Razer
             List<int> ultimateColor = hero.Def.Properties.ContainsKey("ultimate_color") ? SafeRead.ListInt(hero.Def.Properties, "ultimate_color", null, true) : new List<int> { 255, 0, 0 };
             // Dim end of the breathe is each channel minus 100, floored at 0: {255, 0, 0} breathes
             // between (155, 0, 0) and (255, 0, 0).
-            byte r2 = (byte)Math.Max(ultimateColor[0] - 100, 0);
-            byte g2 = (byte)Math.Max(ultimateColor[1] - 100, 0);
-            byte b2 = (byte)Math.Max(ultimateColor[2] - 100, 0);
+            byte dimR = (byte)Math.Max(ultimateColor[0] - 100, 0);
+            byte dimG = (byte)Math.Max(ultimateColor[1] - 100, 0);
+            byte dimB = (byte)Math.Max(ultimateColor[2] - 100, 0);
             byte r = (byte)ultimateColor[0];
             byte g = (byte)ultimateColor[1];
             byte b = (byte)ultimateColor[2];
-            var color1 = new Color(r2, g2, b2);
-            var color2 = new Color(r, g, b);
-            RazerEffects.ColorEffect effect = RazerEffects.Breathe(color1, color2, .3f, 10, delegate
+            var dimColor = new Color(dimR, dimG, dimB);
+            var fullColor = new Color(r, g, b);
+            RazerEffects.ColorEffect effect = RazerEffects.Breathe(dimColor, fullColor, .3f, 10, delegate
             {
             });
             effectManager.SetTopEffect(effect);
             effectManager.AddChromaLinkCycling(.2f, false, null, true);
         }
 
-        private void AttackEnded(ActiveCampaignData activeCampaignData, Hero data1, HeroAttackInstance data)
+        private void AttackEnded(ActiveCampaignData activeCampaignData, Hero hero, HeroAttackInstance attack)
         {
             // If a second ultimate starts before the first ends, the first one's end event no
             // longer matches and leaves the newer effect running.
-            if (currentAttack != null && currentAttack == data.AttackDef)
+            if (currentAttack != null && currentAttack == attack.AttackDef)
             {
                 currentAttack = null;
                 effectManager.ClearTopEffect();
