@@ -73,9 +73,9 @@ namespace CrusadersGame.Razer
             for (int i = 0; i < LEDCount; i++)
             {
                 bool lit = singleLED ? i == step : i <= step;
-                Color c = lit ? cyclingColor ?? color : cyclingColor.HasValue ? color : Color.Black;
-                Chroma.Instance.ChromaLink[FirstLED + i] = c;
-                ChromaLinkTester.Instance.LEDs[i] = RazerUtils.ToUnityEngineColor(c);
+                Color ledColor = lit ? cyclingColor ?? color : cyclingColor.HasValue ? color : Color.Black;
+                Chroma.Instance.ChromaLink[FirstLED + i] = ledColor;
+                ChromaLinkTester.Instance.LEDs[i] = RazerUtils.ToUnityEngineColor(ledColor);
             }
         }
     }
