@@ -220,11 +220,11 @@ namespace CrusadersGame.TestScreen
             // The axis text is refreshed every frame from live input.
             var input = GamepadManager.Instance.Input;
 
-            Vector2 axis1 = input.LeftStick();
-            Vector2 axis2 = input.RightStick();
-            Vector2 axis3 = input.DPad();
+            Vector2 leftStick = input.LeftStick();
+            Vector2 rightStick = input.RightStick();
+            Vector2 dPad = input.DPad();
 
-            ChangeAxisText(axis1, axis2, axis3);
+            ChangeAxisText(leftStick, rightStick, dPad);
         }
     }
 }
