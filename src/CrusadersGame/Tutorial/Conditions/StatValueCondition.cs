@@ -18,15 +18,14 @@ namespace CrusadersGame.Tutorial.Conditions
 			string op = condition.Params[1];
 			double compVal = Double.Parse(condition.Params[2]);
 
-			double? val = controller.UserData.StatHandler.TryGetStatValue(statName);
+			double? statValue = controller.UserData.StatHandler.TryGetStatValue(statName);
 			// A stat with no value never satisfies any comparison, even "!=".
-			if (!val.HasValue)
+			if (!statValue.HasValue)
 			{
 				return false;
 			}
 
-			double actualVal = val.Value;
-			return CheckOp(actualVal, op, compVal);
+			return CheckOp(statValue.Value, op, compVal);
 		}
 
 		public static bool CheckOp(double val, string op, double compVal)
