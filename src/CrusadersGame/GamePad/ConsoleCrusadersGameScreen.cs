@@ -645,8 +645,8 @@ namespace CrusadersGame.GamePad
                                 {
                                     dirVal = 1;
                                 }
-                                ConsoleCard selCard = uiController.BottomBar.CardPanel.CardDisplay.ShiftCard(dirVal);
-                                if (selCard != null)
+                                ConsoleCard shiftedCard = uiController.BottomBar.CardPanel.CardDisplay.ShiftCard(dirVal);
+                                if (shiftedCard != null)
                                 {
                                     // The previous hero's slot is unhighlighted before the new
                                     // card is selected. A non-hero card clears the bottom bar's
@@ -656,16 +656,16 @@ namespace CrusadersGame.GamePad
                                     {
                                         slot.OnGamepadSelectionChanged(false);
                                     }
-                                    GamepadManager.Instance.SelectElement(selCard);
-                                    if (selCard is ConsoleHeroCard)
+                                    GamepadManager.Instance.SelectElement(shiftedCard);
+                                    if (shiftedCard is ConsoleHeroCard)
                                     {
-                                        ConsoleHeroCard hCard = (ConsoleHeroCard)selCard;
-                                        uiController.BottomBar.HeroSelected(hCard.Hero);
+                                        ConsoleHeroCard heroCard = (ConsoleHeroCard)shiftedCard;
+                                        uiController.BottomBar.HeroSelected(heroCard.Hero);
 
-                                        GamepadFormationSlot nslot = formationScreen.GetHeroGamepadSlot(hCard.Hero);
-                                        if (nslot != null)
+                                        GamepadFormationSlot newHeroSlot = formationScreen.GetHeroGamepadSlot(heroCard.Hero);
+                                        if (newHeroSlot != null)
                                         {
-                                            nslot.OnGamepadSelectionChanged(true);
+                                            newHeroSlot.OnGamepadSelectionChanged(true);
                                         }
                                     }
                                     else
@@ -856,20 +856,20 @@ namespace CrusadersGame.GamePad
                                 return true;
                             case GamepadButton.DPadLeft:
                             case GamepadButton.DPadRight:
-                                var wedgeVal = gamepadManager.SelectorWheel.GetSelectedWedgeDetails();
-                                if (wedgeVal != null)
+                                var selectedWedge = gamepadManager.SelectorWheel.GetSelectedWedgeDetails();
+                                if (selectedWedge != null)
                                 {
                                     // A wedge already bound to either side is not bound again, so
                                     // one ID never sits on both sides.
-                                    if (UserOptions.LeftDPadHotkey != wedgeVal.Value.ID && UserOptions.RightDPadHotkey != wedgeVal.Value.ID)
+                                    if (UserOptions.LeftDPadHotkey != selectedWedge.Value.ID && UserOptions.RightDPadHotkey != selectedWedge.Value.ID)
                                     {
                                         if (button == GamepadButton.DPadLeft)
                                         {
-                                            UserOptions.LeftDPadHotkey = wedgeVal.Value.ID;
+                                            UserOptions.LeftDPadHotkey = selectedWedge.Value.ID;
                                         }
                                         else
                                         {
-                                            UserOptions.RightDPadHotkey = wedgeVal.Value.ID;
+                                            UserOptions.RightDPadHotkey = selectedWedge.Value.ID;
                                         }
                                         gamepadManager.RefreshSelectorWheel(menuWheelHandler.GetWheelDetails());
                                     }
