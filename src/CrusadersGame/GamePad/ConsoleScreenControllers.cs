@@ -49,7 +49,7 @@ namespace CrusadersGame.GamePad
         }
         public override IEnumerable<IGamepadElement> ActiveElements
         {
-            get { return objList; }
+            get { return slotElements; }
         }
         public override WheelHandler WheelHandler
         {
@@ -72,20 +72,20 @@ namespace CrusadersGame.GamePad
                 // Slots holding other hero types get no element and cannot be selected here.
                 if (!slot.HasHero || slot.GetHero().Type == Hero.HeroType.Hero)
                 {
-                    GamepadFormationSlot element = objPool.GetNextObject();
+                    GamepadFormationSlot element = slotElementPool.GetNextObject();
                     element.Init(slot);
                     characterLayer.addChild(element);
                     // Each element sits on the character layer at its slot's base position.
                     element.X = slot.SlotBasePosition.x;
                     element.Y = slot.SlotBasePosition.y;
-                    objList.Add(element);
+                    slotElements.Add(element);
                 }
             }
-            return objList;
+            return slotElements;
         }
 
-        private ObjectPool<GamepadFormationSlot> objPool = new ObjectPool<GamepadFormationSlot>();
-        private List<IGamepadElement> objList = new List<IGamepadElement>();
+        private ObjectPool<GamepadFormationSlot> slotElementPool = new ObjectPool<GamepadFormationSlot>();
+        private List<IGamepadElement> slotElements = new List<IGamepadElement>();
 
         /// <summary>
         /// Each element is deinitialised and detached before it goes back to the pool, so a reused
@@ -93,13 +93,13 @@ namespace CrusadersGame.GamePad
         /// </summary>
         private void ClearElements()
         {
-            foreach (GamepadFormationSlot element in objList)
+            foreach (GamepadFormationSlot element in slotElements)
             {
                 element.Deinit();
                 element.RemoveFromParent();
-                objPool.ReturnObject(element);
+                slotElementPool.ReturnObject(element);
             }
-            objList.Clear();
+            slotElements.Clear();
         }
 
         public override void Init()
@@ -132,7 +132,7 @@ namespace CrusadersGame.GamePad
         /// </summary>
         public GamepadFormationSlot GetHeroGamepadSlot(Hero hero)
         {
-            foreach (IGamepadElement element in objList)
+            foreach (IGamepadElement element in slotElements)
             {
                 if (hero == ((GamepadFormationSlot)element).ParentObject.GetHero())
                 {
@@ -150,7 +150,7 @@ namespace CrusadersGame.GamePad
             {
                 return;
             }
-            foreach (IGamepadElement element in objList)
+            foreach (IGamepadElement element in slotElements)
             {
                 if (hero == ((GamepadFormationSlot)element).ParentObject.GetHero())
                 {
