@@ -221,17 +221,17 @@ namespace Game.Tests
         [Fact]
         public void MultiTransformTweenerPassesAHoldStepAndStartsAPropertyTheLastKeyframeLeftOut()
         {
-            var d = new Drawable();
+            var drawable = new Drawable();
             bool done = false;
             var tweener = new MultiTransformTweener();
-            tweener.Init(d, new List<MultiTransformTweener.Transform> {
+            tweener.Init(drawable, new List<MultiTransformTweener.Transform> {
                 new MultiTransformTweener.Transform(0f, x: 5), new MultiTransformTweener.Transform(0.1f, x: 5),
                 new MultiTransformTweener.Transform(0.2f, x: 5, y: 6) });
             tweener.FinalCallback = () => done = true;
             for (int i = 0; i < 10 && !done; i++)
                 EnterFrameManager.Instance.EnterFrame(0.05f, 0.05f);
             Assert.True(done);
-            Assert.Equal((5f, 6f), (d.X, d.Y));
+            Assert.Equal((5f, 6f), (drawable.X, drawable.Y));
         }
 
         [Fact]

@@ -18,10 +18,10 @@ namespace Game.Tests
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = AppContext.BaseDirectory };
             info.ArgumentList.Add(dll);
             foreach (var a in args) info.ArgumentList.Add(a);
-            var p = Process.Start(info);
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-            p.BeginOutputReadLine();
-            return p;
+            var process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            process.BeginOutputReadLine();
+            return process;
         }
 
         // A server state for a player already on the first adventure: the definitions' new player,
