@@ -161,11 +161,11 @@ namespace CrusadersGame.Tutorial
 			return (float)(Math.Cos ((t / d + 0.25) * Math.PI * 2) + 1) * c + b;
 		}
 
-		void SetArrowPos (float val)
+		void SetArrowPos (float offset)
 		{
 			// Moves along the arrow's rotation. At 0 degrees it moves along Y, at 90 along X.
-			arrow.X = (float)Math.Sin (arrow.Rotation * Math.PI / 180) * val;
-			arrow.Y = (float)Math.Cos (arrow.Rotation * Math.PI / 180) * val;
+			arrow.X = (float)Math.Sin (arrow.Rotation * Math.PI / 180) * offset;
+			arrow.Y = (float)Math.Cos (arrow.Rotation * Math.PI / 180) * offset;
 		}
 		
 		public void Hide()
