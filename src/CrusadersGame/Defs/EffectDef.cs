@@ -257,12 +257,12 @@ namespace CrusadersGame.Defs
 			descriptionLevelReplacements.Clear();
 			if (Properties.ContainsKey("desc_values_from_effect_index"))
 			{
-				int num = SafeRead.Int(Properties, "desc_values_from_effect_index");
+				int descEffectIndex = SafeRead.Int(Properties, "desc_values_from_effect_index");
 				// An out-of-range index leaves DescriptionData empty and records no level
 				// replacements.
-				if (num >= 0 && num < EffectKeyParams.Count)
+				if (descEffectIndex >= 0 && descEffectIndex < EffectKeyParams.Count)
 				{
-					EffectKeyParams effectKeyParams = EffectKeyParams[num];
+					EffectKeyParams effectKeyParams = EffectKeyParams[descEffectIndex];
 					DescriptionData.SetFrom(effectKeyParams.Data);
 					// Removed because the effect string is passed to ProcessEffectStringAndData
 					// separately.
@@ -283,11 +283,11 @@ namespace CrusadersGame.Defs
 				// With this flag, the first key's values stay unsuffixed and later keys get "___"
 				// plus their 1-based position. For example, the third key's "amount" becomes
 				// "amount___3". Without it, all keys share the unsuffixed names.
-				bool flag = Properties.ContainsKey("indexed_effect_properties") && SafeRead.Bool(Properties, "indexed_effect_properties");
+				bool indexedEffectProperties = Properties.ContainsKey("indexed_effect_properties") && SafeRead.Bool(Properties, "indexed_effect_properties");
 				for (int i = 0; i < EffectKeyParams.Count; i++)
 				{
 					EffectKeyParams effectKeyParams2 = EffectKeyParams[i];
-					if (i > 0 && flag)
+					if (i > 0 && indexedEffectProperties)
 					{
 						{
 							foreach (KeyValuePair<string, object> datum in effectKeyParams2.Data)
@@ -422,8 +422,7 @@ namespace CrusadersGame.Defs
 			// Math.Round rounds halves to even, so 0.125 shows 12%.
 			if (appliedRate != 1.0)
 			{
-				string text2 = text;
-				text = text2 + "\n(Applied at " + Math.Round(appliedRate * 100.0) + "% rate of original)";
+				text = text + "\n(Applied at " + Math.Round(appliedRate * 100.0) + "% rate of original)";
 			}
 			return text;
 		}
@@ -432,14 +431,14 @@ namespace CrusadersGame.Defs
 		{
 			// The IEffectBonus multiplier is the starting value of the "effect_bonuses_mult"
 			// chain. A source that implements neither interface gets 1.0.
-			double num = 1.0;
+			double bonus = 1.0;
 			if (source is IEffectBonus)
 			{
-				num = ((IEffectBonus)source).GetMultBonus();
+				bonus = ((IEffectBonus)source).GetMultBonus();
 			}
 			if (source is IEffectOwner)
 			{
-				num = ((IEffectOwner)source).EffectKeys.GetEffectChainValue("effect_bonuses_mult", num, new EffectKeyQueryParams(controller));
+				bonus = ((IEffectOwner)source).EffectKeys.GetEffectChainValue("effect_bonuses_mult", bonus, new EffectKeyQueryParams(controller));
 			}
 			EffectDescription effectDescription = new EffectDescription(controller, source, EffectDescription.DescriptionType.Normal);
 			if (overrideTargetName != null)
@@ -450,7 +449,7 @@ namespace CrusadersGame.Defs
 			{
 				effectDescription.SetTargetHero(targetHero);
 			}
-			return GetEffectDescriptionInternal(effectDescription, customDesc, descriptionData, EffectDescription.DescriptionType.Normal, num);
+			return GetEffectDescriptionInternal(effectDescription, customDesc, descriptionData, EffectDescription.DescriptionType.Normal, bonus);
 		}
 
 		public string GetCustomEffectDescription(string customDesc, Dictionary<string, object> descriptionData, EffectDescription source, EffectDescription.DescriptionType type, double bonus = 1.0, bool addBonusStrings = true, double appliedRate = 1.0)
@@ -462,14 +461,14 @@ namespace CrusadersGame.Defs
 		{
 			// Same bonus rule as the custom overload: the IEffectBonus value seeds the
 			// "effect_bonuses_mult" chain.
-			double num = 1.0;
+			double bonus = 1.0;
 			if (source is IEffectBonus)
 			{
-				num = ((IEffectBonus)source).GetMultBonus();
+				bonus = ((IEffectBonus)source).GetMultBonus();
 			}
 			if (source is IEffectOwner)
 			{
-				num = ((IEffectOwner)source).EffectKeys.GetEffectChainValue("effect_bonuses_mult", num, new EffectKeyQueryParams(controller));
+				bonus = ((IEffectOwner)source).EffectKeys.GetEffectChainValue("effect_bonuses_mult", bonus, new EffectKeyQueryParams(controller));
 			}
 			EffectDescription effectDescription = new EffectDescription(controller, source, EffectDescription.DescriptionType.Normal);
 			if (overrideTargetName != null)
@@ -480,7 +479,7 @@ namespace CrusadersGame.Defs
 			{
 				effectDescription.SetTargetHero(targetHero);
 			}
-			return GetEffectDescription(effectDescription, EffectDescription.DescriptionType.Normal, num);
+			return GetEffectDescription(effectDescription, EffectDescription.DescriptionType.Normal, bonus);
 		}
 
 		private IEnumerable<string> GetAdditionalEffectStringDescriptions(EffectDescription source, double bonus)
@@ -498,10 +497,10 @@ namespace CrusadersGame.Defs
 			{
 				EffectDescription effectDesc = source.GetNewSubDescription();
 				effectDesc.InitFromEffectString(effectString);
-				bool flag = false;
+				bool hasTargets = false;
 				if (allTargets.Count > 0)
 				{
-					flag = true;
+					hasTargets = true;
 					// Plural unless there is exactly one target and that target is the owner
 					// itself.
 					effectDesc.Plural = allTargets.Count > 1 || !allTargets[0].IsSelf;
@@ -512,7 +511,7 @@ namespace CrusadersGame.Defs
 				// " for each ..." is added only when targets exist, the text did not use the
 				// "target" param, the def permits a target description, and the owner is not
 				// Global.
-				if (flag && !effectDesc.UsedParam("target") && !effectDesc.Def.NoTargetDescription && effectDesc.Def.Owner != EffectKeyDef.EffectKeyOwner.Global)
+				if (hasTargets && !effectDesc.UsedParam("target") && !effectDesc.Def.NoTargetDescription && effectDesc.Def.Owner != EffectKeyDef.EffectKeyOwner.Global)
 				{
 					text = text + " for each " + ConcatTargetDescriptions(source, allTargets, false);
 				}
