@@ -865,13 +865,13 @@ namespace CrusadersGame.GameChanges
                             this.disabledUpgrades.AddRange(SafeRead.ListInt(rule, "upgrade_ids", shortList:true));
                             break;
                         case "monster_health_adjustment":
-                            this.monsterHealthAdjustment = (double)SafeRead.Double(rule, "mult");
+                            this.monsterHealthAdjustment = SafeRead.Double(rule, "mult");
                             break;
                         case "crusader_cost_adjustment":
-                            this.crusaderCostAdjustment = (double)SafeRead.Double(rule, "mult");
+                            this.crusaderCostAdjustment = SafeRead.Double(rule, "mult");
                             break;
                         case "crusader_cost_power":
-                            this.crusaderCostPower = (double)SafeRead.Double(rule, "power");
+                            this.crusaderCostPower = SafeRead.Double(rule, "power");
                             break;
                         case "no_abandon":
                             noAbandon = true;
@@ -917,7 +917,7 @@ namespace CrusadersGame.GameChanges
                             replaceAllBosses = SafeRead.Int(rule, "monster_id");
                             break;
                         case "crusader_dps_adjustment":
-                            crusaderDPSAdjustment = (double)SafeRead.Double(rule, "mult");
+                            crusaderDPSAdjustment = SafeRead.Double(rule, "mult");
                             break;
                         case "no_idol_bonuses":
                             noIdolBonuses = true;
@@ -1556,9 +1556,9 @@ namespace CrusadersGame.GameChanges
                             {
                                 if (effectSetData[i] is List<object>)
                                 {
-                                    foreach (var obj in (List<object>)effectSetData[i])
+                                    foreach (var effectData in (List<object>)effectSetData[i])
                                     {
-                                        var effectDef = EffectDef.GetEffectDefFromJSONObject(obj);
+                                        var effectDef = EffectDef.GetEffectDefFromJSONObject(effectData);
                                         if (effectDef != null)
                                         {
                                             list.Add(effectDef);
@@ -2243,12 +2243,12 @@ namespace CrusadersGame.GameChanges
             public List<MonsterDef> GetMonstersForWave(AreaLevel level)
             {
                 var monstersForWave = new List<MonsterDef>();
-                var num = 0;
+                var monsterCount = 0;
 
                 if (UniformDistribution)
                 {
                     // An inclusive range: "3,7" gives 3 plus 0 to 4, so 3 to 7 with equal odds.
-                    num = NumRange.First + ((int)Math.Floor(Utils.RandomDouble() * (NumRange.Second - NumRange.First + 1)));
+                    monsterCount = NumRange.First + ((int)Math.Floor(Utils.RandomDouble() * (NumRange.Second - NumRange.First + 1)));
                 }
                 else
                 {
@@ -2267,13 +2267,13 @@ namespace CrusadersGame.GameChanges
                     int min = (int)Math.Round(NumRange.First * mult);
                     int max = (int)Math.Round(NumRange.Second * mult);
 
-                    num = (int)Math.Round(mean + dev);
-                    num = Math.Max(min, num);
-                    num = Math.Min(max, num);
+                    monsterCount = (int)Math.Round(mean + dev);
+                    monsterCount = Math.Max(min, monsterCount);
+                    monsterCount = Math.Min(max, monsterCount);
                 }
 
                 // A negative count from a reversed range spawns nothing.
-                for (int i = 0; i < num; ++i)
+                for (int i = 0; i < monsterCount; ++i)
                 {
                     // Each monster is picked independently with equal odds, so repeats are
                     // possible. An empty MonsterIDs list with a positive count throws.
