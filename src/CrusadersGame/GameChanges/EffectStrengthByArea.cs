@@ -52,30 +52,30 @@ namespace CrusadersGame.GameChanges {
 		}
 
 		private void SetEffectAmount(int areaLevel) {
-			double num = 0.0;
+			double effectAmount = 0.0;
 			if (areaLevel < startArea) {
-				num = 0.0;
+				effectAmount = 0.0;
 			} else {
 				// Counts completed steps since startArea, so start 5, every 3, area 10 gives 1.
 				// every_areas must be positive.
-				int num2 = (int)Math.Floor((double)(areaLevel - startArea) / (double)everyAreas);
+				int steps = (int)Math.Floor((double)(areaLevel - startArea) / (double)everyAreas);
                 switch (growthType) {
                     case GrowthType.Add:
-                        num = baseAmount + growthAmount * num2;
+                        effectAmount = baseAmount + growthAmount * steps;
                         break;
                     case GrowthType.Mult:
                         if (effect.BaseEffectKey.Def.Negative) {
                             // Negative effects compound as a shrinking remainder. The exponent
-                            // num2 + 1 gives startArea one step already. With growth 10 and one
+                            // steps + 1 gives startArea one step already. With growth 10 and one
                             // step: (1 - 0.9^2) * 100 = 19, versus 21 when positive.
-                            num = (1.0 - Math.Pow(1.0 - growthAmount / 100.0, num2 + 1)) * 100.0;
+                            effectAmount = (1.0 - Math.Pow(1.0 - growthAmount / 100.0, steps + 1)) * 100.0;
                         } else {
-                            num = (Math.Pow(1.0 + growthAmount / 100.0, num2 + 1) - 1.0) * 100.0;
+                            effectAmount = (Math.Pow(1.0 + growthAmount / 100.0, steps + 1) - 1.0) * 100.0;
                         }
                         break;
                 }
 			}
-			effect.BaseEffectKey.SetEffectAmount(num, true);
+			effect.BaseEffectKey.SetEffectAmount(effectAmount, true);
 			controller.ActiveCampaignData.DisplayValuesUpdated(ActiveCampaignData.AnimateDPSMode.Default);
 		}
 
