@@ -52,8 +52,8 @@ namespace CrusadersGame.Effects
         {
             if (data.ContainsKey("on_timer"))
             {
-                float num = (float)SafeRead.Double(data, "on_timer");
-                TimerDuration = new RefPair<float, float>(num, num);
+                float duration = (float)SafeRead.Double(data, "on_timer");
+                TimerDuration = new RefPair<float, float>(duration, duration);
                 HasTimer = true;
                 // "random_timer_start" is read only together with "on_timer".
                 if (data.ContainsKey("random_timer_start"))
@@ -78,18 +78,18 @@ namespace CrusadersGame.Effects
         /// </summary>
         public string Describe(Effect effect)
         {
-            double num = BuffedTime(effect, TimerDuration.First);
+            double buffedFirst = BuffedTime(effect, TimerDuration.First);
             // This compares the raw bounds, not the adjusted ones.
             if (TimerDuration.First == TimerDuration.Second)
             {
-                if (Math.Ceiling(num) == 1.0)
+                if (Math.Ceiling(buffedFirst) == 1.0)
                 {
                     return "Second";
                 }
-                return Math.Ceiling(num) + " Seconds";
+                return Math.Ceiling(buffedFirst) + " Seconds";
             }
-            double num2 = BuffedTime(effect, TimerDuration.Second);
-            return num + " to " + num2 + " Seconds";
+            double buffedSecond = BuffedTime(effect, TimerDuration.Second);
+            return buffedFirst + " to " + buffedSecond + " Seconds";
         }
     }
 }
