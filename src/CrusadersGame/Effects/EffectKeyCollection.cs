@@ -1610,14 +1610,14 @@ namespace CrusadersGame.Effects {
 		    ActiveCampaignData activeCampaignData) {
 		    var hero = collection.GetThisAs<Hero>();
 		    if (hero != null) {
-			    int num = 0;
+			    int epicCount = 0;
 			    for (int x = 0; x < hero.Loot.Count; x++) {
 				    LootDef loot = hero.Loot[x];
 				    // Counts loot whose RarityValue is 4 or more.
-				    if ((int) loot.RarityValue >= 4) num++;
+				    if ((int) loot.RarityValue >= (int) Rarity.Epic) epicCount++;
 			    }
 
-			    return amount * num;
+			    return amount * epicCount;
 		    }
 
 		    return 0.0d;
@@ -1627,7 +1627,7 @@ namespace CrusadersGame.Effects {
 		    ActiveCampaignData activeCampaignData) {
 		    var hero = collection.GetThisAs<Hero>();
 		    if (hero != null) {
-			    int num = 0;
+			    int epicCount = 0;
 			    var seat = activeCampaignData.HeroHandler.GetHeroesBySeatID(hero.Def.SeatID);
 			    for (int i = 0; i < seat.Count; i++) {
 				    // Other heroes in the same seat are counted, and the hero itself is skipped by
@@ -1635,11 +1635,11 @@ namespace CrusadersGame.Effects {
 				    if (seat[i].Def.ID != hero.Def.ID) {
 					    for (int x = 0; x < seat[i].Loot.Count; x++) {
 						    LootDef loot = seat[i].Loot[x];
-						    if ((int) loot.RarityValue >= 4) num++;
+						    if ((int) loot.RarityValue >= (int) Rarity.Epic) epicCount++;
 					    }
 				    }
 			    }
-			    return amount * num;
+			    return amount * epicCount;
 		    }
 		    return 0.0d;
 	    }
