@@ -157,11 +157,10 @@ namespace CrusadersGame.Defs
                 if (time != -1)
                 {
                     // Time since the objective was chosen, in the same units as the time limit.
-                    uint num = UserData.Instance.ServerReferenceTime - UserData.Instance.StatHandler.LastChooseObjectiveTime;
+                    uint elapsed = UserData.Instance.ServerReferenceTime - UserData.Instance.StatHandler.LastChooseObjectiveTime;
                     // Widened to long so an overrun goes negative and is clamped: limit 600 with
                     // 250 elapsed leaves 350, with 700 elapsed leaves 0.
-                    uint result = (uint)Math.Max(0, time - (long)num);
-                    return result;
+                    return (uint)Math.Max(0, time - (long)elapsed);
                 }
                 return null;
             }
@@ -197,16 +196,16 @@ namespace CrusadersGame.Defs
                     Dictionary<int, Hero> heroesByID2 = UserData.Instance.HeroHandler.HeroesByID;
                     // Starts true, so with no owned, seated heroes the condition is met; unowned
                     // or unseated heroes are skipped.
-                    bool flag = true;
+                    bool allAtLevel = true;
                     foreach (Hero hero in heroesByID2.Values)
                     {
-                        flag = (!hero.Owned || !hero.InSeat || hero.Level >= level);
-                        if (!flag)
+                        allAtLevel = (!hero.Owned || !hero.InSeat || hero.Level >= level);
+                        if (!allAtLevel)
                         {
                             break;
                         }
                     }
-                    return flag;
+                    return allAtLevel;
                 }
                 // Reaching only needs the area to be available.
                 if (Condition == ConditionType.ReachArea && UserData.Instance.ActiveCampaignData.HighestAvailableAreaLevel >= areaLevel)
