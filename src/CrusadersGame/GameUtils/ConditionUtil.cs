@@ -63,7 +63,7 @@ namespace CrusadersGame.GameUtils
 				}
 				case "adventures_completed":
 				{
-					var num = 0;
+					var requiredCount = 0;
 					if (!requirement.ContainsKey("count") && !requirement.ContainsKey("campaign_id"))
 					{
 						Debug.LogError("Could not find count and campaign_id for requirement");
@@ -71,14 +71,14 @@ namespace CrusadersGame.GameUtils
 					}
 					if (!requirement.ContainsKey("campaign_id") && requirement.ContainsKey("count"))
 					{
-						num = requirement.Int("count");
-						text = "Must have completed " + num + " adventures or variants";
+						requiredCount = requirement.Int("count");
+						text = "Must have completed " + requiredCount + " adventures or variants";
 					}
 					else
 					{
 						// Reached whenever campaign_id is present. If campaignDefs is null, text
 						// stays null and the caller drops the requirement.
-						num = requirement.Int("count");
+						requiredCount = requirement.Int("count");
 						var campaignId = requirement.Int("campaign_id");
 						if (campaignDefs != null)
 						{
@@ -88,7 +88,7 @@ namespace CrusadersGame.GameUtils
 								Debug.LogError("Could not find campaign def with ID: " + campaignId + " for requirement checking");
 								return null;
 							}
-							text = "Must have completed " + num + " " + campaignDef.ShortName + " adventures or variants";
+							text = "Must have completed " + requiredCount + " " + campaignDef.ShortName + " adventures or variants";
 						}
 					}
 				}
