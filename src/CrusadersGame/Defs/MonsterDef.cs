@@ -591,13 +591,13 @@ namespace CrusadersGame.Defs
             if (Properties.ContainsKey("effects_on_hit") && Properties["effects_on_hit"] is List<object>)
             {
                 EffectsOnHit = new List<EffectDef>(((List<object>)Properties["effects_on_hit"])
-                    .Select(obj =>
+                    .Select(effectData =>
                     {
-                        if (obj is string)
+                        if (effectData is string)
                         {
-                            return EffectDef.GetEffectDefFromString((string)obj, null);
+                            return EffectDef.GetEffectDefFromString((string)effectData, null);
                         }
-                        return EffectDef.GetEffectDefFromString(null, (Dictionary<string, object>)obj);
+                        return EffectDef.GetEffectDefFromString(null, (Dictionary<string, object>)effectData);
                     }));
             }
 
@@ -620,13 +620,13 @@ namespace CrusadersGame.Defs
             if (Properties.ContainsKey("effects_when_hit") && Properties["effects_when_hit"] is List<object>)
             {
                 EffectsWhenHit = new List<EffectDef>(((List<object>)Properties["effects_when_hit"])
-                    .Select(obj =>
+                    .Select(effectData =>
                     {
-                        if (obj is string)
+                        if (effectData is string)
                         {
-                            return EffectDef.GetEffectDefFromString((string)obj, null);
+                            return EffectDef.GetEffectDefFromString((string)effectData, null);
                         }
-                        return EffectDef.GetEffectDefFromString(null, (Dictionary<string, object>)obj);
+                        return EffectDef.GetEffectDefFromString(null, (Dictionary<string, object>)effectData);
                     }));
             }
 
