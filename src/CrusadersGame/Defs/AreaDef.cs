@@ -106,8 +106,8 @@ namespace CrusadersGame.Defs
         if (this.tags == null && this.BackgroundDef == null)
           return Enumerable.Empty<string>();
         if (this.tags != null)
-          return (IEnumerable<string>)this.tags;
-        return (IEnumerable<string>)this.BackgroundDef.Tags;
+          return this.tags;
+        return this.BackgroundDef.Tags;
       }
     }
 
@@ -220,11 +220,11 @@ namespace CrusadersGame.Defs
       {
         // Each element must itself be a list, or the cast throws InvalidCastException. For
         // example, [[12,12],[30]] gives two waves, so NumBossWaves is 2.
-        IEnumerable<List<object>> source = Enumerable.Select(SafeRead.ListObject(data, "waves"), (Func<object, List<object>>) (e => (List<object>) e));
-        List<List<int>> numList = new List<List<int>>();
+        IEnumerable<List<object>> source = Enumerable.Select(SafeRead.ListObject(data, "waves"), e => (List<object>) e);
+        List<List<int>> bossWaves = new List<List<int>>();
         foreach (List<object> objectList in source)
-          numList.Add(Enumerable.ToList<int>(Enumerable.Select<object, int>((IEnumerable<object>) objectList, new Func<object, int>(Convert.ToInt32))));
-        this.Bosses = numList;
+          bossWaves.Add(Enumerable.ToList<int>(Enumerable.Select<object, int>((IEnumerable<object>) objectList, new Func<object, int>(Convert.ToInt32))));
+        this.Bosses = bossWaves;
       }
       if (data.ContainsKey("properties"))
       {
@@ -232,7 +232,7 @@ namespace CrusadersGame.Defs
         if (this.Properties.ContainsKey("level_specific_properties"))
           this.LevelSpecificProperties = SafeRead.DictIntDictStrObj(this.Properties, "level_specific_properties");
         // Applies the base properties with no level override.
-        this.ReadProperties((Dictionary<string, object>) null);
+        this.ReadProperties(null);
       }
       if (data.ContainsKey("map_id"))
         this.MapID = SafeRead.Int(data, "map_id");
@@ -247,7 +247,7 @@ namespace CrusadersGame.Defs
       if (this.LevelSpecificProperties.ContainsKey(level))
         this.ReadProperties(this.LevelSpecificProperties[level]);
       else
-        this.ReadProperties((Dictionary<string, object>) null);
+        this.ReadProperties(null);
     }
 
     /// <summary>
@@ -262,8 +262,8 @@ namespace CrusadersGame.Defs
       this.MinSpawns = this.Properties.ContainsKey("min_spawns") ? SafeRead.Int(this.Properties, "min_spawns") : 1;
       this.MaxSpawns = this.Properties.ContainsKey("max_spawns") ? SafeRead.Int(this.Properties, "max_spawns") : 4;
       this.MonsterDamageMultiplier = this.Properties.ContainsKey("monster_damage_multiplier") ? SafeRead.Double(this.Properties, "monster_damage_multiplier") : 1.0;
-      string str1 = this.Properties.ContainsKey("time") ? SafeRead.GetString(this.Properties, "time") : string.Empty;
-      string str2 = this.Properties.ContainsKey("weather") ? SafeRead.GetString(this.Properties, "weather") : string.Empty;
+      string timeOfDay = this.Properties.ContainsKey("time") ? SafeRead.GetString(this.Properties, "time") : string.Empty;
+      string weather = this.Properties.ContainsKey("weather") ? SafeRead.GetString(this.Properties, "weather") : string.Empty;
       if (overrides != null)
       {
         if (overrides.ContainsKey("spawn_time"))
@@ -275,9 +275,9 @@ namespace CrusadersGame.Defs
         if (overrides.ContainsKey("monster_damage_multiplier"))
           this.MonsterDamageMultiplier = SafeRead.Double(overrides, "monster_damage_multiplier");
         if (overrides.ContainsKey("time"))
-          str1 = SafeRead.GetString(overrides, "time");
+          timeOfDay = SafeRead.GetString(overrides, "time");
         if (overrides.ContainsKey("weather"))
-          str2 = SafeRead.GetString(overrides, "weather");
+          weather = SafeRead.GetString(overrides, "weather");
       }
       if (this.Properties.ContainsKey("monster_spawners"))
         this.MonsterSpawners = SafeRead.DictStrDictStrObj(this.Properties, "monster_spawners");
@@ -301,9 +301,9 @@ namespace CrusadersGame.Defs
       if (this.Properties.ContainsKey("is_fixed"))
         this.isFixed = new bool?(SafeRead.Bool(this.Properties, "is_fixed"));
       if (this.Properties.ContainsKey("area_tags"))
-        this.tags = new HashSet<string>((IEnumerable<string>) SafeRead.ListString(this.Properties, "area_tags", null, true));
+        this.tags = new HashSet<string>(SafeRead.ListString(this.Properties, "area_tags", null, true));
       // Any value other than "night", including empty, gives Day.
-      switch (str1)
+      switch (timeOfDay)
       {
         case "night":
           this.TimeOfDay = AreaDef.TimeOfDayType.Night;
@@ -314,7 +314,7 @@ namespace CrusadersGame.Defs
           this.TimeOfDay = AreaDef.TimeOfDayType.Day;
           break;
       }
-      this.Weather = AreaDef.GetWeatherFromString(str2);
+      this.Weather = AreaDef.GetWeatherFromString(weather);
       // The key's meaning is inverted: true here disables flagging the last wave as bosses. When
       // the key is absent, the prior value stays.
       if (this.Properties.ContainsKey("no_bosses_in_waves"))
