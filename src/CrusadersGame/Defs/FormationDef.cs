@@ -112,22 +112,22 @@ namespace CrusadersGame.Defs
                     // Strict comparisons keep the earlier slot when two slots share an extreme y.
                     if (slot.Location.y < col_edges[slot.Column].First)
                     {
-                        var tmp = col_edges[slot.Column];
-                        tmp = new Pair<float, float>(slot.Location.y, tmp.Second);
-                        col_edges[slot.Column] = tmp;
-						var tmp2 = ColumnYEdges[slot.Column];
-						tmp2 = new Pair<int, int>(slot.ID, tmp2.Second);
-						ColumnYEdges[slot.Column] = tmp2;
+                        var yEdges = col_edges[slot.Column];
+                        yEdges = new Pair<float, float>(slot.Location.y, yEdges.Second);
+                        col_edges[slot.Column] = yEdges;
+						var edgeSlotIds = ColumnYEdges[slot.Column];
+						edgeSlotIds = new Pair<int, int>(slot.ID, edgeSlotIds.Second);
+						ColumnYEdges[slot.Column] = edgeSlotIds;
                     }
 
                     if (slot.Location.y > col_edges[slot.Column].Second)
                     {
-                        var tmp = col_edges[slot.Column];
-                        tmp = new Pair<float, float>(tmp.First, slot.Location.y);
-                        col_edges[slot.Column] = tmp;
-						var tmp2 = ColumnYEdges[slot.Column];
-						tmp2 = new Pair<int, int>(tmp2.First, slot.ID);
-						ColumnYEdges[slot.Column] = tmp2;
+                        var yEdges = col_edges[slot.Column];
+                        yEdges = new Pair<float, float>(yEdges.First, slot.Location.y);
+                        col_edges[slot.Column] = yEdges;
+						var edgeSlotIds = ColumnYEdges[slot.Column];
+						edgeSlotIds = new Pair<int, int>(edgeSlotIds.First, slot.ID);
+						ColumnYEdges[slot.Column] = edgeSlotIds;
                     }
                 }
 
