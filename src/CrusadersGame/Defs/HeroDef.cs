@@ -314,8 +314,7 @@ namespace CrusadersGame.Defs
                 Dictionary<int, object> curves = data.DictIntObj("cost_curves");
                 foreach (var keyValue in curves)
                 {
-                    double temp = Convert.ToDouble(keyValue.Value);
-                    CostCurves.Add(keyValue.Key, temp);
+                    CostCurves.Add(keyValue.Key, Convert.ToDouble(keyValue.Value));
                 }
             }
 
@@ -325,8 +324,7 @@ namespace CrusadersGame.Defs
                 Dictionary<int, object> curves = data.DictIntObj("health_curves");
                 foreach (var keyValue in curves)
                 {
-                    double temp = keyValue.Value.GetDouble();
-                    HealthCurves.Add(keyValue.Key, temp);
+                    HealthCurves.Add(keyValue.Key, keyValue.Value.GetDouble());
                 }
             }
 
