@@ -579,11 +579,11 @@ namespace CrusadersGame.Effects
 		/// </summary>
 		public string GetTotalDescription(string suffix, int additiveCount)
 		{
-			var temp = this.GetNewSubDescription();
-			temp.AdditiveCount = additiveCount;
-			temp.InitFromDescriptionString(suffix, this.data);
+			var subDescription = this.GetNewSubDescription();
+			subDescription.AdditiveCount = additiveCount;
+			subDescription.InitFromDescriptionString(suffix, this.data);
 
-			return temp.GetDescriptionInternal(suffix);
+			return subDescription.GetDescriptionInternal(suffix);
 		}
 
 		private string MakeReplacement(string replace)
