@@ -43,13 +43,13 @@ namespace CrusadersGame.Effects
         /// </summary>
         public static Pair<string, string> GetKeyAndTag(string key)
         {
-            int num = key.IndexOf('(');
-            if (num != -1 && key[key.Length - 1] == ')')
+            int parenIndex = key.IndexOf('(');
+            if (parenIndex != -1 && key[key.Length - 1] == ')')
             {
-                string first = key.Substring(0, num);
-                // The length drops the '(' and the final ')'. For "a(b)", num is 1, so this is
+                string first = key.Substring(0, parenIndex);
+                // The length drops the '(' and the final ')'. For "a(b)", parenIndex is 1, so this is
                 // Substring(2, 1) = "b".
-                string second = key.Substring(num + 1, key.Length - num - 2);
+                string second = key.Substring(parenIndex + 1, key.Length - parenIndex - 2);
                 return new Pair<string, string>(first, second);
             }
             return new Pair<string, string>(key, null);
