@@ -602,10 +602,10 @@ namespace CrusadersGame.Effects
 				case "by_tags":
 					if (filter.Data.ContainsKey("tags"))
 					{
-						var obj = filter.Data["tags"];
+						var tagsData = filter.Data["tags"];
 						string tags = String.Empty;
 
-						if (obj is List<object>)
+						if (tagsData is List<object>)
 						{
 							// A list becomes an OR expression with each tag grouped, e.g.
 							// ["a","b"] gives "(a)|(b)".
@@ -613,9 +613,9 @@ namespace CrusadersGame.Effects
 								.Select(tag => "(" + tag + ")")
 								.ToArray());
 						}
-						else if (obj is string)
+						else if (tagsData is string)
 						{
-							tags = (string)obj;
+							tags = (string)tagsData;
 						}
 
 						return slot.HasHero && slot.GetHero().Def.ParseTagExpression(tags);
