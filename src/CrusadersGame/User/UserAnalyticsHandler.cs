@@ -237,11 +237,11 @@ namespace CrusadersGame.User
             UnityEngine.Debug.Log("----- Kong Prestige Event: Goal = " + kongData["goal"]);
 
             // type_id and goal stay null unless objective_id names a known adventure.
-            AdventureDef obj = CrusadersGameDataSet.Instance.GetAdventureDefByID(SafeRead.Int(nextResetData, "objective_id"));
-            if (obj != null)
+            AdventureDef objectiveAdventure = CrusadersGameDataSet.Instance.GetAdventureDefByID(SafeRead.Int(nextResetData, "objective_id"));
+            if (objectiveAdventure != null)
             {
-                kongData["type_id"] = obj.ID;
-                kongData["goal"] = obj.Description;
+                kongData["type_id"] = objectiveAdventure.ID;
+                kongData["goal"] = objectiveAdventure.Description;
             }
 
             // Rubies come only from the objective's rewards; if any level of that nesting is
