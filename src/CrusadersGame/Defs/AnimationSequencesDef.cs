@@ -67,7 +67,7 @@ namespace CrusadersGame.Defs
     {
       if (key != null)
       {
-        int num;
+        int sequenceIndex;
         // Built on first use and shared by every instance. Its values only pick a switch case
         // below; they are not frame numbers.
         if (AnimationSequencesDef.sequenceIndexByKey == null)
@@ -120,9 +120,9 @@ namespace CrusadersGame.Defs
             }
           };
         }
-        if (AnimationSequencesDef.sequenceIndexByKey.TryGetValue(key, out num))
+        if (AnimationSequencesDef.sequenceIndexByKey.TryGetValue(key, out sequenceIndex))
         {
-          switch (num)
+          switch (sequenceIndex)
           {
             case 0:
               return this.Idle = write ?? this.Idle;
