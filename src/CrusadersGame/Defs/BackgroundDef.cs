@@ -85,7 +85,7 @@ namespace CrusadersGame.Defs
 		public HashSet<string> Tags = new HashSet<string>();
 
 		public BackgroundDef()
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 		}
 
@@ -94,7 +94,7 @@ namespace CrusadersGame.Defs
 		/// default.
 		/// </summary>
 		public BackgroundDef(Dictionary<string, object> data)
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 			if (data != null)
 			{
@@ -191,9 +191,9 @@ namespace CrusadersGame.Defs
 			}
 			if (data.ContainsKey("distractions"))
 			{
-				List<Dictionary<string, object>> list2 = SafeRead.ListDictStrObj(data, "distractions");
+				List<Dictionary<string, object>> distractionData = SafeRead.ListDictStrObj(data, "distractions");
 				this.distractions.Clear();
-				list2.ForEach(delegate(Dictionary<string, object> dist)
+				distractionData.ForEach(delegate(Dictionary<string, object> dist)
 				{
 					this.distractions.Add(new BackgroundDistractionDef(dist));
 				});
