@@ -138,10 +138,10 @@ namespace CrusadersGame.Defs
             {
                 if (data.ContainsKey("reward"))
                 {
-                    string temp = SafeRead.GetString(data, "reward");
-                    if(temp.Equals("spawn_monster"))
+                    string reward = SafeRead.GetString(data, "reward");
+                    if(reward.Equals("spawn_monster"))
                         this.RewardType = Type.Monster;
-                    else if(temp.Equals("gold_multiple"))
+                    else if(reward.Equals("gold_multiple"))
                         this.RewardType = Type.Gold;
                     else
                         this.RewardType = Type.Undefined;
