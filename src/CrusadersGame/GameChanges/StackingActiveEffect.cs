@@ -356,9 +356,9 @@ namespace CrusadersGame.GameChanges
 
 			if (this.overlayStackSequences != null)
 			{
-				foreach(int num in this.overlayStackSequences)
+				foreach(int stackThreshold in this.overlayStackSequences)
 				{
-					if (stacks >= num)
+					if (stacks >= stackThreshold)
 					{
 						seq++;
 					}
