@@ -417,10 +417,10 @@ namespace CrusadersGame
 
 				// Read after the single-channel key, so the list replaces it when both are given.
 				if (data.ContainsKey("twitch_plays_listen_channels")) {
-					List<string> array = SafeRead.ListString(data, "twitch_plays_listen_channels");
-					TwitchPlaysListenChannels = new string[array.Count];
+					List<string> listenChannels = SafeRead.ListString(data, "twitch_plays_listen_channels");
+					TwitchPlaysListenChannels = new string[listenChannels.Count];
 					for (int i=0;i<TwitchPlaysListenChannels.Length;i++) {
-						TwitchPlaysListenChannels[i] = array[i];
+						TwitchPlaysListenChannels[i] = listenChannels[i];
 					}
 				}
 
@@ -757,7 +757,7 @@ namespace CrusadersGame
 			Resolution resD3D;
 			resD3D = new Resolution(); 
 			
-			float ckace = (float) ((float)16 / (float)9);
+			float wideAspectRatio = 16f / 9f;
 			
 			// An empty list yields a 0x0 Resolution, which SetToDefaultResolution turns into
 			// 1280x720.
@@ -781,9 +781,9 @@ namespace CrusadersGame
 					resD3D = curRes;
 				}
 				
-				float kace = (float) ((float)curRes.width / (float)curRes.height);
+				float aspectRatio = (float) ((float)curRes.width / (float)curRes.height);
 				
-				if (Math.Abs(kace - ckace) < 0.1f) {
+				if (Math.Abs(aspectRatio - wideAspectRatio) < 0.1f) {
 					return curRes;
 				}
 				
