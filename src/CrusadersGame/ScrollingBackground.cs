@@ -111,12 +111,12 @@ namespace CrusadersGame
             return 0;
         }
 
-        private void GraphicLoaded(Drawable obj)
+        private void GraphicLoaded(Drawable drawable)
         {
             // Fix potential bleeding issues caused by quantizing.
-            obj.OnGraphicLoaded -= GraphicLoaded;
+            drawable.OnGraphicLoaded -= GraphicLoaded;
 
-            GraphicDef def = obj.Graphic;
+            GraphicDef def = drawable.Graphic;
 
             // The rect is changed in place on the shared def, so it is adjusted only once.
             // Repeating it would shift it again.
