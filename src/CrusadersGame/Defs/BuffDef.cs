@@ -90,12 +90,12 @@ namespace CrusadersGame.Defs
 		}
 
 		public BuffDef()
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 		}
 
 		public BuffDef(Dictionary<string, object> data)
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 			if (data != null)
 			{

@@ -55,12 +55,12 @@ namespace CrusadersGame.Defs
 		}
 
 		public CampaignDef()
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 		}
 
 		public CampaignDef(Dictionary<string, object> data)
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 			if (data != null)
 			{

@@ -21,12 +21,12 @@ namespace CrusadersGame.Defs
 		public string Date = string.Empty;
 
 		public ChangeLogDef()
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 		}
 
 		public ChangeLogDef(Dictionary<string, object> data)
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 			if (data != null)
 			{

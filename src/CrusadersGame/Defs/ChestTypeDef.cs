@@ -38,12 +38,12 @@ namespace CrusadersGame.Defs
 		}
 
 		public ChestTypeDef()
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 		}
 
 		public ChestTypeDef(Dictionary<string, object> details)
-			: base((Dictionary<string, object>)null)
+			: base(null)
 		{
 			if (details != null)
 			{
