@@ -569,15 +569,15 @@ namespace CrusadersGame.Defs
 
                         if (param.Type == ParamType.Double)
                         {
-                            data[levelParameterName] = (double)0;
+                            data[levelParameterName] = 0.0;
                         }
                         else if (param.Type == ParamType.Int)
                         {
-                            data[levelParameterName] = (int)0;
+                            data[levelParameterName] = 0;
                         }
                         else if (param.Type == ParamType.String)
                         {
-                            data[levelParameterName] = (string)"0";
+                            data[levelParameterName] = "0";
                         }
                     }
                     else if (param.Name == "amount" && param.IsList == false && param.Type == ParamType.Double)
@@ -675,7 +675,7 @@ namespace CrusadersGame.Defs
                             }
                             catch (FormatException)
                             {
-                                val = (double)0;
+                                val = 0.0;
                             }
                         }
                         data[paramName] = val;
@@ -686,7 +686,7 @@ namespace CrusadersGame.Defs
             {
                 if (!data.ContainsKey(transitionalAmountParamName))
                 {
-                    data[transitionalAmountParamName] = (double)0;
+                    data[transitionalAmountParamName] = 0.0;
                 }
             }
 
