@@ -286,36 +286,36 @@ namespace CrusadersGame.Defs
 				bool indexedEffectProperties = Properties.ContainsKey("indexed_effect_properties") && SafeRead.Bool(Properties, "indexed_effect_properties");
 				for (int i = 0; i < EffectKeyParams.Count; i++)
 				{
-					EffectKeyParams effectKeyParams2 = EffectKeyParams[i];
+					EffectKeyParams effectKeyParams = EffectKeyParams[i];
 					if (i > 0 && indexedEffectProperties)
 					{
 						{
-							foreach (KeyValuePair<string, object> datum in effectKeyParams2.Data)
+							foreach (KeyValuePair<string, object> datum in effectKeyParams.Data)
 							{
 								DescriptionData[datum.Key + "___" + (i + 1)] = datum.Value;
 							}
-							EffectKeyDef.EffectStringInfo effectStringInfo2 = EffectKeyDef.ProcessEffectStringAndData(SafeRead.GetString(effectKeyParams2.Data, "effect_string"), DescriptionData, false, "___" + (i + 1), false, effectKeyParams2.LevelParamReplacementKey);
-							if (effectStringInfo2.LevelReplacementParamName != null)
+							EffectKeyDef.EffectStringInfo suffixedStringInfo = EffectKeyDef.ProcessEffectStringAndData(SafeRead.GetString(effectKeyParams.Data, "effect_string"), DescriptionData, false, "___" + (i + 1), false, effectKeyParams.LevelParamReplacementKey);
+							if (suffixedStringInfo.LevelReplacementParamName != null)
 							{
 								// Keyed by param name, so a later effect key with the same name
 								// replaces an earlier one.
-								descriptionLevelReplacements[effectStringInfo2.LevelReplacementParamName] = new EffectKeyLevelingParam
+								descriptionLevelReplacements[suffixedStringInfo.LevelReplacementParamName] = new EffectKeyLevelingParam
 								{
-									Info = effectKeyParams2.EffectLevelInfo,
-									Growth = effectKeyParams2.LevelGrowth
+									Info = effectKeyParams.EffectLevelInfo,
+									Growth = effectKeyParams.LevelGrowth
 								};
 							}
 							continue;
 						}
 					}
-					DescriptionData.SetFrom(effectKeyParams2.Data);
-					EffectKeyDef.EffectStringInfo effectStringInfo3 = EffectKeyDef.ProcessEffectStringAndData(SafeRead.GetString(effectKeyParams2.Data, "effect_string"), DescriptionData, false, string.Empty, false, effectKeyParams2.LevelParamReplacementKey);
-					if (effectStringInfo3.LevelReplacementParamName != null)
+					DescriptionData.SetFrom(effectKeyParams.Data);
+					EffectKeyDef.EffectStringInfo effectStringInfo = EffectKeyDef.ProcessEffectStringAndData(SafeRead.GetString(effectKeyParams.Data, "effect_string"), DescriptionData, false, string.Empty, false, effectKeyParams.LevelParamReplacementKey);
+					if (effectStringInfo.LevelReplacementParamName != null)
 					{
-						descriptionLevelReplacements[effectStringInfo3.LevelReplacementParamName] = new EffectKeyLevelingParam
+						descriptionLevelReplacements[effectStringInfo.LevelReplacementParamName] = new EffectKeyLevelingParam
 						{
-							Info = effectKeyParams2.EffectLevelInfo,
-							Growth = effectKeyParams2.LevelGrowth
+							Info = effectKeyParams.EffectLevelInfo,
+							Growth = effectKeyParams.LevelGrowth
 						};
 					}
 				}
@@ -538,9 +538,9 @@ namespace CrusadersGame.Defs
 			}
 			case "add_percent_global_dps_to_formation_abilities":
 			{
-				double effectKeyValue2 = buffs.GetEffectKeyValue("add_percent_global_dps_to_formation_abilities", null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller));
+				double globalDpsPercent = buffs.GetEffectKeyValue("add_percent_global_dps_to_formation_abilities", null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller));
 				// Buffs combine additively from 0. A total of zero or less yields no string.
-				return (effectKeyValue2 > 0.0) ? (double?)effectKeyValue2 : null;
+				return (globalDpsPercent > 0.0) ? (double?)globalDpsPercent : null;
 			}
 			default:
 				return null;
