@@ -303,8 +303,8 @@ namespace CrusadersGame.Defs
 					if (moreParams != null && moreParams.ContainsKey("distance"))
 					{
 						int distance = SafeRead.Int(moreParams, "distance");
-						var distances2 = GetSlotDistances(baseSlot);
-						var slots = from kvp in distances2
+						var slotDistances = GetSlotDistances(baseSlot);
+						var slots = from kvp in slotDistances
 						            where kvp.Value <= distance
 						            select kvp.Key;
 						// Step counts over adjacency, inclusive. "self": false drops the base
