@@ -193,11 +193,11 @@ namespace CrusadersGame.Defs
                 }
                 if (Condition == ConditionType.AllHeroesLevel)
                 {
-                    Dictionary<int, Hero> heroesByID2 = UserData.Instance.HeroHandler.HeroesByID;
+                    Dictionary<int, Hero> heroesByID = UserData.Instance.HeroHandler.HeroesByID;
                     // Starts true, so with no owned, seated heroes the condition is met; unowned
                     // or unseated heroes are skipped.
                     bool allAtLevel = true;
-                    foreach (Hero hero in heroesByID2.Values)
+                    foreach (Hero hero in heroesByID.Values)
                     {
                         allAtLevel = (!hero.Owned || !hero.InSeat || hero.Level >= level);
                         if (!allAtLevel)
