@@ -269,10 +269,10 @@ namespace CrusadersGame.Defs
                     if (upgradeTypesByDataName == null)
                     {
                         upgradeTypesByDataName = new Dictionary<string, UpgradeType>();
-                        var data2 = Enum.GetValues(typeof(UpgradeType));
-                        for (var i = 0; i < data2.Length; i++)
+                        var upgradeTypes = Enum.GetValues(typeof(UpgradeType));
+                        for (var i = 0; i < upgradeTypes.Length; i++)
                         {
-                            var val = data2.GetValue(i);
+                            var val = upgradeTypes.GetValue(i);
                             var typeName = Enum.GetName(typeof(UpgradeType), val);
                             upgradeTypesByDataName.Add(Utils.ToUnderlineCase(typeName), (UpgradeType)val);
                         }
