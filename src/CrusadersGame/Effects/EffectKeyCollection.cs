@@ -1457,7 +1457,7 @@ namespace CrusadersGame.Effects {
 			    double reduction = SafeRead.Double(effectKey.Data, "decrease_amount");
 			    string target = SafeRead.GetString(effectKey.Data, "targets");
 			    string tag = SafeRead.GetString(effectKey.Data, "increase_tag");
-			    string tag2 = SafeRead.GetString(effectKey.Data, "decrease_tag");
+			    string decreaseTag = SafeRead.GetString(effectKey.Data, "decrease_tag");
 
 			    int x = 0;
 			    foreach (var slotDef in query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, target, ownerSlot)) {
@@ -1470,7 +1470,7 @@ namespace CrusadersGame.Effects {
 			    int y = 0;
 			    foreach (var slotDef in query.Controller.Formation.Def.ProcessTargetsFromKey(query.Controller.Formation, target, ownerSlot)) {
 				    var slot = query.Controller.Formation.GetSlotFromDef(slotDef);
-				    if (slot.HasHero && slot.GetHero().Def.ParseTagExpression(tag2, false)) {
+				    if (slot.HasHero && slot.GetHero().Def.ParseTagExpression(decreaseTag, false)) {
 					    y++;
 				    }
 			    }
