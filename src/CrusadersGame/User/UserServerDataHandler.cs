@@ -21,17 +21,17 @@ namespace CrusadersGame.User
         public void RecordWelcomeBackPlayHistory(double goldBefore, double goldAfter, double seconds, int tokensBefore = 0, int tokensAfter = 0, int eventID = 0)
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object> {
-                { "action", (object)"record_welcome_back" },
-                { "gold_before", (object)goldBefore },
-                { "gold_after", (object)goldAfter },
-                { "seconds", (object)seconds }
+                { "action", "record_welcome_back" },
+                { "gold_before", goldBefore },
+                { "gold_after", goldAfter },
+                { "seconds", seconds }
             };
 
             if (eventID > 0)
             {
-                dictionary["event_id"] = (object)eventID;
-                dictionary["tokens_before"] = (object)tokensBefore;
-                dictionary["tokens_after"] = (object)tokensAfter;
+                dictionary["event_id"] = eventID;
+                dictionary["tokens_before"] = tokensBefore;
+                dictionary["tokens_after"] = tokensAfter;
             }
 
             ServerRequests.Instance.RecordEvent(dictionary);
