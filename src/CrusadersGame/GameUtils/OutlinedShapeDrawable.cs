@@ -206,13 +206,11 @@ namespace CrusadersGame.GameUtils {
 		}
 
 		private long ToClip(double v) {
-			long rounded = (long) Math.Round(v * CLIP_OFFSET_SCALE);
-			return rounded;
+			return (long) Math.Round(v * CLIP_OFFSET_SCALE);
 		}
 
 		private double FromClip(long v) {
-			double rounded = ((double)v) / CLIP_OFFSET_SCALE;
-			return rounded;
+			return ((double)v) / CLIP_OFFSET_SCALE;
 		}
 	}
 }
