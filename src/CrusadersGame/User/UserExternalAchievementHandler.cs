@@ -44,7 +44,7 @@ namespace CrusadersGame.User
 
         private void StatChangedEvent(ActiveCampaignData e, string statName)
         {
-            var statChanged = (double) parentUser.StatHandler.GetStatValue(statName);
+            var statChanged = parentUser.StatHandler.GetStatValue(statName);
         }
 
         public override void AddSaveData(Dictionary<string, object> allData, bool includeAllData)
