@@ -255,8 +255,7 @@ namespace CrusadersGame.Defs
             if (resetCurrencyDef == null)
                 return 0;
             var conversionDict = GetConversionDict(resetCurrencyTarget);
-            double convertAmount = SafeRead.Double(conversionDict, "amount");
-            return convertAmount;
+            return SafeRead.Double(conversionDict, "amount");
         }
 
         /// <summary>
