@@ -128,8 +128,7 @@ namespace CrusadersGame.Defs
         /// </summary>
         public ResetUpgradeDef Copy()
         {
-            ResetUpgradeDef newResetUpgradeDef = new ResetUpgradeDef { ID = this.ID, Name = this.Name, ResetCurrencyID = this.ResetCurrencyID, Tier = this.Tier, Type = this.Type, Levels = this.Levels, Cost = this.Cost, Effects = Effects, RemoveGlobalText = this.RemoveGlobalText, GraphicId = this.GraphicId };
-            return newResetUpgradeDef;
+            return new ResetUpgradeDef { ID = this.ID, Name = this.Name, ResetCurrencyID = this.ResetCurrencyID, Tier = this.Tier, Type = this.Type, Levels = this.Levels, Cost = this.Cost, Effects = Effects, RemoveGlobalText = this.RemoveGlobalText, GraphicId = this.GraphicId };
         }
 
         /// <summary>
