@@ -1140,8 +1140,7 @@ namespace CrusadersGame.Effects
 				// this is incredibly confusing...but the effectkey values are stored on the SOURCE, so even though the EK call is called off the targetHero
 				// it isn't a local effectkey and it queries the source. In other cases like Grith, it is querying local effectkeys of the same hero
 				// so in some cases there are 0 effectkeys, and the first multiplier mult isn't added in, messing up the write back
-				double queryResult = targetHero.EffectKeys.GetEffectKeyValue("increase_buff_effects_from_crusader", null, 1.0, EffectKeyCombineMode.Multiplicative, queryParams);
-				return queryResult;
+				return targetHero.EffectKeys.GetEffectKeyValue("increase_buff_effects_from_crusader", null, 1.0, EffectKeyCombineMode.Multiplicative, queryParams);
 			}
 
 			return 1.0;
