@@ -208,8 +208,7 @@ namespace CrusadersGame.GameChanges
 
             public override MonsterDef GetMonsterDef(CrusadersGameController controller, AreaLevel level)
             {
-                MonsterDef def = level.CreateMonsterDef(Def, newMonsterProperties, false);
-                return def;
+                return level.CreateMonsterDef(Def, newMonsterProperties, false);
             }
 
             public override IEnumerable<int> PotentialMonsterIDs()
@@ -249,8 +248,7 @@ namespace CrusadersGame.GameChanges
                 // a valid index only while the random value is below 1.
                 var futureLevel = options[(int)Math.Floor(Utils.RandomDouble() * options.Count)];
                 var areaLevel = controller.UserData.ObjectiveHandler.CurrentAdventure.GetAreaByLevel(controller.ActiveCampaignData, futureLevel);
-                var def = areaLevel.GetLastBossMonster(newMonsterProperties);
-                return def;
+                return areaLevel.GetLastBossMonster(newMonsterProperties);
             }
         }
 
