@@ -121,8 +121,7 @@ namespace CrusadersGame.User
         /// </summary>
         public double ResetCurrencyEarnedThisReset()
         {
-            double amount = Math.Floor(Math.Pow(CurrencyGrowthRate, (Math.Log(parentUser.StatHandler.GoldGained, GoldGrowthRate) - Math.Log(FirstCurrency, GoldGrowthRate))));
-            return amount;
+            return Math.Floor(Math.Pow(CurrencyGrowthRate, (Math.Log(parentUser.StatHandler.GoldGained, GoldGrowthRate) - Math.Log(FirstCurrency, GoldGrowthRate))));
         }
 
         #endregion
@@ -235,8 +234,7 @@ namespace CrusadersGame.User
 
         public List<Dictionary<string, object>> GetObjectiveGameChanges()
         {
-            var list = new List<Dictionary<string, object>>();
-            return list;
+            return new List<Dictionary<string, object>>();
         }
 
         public Dictionary<string, object> GetGameChange(string type)
