@@ -390,8 +390,8 @@ namespace CrusadersGame.Defs
                 }
                 else if (Properties["indestructible"] is string)
                 {
-                    string v = (string)Properties["indestructible"];
-                    if (v == "until_attack")
+                    string indestructibleMode = (string)Properties["indestructible"];
+                    if (indestructibleMode == "until_attack")
                     {
                         StartIndestructible = true;
                     }
