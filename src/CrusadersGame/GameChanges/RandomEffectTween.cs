@@ -62,8 +62,8 @@ namespace CrusadersGame.GameChanges {
 			this.controller = controller;
 			
 			float startAmount = (float)(this.tweenStartValue ?? GetRandomRangeValue(this.tweenRange));
-			string s = this.effectString.Replace("$(amount)", string.Empty+startAmount);
-			this.effect = new Effect(controller, this, EffectDef.GetEffectDefFromString(s, null), controller.ActiveCampaignData);
+			string startEffectString = this.effectString.Replace("$(amount)", string.Empty+startAmount);
+			this.effect = new Effect(controller, this, EffectDef.GetEffectDefFromString(startEffectString, null), controller.ActiveCampaignData);
 			this.effect.CheckRequirementsAndApply();
 			this.UpdateEffect(startAmount, true);
 			// Starts the first hold or tween cycle.
