@@ -121,10 +121,10 @@ namespace CrusadersGame.User
 
             public Promotion(Dictionary<string, object> data)
             {
-                string s = string.Empty;
+                string endDate = string.Empty;
                 // A missing or null end_date means the promotion never ends (DateTime.MaxValue).
-                if (data.ContainsKey("end_date") && (s = UnityGameEngine.Utilities.SafeRead.GetString(data, "end_date")) != null)
-                    EndTime = UnityGameEngine.Utilities.Utils.ServerDateStringToDateTime(s);
+                if (data.ContainsKey("end_date") && (endDate = UnityGameEngine.Utilities.SafeRead.GetString(data, "end_date")) != null)
+                    EndTime = UnityGameEngine.Utilities.Utils.ServerDateStringToDateTime(endDate);
                 else
                     EndTime = DateTime.MaxValue;
 
