@@ -110,8 +110,8 @@ namespace CrusadersGame.Dialogs {
         /// </summary>
         public void Layout(int width, int height) {
             this.scale = ((float) width) / ((float) baseWidth);
-            this.background.Width = (float) width;
-            this.background.Height = (float) height;
+            this.background.Width = width;
+            this.background.Height = height;
             if ((this.width != width) || (this.height != height)) {
                 this.ResetWindow();
             }
@@ -128,15 +128,15 @@ namespace CrusadersGame.Dialogs {
                 // Scrolls so the selected row sits centred in the mask. With mask ScreenY 100 and
                 // Height 400 and a row height of 100, the target Y is 250. A row at 400 scrolls by
                 // 150.
-                int num = 0;
-                int num2 = (int) ((mask.ScreenY + (mask.Height / 2f)) - (selectedElement.Height / 2f));
-                num = selectedElement.ScreenY - num2;
-                this.window.ScrollPixelAmount(num, false);
+                int scrollAmount = 0;
+                int centredRowY = (int) ((mask.ScreenY + (mask.Height / 2f)) - (selectedElement.Height / 2f));
+                scrollAmount = selectedElement.ScreenY - centredRowY;
+                this.window.ScrollPixelAmount(scrollAmount, false);
                 // The selected element must be one of this list's rows. onSet fires only when the
                 // index actually changes.
-                int num4 = this.resetCurrencyDefs.IndexOf(((ConsoleBlessingSelectorItem) selectedElement).Def);
-                if (this.currentItemIndex != num4) {
-                    this.currentItemIndex = num4;
+                int selectedIndex = this.resetCurrencyDefs.IndexOf(((ConsoleBlessingSelectorItem) selectedElement).Def);
+                if (this.currentItemIndex != selectedIndex) {
+                    this.currentItemIndex = selectedIndex;
                     this.BlessingSelected();
                 }
             }
@@ -181,10 +181,10 @@ namespace CrusadersGame.Dialogs {
             GamepadManager.Instance.SelectElement(element);
             Drawable selectable = element;
             Drawable mask = this.window.Mask;
-            int num = 0;
-            int num2 = (int) ((mask.ScreenY + (mask.Height / 2f)) - (selectable.Height / 2f));
-            num = selectable.ScreenY - num2;
-            this.window.ScrollPixelAmount(num, false);
+            int scrollAmount = 0;
+            int centredRowY = (int) ((mask.ScreenY + (mask.Height / 2f)) - (selectable.Height / 2f));
+            scrollAmount = selectable.ScreenY - centredRowY;
+            this.window.ScrollPixelAmount(scrollAmount, false);
             this.currentItemIndex = this.resetCurrencyDefs.IndexOf(((ConsoleBlessingSelectorItem) selectable).Def);
             this.BlessingSelected();
             if (this.onSelected != null) {
@@ -204,25 +204,25 @@ namespace CrusadersGame.Dialogs {
         /// higher-ID `a` gets -1 and sorts ahead.
         /// </summary>
         private int SortCurrencyDefs(ResetCurrencyDef a, ResetCurrencyDef b) {
-            int num = 0;
+            int order = 0;
             if (a.IsPermanent) {
-                num -= 20;
+                order -= 20;
             }
             if (b.IsPermanent) {
-                num += 20;
+                order += 20;
             }
             if (a.CurrentAmount > 0.0) {
-                num -= 5;
+                order -= 5;
             }
             if (b.CurrentAmount > 0.0) {
-                num += 5;
+                order += 5;
             }
             if (a.ID > b.ID) {
-                num--;
+                order--;
             } else if (a.ID < b.ID) {
-                num++;
+                order++;
             }
-            return num;
+            return order;
         }
 
         private void ResetWindow() {
