@@ -61,8 +61,8 @@ namespace CrusadersGame.Dialogs {
         }
 
         public void Layout(int width, int height) {
-            float num = ((float) width) / ((float) BaseWidth);
-            int num2 = (int) (this.basePadding * num);
+            float scale = ((float) width) / ((float) BaseWidth);
+            int padding = (int) (this.basePadding * scale);
             if (GameSettings.ScreenHeight < 0x438) {
                 this.textFont = "Tiamat18";
                 this.descriptionFont = "Tiamat14";
@@ -78,57 +78,57 @@ namespace CrusadersGame.Dialogs {
             // The right 20% holds cost and buy button. At width 1296 this column is 259, and the
             // padding is 10. The progress bar is then 1296 - 259 - 20 = 1017 wide and height / 3
             // (40) tall, sitting one padding above the row bottom.
-            int num3 = (int) (width * 0.2f);
+            int buyColumnWidth = (int) (width * 0.2f);
             this.background.Width = width;
             this.background.Height = height;
-            this.title.X = num2;
-            this.title.Y = num2;
-            this.bonusText.X = (this.title.X + this.title.TextWidth) + (2 * num2);
+            this.title.X = padding;
+            this.title.Y = padding;
+            this.bonusText.X = (this.title.X + this.title.TextWidth) + (2 * padding);
             this.bonusText.Y = this.title.Y;
-            this.description.X = num2;
+            this.description.X = padding;
             this.description.Y = this.title.Y + this.title.TextHeight;
-            this.progressBar.Layout((width - num3) - (2 * num2), height / 3);
+            this.progressBar.Layout((width - buyColumnWidth) - (2 * padding), height / 3);
             // The fill area is inset 3 px from the left, top and right, and is 8 px shorter than
             // the bar.
             this.progressBar.SetProgressBarMaxSize(new Rect(3f, 3f, this.progressBar.Width - 6f, this.progressBar.Height - 8f));
-            this.progressBar.X = num2;
-            this.progressBar.Y = (height - num2) - this.progressBar.Height;
+            this.progressBar.X = padding;
+            this.progressBar.Y = (height - padding) - this.progressBar.Height;
             // The text is reset after its area width changes so the centred cost lays out within
             // the column.
-            this.costText.TextAreaWidth = num3;
+            this.costText.TextAreaWidth = buyColumnWidth;
             this.costText.ReSetText();
-            this.costText.X = width - num3;
+            this.costText.X = width - buyColumnWidth;
             this.costText.Y = this.title.Y;
-            this.buyButton.X = (width - num3) + ((num3 - this.buyButton.Width) / 2f);
+            this.buyButton.X = (width - buyColumnWidth) + ((buyColumnWidth - this.buyButton.Width) / 2f);
             // Centres the button in the space below the cost text.
             this.buyButton.Y = (this.costText.Y + this.costText.TextHeight) + (((height - (this.costText.Y + this.costText.TextHeight)) - this.buyButton.Height) / 2f);
             this.buySeperator.Height = height;
-            this.buySeperator.X = width - num3;
+            this.buySeperator.X = width - buyColumnWidth;
         }
 
         private void SetTexts() {
             this.title.SetText(this.upgradeDef.Name, this.textFont, "left", 1f);
-            string val = string.Empty;
+            string bonusLabel = string.Empty;
             if (this.upgradeDef.Effects.Count > 0) {
                 // Only the first effect is shown. The bonus is PerLevel x Progress, so PerLevel 5
                 // at progress 3 shows 15.
-                double num = this.upgradeDef.Effects[0].PerLevel * this.upgradeDef.Progress;
+                double bonus = this.upgradeDef.Effects[0].PerLevel * this.upgradeDef.Progress;
                 string valueSuffix = this.upgradeDef.Effects[0].ValueSuffix;
                 // "$s" becomes "s" unless the bonus is exactly 1, giving singular or plural
                 // wording.
                 if (valueSuffix.Contains("$s")) {
-                    valueSuffix = valueSuffix.Replace("$s", (num == 1.0) ? string.Empty : "s");
+                    valueSuffix = valueSuffix.Replace("$s", (bonus == 1.0) ? string.Empty : "s");
                 }
-                val = this.upgradeDef.Effects[0].ValuePrefix + " " + num + valueSuffix;
+                bonusLabel = this.upgradeDef.Effects[0].ValuePrefix + " " + bonus + valueSuffix;
             }
-            this.bonusText.SetText(val, this.textFont, "left", 1f);
-            double d = this.upgradeDef.Cost.GetCurrentCost(this.upgradeDef.Progress);
-            string text = "Cost x" + Utils.FormatBigNumber(d, false);
+            this.bonusText.SetText(bonusLabel, this.textFont, "left", 1f);
+            double cost = this.upgradeDef.Cost.GetCurrentCost(this.upgradeDef.Progress);
+            string costLabel = "Cost x" + Utils.FormatBigNumber(cost, false);
             // Once progress reaches Levels, "Complete" replaces the cost.
             if (this.upgradeDef.Progress >= this.upgradeDef.Levels) {
-                text = "Complete";
+                costLabel = "Complete";
             }
-            this.costText.SetText(text, this.textFont, "center", 1f);
+            this.costText.SetText(costLabel, this.textFont, "center", 1f);
             this.description.SetText(this.upgradeDef.EffectDescription, this.descriptionFont, "left", 1f);
             this.progressBar.SetFont(this.barFont);
             // The buy button is rebuilt on every text refresh so it picks up the current buy font.
@@ -141,7 +141,7 @@ namespace CrusadersGame.Dialogs {
 
         public void UpdateDisplay() {
             this.SetTexts();
-            this.progressBar.UpdateBar(this.upgradeDef.Progress, (double) this.upgradeDef.Levels, true);
+            this.progressBar.UpdateBar(this.upgradeDef.Progress, this.upgradeDef.Levels, true);
             double currentCost = this.upgradeDef.Cost.GetCurrentCost(this.upgradeDef.Progress);
             // Disabled when the currency held is below the next cost or the upgrade is maxed.
             if ((this.currencyDef.CurrentAmount < currentCost) || (this.upgradeDef.Progress >= this.upgradeDef.Levels)) {
