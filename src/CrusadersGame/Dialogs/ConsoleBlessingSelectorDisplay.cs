@@ -31,7 +31,7 @@ namespace CrusadersGame.Dialogs {
         /// Equals ConsoleBlessingSelectorItem.BaseWidth (412), so scale = width / 412. For example,
         /// width 824 gives scale 2 and rows of 824x200.
         /// </summary>
-        private static readonly int baseWidth = 0x19c;
+        private static readonly int baseWidth = ConsoleBlessingSelectorItem.BaseWidth;
 
         public ConsoleBlessingSelectorDisplay(Action<ResetCurrencyDef> onSet, Action onSelected) {
             this.onSet = onSet;
