@@ -52,15 +52,15 @@ namespace CrusadersGame.Dialogs.Shop
 			background.NineRect = Drawable.DefaultNineRect;
 			rarityOutline.NineRect = Drawable.DefaultNineRect;
 			iconBox.NineRect = Drawable.DefaultNineRect;
-			background.Width = (float)FixedWidth;
-			background.Height = (float)FixedHeight;
+			background.Width = FixedWidth;
+			background.Height = FixedHeight;
 			// The outline is 7 px larger on every side, so it is 204 by 279 at (-7, -7) and frames
 			// the background.
-			float num = 7f;
-			rarityOutline.Width = (float)FixedWidth + 2f * num;
-			rarityOutline.Height = (float)FixedHeight + 2f * num;
-			rarityOutline.X = -num;
-			rarityOutline.Y = -num;
+			float outlineMargin = 7f;
+			rarityOutline.Width = FixedWidth + 2f * outlineMargin;
+			rarityOutline.Height = FixedHeight + 2f * outlineMargin;
+			rarityOutline.X = -outlineMargin;
+			rarityOutline.Y = -outlineMargin;
 			flair.Init();
 			this.iconBox.Width = 71f;
 			this.iconBox.Height = 72f;
@@ -69,7 +69,7 @@ namespace CrusadersGame.Dialogs.Shop
 			this.gradient.GetSprite().SetAsBox(this.FixedWidth - 8, this.FixedHeight - 25, new Color(0.3f, 0f, 0f, 0.35f), new Color(0.3f, 0f, 0f, 0f));
 			// The glow is scaled so its width is the icon box width plus 75, which is 71 + 75 =
 			// 146 px.
-			this.iconGlow.ScaleX = this.iconGlow.ScaleY = ((float)this.iconBox.Width + 75f) / this.iconGlow.Width;
+			this.iconGlow.ScaleX = this.iconGlow.ScaleY = (this.iconBox.Width + 75f) / this.iconGlow.Width;
 			// Child order is draw order: the outline sits behind the background, and the icon and
 			// text draw on top.
 			this.addChild(this.rarityOutline);
@@ -85,10 +85,10 @@ namespace CrusadersGame.Dialogs.Shop
 			this.noteText.Tint = FreeBuffDisplay.noteColor;
 			// Name, description and duration wrap at 152 px (80% of 190), and the note wraps at
 			// 171 px (90%).
-			this.nameText.TextAreaWidth = (float)FixedWidth * 0.8f;
+			this.nameText.TextAreaWidth = FixedWidth * 0.8f;
 			this.descText.TextAreaWidth = this.nameText.TextAreaWidth;
 			this.durationText.TextAreaWidth = this.nameText.TextAreaWidth;
-			this.noteText.TextAreaWidth = (float)FixedWidth * 0.9f;
+			this.noteText.TextAreaWidth = FixedWidth * 0.9f;
 		}
 
 		/// <summary>
@@ -96,20 +96,20 @@ namespace CrusadersGame.Dialogs.Shop
 		/// </summary>
 		public void Init(BuffDef buff)
 		{
-			string text = CrusadersGameDataSet.Instance.GetTextDefineByKey("lasts") + " " + Utils.FormatTime2(buff.Duration, Utils.TimeResolution.Minutes, false, new int?(1));
+			string durationLabel = CrusadersGameDataSet.Instance.GetTextDefineByKey("lasts") + " " + Utils.FormatTime2(buff.Duration, Utils.TimeResolution.Minutes, false, new int?(1));
 			this.nameText.SetText(buff.Name, "Tiamat18", "center", 0.85f);
 			this.descText.SetText(buff.GetEffectDescription(null), "Verdana10", "center", 0.85f);
-			this.durationText.SetText(text, "Verdana10", "center", 0.85f);
+			this.durationText.SetText(durationLabel, "Verdana10", "center", 0.85f);
 			this.noteText.SetText(CrusadersGameDataSet.Instance.GetTextDefineByKey("free_buff_applies_automatically"), "Verdana9", "center", 0.85f);
 			this.icon.SetGraphicByID(buff.Graphic, 1);
 			// The frame index is RarityValue minus one, clamped so that values of 1 or less use
 			// frame 0.
-			int num = (int)(buff.RarityValue - 1);
-			if (num < 0)
+			int rarityFrame = (int)(buff.RarityValue - 1);
+			if (rarityFrame < 0)
 			{
-				num = 0;
+				rarityFrame = 0;
 			}
-			this.rarityOutline.SetSequence(num, 0, false);
+			this.rarityOutline.SetSequence(rarityFrame, 0, false);
 			this.iconGlow.Tint = UIConstants.RarityColors.GetRarityColor(buff.RarityValue);
 			this.Layout();
 		}
@@ -121,23 +121,23 @@ namespace CrusadersGame.Dialogs.Shop
 		/// </summary>
 		public void Layout()
 		{
-			float num = 12f;
+			float gap = 12f;
 			this.flair.SetPositions(this.background);
-			this.gradient.X = ((float)this.FixedWidth - this.gradient.Width) / 2f;
-			this.gradient.Y = (float)this.FixedHeight - this.gradient.Height - 5f;
-			this.nameText.X = ((float)this.FixedWidth - this.nameText.TextAreaWidth) / 2f;
-			this.nameText.Y = num + 5f;
-			this.noteText.X = ((float)this.FixedWidth - this.noteText.TextAreaWidth) / 2f;
-			this.noteText.Y = (float)this.FixedHeight - this.noteText.TextHeight - num - 5f;
-			this.durationText.X = ((float)this.FixedWidth - this.durationText.TextAreaWidth) / 2f;
-			this.durationText.Y = this.noteText.Y - this.durationText.TextHeight - num;
-			this.descText.X = ((float)this.FixedWidth - this.descText.TextAreaWidth) / 2f;
-			this.descText.Y = this.durationText.Y - this.descText.TextHeight - num;
+			this.gradient.X = (this.FixedWidth - this.gradient.Width) / 2f;
+			this.gradient.Y = this.FixedHeight - this.gradient.Height - 5f;
+			this.nameText.X = (this.FixedWidth - this.nameText.TextAreaWidth) / 2f;
+			this.nameText.Y = gap + 5f;
+			this.noteText.X = (this.FixedWidth - this.noteText.TextAreaWidth) / 2f;
+			this.noteText.Y = this.FixedHeight - this.noteText.TextHeight - gap - 5f;
+			this.durationText.X = (this.FixedWidth - this.durationText.TextAreaWidth) / 2f;
+			this.durationText.Y = this.noteText.Y - this.durationText.TextHeight - gap;
+			this.descText.X = (this.FixedWidth - this.descText.TextAreaWidth) / 2f;
+			this.descText.Y = this.durationText.Y - this.descText.TextHeight - gap;
 			// Gap between the bottom of the name and the top of the description. It goes negative
 			// if the texts are too tall, which pushes the icon box upward.
-			float num2 = this.descText.Y - this.nameText.Y - this.nameText.TextHeight;
-			this.iconBox.X = ((float)this.FixedWidth - this.iconBox.Width) / 2f;
-			this.iconBox.Y = this.nameText.Y + this.nameText.TextHeight + (num2 - this.iconBox.Height) / 2f;
+			float iconSpace = this.descText.Y - this.nameText.Y - this.nameText.TextHeight;
+			this.iconBox.X = (this.FixedWidth - this.iconBox.Width) / 2f;
+			this.iconBox.Y = this.nameText.Y + this.nameText.TextHeight + (iconSpace - this.iconBox.Height) / 2f;
 			this.icon.X = this.iconBox.X + 3f;
 			this.icon.Y = this.iconBox.Y + 3f;
 			this.iconGlow.X = this.iconBox.X + this.iconBox.Width / 2f;
