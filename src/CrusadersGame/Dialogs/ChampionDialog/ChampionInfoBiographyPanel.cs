@@ -79,11 +79,10 @@ namespace CrusadersGame.Dialogs.ChampionDialog
 
         public void Init(CrusadersGameController controller, Hero hero)
         {
-            string text = hero.Def.CharacterDetails.Backstory;
-            string[] words = text.Split(' ');
+            string[] words = hero.Def.CharacterDetails.Backstory.Split(' ');
 
-            string text1 = String.Empty;
-            string text2 = String.Empty;
+            string firstPart = String.Empty;
+            string secondPart = String.Empty;
 
             //set up the number of lines we want
             inWorldBio1.SetText("0\n0\n0", "Verdana12");
@@ -97,9 +96,9 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             // overflow, the last word added is the one that made it too tall.
             while (inWorldBio1.TextHeight <= lineHeight && j < words.Length)
             {
-                text1 += words[j];
-                inWorldBio1.SetText(text1, "Verdana12");
-                text1 += " ";
+                firstPart += words[j];
+                inWorldBio1.SetText(firstPart, "Verdana12");
+                firstPart += " ";
                 j = j + 1;
             }
 
@@ -110,23 +109,23 @@ namespace CrusadersGame.Dialogs.ChampionDialog
                 // Starting two characters from the end skips the trailing space and the last
                 // letter. The walk back then stops on the space before the overflowing word, and
                 // that space is cut off too.
-                int length = text1.Length - 2;
+                int length = firstPart.Length - 2;
                 //get rid of the word that caused the overflow
-                while (text1[length] != ' ')
+                while (firstPart[length] != ' ')
                 {
                     length--;
                 }
-                text1 = text1.Substring(0, length);
-                inWorldBio1.SetText(text1, "Verdana12");
+                firstPart = firstPart.Substring(0, length);
+                inWorldBio1.SetText(firstPart, "Verdana12");
             }
 
             // Every word from j onward goes to the unindented second part, each followed by a
             // space.
             for (; j < words.Length; j++)
             {
-                text2 += words[j] + " ";
+                secondPart += words[j] + " ";
             }
-            inWorldBio2.SetText(text2, "Verdana12");
+            inWorldBio2.SetText(secondPart, "Verdana12");
 
             outWorldBio1.SetText(inWorldBio1.GetText(), "Verdana12");
             outWorldBio2.SetText(inWorldBio2.GetText(), "Verdana12");
