@@ -114,28 +114,28 @@ namespace CrusadersGame.Dialogs.OpenChest
 		this.mainTitle.Y = 15f;
 		this.chestScroll.X = 0f;
 		this.chestScroll.Y = this.mainTitle.Y + this.mainTitle.TextHeight + 25f;
-		this.visitShopBackground.Width = (float)width;
-		this.visitShopBackground.Height = (float)(width / 2);
+		this.visitShopBackground.Width = width;
+		this.visitShopBackground.Height = width / 2;
 		this.visitShopButton.SetWidth((int)this.visitShopBackground.Width - 16);
 		this.visitShopButton.SetHeight((int)this.visitShopBackground.Height - 16);
 		this.visitShopBackground.X = 0f;
-		this.visitShopBackground.Y = (float)height - this.visitShopBackground.Height;
+		this.visitShopBackground.Y = height - this.visitShopBackground.Height;
 		this.visitShopButton.X = this.visitShopBackground.X + (this.visitShopBackground.Width - this.visitShopButton.Width) / 2f;
 		this.visitShopButton.Y = this.visitShopBackground.Y + (this.visitShopBackground.Height - this.visitShopButton.Height) / 2f;
 		// Height left for the chest list is the panel height minus the title block, the
 		// multi-chest selector, the shop button and three 10px gaps. For example, height 600,
 		// scroll Y 80, selector 40 and button 84 give 600 - (80+10+40+10+84+10) = 366. A short
 		// panel can make this negative.
-		int num = (int)((float)height - (this.chestScroll.Y + 10f + this.multiChestSelect.Height + 10f + this.visitShopButton.Height + 10f));
-		this.chestScroll.Layout(width, num);
+		int listHeight = (int)(height - (this.chestScroll.Y + 10f + this.multiChestSelect.Height + 10f + this.visitShopButton.Height + 10f));
+		this.chestScroll.Layout(width, listHeight);
 		// The value is clamped to the list's real height so the multi-chest selector sits right
 		// under the list rather than at the bottom of the reserved space.
-		if (num > (int)this.chestScroll.Height)
+		if (listHeight > (int)this.chestScroll.Height)
 		{
-			num = (int)this.chestScroll.Height;
+			listHeight = (int)this.chestScroll.Height;
 		}
-		this.multiChestSelect.X = ((float)width - this.multiChestSelect.Width) / 2f;
-		this.multiChestSelect.Y = this.chestScroll.Y + (float)num + 10f;
+		this.multiChestSelect.X = (width - this.multiChestSelect.Width) / 2f;
+		this.multiChestSelect.Y = this.chestScroll.Y + listHeight + 10f;
 		float particleSystemWidth = this.backgroundGradient.Width;
 		// The particle system is configured only once; later layouts only move its spawn area.
 		if (!this.system.Active)
@@ -147,23 +147,23 @@ namespace CrusadersGame.Dialogs.OpenChest
 		Rect range = new Rect(0f, this.backgroundGradient.Height / 2f, particleSystemWidth, this.backgroundGradient.Height);
 		if (GameSettings.IsConsole)
 		{
-			range = new Rect((float)(-(float)GameSettings.UnsafeSpaceSide), this.backgroundGradient.Height / 2f, (float)((float)GameSettings.UnsafeSpaceSide + width), this.backgroundGradient.Height);
+			range = new Rect(-GameSettings.UnsafeSpaceSide, this.backgroundGradient.Height / 2f, GameSettings.UnsafeSpaceSide + width, this.backgroundGradient.Height);
 		}
 		this.system.SpawnShape = ParticleSystem.GetBoxSpawnShape(range, default(Rect?));
 		if (GameSettings.IsConsole)
 		{
 			this.consoleBackground.ScaleY = 1f;
-			this.consoleBackground.ScaleY = (float)GameSettings.ScreenHeight / this.consoleBackground.Height;
-			this.consoleBackground.X = (float)(-(float)GameSettings.UnsafeSpaceSide);
+			this.consoleBackground.ScaleY = GameSettings.ScreenHeight / this.consoleBackground.Height;
+			this.consoleBackground.X = -GameSettings.UnsafeSpaceSide;
 			this.mainTitle.SetText(this.mainTitle.GetText(), "Tiamat26", this.mainTitle.GetAlignment(), 1f);
-			this.mainTitle.Y = (float)GameSettings.UnsafeSpaceEnd;
+			this.mainTitle.Y = GameSettings.UnsafeSpaceEnd;
 			this.chestScroll.Y = this.mainTitle.Y + this.mainTitle.TextHeight + 25f;
 			this.consoleShopButton.X = this.mainTitle.X + (this.mainTitle.TextWidth - this.consoleShopButton.Width) / 2f;
-			this.consoleShopButton.Y = (float)height - (float)GameSettings.UnsafeSpaceEnd - this.consoleShopButton.Height;
+			this.consoleShopButton.Y = height - GameSettings.UnsafeSpaceEnd - this.consoleShopButton.Height;
 			// The list runs from 25px below the title to 25px above the shop prompt. This is the
 			// same as prompt Y - chestScroll.Y - 25.
-			num = (int)(this.consoleShopButton.Y - (25f + this.mainTitle.Y + this.mainTitle.TextHeight + 25f));
-			this.chestScroll.Layout(width, num);
+			listHeight = (int)(this.consoleShopButton.Y - (25f + this.mainTitle.Y + this.mainTitle.TextHeight + 25f));
+			this.chestScroll.Layout(width, listHeight);
 		}
 	}
 
@@ -194,7 +194,7 @@ namespace CrusadersGame.Dialogs.OpenChest
 		ParticleEffector sinPosX = new ParticleEffector();
 		sinPosX.ParticleUpdate = delegate(float time, Particle p)
 		{
-			p.Velocity.x += (float)Math.Sin((double)(p.TimeAlive / p.Lifetime)) * 5f;
+			p.Velocity.x += (float)Math.Sin(p.TimeAlive / p.Lifetime) * 5f;
 		};
 	}
 
