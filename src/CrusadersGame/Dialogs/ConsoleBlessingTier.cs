@@ -84,8 +84,8 @@ namespace CrusadersGame.Dialogs {
         /// used; rows stack at their scaled BaseHeight.
         /// </summary>
         public void Layout(int width, int height) {
-            float num = ((float) width) / ((float) BaseWidth);
-            int num2 = (int) (this.basePadding * num);
+            float scale = ((float) width) / ((float) BaseWidth);
+            int padding = (int) (this.basePadding * scale);
             // Fonts are set before SetTexts so the title and requirements are measured in the
             // final fonts.
             if (GameSettings.ScreenHeight < 0x438) {
@@ -102,14 +102,14 @@ namespace CrusadersGame.Dialogs {
             this.underline.Y = this.title.Y + this.title.TextHeight;
             // Requirements sit one padding right of the title, vertically centred on the title
             // line.
-            this.requirements.X = (this.title.X + this.title.TextWidth) + num2;
+            this.requirements.X = (this.title.X + this.title.TextWidth) + padding;
             this.requirements.Y = this.title.Y + ((this.title.TextHeight - this.requirements.TextHeight) / 2f);
             // Rows start half a padding below the underline.
-            int num3 = (int) ((this.underline.Y + this.underline.Height) + (num2 / 2f));
+            int rowY = (int) ((this.underline.Y + this.underline.Height) + (padding / 2f));
             foreach (ConsoleBlessingTierUpgrade upgrade in this.upgradeItems) {
-                upgrade.Layout((int) (ConsoleBlessingTierUpgrade.BaseWidth * num), (int) (ConsoleBlessingTierUpgrade.BaseHeight * num));
-                upgrade.Y = num3;
-                num3 += (int) (ConsoleBlessingTierUpgrade.BaseHeight * num);
+                upgrade.Layout((int) (ConsoleBlessingTierUpgrade.BaseWidth * scale), (int) (ConsoleBlessingTierUpgrade.BaseHeight * scale));
+                upgrade.Y = rowY;
+                rowY += (int) (ConsoleBlessingTierUpgrade.BaseHeight * scale);
             }
         }
 
