@@ -41,8 +41,8 @@ namespace CrusadersGame.Dialogs {
         /// Init must come first, because UpdateDisplay reads resetDef.
         /// </summary>
         public void Layout(int width, int height) {
-            this.background.Width = (float) width;
-            this.background.Height = (float) height;
+            this.background.Width = width;
+            this.background.Height = height;
             // The icon is a square of height - 8, inset 4 px on each side. The text starts at x =
             // height, just right of it.
             this.icon.SetSize(height - 8, height - 8, 2f, false);
@@ -58,14 +58,14 @@ namespace CrusadersGame.Dialogs {
                 this.amountFont = "Tiamat22";
             }
             this.UpdateDisplay();
-            int num = (int) (this.nameText.TextHeight + this.amountText.TextHeight);
+            int textHeight = (int) (this.nameText.TextHeight + this.amountText.TextHeight);
             // Leftover height is split into three equal gaps. With height 100 and 55 px of text,
             // each gap is 15: the name goes at 15 and the amount at 15 + name height + 15.
-            int num2 = (int) ((height - num) / 3f);
-            this.nameText.X = (int) height;
-            this.nameText.Y = (int) num2;
+            int gap = (int) ((height - textHeight) / 3f);
+            this.nameText.X = height;
+            this.nameText.Y = gap;
             this.amountText.X = this.nameText.X;
-            this.amountText.Y = (this.nameText.Y + this.nameText.TextHeight) + num2;
+            this.amountText.Y = (this.nameText.Y + this.nameText.TextHeight) + gap;
         }
 
         public bool OnGamepadAxis(GamepadAxis axis, GamepadAxisMode mode, Vector2 vector) {
