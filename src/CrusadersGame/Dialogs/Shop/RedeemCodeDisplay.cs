@@ -116,17 +116,16 @@ namespace CrusadersGame.Dialogs.Shop
 			}
 			else if (response.ContainsKey("okay") && !SafeRead.Bool(response, "okay"))
 			{
-				string text2;
+				string failMessage;
 				if (response.ContainsKey("fail_message"))
 				{
-					string text = SafeRead.GetString(response, "fail_message");
-					text2 = text;
+					failMessage = SafeRead.GetString(response, "fail_message");
 				}
 				else
 				{
-					text2 = "Something went wrong";
+					failMessage = "Something went wrong";
 				}
-				GameDialogs.Instance.ShowGenericConfirmationDialog(text2, string.Empty, "Ok", string.Empty, string.Empty, null, null, null, null, null, null);
+				GameDialogs.Instance.ShowGenericConfirmationDialog(failMessage, string.Empty, "Ok", string.Empty, string.Empty, null, null, null, null, null, null);
 			}
 			else
 			{
