@@ -491,7 +491,7 @@ namespace CrusadersGame.Dialogs.Admin
         {
             // Each slider step is one power of ten. Step 10 gives 1e10 gold and step 50 gives
             // 1e50.
-            this.goldToAdd = Math.Pow((double)10f, (double)((float)val));
+            this.goldToAdd = Math.Pow(10.0, val);
             this.goldButton.SetButtonText(
                 "+" +
                 Utils.FormatBigNumber(
