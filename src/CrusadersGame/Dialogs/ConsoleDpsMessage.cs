@@ -140,9 +140,9 @@ namespace CrusadersGame.Dialogs
         {
             // Fade the DPS message
             fadeTween.Init(
-                (float obj) =>
+                (float alpha) =>
                 {
-                    dpsText.Alpha = obj;
+                    dpsText.Alpha = alpha;
                 },
                 SimpleTween.EaseLinear,
                 1f, 0f, 1f);
