@@ -297,9 +297,9 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             if (upgradeDef.IsPurchased) {
                 Owned++;
                 if (UpgradeDef.EffectDef.DescriptionData.ContainsKey("amount")) {
-                    int val1 = Convert.ToInt32(UpgradeDef.EffectDef.DescriptionData["amount"]);
-                    int val2 = Convert.ToInt32(upgradeDef.EffectDef.DescriptionData["amount"]);
-                    UpgradeDef.EffectDef.DescriptionData["amount"] = val1 + val2;
+                    int groupAmount = Convert.ToInt32(UpgradeDef.EffectDef.DescriptionData["amount"]);
+                    int addedAmount = Convert.ToInt32(upgradeDef.EffectDef.DescriptionData["amount"]);
+                    UpgradeDef.EffectDef.DescriptionData["amount"] = groupAmount + addedAmount;
                 }
             }
             Total++;
