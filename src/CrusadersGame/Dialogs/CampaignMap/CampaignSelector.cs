@@ -68,10 +68,10 @@ namespace CrusadersGame.Dialogs.CampaignMap
             }
         }
 
-        private void ReturnCampaignSelectorItem(CampaignSelectorItem obj)
+        private void ReturnCampaignSelectorItem(CampaignSelectorItem item)
         {
-            itemPool.ReturnObject(obj);
-            activeItems.Remove(obj);
+            itemPool.ReturnObject(item);
+            activeItems.Remove(item);
         }
 
         private CampaignSelectorItem GetCampaignSelectorItem(CampaignDef data)
