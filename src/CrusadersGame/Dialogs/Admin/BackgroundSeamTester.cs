@@ -110,9 +110,9 @@ namespace CrusadersGame.Dialogs.Admin
         /// Each pixel of mouse movement moves the background 4 pixels, clamped to the drag limits.
         /// A 10 px move right adds 40.
         /// </summary>
-        private void OnDragged(int val)
+        private void OnDragged(int dragDelta)
         {
-            background.X = Mathf.Clamp(background.X + (val * 4), minDragPos, maxDragPos);
+            background.X = Mathf.Clamp(background.X + (dragDelta * 4), minDragPos, maxDragPos);
         }
 
         private void DragStart(Vector2 e)
