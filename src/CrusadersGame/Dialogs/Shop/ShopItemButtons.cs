@@ -152,9 +152,9 @@ namespace CrusadersGame.Dialogs.Shop
 			int chestID = 1;
 			int chestCount = 1;
 			ChestTypeDef chestType = CrusadersGameDataSet.Instance.GetChestTypeDefByID(chestID);
-			foreach (int num in chestCounts)
+			foreach (int count in chestCounts)
 			{
-				chestCount = num;
+				chestCount = count;
 				string title = chestCount + " " + chestType.Name + (chestCount != 1 ? "s" : string.Empty);
 				Dictionary<string, object> buttonData = GetItemData(chestType.ID, chestType.SoftCurrencyCost * chestCount, title, title, true, false, chestCount, -1);
 				SmallItems.AddLast(new UserChestHandler.ChestData(buttonData));
