@@ -125,10 +125,10 @@ namespace CrusadersGame.Dialogs
 			responseButtons.Y = height - 3f * responseButtons.Height / 2f;
 			toggle.Y = responseButtons.Y - toggle.Height - yPadding;
 			toggle.X = (width - toggle.Width) / 2f;
-			float num = 17f;
+			float textTop = 17f;
 			// Centres the text between y = 17 and the checkbox top. For example, with the checkbox
 			// at 200 and a 60 px text: 17 + (200 - 17 - 60) / 2 = 78.5.
-			message.Y = num + (toggle.Y - num - message.TextHeight) / 2f;
+			message.Y = textTop + (toggle.Y - textTop - message.TextHeight) / 2f;
 			message.X = (width - message.TextAreaWidth) / 2f;
 			if (GameSettings.IsConsole)
 			{
