@@ -476,10 +476,10 @@ namespace CrusadersGame.Dialogs.CardUpgrade
 			DoNextAction();
 		}
 		
-		void UpdateLootLevelTween(float val)
+		void UpdateLootLevelTween(float level)
 		{
 			// Flooring means the card only redraws when the whole level changes.
-			int currentLoopLevel = (int)Math.Floor(val);
+			int currentLoopLevel = (int)Math.Floor(level);
 			if(currentLoopLevel != lastLevel)
 			{
 				lastLevel = currentLoopLevel;
