@@ -171,14 +171,14 @@ namespace CrusadersGame.Dialogs.HeroDialog
 			Layout(-1, -1);
 		}
 
-		public void SetNumDamageTypes(int num)
+		public void SetNumDamageTypes(int count)
 		{
 			// Clamped to 0..3, so four or more types still use the three-type background frame.
-			num = System.Math.Max(0, System.Math.Min(num, 3));
+			count = System.Math.Max(0, System.Math.Min(count, 3));
 
-			background.SetSequence(num);
+			background.SetSequence(count);
 
-			switch (num)
+			switch (count)
 			{
 				// Each frame has its own nine-slice rect; 0 and 1 share the default.
 				case 0:
