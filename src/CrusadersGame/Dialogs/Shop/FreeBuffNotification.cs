@@ -68,8 +68,8 @@ namespace CrusadersGame.Dialogs.Shop
 
 		public void SetMouseZonePosition(int x, int y)
 		{
-			this.mouseZone.X = (float)x;
-			this.mouseZone.Y = (float)y;
+			this.mouseZone.X = x;
+			this.mouseZone.Y = y;
 		}
 
 		/// <summary>
@@ -81,26 +81,26 @@ namespace CrusadersGame.Dialogs.Shop
 		{
 			this.buff = buff;
 			this.buffDisplay.Init(buff);
-			this.iconBox.Width = (float)this.BoxWidth;
-			this.iconBox.Height = (float)this.BoxHeight;
+			this.iconBox.Width = this.BoxWidth;
+			this.iconBox.Height = this.BoxHeight;
 			// Red box at alpha 0: an invisible hit area the size of the icon box.
 			this.mouseZone.GetSprite().SetAsBox(this.BoxWidth, this.BoxHeight, Color.red, Color.red);
 			this.mouseZone.Alpha = 0f;
 			this.Parent.Parent.addChild(this.mouseZone);
 			this.topText.SetText("Free Buff!", "Tiamat14", "left", 1f);
-			this.topText.X = this.iconBox.X + ((float)this.BoxWidth - this.topText.TextWidth) / 2f;
+			this.topText.X = this.iconBox.X + (this.BoxWidth - this.topText.TextWidth) / 2f;
 			this.topText.Y = this.iconBox.Y - this.topText.TextHeight;
 			this.bottomText.SetText("With Purchase", "Tiamat10", "left", 1f);
-			this.bottomText.X = this.iconBox.X + ((float)this.BoxWidth - this.bottomText.TextWidth) / 2f;
-			this.bottomText.Y = this.iconBox.Y + (float)this.BoxHeight;
+			this.bottomText.X = this.iconBox.X + (this.BoxWidth - this.bottomText.TextWidth) / 2f;
+			this.bottomText.Y = this.iconBox.Y + this.BoxHeight;
 			this.icon.SetGraphicByID(buff.Graphic, 1);
 			this.icon.Contents.MouseEnabled = false;
 			this.icon.X = this.iconBox.X + 3f;
 			this.icon.Y = this.iconBox.Y + 3f;
 			// Glow is 85 px across (55 + 30), centred at (27, 28) because of integer division.
-			this.glow.ScaleX = this.glow.ScaleY = (float)(this.BoxWidth + 30) / this.glowOriginalWidth;
-			this.glow.X = (float)(this.BoxWidth / 2);
-			this.glow.Y = (float)(this.BoxHeight / 2);
+			this.glow.ScaleX = this.glow.ScaleY = (this.BoxWidth + 30) / this.glowOriginalWidth;
+			this.glow.X = this.BoxWidth / 2;
+			this.glow.Y = this.BoxHeight / 2;
 		}
 
 		public void OnMouseEnter(Drawable d)

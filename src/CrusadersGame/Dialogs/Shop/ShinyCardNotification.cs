@@ -68,8 +68,8 @@ namespace CrusadersGame.Dialogs.Shop
 
 		public void SetMouseZonePosition(int x, int y)
 		{
-			this.mouseZone.X = (float)x;
-			this.mouseZone.Y = (float)y;
+			this.mouseZone.X = x;
+			this.mouseZone.Y = y;
 		}
 
 		/// <summary>
@@ -79,16 +79,16 @@ namespace CrusadersGame.Dialogs.Shop
 		public void Init(int count)
 		{
 			this.count = count;
-			this.iconBox.Width = (float)this.BoxWidth;
-			this.iconBox.Height = (float)this.BoxHeight;
+			this.iconBox.Width = this.BoxWidth;
+			this.iconBox.Height = this.BoxHeight;
 			this.mouseZone.GetSprite().SetAsBox(this.BoxWidth, this.BoxHeight, Color.red, Color.red);
 			this.mouseZone.Alpha = 0f;
 			// Count text is centred across the 55 px box width.
-			this.shinyCountText.TextAreaWidth = (float)this.BoxWidth;
+			this.shinyCountText.TextAreaWidth = this.BoxWidth;
 			this.shinyCountText.Y = 12f;
 			this.shinyCountText.SetText("x" + count, "Tiamat26", "center", 1f);
 			this.shinyCountTextShadow.Tint = Color.black;
-			this.shinyCountTextShadow.TextAreaWidth = (float)this.BoxWidth;
+			this.shinyCountTextShadow.TextAreaWidth = this.BoxWidth;
 			// Shadow is offset 1 px down and right of the count text.
 			this.shinyCountTextShadow.Y = this.shinyCountText.Y + 1f;
 			this.shinyCountTextShadow.X = this.shinyCountText.X + 1f;
@@ -96,16 +96,16 @@ namespace CrusadersGame.Dialogs.Shop
 			// Any count of 1 or less, including 0, gets the singular "Shiny!". The tooltip uses
 			// the plural for every count except exactly 1.
 			this.topText.SetText((count <= 1) ? "Shiny!" : "Shinies!", "Tiamat14", "left", 1f);
-			this.topText.X = this.iconBox.X + ((float)this.BoxWidth - this.topText.TextWidth) / 2f;
+			this.topText.X = this.iconBox.X + (this.BoxWidth - this.topText.TextWidth) / 2f;
 			this.topText.Y = this.iconBox.Y - this.topText.TextHeight;
 			this.icon.SetGraphicByID(2274, 1);
 			this.icon.Contents.MouseEnabled = false;
 			this.icon.X = this.iconBox.X + 3f;
 			this.icon.Y = this.iconBox.Y + 3f;
 			// Glow is 85 px across (55 + 30), centred at (27, 28) because of integer division.
-			this.glow.ScaleX = this.glow.ScaleY = (float)(this.BoxWidth + 30) / this.glowOriginalWidth;
-			this.glow.X = (float)(this.BoxWidth / 2);
-			this.glow.Y = (float)(this.BoxHeight / 2);
+			this.glow.ScaleX = this.glow.ScaleY = (this.BoxWidth + 30) / this.glowOriginalWidth;
+			this.glow.X = this.BoxWidth / 2;
+			this.glow.Y = this.BoxHeight / 2;
 		}
 
 		public void OnMouseEnter(Drawable d)
