@@ -214,19 +214,19 @@ namespace CrusadersGame.Dialogs.PackageDeals
 	/// </summary>
 	public void Layout(int width, int height, int padding = 15)
 	{
-		this.background.Width = (float)width;
-		this.background.Height = (float)height;
-		this.lootGraphic.X = (float)padding;
-		this.lootGraphic.Y = (float)padding;
-		this.lootGraphic.SetSize((int)((float)width - padding * 2f), (int)((float)height - padding * 2f), 2f, false);
+		this.background.Width = width;
+		this.background.Height = height;
+		this.lootGraphic.X = padding;
+		this.lootGraphic.Y = padding;
+		this.lootGraphic.SetSize((int)(width - padding * 2f), (int)(height - padding * 2f), 2f, false);
 		if (this.nameText.HasParent)
 		{
-			this.nameText.TextAreaWidth = (float)width;
-			this.nameText.Y = (float)height + 5f;
+			this.nameText.TextAreaWidth = width;
+			this.nameText.Y = height + 5f;
 			this.SetNameText();
 		}
-		this.countText.Y = (float)height - this.countText.TextHeight - 5f;
-		this.countText.X = (float)width - this.countText.TextWidth - 5f;
+		this.countText.Y = height - this.countText.TextHeight - 5f;
+		this.countText.X = width - this.countText.TextWidth - 5f;
 	}
 
 	public bool OnGamepadSelectionChanged(bool wasSelected)

@@ -57,8 +57,8 @@ namespace CrusadersGame.Dialogs.PackageDeals
 
 	public void Layout(int width, int height)
 	{
-		this.background.Width = (float)width;
-		this.background.Height = (float)height;
+		this.background.Width = width;
+		this.background.Height = height;
 		int lootMaxSize = 32;
 		int padding = 3;
 		int xOffset = 0;
@@ -67,17 +67,17 @@ namespace CrusadersGame.Dialogs.PackageDeals
 		int defaultY = (height - lootMaxSize) / 2;
 		foreach (PackageDealLootBox loot in this.lootIcons)
 		{
-			loot.X = (float)xOffset;
-			loot.Y = (float)defaultY;
+			loot.X = xOffset;
+			loot.Y = defaultY;
 			xOffset += padding + lootMaxSize;
 			loot.Layout(lootMaxSize, lootMaxSize, 2);
 		}
 		this.goldChestIcon.SetHeight(height, 1f, false);
 		// The chest icon and its amount are centred as a pair: icon width + 3 + text width.
 		int combinedWidth = (int)(this.goldChestIcon.MaxWidth + (float)padding + this.goldChestAmount.TextWidth);
-		this.goldChestIcon.X = ((float)width - (float)combinedWidth) / 2f;
+		this.goldChestIcon.X = (width - combinedWidth) / 2f;
 		this.goldChestIcon.CenterVerticallyOn(this.background);
-		this.goldChestAmount.X = this.goldChestIcon.X + this.goldChestIcon.Width + (float)padding;
+		this.goldChestAmount.X = this.goldChestIcon.X + this.goldChestIcon.Width + padding;
 		this.goldChestAmount.CenterVerticallyOn(this.background);
 	}
 }
