@@ -112,19 +112,19 @@ namespace CrusadersGame.Dialogs.Admin
 			background.Width = width;
 			background.Height = height;
 			// A 192-pixel preview box centred, then shifted 40 px right.
-			startPos.x = (float)((width - 192) / 2) + 40f;
+			startPos.x = (width - 192) / 2 + 40f;
 			startPos.y = 25f;
 			graphic.X = startPos.x;
 			graphic.Y = startPos.y;
-			progressBar.X = ((float)width - progressBar.Width) / 2f;
-			progressBar.Y = (float)height - progressBar.Height - 40f;
+			progressBar.X = (width - progressBar.Width) / 2f;
+			progressBar.Y = height - progressBar.Height - 40f;
 			loadingText.X = progressBar.X;
 			loadingText.Y = progressBar.Y + progressBar.Height + 2f;
 			typeNames.X = 12f;
 			typeNames.Y = 6f;
 			typeCounts.X = typeNames.X + 100f;
 			typeCounts.Y = typeNames.Y;
-			closeButton.X = ((float)width - closeButton.Width) / 2f;
+			closeButton.X = (width - closeButton.Width) / 2f;
 			closeButton.Y = progressBar.Y - closeButton.Height - 10f;
 		}
 
@@ -249,8 +249,8 @@ namespace CrusadersGame.Dialogs.Admin
 			rect.height *= scale;
 			// Subtracting the scaled bounds origin centres the visible bounds, e.g. a 48-high
 			// result is moved down (192 - 48) / 2 = 72.
-			graphic.X = startPos.x + (float)((maxWidth - rect.width) / 2f) - rect.x;
-			graphic.Y = startPos.y + (float)((maxHeight - rect.height) / 2f) - rect.y;
+			graphic.X = startPos.x + (maxWidth - rect.width) / 2f - rect.x;
+			graphic.Y = startPos.y + (maxHeight - rect.height) / 2f - rect.y;
 			AdditionalMouseRect = new Rect(0f, 0f, maxWidth, maxHeight);
 		}
 	}
