@@ -88,7 +88,7 @@ namespace CrusadersGame.Dialogs.Achievements
 			int headerWidth = AchievementsListItem.FixedWidth * numColumns + itemPaddingX * (numColumns - 1);
 			// Header rows are 45% of an item's height; GetListItem repeats this formula, so the
 			// two must change together.
-			int headerHeight = (int)((float)(GameSettings.IsConsole ? AchievementsListItem.ConsoleFixedHeight : AchievementsListItem.FixedHeight) * 0.45f);
+			int headerHeight = (int)((GameSettings.IsConsole ? AchievementsListItem.ConsoleFixedHeight : AchievementsListItem.FixedHeight) * 0.45f);
 			foreach (AchievementDef showAchievement in showAchievements)
 			{
 				// An ID of -1 marks a header def made by GetNewHeaderDef rather than a real
@@ -121,7 +121,7 @@ namespace CrusadersGame.Dialogs.Achievements
 			if (def.ID == -1)
 			{
 				AchievementsListHeader header = headerPool.GetNextObject();
-				header.Init(def.Name, AchievementsListItem.FixedWidth * numColumns + itemPaddingX * (numColumns - 1), (int)((float)(GameSettings.IsConsole ? AchievementsListItem.ConsoleFixedHeight : AchievementsListItem.FixedHeight) * 0.45f));
+				header.Init(def.Name, AchievementsListItem.FixedWidth * numColumns + itemPaddingX * (numColumns - 1), (int)((GameSettings.IsConsole ? AchievementsListItem.ConsoleFixedHeight : AchievementsListItem.FixedHeight) * 0.45f));
 				return header;
 			}
 			AchievementsListItem item = itemPool.GetNextObject();
@@ -384,7 +384,7 @@ namespace CrusadersGame.Dialogs.Achievements
 		{
 			// A 5 px margin is kept beside the scroll bar, e.g. width 1000 with a 20 px bar leaves
 			// 975.
-			int availableWidth = (int)((float)width - ScrollBar.Width - 5f);
+			int availableWidth = (int)(width - ScrollBar.Width - 5f);
 			numColumns = availableWidth / AchievementsListItem.FixedWidth;
 			// Always at least one column, even when the width is narrower than an item.
 			numColumns = Math.Max(numColumns, 1);
@@ -398,7 +398,7 @@ namespace CrusadersGame.Dialogs.Achievements
 			}
 			float aspect = (float)AchievementsListItem.FixedHeight / (float)AchievementsListItem.FixedWidth;
 			// The vertical gap is scaled by the item's aspect ratio.
-			int itemPaddingY = (int)((float)itemPaddingX * aspect);
+			int itemPaddingY = (int)(itemPaddingX * aspect);
 			scrollWindow.Layout(width, height, numColumns, new Vector2(itemPaddingX, itemPaddingY), false);
 			scrollWindow.Mask.GetSprite().SetAsBox((int)scrollWindow.Mask.Width, (int)scrollWindow.Mask.Height, Color.black, Color.black);
 			scrollWindow.X = 0f;
