@@ -43,8 +43,8 @@ namespace CrusadersGame.Dialogs.PackageDeals
 	this.DialogWidth = 810;
 	this.DialogHeight = 490;
 	this.background.NineRect = Drawable.DefaultNineRect;
-	this.background.Width = (float)this.DialogWidth;
-	this.background.Height = (float)this.DialogHeight;
+	this.background.Width = this.DialogWidth;
+	this.background.Height = this.DialogHeight;
 	this.addChild(this.background);
 	this.addChild(this.singleLayout);
 	this.closeButton.MinimumClickRegionSize = 80;
@@ -154,7 +154,7 @@ public void Layout()
 	{
 		this.bottomContextMenu.Layout(this.DialogWidth, 60);
 		this.bottomContextMenu.X = 0f;
-		this.bottomContextMenu.Y = (float)this.DialogHeight;
+		this.bottomContextMenu.Y = this.DialogHeight;
 	}
 }
 
