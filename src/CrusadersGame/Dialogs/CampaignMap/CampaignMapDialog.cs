@@ -1009,7 +1009,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 		private void ResizeBlocker()
 		{
 			// A full-screen overlay at 20% black alpha.
-			blocker.GetSprite().SetAsBox((int) GameSettings.ScreenWidth, (int) GameSettings.ScreenHeight, new Color(0f, 0f, 0f, 0.2f), new Color(0f, 0f, 0f, 0.2f));
+			blocker.GetSprite().SetAsBox(GameSettings.ScreenWidth, GameSettings.ScreenHeight, new Color(0f, 0f, 0f, 0.2f), new Color(0f, 0f, 0f, 0.2f));
 		}
 
 		public override UnityGameEngine.GamePad.IGamepadElement[] GetAllGamepadElements()
