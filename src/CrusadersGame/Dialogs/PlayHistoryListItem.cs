@@ -292,7 +292,7 @@ namespace CrusadersGame.Dialogs
                 int iconID = controller.UserData.SpecialEvents.GetEvent(def.EventTokenSpentInfoInstance.EventID).EventToken.GraphicID;
                 double tokensBefore = def.EventTokenSpentInfoInstance.TokensBefore;
                 double tokensAfter = def.EventTokenSpentInfoInstance.TokensAfter;
-                amounts.Add((double)iconID);
+                amounts.Add(iconID);
                 amounts.Add(tokensBefore);
                 amounts.Add(tokensAfter);
                 icons.Add(amounts);
@@ -775,7 +775,7 @@ namespace CrusadersGame.Dialogs
                     if (evt != null)
                     {
                         int tokenID = evt.EventToken.GraphicID;
-                        List<double> tokens = new List<double>() { (double)tokenID, def.WelcomeBackInstance.tokensBefore, def.WelcomeBackInstance.tokensAfter };
+                        List<double> tokens = new List<double>() { tokenID, def.WelcomeBackInstance.tokensBefore, def.WelcomeBackInstance.tokensAfter };
                         icons.Add(tokens);
                     }
                 }
