@@ -234,8 +234,8 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             groupUpgradesToggleButton.Y = background.Y + background.Height + (height - (background.Y + background.Height) - groupUpgradesToggleButton.Height) / 2;
 
             if (GameSettings.IsConsole) {
-                groupUpgradesConsoleButton.X = (float)(groupUpgradesToggleButton.X - groupUpgradesConsoleButton.Width);
-                groupUpgradesConsoleButton.Y = (float)(groupUpgradesToggleButton.Y + (groupUpgradesToggleButton.Height - groupUpgradesConsoleButton.Height) / 2);
+                groupUpgradesConsoleButton.X = groupUpgradesToggleButton.X - groupUpgradesConsoleButton.Width;
+                groupUpgradesConsoleButton.Y = groupUpgradesToggleButton.Y + (groupUpgradesToggleButton.Height - groupUpgradesConsoleButton.Height) / 2;
             }
         }
 
