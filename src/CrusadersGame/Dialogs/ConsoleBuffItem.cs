@@ -169,10 +169,10 @@ namespace CrusadersGame.Dialogs
             this.box.Width = height;
             this.box.Height = height;
 
-            this.icon.SetSize((int)height - 8, (int)height - 8, 4);
+            this.icon.SetSize(height - 8, height - 8, 4);
             this.icon.X = 4;
             this.icon.Y = 4;
-            this.iconHighlight.SetSize((int)height - 8, (int)height - 8, 4);
+            this.iconHighlight.SetSize(height - 8, height - 8, 4);
             this.iconHighlight.X = 4;
             this.iconHighlight.Y = 4;
 
