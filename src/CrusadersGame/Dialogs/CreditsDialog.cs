@@ -107,7 +107,7 @@ namespace CrusadersGame.Dialogs
 
 			// Centred on the larger of the box width and the text width, so wrapped and unwrapped
 			// titles both line up.
-			title.X = (float)(background.Width - Math.Max(title.Width, title.TextWidth)) / 2;
+			title.X = (background.Width - Math.Max(title.Width, title.TextWidth)) / 2;
 			title.Y = 10;
 			titleShadow.X = title.X + 2;
 			titleShadow.Y = title.Y + 2;
