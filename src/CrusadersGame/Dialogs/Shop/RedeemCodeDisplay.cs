@@ -76,8 +76,8 @@ namespace CrusadersGame.Dialogs.Shop
 
 		public void Layout(int width, int height)
 		{
-			background.Width = (float)width;
-			background.Height = (float)height;
+			background.Width = width;
+			background.Height = height;
 			titleText.X = background.X + 10f;
 			titleText.Y = background.Y + 6f;
 			messageText.X = titleText.X;
