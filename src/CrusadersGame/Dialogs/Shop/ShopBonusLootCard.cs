@@ -47,8 +47,8 @@ namespace CrusadersGame.Dialogs.Shop
 		/// </summary>
 		public virtual void Layout(int width, int height)
 		{
-			this.card.X = (float)(this.card.FullWidth / 2);
-			this.card.Y = (float)(this.card.FullHeight / 2);
+			this.card.X = this.card.FullWidth / 2;
+			this.card.Y = this.card.FullHeight / 2;
 			// Box is 255 px wide (230 of text plus 25 padding), leaving 12.5 px margins. It starts
 			// 10 px inside the card's right edge.
 			this.textBox.Width = 230 + padding;
