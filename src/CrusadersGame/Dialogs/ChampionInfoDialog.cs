@@ -52,7 +52,7 @@ namespace CrusadersGame.Dialogs
 
 			if (GameSettings.IsConsole)
 			{
-				// Set up everything we need for the console controls and navigation [Porting Task 20]
+				// Set up everything we need for the console controls and navigation
 				ConsoleButtonData[] bottomContextButtons = {
 					
 				};
@@ -185,10 +185,10 @@ namespace CrusadersGame.Dialogs
 
 			if (GameSettings.IsConsole)
 			{
-				// Let the system know the dialog is opened [Porting Task 20]
+				// Let the system know the dialog is opened
 				DialogManager.Instance.FireDialogOpenOrClosed(this, DialogManager.TransitionType.Shown);
 
-				// Listen for when focus is changed [Porting Task 20]
+				// Listen for when focus is changed
 				GamepadManager.Instance.EventDispatcher.ChangeFocus += ChangeFocusEvent;
 				GamepadManager.Instance.EventDispatcher.WheelShown += WheelShownEvent;
 				// Blocks gamepad input during the pop-in. FinishPop removes this lock.
@@ -313,7 +313,7 @@ namespace CrusadersGame.Dialogs
 
 			if (GameSettings.IsConsole)
 			{
-				// Position the console bottom context menu controls [Porting Task 20]
+				// Position the console bottom context menu controls
 				bottomContextMenu.Layout((int)background.Width, 60);
 				bottomContextMenu.X = background.X;
 				// Sits just below the background, outside its 770 height.
@@ -323,7 +323,7 @@ namespace CrusadersGame.Dialogs
 
 		/// <summary>
 		/// This returns all the relavent Gamepad Elements of this
-		/// class for quick navagation (and for the navigation tree). [Porting Task 20]
+		/// class for quick navagation (and for the navigation tree).
 		/// </summary>
 		/// <returns>List of relavent Gamepad Elements</returns>
 		public override IGamepadElement[] GetAllGamepadElements()
@@ -335,7 +335,7 @@ namespace CrusadersGame.Dialogs
 
 		/// <summary>
 		/// This returns the default Gamepad Element for this panel. So when
-		/// it is displayed, this Gamepad Element is chosen the be focused. [Porting Task 20]
+		/// it is displayed, this Gamepad Element is chosen the be focused.
 		/// </summary>
 		/// <returns>Default Gamepad Element</returns>
 		public override IGamepadElement GetDefaultGamepadElement()
@@ -348,7 +348,7 @@ namespace CrusadersGame.Dialogs
 		/// <summary>
 		/// This is called when this class is focused and a button has been pressed on
 		/// the gamepad. We need to handle the translation of the gamepad buttons to
-		/// specific actions that need to occur. [Porting Task 20]
+		/// specific actions that need to occur.
 		/// </summary>
 		/// <param name="button">Button that was pressed</param>
 		/// <param name="mode">The mode that the button is in</param>
@@ -395,7 +395,7 @@ namespace CrusadersGame.Dialogs
 		/// <summary>
 		/// This is called when this class is focused and an axis has moved
 		/// on the gamepad. We need to handle the translation of the gamepad axis
-		/// to specific actions that need to occur. [Porting Task 20]
+		/// to specific actions that need to occur.
 		/// </summary>
 		/// <param name="axis">Axis that last moved</param>
 		/// <param name="mode">The mode the axis is in</param>
