@@ -131,12 +131,12 @@ namespace CrusadersGame.Dialogs.OpenChest
                 if (pack.GuaranteedLoot.ContainsKey("shiny") && pack.GuaranteedLoot["shiny"] is List<object>)
                 {
                     List<object> shinyList = (List<object>)pack.GuaranteedLoot["shiny"];
-                    shinyDisplay.Init(shinyList.Select(delegate(System.Object obj)
+                    shinyDisplay.Init(shinyList.Select(delegate(System.Object entry)
                                                      {
                         LootDef loot = null;
-                        if (obj is bool)
+                        if (entry is bool)
                         {
-                            if ((bool)obj)
+                            if ((bool)entry)
                             {
                                 loot = CrusadersGameDataSet.Instance.GetLootDefByID(3).Copy();
                                 // Gild is set on the object returned by Copy(), not on the def
@@ -146,7 +146,7 @@ namespace CrusadersGame.Dialogs.OpenChest
                         }
                         else
                         {
-                            loot = CrusadersGameDataSet.Instance.GetLootDefByID(int.Parse(obj.ToString())).Copy();
+                            loot = CrusadersGameDataSet.Instance.GetLootDefByID(int.Parse(entry.ToString())).Copy();
                             loot.Gild = Shininess.Shiny;
                         }
                         return loot;
