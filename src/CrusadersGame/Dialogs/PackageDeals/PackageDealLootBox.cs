@@ -47,18 +47,18 @@ namespace CrusadersGame.Dialogs.PackageDeals
 		int lootCount = (!data.ContainsKey("count")) ? 0 : SafeRead.Int(data, "count");
 		if (data.ContainsKey("loot_id"))
 		{
-			LootDef def = CrusadersGameDataSet.Instance.GetLootDefByID(SafeRead.Int(data, "loot_id"));
-			this.Init(def, includeName);
+			LootDef loot = CrusadersGameDataSet.Instance.GetLootDefByID(SafeRead.Int(data, "loot_id"));
+			this.Init(loot, includeName);
 		}
 		if (data.ContainsKey("buff_id"))
 		{
-			BuffDef def2 = CrusadersGameDataSet.Instance.GetBuffDefByID(SafeRead.Int(data, "buff_id"));
-			this.InitBuff(def2, lootCount, includeName);
+			BuffDef buff = CrusadersGameDataSet.Instance.GetBuffDefByID(SafeRead.Int(data, "buff_id"));
+			this.InitBuff(buff, lootCount, includeName);
 		}
 		if (data.ContainsKey("familiar_id"))
 		{
-			FamiliarDef def3 = CrusadersGameDataSet.Instance.GetFamiliarDefByID(SafeRead.Int(data, "familiar_id"));
-			this.InitFamiliar(def3, lootCount, includeName);
+			FamiliarDef familiar = CrusadersGameDataSet.Instance.GetFamiliarDefByID(SafeRead.Int(data, "familiar_id"));
+			this.InitFamiliar(familiar, lootCount, includeName);
 		}
 	}
 
