@@ -552,12 +552,12 @@ namespace CrusadersGame.Dialogs.Settings
 			soundPanel.Y = 0;
 			// The height is a 12 pixel top margin, plus the slider, plus the mute row only if it
 			// is attached, plus the panel's own MinHeight, less 5.
-			int height2 = (int) (
+			int soundPanelHeight = (int) (
 				12 + 
 				soundSlider.Height +
 				(muteWhenNotActive.HasParent ? 12 + muteWhenNotActive.TotalHeight : 0) + 
 				soundPanel.MinHeight - 5);
-			soundPanel.Layout(width, height2);
+			soundPanel.Layout(width, soundPanelHeight);
 			soundSlider.X = soundPanel.X + 10;
 			soundSlider.Y = soundPanel.Y + 12;
 			musicSlider.X = soundPanel.X + soundPanel.Width - 15 - musicSlider.Width;
@@ -592,12 +592,12 @@ namespace CrusadersGame.Dialogs.Settings
 			applyChanges.Y = displayPanel.Y + displayPanel.Height - 20 - applyChanges.Height;
 
 			//---- Graphics panel stuff ----
-			float contentHeight = 
+			float particleColumnHeight = 
 				12 + particlesText.TextHeight + 6 +
 				highParticles.Height + 6 +
 				medParticles.Height + 6 +
 				lowParticles.Height;
-			float contentHeight2 = 
+			float toggleColumnHeight = 
 				12 +
 				disableFlashingEffects.Height + 12 +
 				disableScreenShake.Height + 12 +
@@ -608,8 +608,8 @@ namespace CrusadersGame.Dialogs.Settings
 				12 + uiCaching.Height;
 			// The graphics panel takes the taller of the left particle column and the right toggle
 			// column. Rows that are not attached add no height.
-			int height3 = (int) Math.Max(contentHeight, contentHeight2);
-			graphicsPanel.Layout(width, height3 + graphicsPanel.MinHeight);
+			int graphicsContentHeight = (int) Math.Max(particleColumnHeight, toggleColumnHeight);
+			graphicsPanel.Layout(width, graphicsContentHeight + graphicsPanel.MinHeight);
 			graphicsPanel.X = displayPanel.X;
 			graphicsPanel.Y = soundPanel.Y + soundPanel.Height + 5;
 			particlesText.X = resolutionText.X;
@@ -626,26 +626,26 @@ namespace CrusadersGame.Dialogs.Settings
 			disableFlashingEffects.Y = disableBlood.Y + disableBlood.TotalHeight + 12;
 			disableScreenShake.X = graphicsPanel.X + graphicsPanel.Width - 20 - disableScreenShake.Width;
 			disableScreenShake.Y = disableFlashingEffects.Y + disableFlashingEffects.TotalHeight + 12;
-			// currentHeight2 tracks the next free Y in the right column. It advances only past
+			// nextToggleY tracks the next free Y in the right column. It advances only past
 			// rows that are attached, so missing rows leave no gap.
-			float currentHeight2 = disableScreenShake.Y + disableScreenShake.Height + 12;
+			float nextToggleY = disableScreenShake.Y + disableScreenShake.Height + 12;
 			targetFramerate.X = graphicsPanel.X + graphicsPanel.Width - 20 - targetFramerate.Width;
 			targetFramerate.Y = disableScreenShake.Y + disableScreenShake.Height + 12;
 			if (targetFramerate.HasParent)
-				currentHeight2 = targetFramerate.Y + targetFramerate.Height + 12;
+				nextToggleY = targetFramerate.Y + targetFramerate.Height + 12;
 			// The potato is placed at the right end of the framerate slider.
 			potatoe.X = targetFramerate.X + targetFramerate.Width - 20;
 			potatoe.Y = targetFramerate.Y;
 			vsync.X = graphicsPanel.X + graphicsPanel.Width - 20 - vsync.Width;
-			vsync.Y = currentHeight2;
+			vsync.Y = nextToggleY;
 			if (vsync.HasParent)
-				currentHeight2 = vsync.Y + vsync.Height + 12;
+				nextToggleY = vsync.Y + vsync.Height + 12;
 			reduceFramerateOnFocusLost.X = graphicsPanel.X + graphicsPanel.Width - 20 - reduceFramerateOnFocusLost.Width;
-			reduceFramerateOnFocusLost.Y = currentHeight2;
+			reduceFramerateOnFocusLost.Y = nextToggleY;
 			if (reduceFramerateOnFocusLost.HasParent)
-				currentHeight2 = reduceFramerateOnFocusLost.Y + reduceFramerateOnFocusLost.Height + 12;
+				nextToggleY = reduceFramerateOnFocusLost.Y + reduceFramerateOnFocusLost.Height + 12;
 			uiCaching.X = graphicsPanel.X + graphicsPanel.Width - 20 - uiCaching.Width;
-			uiCaching.Y = currentHeight2;
+			uiCaching.Y = nextToggleY;
 
 			//---- General panel stuff ----
 			generalPanel.Layout(width, 
