@@ -566,7 +566,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 				AdventureDef ad = CrusadersGameDataSet.Instance.GetAdventureDefByID(2);
 				if (ad != null)
 				{
-					AdventureDef ad2 = null;
+					AdventureDef userAd = null;
 					foreach (CampaignDef campaignDef in userCampaignDefs)
 					{
 						if (campaignDef.ID == ad.CampaignID)
@@ -575,7 +575,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
 							{
 								if (currentAd.ID == ad.ID)
 								{
-									ad2 = currentAd;
+									userAd = currentAd;
 									break;
 								}
 							}
@@ -583,13 +583,13 @@ namespace CrusadersGame.Dialogs.CampaignMap
 					}
 					// Only when the adventure is open, never finished, and no adventure is
 					// running.
-					if (ad2 != null && !ad2.PreviouslyCompleted && !ad2.Locked && userData.ObjectiveHandler.CurrentAdventure == null)
+					if (userAd != null && !userAd.PreviouslyCompleted && !userAd.Locked && userData.ObjectiveHandler.CurrentAdventure == null)
 					{
 						close.RemoveFromParent();
 						TutorialState = "choose_adventure_1";
 
 						TutorialStateDef state = CrusadersGameDataSet.Instance.GetTutorialStateDefByName("choose_adventure_1");
-						LocationDef mapLocation = CrusadersGameDataSet.Instance.GetLocationDefByID(ad2.LocationID);
+						LocationDef mapLocation = CrusadersGameDataSet.Instance.GetLocationDefByID(userAd.LocationID);
 
 						// TutorialState is already set here. If the state or location is missing,
 						// no dialog appears and the other tutorials stay suppressed.
