@@ -161,8 +161,8 @@ namespace CrusadersGame.Dialogs.ChampionDialog
             description.TextAreaWidth = upgradeName.TextAreaWidth;
             // What is left under the name: 76 - nameHeight - 10. It is passed with
             // descriptionFonts, which run from Tiamat12 down to Tiamat9.
-            int height2 = (int)(descriptionBG.Height - upgradeName.TextHeight - 2 * descriptionPadding);
-            description.SetText(description.GetText(), height2, descriptionFonts, description.GetAlignment(), 1);
+            int descriptionHeight = (int)(descriptionBG.Height - upgradeName.TextHeight - 2 * descriptionPadding);
+            description.SetText(description.GetText(), descriptionHeight, descriptionFonts, description.GetAlignment(), 1);
             description.X = upgradeName.X;
             description.Y = upgradeName.Y + upgradeName.TextHeight;
         }
