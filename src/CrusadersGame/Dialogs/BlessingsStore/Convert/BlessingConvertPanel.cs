@@ -196,13 +196,13 @@ namespace CrusadersGame.Dialogs.BlessingsStore.Convert
       // Height of the central block: the label, the 72 px icons and the amount line, with two
       // paddings. For example, 22 + 3 + 72 + 3 + 30 = 130; in a height of 300 the label starts at
       // 85.
-      int height1 = (int)(youWillReceiveText.TextHeight + PADDING + 72f + PADDING + amountToConvertTo.TextHeight);
+      int blockHeight = (int)(youWillReceiveText.TextHeight + PADDING + 72f + PADDING + amountToConvertTo.TextHeight);
 
       // Center the icons
       youWillReceiveText.TextAreaWidth = width;
       youWillReceiveText.RecenterText();
       youWillReceiveText.X = 0;
-      youWillReceiveText.Y = (height - height1) / 2f;
+      youWillReceiveText.Y = (height - blockHeight) / 2f;
 
       fromCurrencyIcon.X = 0;
       fromCurrencyIcon.Y = youWillReceiveText.GetYMax() + PADDING;
