@@ -167,13 +167,13 @@ namespace CrusadersGame.Dialogs
                     added = true;
                 }
 
-                var typedEffect2 = new TypedEffect(FormationDescription.DescriptionType.IsSource, e);
-                addedEffects.Add(typedEffect2);
+                var effectItem = new TypedEffect(FormationDescription.DescriptionType.IsSource, e);
+                addedEffects.Add(effectItem);
                 countAdded++;
                 tempDescription.Init(e, FormationDescription.DescriptionType.IsSource, controller, hero, width, null, true);
                 // The height is measured on the shared temp description, because the real row is
                 // created only when displayed. The extra 4 is spacing between rows.
-                scrollWindow.AddItem(typedEffect2, width, (int)tempDescription.BoxHeight + 4);
+                scrollWindow.AddItem(effectItem, width, (int)tempDescription.BoxHeight + 4);
             }
 
             added = false;
@@ -192,11 +192,11 @@ namespace CrusadersGame.Dialogs
                     added = true;
                 }
 
-                var typedEffect2 = new TypedEffect(FormationDescription.DescriptionType.IsTarget, e);
-                addedEffects.Add(typedEffect2);
+                var effectItem = new TypedEffect(FormationDescription.DescriptionType.IsTarget, e);
+                addedEffects.Add(effectItem);
                 countAdded++;
                 tempDescription.Init(e, FormationDescription.DescriptionType.IsTarget, controller, hero, width, null, true);
-                scrollWindow.AddItem(typedEffect2, width, (int)tempDescription.BoxHeight + 4);
+                scrollWindow.AddItem(effectItem, width, (int)tempDescription.BoxHeight + 4);
             }
 
             // Removing first keeps repeated rebuilds from attaching the message twice. countAdded
