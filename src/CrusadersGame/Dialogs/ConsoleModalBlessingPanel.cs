@@ -294,8 +294,8 @@ namespace CrusadersGame.Dialogs
 
             GamepadManager.Instance.DeselectElement();
 
-            string text = "Are you sure you would like to reset all of your Blessings? You will be refunded " + UnityGameEngine.Utilities.Utils.FormatBigNumber(currencyDef.GetAmountFromReset(), false) + " " + currencyDef.Name + ".";
-            GameDialogs.Instance.ShowPrettyMessageBox(text, "Yep", "Nope", delegate (bool success)
+            string confirmMessage = "Are you sure you would like to reset all of your Blessings? You will be refunded " + UnityGameEngine.Utilities.Utils.FormatBigNumber(currencyDef.GetAmountFromReset(), false) + " " + currencyDef.Name + ".";
+            GameDialogs.Instance.ShowPrettyMessageBox(confirmMessage, "Yep", "Nope", delegate (bool success)
             {
                 if (success)
                 {
