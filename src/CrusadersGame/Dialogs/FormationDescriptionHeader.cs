@@ -34,12 +34,12 @@ namespace CrusadersGame.Dialogs
 		public void Init(int width, bool isOutgoing)
 		{
 			this.width = width;
-			string text = isOutgoing ? 
+			string headerLabel = isOutgoing ? 
 				CrusadersGameDataSet.Instance.GetTextDefineByKey("formation_description_outgoing_text") :
 				CrusadersGameDataSet.Instance.GetTextDefineByKey("formation_description_incoming_text");
 
 			headerText.TextAreaWidth = width;
-			headerText.SetText(text, "Tiamat20", "center", 1.0f);
+			headerText.SetText(headerLabel, "Tiamat20", "center", 1.0f);
 
 			// The bars fade toward the middle, opaque at top and bottom. Integer division drops an
 			// odd pixel: text 25 gives height 31 and halves of 15.
