@@ -156,10 +156,10 @@ namespace CrusadersGame.Dialogs
         {
             waitingForLootResponse = false;
 
-            List<Dictionary<string, object>> list = SafeRead.ListDictStrObj(details, "entries");
+            List<Dictionary<string, object>> pageEntries = SafeRead.ListDictStrObj(details, "entries");
             // Judged on the raw entry count before redeem entries are dropped, so that filtering
             // does not end paging early.
-            shouldSendMoreRequests = list.Count > (itemsPerPage - 1);
+            shouldSendMoreRequests = pageEntries.Count > (itemsPerPage - 1);
 
             this.AddPageToPlayHistory(details);
 
@@ -404,13 +404,13 @@ namespace CrusadersGame.Dialogs
         {
             waitingForResponse = false;
 
-            List<Dictionary<string, object>> list = SafeRead.ListDictStrObj(details, "entries");
+            List<Dictionary<string, object>> pageEntries = SafeRead.ListDictStrObj(details, "entries");
             if (details.ContainsKey("date"))
             {
                 // The server date sets the server offset before the page's entries are read.
                 PlayHistoryDef.SetServerOffset(SafeRead.GetString(details, "date"));
             }
-            foreach (Dictionary<string, object> historyData in list)
+            foreach (Dictionary<string, object> historyData in pageEntries)
             {
                 var def = historyDefPool.GetNextObject();
                 def.ReadData(historyData);
@@ -431,7 +431,7 @@ namespace CrusadersGame.Dialogs
 
             // A short page marks the end of history with a NoDataLeft entry. A page of exactly 50
             // adds no marker.
-            if (list.Count < itemsPerPage)
+            if (pageEntries.Count < itemsPerPage)
             {
                 var def = historyDefPool.GetNextObject();
                 def.Clear();
