@@ -155,8 +155,6 @@ namespace CrusadersGame.Dialogs{
 
             Layout();
 
-            var list = userData.LinkedAccounts;
-
             SetLinkInfoItems(userData.LinkedAccounts);
             AddScrollListeners();
 
