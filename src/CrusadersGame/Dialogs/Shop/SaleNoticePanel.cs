@@ -97,9 +97,9 @@ namespace CrusadersGame.Dialogs.Shop
         /// </summary>
         public void UpdateSaleTime()
         {
-            string text = "Time Left: " + Utils.FormatTime(this.saleData.TimeLeft, false, false);
-            this.timeLeft.SetText(text, "Tiamat18", "left", 1f);
-            this.timeLeftShadow.SetText(text, "Tiamat18", "left", 1f);
+            string timeLeftLabel = "Time Left: " + Utils.FormatTime(this.saleData.TimeLeft, false, false);
+            this.timeLeft.SetText(timeLeftLabel, "Tiamat18", "left", 1f);
+            this.timeLeftShadow.SetText(timeLeftLabel, "Tiamat18", "left", 1f);
         }
     }
 }
