@@ -165,7 +165,7 @@ namespace CrusadersGame.Dialogs.BlessingsStore
             // This centres the icon vertically; for example, a height of 80 gives Y = 10.
             currentFavorIcon.Y = (height - currentFavorIcon.MaxHeight) / 2;
 
-            currentFavorAmount.X = currentFavorIcon.X + currentFavorIcon.MaxWidth + (float)3;
+            currentFavorAmount.X = currentFavorIcon.X + currentFavorIcon.MaxWidth + 3f;
             // The amount and the name are stacked with a 3 px gap, and the pair is centred on the
             // icon's height.
             currentFavorAmount.Y = currentFavorIcon.Y +
