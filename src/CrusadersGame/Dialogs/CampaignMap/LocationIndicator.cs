@@ -78,7 +78,7 @@ namespace CrusadersGame.Dialogs.CampaignMap
         // Each step is PI / 10 (18 degrees), so the divisor must stay at half of
         // numberOfIndicators for the 20 slots to close the circle. Slot 0 sits at X = -radius, Y =
         // 0.
-        var posAngle = Mathf.PI * i / (float)10 - (0.5f * Mathf.PI); // The indicators are skewed 90 deg
+        var posAngle = Mathf.PI * i / 10f - (0.5f * Mathf.PI); // The indicators are skewed 90 deg
 
         node.X = (Mathf.Sin(posAngle) * radius);
         node.Y = (Mathf.Cos(posAngle) * radius);
