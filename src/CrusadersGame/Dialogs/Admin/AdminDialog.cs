@@ -149,33 +149,33 @@ namespace CrusadersGame.Dialogs.Admin
             userID.X = 20f;
             userID.Y = 10f;
 
-            this.addChild((Drawable)this.userID);
+            this.addChild(this.userID);
             this.userID.SetText("UserID:" + GameSettings.UserID, "Verdana12", "left", 1f);
 
-            this.addChild((Drawable)this.goldButton);
-            this.addChild((Drawable)this.areaButton);
-            this.addChild((Drawable)this.goldSlider);
-            this.addChild((Drawable)this.areaSlider);
+            this.addChild(this.goldButton);
+            this.addChild(this.areaButton);
+            this.addChild(this.goldSlider);
+            this.addChild(this.areaSlider);
 
-            this.addChild((Drawable)this.levelButton);
-            this.addChild((Drawable)this.resetAccountButton);
+            this.addChild(this.levelButton);
+            this.addChild(this.resetAccountButton);
 
-            this.addChild((Drawable)this.testResume);
+            this.addChild(this.testResume);
 
-            this.addChild((Drawable)this.breakdown);
+            this.addChild(this.breakdown);
 
-            this.addChild((Drawable)this.prestige);
+            this.addChild(this.prestige);
 
-            this.addChild((Drawable)this.swirl);
+            this.addChild(this.swirl);
 
-            this.addChild((Drawable)this.ultimateAttacks);
-            this.addChild((Drawable)this.ultimateAttacksFast);
+            this.addChild(this.ultimateAttacks);
+            this.addChild(this.ultimateAttacksFast);
 
-            this.addChild((Drawable)this.noAttacks);
+            this.addChild(this.noAttacks);
 
-            this.addChild((Drawable)this.bloom);
+            this.addChild(this.bloom);
 
-            this.addChild((Drawable)this.slowMonsters);
+            this.addChild(this.slowMonsters);
             this.addChild(cacheAllGraphics);
             this.addChild(viewBackgrounds);
             this.addChild(testMonsters);
@@ -185,10 +185,10 @@ namespace CrusadersGame.Dialogs.Admin
             addChild(stopEvent);
 
             addChild(activateGamepad);
-            this.addChild((Drawable)this.debugMonsterHealth);
-            this.addChild((Drawable)this.drawablesText);
+            this.addChild(this.debugMonsterHealth);
+            this.addChild(this.drawablesText);
 
-            this.addChild((Drawable)this.debugIdleGold);
+            this.addChild(this.debugIdleGold);
 
             // The first Init argument is the value passed to the matching handler call below; keep
             // the two in step.
