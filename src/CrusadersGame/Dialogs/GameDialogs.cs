@@ -401,8 +401,7 @@ namespace CrusadersGame.Dialogs
         {
             if (GameSettings.IsConsole)
             {
-                var dialog = ShowConsoleModalMenuDialog(controller, ConsoleModalMenuDialog.Mode.Inventory);
-                return dialog;
+                return ShowConsoleModalMenuDialog(controller, ConsoleModalMenuDialog.Mode.Inventory);
             }
             else
             {
@@ -419,8 +418,7 @@ namespace CrusadersGame.Dialogs
         {
             if (GameSettings.IsConsole)
             {
-                var dialog = ShowConsoleModalMenuDialog(controller, ConsoleModalMenuDialog.Mode.Buffs);
-                return dialog;
+                return ShowConsoleModalMenuDialog(controller, ConsoleModalMenuDialog.Mode.Buffs);
             }
             else
             {
