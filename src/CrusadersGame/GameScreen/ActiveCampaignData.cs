@@ -440,25 +440,25 @@ namespace CrusadersGame.GameScreen
 		private void DoDisplayValuesUpdate()
 		{
 			UpdateXPTime();
-			double num = CalculateClickDamage();
-			if (num != clickDamage)
+			double newClickDamage = CalculateClickDamage();
+			if (newClickDamage != clickDamage)
 			{
-				ClickDamage = num;
+				ClickDamage = newClickDamage;
 			}
-			double num2 = CalculateCritChance();
-			if (num2 != critChance)
+			double newCritChance = CalculateCritChance();
+			if (newCritChance != critChance)
 			{
-				CritChance = num2;
+				CritChance = newCritChance;
 			}
-			double num3 = CalculateCritMultiplier();
-			if (num3 != critMultiplier)
+			double newCritMultiplier = CalculateCritMultiplier();
+			if (newCritMultiplier != critMultiplier)
 			{
-				CritMultiplier = num3;
+				CritMultiplier = newCritMultiplier;
 			}
-			double num4 = CalculateGoldMultiplier();
-			if (num4 != goldMultiplier)
+			double newGoldMultiplier = CalculateGoldMultiplier();
+			if (newGoldMultiplier != goldMultiplier)
 			{
-				GoldMultiplier = num4;
+				GoldMultiplier = newGoldMultiplier;
 			}
 			CalculateDPS(out double baseDPS, out double attackBasedDPS);
 			if (baseDPS != BaseDPS || attackBasedDPS != AttackBasedDPS)
@@ -476,10 +476,10 @@ namespace CrusadersGame.GameScreen
 					eventDispatcher.FireDPSChanged(animateDPS != AnimateDPSMode.DontAnimate);
 				}
 			}
-			double num5 = CalculatePowerScore();
-			if (num5 != PowerScore)
+			double newPowerScore = CalculatePowerScore();
+			if (newPowerScore != PowerScore)
 			{
-				PowerScore = num5;
+				PowerScore = newPowerScore;
 			}
 			// Any display update may change hero stats, so the cached offline DPS is marked stale
 			// here rather than recomputed eagerly.
@@ -516,41 +516,41 @@ namespace CrusadersGame.GameScreen
 		private void CalculateDPS(out double baseDPS, out double attackBasedDPS)
 		{
 			// Every hero is marked dirty first so the DPS reads below recompute.
-			foreach (Hero value in HeroHandler.HeroesByID.Values)
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				value.SetNeedsDPSUpdate();
+				hero.SetNeedsDPSUpdate();
 			}
 			baseDPS = 0.0;
-			foreach (Hero value2 in HeroHandler.HeroesByID.Values)
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				baseDPS += value2.DPS;
+				baseDPS += hero.DPS;
 			}
 			attackBasedDPS = 0.0;
-			foreach (Hero value3 in HeroHandler.HeroesByID.Values)
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				attackBasedDPS += value3.BaseAttackDPS;
+				attackBasedDPS += hero.BaseAttackDPS;
 			}
 		}
 
 		public double CalculateAbsorbedDPS(Func<EffectKey, bool> filterFunc = null)
 		{
-			double num = 0.0;
-			foreach (Hero value in HeroHandler.HeroesByID.Values)
+			double absorbedDPS = 0.0;
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				num += value.EffectKeys.GetEffectKeyValue("add_hero_percent_dps", (string)null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller, false, true, true, false, true, filterFunc));
+				absorbedDPS += hero.EffectKeys.GetEffectKeyValue("add_hero_percent_dps", (string)null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller, false, true, true, false, true, filterFunc));
 			}
-			return num;
+			return absorbedDPS;
 		}
 
 		private double CalculateClickDamage()
 		{
-			double num = CurrentRules.ClickDamage.DamageAtLevel(UserData.ClickLevel);
-			foreach (Hero value in HeroHandler.HeroesByID.Values)
+			double damage = CurrentRules.ClickDamage.DamageAtLevel(UserData.ClickLevel);
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				num += value.ClickDamage;
+				damage += hero.ClickDamage;
 			}
-			num = effects.GetEffectChainValue("global_click_damage_mod", num, new EffectKeyQueryParams(controller));
-			return num;
+			damage = effects.GetEffectChainValue("global_click_damage_mod", damage, new EffectKeyQueryParams(controller));
+			return damage;
 		}
 
 		/// <summary>
@@ -559,35 +559,35 @@ namespace CrusadersGame.GameScreen
 		/// </summary>
 		public double FutureClickLevelCost(int levels)
 		{
-			double num = 0.0;
+			double cost = 0.0;
 			for (int i = UserData.ClickLevel; i < UserData.ClickLevel + levels; i++)
 			{
-				num += CurrentRules.ClickDamage.CostAtLevel(i);
+				cost += CurrentRules.ClickDamage.CostAtLevel(i);
 			}
-			return num;
+			return cost;
 		}
 
 		public double GetFutureCostOfLevels(int levels)
 		{
-			double num = 0.0;
+			double cost = 0.0;
 			for (int i = UserData.ClickLevel; i < UserData.ClickLevel + levels; i++)
 			{
-				num += CurrentRules.ClickDamage.CostAtLevel(i);
+				cost += CurrentRules.ClickDamage.CostAtLevel(i);
 			}
-			return num;
+			return cost;
 		}
 
 		public bool BuyClickLevels(int levels)
 		{
 			// Cost is checked against gold before anything changes. The level is raised before
 			// click damage is recalculated because that damage is read from ClickLevel.
-			double num = FutureClickLevelCost(levels);
-			if (num > Gold)
+			double cost = FutureClickLevelCost(levels);
+			if (cost > Gold)
 			{
 				return false;
 			}
 			UserData.ClickLevel += levels;
-			AddGold(-num);
+			AddGold(-cost);
 			ClickDamage = CalculateClickDamage();
 			eventDispatcher.FireClickLevelChanged(UserData.ClickLevel);
 			return true;
@@ -611,7 +611,7 @@ namespace CrusadersGame.GameScreen
 			{
 				return 1.0 + currentRules.GoldBonusAdjustmentChange.Value;
 			}
-			double num = EffectKeys.GetEffectChainValue("gold_mod", 1.0, new EffectKeyQueryParams(controller));
+			double multiplier = EffectKeys.GetEffectChainValue("gold_mod", 1.0, new EffectKeyQueryParams(controller));
 			if (currentRules.GoldBonusAdjustmentChange != null)
 			{
 				// Multiplier and divisor adjustments apply after the gold_mod chain. Example:
@@ -619,14 +619,14 @@ namespace CrusadersGame.GameScreen
 				switch (currentRules.GoldBonusAdjustmentChange.Type)
 				{
 				case GameRules.GoldBonusAdjustment.AdjustmentType.Multiplier:
-					num *= currentRules.GoldBonusAdjustmentChange.Value;
+					multiplier *= currentRules.GoldBonusAdjustmentChange.Value;
 					break;
 				case GameRules.GoldBonusAdjustment.AdjustmentType.Divisor:
-					num /= currentRules.GoldBonusAdjustmentChange.Value;
+					multiplier /= currentRules.GoldBonusAdjustmentChange.Value;
 					break;
 				}
 			}
-			return num;
+			return multiplier;
 		}
 
 		public int XPTime => xpTime;
@@ -644,19 +644,19 @@ namespace CrusadersGame.GameScreen
 		/// </summary>
 		private double CalculateOfflineDPS(bool includeBuffs = false)
 		{
-			double num = 0.0;
+			double totalDPS = 0.0;
 			HeroStatParams statParams = new HeroStatParams(true, false, true, includeBuffs, true, false, null);
-			double num2 = 0.0;
-			foreach (Hero value in HeroHandler.HeroesByID.Values)
+			double dpsAtLevelSum = 0.0;
+			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				if (value.BaseAttack != null)
+				if (hero.BaseAttack != null)
 				{
-					num2 += value.GetDPSAtLevel(value.Level, statParams);
-					double num3 = value.AttackDamage(value.BaseAttack, value.Level, statParams, Hero.TargetsMode.ForNumAttackTargets, Hero.ChainedAttacksMode.IncludeChainedAttacks) / value.BaseAttack.CooldownTime;
-					num += num3;
+					dpsAtLevelSum += hero.GetDPSAtLevel(hero.Level, statParams);
+					double baseAttackDPS = hero.AttackDamage(hero.BaseAttack, hero.Level, statParams, Hero.TargetsMode.ForNumAttackTargets, Hero.ChainedAttacksMode.IncludeChainedAttacks) / hero.BaseAttack.CooldownTime;
+					totalDPS += baseAttackDPS;
 				}
 			}
-			return num;
+			return totalDPS;
 		}
 
 		/// <summary>
@@ -689,9 +689,9 @@ namespace CrusadersGame.GameScreen
 			while (areaLevel != null)
 			{
 				int averageNumberOfMonstersPerWave = areaLevel.GetAverageNumberOfMonstersPerWave(CurrentRules);
-				int num = (int)areaLevel.GetMonsterAverageTimeUntilAttack();
-				double num2 = areaLevel.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-				if (num2 < (double)areaLevel.GetSpawnTime(CurrentRules))
+				int timeUntilAttack = (int)areaLevel.GetMonsterAverageTimeUntilAttack();
+				double waveKillTime = areaLevel.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
+				if (waveKillTime < (double)areaLevel.GetSpawnTime(CurrentRules))
 				{
 					return areaLevel.Level;
 				}
@@ -709,13 +709,13 @@ namespace CrusadersGame.GameScreen
 		{
 			double offlineDPS = GetOfflineDPS(includeBuffs);
 			int averageNumberOfMonstersPerWave = area.GetAverageNumberOfMonstersPerWave(CurrentRules);
-			double num = area.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-			double num2 = (Monster.MONSTER_SPAWN_X_OFFSCREEN + Monster.MONSTER_TRANSITION_THRESHOLD) / Monster.BaseSpawnSpeed;
-			double num3 = StandardMonsterGenerator.MonsterSpawnStaggerDelay;
-			double num4 = num2 + num3 * (double)(averageNumberOfMonstersPerWave - 1);
-			double num5 = num + num4;
-			double num6 = (double)averageNumberOfMonstersPerWave / num5;
-			return num6;
+			double waveKillTime = area.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
+			double walkInTime = (Monster.MONSTER_SPAWN_X_OFFSCREEN + Monster.MONSTER_TRANSITION_THRESHOLD) / Monster.BaseSpawnSpeed;
+			double staggerDelay = StandardMonsterGenerator.MonsterSpawnStaggerDelay;
+			double waveArrivalTime = walkInTime + staggerDelay * (double)(averageNumberOfMonstersPerWave - 1);
+			double cycleTime = waveKillTime + waveArrivalTime;
+			double killsPerSecond = (double)averageNumberOfMonstersPerWave / cycleTime;
+			return killsPerSecond;
 		}
 
 		public double CalculateBonusIdolPercent()
@@ -727,9 +727,9 @@ namespace CrusadersGame.GameScreen
 		{
 			double offlineDPS = GetOfflineDPS(includeBuffs);
 			int averageNumberOfMonstersPerWave = area.GetAverageNumberOfMonstersPerWave(CurrentRules);
-			int num = (int)area.GetMonsterAverageTimeUntilAttack();
-			double num2 = area.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-			return num2 < (double)area.GetSpawnTime(CurrentRules);
+			int timeUntilAttack = (int)area.GetMonsterAverageTimeUntilAttack();
+			double waveKillTime = area.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
+			return waveKillTime < (double)area.GetSpawnTime(CurrentRules);
 		}
 
 		/// <summary>
@@ -742,44 +742,44 @@ namespace CrusadersGame.GameScreen
 			{
 				return 0.0;
 			}
-			double num = 0.0;
+			double goldEarned = 0.0;
 			double offlineDPS = CalculateOfflineDPS(includeBuffs);
-			double num2 = CalculateOfflineGoldMultiplier(includeBuffs);
-			double num3 = 0.0;
+			double offlineGoldMultiplier = CalculateOfflineGoldMultiplier(includeBuffs);
+			double goldPerSecond = 0.0;
 			int level = CurrentArea.Level;
-			int num4 = level;
-			AreaLevel area = AdventureDef.GetAreaByLevel(this, num4);
+			int simulatedLevel = level;
+			AreaLevel area = AdventureDef.GetAreaByLevel(this, simulatedLevel);
 			while (seconds > 0.0)
 			{
-				area = AdventureDef.GetAreaByLevel(this, num4);
+				area = AdventureDef.GetAreaByLevel(this, simulatedLevel);
 				// Stopping on an area that cannot be idled steps back one level, but never below
 				// the starting level.
 				if (!CanIdle(area, includeBuffs))
 				{
-					if (num4 > level)
+					if (simulatedLevel > level)
 					{
-						num4--;
-						area = AdventureDef.GetAreaByLevel(this, num4);
+						simulatedLevel--;
+						area = AdventureDef.GetAreaByLevel(this, simulatedLevel);
 					}
 					break;
 				}
-				double num5 = CalculateKillsPerSecond(area, includeBuffs);
-				double num6 = (double)area.MonsterGold * num2;
-				num3 = num6 * num5 * IdlingGoldFactor;
+				double killsPerSecond = CalculateKillsPerSecond(area, includeBuffs);
+				double goldPerKill = (double)area.MonsterGold * offlineGoldMultiplier;
+				goldPerSecond = goldPerKill * killsPerSecond * IdlingGoldFactor;
 				// Time to clear an area is the quest kill goal over kills per second, raised to at
 				// least 40 s (MinimumSecondsToFinishLevel) and capped at the time left. Example:
 				// goal 25 at 0.5 kills per second gives 50 s; at 1 kill per second, 25 is raised
 				// to 40.
-				double num7 = Math.Ceiling((double)currentRules.QuestKillGoal / num5);
-				num7 = Math.Max(num7, 40.0);
-				num7 = Math.Min(seconds, num7);
-				num += num3 * num7;
-				seconds -= num7;
+				double secondsInArea = Math.Ceiling((double)currentRules.QuestKillGoal / killsPerSecond);
+				secondsInArea = Math.Max(secondsInArea, 40.0);
+				secondsInArea = Math.Min(seconds, secondsInArea);
+				goldEarned += goldPerSecond * secondsInArea;
+				seconds -= secondsInArea;
 				// An area is marked complete only when time remains to move on, so a run that ends
 				// partway leaves the last area open.
 				if (seconds > 0.0)
 				{
-					num4++;
+					simulatedLevel++;
 					area.SetQuestComplete();
 				}
 			}
@@ -799,12 +799,12 @@ namespace CrusadersGame.GameScreen
 
 		private void UpdateOfflineChestsEarned(Dictionary<int, int> chestCounts, bool blockingChest)
 		{
-			int num = 0;
+			int chestsEarned = 0;
 			foreach (KeyValuePair<int, int> chestCount in chestCounts)
 			{
-				num += chestCount.Value;
+				chestsEarned += chestCount.Value;
 			}
-			if (num > 0)
+			if (chestsEarned > 0)
 			{
 				controller.GameScreen.UIController.BottomBar.ShowNewChestIndicator();
 			}
@@ -817,8 +817,8 @@ namespace CrusadersGame.GameScreen
 			// has run at least once.
 			IdlingGoldFactor = ((CurrentRules != null) ? CurrentRules.IdleGoldRateModifier : 0.25);
 			double offlineDPS = GetOfflineDPS(includeBuffs);
-			double num = CalculateOfflineGoldMultiplier(includeBuffs);
-			double num2 = 0.0;
+			double offlineGoldMultiplier = CalculateOfflineGoldMultiplier(includeBuffs);
+			double goldPerSecond = 0.0;
 			if (CurrentArea == null)
 			{
 				return 0.0;
@@ -834,26 +834,26 @@ namespace CrusadersGame.GameScreen
 			area = Math.Max(minLevel, area);
 			AreaLevel areaByLevel = AdventureDef.GetAreaByLevel(this, area);
 			int averageNumberOfMonstersPerWave = areaByLevel.GetAverageNumberOfMonstersPerWave(CurrentRules);
-			double num3 = areaByLevel.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-			double num4 = (Monster.MONSTER_SPAWN_X_OFFSCREEN + Monster.MONSTER_TRANSITION_THRESHOLD) / Monster.BaseSpawnSpeed;
-			double num5 = StandardMonsterGenerator.MonsterSpawnStaggerDelay;
-			double num6 = num4 + num5 * (double)(averageNumberOfMonstersPerWave - 1);
-			double num7 = num3 + num6;
-			double num8 = (double)averageNumberOfMonstersPerWave / num7;
-			double num9 = (double)areaByLevel.MonsterGold * num;
+			double waveKillTime = areaByLevel.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
+			double walkInTime = (Monster.MONSTER_SPAWN_X_OFFSCREEN + Monster.MONSTER_TRANSITION_THRESHOLD) / Monster.BaseSpawnSpeed;
+			double staggerDelay = StandardMonsterGenerator.MonsterSpawnStaggerDelay;
+			double waveArrivalTime = walkInTime + staggerDelay * (double)(averageNumberOfMonstersPerWave - 1);
+			double cycleTime = waveKillTime + waveArrivalTime;
+			double killsPerSecond = (double)averageNumberOfMonstersPerWave / cycleTime;
+			double goldPerKill = (double)areaByLevel.MonsterGold * offlineGoldMultiplier;
 			// Rate is monster gold times the gold multiplier times kills per second times the idle
 			// factor. Example: 10 gold, x2, 0.5 kills per second, factor 0.25 gives 2.5 gold per
 			// second.
-			return num9 * num8 * IdlingGoldFactor;
+			return goldPerKill * killsPerSecond * IdlingGoldFactor;
 		}
 
 		public double FailsafeGoldRate()
 		{
 			// One monster's gold every 15 seconds; 0.25 per second when there is no current area.
-			double num = 1.0 / 15.0;
+			double monstersPerSecond = 1.0 / 15.0;
 			if (CurrentArea != null)
 			{
-				return (double)CurrentArea.MonsterGold * num;
+				return (double)CurrentArea.MonsterGold * monstersPerSecond;
 			}
 			return 0.25;
 		}
@@ -887,10 +887,10 @@ namespace CrusadersGame.GameScreen
 		{
 			Dictionary<int, double> dictionary = new Dictionary<int, double>();
 			Dictionary<int, float> dictionary2 = new Dictionary<int, float>();
-			List<HeroAttack> list = new List<HeroAttack>();
-			float num = 0f;
-			int num2 = 0;
-			float num3 = 0f;
+			List<HeroAttack> attacks = new List<HeroAttack>();
+			float longestCooldown = 0f;
+			int attackingHeroCount = 0;
+			float totalCooldown = 0f;
 			List<Hero> heroes = UserData.HeroHandler.Heroes;
 			for (int i = 0; i < heroes.Count; i++)
 			{
@@ -898,54 +898,54 @@ namespace CrusadersGame.GameScreen
 				{
 					Defs.AttackDef baseAttack = heroes[i].BaseAttack;
 					double damage = heroes[i].AttackDamage(baseAttack, Hero.FieldedMode.UseFieldedStatus, Hero.TargetsMode.ForNumAttackTargets, Hero.ChainedAttacksMode.IncludeChainedAttacks);
-					num3 += baseAttack.CooldownTime;
-					if (num < baseAttack.CooldownTime)
+					totalCooldown += baseAttack.CooldownTime;
+					if (longestCooldown < baseAttack.CooldownTime)
 					{
-						num = baseAttack.CooldownTime;
+						longestCooldown = baseAttack.CooldownTime;
 					}
-					num2++;
+					attackingHeroCount++;
 					for (int j = 0; j < baseAttack.GetNumTargets(controller, heroes[i].EffectKeys, false); j++)
 					{
-						list.Add(new HeroAttack(damage, baseAttack.GetBaseCooldownTimeForDamage(this)));
+						attacks.Add(new HeroAttack(damage, baseAttack.GetBaseCooldownTimeForDamage(this)));
 					}
 				}
 			}
 			List<double> monsterHealthByLevel = currentRules.MonsterHealthByLevel;
-			List<float> list2 = new List<float>();
-			list2.Add(1f);
-			if (num2 == 0)
+			List<float> levelScores = new List<float>();
+			levelScores.Add(1f);
+			if (attackingHeroCount == 0)
 			{
 				return 0.0;
 			}
-			float num4 = num3 / (float)num2;
-			foreach (double item in monsterHealthByLevel)
+			float averageCooldown = totalCooldown / (float)attackingHeroCount;
+			foreach (double monsterHealth in monsterHealthByLevel)
 			{
-				float num5 = 0f;
-				int num6 = num2;
+				float damageRatioSum = 0f;
+				int usefulAttackCount = attackingHeroCount;
 				// Attacks dealing under a quarter of the level's health count for nothing; the
 				// others add damage over health, capped at 1. Example: health 100 with attacks of
 				// 200 and 20 gives 1 + 0.
-				for (int k = 0; k < list.Count; k++)
+				for (int k = 0; k < attacks.Count; k++)
 				{
-					if (list[k].Damage < item / 4.0)
+					if (attacks[k].Damage < monsterHealth / 4.0)
 					{
-						num6--;
+						usefulAttackCount--;
 						continue;
 					}
-					float num7 = (float)Math.Min(1.0, list[k].Damage / item);
-					num5 += num7;
+					float damageRatio = (float)Math.Min(1.0, attacks[k].Damage / monsterHealth);
+					damageRatioSum += damageRatio;
 				}
 				// The sum is divided by the average cooldown, and the loop stops after the first
 				// level scoring under 0.5. That failing level is still counted, because the result
 				// is the entry count minus the seeded 1.
-				float num8 = num5 / num4;
-				list2.Add(num8);
-				if (num8 < 0.5f)
+				float levelScore = damageRatioSum / averageCooldown;
+				levelScores.Add(levelScore);
+				if (levelScore < 0.5f)
 				{
 					break;
 				}
 			}
-			return list2.Count - 1;
+			return levelScores.Count - 1;
 		}
 
 		public EffectKeyCollection EffectKeys => effects;
@@ -956,25 +956,25 @@ namespace CrusadersGame.GameScreen
 		/// </summary>
 		public bool AddEffectKey(EffectKey effectKey, IEffectOwner owner)
 		{
-			IEnumerable<IEffectOwner> enumerable = DetermineCollectionOwners(effectKey.ParentEffectKeyHandler.Def, effectKey.Data, owner);
-			if (enumerable.Count() == 0)
+			IEnumerable<IEffectOwner> collectionOwners = DetermineCollectionOwners(effectKey.ParentEffectKeyHandler.Def, effectKey.Data, owner);
+			if (collectionOwners.Count() == 0)
 			{
 				return false;
 			}
 			effectKey.Target = owner;
-			int num = 0;
-			foreach (IEffectOwner item in enumerable)
+			int acceptedCount = 0;
+			foreach (IEffectOwner collectionOwner in collectionOwners)
 			{
-				if (item != null && item.EffectKeys.AddEffectKey(effectKey, controller))
+				if (collectionOwner != null && collectionOwner.EffectKeys.AddEffectKey(effectKey, controller))
 				{
-					effectKey.Collections.Add(item);
-					num++;
+					effectKey.Collections.Add(collectionOwner);
+					acceptedCount++;
 				}
 			}
 			// Added(), the controller and the event fire only if at least one collection accepted
 			// the key. Collections records only the accepting owners, so RemoveEffectKey undoes
 			// exactly these.
-			if (num > 0)
+			if (acceptedCount > 0)
 			{
 				effectKey.Added();
 				effectKey.SetController(controller);
@@ -1011,35 +1011,35 @@ namespace CrusadersGame.GameScreen
 			case Defs.EffectKeyDef.EffectKeyOwner.Ability:
 			case Defs.EffectKeyDef.EffectKeyOwner.Upgrade:
 			{
-				List<int> list = null;
+				List<int> ids = null;
 				if (def.ForceTargetID.HasValue)
 				{
-					list = new List<int>();
-					list.Add(def.ForceTargetID.Value);
+					ids = new List<int>();
+					ids.Add(def.ForceTargetID.Value);
 				}
 				if (effectKeyData.ContainsKey("id"))
 				{
-					list = new List<int>();
-					list.Add(SafeRead.Int(effectKeyData, "id"));
+					ids = new List<int>();
+					ids.Add(SafeRead.Int(effectKeyData, "id"));
 				}
 				if (effectKeyData.ContainsKey("ids"))
 				{
-					list = SafeRead.ListInt(effectKeyData, "ids");
+					ids = SafeRead.ListInt(effectKeyData, "ids");
 				}
-				Func<int, IEffectOwner> func = null;
+				Func<int, IEffectOwner> getOwnerByID = null;
 				if (def.Owner == Defs.EffectKeyDef.EffectKeyOwner.Ability)
 				{
-					func = Defs.CrusadersGameDataSet.Instance.GetAbilityDefByID;
+					getOwnerByID = Defs.CrusadersGameDataSet.Instance.GetAbilityDefByID;
 				}
 				if (def.Owner == Defs.EffectKeyDef.EffectKeyOwner.Upgrade)
 				{
-					func = Defs.CrusadersGameDataSet.Instance.GetUpgradeDefByID;
+					getOwnerByID = Defs.CrusadersGameDataSet.Instance.GetUpgradeDefByID;
 				}
-				if (func == null || list == null)
+				if (getOwnerByID == null || ids == null)
 				{
 					return target.ToSingleEnumerable();
 				}
-				return list.Select(func);
+				return ids.Select(getOwnerByID);
 			}
 			case Defs.EffectKeyDef.EffectKeyOwner.Hero:
 				// An explicit hero id wins over the target. If there is neither an id nor a hero
@@ -1063,12 +1063,12 @@ namespace CrusadersGame.GameScreen
 				return controller.Area.ToSingleEnumerable();
 			case Defs.EffectKeyDef.EffectKeyOwner.AllHeroes:
 			{
-				List<IEffectOwner> list2 = new List<IEffectOwner>();
+				List<IEffectOwner> allHeroes = new List<IEffectOwner>();
 				foreach (Hero hero in HeroHandler.Heroes)
 				{
-					list2.Add(hero);
+					allHeroes.Add(hero);
 				}
-				return list2;
+				return allHeroes;
 			}
 			case Defs.EffectKeyDef.EffectKeyOwner.Resurrect:
 				return resurrectionHandler.ToSingleEnumerable();
