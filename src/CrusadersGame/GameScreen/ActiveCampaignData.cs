@@ -537,7 +537,7 @@ namespace CrusadersGame.GameScreen
 			double absorbedDPS = 0.0;
 			foreach (Hero hero in HeroHandler.HeroesByID.Values)
 			{
-				absorbedDPS += hero.EffectKeys.GetEffectKeyValue("add_hero_percent_dps", (string)null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller, false, true, true, false, true, filterFunc));
+				absorbedDPS += hero.EffectKeys.GetEffectKeyValue("add_hero_percent_dps", null, 0.0, EffectKeyCombineMode.Additive, new EffectKeyQueryParams(controller, false, true, true, false, true, filterFunc));
 			}
 			return absorbedDPS;
 		}
@@ -634,7 +634,7 @@ namespace CrusadersGame.GameScreen
 		private void UpdateXPTime()
 		{
 			// Reductions multiply the 300 base. Example: 0.8 and 0.5 give 120.
-			xpTime = (int)Math.Round(effects.GetEffectKeyValue("xp_time_reduction", (string)null, 300.0, EffectKeyCombineMode.Multiplicative, new EffectKeyQueryParams(controller)));
+			xpTime = (int)Math.Round(effects.GetEffectKeyValue("xp_time_reduction", null, 300.0, EffectKeyCombineMode.Multiplicative, new EffectKeyQueryParams(controller)));
 		}
 
 		/// <summary>
@@ -691,7 +691,7 @@ namespace CrusadersGame.GameScreen
 				int averageNumberOfMonstersPerWave = areaLevel.GetAverageNumberOfMonstersPerWave(CurrentRules);
 				int timeUntilAttack = (int)areaLevel.GetMonsterAverageTimeUntilAttack();
 				double waveKillTime = areaLevel.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-				if (waveKillTime < (double)areaLevel.GetSpawnTime(CurrentRules))
+				if (waveKillTime < areaLevel.GetSpawnTime(CurrentRules))
 				{
 					return areaLevel.Level;
 				}
@@ -729,7 +729,7 @@ namespace CrusadersGame.GameScreen
 			int averageNumberOfMonstersPerWave = area.GetAverageNumberOfMonstersPerWave(CurrentRules);
 			int timeUntilAttack = (int)area.GetMonsterAverageTimeUntilAttack();
 			double waveKillTime = area.GetAverageMonsterHealth() / offlineDPS * (double)averageNumberOfMonstersPerWave;
-			return waveKillTime < (double)area.GetSpawnTime(CurrentRules);
+			return waveKillTime < area.GetSpawnTime(CurrentRules);
 		}
 
 		/// <summary>
@@ -764,7 +764,7 @@ namespace CrusadersGame.GameScreen
 					break;
 				}
 				double killsPerSecond = CalculateKillsPerSecond(area, includeBuffs);
-				double goldPerKill = (double)area.MonsterGold * offlineGoldMultiplier;
+				double goldPerKill = area.MonsterGold * offlineGoldMultiplier;
 				goldPerSecond = goldPerKill * killsPerSecond * IdlingGoldFactor;
 				// Time to clear an area is the quest kill goal over kills per second, raised to at
 				// least 40 s (MinimumSecondsToFinishLevel) and capped at the time left. Example:
@@ -840,7 +840,7 @@ namespace CrusadersGame.GameScreen
 			double waveArrivalTime = walkInTime + staggerDelay * (double)(averageNumberOfMonstersPerWave - 1);
 			double cycleTime = waveKillTime + waveArrivalTime;
 			double killsPerSecond = (double)averageNumberOfMonstersPerWave / cycleTime;
-			double goldPerKill = (double)areaByLevel.MonsterGold * offlineGoldMultiplier;
+			double goldPerKill = areaByLevel.MonsterGold * offlineGoldMultiplier;
 			// Rate is monster gold times the gold multiplier times kills per second times the idle
 			// factor. Example: 10 gold, x2, 0.5 kills per second, factor 0.25 gives 2.5 gold per
 			// second.
@@ -853,7 +853,7 @@ namespace CrusadersGame.GameScreen
 			double monstersPerSecond = 1.0 / 15.0;
 			if (CurrentArea != null)
 			{
-				return (double)CurrentArea.MonsterGold * monstersPerSecond;
+				return CurrentArea.MonsterGold * monstersPerSecond;
 			}
 			return 0.25;
 		}
