@@ -549,8 +549,7 @@ namespace CrusadersGame.GameScreen
 			{
 				damage += hero.ClickDamage;
 			}
-			damage = effects.GetEffectChainValue("global_click_damage_mod", damage, new EffectKeyQueryParams(controller));
-			return damage;
+			return effects.GetEffectChainValue("global_click_damage_mod", damage, new EffectKeyQueryParams(controller));
 		}
 
 		/// <summary>
@@ -714,8 +713,7 @@ namespace CrusadersGame.GameScreen
 			double staggerDelay = StandardMonsterGenerator.MonsterSpawnStaggerDelay;
 			double waveArrivalTime = walkInTime + staggerDelay * (double)(averageNumberOfMonstersPerWave - 1);
 			double cycleTime = waveKillTime + waveArrivalTime;
-			double killsPerSecond = (double)averageNumberOfMonstersPerWave / cycleTime;
-			return killsPerSecond;
+			return (double)averageNumberOfMonstersPerWave / cycleTime;
 		}
 
 		public double CalculateBonusIdolPercent()
