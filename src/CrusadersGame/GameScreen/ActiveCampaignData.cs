@@ -769,7 +769,7 @@ namespace CrusadersGame.GameScreen
 				// goal 25 at 0.5 kills per second gives 50 s; at 1 kill per second, 25 is raised
 				// to 40.
 				double secondsInArea = Math.Ceiling((double)currentRules.QuestKillGoal / killsPerSecond);
-				secondsInArea = Math.Max(secondsInArea, 40.0);
+				secondsInArea = Math.Max(secondsInArea, MinimumSecondsToFinishLevel);
 				secondsInArea = Math.Min(seconds, secondsInArea);
 				goldEarned += goldPerSecond * secondsInArea;
 				seconds -= secondsInArea;
