@@ -692,11 +692,11 @@ namespace CrusadersGame.GameScreen
             gameController.TutorialEvents.FireAreaOpeningCinematicPlayed();
             // The callback is cleared before it runs. A callback that starts another check can
             // then set a new one without it being wiped.
-            Action temp = cinematicCallback;
+            Action callback = cinematicCallback;
             cinematicCallback = null;
-            if (temp != null)
+            if (callback != null)
             {
-                temp();
+                callback();
             }
         }
 
@@ -704,11 +704,11 @@ namespace CrusadersGame.GameScreen
         private void EndCinematicDone()
         {
             gameController.CheckTutorialShouldStart();
-            Action temp = cinematicCallback;
+            Action callback = cinematicCallback;
             cinematicCallback = null;
-            if (temp != null)
+            if (callback != null)
             {
-                temp();
+                callback();
             }
             // inCinematic stays true while the end callback runs and drops only afterwards.
             inCinematic = false;
@@ -1073,9 +1073,9 @@ namespace CrusadersGame.GameScreen
         /// <summary>
         /// Negative amounts are ignored, and a negative balance is reset to zero before adding.
         /// </summary>
-        public void QueueClicks(int num)
+        public void QueueClicks(int clicks)
         {
-            if (num < 0)
+            if (clicks < 0)
             {
                 return;
             }
@@ -1085,7 +1085,7 @@ namespace CrusadersGame.GameScreen
                 QueuedClicks = 0;
             }
 
-            QueuedClicks += num;
+            QueuedClicks += clicks;
         }
 
         /// <summary>
@@ -1827,7 +1827,7 @@ namespace CrusadersGame.GameScreen
             }
         }
 
-        private void RetrySaveForBossLoot(bool obj)
+        private void RetrySaveForBossLoot(bool retryClicked)
         {
             bossStillHasChest = false;
             Dictionary<string, object> postData = new Dictionary<string, object>();
