@@ -365,15 +365,15 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		{
 			float y = 0f;
 			// Jumps over 300 units get one hop per 300 units, and shorter jumps are straight. For
-			// example, with a distance of 750 and val 0.5 the hero is 375 along, so num5 is 0.25,
+			// example, with a distance of 750 and val 0.5 the hero is 375 along, so hopProgress is 0.25,
 			// Hop(0.75) is about -0.71 and y is about -57. Within each segment y goes 0, then -80,
 			// then 0.
 			if (this.jumpDist > 300f)
 			{
-				float num2 = 300f;
-				float num4 = val * this.jumpDist;
-				float num5 = ((float) (num4 - (num2 * Math.Floor((double) (num4 / num2))))) / num2;
-				y = this.Hop(num5 + 0.5f) * 80f;
+				float hopLength = 300f;
+				float distanceAlong = val * this.jumpDist;
+				float hopProgress = ((float) (distanceAlong - (hopLength * Math.Floor((double) (distanceAlong / hopLength))))) / hopLength;
+				y = this.Hop(hopProgress + 0.5f) * 80f;
 			}
 			this.character.SetHeroPos((this.jumpStart * (1f - val)) + (this.jumpTarget * val) + (Vector2.up * y), true);
 		}
