@@ -710,12 +710,12 @@ namespace CrusadersGame.GameScreen
             }
             else
             {
-                MonsterSpecialHandlerOverrides tmp = specialHandlerOverrides;
-                while (tmp.NextOverrides != null)
+                MonsterSpecialHandlerOverrides lastOverrides = specialHandlerOverrides;
+                while (lastOverrides.NextOverrides != null)
                 {
-                    tmp = tmp.NextOverrides;
+                    lastOverrides = lastOverrides.NextOverrides;
                 }
-                tmp.NextOverrides = overridesClone;
+                lastOverrides.NextOverrides = overridesClone;
             }   
         }
         
@@ -2684,7 +2684,7 @@ namespace CrusadersGame.GameScreen
             CurrentAnimationCompleted(true);
         }
 
-        private void CurrentAnimationCompleted(Drawable obj)
+        private void CurrentAnimationCompleted(Drawable graphic)
         {
             CurrentAnimationCompleted(false);
         }
