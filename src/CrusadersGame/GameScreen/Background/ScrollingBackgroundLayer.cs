@@ -246,25 +246,25 @@ namespace CrusadersGame.GameScreen.Background
         }
 
         /// <summary>
-        /// Runs once per chunk load. chunkIndex stays 0 if obj is not one of the chunks.
+        /// Runs once per chunk load. chunkIndex stays 0 if loadedGraphic is not one of the chunks.
         /// </summary>
-        private void GraphicLoaded(Drawable obj)
+        private void GraphicLoaded(Drawable loadedGraphic)
         {
-            obj.OnGraphicLoaded -= this.GraphicLoaded;
+            loadedGraphic.OnGraphicLoaded -= this.GraphicLoaded;
 
             int chunkIndex = 0;
             for (int cnt = 0; cnt < backgroundChunks.Length; cnt++)
             {
-                if (backgroundChunks[cnt] == obj)
+                if (backgroundChunks[cnt] == loadedGraphic)
                 {
                     chunkIndex = cnt;
                 }
             }
 
-            IEnumerable<Drawable> targetBgList = obj.GetAllChildren();
+            IEnumerable<Drawable> targetBgList = loadedGraphic.GetAllChildren();
 
             HashSet<Drawable> foundDoodads = new HashSet<Drawable>();
-            // Doodads are collected first because moving them into the holder below changes obj's
+            // Doodads are collected first because moving them into the holder below changes loadedGraphic's
             // child list.
             foreach (Drawable child in targetBgList)
             {
@@ -284,7 +284,7 @@ namespace CrusadersGame.GameScreen.Background
                 this.backgroundChunkHolders[chunkIndex].addChild(child);
             }
 
-            List<Drawable> wallDrawables = obj.childrenByPartialName("wall");
+            List<Drawable> wallDrawables = loadedGraphic.childrenByPartialName("wall");
 
             foreach (Drawable child in wallDrawables)
             {
