@@ -188,15 +188,15 @@ namespace CrusadersGame.GameScreen
 			return null;
 		}
 
-		void CenterLoadedGraphic(Drawable obj)
+		void CenterLoadedGraphic(Drawable graphic)
 		{
-			var bounds = obj.GetBounds();
-			obj.X = 0;
-			obj.Y = 0;
+			var bounds = graphic.GetBounds();
+			graphic.X = 0;
+			graphic.Y = 0;
 
 			// Example: width 60, bounds width 40, bounds.x -10 gives X = 10 + 10 = 20.
-			obj.X = ((float) requestedWidth - bounds.width) / 2.0f - (float)bounds.x;
-			obj.Y = ((float)requestedHeight - bounds.height) / 2.0f - (float) bounds.y;
+			graphic.X = ((float) requestedWidth - bounds.width) / 2.0f - (float)bounds.x;
+			graphic.Y = ((float)requestedHeight - bounds.height) / 2.0f - (float) bounds.y;
 
 			if (OnLoaded != null)
 			{
