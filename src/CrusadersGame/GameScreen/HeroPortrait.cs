@@ -195,8 +195,8 @@ namespace CrusadersGame.GameScreen
 			graphic.Y = 0;
 
 			// Example: width 60, bounds width 40, bounds.x -10 gives X = 10 + 10 = 20.
-			graphic.X = ((float) requestedWidth - bounds.width) / 2.0f - (float)bounds.x;
-			graphic.Y = ((float)requestedHeight - bounds.height) / 2.0f - (float) bounds.y;
+			graphic.X = ((float) requestedWidth - bounds.width) / 2.0f - bounds.x;
+			graphic.Y = ((float)requestedHeight - bounds.height) / 2.0f - bounds.y;
 
 			if (OnLoaded != null)
 			{
