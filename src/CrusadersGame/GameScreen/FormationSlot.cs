@@ -2983,7 +2983,7 @@ namespace CrusadersGame.GameScreen
 			isDragging = true;
 
 
-			double scaleFactor = (double)GameSettings.ScreenHeight / (double)1080;
+			double scaleFactor = (double)GameSettings.ScreenHeight / 1080.0;
 
 			if (OnDragging != null)
 				OnDragging(this, new Vector2((int)(slotBasePosition.x * scaleFactor), (int)(slotBasePosition.y * scaleFactor)));
@@ -2999,7 +2999,7 @@ namespace CrusadersGame.GameScreen
 			isDragging = false;
 			draggingOverSlot = null;
 
-			double scaleFactor = (double)GameSettings.ScreenHeight / (double)1080;
+			double scaleFactor = (double)GameSettings.ScreenHeight / 1080.0;
 
 			if (OnDragged != null)
 				OnDragged(this, new Vector2((int)(slotBasePosition.x * scaleFactor), (int)(slotBasePosition.y * scaleFactor)), true);
