@@ -100,7 +100,7 @@ namespace CrusadersGame.GameScreen.Loot
             // CardIconScale is still 1 here because the console scale is only set at the end of
             // the constructor. On console, Layout resizes the icon and mask with the real
             // cardIconScale.
-            icon = new UniformScaledGraphic((string)null, (int)(100 * CardIconScale), (int)(100 * CardIconScale), CardIconScale);
+            icon = new UniformScaledGraphic(null, (int)(100 * CardIconScale), (int)(100 * CardIconScale), CardIconScale);
             
             SetGameObjectName("ChestCard");
 
