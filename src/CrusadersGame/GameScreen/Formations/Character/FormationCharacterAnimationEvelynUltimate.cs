@@ -72,10 +72,10 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		protected void Jump(bool useChargeSequence = true)
 		{
 			this.startLoc = new Vector2((float) this.character.X, (float) this.character.Y);
-			Vector2 a = new Vector2((float) this.target.Target.X, this.target.Target.Y + 1f) - this.startLoc;
+			Vector2 toTarget = new Vector2((float) this.target.Target.X, this.target.Target.Y + 1f) - this.startLoc;
 			// Starting at (0, 0) with a target at (300, 400), the direction is (0.6, 0.8) and
 			// endLoc is (1320, 1760).
-			this.endLoc = this.startLoc + (a.normalized * 2200f);
+			this.endLoc = this.startLoc + (toTarget.normalized * 2200f);
 			// Line targets are ordered by distance from the start so that UpdateDamage can dequeue
 			// them in order as the hero advances.
 			foreach (Pair<double, MonsterTarget> pair in (from p in (from t in this.targetSource.GetLineTargets(this.startLoc, this.endLoc, 120f) select new Pair<double, MonsterTarget>((new Vector2((float) t.X, (float) t.Y) - this.startLoc).magnitude, t)) orderby p.First select p))
@@ -113,10 +113,10 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		public void JumpBackUpdate(float percent)
 		{
-			Vector2 vector = (this.startLoc * (1f - percent)) + (this.endLoc * percent);
+			Vector2 heroPos = (this.startLoc * (1f - percent)) + (this.endLoc * percent);
 			// The y offset peaks at -100 when percent is 0.5.
-			vector.y += ((float) Math.Sin((double) (percent * 3.14159274f))) * -100f;
-			this.character.SetHeroPos(vector, true);
+			heroPos.y += ((float) Math.Sin((double) (percent * 3.14159274f))) * -100f;
+			this.character.SetHeroPos(heroPos, true);
 		}
 
 		public override void Pause()
@@ -180,16 +180,16 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		private void UpdateDamage(float timeElapsed)
 		{
 			this.tmpFrameTargets.Clear();
-			double num = (new Vector2((float) this.character.X, (float) this.character.Y) - this.startLoc).magnitude;
+			double distanceFromStart = (new Vector2((float) this.character.X, (float) this.character.Y) - this.startLoc).magnitude;
 			// Each queued target is dequeued once the hero's distance from the start reaches its
 			// own, so it is hit at most once. Targets without a real monster are dropped
 			// undamaged.
-			while ((this.lineTargets.Count > 0) && (this.lineTargets.Peek().First <= num))
+			while ((this.lineTargets.Count > 0) && (this.lineTargets.Peek().First <= distanceFromStart))
 			{
-				MonsterTarget second = this.lineTargets.Dequeue().Second;
-				if (second.HasRealMonster)
+				MonsterTarget lineTarget = this.lineTargets.Dequeue().Second;
+				if (lineTarget.HasRealMonster)
 				{
-					this.tmpFrameTargets.Add(new FormationCharacterAnimationAttack.TargetInfo(second, 1.0));
+					this.tmpFrameTargets.Add(new FormationCharacterAnimationAttack.TargetInfo(lineTarget, 1.0));
 				}
 			}
 			this.DoDamage(this.tmpFrameTargets);
