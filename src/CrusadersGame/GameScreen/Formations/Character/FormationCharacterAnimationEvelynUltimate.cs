@@ -71,14 +71,14 @@ namespace CrusadersGame.GameScreen.Formations.Character
 
 		protected void Jump(bool useChargeSequence = true)
 		{
-			this.startLoc = new Vector2((float) this.character.X, (float) this.character.Y);
-			Vector2 toTarget = new Vector2((float) this.target.Target.X, this.target.Target.Y + 1f) - this.startLoc;
+			this.startLoc = new Vector2(this.character.X, this.character.Y);
+			Vector2 toTarget = new Vector2(this.target.Target.X, this.target.Target.Y + 1f) - this.startLoc;
 			// Starting at (0, 0) with a target at (300, 400), the direction is (0.6, 0.8) and
 			// endLoc is (1320, 1760).
 			this.endLoc = this.startLoc + (toTarget.normalized * 2200f);
 			// Line targets are ordered by distance from the start so that UpdateDamage can dequeue
 			// them in order as the hero advances.
-			foreach (Pair<double, MonsterTarget> pair in (from p in (from t in this.targetSource.GetLineTargets(this.startLoc, this.endLoc, 120f) select new Pair<double, MonsterTarget>((new Vector2((float) t.X, (float) t.Y) - this.startLoc).magnitude, t)) orderby p.First select p))
+			foreach (Pair<double, MonsterTarget> pair in (from p in (from t in this.targetSource.GetLineTargets(this.startLoc, this.endLoc, 120f) select new Pair<double, MonsterTarget>((new Vector2(t.X, t.Y) - this.startLoc).magnitude, t)) orderby p.First select p))
 			{
 				this.lineTargets.Enqueue(pair);
 			}
@@ -180,7 +180,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		private void UpdateDamage(float timeElapsed)
 		{
 			this.tmpFrameTargets.Clear();
-			double distanceFromStart = (new Vector2((float) this.character.X, (float) this.character.Y) - this.startLoc).magnitude;
+			double distanceFromStart = (new Vector2(this.character.X, this.character.Y) - this.startLoc).magnitude;
 			// Each queued target is dequeued once the hero's distance from the start reaches its
 			// own, so it is hit at most once. Targets without a real monster are dropped
 			// undamaged.
