@@ -115,7 +115,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		{
 			Vector2 heroPos = (this.startLoc * (1f - percent)) + (this.endLoc * percent);
 			// The y offset peaks at -100 when percent is 0.5.
-			heroPos.y += ((float) Math.Sin((double) (percent * 3.14159274f))) * -100f;
+			heroPos.y += ((float) Math.Sin((double) (percent * Mathf.PI))) * -100f;
 			this.character.SetHeroPos(heroPos, true);
 		}
 
