@@ -93,7 +93,7 @@ namespace CrusadersGame.GameScreen.Familiars
 		/// <summary>
 		/// Matches the AnimationCompleted callback signature so Click can hook Idle directly.
 		/// </summary>
-		public void Idle(Drawable obj)
+		public void Idle(Drawable graphic)
 		{
 			Idle();
 		}
