@@ -264,8 +264,8 @@ namespace CrusadersGame.GameScreen
         // If we found anything offline
         else if( User.UserData.Instance.DLCCreditedOnLoad != null && User.UserData.Instance.DLCCreditedOnLoad.Count > 0 )
         {
-          int num = User.UserData.Instance.DLCCreditedOnLoad.Count;
-          string message = "We found and credited the following DLC Package" + ( num > 1 ? "s" : "" ) + ":";
+          int dlcCount = User.UserData.Instance.DLCCreditedOnLoad.Count;
+          string message = "We found and credited the following DLC Package" + ( dlcCount > 1 ? "s" : "" ) + ":";
           string comma = "";
           List<CrusadersGame.Defs.PremiumItemDef.PremiumItemLoot> allLoot = new List<Defs.PremiumItemDef.PremiumItemLoot>();
           foreach( int premiumItemID in User.UserData.Instance.DLCCreditedOnLoad )
