@@ -123,9 +123,9 @@ namespace CrusadersGame.GameScreen
                 return 1;
             // The count is 4 with boss waves and 2 without, scaled by EnemyMultiplier and
             // truncated. For example, 2 × 1.5 = 3, while 2 × 0.4 = 0.
-            double num = areaDef.HasBossWaves ? 4 : 2;
-            num *= (currentRules ?? this.currentRules).EnemyMultiplier;
-            return (int)num;
+            double monsterCount = areaDef.HasBossWaves ? 4 : 2;
+            monsterCount *= (currentRules ?? this.currentRules).EnemyMultiplier;
+            return (int)monsterCount;
         }
 
         public double GetMonsterAverageTimeUntilAttack()
