@@ -180,10 +180,10 @@ namespace CrusadersGame.GameScreen
 
                     if (!tempBlockFormationEvents)
                     {
-                        Action temp = OnUnblockFormationEvents;
+                        Action callback = OnUnblockFormationEvents;
                         OnUnblockFormationEvents = null;
-                        if (temp != null)
-                            temp();
+                        if (callback != null)
+                            callback();
                     }
                 }
             }
