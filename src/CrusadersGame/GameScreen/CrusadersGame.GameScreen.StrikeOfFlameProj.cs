@@ -172,10 +172,10 @@ namespace CrusadersGame.GameScreen
 			}
 		}
 
-		private void RemoveImpact(Drawable obj)
+		private void RemoveImpact(Drawable pooledImpact)
 		{
-			obj.RemoveFromParent();
-			impactPool.ReturnObject(obj);
+			pooledImpact.RemoveFromParent();
+			impactPool.ReturnObject(pooledImpact);
 		}
 		
 		protected void AddExplosionParticles()
