@@ -98,16 +98,16 @@ namespace CrusadersGame.GameScreen.Distractions
             MainGraphic.addChild(particleSystem);
         }
 
-        private void Container_ChangedGraphic(Drawable obj)
+        private void Container_ChangedGraphic(Drawable loadedGraphic)
         {
             // An empty load is ignored and the current MainGraphic stays.
-            if (obj.NumChildren == 0) return;
-            var chunks = obj.childrenByPartialName("chunk");
+            if (loadedGraphic.NumChildren == 0) return;
+            var chunks = loadedGraphic.childrenByPartialName("chunk");
             var names = new System.Collections.Generic.List<string>();
             chunks.ForEach((chunk) => names.Add(chunk.Graphic.Name));
             particleSystem.SetParticleGraphics(names.ToArray());
             Graphic.removeChild(MainGraphic);
-            MainGraphic = obj.childByName("main");
+            MainGraphic = loadedGraphic.childByName("main");
             if (MainGraphic == null)
             {
                 Debug.LogWarning(string.Format("Graphic of flying distraction {0} not set up properly", Def.ID));

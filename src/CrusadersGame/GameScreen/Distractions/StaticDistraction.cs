@@ -47,7 +47,7 @@ namespace CrusadersGame.GameScreen.Distractions
             Start();
         }
 
-        void Graphic_OnGraphicChanged(Drawable obj)
+        void Graphic_OnGraphicChanged(Drawable graphic)
         {
             CleanUp();
             Start();
