@@ -25,7 +25,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		/// Runs when the attack sequence ends: returns the hero to startLoc facing normally and
 		/// replays the charge sequence. Complete runs when that sequence ends.
 		/// </summary>
-		private void AttackAnimationComplete(Drawable obj)
+		private void AttackAnimationComplete(Drawable graphic)
 		{
 			this.character.HeroGraphic.SetSequence(this.sequencesDef.Charge, 0, false);
 			this.character.HeroGraphic.gotoAndPlay(0, Drawable.PlayMode.Forwards);
@@ -93,14 +93,14 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			}
 		}
 
-		private void DoDamage(Drawable obj)
+		private void DoDamage(Drawable graphic)
 		{
 			this.attackInstance.DamageMonsterTarget(this.target, new double?(this.dmg), !this.ShouldDoTargetUniqueHit(this.target.Target) ? 0 : this.attackDef.AnimationInfo.UniqueHitMultiplier, null);
 			// Resetting dmg makes any repeated call deal no further damage.
 			this.dmg = 0.0;
 		}
 
-		private void DoHit(Drawable obj)
+		private void DoHit(Drawable graphic)
 		{
 			this.attackInstance.ShowMonsterHit(this.target, !this.ShouldDoTargetUniqueHit(this.target.Target) ? 0 : this.attackDef.AnimationInfo.UniqueHitMultiplier);
 		}

@@ -66,7 +66,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			character.HeroGraphic.AnimationCompleted = AttackAnimationComplete;
 		}
 
-		private void AttackAnimationComplete(UnityGameEngine.Display.Drawable obj)
+		private void AttackAnimationComplete(UnityGameEngine.Display.Drawable graphic)
 		{
 			character.HeroGraphic.SetSequence(1);
 			character.HeroGraphic.gotoAndPlay(0, UnityGameEngine.Display.Drawable.PlayMode.Forwards);
