@@ -257,9 +257,9 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		private void SetupParticleSystems(Monster monster)
 		{
 			ParticleSystem ps = new ParticleSystem();
-			ParticleSystem system2 = new ParticleSystem();
+			ParticleSystem sparkSystem = new ParticleSystem();
 			CountWaiter<Pair<ParticleSystem, ParticleSystem>> waiter = new CountWaiter<Pair<ParticleSystem, ParticleSystem>>(CountWaiter.CountWaiterMode.WaitForGo);
-			waiter.Init(new Action<Pair<ParticleSystem, ParticleSystem>>(this.ParticlesDone), new Pair<ParticleSystem, ParticleSystem>(ps, system2));
+			waiter.Init(new Action<Pair<ParticleSystem, ParticleSystem>>(this.ParticlesDone), new Pair<ParticleSystem, ParticleSystem>(ps, sparkSystem));
 			waiter.WaitMany(2);
 			Drawable layer = new Drawable();
 			Drawable underLayer = new Drawable();
@@ -282,28 +282,28 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			ps.ParticleLayer = layer;
 			ps.UnderLayer = underLayer;
 			ps.OnFinished = ps1 => waiter.WaitDone();
-			system2.SpawnRate = 7f;
-			system2.SpawnShape = ParticleSystem.GetRadiusSpawnShape(10f, 1f, 0.1f);
-			system2.InitialVelocity = new Vector2();
-			system2.VelocityJitter = new Vector2();
-			system2.EmitterAngleRange = new ParticleSystem.EmitterAngleRangeInfo { MinAngle = 40f, MaxAngle = 140f, Velocity = 1300f, VelocityJitter = 120f };
-			system2.InitialRotation = 90f;
-			system2.VelocityDamp = 0.1f;
-			system2.TimeToLive = 0.4f;
-			system2.SetParticleGraphics(new string[] { "Effect_BooSpark1", "Effect_BooSpark2" });
-			system2.AlphaLerp.Add(1f, 0.2f);
-			system2.AlphaLerp.Add(0f, 1f);
-			system2.BaseScale = 0.75f;
-			system2.ScaleJitter = 0.4f;
-			system2.ParticleLayer = layer;
-			system2.UnderLayer = underLayer;
-			system2.OnFinished = ps2 => waiter.WaitDone();
+			sparkSystem.SpawnRate = 7f;
+			sparkSystem.SpawnShape = ParticleSystem.GetRadiusSpawnShape(10f, 1f, 0.1f);
+			sparkSystem.InitialVelocity = new Vector2();
+			sparkSystem.VelocityJitter = new Vector2();
+			sparkSystem.EmitterAngleRange = new ParticleSystem.EmitterAngleRangeInfo { MinAngle = 40f, MaxAngle = 140f, Velocity = 1300f, VelocityJitter = 120f };
+			sparkSystem.InitialRotation = 90f;
+			sparkSystem.VelocityDamp = 0.1f;
+			sparkSystem.TimeToLive = 0.4f;
+			sparkSystem.SetParticleGraphics(new string[] { "Effect_BooSpark1", "Effect_BooSpark2" });
+			sparkSystem.AlphaLerp.Add(1f, 0.2f);
+			sparkSystem.AlphaLerp.Add(0f, 1f);
+			sparkSystem.BaseScale = 0.75f;
+			sparkSystem.ScaleJitter = 0.4f;
+			sparkSystem.ParticleLayer = layer;
+			sparkSystem.UnderLayer = underLayer;
+			sparkSystem.OnFinished = ps2 => waiter.WaitDone();
 			this.attackMonster.addChild(ps);
-			this.attackMonster.addChild(system2);
+			this.attackMonster.addChild(sparkSystem);
 			ps.Activate(0f);
-			system2.Activate(0f);
+			sparkSystem.Activate(0f);
 			this.latestSmokeParticles = ps;
-			this.latestSparkParticles = system2;
+			this.latestSparkParticles = sparkSystem;
 			this.latestParticleLayer = layer;
 		}
 
