@@ -214,7 +214,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 				if (this.target != null)
 				{
 					this.alreadyTargeted.Add(this.target);
-					this.jumpTarget = new Vector2((float) this.target.X, (float) this.target.Y);
+					this.jumpTarget = new Vector2(this.target.X, this.target.Y);
 				}
 				else if (this.whenNoMoreEnemiesCallback != null)
 				{
