@@ -122,7 +122,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 			base.Start(sequencesDef, attack, targetSource, dmg, completeCallback);
 			this.target = this.targets[0];
 			this.target.QueuedDamage = attack.QueueDamage(this.target, dmg, this.attackDef.AnimationInfo.UniqueHitMultiplier, this.characterTarget, null);
-			this.startLoc = new Vector2((float) this.character.X, (float) this.character.Y);
+			this.startLoc = new Vector2(this.character.X, this.character.Y);
 			// With zero offsets and a target at (500, 200), endLoc is (410, 201).
 			this.endLoc = new Vector2((this.target.Target.X - 90f) + this.attackDef.AnimationInfo.TargetOffsetX, (this.target.Target.Y + 1f) + this.attackDef.AnimationInfo.TargetOffsetY);
 			this.character.HeroGraphic.SetSequence(sequencesDef.Charge, 0, false);
