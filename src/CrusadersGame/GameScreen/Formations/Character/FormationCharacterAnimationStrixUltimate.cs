@@ -85,7 +85,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		{
 			// change graphic, get ready for the poof
 			expectingHeroGraphicChange = true;
-			hero.SetOverrideHeroGraphic((int) option.AlternateCharacterGraphic);
+			hero.SetOverrideHeroGraphic(option.AlternateCharacterGraphic);
 			expectingHeroGraphicChange = false;
 
 			if (hero.Slot != null)
