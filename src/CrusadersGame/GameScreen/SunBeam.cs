@@ -88,8 +88,8 @@ namespace CrusadersGame.GameScreen
         protected override void UpdateMove(float val)
         {
             // The beam end aims 20 px left of the target, raised by targetOffsetY.
-            X = (float)(((float)target.X - 20) * val + startPos.x * (1 - val));
-            Y = (float)(((float)target.Y + targetOffsetY) * val + startPos.y * (1 - val));
+            X = (target.X - 20) * val + startPos.x * (1 - val);
+            Y = (target.Y + targetOffsetY) * val + startPos.y * (1 - val);
             Vector2 newPos = new Vector2(X, Y);
             Vector2 direction = newPos - startPos;
             // The beam is extended to 2000 px along its direction, so it always reaches past the
