@@ -39,8 +39,8 @@ namespace CrusadersGame.GameScreen
         {
             // Position is set directly here, not through base.UpdateMove, so the wiggle can be
             // added on top of the straight path.
-            float newX = (float)(((float)target.X) * val + startPos.x * (1 - val));
-            float newY = (float)(((float)target.Y + targetOffsetY) * val + startPos.y * (1 - val));
+            float newX = target.X * val + startPos.x * (1 - val);
+            float newY = (target.Y + targetOffsetY) * val + startPos.y * (1 - val);
 
             float tangentX = target.X - startPos.x;
             float tangentY = target.Y - startPos.y;
@@ -61,8 +61,8 @@ namespace CrusadersGame.GameScreen
             // perpendicular to the flight line.
             float normalX = tangentY;
             float normalY = -tangentX;
-            newX += normalX * (float)Math.Sin((float)t * 30) * (40 * (1 - t));
-            newY += normalY * (float)Math.Sin((float)t * 30) * (40 * (1 - t));
+            newX += normalX * (float)Math.Sin(t * 30) * (40 * (1 - t));
+            newY += normalY * (float)Math.Sin(t * 30) * (40 * (1 - t));
 
             SetXYUnrounded(newX, newY);
 
@@ -77,7 +77,7 @@ namespace CrusadersGame.GameScreen
                 blur.ScaleY = blur.ScaleX = ScaleX;
             }
             // Rotation follows the same sine as the wiggle, swinging up to 20 degrees either way.
-            projectileGraphic.Rotation = (float)Math.Sin((float)t * 30) * 20;
+            projectileGraphic.Rotation = (float)Math.Sin(t * 30) * 20;
         }
     }
 }
