@@ -41,9 +41,9 @@ namespace CrusadersGame.GameScreen
             ScaleX   = flip ? -1 : 1;
             // The start is wherever this drawable sits when Go is called, so the caller must
             // position it first.
-            startPos = new Vector2((float)X, (float)Y);
-            targetPos = new Vector2((float)target.SlotBasePosition.x,
-                                    (float)target.SlotBasePosition.y + 1);
+            startPos = new Vector2(X, Y);
+            targetPos = new Vector2(target.SlotBasePosition.x,
+                                    target.SlotBasePosition.y + 1);
             // Duration is distance over speed: 300 units at speed 150 takes 2 seconds.
             moveTween.Init(UpdateMove,
                            SimpleTween.EaseLinear,
