@@ -127,9 +127,9 @@ namespace CrusadersGame.GameScreen
                 }
                 return;
             }
-            progressBar.X = (float)source.X - 80;
-            progressBar.Y = (float)source.Y - 200;
-            progressBar.Z = (float)source.Z + 1;
+            progressBar.X = source.X - 80;
+            progressBar.Y = source.Y - 200;
+            progressBar.Z = source.Z + 1;
             progressBar.SetHealth(timeRemaining, false, true);
         }
 
