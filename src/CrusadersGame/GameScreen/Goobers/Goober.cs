@@ -392,7 +392,7 @@ namespace CrusadersGame.GameScreen.Goobers
 				flipTween.OnFinish = StartFinishAnimation;
 
 				scaleTween.Init(
-					(t) => scale = (float)t,
+					(t) => scale = t,
 					SimpleTween.QuadEaseOut,
 					gooberData.PickupPopScaleStart,
 					gooberData.PickupPopScaleEnd,
@@ -578,7 +578,7 @@ namespace CrusadersGame.GameScreen.Goobers
 			scaleTween.Init(
 				(t) =>
 				{
-					scale = (float)t;
+					scale = t;
 					ScaleX = scale;
 					ScaleY = scale;
 				},
