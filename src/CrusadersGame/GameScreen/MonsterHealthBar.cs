@@ -116,7 +116,7 @@ namespace CrusadersGame.GameScreen
 						// Left cap: up to endWidth pixels on screen, taking the same share of the
 						// texture's pixel width from its left edge. For example, xVal 5 with
 						// PixelRect width 100 uses 5% of the UV width.
-						Rect leftFrag = new Rect(graphicInfo.UVRect.xMin, graphicInfo.UVRect.yMin, graphicInfo.UVRect.width * (float)startWidth / graphicInfo.PixelRect.width, graphicInfo.UVRect.height);
+						Rect leftFrag = new Rect(graphicInfo.UVRect.xMin, graphicInfo.UVRect.yMin, graphicInfo.UVRect.width * startWidth / graphicInfo.PixelRect.width, graphicInfo.UVRect.height);
 						innerBarLeft.GetSprite().SetSimpleBox(new Rect(0, 0, startWidth, graphicInfo.PixelRect.height), graphicInfo.TextureId, leftFrag);
 					}
 					else
