@@ -436,7 +436,7 @@ namespace CrusadersGame.GameScreen
             transitionTimers.Clear();
 
             formationDef = null;
-            Drawable drawable = gameController.GameScreen.CharacterLayer;
+            Drawable characterLayer = gameController.GameScreen.CharacterLayer;
 
             ClearFormationArrowsInternal();
             arrowContainer.Clear();
