@@ -1905,8 +1905,8 @@ namespace CrusadersGame.GameScreen
 			formationAbilityEffects.Clear();
 			effects.ClearEffectKeys();
 
-			int a = attackingMonsters.Count;
-			if (a > 0 && User.UserData.Instance.DebugBlockedSlots)
+			int attackerCount = attackingMonsters.Count;
+			if (attackerCount > 0 && User.UserData.Instance.DebugBlockedSlots)
 			{
 				// The counter is shared by all slots, so at most five blocked-slot reports are
 				// sent per process, and only when the debug option is on.
@@ -1926,7 +1926,7 @@ namespace CrusadersGame.GameScreen
 
 			attackingMonsters.Clear();
 			// Clearing several melee attackers fires a single MonsterStoppedAttacking event.
-			if (a > 0 && OnAttackingMonstersChanged != null)
+			if (attackerCount > 0 && OnAttackingMonstersChanged != null)
 				OnAttackingMonstersChanged(this, AttackingMonsterChangeType.MonsterStoppedAttacking);
 
 			// Takes a snapshot of the keys, because RemoveOverlayGraphic removes keys from
