@@ -33,8 +33,8 @@ namespace CrusadersGame.GameScreen
     {
       base.Go(controller, target, parentClip, onDone);
 
-      Vector2 b = new Vector2(target.X, target.Y);
-      Vector2 diff = b - startPos;
+      Vector2 targetPoint = new Vector2(target.X, target.Y);
+      Vector2 diff = targetPoint - startPos;
 
       // The spear aims 1600 along the line to the target, so it flies through and past it. For
       // example, start (0,0) and target (300,400) give (960,1280).
@@ -54,9 +54,9 @@ namespace CrusadersGame.GameScreen
         trail.ParticleLayer.Z = target.Y + 5;
       }
 
-      Vector2 b = new Vector2(X, Y);
+      Vector2 currentPos = new Vector2(X, Y);
 
-      Vector2 diff = b - startPos;
+      Vector2 diff = currentPos - startPos;
 
       // At val 0, diff is zero and cannot be normalized. Shifting it by 50 in x gives the blur a
       // defined direction.
@@ -67,11 +67,11 @@ namespace CrusadersGame.GameScreen
 
       // The blur line always has a fixed length of 2000 along the current heading.
       Vector2 cn = diff.normalized * 2000;
-      Vector2 target2 = new Vector2(startPos.x + cn.x, startPos.y + cn.y);
+      Vector2 blurEnd = new Vector2(startPos.x + cn.x, startPos.y + cn.y);
 
       if (BlurLine)
       {
-        blur.SetLine(target2 - startPos);
+        blur.SetLine(blurEnd - startPos);
         blur.ScaleX = blur.ScaleY = ScaleX;
       }
 
