@@ -74,16 +74,16 @@ namespace CrusadersGame.GameScreen
       // Applied after the pulse so the sign follows Flip.
       projectileGraphic.ScaleX *= Flip ? -1 : 1;
 
-      Vector2 val2 = GetPointOnPath(val);
+      Vector2 pointOnPath = GetPointOnPath(val);
       
-      SetXYUnrounded(val2.x, val2.y);
+      SetXYUnrounded(pointOnPath.x, pointOnPath.y);
       // Draws at the start depth for the first half, then just in front of the target.
       Z = val<0.5f ? startPos.y : target.Y+5;
 
-      Vector2 target2 = GetPointOnPath(val + amountBack);
+      Vector2 next = GetPointOnPath(val + amountBack);
       Vector2 prev = GetPointOnPath(val - amountBack);
 
-      Vector2 axis = target2 - prev;
+      Vector2 axis = next - prev;
       axis.Normalize();
       if (axis.magnitude > 0)
       {
