@@ -2232,7 +2232,7 @@ namespace CrusadersGame.GameScreen
 		/// <summary>
 		/// A queued ultimate is dropped on an area change rather than carried into the new area.
 		/// </summary>
-		private void AreaChanged(ActiveCampaignData e, AreaLevel data1, bool data2)
+		private void AreaChanged(ActiveCampaignData e, AreaLevel areaLevel, bool wasUserAction)
 		{
 			if (hero != null && hero.Alive)
 			{

@@ -43,7 +43,7 @@ namespace CrusadersGame.GameScreen.Formations
 			controller.ActiveCampaignData.EventDispatcher.AreaChanged += AreaChanged;
 		}
 
-		void AreaChanged(ActiveCampaignData e, AreaLevel data1, bool data2)
+		void AreaChanged(ActiveCampaignData e, AreaLevel areaLevel, bool wasUserAction)
 		{
 			MouseExit(null);
 		}
