@@ -49,7 +49,7 @@ namespace CrusadersGame.GameScreen.Formations.Character
 		/// <summary>
 		/// Pi: a Hop call sweeps half a sine period.
 		/// </summary>
-		private static readonly float HopSineWidth = 3.1415927f;
+		private static readonly float HopSineWidth = Mathf.PI;
 
 		public FormationCharacterAnimationBooAttack(FormationCharacter parentChar) : base(parentChar)
 		{
