@@ -3103,8 +3103,7 @@ namespace CrusadersGame.GameScreen
 
         public FormationSlot GetAttackTarget(Defs.AttackDef.AttackTarget target, IEnumerable<FormationSlot> except = null)
         {
-            FormationSlot retval = gameController.Formation.GetAttackTarget(target, except);
-            return retval;
+            return gameController.Formation.GetAttackTarget(target, except);
         }
 
         public IEnumerable<Monster> GetTargetableMonsters()
