@@ -1710,8 +1710,7 @@ namespace CrusadersGame.GameScreen {
 				}
 			}
 			double origDefHP = Def.GetHealthAtLevel(level);
-			double result = effects.GetEffectChainValue("max_health_mod", origDefHP, new EffectKeyQueryParams(controller, false, true, true, false, true));
-			return result;
+			return effects.GetEffectChainValue("max_health_mod", origDefHP, new EffectKeyQueryParams(controller, false, true, true, false, true));
 		}
 		private void UpdateMaxHealthEffects() {
 			RestoreLastHealthPercent();
