@@ -2638,9 +2638,9 @@ namespace CrusadersGame.GameScreen {
 				health = 0;
 			}
 			// May be negative, which carries the injury timer over into the next load.
-			data["health"] = (double)health;
-			data["grind_time"] = (int)GrindTime;
-			data["in_seat"] = (int)(InSeat ? 1 : 0);
+			data["health"] = health;
+			data["grind_time"] = GrindTime;
+			data["in_seat"] = InSeat ? 1 : 0;
 			return data;
 		}
 
