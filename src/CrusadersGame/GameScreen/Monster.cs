@@ -3333,7 +3333,7 @@ namespace CrusadersGame.GameScreen
             health = Math.Min(maxHealth, health + amount);
             healthBar.SetHealth(health, false);
             if (oldHealth < health && popText)
-                PopCustomDamageText("+" + ((double)health - oldHealth), Color.green, null);
+                PopCustomDamageText("+" + (health - oldHealth), Color.green, null);
         }
 
         /// <summary>
