@@ -364,6 +364,28 @@ namespace Game.Tests
             for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
         }
 
+        // A chest tile whose count is 0 opens nothing, by the mouse or by the gamepad's A; with a chest it opens by both.
+        [Fact]
+        public void ChestTileOpensOnlyWithAChest()
+        {
+            LoadNewPlayer();
+            var tile = new CrusadersGame.Dialogs.OpenChest.ChestInfo();
+            int opened = 0;
+            tile.OpenClicked = d => opened++;
+            var gold = new CrusadersGame.Dialogs.OpenChest.ChestScroll.ChestScrollDetails { Def = CrusadersGameDataSet.Instance.GetChestTypeDefByID(2) };
+            var highlight = Enumerable.Range(0, tile.NumChildren).Select(tile.getChildAt).Last();
+
+            tile.SetChestType(gold, 0);
+            highlight.Events.FireMouseClick();
+            tile.OnGamepadButton(UnityGameEngine.GamePad.GamepadButton.A, UnityGameEngine.GamePad.GamepadButtonMode.Down);
+            Assert.Equal(0, opened);
+
+            tile.SetChestType(gold, 1);
+            highlight.Events.FireMouseClick();
+            tile.OnGamepadButton(UnityGameEngine.GamePad.GamepadButton.A, UnityGameEngine.GamePad.GamepadButtonMode.Down);
+            Assert.Equal(2, opened);
+        }
+
         // Two chests opened at once with three cards: the second chest brings the card left over,
         // and the close button shows once all three have landed.
         [Fact]

@@ -10,7 +10,7 @@ using Object = System.Object;
 namespace CrusadersGame.Dialogs.OpenChest
 {
     /// <summary>
-    /// Chest tile. With a count below 1, hover highlight and mouse click do nothing.
+    /// Chest tile. With a count below 1, hover highlight, mouse click and gamepad A do nothing.
     /// </summary>
     public class ChestInfo : Drawable, IGamepadElement
     {
@@ -232,7 +232,7 @@ namespace CrusadersGame.Dialogs.OpenChest
         {
             if (button == GamepadButton.A && mode == GamepadButtonMode.Down)
             {
-                if (OpenClicked != null)
+                if (count > 0 && OpenClicked != null)
                 {
                     OpenClicked(details);
                 }
