@@ -90,6 +90,18 @@ namespace Game.Tests
             Assert.True(submit.Enabled);
         }
 
+        // Built with an empty no-text, the holder shows the accept button alone; with one, both.
+        [Fact]
+        public void ResponseButtonsWithoutNoTextShowOnlyAccept()
+        {
+            var single = new ResponseButtonsHolder("Ok", "");
+            Assert.Equal(new Drawable[] { single.AcceptButton }, Enumerable.Range(0, single.NumChildren).Select(single.getChildAt));
+
+            var pair = new ResponseButtonsHolder("Yes", "Cancel");
+            Assert.Equal(2, pair.NumChildren);
+            Assert.Same(pair, pair.RefuseButton.Parent);
+        }
+
         [Fact]
         public void ReferralToAnInvalidEmailCannotBeSent()
         {

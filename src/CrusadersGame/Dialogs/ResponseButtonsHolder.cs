@@ -40,10 +40,10 @@ namespace CrusadersGame.Dialogs
 
 			refuseButton.DropShadowTint = UIConstants.ButtonColors.RedShadow;
 
-			UpdateTexts(yesText, noText);
-
 			addChild(acceptButton);
 			addChild(refuseButton);
+
+			UpdateTexts(yesText, noText);
 
 			isGamepadTraversible = true;
 		}
