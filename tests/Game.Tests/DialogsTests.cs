@@ -376,6 +376,38 @@ namespace Game.Tests
             for (int i = 0; i < 5; i++) EnterFrameManager.Instance.EnterFrame(0.5f, 0.5f);
         }
 
+        // The news dialog's changelog list (a class of the game's own) with the served entries,
+        // laid out Layouts times at 400x60 (the rows, 50 high here, overflow it), as its dialog does on each show.
+        static Drawable ChangelogList(int layouts)
+        {
+            LoadNewPlayer();
+            var list = (Drawable)System.Activator.CreateInstance(typeof(ResponseButtonsHolder).Assembly.GetType("CrusadersGame.Dialogs.ChangelogList"));
+            for (int i = 0; i < layouts; i++)
+                list.GetType().GetMethod("Layout").Invoke(list, new object[] { 400, 60 });
+            return list;
+        }
+
+        // How far the list has scrolled a second after a flick on Target (the list's mask, or a row's
+        // background).
+        static float FlickScroll(Drawable list, Drawable target)
+        {
+            target.Events.FireMouseFlick(new Vector2(0, -1));
+            for (int i = 0; i < 10; i++) EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            var pane = list.getChildAt(1);
+            return (float)pane.GetType().GetProperty("CurrentScrollAmount").GetValue(pane);
+        }
+
+        static Drawable FirstRowBackground(Drawable list) => ((Drawable)list.getChildAt(1)).getChildAt(0).getChildAt(0).getChildAt(0);
+
+        // A row the list takes again from its pool scrolls it once a flick, as a new row does.
+        [Fact]
+        public void ReusedChangelogRowScrollsOnceAFlick()
+        {
+            var fresh = ChangelogList(1);
+            var reused = ChangelogList(2);
+            Assert.Equal(FlickScroll(fresh, FirstRowBackground(fresh)), FlickScroll(reused, FirstRowBackground(reused)));
+        }
+
         // A chest tile whose count is 0 opens nothing, by the mouse or by the gamepad's A; with a chest it opens by both.
         [Fact]
         public void ChestTileOpensOnlyWithAChest()

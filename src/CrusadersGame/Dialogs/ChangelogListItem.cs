@@ -74,6 +74,7 @@ namespace CrusadersGame.Dialogs
 
         public void Init(ChangeLogDef def)
         {
+            Def = def;
             SetTexts(def);
             // The second Layout positions the texts now that their sizes are known.
             Layout(width);
