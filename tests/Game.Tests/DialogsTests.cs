@@ -408,6 +408,15 @@ namespace Game.Tests
             Assert.Equal(FlickScroll(fresh, FirstRowBackground(fresh)), FlickScroll(reused, FirstRowBackground(reused)));
         }
 
+        // The list's mask, under all its rows, scrolls it once a flick, as a row does.
+        [Fact]
+        public void ChangelogMaskScrollsOnceAFlick()
+        {
+            var byMask = ChangelogList(1);
+            var byRow = ChangelogList(1);
+            Assert.Equal(FlickScroll(byRow, FirstRowBackground(byRow)), FlickScroll(byMask, byMask.getChildAt(0)));
+        }
+
         // A chest tile whose count is 0 opens nothing, by the mouse or by the gamepad's A; with a chest it opens by both.
         [Fact]
         public void ChestTileOpensOnlyWithAChest()

@@ -35,6 +35,8 @@ namespace CrusadersGame.Dialogs
             mask.SetMask(8);
             mask.MouseWheel = true;
             mask.Events.MouseWheel += Events_MouseWheel;
+            mask.Events.MouseFlick += scrollBar.Flicked;
+            mask.Events.MouseDown += scrollBar.BeginTouchScroll;
 
             addChild(mask);
             // Index 0 keeps the mask beneath the pane and scroll bar, and it catches the mouse
@@ -124,8 +126,6 @@ namespace CrusadersGame.Dialogs
                 // This object is a new object, we need to set up the initial Drawable Events
                 li.background.Events.MouseFlick += scrollBar.Flicked;
                 li.background.Events.MouseDown += scrollBar.BeginTouchScroll;
-                mask.Events.MouseFlick += scrollBar.Flicked;
-                mask.Events.MouseDown += scrollBar.BeginTouchScroll;
             }
             
             // Layout runs before Init so SetTexts wraps at this list's width, not the width a
