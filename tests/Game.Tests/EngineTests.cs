@@ -269,6 +269,13 @@ namespace Game.Tests
             Assert.Equal(AxisDirection.Left, GamepadUtils.GetHardDirectionFromVector(new UnityEngine.Vector2(-1, 0)));
         }
 
+        [Fact]
+        public void GamepadAxisButtonWithoutDirectionsShowsTheNoneFrame()
+        {
+            foreach (var directions in new[] { null, new AxisDirection[0] })
+                Assert.Equal(new[] { 0 }, new ConsoleButtonData(new[] { GamepadAxis.RightStick }, directions).EmbededGraphicStates);
+        }
+
         // A plain drawable the gamepad can select; it draws its own selection.
         class PadSpot : Drawable, IGamepadElement
         {

@@ -397,7 +397,8 @@ namespace UnityGameEngine.GamePad
     public ConsoleButtonData(GamepadAxis[] axiss, AxisDirection[] directions, string text = "$", string font = "Tiamat22", int? embedHeight = null, Color? highlightColor = null)
     {
       axiss = axiss ?? new GamepadAxis[] { };
-      directions = directions ?? new AxisDirection[] { };
+      // No directions reads as None for every axis.
+      directions = directions != null && directions.Length > 0 ? directions : new AxisDirection[] { AxisDirection.None };
 
       InputGraphicNames = new string[axiss.Length];
       InputGraphicStates = new int[axiss.Length];
