@@ -270,6 +270,13 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void GamepadAxisIconsComeFromAnAxesSheet()
+        {
+            Assert.Equal("UI_Gamepad_Axes_PS4", GamepadUtils.GamepadContextIcons.GetGamepadAxisIconsGraphic(GamepadDevice.PS4));
+            Assert.Equal("UI_Gamepad_Axes_Xbox", GamepadUtils.GamepadContextIcons.GetGamepadAxisIconsGraphic(GamepadDevice.None));
+        }
+
+        [Fact]
         public void GamepadAxisButtonWithoutDirectionsShowsTheNoneFrame()
         {
             foreach (var directions in new[] { null, new AxisDirection[0] })

@@ -214,11 +214,11 @@ namespace UnityGameEngine.GamePad
                         }
                     case GamepadDevice.PS4:
                         {
-                            return "UI_Gamepad_Buttons_PS4";
+                            return "UI_Gamepad_Axes_PS4";
                         }
                     default:
                         {
-                            return "UI_Gamepad_Buttons_Xbox";
+                            return "UI_Gamepad_Axes_Xbox";
                         }
                 }
             }
