@@ -72,6 +72,23 @@ namespace Game.Tests
             Assert.Empty(seen);
         }
 
+        // A destroyed drawable's bake handler no longer runs on frames or on the bake setting.
+        [Fact]
+        public void DestroyedDrawableLeavesItsBakeHandlerUnhooked()
+        {
+            bool allowed = BakeHandler.BakingAllowed;
+            BakeHandler.BakingAllowed = true;
+            var drawable = new Drawable();
+            drawable.AddUIBakeHandler();
+            drawable.AllowUIBake(true);
+            EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            drawable.Destroy();
+            for (int i = 0; i < 31; i++)
+                EnterFrameManager.Instance.EnterFrame(0.1f, 0.1f);
+            BakeHandler.BakingAllowed = false;
+            BakeHandler.BakingAllowed = allowed;
+        }
+
         // An object added again while registered, then removed, is called no more.
         [Fact]
         public void EnterFrameManagerRemovesACallbackAddedAgainWhileRegistered()

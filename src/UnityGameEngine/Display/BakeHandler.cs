@@ -59,6 +59,14 @@ namespace UnityGameEngine.Display {
         }
 
         /// <summary>
+        /// Unhooks the frame update and the setting's callback; the drawable's Destroy calls it.
+        /// </summary>
+        public void Release() {
+            EnterFrameManager.Instance.Remove(this);
+            BakingAllowedChanged -= UpdateUICaching;
+        }
+
+        /// <summary>
         /// Turning the setting off drops any baked frame and any pending countdown. Turning it on
         /// does not bake by itself; a later AllowBake or ChangeUnbakeableChildren call has to
         /// trigger it.

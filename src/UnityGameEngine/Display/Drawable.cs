@@ -2981,6 +2981,8 @@ namespace UnityGameEngine.Display
 			// The sprite is null afterwards, so the drawable must not be used again.
 			OnGraphicChanged = null;
 			SetGraphicDef(null);
+			if(bakeHandler != null)
+				bakeHandler.Release();
 			
 			sprite.DestroyGameObject();
 			UnityEngine.Object.Destroy(sprite);
