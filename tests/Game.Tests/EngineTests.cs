@@ -72,6 +72,17 @@ namespace Game.Tests
             Assert.Empty(seen);
         }
 
+        // A second bitmap of a name, as a reloaded scene makes, draws on the first one's texture.
+        [Fact]
+        public void SecondDrawableBitmapOfANameCanDraw()
+        {
+            new DrawableBitmap("reloaded", 8, 8);
+            var again = new DrawableBitmap("reloaded", 8, 8);
+            again.DrawFilledRectangle(new UnityEngine.Rect(0, 0, 4, 4), UnityEngine.Color.red);
+            again.Apply();
+            Assert.NotNull(again.Drawable);
+        }
+
         // A destroyed drawable's bake handler no longer runs on frames or on the bake setting.
         [Fact]
         public void DestroyedDrawableLeavesItsBakeHandlerUnhooked()

@@ -25,8 +25,8 @@ namespace UnityGameEngine.Display
 
 			name += "_drawable_bitmap_texture";
 
-			// The name gets a fixed suffix first. If a graphic with that name already exists,
-			// nothing is created and both the texture and Drawable stay null.
+			// The name gets a fixed suffix first. If a graphic with that name already exists, as
+			// when a scene is reloaded, no new one is made: this bitmap draws on its texture.
 			if (!GraphicFactory.Instance.HasGraphicDefByName(name))
 			{
 				texture = new Texture2D(width, height);
@@ -57,6 +57,11 @@ namespace UnityGameEngine.Display
 				graphicDef.Name = name;
 				GraphicFactory.Instance.AddGraphicDef(graphicDef);
 				
+				drawable = new Drawable(name);
+			}
+			else
+			{
+				texture = GraphicFactory.Instance.GetTextureByID(GraphicFactory.Instance.GetGraphicDefByName(name).Sequences[0].TextureIDs[0]);
 				drawable = new Drawable(name);
 			}
 		}
