@@ -72,6 +72,20 @@ namespace Game.Tests
             Assert.Empty(seen);
         }
 
+        // An avatar piece whose owner has no graphic has no bitmap info: the size search skips it.
+        [Fact]
+        public void PieceFinderSkipsAPieceWithoutBitmapInfo()
+        {
+            var walk = new SkeletalAnimationSequenceData("walk", 1);
+            walk.AddPiece(new SkeletalAnimationPieceDataAvatar("hat"), new List<SkeletalAnimationFrameData> { new SkeletalAnimationFrameData(0, 0, 1, 1, 0, 0) });
+            var clip = new SkeletalAnimationClipData(SkeletalAnimationClipData.ClipType.Avatar);
+            clip.AddSequence("walk", walk);
+            var skel = new SkeletalAnimationController(new Drawable());
+            skel.Init(clip);
+            skel.InitSequence("walk");
+            Assert.Null(new FindBySize(32, 32).FindPiece(skel, 0));
+        }
+
         // A second bitmap of a name, as a reloaded scene makes, draws on the first one's texture.
         [Fact]
         public void SecondDrawableBitmapOfANameCanDraw()

@@ -33,7 +33,8 @@ namespace UnityGameEngine.Display
 
 			foreach (var piece in skel.CurrentSequence.Pieces)
 			{
-				// Pieces absent at this frame are skipped; frame must be below the sequence length
+				// Pieces absent at this frame, or without bitmap info (an avatar piece whose owner
+				// graphic or key is missing), are skipped; frame must be below the sequence length
 				// or the index throws.
 				if (piece.Piece == null || piece.Frames[frame] == null)
 				{
@@ -41,6 +42,10 @@ namespace UnityGameEngine.Display
 				}
 
 				var info = piece.Piece.GetBitmapInfo(skel);
+				if (info == null)
+				{
+					continue;
+				}
 
 				int score = Math.Abs(info.Width - width) + Math.Abs(info.Height - height);
 
