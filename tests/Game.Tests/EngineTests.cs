@@ -72,6 +72,16 @@ namespace Game.Tests
             Assert.Empty(seen);
         }
 
+        // Past either end of a path the second value is still the direction there, as it is inside.
+        [Fact]
+        public void FollowCurvePastTheEndsGivesTheDirectionThere()
+        {
+            var path = new List<VectorD> { new VectorD(0, 0), new VectorD(10, 0), new VectorD(20, 10), new VectorD(40, 10) };
+            var before = TanksUtils.FollowCurve(path, 0, -1000).Second;
+            var after = TanksUtils.FollowCurve(path, 0, 1000).Second;
+            Assert.Equal(new[] { 10.0, 5.0, 15.0, 5.0 }, new[] { before.x, before.y, after.x, after.y });
+        }
+
         // An avatar piece whose owner has no graphic has no bitmap info: the size search skips it.
         [Fact]
         public void PieceFinderSkipsAPieceWithoutBitmapInfo()

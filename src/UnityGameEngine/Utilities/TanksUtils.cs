@@ -75,7 +75,7 @@ namespace UnityGameEngine.Utilities
 		/// Walks |offset| along a Catmull-Rom path, forward when offset &gt;= 0. It starts at t =
 		/// 0.5 of the segment that uses points[segment..segment+3] and returns a position and its
 		/// derivative. Past either end it returns the end control point and the outer segment's
-		/// value at t = 0.
+		/// derivative there (t = 0 at the start, t = 1 at the end).
 		/// </summary>
 		public static RefPair<VectorD, VectorD> FollowCurve(List<VectorD> points, int segment, double offset)
 		{
@@ -91,11 +91,11 @@ namespace UnityGameEngine.Utilities
 			{
 				if (segment < 0)
 				{
-					return new RefPair<VectorD, VectorD>(points[1], TanksUtils.SplineEvaluate(points[0], points[1], points[2], points[3], 0.0, null, null));
+					return new RefPair<VectorD, VectorD>(points[1], TanksUtils.SplineEvaluateDeriv(points[0], points[1], points[2], points[3], 0.0, null, null));
 				}
 				if (segment >= count - 3)
 				{
-					return new RefPair<VectorD, VectorD>(points[count - 2], TanksUtils.SplineEvaluate(points[count - 4], points[count - 3], points[count - 2], points[count - 1], 0.0, null, null));
+					return new RefPair<VectorD, VectorD>(points[count - 2], TanksUtils.SplineEvaluateDeriv(points[count - 4], points[count - 3], points[count - 2], points[count - 1], 1.0, null, null));
 				}
 				Pair<double?, double?> segmentResult = TanksUtils.FollowSingleCurve(points[segment], points[segment + 1], points[segment + 2], points[segment + 3], Math.Abs(offset) - travelled, 0.01, startT, forward);
 				// Only the first segment starts at 0.5; later ones start at their entry end.
