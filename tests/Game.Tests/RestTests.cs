@@ -45,6 +45,18 @@ namespace Game.Tests
             Assert.False(command.Success);
         }
 
+        // A prefix that two hero names share names neither of them; the whole names still do.
+        [Fact]
+        public void TwitchPlaysHeroNamesSharingAPrefixLeaveThePrefixToNeither()
+        {
+            var names = new CrusadersGame.TwitchPlays.TrieTable<int>(new[] { "Aria", "Arin", "Bram" }, new[] { 1, 2, 3 });
+            Assert.Equal(0, names.GetValue("ari"));
+            Assert.Equal(0, names.GetValue("ar"));
+            Assert.Equal(1, names.GetValue("aria"));
+            Assert.Equal(2, names.GetValue("Arin"));
+            Assert.Equal(3, names.GetValue("br"));
+        }
+
         // The chat stand-in on a free port and the client pointed at it by the settings, for a player
         // already in the adventure with gold to spend: a line typed on the stand-in's console reaches
         // the player over the socket and levels the hero (the handler records it among the commands

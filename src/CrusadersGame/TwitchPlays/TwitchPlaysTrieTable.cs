@@ -25,8 +25,8 @@ namespace CrusadersGame.TwitchPlays
         private TrieNode<T> root = new TrieNode<T>();
 
         /// <summary>
-        /// Keys are lowercased. A node's payload is cleared once it already has two or more
-        /// children when a later key passes through it, unless an earlier key ends there.
+        /// Keys are lowercased. A node's payload is cleared once a later key passes through it,
+        /// unless an earlier key ends there.
         /// </summary>
         public TrieTable(string[] keys, T[] values)
         {
@@ -46,7 +46,7 @@ namespace CrusadersGame.TwitchPlays
                     }
 
                     node = node.Children[key[j]];
-                    // each child now has payload only if a key ends at it, the child is the only one, or it has no children.
+                    // each child now has payload only if a key ends at it or no other key passes through it.
                     // this determines strictness
                     if (j == len - 1)
                     {
@@ -58,7 +58,7 @@ namespace CrusadersGame.TwitchPlays
                     {
                         // an earlier key ends here; keep its payload
                     }
-                    else if (node.Children.Count > 1)
+                    else if (node.Children.Count > 0)
                     {
                         node.Payload = default(T);
                         node.HasPayload = false;
