@@ -144,12 +144,25 @@ namespace TwitchPlays{
 						winningIndex = 1;
 					}
 				}
-				else if (winningIndex < 0 || winningIndex >= activeVoteData.Count || activeVoteData[winningIndex].NumVotes < activeVoteData[index].NumVotes) 
+				else
 				{
-					winningIndex = index;
-					if (CurrentWinnerUpdated != null)
+					// The voter may have left the leading option, so every option is compared with
+					// it, not only the one voted for.
+					int leader = winningIndex;
+					for (int i = 0; i < activeVoteData.Count; i++)
 					{
-						CurrentWinnerUpdated.Invoke(activeVoteData[winningIndex]);
+						if (leader < 0 || leader >= activeVoteData.Count || activeVoteData[leader].NumVotes < activeVoteData[i].NumVotes)
+						{
+							leader = i;
+						}
+					}
+					if (leader != winningIndex)
+					{
+						winningIndex = leader;
+						if (CurrentWinnerUpdated != null)
+						{
+							CurrentWinnerUpdated.Invoke(activeVoteData[winningIndex]);
+						}
 					}
 				}
 

@@ -57,6 +57,19 @@ namespace Game.Tests
             Assert.Equal(3, names.GetValue("br"));
         }
 
+        // A voter who leaves the leading option for a third one hands the lead to the option then ahead.
+        [Fact]
+        public void TwitchPlaysVoteGoesToTheOptionAheadWhenAVoterLeavesTheLeader()
+        {
+            var vote = new TwitchPlaysVoteHandler();
+            VoteData winner = null;
+            vote.StartVote(10, new[] { new VoteData("Ogres"), new VoteData("Spine Pass"), new VoteData("Reroll") }.ToList(), w => winner = w, null, "Vote", string.Empty);
+            foreach (var (voter, option) in new[] { ("ann", 0), ("bob", 0), ("cat", 1), ("dan", 1), ("ann", 2) })
+                vote.VoteCast(voter, option);
+            vote.Update(11);
+            Assert.Equal("Spine Pass", winner.Label);
+        }
+
         // The chat stand-in on a free port and the client pointed at it by the settings, for a player
         // already in the adventure with gold to spend: a line typed on the stand-in's console reaches
         // the player over the socket and levels the hero (the handler records it among the commands
