@@ -416,8 +416,8 @@ namespace TwitchPlays{
 				StringBuilder readBuilder = new StringBuilder();
 
 				int bytes = 0;
-				// Reads until the socket has nothing buffered. The whole batch is then handled as
-				// one message, so the PING case only matches when it arrives alone.
+				// Reads until the socket has nothing buffered. The batch is then handled line by
+				// line below.
 				do
 				{
 					try
@@ -434,66 +434,71 @@ namespace TwitchPlays{
 
 
 
-				switch (readBuilder.ToString())
+				// Each line of the batch is its own message; the trailing line break is dropped first,
+				// so an empty read still counts as one empty message.
+				foreach (string line in readBuilder.ToString().TrimEnd('\r', '\n').Split(new string[] { "\r\n" }, StringSplitOptions.None))
 				{
-					case "PING :tmi.twitch.tv\r\n":
-						try
-						{
-							byte[] sendData = Encoding.ASCII.GetBytes("PONG :tmi.twitch.tv\r\n");
-							stream.Write(sendData, 0, sendData.Length);
+					switch (line)
+					{
+						case "PING :tmi.twitch.tv":
+							try
+							{
+								byte[] sendData = Encoding.ASCII.GetBytes("PONG :tmi.twitch.tv\r\n");
+								stream.Write(sendData, 0, sendData.Length);
 							
-						}
-						catch (Exception exc)
-						{
-							LogToFile("COMMAND ERROR: Could not Pong \n" + exc.Message+ "\n"+exc.StackTrace);
-							Disconnect();
-							break;
-						}
-						break;
-
-					default:
-						try
-						{
-							string m = readBuilder.ToString();
-							string[] result = m.Split(':');
-
-							if (result.Length >= 3)
+							}
+							catch (Exception exc)
 							{
-								// IRC form ":nick!user@host PRIVMSG #chan :text" splits on ':'
-								// into "", "nick!user@host PRIVMSG #chan " and "text". Only the
-								// text up to any further colon reaches the parser.
-								string[] dataSection = result[1].Split(' ');
-								if (dataSection[1] == "PRIVMSG")
-								{
-									string userName = (dataSection[0].Split('!'))[0];
-									string command = result[2].Trim();
+								LogToFile("COMMAND ERROR: Could not Pong \n" + exc.Message+ "\n"+exc.StackTrace);
+								Disconnect();
+								break;
+							}
+							break;
 
-									parser.Parse(command, userName);
+						default:
+							try
+							{
+								string m = line;
+								string[] result = m.Split(':');
+
+								if (result.Length >= 3)
+								{
+									// IRC form ":nick!user@host PRIVMSG #chan :text" splits on ':'
+									// into "", "nick!user@host PRIVMSG #chan " and "text". Only the
+									// text up to any further colon reaches the parser.
+									string[] dataSection = result[1].Split(' ');
+									if (dataSection[1] == "PRIVMSG")
+									{
+										string userName = (dataSection[0].Split('!'))[0];
+										string command = result[2].Trim();
+
+										parser.Parse(command, userName);
+									}
+								}
+								else
+								{
+									LogToFile("WARNING: Non Ping Non Command Message Received: " + line);
+
+									invalidMessagesReceived++;
+									// More than 50 non-command messages in total force a reconnect.
+									if (invalidMessagesReceived > 50)
+									{
+										invalidMessagesReceived = 0;
+										Disconnect();
+										break;
+
+									}
 								}
 							}
-							else
+							catch (Exception exc)
 							{
-								LogToFile("WARNING: Non Ping Non Command Message Received: " + readBuilder);
-
-								invalidMessagesReceived++;
-								// More than 50 non-command messages in total force a reconnect.
-								if (invalidMessagesReceived > 50)
-								{
-									invalidMessagesReceived = 0;
-									Disconnect();
-									break;
-
-								}
+								LogToFile("COMMAND ERROR: Error receiving and processing a command\n"+exc.Message+"\n"+exc.StackTrace);
+								Debug.LogError("Error receiving and processing a command: " + exc.Message+"\n"+exc.StackTrace);
+								Disconnect();
+								break;
 							}
-						}
-						catch (Exception exc)
-						{
-							LogToFile("COMMAND ERROR: Error receiving and processing a command\n"+exc.Message+"\n"+exc.StackTrace);
-							Debug.LogError("Error receiving and processing a command: " + exc.Message+"\n"+exc.StackTrace);
-							Disconnect();
 							break;
-						}
-						break;
+					}
 				}
 
 				// Pauses 50 ms between reads.

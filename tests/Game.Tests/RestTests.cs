@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CrusadersGame;
 using CrusadersGame.Razer;
 using CrusadersGame.Tutorial;
@@ -68,6 +70,45 @@ namespace Game.Tests
                 vote.VoteCast(voter, option);
             vote.Update(11);
             Assert.Equal("Spine Pass", winner.Label);
+        }
+
+        // A chat server of the test's own on 127.0.0.1 takes the next login and greets it.
+        static Task<TcpClient> Greet(TcpListener listener)
+        {
+            return listener.AcceptTcpClientAsync().ContinueWith(t => { t.Result.GetStream().Write(Encoding.ASCII.GetBytes(":tmi.twitch.tv 001 bot :Welcome, GLHF!\r\n")); return t.Result; });
+        }
+
+        // The handler joined to that server, its reader thread running; server is the server's side.
+        static ChatLog JoinChat(TcpListener listener, out TcpClient server)
+        {
+            GameSettings.TwitchPlaysHost = "127.0.0.1";
+            GameSettings.TwitchPlaysPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            GameSettings.TwitchPlaysListenChannels = new[] { "stream" };
+            var login = Greet(listener);
+            var handler = new ChatLog();
+            handler.Init();
+            handler.Start();
+            server = login.Result;
+            server.ReceiveTimeout = 5000;
+            return handler;
+        }
+
+        // Two chat lines and a ping in one read: both commands run and the ping is answered.
+        [Fact]
+        public void TwitchPlaysHandlesEachLineOfOneRead()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var handler = JoinChat(listener, out var server);
+            var reader = new StreamReader(server.GetStream());
+            while (reader.ReadLine() != "JOIN #stream") { }
+            server.GetStream().Write(Encoding.ASCII.GetBytes(":ann!ann@ann.tmi.twitch.tv PRIVMSG #stream :!vote yes\r\n:bob!bob@bob.tmi.twitch.tv PRIVMSG #stream :!v 2\r\nPING :tmi.twitch.tv\r\n"));
+            Assert.Equal("PONG :tmi.twitch.tv", reader.ReadLine());
+            handler.Update(0f);
+            handler.Update(0f);
+            handler.Stop();
+            listener.Stop();
+            Assert.Equal(new[] { "ann: !vote yes", "bob: !v 2" }, handler.Executed);
         }
 
         // The chat stand-in on a free port and the client pointed at it by the settings, for a player
