@@ -425,7 +425,9 @@ namespace TwitchPlays{
 						bytes = stream.Read(readData, 0, readData.Length);
 					} catch (Exception)
 					{
-						Disconnect();
+						// After Stop the closed stream fails the read; running is then false and no
+						// reconnect is asked.
+						Disconnect(running);
 						break;
 					}
 					readBuilder.AppendFormat("{0}", Encoding.ASCII.GetString(readData, 0, bytes));

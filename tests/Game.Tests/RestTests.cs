@@ -111,6 +111,26 @@ namespace Game.Tests
             Assert.Equal(new[] { "ann: !vote yes", "bob: !v 2" }, handler.Executed);
         }
 
+        // Stop while the reader waits on the chat: its failed read asks no reconnect, so the next
+        // Update leaves the handler stopped rather than joining the chat again.
+        [Fact]
+        public void TwitchPlaysStopKeepsTheChatClosed()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var handler = JoinChat(listener, out _);
+            // A rejoin would be greeted too, so Update would not wait on it.
+            Greet(listener);
+            Thread.Sleep(200);
+            handler.Stop();
+            Thread.Sleep(500);
+            handler.Update(0f);
+            bool rejoined = handler.Running;
+            handler.Stop();
+            listener.Stop();
+            Assert.False(rejoined);
+        }
+
         // The chat stand-in on a free port and the client pointed at it by the settings, for a player
         // already in the adventure with gold to spend: a line typed on the stand-in's console reaches
         // the player over the socket and levels the hero (the handler records it among the commands
