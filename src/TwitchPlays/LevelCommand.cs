@@ -99,7 +99,8 @@ namespace TwitchPlays
 
 					if (tomax)
 					{
-						numLevels = 1;
+						// as many levels as the gold buys, up to the level cap
+						numLevels = hero.GetLevelUpInformation(controller.ActiveCampaignData.HeroHandler.MaxHeroLevel - hero.Level, false, controller.ActiveCampaignData.Gold).NumLevels;
 					}
 				}
 				else

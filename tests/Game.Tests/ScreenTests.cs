@@ -211,6 +211,18 @@ namespace Game.Tests
             Assert.Equal(1000 - cost, Campaign.Gold, 6);
         }
 
+        // Twitch chat's "!level 1 max" buys every level of Aria's that the gold pays for.
+        [Fact]
+        public void ChatLevelMaxBuysEveryLevelTheGoldPaysFor()
+        {
+            Hero hero = Campaign.HeroHandler.GetHeroByID(1);
+            var command = new TwitchPlays.LevelCommand(game);
+            command.Init("ann", new[] { "level", "1", "max" });
+            command.Run();
+            Assert.True(command.Success);
+            Assert.True(hero.Level > 2 && Campaign.Gold < hero.LevelCost);
+        }
+
         [Fact]
         public void TheDPSShownAtOnceDuringACountUpStaysShown()
         {
