@@ -21,6 +21,12 @@
 			 }
 		 }
 
+		public List<Business> ActiveBusinesses {
+			 get {
+				 return activeBusinesses;
+			 }
+		 }
+
 		 public double Cash {
 			 get {
 				return cash;

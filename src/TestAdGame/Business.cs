@@ -77,9 +77,13 @@
 		 public void LevelUp() {
 			 Level++;
 			 // Checked before UpdateValues, which moves NextUpgrade past this level. The new
-			 // effects are then already counted in the speed it computes.
+			 // effects are then already counted in the speed it computes, and in every other
+			 // business's, as they may reach the global speed or another business.
 			 if(NextUpgrade != null && NextUpgrade.LevelRequirement == this.Level) {
 				 parentGame.ActiveUpgrades.AddEffects(NextUpgrade.UpgradeEffects);
+				 foreach (Business business in parentGame.ActiveBusinesses) {
+					 business.UpdateValues();
+				 }
 			 }
 			 UpdateValues();
 		 }

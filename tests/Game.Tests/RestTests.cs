@@ -270,5 +270,21 @@ namespace Game.Tests
             stand.Update(0.3f);
             Assert.Equal(75, game.Cash);
         }
+
+        // A milestone that doubles the global speed halves the next business's run (3 s) too.
+        [Fact]
+        public void AdGameGlobalSpeedMilestoneSpeedsTheOtherBusinesses()
+        {
+            var game = new AdCapGame();
+            game.Init();
+            var stand = game.ActiveBusinesses[0];
+            stand.Def.Upgrades[0].UpgradeEffects.Add(new UpgradeEffect { EffectKey = "global_speed_multiplier", EffectValue = 2, Combine = UpgradeEffect.CombineType.Multiplicative });
+            for (int i = 0; i < 25; i++)
+                stand.LevelUp();
+            var paper = game.ActiveBusinesses[1];
+            paper.BeginProduction();
+            paper.Update(0.75f);
+            Assert.Equal(0.5f, paper.ProgressToNextRevenue, 3);
+        }
     }
 }
