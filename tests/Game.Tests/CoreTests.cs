@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -266,6 +267,22 @@ namespace Game.Tests
             Assert.Equal(195, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
             fifty.UnApply();
             Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
+        }
+
+        // Multiplicative growth compounds upwards on each death: three deaths at 10 give (1.1^3 - 1) * 100.
+        [Fact]
+        public void ChampionDeathStacksGrowMultiplicativelyWithEachDeath()
+        {
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(User.Value);
+            var stacks = new CrusadersGame.GameChanges.ChampionDeathStacksEffect(Json("{'effect': 'test_death_key,0', 'growth': 'mult', 'growth_amount': 10}"));
+            stacks.ApplyEffects(controller);
+            Hero knight = User.Value.HeroHandler.GetHeroByID(901);
+            for (int death = 0; death < 3; death++)
+                controller.ActiveCampaignData.EventDispatcher.FireHeroKilled(knight);
+            double total = knight.EffectKeys.GetAllEffectKeys(EffectKeyCollection.ParentMode.DontIncludeParents).Single().ParentEffect.GetSampleEffectAmount();
+            stacks.RemoveEffects();
+            Assert.Equal(33.1, total, 9);
         }
     }
 }

@@ -115,8 +115,8 @@ namespace CrusadersGame.GameChanges {
 				}
 
 				// With growth_amount 10 and 3 deaths: Add gives 30, Mult with a negative base
-				// gives (1 - 0.9^3) * 100 = 27.1, and Mult otherwise gives (1 - 1.1^3) * 100 =
-				// -33.1.
+				// gives (1 - 0.9^3) * 100 = 27.1, and Mult otherwise gives (1.1^3 - 1) * 100 =
+				// 33.1.
 				double totalAmount = 0;
 				switch(growth) {
 					case GrowthType.Add:
@@ -126,7 +126,7 @@ namespace CrusadersGame.GameChanges {
 						if(effectDef.BaseEffectKeyParams.Def.Negative) {
 							totalAmount = (1 - Math.Pow(1 - growthAmount / 100, numDeaths[hero])) * 100;
 						} else {
-							totalAmount = (1 - Math.Pow(1 + growthAmount / 100, numDeaths[hero])) * 100;
+							totalAmount = (Math.Pow(1 + growthAmount / 100, numDeaths[hero]) - 1) * 100;
 						}
 						break;
 				}
