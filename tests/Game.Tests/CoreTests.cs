@@ -269,20 +269,34 @@ namespace Game.Tests
             Assert.Equal(130, campaign.EffectKeys.GetEffectKeyValue("test_mult_key", null, 100, EffectKeyCombineMode.MultiplicativeAddPools, query), 9);
         }
 
+        // Applies a game change, fires its event for the knight the given times, and returns the amount of the one effect he then holds.
+        static double KnightAmountAfter(CrusadersGame.GameChanges.IActiveGameChange change, int times, Action<ActiveCampaignEventDispatcher, Hero> fire)
+        {
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(User.Value);
+            change.ApplyEffects(controller);
+            Hero knight = User.Value.HeroHandler.GetHeroByID(901);
+            for (int i = 0; i < times; i++)
+                fire(controller.ActiveCampaignData.EventDispatcher, knight);
+            double total = knight.EffectKeys.GetAllEffectKeys(EffectKeyCollection.ParentMode.DontIncludeParents).Single().ParentEffect.GetSampleEffectAmount();
+            change.RemoveEffects();
+            return total;
+        }
+
         // Multiplicative growth compounds upwards on each death: three deaths at 10 give (1.1^3 - 1) * 100.
         [Fact]
         public void ChampionDeathStacksGrowMultiplicativelyWithEachDeath()
         {
-            var controller = new CrusadersGameScreen(null, null).gameController;
-            controller.Init(User.Value);
             var stacks = new CrusadersGame.GameChanges.ChampionDeathStacksEffect(Json("{'effect': 'test_death_key,0', 'growth': 'mult', 'growth_amount': 10}"));
-            stacks.ApplyEffects(controller);
-            Hero knight = User.Value.HeroHandler.GetHeroByID(901);
-            for (int death = 0; death < 3; death++)
-                controller.ActiveCampaignData.EventDispatcher.FireHeroKilled(knight);
-            double total = knight.EffectKeys.GetAllEffectKeys(EffectKeyCollection.ParentMode.DontIncludeParents).Single().ParentEffect.GetSampleEffectAmount();
-            stacks.RemoveEffects();
-            Assert.Equal(33.1, total, 9);
+            Assert.Equal(33.1, KnightAmountAfter(stacks, 3, (events, knight) => events.FireHeroKilled(knight)), 9);
+        }
+
+        // A hero that keeps getting kills stops at the configured maximum: five kills, three stacks.
+        [Fact]
+        public void StackingEffectStopsAtItsMaximumStacks()
+        {
+            var stacking = new CrusadersGame.GameChanges.StackingActiveEffect(Json("{'effect': 'test_stack_key,0', 'amount': 10, 'max': 3, 'target': 'killer', 'name': 'Fury'}"));
+            Assert.Equal(30, KnightAmountAfter(stacking, 5, (events, knight) => events.FireMonsterKilledPreDeactivate(null, new Monster.LastHitInfo(knight))));
         }
     }
 }

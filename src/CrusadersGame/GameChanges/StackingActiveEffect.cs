@@ -236,8 +236,8 @@ namespace CrusadersGame.GameChanges
 			}
 
 			// The gain is a uniform integer in [First, Second]. For a range of 1..3 and r = 0.9,
-			// the gain is 1 + floor(2.7) = 3. The total is not clamped to max here.
-			this.heroStackCount[ target ] += this.stackAmount.First + (int)System.Math.Floor(Utils.RandomDouble() * (this.stackAmount.Second - this.stackAmount.First + 1));
+			// the gain is 1 + floor(2.7) = 3. The total is clamped to max.
+			this.heroStackCount[ target ] = System.Math.Min(this.maxStacks, this.heroStackCount[ target ] + this.stackAmount.First + (int)System.Math.Floor(Utils.RandomDouble() * (this.stackAmount.Second - this.stackAmount.First + 1)));
 
 			bool fullGain = false;
 
