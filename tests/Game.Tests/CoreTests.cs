@@ -298,5 +298,18 @@ namespace Game.Tests
             var stacking = new CrusadersGame.GameChanges.StackingActiveEffect(Json("{'effect': 'test_stack_key,0', 'amount': 10, 'max': 3, 'target': 'killer', 'name': 'Fury'}"));
             Assert.Equal(30, KnightAmountAfter(stacking, 5, (events, knight) => events.FireMonsterKilledPreDeactivate(null, new Monster.LastHitInfo(knight))));
         }
+
+        // A save without an abilities entry (a new user) still gets the ability copies to look up.
+        [Fact]
+        public void AbilitiesReadWithoutSavedEntriesCanBeUnlocked()
+        {
+            CrusadersGameDataSet.Instance.ReadData(Json("{'ability_defines': [{'id': 901, 'name': 'Rally', 'effect': 'test_ability_key,10'}]}"));
+            var abilities = new UserAbilityHandler(User.Value);
+            abilities.ReadData(Json("{}"));
+            AbilityDef rally = CrusadersGameDataSet.Instance.GetAbilityDefByID(901);
+            Assert.False(abilities.AbilityAvailable(rally));
+            abilities.UnlockAbility(901);
+            Assert.True(abilities.AbilityAvailable(rally));
+        }
     }
 }

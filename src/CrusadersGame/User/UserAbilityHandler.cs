@@ -64,16 +64,16 @@ namespace CrusadersGame.User
 
         public override void ReadData(Dictionary<string, object> data)
         {
-            // Without an "abilities" entry nothing is copied and the dictionary is left as it is.
-            if (!data.ContainsKey("abilities"))
-                return;
-
             var gameDefines = CrusadersGameDataSet.Instance.AbilityDefines;
             foreach (var abilityDef in gameDefines)
             {
                 var copy = abilityDef.Copy();
                 this.abilities.Add(copy.ID, copy);
             }
+
+            // Without an "abilities" entry the copies keep the defines' values.
+            if (!data.ContainsKey("abilities"))
+                return;
 
             var savedAbilities = SafeRead.ListDictStrObj(data, "abilities");
             foreach (var abilityData in savedAbilities)
