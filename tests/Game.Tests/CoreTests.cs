@@ -311,5 +311,21 @@ namespace Game.Tests
             abilities.UnlockAbility(901);
             Assert.True(abilities.AbilityAvailable(rally));
         }
+
+        // Analytics report the idols held, spent, and earned as the two added: 5 held, 20 spent, 25 earned.
+        [Fact]
+        public void CommonAnalyticsPropsCountIdolsHeldSpentAndEarned()
+        {
+            var user = User.Value;
+            CrusadersGameDataSet.Instance.ReadData(Json("{'reset_currency_defines': [{'id': 901, 'name': 'Idols'}]}"));
+            user.ResetCurrencyHandler.ReadData(Json("{'reset_currencies': [{'currency_id': 901, 'current_amount': 5, 'total_spent': 20}]}"));
+            var campaign = user.ActiveCampaignData.AdventureDef.CampaignDef;
+            campaign.ResetCurrencyID = 901;
+            var props = user.AnalyticsHandler.GetCommonProps();
+            campaign.ResetCurrencyID = -1;
+            Assert.Equal(5.0, props["soft_currency_3_balance"]);
+            Assert.Equal(20.0, props["soft_currency_3_spent"]);
+            Assert.Equal(25.0, props["soft_currency_3_earned"]);
+        }
     }
 }
