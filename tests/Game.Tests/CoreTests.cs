@@ -327,5 +327,26 @@ namespace Game.Tests
             Assert.Equal(20.0, props["soft_currency_3_spent"]);
             Assert.Equal(25.0, props["soft_currency_3_earned"]);
         }
+
+        // Two tracked collections under one parent: removing one keeps the shared key and its source.
+        [Fact]
+        public void TrackerKeepsASharedKeyWhenOneOfItsCollectionsIsRemoved()
+        {
+            var controller = new CrusadersGameScreen(null, null).gameController;
+            controller.Init(User.Value);
+            var campaign = controller.ActiveCampaignData;
+            var effect = new Effect(controller, new SimpleEffectSource("shared"), EffectDef.GetEffectDefFromString("test_shared_key,10"), campaign);
+            effect.CheckRequirementsAndApply();
+            var tracker = new SourceGroupedEffectKeyTracker<Effect>(key => key.ParentEffect == effect ? effect : null);
+            var first = new EffectKeyCollection(campaign, null, campaign.EffectKeys);
+            tracker.AddEffectKeyCollection(first);
+            tracker.AddEffectKeyCollection(new EffectKeyCollection(campaign, null, campaign.EffectKeys));
+            bool removed = false;
+            tracker.OnSourceRemoved += source => removed = true;
+            tracker.RemoveEffectKeyCollection(first);
+            bool kept = !removed && tracker.HasSource(effect);
+            effect.UnApply();
+            Assert.True(kept);
+        }
     }
 }

@@ -116,10 +116,13 @@ namespace CrusadersGame.Effects
                 collection.EffectKeyRemoved -= EffectKeyRemoved;
 
                 // Mirrors the replay in AddEffectKeyCollection so every counted key of this
-                // collection is released.
+                // collection is released, but for keys that a collection still registered holds.
                 foreach (var key in collection.GetAllEffectKeys(EffectKeyCollection.ParentMode.IncludeParents))
                 {
-                    EffectKeyRemoved(null, key);
+                    if (!collections.Any(other => other.GetAllEffectKeys(EffectKeyCollection.ParentMode.IncludeParents).Contains(key)))
+                    {
+                        EffectKeyRemoved(null, key);
+                    }
                 }
             }
         }
