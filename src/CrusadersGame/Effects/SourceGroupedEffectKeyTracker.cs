@@ -117,9 +117,10 @@ namespace CrusadersGame.Effects
 
                 // Mirrors the replay in AddEffectKeyCollection so every counted key of this
                 // collection is released, but for keys that a collection still registered holds.
+                var stillHeld = new HashSet<EffectKey>(collections.SelectMany(other => other.GetAllEffectKeys(EffectKeyCollection.ParentMode.IncludeParents)));
                 foreach (var key in collection.GetAllEffectKeys(EffectKeyCollection.ParentMode.IncludeParents))
                 {
-                    if (!collections.Any(other => other.GetAllEffectKeys(EffectKeyCollection.ParentMode.IncludeParents).Contains(key)))
+                    if (!stillHeld.Contains(key))
                     {
                         EffectKeyRemoved(null, key);
                     }
